@@ -1,0 +1,87 @@
+using System;
+using System.Collections.Generic;
+using Lornelor.Application.Common;
+using Lornelor.Shared.Services;
+
+namespace Lornelor.Application.Features.Accounting;
+
+/// <summary>
+/// The section-6 report options. The stock filters and the stock register shape are set
+/// through initializers, not the constructor.
+/// </summary>
+public record ReportOptions(
+    TrialBalanceMode TrialBalanceMode = TrialBalanceMode.Closing,
+    int? MaxLevel = null,
+    bool HideZero = true,
+    CompareMode Compare = CompareMode.None,
+    Guid? CostCentreId = null,
+    DateTime? CompareFrom = null,
+    DateTime? CompareTo = null,
+    bool PercentOfTotal = false,
+    bool PeriodTotal = false,
+    bool CashBasis = false,
+    bool WithBalanceOnly = false,
+    bool HideCancelled = false)
+{
+    // ---- stock-report filters (reports spec §2 stock block) ----
+    public string? ItemGroup { get; init; }
+    public Guid? CategoryId { get; init; }
+    public Guid? BrandId { get; init; }
+    public Guid? WarehouseId { get; init; }
+    public string? FbrScenario { get; init; }
+    public string? HsCode { get; init; }
+    public string? Uom { get; init; }
+    public Guid? SupplierId { get; init; }
+    /// <summary>
+    /// An unset value is the enum's zero value, and FiltersStock counts it as a filter unless that
+    /// value is Any.
+    /// </summary>
+    public StockActive Active { get; init; }
+    public StockStatus Status { get; init; }
+    /// <summary>
+    /// FiltersStock treats a blank or whitespace-only string the same as null, so it adds no
+    /// filter.
+    /// </summary>
+    public string? Search { get; init; }
+
+    // ---- stock register shape (reports spec §5.5) ----
+    public StockShow StockShow { get; init; }
+    /// <summary>
+    /// These are shape settings, not filters, so GroupBy and StockColumns never make FiltersStock
+    /// true.
+    /// </summary>
+    public StockGroupBy GroupBy { get; init; }
+    public IReadOnlyList<StockColumn>? StockColumns { get; init; }
+
+    /// <summary>
+    /// True when any stock filter, the supplier included, narrows the report.
+    /// </summary>
+    public bool FiltersStock =>
+        !string.IsNullOrWhiteSpace(ItemGroup) || CategoryId is not null || BrandId is not null ||
+        WarehouseId is not null || !string.IsNullOrWhiteSpace(FbrScenario) ||
+        !string.IsNullOrWhiteSpace(HsCode) || !string.IsNullOrWhiteSpace(Uom) ||
+        SupplierId is not null ||
+        Active != StockActive.Any || Status != StockStatus.Any ||
+        !string.IsNullOrWhiteSpace(Search);
+}
+
+/// <summary>
+/// Which report kinds support a comparison, and which compare modes form a pair.
+/// </summary>
+public static class CompareModes
+{
+    /// <summary>
+    /// Any kind not listed returns false, including one added to the enum later.
+    /// </summary>
+    public static bool Supports(FinancialReportKind kind) => kind is
+        FinancialReportKind.TrialBalance
+        or FinancialReportKind.ProfitAndLoss or FinancialReportKind.BalanceSheet
+        or FinancialReportKind.CashFlow or FinancialReportKind.AccountSummary
+        or FinancialReportKind.TaxSummary or FinancialReportKind.GroupSummary;
+
+    /// <summary>
+    /// None and every mode not listed here return false.
+    /// </summary>
+    public static bool IsPair(CompareMode mode) => mode is
+        CompareMode.LastYear or CompareMode.QoQ or CompareMode.YoY or CompareMode.Custom;
+}

@@ -1,0 +1,10 @@
+using MediatR;
+
+namespace Lornelor.Application.Features.Auth.Commands
+{
+    public record ResetUserPasswordCommand(
+        Guid UserId,
+        string NewPassword,
+        string ConfirmNewPassword,
+        bool RequireChangeOnNextLogin = true) : IRequest<Common.Result>;
+}

@@ -1,0 +1,10 @@
+namespace Lornelor.Application.Features.Dashboard.Queries;
+
+using MediatR;
+using Lornelor.Domain.Constants;
+using Microsoft.EntityFrameworkCore;
+
+/// <summary>
+/// Ordered mildest to most severe; Info is 0 and the default.
+/// </summary>
+public enum AlertSeverity { Info, Warning, Critical }

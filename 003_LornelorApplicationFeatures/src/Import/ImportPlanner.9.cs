@@ -1,0 +1,5 @@
+namespace Lornelor.Application.Features.Import;
+
+internal sealed partial class ImportPlanner
+{
+}

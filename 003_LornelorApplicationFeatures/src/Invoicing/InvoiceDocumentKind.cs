@@ -1,0 +1,20 @@
+using System.Text.Json;
+using Lornelor.Application.Common;
+using Lornelor.Application.Common.Receipts;
+using Lornelor.Application.Features.Company;
+using Lornelor.Application.Features.Parties.Queries;
+using MediatR;
+using FluentValidation;
+using Lornelor.Domain;
+using Lornelor.Domain.Entities;
+
+namespace Lornelor.Application.Features.Invoicing;
+
+/// <summary>
+/// Sales is 0, so an unset kind reads as a sales document.
+/// </summary>
+public enum InvoiceDocumentKind
+{
+  Sales,
+  Purchase
+}

@@ -1,0 +1,33 @@
+namespace Lornelor.Application.Features.Payroll;
+
+/// <summary>One leave type's position in an employee's year.</summary>
+public sealed record LeaveTypeBalance(
+    Guid TypeId, string Name, bool Paid, bool Encashable,
+    decimal CarriedIn, decimal Entitled, decimal Taken, decimal Encashed,
+    decimal Adjusted)
+{
+    /// <summary>
+    /// Days the employee can still use or encash: carried balance plus this
+    /// year's entitlement plus manual adjustments, less what's been taken
+    /// and less what's already been paid out as encashment.  Unpaid leave
+    /// draws no balance at all.
+    /// </summary>
+    public decimal Balance => Paid
+        ? CarriedIn + Entitled + Adjusted - Taken - Encashed
+        : 0;
+}
+
+/// <summary>The balance picture for one employee's leave year.</summary>
+public sealed record LeaveBalanceDto(
+    Guid EmployeeId, string Code, string Name, bool IsActive,
+    DateTime YearStart, IReadOnlyList<LeaveTypeBalance> Types)
+{
+    /// <summary>
+    /// Unpaid types add nothing, since their Balance is always zero.
+    /// </summary>
+    public decimal Balance => Types.Sum(t => t.Balance);
+    /// <summary>
+    /// Counts unpaid leave too, which Balance leaves out.
+    /// </summary>
+    public decimal TakenThisYear => Types.Sum(t => t.Taken);
+}

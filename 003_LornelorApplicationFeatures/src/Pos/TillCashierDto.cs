@@ -1,0 +1,1 @@
+namespace Lornelor.Application.Features.Pos;

@@ -1,0 +1,16 @@
+using Lornelor.Application.Common;
+using MediatR;
+using FluentValidation;
+using Lornelor.Domain;
+using Lornelor.Domain.Entities;
+
+namespace Lornelor.Application.Features.Returns;
+
+/// <summary>
+/// Sales is 0 and Purchase is 1, the same numbers as in InvoiceDocumentKind.
+/// </summary>
+public enum ReturnKind
+{
+  Sales,
+  Purchase
+}

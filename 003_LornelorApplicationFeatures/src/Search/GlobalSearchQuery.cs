@@ -1,0 +1,43 @@
+using MediatR;
+using Lornelor.Application.Common;
+using Lornelor.Application.Features.Vouchers;
+using Lornelor.Domain.Enums;
+
+namespace Lornelor.Application.Features.Search;
+
+/// <summary>Which record type a search hit points at.</summary>
+public enum SearchHitKind
+{
+    /// <summary>Vouchers.</summary>
+    Voucher,
+    /// <summary>Sales invoices.</summary>
+    SalesInvoice,
+    /// <summary>Purchase invoices.</summary>
+    PurchaseInvoice,
+    /// <summary>Journal entries.</summary>
+    JournalEntry,
+    /// <summary>Cheques.</summary>
+    Cheque,
+}
+
+/// <summary>One search result row — a light DTO the global-search box renders and navigates from.</summary>
+public record SearchHitDto(SearchHitKind Kind, Guid Id, string Title, string Detail,
+    DateTime? Date, decimal? Amount, VoucherKind? VoucherKind = null, Guid? AccountId = null)
+{
+    /// <summary>English name of the kind, for display / grouping.</summary>
+    public string KindText => Kind switch
+    {
+        SearchHitKind.Voucher => VoucherKind is { } k ? VoucherPosting.KindName(k) : "Voucher",
+        SearchHitKind.SalesInvoice => "Sales invoice",
+        SearchHitKind.PurchaseInvoice => "Purchase invoice",
+        SearchHitKind.JournalEntry => "Journal entry",
+        SearchHitKind.Cheque => "Cheque",
+        _ => Kind.ToString(),
+    };
+}
+
+/// <summary>
+/// Global search: one box across records. <see cref="TakeEach"/> caps the hits per record kind.
+/// </summary>
+public record GlobalSearchQuery(string Text, int TakeEach = 40)
+    : IRequest<Result<IReadOnlyList<SearchHitDto>>>;

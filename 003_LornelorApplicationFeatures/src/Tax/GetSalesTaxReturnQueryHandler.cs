@@ -1,0 +1,9 @@
+using MediatR;
+using Lornelor.Application.Common;
+
+namespace Lornelor.Application.Features.Tax;
+
+public sealed partial class GetSalesTaxReturnQueryHandler
+    : IRequestHandler<GetSalesTaxReturnQuery, Result<SalesTaxReturnDto>>
+{
+}
