@@ -11,7 +11,7 @@ namespace Lornelor.Update.Core;
 /// Each build verifies published files against a signature whose private half is
 /// not public. Signatures are ECDSA P-256 over SHA-256, in IEEE P1363 format.
 /// </remarks>
-public static class ReleaseSignature
+public static partial class ReleaseSignature
 {
     /// <summary>
     /// The private half. LORNELOR_RELEASE_KEY overrides the default location.
@@ -47,10 +47,12 @@ public static class ReleaseSignature
         "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEiZr2QtNmqfXuGDfTqlce2L8YzXTsUU/Cz6f73wHU5Ek9s3FkO9CbiFSOj0hb5hPg/63T9vP5lwRZ2LOvUlAphQ=="
     ];
 
+#if !NETFRAMEWORK
     /// Raw r=s, which .NET produces for SHA256 + ECDSA P-256.
     public static string Sign(byte[] data, ECDsa key) =>
         Convert.ToBase64String(key.SignData(data, HashAlgorithmName.SHA256,
             DSASignatureFormat.IeeeP1363FixedFieldConcatenation));
+#endif
 
     /// <summary>
     /// True when the signature was made by one of <see cref="TrustedKeys"/>.
@@ -73,6 +75,10 @@ public static class ReleaseSignature
         {
             try
             {
+#if NETFRAMEWORK
+                if (VerifyP1363(data, sig, Convert.FromBase64String(trusted)))
+                    return true;
+#else
                 // A fresh key for each entry. The using disposes it whether or not verification
                 // succeeds.
                 using var key = ECDsa.Create();
@@ -82,6 +88,7 @@ public static class ReleaseSignature
                 if (key.VerifyData(data, sig, HashAlgorithmName.SHA256,
                         DSASignatureFormat.IeeeP1363FixedFieldConcatenation))
                     return true;
+#endif
             }
             catch (Exception ex) when (ex is FormatException or CryptographicException)
             {
@@ -93,6 +100,7 @@ public static class ReleaseSignature
         return false;
     }
 
+#if !NETFRAMEWORK
     /// <summary>
     /// Same base64 SubjectPublicKeyInfo form as the TrustedKeys entries, so the result can be added
     /// there as it is.
@@ -126,4 +134,5 @@ public static class ReleaseSignature
         System.IO.File.WriteAllText(path, key.ExportPkcs8PrivateKeyPem());
         return key;
     }
+#endif
 }

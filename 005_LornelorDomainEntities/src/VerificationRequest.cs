@@ -27,7 +27,7 @@ public sealed class VerificationRequest : Lornelor.Domain.Entities.BaseEntity
 
     public System.DateTime? DueOn { get; private set; }
 
-    public Lornelor.Domain.Enums.VerificationStatus Status { get; private set; }
+    public VerificationStatus Status { get; private set; }
 
     public string? Response { get; private set; }
 
@@ -60,7 +60,7 @@ public sealed class VerificationRequest : Lornelor.Domain.Entities.BaseEntity
         ToName = toName;
         Note = string.IsNullOrWhiteSpace(note) ? null : note.Trim();
         DueOn = dueOn?.Date;
-        Status = Lornelor.Domain.Enums.VerificationStatus.Pending;
+        Status = VerificationStatus.Pending;
         DeviceId = deviceId;
         CreatedBy = createdBy;
         ModifiedBy = createdBy;
@@ -72,7 +72,7 @@ public sealed class VerificationRequest : Lornelor.Domain.Entities.BaseEntity
     /// </summary>
     public void Respond(bool verified, string? response, string? modifiedBy)
     {
-        Status = verified ? Lornelor.Domain.Enums.VerificationStatus.Verified : Lornelor.Domain.Enums.VerificationStatus.Rejected;
+        Status = verified ? VerificationStatus.Verified : VerificationStatus.Rejected;
         Response = string.IsNullOrWhiteSpace(response) ? null : response.Trim();
         RespondedOn = System.DateTime.UtcNow;
         Touch(modifiedBy);
@@ -80,7 +80,7 @@ public sealed class VerificationRequest : Lornelor.Domain.Entities.BaseEntity
 
     public void Cancel(string? modifiedBy)
     {
-        Status = Lornelor.Domain.Enums.VerificationStatus.Cancelled;
+        Status = VerificationStatus.Cancelled;
         Touch(modifiedBy);
     }
 

@@ -36,7 +36,7 @@ public sealed record BusinessAccessInput(
 /// <summary>
 /// The Result carries a Guid; the optional profile fields are null when omitted.
 /// </summary>
-public sealed record SaveAccountPersonCommand(
+public sealed partial record SaveAccountPersonCommand(
     Guid? Id,
     string Username,
     string FullName,

@@ -16,15 +16,7 @@ namespace Lornelor.Application.Features.Account;
 //
 // The person signs in with their email address or username; a new person is
 // given a first password.
-public sealed record SaveAccountPersonCommand(
-    Guid?                          Id,
-    string                         Username,
-    string                         FullName,
-    string?                        Email,
-    bool                           IsActive,
-    bool                           IsOwner,
-    IReadOnlyList<BusinessAccessInput> Access,
-    string?                        Password) : IRequest<Result<Guid?>>, ILogActivity
+public sealed partial record SaveAccountPersonCommand : ILogActivity
 {
     public string Description(string? _) => Id is null
         ? $"Pridėtas subkonto asmuo: {FullName}".Trim()

@@ -12,7 +12,7 @@ public sealed record ChartCopyRow(
 /// </summary>
 public sealed record ChartCopyPreviewDto(
     string From,
-    int ToAdd,
+    int WillAdd,
     int AlreadyHere,
-    int Clashes,
+    int Conflicts,
     IReadOnlyList<ChartCopyRow> Rows);

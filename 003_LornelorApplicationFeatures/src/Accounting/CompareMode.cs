@@ -16,4 +16,6 @@ public enum CompareMode
     Quarterly,
     ThreeYears,
     Custom,
+    QoQ,
+    YoY,
 }

@@ -19,4 +19,8 @@ public record GetFinancialReportQuery(
     Guid? PartyId = null,
     Guid? ProductId = null,
     bool PlainLedger = false,
-    PartyBalanceSide? Side = null) : IRequest<Result<ReportTable>>;
+    PartyBalanceSide? Side = null,
+    ReportComparison? Compare = null) : IRequest<Result<ReportTable>>;
+
+/// <summary>An earlier period to set beside the report's own.</summary>
+public record ReportComparison(DateTime? PriorFrom, DateTime PriorTo);

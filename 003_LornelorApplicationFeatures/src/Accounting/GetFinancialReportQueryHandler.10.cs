@@ -38,6 +38,12 @@ public sealed partial class GetFinancialReportQueryHandler : IRequestHandler<Get
         /// shares it.
         /// </summary>
         public ReportSource Source => new(EntryId, EntryNumber, RefType, RefId, RefNumber);
+
+        /// <summary>The entry's date.</summary>
+        public DateTime EntryDate => Date;
+
+        /// <summary>Set when the line's account is an income or expense account.</summary>
+        public bool InProfitAndLoss { get; init; }
     }
 
     /// <summary>

@@ -12,19 +12,19 @@ public sealed partial class GetFinancialReportQueryHandler : IRequestHandler<Get
     // One stock history row with the document it came from.
     private sealed partial record Movement
     {
-        public DocumentReferenceType RefType { get; init; }
+        public DocumentReferenceType RefType { get; init; } = RefType;
         /// <summary>
         /// Nullable, so a movement can carry a reference type and number without pointing to a
         /// document id.
         /// </summary>
-        public Guid? RefId { get; init; }
-        public string RefNumber { get; init; }
-        public string Notes { get; init; }
+        public Guid? RefId { get; init; } = RefId;
+        public string RefNumber { get; init; } = RefNumber;
+        public string Notes { get; init; } = Notes;
         /// <summary>
         /// Not nullable, so every movement is recorded against exactly one warehouse.
         /// </summary>
-        public Guid WarehouseId { get; init; }
-        public decimal UnitCost { get; init; }
+        public Guid WarehouseId { get; init; } = WarehouseId;
+        public decimal UnitCost { get; init; } = UnitCost;
     }
 
     // The master data of a stockable item as the reports print it.

@@ -1,6 +1,7 @@
 using MediatR;
 using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
+using Lornelor.Domain.Entities;
 using Lornelor.Domain.Enums;
 
 namespace Lornelor.Application.Features.Accounting;
@@ -13,9 +14,9 @@ public sealed partial class GetFinancialReportQueryHandler
     {
         var transfersCount = o.Bool(Ro.IncludeTransfers)
             || o.StatusValues(Ro.OutcomeFilter).Contains(FbrOutcomes.TransferOnly);
-        var categories = _lookups.ForOption<ProductCategory>(o.Item(Ro.ItemCategory));
+        var categories = _lookups.ForOption<Category>(o.Item(Ro.ItemCategory));
         var brands = _lookups.ForOption<Brand>(o.Item(Ro.ItemBrand));
-        var suppliers = _lookups.ForOption<Party>(o.Item(Ro.Supplier));
+        var suppliers = _lookups.ForOption<Supplier>(o.Item(Ro.Supplier));
         var showQty = o.Bool(Ro.ShowQty);
         var showValue = o.Bool(Ro.ShowValue);
         var numberColumns = columns.Where(IsNumberColumn).ToList();
@@ -110,9 +111,9 @@ public sealed partial class GetFinancialReportQueryHandler
         var rows = new List<ReportRow>();
         foreach (var p in items)
         {
-            var f = Figures(moves.Where(m => m.Item == p.Id).ToList());
+            var f = Figures(moves.Where(m => m.ProductId == p.Id).ToList());
             if (!Kept(p, f)) continue;
-            rows.Add(ReportRow.Values(p.Name ?? "",
+            rows.Add(ReportRow.WithTexts(p.Name ?? "",
                 columns.Select(c => Render(p, c)).ToList(),
                 Cells(f, true).Concat(numberColumns.Select(c => NumberOf(p, c))).ToList()));
         }

@@ -13,7 +13,7 @@ namespace Lornelor.Application.Features.Accounting;
 public sealed partial class GetFinancialReportQueryHandler
 	: IRequestHandler<GetFinancialReportQuery, Result<ReportTable>>
 {
-	public async Task<List<ReportRow>> Fixed_(Guid companyId, DateTime from, DateTime to,
+	private async Task<List<ReportRow>> AssetBlockAsync(Guid companyId, DateTime from, DateTime to,
 		List<(FixedAssetGroup Group, decimal DepreciationRate, int UsefulLifeMonths)> rates, CancellationToken ct)
 	{
 		var costIds = Under(new[] { "1201" });
@@ -37,16 +37,38 @@ public sealed partial class GetFinancialReportQueryHandler
 
 		void AddRow(string code, string name, Guid? costId, Guid? accumulatedId, decimal? rate)
 		{
+			// Cost runs debit-positive and depreciation credit-positive. Credits to the cost account
+			// are disposals; debits to the accumulated account are the depreciation taken off with them.
+			decimal Net(Guid? id) => id is { } i ? opening.GetValueOrDefault(i) : 0m;
+			var costLines = lines.Where(l => l.AccountId == costId).ToList();
+			var accumulatedLines = lines.Where(l => l.AccountId == accumulatedId).ToList();
+			var costOpening = Net(costId);
+			var additions = costLines.Sum(l => l.DebitAmount);
+			var disposals = costLines.Sum(l => l.CreditAmount);
+			var costClosing = costOpening + additions - disposals;
+			var depreciationOpening = -Net(accumulatedId);
+			var charge = accumulatedLines.Sum(l => l.CreditAmount);
+			var onDisposals = accumulatedLines.Where(l => disposalEntries.Contains(l.JournalEntryId)).Sum(l => l.DebitAmount);
+			// Any other debit to accumulated depreciation (an undone charge) reduces the charge.
+			charge -= accumulatedLines.Where(l => !disposalEntries.Contains(l.JournalEntryId)).Sum(l => l.DebitAmount);
+			var depreciationClosing = depreciationOpening + charge - onDisposals;
+			var values = new decimal?[]
+			{
+				costOpening, additions, disposals, costClosing, rate,
+				depreciationOpening, charge, onDisposals, depreciationClosing, costClosing - depreciationClosing,
+			};
+			for (var i = 0; i < values.Length; i++)
+				if (i != 4) totals[i] = (totals[i] ?? 0m) + values[i];
 			rows.Add(new ReportRow(
 				code, name, 0, ReportRowStyle.Header,
-				new decimal?[10], Source: new ReportSource(costId, accumulatedId),
-				FinancialReport: FinancialReportKind.FixedAssets));
+				values, AccountId: costId ?? accumulatedId,
+				OpensReport: FinancialReportKind.Ledger));
 		}
 
 		// Length above 4 leaves out the 1201 parent itself, and ordinal ordering keeps the row
 		// order the same under any culture.
 		foreach (var cost in _accounts
-			.Where(a => a.Code.StartsWith("1201") && a.Code.Length > 4 && a.Type == AccountTypeEnum.Debit)
+			.Where(a => a.Code.StartsWith("1201") && a.Code.Length > 4 && ChartRules.IsDebitNormal(a.AccountType))
 			.OrderBy(a => a.Code, StringComparer.Ordinal))
 		{
 			// Casting to nullable makes FirstOrDefault return null when no group maps to this

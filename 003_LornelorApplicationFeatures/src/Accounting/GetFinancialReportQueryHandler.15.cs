@@ -43,12 +43,12 @@ public sealed partial class GetFinancialReportQueryHandler : IRequestHandler<Get
             .ToList();
 
         var sales = await _context.SalesInvoices.AsNoTracking()
-            .Where(i => i.CompanyId == companyId && !i.IsDeleted && i.Status == InvoiceStatus.Posted
+            .Where(i => i.CompanyId == companyId && !i.IsDeleted && i.Status == DocumentStatus.Posted
                 && i.InvoiceDate >= first && i.InvoiceDate < last && i.PaidAmount > 0)
             .Select(s => new { s.Id, s.PaidAmount, Date = s.InvoiceDate })
             .ToListAsync(ct);
         var bills = await _context.PurchaseInvoices.AsNoTracking()
-            .Where(i => i.CompanyId == companyId && !i.IsDeleted && i.Status == InvoiceStatus.Posted
+            .Where(i => i.CompanyId == companyId && !i.IsDeleted && i.Status == DocumentStatus.Posted
                 && i.InvoiceDate >= first && i.InvoiceDate < last && i.PaidAmount > 0)
             .Select(s => new { s.Id, s.PaidAmount, Date = s.InvoiceDate })
             .ToListAsync(ct);
@@ -103,14 +103,14 @@ public sealed partial class GetFinancialReportQueryHandler : IRequestHandler<Get
             var part = chunk.ToList();
 
             var salesTotals = await _context.SalesInvoices.AsNoTracking()
-                .Where(inv => part.Contains(inv.Id) && inv.Status == InvoiceStatus.Posted && !inv.IsDeleted)
+                .Where(inv => part.Contains(inv.Id) && inv.Status == DocumentStatus.Posted && !inv.IsDeleted)
                 .Select(inv => new { inv.Id, inv.TotalAmount })
                 .ToListAsync(ct);
             foreach (var inv in salesTotals)
                 invoiceTotals[inv.Id] = inv.TotalAmount;
 
             var purchaseTotals = await _context.PurchaseInvoices.AsNoTracking()
-                .Where(inv => part.Contains(inv.Id) && inv.Status == InvoiceStatus.Posted && !inv.IsDeleted)
+                .Where(inv => part.Contains(inv.Id) && inv.Status == DocumentStatus.Posted && !inv.IsDeleted)
                 .Select(inv => new { inv.Id, inv.TotalAmount })
                 .ToListAsync(ct);
             foreach (var inv in purchaseTotals)

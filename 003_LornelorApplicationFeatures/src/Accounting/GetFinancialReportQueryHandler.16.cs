@@ -246,7 +246,7 @@ public sealed partial class GetFinancialReportQueryHandler
             var row = rowsByKey[key];
             var series = values.Select(v => v.TryGetValue(key, out var value) ? value : (decimal?)null).ToList();
             // what the period moved — signed, a cost that fell reading positive (`CostImpact`) — then the percent.
-            var change = CostImpact(row.Style) * (series[0] - series[^1]);
+            var change = CostImpact(row) * (series[0] - series[^1]);
             // Change % divides by the size of the earlier figure, so its sign follows the change.
             // An earlier 200 and a change of 50 give 25. It stays null when the earlier figure is
             // zero or missing.
@@ -275,7 +275,7 @@ public sealed partial class GetFinancialReportQueryHandler
         {
             // This reads the last column named Amount…. If there is none, or the row has no value,
             // the amount is null.
-            var column = row.Value is null ? -1 : table.Columns.IndexOf(table.Columns.LastOrDefault(c => c.StartsWith("Amount", StringComparison.OrdinalIgnoreCase)) ?? "Amount");
+            var column = row.Value is null ? -1 : table.Columns.ToList().IndexOf(table.Columns.LastOrDefault(c => c.StartsWith("Amount", StringComparison.OrdinalIgnoreCase)) ?? "Amount");
             return column < 0 ? null : row.Column(column);
         }
 

@@ -5,6 +5,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Lornelor.Application.Common;
 using Lornelor.Application.Common.Exceptions;
+using Lornelor.Application.Features.Company;
 using Lornelor.Domain.Entities;
 using Lornelor.Domain.Enums;
 using Lornelor.Domain.Interfaces;
@@ -13,8 +14,8 @@ namespace Lornelor.Application.Features.Accounting;
 
 public sealed partial class GetFinancialReportQueryHandler : IRequestHandler<GetFinancialReportQuery, Result<ReportTable>>
 {
-    private async Task<CostFigures> ComputeCostFiguresAsync(
-        Guid companyId, ReportOptions options, DateTime from, DateTime to, CancellationToken ct)
+    private async Task<CostFigures> CostOfSalesFiguresAsync(
+        Guid companyId, CompanyOptions options, DateTime from, DateTime to, CancellationToken ct)
     {
         var invIds = await ClosingStocks.InventoryAccountIdsAsync(_context, companyId, ct);
         var inv = invIds.ToHashSet();
@@ -41,7 +42,7 @@ public sealed partial class GetFinancialReportQueryHandler : IRequestHandler<Get
         var stockCost = _accounts.Where(a => costIds.Contains(a.Id)).Select(a => a.Id).ToHashSet();
         // Each separately kept cost account maps to the sum of its displayed lines.
         var ownAccounts = _accounts.Where(a => stockCost.Contains(a.Id))
-            .ToDictionary(a => a, a => GetDisplayLines(a).Sum(l => l.amount));
+            .Where(a => GetDisplayLines(a, result).Any()).ToDictionary(a => a, a => GetDisplayLines(a, result).Sum(l => l.amount));
         var costInResult = SumOf(costIds, result);
         // Inventory debits minus credits from purchase invoices and returns, so returns reduce the
         // purchased amount.

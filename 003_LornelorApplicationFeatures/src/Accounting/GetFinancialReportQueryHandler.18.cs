@@ -88,7 +88,7 @@ public sealed partial class GetFinancialReportQueryHandler : IRequestHandler<Get
 
             rows.Add(new ReportRow(p.Code, Indent(p.Name, p.UnitOfMeasure), 0, ReportRowStyle.Item,
                 new[] { qty, avg, fifo, fifoTarget, NullIfZero(fifoTarget - fifo) },
-                productId: p.Id));
+                ProductId: p.Id));
             // totQty holds the stock value column, totFifo the weighted average and totAvg the
             // FIFO column, matching the header order.
             totQty += avg;
@@ -129,7 +129,7 @@ public sealed partial class GetFinancialReportQueryHandler : IRequestHandler<Get
         if (_options.HideZero && opening == 0 && lands.Count == 0 && unit == 0) continue;
         rows.Add(new ReportRow(p.Code, Indent(p.Name, p.UnitOfMeasure), 0, ReportRowStyle.Item,
             new decimal?[] { opening, NullIfZero(inward), NullIfZero(outward), unit, unit == 0 ? null : Math.Round(closing / unit, 2), closing },
-            productId: p.Id));
+            ProductId: p.Id));
         tOpen += opening;
         tIn += inward;
         tOut += outward;

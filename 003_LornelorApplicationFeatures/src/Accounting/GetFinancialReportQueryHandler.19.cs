@@ -18,7 +18,7 @@ public sealed partial class GetFinancialReportQueryHandler
     // A null 'from' widens to "all time".
     // The closing entry is a year-end bookkeeping artifact, not daily trade:
     // callers may leave it out.
-    private async Task<Dictionary<Guid, decimal>> NetBalancesAsync(
+    private async Task<Dictionary<Guid, decimal>> NetsAsync(
         Guid companyId,
         DateTime? from,
         DateTime to,

@@ -89,7 +89,7 @@ public sealed partial class GetFinancialReportQueryHandler : IRequestHandler<Get
         var creditors = -Balance("2101001");
 
         var liabilities = -Roots(a => ChartRules.ClassOf(a.AccountType) == AccountType.Liability).Sum(a => Total(a, balances));
-        var profit = -_accounts.Where(a => IsProfitAndLoss(a.AccountType)).Sum(a => Total(a, profitNets));
+        var profit = -Roots(a => IsProfitAndLoss(a.AccountType)).Sum(a => Total(a, profitNets));
         // Profit not yet closed into capital is added so that return on equity and debt to equity
         // use the full equity.
         var equity = -Roots(a => a.AccountType == AccountType.Capital).Sum(a => Total(a, balances)) + profit;
@@ -108,7 +108,7 @@ public sealed partial class GetFinancialReportQueryHandler : IRequestHandler<Get
             rows.Add(new ReportRow(null, text, 0, ReportRowStyle.Heading, []));
 
         void Ratio(string name, decimal? value, string formula) =>
-            rows.Add(new ReportRow(null, name, 1, ReportRowStyle.Normal, [value]) { Note = formula });
+            rows.Add(new ReportRow(null, name, 1, ReportRowStyle.Normal, [value]) { Detail = formula });
 
         Heading("Can the business pay what is due soon?");
         Ratio(
@@ -157,7 +157,7 @@ public sealed partial class GetFinancialReportQueryHandler : IRequestHandler<Get
             ["Result"],
             rows,
             "Balances are as on the 'to' date; sales, cost and profit are for the period. An empty result has nothing to divide by.",
-            Draft: true, Calculation: "How it is worked out");
+            Draft: true, DetailHeading: "How it is worked out");
     }
 
     private ReportTable EquityStatement(
@@ -175,10 +175,10 @@ public sealed partial class GetFinancialReportQueryHandler : IRequestHandler<Get
         {
             // Descent stops at the first capital account in the "Equity" group, so accounts below
             // it get no rows of their own.
-            if (a is { AccountType: AccountType.Capital, Group: { Label: "Equity" } })
+            if (a is { AccountType: AccountType.Capital, IsGroup: false })
                 equityIds.Add(a);
             else
-                foreach (var child in a.VisibleChildren) Visit(child);
+                foreach (var child in Kids(a)) Visit(child);
         }
         foreach (var a in Roots(a => a.AccountType == AccountType.Capital))
             Visit(a);

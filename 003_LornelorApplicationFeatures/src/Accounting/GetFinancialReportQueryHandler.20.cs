@@ -14,7 +14,7 @@ public sealed partial class GetFinancialReportQueryHandler
     /// for postings that resolve to no party.
     /// </summary>
     private async Task<IReadOnlyList<PartyLedger>> BuildPartyLedgersAsync(
-        Guid companyId, Account control, IReadOnlyList<Posting> postings, CancellationToken ct)
+        Guid companyId, ChartOfAccount control, IReadOnlyList<Posting> postings, CancellationToken ct)
     {
         // Only this exact account code builds customer ledgers; every other control account is
         // treated as a supplier account.
@@ -115,7 +115,7 @@ public sealed partial class GetFinancialReportQueryHandler
 
         var byParty = postings
             .Where(p => p.AccountCode == control.Code)
-            .ToLookup(p => p.SourceId is { } source && owner.TryGetValue(source, out var party) ? party : Guid.Empty);
+            .ToLookup(p => p.RefId is { } source && owner.TryGetValue(source, out var party) ? party : Guid.Empty);
 
         var kind = isCustomer ? PartyKind.Customer : PartyKind.Supplier;
 

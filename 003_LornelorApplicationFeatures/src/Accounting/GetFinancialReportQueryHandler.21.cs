@@ -2,10 +2,11 @@ using System.Text.Json;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Common;
-using Lornelor.Application.Features.Bank;
+using Lornelor.Application.Features.Banking;
 using Lornelor.Application.Features.Company;
 using Lornelor.Application.Features.Parties;
 using Lornelor.Domain.Entities;
+using Lornelor.Domain.Enums;
 using static Lornelor.Application.Features.Accounting.LedgerDocuments;
 
 namespace Lornelor.Application.Features.Accounting;
@@ -52,7 +53,7 @@ public sealed partial class GetFinancialReportQueryHandler
         // The opening balance counts only scoped lines whose RefId belongs to this party, so lines
         // with no RefId never enter it. The sign makes the normal side positive: for a supplier, a
         // credit of 500 gives 500 rather than -500.
-        var running = sign * scoped.Where(p => p.RefId != null && mine.Contains(p.RefId.Value))
+        var running = sign * scoped.Where(p => p.RefId != null && mine.Contains(p.RefId.Value) && from is { } f && p.Date < f)
             .Sum(p => p.Debit - p.Credit);
 
         var openingLabel = "Opening balance";
@@ -70,7 +71,7 @@ public sealed partial class GetFinancialReportQueryHandler
         // enables them. Otherwise the empty map leaves every item cell null.
         var items = itemBought
             ? await PartyItems.ByIdAsync(_context,
-                scoped.Where(p => p.Source == ReportSource.Sale &&
+                scoped.Where(p => p.RefType == DocumentReferenceType.SalesInvoice &&
                                   p.RefId != null && mine.Contains(p.RefId.Value)).Select(p => p.RefId!.Value).Distinct().ToList(), ct)
             : new Dictionary<Guid, string>();
 

@@ -15,7 +15,7 @@ public sealed partial class GetFinancialReportQueryHandler
     : IRequestHandler<GetFinancialReportQuery, Result<ReportTable>>
 {
     private async Task<ReportTable> BuildPartyControlReportAsync(
-        Guid companyId, Account control, DateTime from, DateTime to, PartyBalanceSide? side,
+        Guid companyId, ChartOfAccount control, DateTime? from, DateTime to, PartyBalanceSide? side,
         List<Posting> postings, CancellationToken ct)
     {
         // Only this control code is treated as receivables; any other control account is reported
@@ -114,10 +114,10 @@ public sealed partial class GetFinancialReportQueryHandler
 
         // Postings whose Account is neither a known document nor a party are left out of the whole
         // report.
-        var scope = postings.Where(p => owner.ContainsKey(p.Account)).ToList();
+        var scope = postings.Where(p => owner.ContainsKey(p.RefId ?? Guid.Empty)).ToList();
         // The lookup is built before the side filter, so party rows and the unlinked row show all
         // of their postings. Only the total uses the filtered scope.
-        var byParty = scope.ToLookup(p => owner[p.Account]);
+        var byParty = scope.ToLookup(p => owner[p.RefId ?? Guid.Empty]);
 
         if (side.HasValue)
         {
@@ -136,9 +136,9 @@ public sealed partial class GetFinancialReportQueryHandler
         {
             // A lookup returns an empty sequence for a party with no postings, so this never
             // throws.
-            if (!IsRelevant(byParty[p.Id])) continue;
+            if (!IsRelevant(byParty[p.Id], side)) continue;
 
-            var (o, d, c, cl) = Movement(byParty[p.Id]);
+            var (o, d, c, cl) = PartyMovement(byParty[p.Id], from, to);
             // All-zero parties are dropped before the balance-only check, so they never reach the
             // settled line.
             if (_options.HideZero && o == 0 && d == 0 && c == 0 && cl == 0) continue;
@@ -153,18 +153,18 @@ public sealed partial class GetFinancialReportQueryHandler
                 new decimal?[] { o, d, c, cl }, PartyKind: kind, PartyId: p.Id));
         }
 
-        var none = Movement(byParty[Guid.Empty]);
+        var none = PartyMovement(byParty[Guid.Empty], from, to);
         if ((none.Opening != 0 || none.Debit != 0 || none.Credit != 0 || none.Closing != 0) &&
-            IsRelevant(byParty[Guid.Empty]))
+            IsRelevant(byParty[Guid.Empty], side))
             rows.Add(new ReportRow(control.Code,
                 isReceivable ? "Not linked to a customer" : "Not linked to a supplier", 0,
                 ReportRowStyle.Normal, new decimal?[] { none.Opening, none.Debit, none.Credit, none.Closing },
-                Guid: control.Id, PartyKind: null, PartyId: null, IsEditable: true));
+                AccountId: control.Id, PartyKind: null, PartyId: null, IsUnassigned: true));
 
         // Settled parties' amounts go after the unlinked row and before the total.
         hidden.AddTo(rows, isReceivable ? "customer" : "supplier");
 
-        var out_ = Movement(scope);
+        var out_ = PartyMovement(scope, from, to);
         rows.Add(new ReportRow(null, $"Total {control.Name}", 0, ReportRowStyle.Total,
             new decimal?[] { out_.Opening, out_.Debit, out_.Credit, out_.Closing }));
 
@@ -180,7 +180,7 @@ public sealed partial class GetFinancialReportQueryHandler
             rows,
             Note: isReceivable ? "Click a customer to open their statement." : "Click a supplier to open their statement.",
             Hierarchical: true,
-            MoneyColumns: new[] { 0, 3 });
+            DrCrColumns: new[] { 0, 3 });
 
         return table;
     }

@@ -39,12 +39,12 @@ public sealed partial class GetFinancialReportQueryHandler : IRequestHandler<Get
             .ThenBy(g => g.Key, StringComparer.OrdinalIgnoreCase))
         {
             // Two null cells keep the heading row as wide as the two price columns.
-            rows.Add(new ReportRow(null, group.Key, 0, ReportRowStyle.Heading, Cells: new decimal?[2]));
+            rows.Add(new ReportRow(null, group.Key, 0, ReportRowStyle.Heading, Values: new decimal?[2]));
             // Items sort by name ignoring case. A zero retail price becomes null so its cell shows
             // blank.
             foreach (var p in group.OrderBy(p => p.Name, StringComparer.OrdinalIgnoreCase))
                 rows.Add(new ReportRow(p.Code, p.Name, 1, ReportRowStyle.Normal,
-                    Cells: new decimal?[] { p.SalePrice, p.RetailPrice != 0 ? p.RetailPrice : null },
+                    Values: new decimal?[] { p.SalePrice, p.RetailPrice != 0 ? p.RetailPrice : null },
                     Unit: p.UnitOfMeasure));
         }
 

@@ -20,11 +20,6 @@ public sealed partial class GetFinancialReportQueryHandler
     private readonly Dictionary<Guid, PartyBalanceSide> _sides = [];
     private readonly Dictionary<Guid, (decimal Balance, Func<int, decimal, ReportRow> Make)> _rowsAfter = [];
 
-    public GetFinancialReportQueryHandler(IApplicationDbContext context)
-    {
-        _context = context;
-    }
-
     // Turns away a role that may not have this report.
     private static string? Refused(GetFinancialReportQuery request)
     {
@@ -55,7 +50,7 @@ public sealed partial class GetFinancialReportQueryHandler
             {
                 var key = request.Kind.ToString();
                 // When no switch supplies a name, the enum name is used in the message.
-                var report = Company.ReportSwitches.All.FirstOrDefault(r => r.Key == key).Name ?? key;
+                var report = Company.ReportSwitches.All.FirstOrDefault(r => r.Code == key).Label ?? key;
                 return limits.Refuses(key, report);
             }
         }
@@ -179,7 +174,7 @@ public sealed partial class GetFinancialReportQueryHandler
     private bool HasMovement(ChartOfAccount a, IReadOnlyDictionary<Guid, decimal> nets) =>
         nets.TryGetValue(a.Id, out var net) && net != 0m || Kids(a).Any(c => HasMovement(c, nets));
 
-    private void Tree(List<ReportRow> rows, ChartOfAccount node, int level, IReadOnlyDictionary<Guid, decimal> nets, int sign, int depth = 0)
+    private void Tree(List<ReportRow> rows, ChartOfAccount node, int level, IReadOnlyDictionary<Guid, decimal> nets, int sign = 1, int depth = 0)
     {
         var total = Total(node, nets);
         // The total is taken before the depth check, so accounts deeper than MaxLevel still add to

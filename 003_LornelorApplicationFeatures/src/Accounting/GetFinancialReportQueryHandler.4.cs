@@ -39,8 +39,21 @@ namespace Lornelor.Application.Features.Accounting
             // Balanced needs exact decimal equality; any nonzero difference is reported to two
             // decimals.
             return new ReportTable(FinancialReportKind.TrialBalance, "Trial Balance", AsOn(to), new[] { "Debit", "Credit" }, rows,
-                Summary: debits == credits ? "Debits and credits agree." : $"Out of balance by {Math.Abs(debits - credits):N2}.",
-                Balanced: debits == credits);
+                Note: debits == credits ? "Debits and credits agree." : $"Out of balance by {Math.Abs(debits - credits):N2}.",
+                IsBalanced: debits == credits);
+
+            void Walk(ChartOfAccount account, int depth)
+            {
+                // An account with children is a heading with no amounts; a leaf shows its net on
+                // its own side, debit or credit.
+                bool shown = _accounts.Any(a => a.ParentAccountId == account.Id);
+                decimal?[] amounts = shown ? Array.Empty<decimal?>() : new decimal?[] { Debit(nets, account.Id), Credit(nets, account.Id) };
+                rows.Add(new ReportRow(account.Code, account.Name, depth, shown ? ReportRowStyle.Heading : ReportRowStyle.Detail, amounts, account.Id));
+                foreach (ChartOfAccount child in Kids(account))
+                {
+                    Walk(child, depth + 1);
+                }
+            }
         }
 
         // ----- Trial balance with opening and closing -----
@@ -74,14 +87,14 @@ namespace Lornelor.Application.Features.Accounting
             bool agrees = columns[0] == columns[1] && columns[2] == columns[3] && columns[4] == columns[5];
             return new ReportTable(FinancialReportKind.TrialBalance, "Trial Balance (activity)", Between(from, to),
                 new[] { "Opening Dr", "Opening Cr", "Debit", "Credit", "Closing Dr", "Closing Cr" }, rows,
-                Summary: agrees ? "Opening, period and closing columns all agree." : "The columns do not agree — check the entries.", Balanced: agrees);
+                Note: agrees ? "Opening, period and closing columns all agree." : "The columns do not agree — check the entries.", IsBalanced: agrees);
 
             void Walk(ChartOfAccount account, int depth)
             {
                 // An account with any child becomes a heading with no amounts, whatever its
                 // IsGroup flag says.
                 bool shown = _accounts.Any(a => a.ParentAccountId == account.Id);
-                decimal?[] amounts = shown ? Array.Empty<decimal?>() : new decimal?[] { Debit(opening), Credit(opening), debits.GetValueOrDefault(account.Id), credits.GetValueOrDefault(account.Id), Debit(closing), Credit(closing) };
+                decimal?[] amounts = shown ? Array.Empty<decimal?>() : new decimal?[] { Debit(opening, account.Id), Credit(opening, account.Id), debits.GetValueOrDefault(account.Id), credits.GetValueOrDefault(account.Id), Debit(closing, account.Id), Credit(closing, account.Id) };
                 rows.Add(new ReportRow(account.Code, account.Name, depth, shown ? ReportRowStyle.Heading : ReportRowStyle.Detail, amounts, account.Id));
                 foreach (ChartOfAccount child in _accounts.Where(a => a.ParentAccountId == account.Id))
                 {
@@ -112,7 +125,7 @@ namespace Lornelor.Application.Features.Accounting
             }
 
             // The income total is negated, in step with the sign -1 given to its rows.
-            decimal income_ = -Total(income);
+            decimal income_ = -Total(income, nets);
             rows.Add(new ReportRow(null, "Total income", 0, ReportRowStyle.Subtotal, [income_]));
 
             decimal cos = costRoot is { } ? Total(costRoot, nets) : decimal.Zero;
@@ -131,7 +144,7 @@ namespace Lornelor.Application.Features.Accounting
                 Tree(rows, root, 1, nets);
             }
 
-            decimal expenses = Total(operating);
+            decimal expenses = Total(operating, nets);
             rows.Add(new ReportRow(null, "Total expenses", 0, ReportRowStyle.Subtotal, [expenses]));
 
             decimal net = income_ - cos - expenses;
@@ -148,12 +161,12 @@ namespace Lornelor.Application.Features.Accounting
             // period is run.
             if (request.Compare!.PriorFrom > request.Compare.PriorTo)
             {
-                return Errors.BadInput("The comparison period starts after it ends.");
+                return Result.Failure<ReportTable>("The comparison period starts after it ends.");
             }
 
             // Compare is cleared so the current period is asked for as a plain report.
             Result<ReportTable> current = await Dispatch(request with { Compare = null }, options, companyId, ct);
-            if (!current.Success)
+            if (!current.IsSuccess)
             {
                 return current;
             }
@@ -162,10 +175,10 @@ namespace Lornelor.Application.Features.Accounting
 
             // A failed prior period does not fail the whole: an empty table stands in so the
             // current figures still show.
-            ReportTable table = MergeComparison(current.Value!, prior.Success ? prior.Value! : empty(request.Kind, request.Compare.PriorFrom, request.Compare.PriorTo));
-            if (!prior.Success)
+            ReportTable table = MergeComparison(current.Value!, prior.IsSuccess ? prior.Value! : empty(request.Kind, request.Compare.PriorFrom, request.Compare.PriorTo));
+            if (!prior.IsSuccess)
             {
-                return Result.Ok(table with { Summary = "Showing the selected period only — the prior period has no postings." });
+                return Result.Ok(table with { Note = "Showing the selected period only — the prior period has no postings." });
             }
 
             return Result.Ok(table);

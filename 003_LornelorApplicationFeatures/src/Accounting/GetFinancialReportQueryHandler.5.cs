@@ -80,8 +80,7 @@ public sealed partial class GetFinancialReportQueryHandler
 
         // Income and expenses since the period was last closed off: profit not yet closed is
         // reported on the Balance Sheet so the two statements agree.
-        var profitAndLoss = -_accounts
-            .Where(a => IsProfitAndLoss(a.AccountType))
+        var profitAndLoss = -Roots(a => IsProfitAndLoss(a.AccountType))
             .Sum(a => Natural(a, nets));
         // Label the row with the day after the last closing, so the period it covers is clear.
         var closedUntil = _closedUntil?.AddDays(1);
@@ -95,8 +94,8 @@ public sealed partial class GetFinancialReportQueryHandler
                 label += $" (since {since:dd MMM yyyy})";
             }
             rows.Add(new ReportRow(null, label, 1, ReportRowStyle.Normal,
-                [profitAndLoss], Report: FinancialReportKind.ProfitAndLoss,
-                AsOn: closedUntil));
+                [profitAndLoss], OpensReport: FinancialReportKind.ProfitAndLoss,
+                OpensFrom: closedUntil));
         }
 
         var equity = -capitalRoots.Sum(a => Natural(a, nets)) + profitAndLoss;

@@ -53,7 +53,7 @@ public sealed partial class GetFinancialReportQueryHandler
                     Total(account, credits),
                     Total(account, closing),
                 },
-                Account: account.Id));
+                AccountId: account.Id));
             foreach (var child in Kids(account)) Walk(child, level + 1);
         }
 
@@ -80,9 +80,9 @@ public sealed partial class GetFinancialReportQueryHandler
             Between(from, to),
             new[] { "Opening", "Debit", "Credit", "Closing" },
             rows,
-            EmptyNote: null,
+            Note: null,
             RightAlign: true,
-            Totals: new[] { 0, 3 });
+            DrCrColumns: new[] { 0, 3 });
     }
 
     private ReportTable GroupSummary(
@@ -159,11 +159,11 @@ public sealed partial class GetFinancialReportQueryHandler
             Between(from, to),
             new[] { "Opening", "Debit", "Credit", "Closing" },
             rows,
-            EmptyNote: rows.Count == 1
+            Note: rows.Count == 1
                 ? "Nothing in this group for these dates."
                 : "Click a group to see what is inside it, or an account to open its ledger.",
             RightAlign: true,
-            Totals: new[] { 0, 3 });
+            DrCrColumns: new[] { 0, 3 });
     }
 
     /// <summary>
@@ -181,7 +181,7 @@ public sealed partial class GetFinancialReportQueryHandler
                 level,
                 ReportRowStyle.Normal,
                 values,
-                Kind: party.Kind,
+                PartyKind: party.Kind,
                 PartyId: partyId)
             : new ReportRow(
                 control.Code,
@@ -189,7 +189,7 @@ public sealed partial class GetFinancialReportQueryHandler
                 level,
                 ReportRowStyle.Normal,
                 values,
-                Account: control.Id,
+                AccountId: control.Id,
                 IsUnassigned: true);
 
     /// <summary>
@@ -252,7 +252,7 @@ public sealed partial class GetFinancialReportQueryHandler
                         line.Debit == 0m ? null : line.Debit,
                         line.Credit == 0m ? null : line.Credit,
                     },
-                    Account: line.AccountId));
+                    AccountId: line.AccountId));
             }
         }
 
@@ -268,7 +268,7 @@ public sealed partial class GetFinancialReportQueryHandler
             Between(from, to),
             new[] { "Debit", "Credit" },
             rows,
-            EmptyNote: entries.Count > DayBookLimit
+            Note: entries.Count > DayBookLimit
                 ? $"The first {DayBookLimit:N0} of {entries.Count:N0} entries are listed " +
                   "(the totals cover all of them): choose shorter dates to see the rest, " +
                   "or search Finance › Journal Entries." + hidden

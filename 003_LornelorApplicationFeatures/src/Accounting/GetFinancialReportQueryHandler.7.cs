@@ -80,7 +80,7 @@ public sealed partial class GetFinancialReportQueryHandler
         // The hidden-lines note is null or starts with a space, and C# concatenates null as empty
         // text.
         return new ReportTable(
-            bank ? FinancialReportKind.Bank : FinancialReportKind.Cash,
+            bank ? FinancialReportKind.BankBook : FinancialReportKind.CashBook,
             kind, Between(from, to), ["Receipts", "Payments", "Balance"], rows,
             note + hidden);
     }
@@ -160,7 +160,7 @@ public sealed partial class GetFinancialReportQueryHandler
             // The account itself is included, so lines posted straight to a group still count.
             ids.Add(group.Id);
 
-            foreach (var child in _accounts.Where(a => a.ParentId == group.Id))
+            foreach (var child in _accounts.Where(a => a.ParentAccountId == group.Id))
             {
                 Collect(child);
             }
@@ -212,7 +212,7 @@ public sealed partial class GetFinancialReportQueryHandler
             $"Ledger — {account.Code} {account.Name}", Between(from, to),
             ["Debit", "Credit", "Balance"], rows,
             $"{period.Count} entries. Click an entry to open it.{hidden}",
-            AccountLinks: [2]);
+            DrCrColumns: [2]);
     }
 
     /// <summary>

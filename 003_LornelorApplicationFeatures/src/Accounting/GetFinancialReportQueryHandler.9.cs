@@ -183,7 +183,7 @@ public sealed partial class GetFinancialReportQueryHandler : IRequestHandler<Get
         rows.Add(new ReportRow(null, label, level, style, [a, b], null, null, null, null, false, null, null, null, null, null));
 
     // A ratio, scaled, or blank when there is nothing to divide by.
-    internal static decimal? Round(decimal top, decimal bottom, decimal scale = 1) =>
+    internal static decimal? Div(decimal top, decimal bottom, decimal scale = 1) =>
         bottom == 0 ? null : Math.Round(top / bottom * scale, 2);
 
     internal static decimal? creditGreaterThan(decimal v) => v > 0 ? v : (decimal?)null;
@@ -235,22 +235,22 @@ public sealed partial class GetFinancialReportQueryHandler : IRequestHandler<Get
     /// Each move is rounded before any summing. With the default to-even rounding, 3 × 1.335 =
     /// 4.005 becomes 4.00.
     /// </summary>
-    private static decimal costedUnit(CostedMove m) => Math.Round(m.Quantity * m.UnitCost, 2);
+    private static decimal MoveValue(CostedMove m) => Math.Round(m.Quantity * m.UnitCost, 2);
 
-    internal static decimal? BlankIfZero(decimal v) => v == 0 ? (decimal?)null : v;
+    internal static decimal? NullIfZero(decimal v) => v == 0 ? (decimal?)null : v;
 
     // An item's name with its unit after it, when it has one.
-    internal static string WithUnit(string name, string unit) =>
+    internal static string Indent(string name, string unit) =>
         name + (string.IsNullOrWhiteSpace(unit) ? "" : "  (" + unit + ")");
 
     /// <summary>
-    /// This is rounded per movement, the same way as costedUnit, so totals are sums of
+    /// This is rounded per movement, the same way as MoveValue, so totals are sums of
     /// already-rounded values.
     /// </summary>
-    private static decimal MovementValue(Movement m) => Math.Round(m.Quantity * m.UnitCost, 2);
+    private static decimal ValueOf(Movement m) => Math.Round(m.Quantity * m.UnitCost, 2);
 
     // The item's own figure for an extra column; a zero reorder level stays blank.
-    private static decimal? ItemFigure(StockItem p, StockColumn c) => c switch
+    private static decimal? NumberOf(StockItem p, StockColumn c) => c switch
     {
         StockColumn.SalePrice => p.SalePrice,
         StockColumn.ReorderLevel => p.ReorderLevel == 0 ? (decimal?)null : p.ReorderLevel,
@@ -260,13 +260,13 @@ public sealed partial class GetFinancialReportQueryHandler : IRequestHandler<Get
     // Names group together regardless of surrounding whitespace and case:
     // " cake ", "Cake" and "CAKE" sit as one group. Blank names share one
     // key that sorts last and show as the given "not set" label.
-    internal static (string key, string label) GroupKey(string? name, string notSet) =>
+    internal static (string key, string label) GroupLabel(string? name, string notSet) =>
         string.IsNullOrWhiteSpace(name)
             ? ("\uFFFF", notSet)
             : (name.Trim().ToUpperInvariant(), name.Trim());
 
     // A rate, but only where there is a quantity to divide by.
-    internal static decimal? Per(decimal qty, decimal value)
+    internal static decimal? Safe(decimal qty, decimal value)
     {
         // A zero quantity gives blank rather than a division error. A value of 100 over quantity 3
         // gives 33.33.
@@ -274,7 +274,7 @@ public sealed partial class GetFinancialReportQueryHandler : IRequestHandler<Get
     }
 
     // On a line, a zero value stays blank; elsewhere the value always shows.
-    private static decimal? showValue(decimal v, bool line)
+    private static decimal? Flow(decimal v, bool line)
     {
         // Only line rows hide zeros. Totals show 0.
         return line && v == 0 ? (decimal?)null : v;

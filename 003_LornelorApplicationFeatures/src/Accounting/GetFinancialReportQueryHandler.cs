@@ -63,7 +63,7 @@ public sealed partial class GetFinancialReportQueryHandler(IApplicationDbContext
                 await LaidOutAsync(companyId, options, "ProfitAndLoss", lastFrom, to, ct)),
             FinancialReportKind.CostOfSalesStatement => Result.Success(
                 await CostOfSalesAsync(companyId, options, lastFrom, to, ct)),
-            _ => Result.Success(await AssetScheduleAsync(companyId, lastFrom, to, ct))
+            _ => Result.Success(await FixedAssetScheduleAsync(companyId, lastFrom, to, ct))
         };
     }
 
@@ -115,8 +115,7 @@ public sealed partial class GetFinancialReportQueryHandler(IApplicationDbContext
         {
             // Each entry has an equal and opposite credit, so the total of all postings does not
             // move and a trial balance still agrees.
-            postings.Add(new Posting(inventory.Id, date, amount));
-            postings.Add(new Posting(cost.Id, date, -amount));
+            Manual(date, amount, postings, inventory, cost);
         }
 
         var atEnd = await StockAdjustmentAsync(companyId, options, to, ct);

@@ -98,8 +98,8 @@ public sealed class GetSection8BQueryHandler : IRequestHandler<GetSection8BQuery
         var inputCredited = Math.Min(Math.Max(0m, input), outputTax);
         return new Section8BMonth(
             Month: month, Output: output, Input: input,
-            InputCredited: inputCredited, InputCarried: Math.Max(0m, input) - inputCredited,
-            Net: output - inputCredited,
-            Payable: profile.Applies ? Math.Max(0m, output) - outputTax : 0m);
+            Adjustable: inputCredited, Disallowed: Math.Max(0m, input) - inputCredited,
+            Payable: output - inputCredited,
+            Minimum: profile.Applies ? Math.Max(0m, output) - outputTax : 0m);
     }
 }

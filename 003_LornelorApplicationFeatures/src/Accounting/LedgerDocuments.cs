@@ -238,7 +238,7 @@ public static class LedgerDocuments
     /// suffix already on a cancelled document's number tells an
     /// edited-and-confirmed version apart from one that was cancelled on its own.
     /// </summary>
-    public static string Describe(string description, LedgerDocument? document, bool names)
+    public static string Describe(string description, LedgerDocument? document, bool names = false)
     {
         if (document is null) return description;
 

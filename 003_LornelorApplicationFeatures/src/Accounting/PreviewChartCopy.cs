@@ -4,12 +4,6 @@ using Lornelor.Application.Common.Interfaces;
 
 namespace Lornelor.Application.Features.Accounting;
 
-/// What a chart-of-accounts copy would do, without doing it — the review step.
-public sealed record PreviewChartCopyQuery(
-    Guid FromBusinessId,
-    bool IncludeParties
-) : IRequest<Result<ChartCopyPreviewDto>>;
-
 public sealed class PreviewChartCopyQueryHandler
     : IRequestHandler<PreviewChartCopyQuery, Result<ChartCopyPreviewDto>>
 {

@@ -53,6 +53,37 @@ public record ReportOptions(
     public StockGroupBy GroupBy { get; init; }
     public IReadOnlyList<StockColumn>? StockColumns { get; init; }
 
+    /// <summary>Whether transfers between warehouses count as stock in and out.</summary>
+    public bool IncludeTransfers { get; init; }
+
+    /// <summary>The FBR outcomes the stock report is narrowed to (see <see cref="FbrOutcomes"/>).</summary>
+    public IReadOnlyList<string>? Outcomes { get; init; }
+
+    /// <summary>A switch of the stock report, by its key.</summary>
+    public bool Bool(Ro key) => key switch
+    {
+        Ro.IncludeTransfers => IncludeTransfers,
+        Ro.ShowQty => StockShow != StockShow.Value,
+        Ro.ShowValue => StockShow != StockShow.Quantity,
+        _ => false,
+    };
+
+    /// <summary>The item chosen for a stock filter, by its key.</summary>
+    public Guid? Item(Ro key) => key switch
+    {
+        Ro.ItemCategory => CategoryId,
+        Ro.ItemBrand => BrandId,
+        Ro.Supplier => SupplierId,
+        _ => null,
+    };
+
+    /// <summary>The values chosen for a list filter, by its key.</summary>
+    public IReadOnlyList<string> StatusValues(Ro key) => key switch
+    {
+        Ro.OutcomeFilter => Outcomes ?? [],
+        _ => [],
+    };
+
     /// <summary>
     /// True when any stock filter, the supplier included, narrows the report.
     /// </summary>
@@ -61,8 +92,27 @@ public record ReportOptions(
         WarehouseId is not null || !string.IsNullOrWhiteSpace(FbrScenario) ||
         !string.IsNullOrWhiteSpace(HsCode) || !string.IsNullOrWhiteSpace(Uom) ||
         SupplierId is not null ||
-        Active != StockActive.Any || Status != StockStatus.Any ||
+        Active != StockActive.All || Status != StockStatus.Any ||
         !string.IsNullOrWhiteSpace(Search);
+}
+
+/// <summary>The keys of the stock report's switches and filters.</summary>
+public enum Ro
+{
+    IncludeTransfers,
+    OutcomeFilter,
+    ItemCategory,
+    ItemBrand,
+    Supplier,
+    ShowQty,
+    ShowValue,
+}
+
+/// <summary>The FBR outcomes a stock report can be narrowed to.</summary>
+public static class FbrOutcomes
+{
+    /// <summary>Stock that only moved between warehouses: transfers then count as in and out.</summary>
+    public const string TransferOnly = "TransferOnly";
 }
 
 /// <summary>

@@ -10,4 +10,11 @@ public enum ReportRowStyle
     Heading,
     Subtotal,
     Total,
+    Account,
+    Item,
+    Detail,
+    Plain,
+    Header,
+    Source,
+    GrandTotal,
 }

@@ -31,5 +31,3 @@ public sealed record Section8BSummary(
     decimal Percent,
     IReadOnlyList<Section8BMonth> Months);
 
-/// <summary>Requests the Section 8B analysis, optionally as of a given date.</summary>
-public sealed record GetSection8BQuery(DateTime? Today = null) : IRequest<Result<Section8BSummary>>;

@@ -11,7 +11,7 @@ namespace Lornelor.Application.Features.Auth;
 /// Checks the signed-in person's own password — the lock screen's goodwill: it's their account,
 /// they must have walked away. Counts toward their lockout: guessing at a lock screen is still guessing.
 /// </summary>
-public sealed record ConfirmMyPasswordCommand(string? Password) : IRequest<Result>;
+public sealed partial record ConfirmMyPasswordCommand(string? Password) : IRequest<Result>;
 
 public sealed class ConfirmMyPasswordCommandHandler(
     IApplicationDbContext db, ICurrentUserService currentUser, IPasswordHasher hasher, IAuditService audit)

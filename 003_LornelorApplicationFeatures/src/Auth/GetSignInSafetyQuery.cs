@@ -8,7 +8,7 @@ using Lornelor.Application.Features.Auth.Commands;
 namespace Lornelor.Application.Features.Auth;
 
 /// <summary>The shop's sign-in safety, or the group's when a group user asks (that overrides).</summary>
-public sealed record GetSignInSafetyQuery() : IRequest<Result<SignInSafetyDto>>;
+public sealed partial record GetSignInSafetyQuery() : IRequest<Result<SignInSafetyDto>>;
 
 public sealed class GetSignInSafetyQueryHandler(
     ISettingsService settings, ILornelorMailer mailer, IApplicationDbContext db)

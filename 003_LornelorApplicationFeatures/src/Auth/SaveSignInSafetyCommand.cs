@@ -16,7 +16,7 @@ namespace Lornelor.Application.Features.Auth;
 /// (then it applies to everyone). Turning the code check ON is refused until LORNELOR
 /// can email codes (its email set up), or nobody could ever sign in again.
 /// </summary>
-public sealed record SaveSignInSafetyCommand(bool TwoStep, int IdleLockMinutes) : IRequest<Result>;
+public sealed partial record SaveSignInSafetyCommand(bool TwoStep, int IdleLockMinutes) : IRequest<Result>;
 
 public sealed class SaveSignInSafetyCommandHandler(
     ISettingsService settings, ICurrentUserService currentUser, ILornelorMailer mailer,

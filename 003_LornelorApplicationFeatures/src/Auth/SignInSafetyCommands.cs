@@ -11,15 +11,15 @@ namespace Lornelor.Application.Features.Auth;
 /// <summary>What the owner has switched on for signing in.</summary>
 public sealed record SignInSafetyDto(bool TwoStep, int IdleLockMinutes, bool EmailReady = true);
 
-public sealed record GetSignInSafetyQuery : IRequest<Result<SignInSafetyDto>>;
+public sealed partial record GetSignInSafetyQuery : IRequest<Result<SignInSafetyDto>>;
 
-public sealed record SaveSignInSafetyCommand(bool TwoStep, int IdleLockMinutes) : IRequest<Result>;
+public sealed partial record SaveSignInSafetyCommand : IRequest<Result>;
 
 /// <summary>
 /// Lets a signed-in person confirm they are really there when LORNELOR has gone idle — moving
 /// the mouse or pressing a key is not proof, anyone can do that at an unattended desk.
 /// </summary>
-public sealed record ConfirmMyPasswordCommand(string Password) : IRequest<Result>;
+public sealed partial record ConfirmMyPasswordCommand : IRequest<Result>;
 
 /// <summary>
 /// Signing in on a computer LORNELOR hasn't been used on before (Security on): the password is

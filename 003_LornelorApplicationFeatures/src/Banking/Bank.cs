@@ -9,19 +9,6 @@ using Lornelor.Domain.Enums;
 
 namespace Lornelor.Application.Features.Banking;
 
-/// <summary>A saved bank reconciliation summary.</summary>
-public sealed record BankReconciliationSummaryDto(
-    Guid Id,
-    string BankAccountCode,
-    string BankAccountName,
-    DateTime StatementDate,
-    decimal BeginningBalance,
-    decimal StatementEndingBalance,
-    decimal ClearedBalance,
-    string Status,
-    DateTime? ReconciledOn,
-    int StagedLines);
-
 /// <summary>Lists reconciliations (all, or for one bank account), newest first.</summary>
 public sealed class GetBankReconciliationsQueryHandler : IRequestHandler<GetBankReconciliationsQuery, Result<IReadOnlyList<BankReconciliationSummaryDto>>>
 {

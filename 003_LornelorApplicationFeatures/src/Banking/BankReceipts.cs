@@ -64,16 +64,6 @@ public sealed class GetExpenseAccountsQueryHandler : IRequestHandler<GetExpenseA
     }
 }
 
-/// <summary>A recently entered cashbook entry, for the inline history.</summary>
-public sealed record CashbookEntryDto(
-    Guid Id,
-    string JournalNumber,
-    DateTime PostingDate,
-    string? ExternalReference,
-    string? Description,
-    string CounterpartyName,
-    decimal Amount);
-
 /// <summary>
 /// Take defaults to 25 when the caller leaves it out.
 /// </summary>

@@ -1,6 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Common;
-using Lornelor.Application.Abstractions;
+using Lornelor.Application.Common.Interfaces;
 using Lornelor.Domain.Enums;
 using MediatR;
 namespace Lornelor.Application.Features.Banking;
@@ -10,39 +10,35 @@ namespace Lornelor.Application.Features.Banking;
 /// </summary>
 public record CashbookEntryDto(Guid Id, string EntryNumber, DateTime EntryDate, string Description, string? ReferenceNumber, decimal Amount);
 
-public record GetLiabilityAccountsQuery() : IRequest<Result<List<LiabilityAccountDto>>>;
-public record LiabilityAccountDto(Guid Id, string Code, string Name);
-
-public class GetLiabilityAccountsHandler : IRequestHandler<GetLiabilityAccountsQuery, Result<List<LiabilityAccountDto>>>
-{
-    private readonly IAppDbContext _db;
-    public GetLiabilityAccountsHandler(IAppDbContext db) => _db = db;
-
-    public async Task<Result<List<LiabilityAccountDto>>> Handle(GetLiabilityAccountsQuery request, CancellationToken ct)
-    {
-        // Ordered by account code.
-        var list = await _db.Accounts
-            .Where(a => a.AccountType == AccountType.Liability)
-            .OrderBy(a => a.Code)
-            .Select(a => new LiabilityAccountDto(a.Id, a.Code, a.Name))
-            .ToListAsync(ct);
-        return Result<List<LiabilityAccountDto>>.Ok(list);
-    }
-}
-
 public record GetCashbookEntriesQuery() : IRequest<Result<List<CashbookEntryDto>>>;
 
 public class GetCashbookEntriesHandler : IRequestHandler<GetCashbookEntriesQuery, Result<List<CashbookEntryDto>>>
 {
-    private readonly IAppDbContext _db;
-    public GetCashbookEntriesHandler(IAppDbContext db) => _db = db;
+    private readonly IApplicationDbContext _db;
+    public GetCashbookEntriesHandler(IApplicationDbContext db) => _db = db;
+
+    /// <summary>The journal entries the cash book records: deposits, expense payments, credit-card payments.</summary>
+    private static readonly JournalEntryType[] CashbookTypes =
+        [JournalEntryType.CashReceipt, JournalEntryType.CashExpense, JournalEntryType.CreditCardPayment];
 
     public async Task<Result<List<CashbookEntryDto>>> Handle(GetCashbookEntriesQuery request, CancellationToken ct)
     {
-        var list = await _db.CashbookEntries
-            .Select(e => new CashbookEntryDto(e.Id, e.EntryNumber, e.EntryDate, e.Description, e.ReferenceNumber, e.JournalEntry!.TotalDebit))
-            .OrderBy(e => e.EntryDate)
+        if (!TenantScope.TryGetCompanyId(out var companyId)) return TenantScope.MissingCompany<List<CashbookEntryDto>>();
+
+        var entries = await _db.JournalEntries.AsNoTracking()
+            .Where(e => e.CompanyId == companyId && !e.IsDeleted && CashbookTypes.Contains(e.EntryType))
+            .Select(e => new { e.Id, e.EntryNumber, e.EntryDate, e.Description, e.ReferenceNumber })
             .ToListAsync(ct);
+        var ids = entries.Select(e => e.Id).ToList();
+        var totalDebit = await _db.JournalEntryLines.AsNoTracking()
+            .Where(l => ids.Contains(l.JournalEntryId))
+            .GroupBy(l => l.JournalEntryId)
+            .Select(g => new { g.Key, Amount = g.Sum(l => l.DebitAmount) })
+            .ToDictionaryAsync(x => x.Key, x => x.Amount, ct);
+        var list = entries
+            .Select(e => new CashbookEntryDto(e.Id, e.EntryNumber, e.EntryDate, e.Description, e.ReferenceNumber, totalDebit.GetValueOrDefault(e.Id)))
+            .OrderBy(e => e.EntryDate)
+            .ToList();
         return Result<List<CashbookEntryDto>>.Ok(list);
     }
 }

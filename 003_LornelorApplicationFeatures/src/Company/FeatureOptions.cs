@@ -11,6 +11,9 @@ public enum CheckLevel
     Warn,
     /// <summary>Stop the save until the condition is resolved.</summary>
     Block,
+    /// <summary>Other names the checks use for the same levels.</summary>
+    None = Off,
+    Stop = Block,
 }
 
 /// <summary>

@@ -5,10 +5,6 @@ using Lornelor.Application.Common.Interfaces;
 
 namespace Lornelor.Application.Features.Currencies;
 
-public sealed record ExchangeAdjustmentDto(
-    Guid Id, string DocumentNumber, DateTime Date, string SupplierName, string Currency,
-    decimal Rate, decimal ForeignBalance, decimal Amount, bool IsRealised);
-
 public sealed record GetExchangeAdjustmentsQuery(DateTime From, DateTime To)
     : IRequest<Result<IReadOnlyList<ExchangeAdjustmentDto>>>;
 

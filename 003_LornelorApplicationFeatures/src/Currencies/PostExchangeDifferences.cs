@@ -7,10 +7,6 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Lornelor.Application.Features.Currencies;
 
-/// <summary>One balance the accountant has decided to book, keyed by the supplier
-/// and the currency it is carried in.</summary>
-public sealed record ExchangePick(Guid SupplierId, string Currency);
-
 /// <summary>Books the chosen exchange differences as journal entries against the
 /// supplier payable and the exchange gain or loss account.</summary>
 public sealed record PostExchangeDifferencesCommand(

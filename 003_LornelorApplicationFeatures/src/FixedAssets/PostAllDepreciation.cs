@@ -14,4 +14,3 @@ public sealed record PostAllDepreciationCommand(DateTime? Date = null) : IReques
     public DateTime? PostingDate => Date;
 }
 
-public sealed record PostAllDepreciationResult(Guid? JournalEntryId, int AssetCount, decimal TotalAmount);

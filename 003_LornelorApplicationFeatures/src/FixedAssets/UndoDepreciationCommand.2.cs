@@ -18,7 +18,10 @@ namespace Lornelor.Application.Features.FixedAssets;
 //   the journal entry that charged it and credits the book value up.
 // =================================================================
 
-public sealed record UndoDepreciationCommand(Guid AssetId) : IRequest<Result<UndoDepreciationResult>>;
+public sealed record UndoDepreciationCommand(Guid AssetId) : IRequest<Result<UndoDepreciationResult>>, IPostsToBooks
+{
+    public DateTime? PostingDate => null;
+}
 
 public sealed class UndoDepreciationCommandValidator : AbstractValidator<UndoDepreciationCommand>
 {

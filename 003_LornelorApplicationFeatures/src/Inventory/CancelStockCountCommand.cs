@@ -17,12 +17,12 @@ public sealed record CancelStockCountCommand(Guid CountId, DateTime Date)
     : IRequest<Result>, IPostsToBooks, INeedsApproval
 {
     ApprovalTicket INeedsApproval.Approval => new(
-        DocumentType: "stock-count",
-        ApprovalAction: ApprovalAction.Cancel,
+        Document: "stock-count",
+        Action: ApprovalAction.Cancel,
         Amount: decimal.Zero,
-        Reference: "",
-        DocDate: Date,
-        SourceId: CountId)
+        Description: "",
+        Date: Date,
+        TargetId: CountId)
     {
         Lookup = async (db, ct) =>
         {

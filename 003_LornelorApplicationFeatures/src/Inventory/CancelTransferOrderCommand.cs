@@ -86,7 +86,7 @@ public sealed class CancelTransferOrderCommandHandler(
                         DocumentReferenceType.TransferOrder, order.Id, order.OrderNumber,
                         $"Sent back: {order.OrderNumber} cancelled", BatchNo: line.BatchNo,
                         Date: date,
-                        SerialNumbers: serials is { Count: > 0 } ? serials : null), by, ct);
+                        Serials: serials is { Count: > 0 } ? serials : null), by, ct);
                     // The source gets back the same quantity at the same unit cost, as a positive
                     // adjustment with no batch or serials attached.
                     await inventory.RecordMovementAsync(companyId, new StockMovementRequest(line.ProductId, order.FromWarehouseId,

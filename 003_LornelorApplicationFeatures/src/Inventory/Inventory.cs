@@ -12,7 +12,7 @@ using Lornelor.Domain;
 using Lornelor.Domain.Exceptions;
 using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Features.Library;
-using OpeningStockBooks = Lornelor.Application.Features.Posting.OpeningStock;
+using OpeningStockBooks = Lornelor.Application.Features.Inventory.OpeningStockBooks;
 
 namespace Lornelor.Application.Features.Inventory;
 
@@ -39,7 +39,7 @@ public sealed class GetOpeningStockQueryHandler(IApplicationDbContext db)
             .ToList();
 
         Guid companyId = db.CurrentCompanyId;
-        Guid warehouseId = db.WarehouseId;
+        Guid? warehouseId = request.WarehouseId;
         Dictionary<Guid, (string AccountCode, string AccountName)> credit =
             await OpeningStockBooks.LinesAsync(db, companyId, warehouseId, lines, ct);
 
@@ -76,7 +76,7 @@ public record DeleteOpeningStockCommand(Guid EntryId) : IRequest<Result>, IPosts
     /// Lookup reads.
     /// </summary>
     ApprovalTicket INeedsApproval.Approval => new("opening-stock", ApprovalAction.Delete, decimal.Zero, "Delete opening stock",
-        EntryId: EntryId)
+        TargetId: EntryId)
     { Lookup = async (db, ct) =>
     {
         // The cast to decimal? makes a missing entry come back as null instead of 0, so an unknown

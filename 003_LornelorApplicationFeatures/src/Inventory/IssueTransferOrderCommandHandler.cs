@@ -143,13 +143,13 @@ public sealed class IssueTransferOrderCommandHandler
                     new StockMovementRequest(
                         ProductId: moved.line.ProductId,
                         WarehouseId: order.FromWarehouseId,
-                        Type: StockTransactionType.TransferOut,
+                        TransactionType: StockTransactionType.TransferOut,
                         Quantity: -moved.qty,
                         UnitCost: sourceStocks.GetValueOrDefault(moved.line.ProductId)?.AverageCost ?? 0,
                         ReferenceType: DocumentReferenceType.TransferOrder,
-                        ReferenceId: order.Id, DocumentNumber: order.OrderNumber,
-                        Remarks: $"Sent on {order.OrderNumber}", Batch: moved.batch,
-                        Dated: when, Serials: moved.serials),
+                        ReferenceId: order.Id, ReferenceNumber: order.OrderNumber,
+                        Notes: $"Sent on {order.OrderNumber}", BatchNo: moved.batch,
+                        Date: when, Serials: moved.serials),
                     actor, ct);
 
                 // What left is what is received, so the books stay even across
@@ -164,12 +164,12 @@ public sealed class IssueTransferOrderCommandHandler
                     new StockMovementRequest(
                         ProductId: moved.line.ProductId,
                         WarehouseId: transit,
-                        Type: StockTransactionType.TransferIn,
+                        TransactionType: StockTransactionType.TransferIn,
                         Quantity: moved.qty,
                         UnitCost: averageCost,
                         ReferenceType: DocumentReferenceType.TransferOrder,
-                        ReferenceId: order.Id, DocumentNumber: order.OrderNumber,
-                        Remarks: $"In transit on {order.OrderNumber}", Dated: when),
+                        ReferenceId: order.Id, ReferenceNumber: order.OrderNumber,
+                        Notes: $"In transit on {order.OrderNumber}", Date: when),
                     actor, ct);
 
                 // What the document shows is what was sent.
@@ -201,7 +201,7 @@ public sealed class IssueTransferOrderCommandHandler
                     driverPhone: request.DriverPhone ?? order.DriverPhone,
                     transporter: request.Transporter ?? order.Transporter,
                     challanNo: request.ChallanNo ?? order.ChallanNo,
-                    updatedBy: actor);
+                    modifiedBy: actor);
         }
         // The expected date can't fall before the send date. If goods are sent on the 10th with
         // the 8th given, the 10th is stored.
@@ -211,8 +211,8 @@ public sealed class IssueTransferOrderCommandHandler
 
         // The order is marked issued only after every line's stock has moved.
         order.MarkIssued(when,
-            dispatchedBy: _user.FullName ?? _user.Username,
-            updatedBy: actor);
+            by: _user.FullName ?? _user.Username,
+            modifiedBy: actor);
         await _db.SaveChangesAsync(actor, ct);
 
         return Result.Success(await TransferOrders.ToDtoAsync(_db, order, ct));

@@ -45,6 +45,118 @@ public static class LandedCostWork
     }
 
     /// <summary>
+    /// Posts a landed cost: spreads the charges over the goods on the given purchases, raises
+    /// the cost of what is still in stock (the rest goes to cost of sales), books the entry —
+    /// stock, cost of sales and claimable input tax against each charge's payable — and puts
+    /// what is owed onto the suppliers' balances. <paramref name="number"/> is the document's
+    /// number when the caller has one (a bill's charges); otherwise the next LCV- number is used.
+    /// </summary>
+    public static async Task<Result<Guid>> PostAsync(
+        IApplicationDbContext db, IAccountingService accounting, Guid companyId, string userId, string deviceId,
+        DateTime date, IReadOnlyList<Guid> purchaseIds, IReadOnlyList<LandedCharge> charges, LandedSpread spread,
+        string? notes, string? number, CancellationToken ct)
+    {
+        var ids = (purchaseIds ?? []).Where(id => id != Guid.Empty).Distinct().ToList();
+        if (ids.Count == 0) return Result.Failure<Guid>("Choose the purchases the costs came on.");
+        if (charges is not { Count: > 0 }) return Result.Failure<Guid>("Add at least one charge.");
+        if (charges.Any(c => c.Amount < 0 || c.SalesTax < 0))
+            return Result.Failure<Guid>("A charge can't be negative.");
+        if (charges.Any(c => string.IsNullOrWhiteSpace(c.Description)))
+            return Result.Failure<Guid>("Describe each charge.");
+
+        // Each charge credits its own account, or the supplier's payable when it is owed to a
+        // supplier; the supplier's name is carried on the charge for the statements.
+        var accounts = await db.ChartOfAccounts.AsNoTracking()
+            .Where(a => a.CompanyId == companyId && !a.IsDeleted && !a.IsGroup)
+            .Select(a => a.Code).ToListAsync(ct);
+        var supplierIds = charges.Where(c => c.SupplierId.HasValue).Select(c => c.SupplierId!.Value).Distinct().ToList();
+        var suppliers = await db.Suppliers
+            .Where(s => supplierIds.Contains(s.Id) && s.CompanyId == companyId && !s.IsDeleted)
+            .ToDictionaryAsync(s => s.Id, ct);
+        var kept = new List<LandedCharge>();
+        foreach (var c in charges)
+        {
+            var code = Blank(c.CreditAccountCode);
+            Domain.Entities.Supplier? supplier = null;
+            if (c.SupplierId is { } sid && !suppliers.TryGetValue(sid, out supplier))
+                return Result.Failure<Guid>($"The supplier on \"{c.Description.Trim()}\" wasn't found.");
+            code ??= supplier is null ? null : "2101001";
+            if (code is null)
+                return Result.Failure<Guid>($"Choose the account \"{c.Description.Trim()}\" is paid from or owed in.");
+            if (!accounts.Contains(code))
+                return Result.Failure<Guid>($"Account {code} on \"{c.Description.Trim()}\" isn't an account you can post to.");
+            kept.Add(c with
+            {
+                Description = c.Description.Trim(),
+                CreditAccountCode = code,
+                Supplier = supplier?.Name ?? Blank(c.Supplier),
+                BillNumber = Blank(c.BillNumber),
+            });
+        }
+
+        var total = kept.Sum(c => c.ToCost);
+        if (total <= 0) return Result.Failure<Guid>("Enter the charges' amounts.");
+
+        var (purchases, allocation) = await AllocateAsync(db, companyId, ids, total, spread, ct);
+        if (purchases.Count != ids.Count) return Result.Failure<Guid>("A purchase on the list wasn't found.");
+        // With no goods (or no basis to weigh them by) nothing takes a share.
+        if (allocation.Count == 0 || allocation.Sum(a => a.Share) != total)
+            return Result.Failure<Guid>("Those purchases carry no goods to spread the cost over.");
+
+        var docNumber = Blank(number) ?? await NextNumberAsync(db, companyId, ct);
+        var payable = kept.Sum(c => c.Payable);
+        var doc = new LandedCost(companyId, docNumber, date, notes,
+            JsonSerializer.Serialize(purchases), JsonSerializer.Serialize(kept),
+            JsonSerializer.Serialize(allocation), payable, deviceId, userId);
+        db.LandedCosts.Add(doc);
+
+        // The goods still held take their share into their cost; the rest was sold already.
+        await AdjustCostAsync(db, companyId, allocation, 1, userId, date.Date, doc.Id, docNumber, deviceId, ct);
+        foreach (var owed in kept.Where(c => c.SupplierId.HasValue).GroupBy(c => c.SupplierId!.Value))
+            suppliers[owed.Key].AdjustBalance(owed.Sum(c => c.Payable), userId);
+        await db.SaveChangesAsync(userId, ct);
+
+        var toStock = allocation.Sum(a => a.ToStock);
+        var toSales = allocation.Sum(a => a.ToCostOfSales);
+        var inputTax = kept.Sum(c => c.InputTax);
+        var lines = new List<JournalLineRequest>();
+        if (toStock != 0) lines.Add(new JournalLineRequest("1104001", toStock, 0m, "Landed cost on stock held"));
+        if (toSales != 0) lines.Add(new JournalLineRequest("5101005", toSales, 0m, "Landed cost on stock already sold"));
+        if (inputTax != 0) lines.Add(new JournalLineRequest("1106001", inputTax, 0m, "Input sales tax on landed cost"));
+        foreach (var c in kept.Where(c => c.Payable != 0))
+            lines.Add(new JournalLineRequest(c.CreditAccountCode, 0m, c.Payable,
+                c.Description + (c.Supplier is null ? "" : " — " + c.Supplier) + (c.BillNumber is null ? "" : " (bill " + c.BillNumber + ")")));
+
+        try
+        {
+            var entryId = await accounting.PostJournalEntryAsync(companyId, date.Date, JournalEntryType.Inventory,
+                "Landed cost " + docNumber, lines, DocumentReferenceType.LandedCost, doc.Id, docNumber, userId, ct);
+            doc.SetJournalEntry(entryId, userId);
+        }
+        catch (Exception ex) when (ex is DomainException or InvalidOperationException)
+        {
+            return Result.Failure<Guid>(ex.Message);
+        }
+
+        await db.SaveChangesAsync(userId, ct);
+        return Result.Success(doc.Id);
+    }
+
+    /// <summary>Next standalone landed-cost number. LCV-00001 style, skipping any number taken.</summary>
+    private static async Task<string> NextNumberAsync(IApplicationDbContext db, Guid companyId, CancellationToken ct)
+    {
+        var next = await db.LandedCosts.IgnoreQueryFilters()
+            .CountAsync(l => l.CompanyId == companyId && l.DocumentNumber.StartsWith("LCV-"), ct) + 1;
+        while (true)
+        {
+            var candidate = $"LCV-{next:D5}";
+            if (!await db.LandedCosts.IgnoreQueryFilters().AnyAsync(l => l.CompanyId == companyId && l.DocumentNumber == candidate, ct))
+                return candidate;
+            next++;
+        }
+    }
+
+    /// <summary>
     /// Reverses a posted landed cost — swaps its journal entry, takes the charges back off the
     /// suppliers' balances, lowers the average cost it raised and marks it deleted.
     /// </summary>

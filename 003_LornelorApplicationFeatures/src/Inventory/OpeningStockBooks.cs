@@ -18,6 +18,50 @@ internal static class OpeningStockBooks
 {
     public sealed record Line(Guid Id, Guid? ReferenceId, DateTime Date, DateTime CreatedOn);
 
+    /// <summary>One live opening stock ledger line with its item and warehouse names.</summary>
+    public sealed record Row(
+        Guid Id, Guid? ReferenceId, DateTime TransactionDate, DateTime CreatedOn,
+        Guid ProductId, string? ProductCode, string? ProductName,
+        Guid WarehouseId, string WarehouseName, decimal Quantity, decimal UnitCost);
+
+    /// <summary>
+    /// The active company's live opening stock lines dated from <paramref name="from"/> to
+    /// <paramref name="to"/>, for one warehouse or (null) every warehouse. Both the lines the
+    /// opening list posts and the corrected lines an edit books are opening stock.
+    /// </summary>
+    public static async Task<List<Row>> ReadAsync(
+        IApplicationDbContext db, CancellationToken ct, DateTime from, DateTime to, Guid? warehouseId = null)
+    {
+        if (!TenantScope.TryGetCompanyId(out var companyId)) return [];
+
+        var query = db.StockLedgerEntries.AsNoTracking()
+            .Where(e => e.CompanyId == companyId && !e.IsDeleted
+                     && (e.TransactionType == StockTransactionType.Opening
+                         || e.TransactionType == StockTransactionType.OpeningAdjustment)
+                     && e.TransactionDate >= from && e.TransactionDate <= to);
+        if (warehouseId is { } only)
+            query = query.Where(e => e.WarehouseId == only);
+
+        return await (
+                from e in query
+                join p in db.Products.AsNoTracking() on e.ProductId equals p.Id into ps
+                from p in ps.DefaultIfEmpty()
+                join w in db.Warehouses.AsNoTracking() on e.WarehouseId equals w.Id into ws
+                from w in ws.DefaultIfEmpty()
+                select new Row(e.Id, e.ReferenceId, e.TransactionDate, e.CreatedOn,
+                    e.ProductId, p == null ? null : p.Code, p == null ? null : p.Name,
+                    e.WarehouseId, w == null ? "" : w.Name, e.Quantity, e.UnitCost))
+            .ToListAsync(ct);
+    }
+
+    /// <summary>
+    /// The credited account of each listed line (see <see cref="CreditAccountsAsync"/>). The
+    /// warehouse is the listing's scope; each line's account is read from its own entry.
+    /// </summary>
+    public static Task<Dictionary<Guid, (string Code, string Name)>> LinesAsync(
+        IApplicationDbContext db, Guid companyId, Guid? warehouseId, IReadOnlyCollection<Line> lines, CancellationToken ct) =>
+        CreditAccountsAsync(db, companyId, lines, ct);
+
     /// <summary>code and name of the credited account of each stock line, from its journal entry.</summary>
     public static async Task<Dictionary<Guid, (string Code, string Name)>> CreditAccountsAsync(
         IApplicationDbContext db, Guid companyId, IReadOnlyCollection<Line> lines, CancellationToken ct)

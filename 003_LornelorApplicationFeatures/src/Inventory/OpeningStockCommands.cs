@@ -76,8 +76,8 @@ public sealed class PostOpeningStockCommandHandler : IRequestHandler<PostOpening
             var result = await _inventory.RecordMovementAsync(company.Id,
                 new StockMovementRequest(line.ProductId, request.WarehouseId,
                     StockTransactionType.OpeningAdjustment, line.Quantity, line.UnitCost,
-                    DocumentReferenceType.OpeningBalance, DocumentNumber: "OPENING", Notes: "Opening stock",
-                    MovementDate: openingDate), userId, cancellationToken);
+                    DocumentReferenceType.OpeningBalance, ReferenceNumber: "OPENING", Notes: "Opening stock",
+                    Date: openingDate), userId, cancellationToken);
 
             var value = line.Quantity * line.UnitCost;
             // Zero-cost lines still move stock but post no books entry; the entry is linked to the

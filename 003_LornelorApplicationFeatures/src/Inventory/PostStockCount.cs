@@ -107,12 +107,12 @@ public sealed class PostStockCountCommandHandler
 
                 var movement = await _inventory.RecordMovementAsync(companyId, new StockMovementRequest(
                     ProductId: line.ProductId, WarehouseId: sc.WarehouseId,
-                    Type: diff > 0 ? StockTransactionType.AdjustmentIn : StockTransactionType.AdjustmentOut,
-                    QuantityDelta: diff,
+                    TransactionType: diff > 0 ? StockTransactionType.AdjustmentIn : StockTransactionType.AdjustmentOut,
+                    Quantity: diff,
                     UnitCost: unitCost,
                     ReferenceType: DocumentReferenceType.Voucher,
                     ReferenceId: sc.Id, ReferenceNumber: sc.DocumentNumber,
-                    Narration: $"Stock count {sc.DocumentNumber}"), userId, ct);
+                    Notes: $"Stock count {sc.DocumentNumber}"), userId, ct);
 
                 // A surplus is valued at the unit cost, a shortage at the issue cost the movement
                 // reports. Each line is rounded before adding, e.g. 3 × 4.125 = 12.375 → 12.38.

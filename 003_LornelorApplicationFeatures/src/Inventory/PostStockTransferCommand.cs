@@ -21,10 +21,10 @@ public record PostStockTransferCommand(
     /// Amount stays zero here; the approval value comes from Lookup.
     /// </summary>
     Features.Vouchers.ApprovalTicket Features.Vouchers.INeedsApproval.Approval => new(
-        ApprovalEntityType: "stock-transfer",
+        Document: "stock-transfer",
         Action: ApprovalAction.Submit,
         Amount: decimal.Zero,
-        Summary: Notes ?? $"{Lines.Count} item(s)",
+        Description: Notes ?? $"{Lines.Count} item(s)",
         Date: Date)
     {
         Lookup = async (db, ct) =>

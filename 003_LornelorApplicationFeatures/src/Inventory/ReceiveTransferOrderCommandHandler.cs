@@ -155,7 +155,7 @@ public sealed class ReceiveTransferOrderCommandHandler(
                         line.ProductId, transit, StockTransactionType.TransferOut, -toReceive,
                         line.UnitCost, DocumentReferenceType.TransferOrderReceipt, order.Id,
                         order.OrderNumber, $"Received on {order.OrderNumber}", line.BatchNo,
-                        TransactionDate: date,
+                        Date: date,
                         Serials: receiveSerials),
                         userName, ct);
 
@@ -163,7 +163,7 @@ public sealed class ReceiveTransferOrderCommandHandler(
                         line.ProductId, order.ToWarehouseId, StockTransactionType.TransferIn, toReceive,
                         line.UnitCost, DocumentReferenceType.TransferOrderReceipt, order.Id,
                         order.OrderNumber, $"Received on {order.OrderNumber}",
-                        TransactionDate: date), userName, ct);
+                        Date: date), userName, ct);
 
                     line.Receive(toReceive);
                 }
@@ -182,7 +182,7 @@ public sealed class ReceiveTransferOrderCommandHandler(
                             line.ProductId, transit, StockTransactionType.TransferOut, -shortQty,
                             line.UnitCost, DocumentReferenceType.TransferOrderReceipt, order.Id,
                             order.OrderNumber, $"Sent back ({reason}): {order.OrderNumber}", line.BatchNo,
-                            TransactionDate: date,
+                            Date: date,
                             Serials: remainder),
                             userName, ct);
 
@@ -190,7 +190,7 @@ public sealed class ReceiveTransferOrderCommandHandler(
                             line.ProductId, order.FromWarehouseId, StockTransactionType.TransferIn, shortQty,
                             line.UnitCost, DocumentReferenceType.TransferOrderReceipt, order.Id,
                             order.OrderNumber, $"Sent back ({reason}): {order.OrderNumber}",
-                            TransactionDate: date), userName, ct);
+                            Date: date), userName, ct);
 
                         line.SendBack(shortQty);
                     }
@@ -201,7 +201,7 @@ public sealed class ReceiveTransferOrderCommandHandler(
                             line.ProductId, transit, StockTransactionType.Adjustment, -shortQty,
                             line.UnitCost, DocumentReferenceType.TransferOrderReceipt, order.Id,
                             order.OrderNumber, $"Written off ({reason}): {order.OrderNumber}", line.BatchNo,
-                            TransactionDate: date,
+                            Date: date,
                             Serials: remainder),
                             userName, ct);
 

@@ -36,7 +36,7 @@ public static class ReturnCost
                      && e.ReferenceId == saleId
                      && e.ProductId == productId
                      && e.Quantity < 0)
-            .Select(e => e.UnitCost)
+            .Select(e => (decimal?)e.UnitCost)
             .FirstOrDefaultAsync(ct);
 
         // A null cost, whether no outflow row matched or none was recorded, falls back.

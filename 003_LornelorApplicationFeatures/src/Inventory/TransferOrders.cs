@@ -57,8 +57,8 @@ public sealed record TransferOrderDto(
     public string? ApprovedBy { get; init; }
     public DateTime? ApprovedDate { get; init; }
     public bool NeedsApproval { get; init; }
-    public bool IsOverdue { get; init; }
-    public int? DaysInTransit { get; init; }
+    public bool IsOverdue { get; set; }
+    public int? DaysInTransit { get; set; }
 }
 
 /// <summary>A line on a transfer order (create/update input).</summary>

@@ -5,8 +5,6 @@ using Lornelor.Application.Features.Company;
 
 namespace Lornelor.Application.Features.Invoicing;
 
-public enum InvoiceTemplate { Classic, Boardroom, Compact }
-
 /// <summary>
 /// What an invoice carries that we decide — the template, the colour,
 /// the bank account, and which small parts of it to leave out.

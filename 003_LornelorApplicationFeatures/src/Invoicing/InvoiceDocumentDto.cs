@@ -3,17 +3,6 @@ using Lornelor.Application.Features.Sales;
 namespace Lornelor.Application.Features.Invoicing;
 
 /// <summary>
-/// Members get implicit values 0, 1 and 2, so inserting a member shifts the numbers of the ones
-/// after it.
-/// </summary>
-public enum InvoiceDocumentKind
-{
-    TaxInvoice,
-    CreditNote,
-    Quotation
-}
-
-/// <summary>
 /// BalanceDue is clamped at zero, so an overpayment does not show as a negative balance. For
 /// example, TotalAmount 1000 and AmountPaid 1200 give 0. The parameters after FbrReference are
 /// optional, and TaxesApplied defaults to true when omitted.

@@ -1,8 +1,6 @@
 using System.Text.Json;
 using Lornelor.Application.Common;
-using Lornelor.Application.Common.Receipts;
 using Lornelor.Application.Features.Company;
-using Lornelor.Application.Features.Parties.Queries;
 using MediatR;
 using FluentValidation;
 using Lornelor.Domain;

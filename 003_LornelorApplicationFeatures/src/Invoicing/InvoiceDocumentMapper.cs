@@ -17,7 +17,7 @@ internal static class InvoiceDocumentMapper
         InvoicePartyDocumentDto party,
         IReadOnlyList<InvoiceLineDocumentDto> lines) =>
         new(
-            InvoiceDocumentKind.Sale,
+            InvoiceDocumentKind.Sales,
             invoice.InvoiceNumber,
             invoice.InvoiceDate,
             FormatStatus(invoice.Status),
@@ -54,15 +54,15 @@ internal static class InvoiceDocumentMapper
                 invoice.IncomeTaxAtlCheckedOn,
                 invoice.SalesmanName,
                 invoice.PassDate),
-            ShowsTax: invoice.TaxAmount > 0 || invoice.FurtherTaxAmount > 0
+            TaxesApplied: invoice.TaxAmount > 0 || invoice.FurtherTaxAmount > 0
                 || invoice.FedPayableAmount > 0 || invoice.AdvanceTaxAmount > 0
                 || invoice.SalesTaxPercent > 0,
-            PaidAmount: invoice.PaidAmount,
+            AmountPaid: invoice.PaidAmount,
             DeliverTo: invoice.DeliverTo,
             DeliveryCharges: invoice.DeliveryCharges,
-            Charges: InvoiceExtraData.Charges(invoice.ExtraChargesJson),
-            Fields: InvoiceExtraData.Fields(invoice.CustomFieldsJson),
-            RoundOffAmount: invoice.RoundOffAmount);
+            ExtraCharges: InvoiceExtraData.Charges(invoice.ExtraChargesJson),
+            CustomFields: InvoiceExtraData.Fields(invoice.CustomFieldsJson),
+            RoundOff: invoice.RoundOffAmount);
 
     // Term for a printed invoice: the payment mode when one is recorded, otherwise
     // the gap between invoice date and due date.
@@ -108,9 +108,9 @@ internal static class InvoiceDocumentMapper
             FedPercent: 0,
             AdvanceTaxPercent: invoice.AdvanceTaxPercent,
             DiscountPercent: invoice.DiscountPercent,
-            Sale: PurchaseDispatch(invoice),
-            ShowsTax: true,
-            PaidAmount: invoice.PaidAmount);
+            SaleDetails: PurchaseDispatch(invoice),
+            TaxesApplied: true,
+            AmountPaid: invoice.PaidAmount);
 
     // The order, challan and bilty from a purchase, so the print shows the same
     // dispatch details it carries. Null when none were recorded.

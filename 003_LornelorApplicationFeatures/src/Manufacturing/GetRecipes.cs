@@ -59,7 +59,7 @@ public sealed class GetRecipesQueryHandler : IRequestHandler<GetRecipesQuery, Re
             // The material cost is rounded to 2 places after summing, not per component.
             return new RecipeDto(
                 r.Id, r.Name, r.ProductId,
-                Code: p?.Code ?? "",
+                ProductCode: p?.Code ?? "",
                 ProductName: p?.Name ?? "",
                 r.OutputQuantity, comps, r.LabourCost, r.OverheadCost, r.Notes, r.IsActive,
                 // Planned material cost = waste-grossed component quantities

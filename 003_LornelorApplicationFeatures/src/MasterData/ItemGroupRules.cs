@@ -16,7 +16,7 @@ internal static class ItemGroupRules
     /// Result.Failure, or null if no duplicate.
     /// </summary>
     public static async Task<string?> NameTakenAsync(
-        IApplicationDbContext context, Guid companyId, string name, Guid? except, CancellationToken ct)
+        IApplicationDbContext context, Guid companyId, string name, Guid? except = null, CancellationToken ct = default)
     {
         // Loads the names and compares in memory, so matching is OrdinalIgnoreCase whatever the
         // database collation.

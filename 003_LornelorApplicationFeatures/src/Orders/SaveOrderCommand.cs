@@ -7,7 +7,6 @@ using Lornelor.Application.Features.Vouchers;
 using Lornelor.Domain.Entities;
 using Lornelor.Domain.Enums;
 using Lornelor.Shared.Contracts;
-using Lornelor.Shared.Contracts.Orders;
 
 namespace Lornelor.Application.Features.Orders;
 

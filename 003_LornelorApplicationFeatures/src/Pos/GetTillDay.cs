@@ -2,7 +2,6 @@ using FluentValidation;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Common;
-using Lornelor.Application.Abstractions;
 using Lornelor.Domain.Entities;
 
 namespace Lornelor.Application.Features.Pos;

@@ -4,7 +4,6 @@ using Microsoft.EntityFrameworkCore;
 
 using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
-using Lornelor.Application.Contracts.Dtos;
 using Lornelor.Domain.Entities;
 using Lornelor.Domain.Enums;
 

@@ -1,9 +1,6 @@
 using System.Net.Mail;
 using Lornelor.Application.Common;
-using Lornelor.Application.Common.Receipts;
-using Lornelor.Application.Features.Raw.Queries;
 using Lornelor.Application.Features.Verification;
-using Lornelor.Application.Features.Vouchers.Commands;
 using MediatR;
 using FluentValidation;
 using Lornelor.Domain.Entities;

@@ -165,20 +165,20 @@ public sealed class CreateProductCommandHandler : IRequestHandler<CreateProductC
                 request: new StockMovementRequest(
                     ProductId: product.Id,
                     WarehouseId: openingWarehouse.Id,
-                    Type: StockTransactionType.Purchase,
+                    TransactionType: StockTransactionType.Purchase,
                     Quantity: openingQty,
                     UnitCost: unitCost,
                     ReferenceType: DocumentReferenceType.None,
                     ReferenceId: product.Id,
                     ReferenceNumber: product.Code,
-                    Remarks: "Opening stock on product create",
+                    Notes: "Opening stock on product create",
                     null,
                     null,
                     null,
                     null,
                     openingDate),
                 userId: userId,
-                ct: cancellationToken);
+                cancellationToken: cancellationToken);
             // The stock movement is saved before the journal entry is posted.
             await _context.SaveChangesAsync(userId, cancellationToken);
 
@@ -193,7 +193,7 @@ public sealed class CreateProductCommandHandler : IRequestHandler<CreateProductC
                     companyId: company.Id,
                     entryDate: openingDate,
                     entryType: JournalEntryType.Stock,
-                    narration: $"Opening stock {product.Code}",
+                    description: $"Opening stock {product.Code}",
                     lines:
                     [
                         new JournalLineRequest("1104001", totalValue, 0),
@@ -203,7 +203,7 @@ public sealed class CreateProductCommandHandler : IRequestHandler<CreateProductC
                     referenceId: product.Id,
                     referenceNumber: product.Code,
                     userId: userId,
-                    ct: cancellationToken);
+                    cancellationToken: cancellationToken);
             }
         }
 

@@ -48,7 +48,7 @@ public sealed class DecideMasterCommandHandler : IRequestHandler<DecideMasterCom
         Guid id;
         string enteredBy;
 
-        if (request.Kind == MasterKind.Product)
+        if (request.Kind == MasterKind.Item)
         {
             var product = await _db.Products.FirstOrDefaultAsync(
                 p => p.Id == request.Id && p.CompanyId == companyId && !p.IsDeleted, ct);
@@ -96,11 +96,11 @@ public sealed class DecideMasterCommandHandler : IRequestHandler<DecideMasterCom
         var asker = area ? await Verification.ApprovalAlerts.UserOfAsync(_db, companyId, enteredBy, ct) : null;
         if (area && asker != null)
             await Verification.ApprovalAlerts.TellAsync(_notifier!, companyId, [asker.Value], _user.UserId,
-                $"New {(request.Kind == MasterKind.Product ? "item" : "account")} {code} {(request.Approve ? "approved" : "rejected")}",
+                $"New {(request.Kind == MasterKind.Item ? "item" : "account")} {code} {(request.Approve ? "approved" : "rejected")}",
                 request.Approve
                     ? $"{_user.FullName ?? _user.Username} approved the {what}: it can be used now."
                     : $"{_user.FullName ?? _user.Username} rejected the {what}: it was switched off. Correct it and switch it on again to ask once more.",
-                request.Kind == MasterKind.Product ? "products" : "chart-of-accounts", id, by, ct);
+                request.Kind == MasterKind.Item ? "products" : "chart-of-accounts", id, by, ct);
 
         // The audit entry is written only after the save completes, so a failed save leaves no
         // audit record.
@@ -109,7 +109,7 @@ public sealed class DecideMasterCommandHandler : IRequestHandler<DecideMasterCom
         // rejection.
         await _audit.LogAsync(
             "Approvals",
-            request.Kind == MasterKind.Product ? "Product" : "ChartOfAccount",
+            request.Kind == MasterKind.Item ? "Product" : "ChartOfAccount",
             id,
             AuditAction.Created,
             $"{(request.Approve ? "Approved" : "Rejected")} new {what}.",

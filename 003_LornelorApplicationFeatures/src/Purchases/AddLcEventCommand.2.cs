@@ -18,7 +18,7 @@ namespace Lornelor.Application.Features.Purchases;
 /// day the bank pays the supplier. Paying the supplier on behalf of the LC uses the
 /// margin first.
 /// </summary>
-public sealed class AddLcEventCommand : IRequest<Result>
+public sealed class AddLcEventCommand : IRequest<Result>, IPostsToBooks
 {
     public Guid LcId { get; set; }
     public LcEventKind Kind { get; set; } = LcEventKind.Charges;
@@ -34,6 +34,9 @@ public sealed class AddLcEventCommand : IRequest<Result>
     public Guid? BillId { get; set; }
 
     public string? Note { get; set; }
+
+    /// <summary>Date that money moves — the posting record's date.</summary>
+    public DateTime? PostingDate => Date;
 }
 
 public sealed class AddLcEventCommandHandler : IRequestHandler<AddLcEventCommand, Result>

@@ -1,3 +1,6 @@
+using MediatR;
+using Lornelor.Application.Common;
+
 namespace Lornelor.Application.Features.Purchases;
 
 /// <summary>

@@ -1,4 +1,7 @@
 using System.Text.Json;
+using MediatR;
+using Microsoft.EntityFrameworkCore;
+using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
 using Lornelor.Domain.Entities;
 using Lornelor.Domain.Exceptions;

@@ -18,7 +18,7 @@ public record CancelPurchaseInvoiceCommand(Guid BillId, string? Reason = null, D
     /// instead of an error.
     /// </summary>
     ApprovalTicket INeedsApproval.Approval => new("purchase-invoice", ApprovalAction.Cancel,
-        Reason: Reason ?? "", SourceId: BillId)
+        0m, Description: Reason ?? "", TargetId: BillId)
     {
         Lookup = async (db, ct) => await db.PurchaseInvoices.Where(i => i.Id == BillId)
             .Select(i => new ApprovalFacts(i.TotalAmount, i.DocumentNumber, null))

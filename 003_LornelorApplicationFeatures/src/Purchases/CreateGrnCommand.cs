@@ -26,10 +26,10 @@ public record CreateGrnCommand(
     /// only the line count.
     /// </summary>
     ApprovalTicket INeedsApproval.Approval => new(
-        DocType: "grn",
+        Document: "grn",
         Action: Domain.Enums.ApprovalAction.Create,
         Amount: ApprovalDocuments.LinesTotal(Lines),
-        Subject: $"{Lines.Count} line(s)",
+        Description: $"{Lines.Count} line(s)",
         Date: Date,
         SupplierId: SupplierId);
 

@@ -98,15 +98,15 @@ public sealed class CreateGrnCommandHandler
                 new StockMovementRequest(
                     ProductId: product.Id,
                     WarehouseId: request.WarehouseId,
-                    MovementType: StockTransactionType.Purchase,
+                    TransactionType: StockTransactionType.Purchase,
                     Quantity: line.Quantity,
                     UnitCost: line.UnitPrice,
                     ReferenceType: DocumentReferenceType.GoodsReceivedNote,
                     ReferenceId: grn.Id,
-                    DocumentNumber: docNo,
+                    ReferenceNumber: docNo,
                     BatchNo: line.BatchNo,
                     ExpiryDate: line.ExpiryDate,
-                    SerialNumbers: line.SerialList),
+                    Serials: line.SerialList),
                 userId,
                 cancellationToken);
 

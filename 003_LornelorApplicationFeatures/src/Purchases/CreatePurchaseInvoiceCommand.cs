@@ -45,12 +45,12 @@ public record CreatePurchaseInvoiceCommand(
     /// instead, such as "3 line(s)".
     /// </summary>
     ApprovalTicket INeedsApproval.Approval => new(
-        DocumentType: "purchase-invoice",
+        Document: "purchase-invoice",
         Action: ApprovalAction.Insert,
         Amount: ApprovalDocuments.LinesTotal(Lines) + TaxAmount + (Extras?.NetAddition ?? 0m),
-        Summary: SupplierBillNumber is { Length: > 0 } number ? $"Bill {number}" : $"{Lines.Count} line(s)",
-        PostingDate: Date,
-        EntityId: SupplierId);
+        Description: SupplierBillNumber is { Length: > 0 } number ? $"Bill {number}" : $"{Lines.Count} line(s)",
+        Date: Date,
+        SupplierId: SupplierId);
 
     // The date the bill posts on.
     public DateTime? PostingDate => Date;

@@ -341,8 +341,8 @@ public sealed class CreateSupplierDebitNoteCommandHandler : IRequestHandler<Crea
             debitLines,
             referenceType: DocumentReferenceType.SupplierDebitNote,
             referenceId: debitNote.Id,
-            reference: number,
-            createdBy: createdBy,
+            referenceNumber: number,
+            userId: createdBy,
             cancellationToken: cancellationToken);
 
         debitNote.SetJournalEntry(entry, createdBy);

@@ -22,7 +22,7 @@ public sealed record ReplaceGrnCommand(Guid GrnId, CreateGrnCommand Grn) : IRequ
         Grn.Date, GrnId, Grn.KeepNumber, SupplierId: Grn.SupplierId)
     {
         Lookup = async (db, ct) => new ApprovalFacts(
-            PostedNumber: await db.GoodsReceivedNotes.Where(g => g.Id == GrnId).Select(g => g.DocumentNumber)
+            Number: await db.GoodsReceivedNotes.Where(g => g.Id == GrnId).Select(g => g.DocumentNumber)
                 .FirstOrDefaultAsync(ct))
     };
 

@@ -41,7 +41,7 @@ public sealed record ReplacePurchaseInvoiceCommand(Guid BillId, CreatePurchaseIn
         Bill.Date,
         BillId,
         Bill.KeepNumber,
-        PartyId: Bill.SupplierId)
+        SupplierId: Bill.SupplierId)
     {
         Lookup = async (IApplicationDbContext db, System.Threading.CancellationToken ct) =>
         {

@@ -1,4 +1,3 @@
-using Lornelor.Application.Abstractions;
 
 namespace Lornelor.Application.Features.Sales;
 

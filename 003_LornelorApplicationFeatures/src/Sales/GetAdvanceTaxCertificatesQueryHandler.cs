@@ -2,7 +2,6 @@ using FluentValidation;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Common;
-using Lornelor.Application.Common.Extensions;
 using Lornelor.Application.Common.Interfaces;
 using Lornelor.Domain.Entities;
 

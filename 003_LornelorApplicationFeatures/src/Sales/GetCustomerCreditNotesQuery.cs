@@ -30,22 +30,3 @@ public record CustomerCreditNoteDto(
     /// </summary>
     public bool CanEdit => !IsOldReturn && string.IsNullOrWhiteSpace(FbrInvoiceNumber);
 }
-
-/// <summary>
-/// Server-side paged list for the Returns &amp; credit notes page, ordered date-desc with createdOn tie-break.
-/// </summary>
-public sealed record GetCustomerCreditNotesQuery(
-    Guid? CustomerId = null,
-    int Skip = 0,
-    int Take = 100,
-    GridQueryFilters? Filters = null,
-    string? Search = null) : IRequest<Result<IReadOnlyList<CustomerCreditNoteDto>>>;
-
-/// <summary>
-/// This takes the same CustomerId, Filters and Search as GetCustomerCreditNotesQuery, but no
-/// paging, so the total covers every page. Change both records together.
-/// </summary>
-public sealed record CountCustomerCreditNotesQuery(
-    Guid? CustomerId = null,
-    GridQueryFilters? Filters = null,
-    string? Search = null) : IRequest<Result<int>>;

@@ -1,7 +1,6 @@
 using System.Linq.Expressions;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
-using Lornelor.Application.Abstractions;
 using Lornelor.Application.Common;
 using Lornelor.Domain.Entities;
 
@@ -47,5 +46,3 @@ public sealed record SavedNoteDto(
     Guid PartyId = default,
     Guid? SourceId = null,
     bool CanEdit = false);
-
-public sealed record GetSavedNoteQuery(Guid Id, SavedNoteKind Kind) : IRequest<Result<SavedNoteDto>>;

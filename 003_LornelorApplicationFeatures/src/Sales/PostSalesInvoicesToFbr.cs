@@ -2,8 +2,6 @@ using Microsoft.EntityFrameworkCore;
 using MediatR;
 using Lornelor.Application.Common;
 using Lornelor.Application.Features.Company;
-using Lornelor.Domain.Finance;
-using Lornelor.Domain.Sales;
 
 namespace Lornelor.Application.Features.Sales;
 

@@ -17,7 +17,7 @@ namespace Lornelor.Application.Features.Sales;
 /// posted through the ordinary path. The number stays. A note FBR has accepted
 /// can't be edited.
 /// </summary>
-public sealed record ReplaceCustomerCreditNoteCommand(Guid NoteId, CreateCustomerCreditNoteCommand Note)
+public sealed partial record ReplaceCustomerCreditNoteCommand
     : IRequest<Result<CreateCustomerCreditNoteResult>>, IAffectsDashboardStats, IPostsToBooks, IAllOrNothing, INeedsApproval;
 
 /// <summary>

@@ -5,7 +5,7 @@ using Lornelor.Application.Features.Vouchers;
 
 namespace Lornelor.Application.Features.Sales;
 
-public sealed record ReplaceCustomerCreditNoteCommand(Guid NoteId,
+public sealed partial record ReplaceCustomerCreditNoteCommand(Guid NoteId,
     CreateCustomerCreditNoteCommand Note)
     : IRequest<Result<CreateCustomerCreditNoteResult>>, IAffectsDashboardStats,
       IPostsToBooks, IAllOrNothing, INeedsApproval

@@ -5,7 +5,6 @@ using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
 using Lornelor.Application.Features.Inventory;
 using Lornelor.Domain.Entities;
-using Lornelor.Shared.Excel;
 
 namespace Lornelor.Application.Features.Sales;
 

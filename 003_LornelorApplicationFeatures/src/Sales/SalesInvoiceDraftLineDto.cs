@@ -1,13 +1,7 @@
 using System.Text.Json.Serialization;
 using FluentValidation;
 using MediatR;
-using Lornelor.Application.Common.FiscalProviders;
-using Lornelor.Application.DTOs;
-using Lornelor.Application.Interfaces;
 using Lornelor.Domain.Entities;
-using Lornelor.Domain.Entities.Purchases;
-using Lornelor.Domain.Entities.Sales;
-using Lornelor.Domain.Entities.Sales.Etims;
 
 namespace Lornelor.Application.Features.Sales;
 

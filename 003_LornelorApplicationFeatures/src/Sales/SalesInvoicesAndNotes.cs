@@ -1,5 +1,4 @@
 using Lornelor.Application.Common;
-using Lornelor.Application.Common.Receipts;
 using MediatR;
 using Lornelor.Domain;
 using Lornelor.Domain.Entities;

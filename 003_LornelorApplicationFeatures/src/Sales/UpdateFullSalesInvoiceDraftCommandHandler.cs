@@ -6,11 +6,8 @@ using Lornelor.Application.Features.Accounting;
 using Lornelor.Application.Features.Company;
 using Lornelor.Application.Features.Fbr;
 using Lornelor.Application.Features.Products;
-using Lornelor.Application.Features.Recurring;
 using DtoType = Lornelor.Application.Features.Purchases.DocumentLineInput;
-using Lornelor.Application.Common.Sync;
 using Lornelor.Application.Features.Purchases;
-using Lornelor.Application.Features.Service;
 using Lornelor.Domain.Entities;
 using Lornelor.Domain.Enums;
 

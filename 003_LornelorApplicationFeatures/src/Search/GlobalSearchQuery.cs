@@ -5,24 +5,9 @@ using Lornelor.Domain.Enums;
 
 namespace Lornelor.Application.Features.Search;
 
-/// <summary>Which record type a search hit points at.</summary>
-public enum SearchHitKind
-{
-    /// <summary>Vouchers.</summary>
-    Voucher,
-    /// <summary>Sales invoices.</summary>
-    SalesInvoice,
-    /// <summary>Purchase invoices.</summary>
-    PurchaseInvoice,
-    /// <summary>Journal entries.</summary>
-    JournalEntry,
-    /// <summary>Cheques.</summary>
-    Cheque,
-}
-
 /// <summary>One search result row — a light DTO the global-search box renders and navigates from.</summary>
-public record SearchHitDto(SearchHitKind Kind, Guid Id, string Title, string Detail,
-    DateTime? Date, decimal? Amount, VoucherKind? VoucherKind = null, Guid? AccountId = null)
+public record SearchHitDto(SearchHitKind Kind, Guid Id, string Title, string Subtitle,
+    DateTime? Date, decimal? Amount, VoucherKind? VoucherKind = null, Guid? SourceEntityId = null)
 {
     /// <summary>English name of the kind, for display / grouping.</summary>
     public string KindText => Kind switch

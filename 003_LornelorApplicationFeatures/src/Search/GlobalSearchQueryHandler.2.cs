@@ -3,7 +3,6 @@ using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Common;
 using Lornelor.Domain.Entities;
 using Lornelor.Domain.Enums;
-using Lornelor.Application.Abstractions.Persistence;
 
 namespace Lornelor.Application.Features.Search;
 

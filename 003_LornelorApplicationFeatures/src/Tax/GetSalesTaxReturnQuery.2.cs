@@ -3,6 +3,7 @@ using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Common;
 using Lornelor.Application.Features.Inventory;
 using Lornelor.Application.Features.Invoicing;
+using Lornelor.Domain.Enums;
 
 namespace Lornelor.Application.Features.Tax;
 

@@ -11,7 +11,9 @@ namespace Lornelor.Application.Features.Tax
         string OurNumber,
         DateTime DocumentDate,
         decimal ValueExcludingTax,
-        decimal SalesTax)
+        decimal SalesTax,
+        decimal InvoiceValue = 0m,
+        decimal InvoiceFurtherTax = 0m)
     {
         /// <summary>
         /// Gross value, e.g. 1000 excluding tax plus 180 tax gives 1180.

@@ -46,20 +46,3 @@ public record VoucherDetailDto(
     DateTime? PayeeAtlListDate = null,
     decimal SalesTaxWithheld = 0m,
     string? SalesTaxWithholdingBasis = null);
-
-/// <summary>
-/// One allocation of the voucher to an invoice. AccountInvoiceId is always set, but WalletInvoiceNo
-/// and JournalEntryNumber are nullable, so display code must fall back when either number is
-/// absent.
-/// </summary>
-public record VoucherAllocationDto(Guid Id, decimal Amount, Guid AccountInvoiceId, string? WalletInvoiceNo, string? JournalEntryNumber);
-
-/// <summary>
-/// One posted journal line of the voucher. Debit and credit are separate fields rather than one
-/// signed amount. AccountType is a plain string, not an enum. Head and party names may be null even
-/// where their ids are set.
-/// </summary>
-public record VoucherJournalLineDto(
-    Guid Id, int LineNumber, decimal DebitAmount, decimal CreditAmount,
-    Guid AccountHeadId, string? AccountHeadName, string AccountType,
-    Guid? PartyId, string? PartyName);

@@ -45,11 +45,11 @@ public sealed class SetProductBarcodeCommandHandler(IApplicationDbContext db, IC
         // Pass the barcode (empty string to clear it) and null for every
         // other field.
         product.UpdateDetails(
-            name: null, barcode: barcode ?? string.Empty,
-            sku: null, unit: null,
-            productTypeId: null, brandId: null, itemGroupId: null,
-            salePrice: null, purchasePrice: null, taxRate: null,
-            reorderLevel: null, allowNegativeStock: null,
+            code: null, barcode: barcode ?? string.Empty,
+            name: null, description: null,
+            categoryId: null, brandId: null, unitId: null,
+            costPrice: null, salePrice: null, minStock: null,
+            reorderLevel: null, isActive: null,
             modifiedBy: modifiedBy);
 
         await db.SaveChangesAsync(modifiedBy, ct);

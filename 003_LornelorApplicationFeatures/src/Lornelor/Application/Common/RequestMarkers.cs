@@ -1,0 +1,20 @@
+namespace Lornelor.Application.Common;
+
+/// <summary>
+/// A request whose success changes the figures on the dashboard; the stats of the current
+/// company are marked stale after it succeeds.
+/// </summary>
+public interface IAffectsDashboardStats;
+
+/// <summary>
+/// A request whose writes are kept only when it succeeds as a whole: run inside
+/// <see cref="Interfaces.IApplicationDbContext.AllOrNothingAsync{T}"/>, a failed result undoes
+/// every row it wrote.
+/// </summary>
+public interface IAllOrNothing;
+
+/// <summary>A write that does not queue behind the business's other saves (sign-in, sign-out).</summary>
+public interface IRunsOutsideSaveGate;
+
+/// <summary>A request that leaves a line in the activity register even when its name would not.</summary>
+public interface ILogActivity;

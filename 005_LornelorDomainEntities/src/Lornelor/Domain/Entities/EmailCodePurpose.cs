@@ -1,0 +1,11 @@
+namespace Lornelor.Domain.Entities;
+
+/// <summary>
+/// What a code sent by email is for.
+/// </summary>
+public enum EmailCodePurpose
+{
+    SignIn,
+    SignUp,
+    Verify
+}

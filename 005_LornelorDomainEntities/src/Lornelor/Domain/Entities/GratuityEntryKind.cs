@@ -1,0 +1,10 @@
+namespace Lornelor.Domain.Entities;
+
+/// <summary>
+/// What a gratuity row records.
+/// </summary>
+public enum GratuityEntryKind
+{
+    Opening,
+    Provision
+}

@@ -1,0 +1,13 @@
+namespace Lornelor.Domain.Entities;
+
+/// <summary>
+/// What a claim on a principal is for.
+/// </summary>
+public enum PrincipalClaimKind
+{
+    Scheme,
+    Discount,
+    DamagedGoods,
+    ExpiredGoods,
+    PriceDifference
+}

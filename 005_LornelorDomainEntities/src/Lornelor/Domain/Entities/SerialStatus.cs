@@ -1,0 +1,10 @@
+namespace Lornelor.Domain.Entities;
+
+/// <summary>
+/// Where a serial-numbered unit is.
+/// </summary>
+public enum SerialStatus
+{
+    InStock,
+    Out
+}

@@ -1,0 +1,11 @@
+namespace Lornelor.Domain.Enums;
+
+/// <summary>
+/// The kind of document a file is attached to.
+/// </summary>
+public enum AttachmentEntityType
+{
+    Voucher,
+    SalesInvoice,
+    PurchaseInvoice
+}

@@ -1,0 +1,11 @@
+namespace Lornelor.Domain.Enums;
+
+/// <summary>
+/// How a point-of-sale bill was paid.
+/// </summary>
+public enum PosPaymentMethod
+{
+    Cash,
+    Card,
+    Wallet
+}

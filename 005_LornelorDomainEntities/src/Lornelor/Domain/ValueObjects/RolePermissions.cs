@@ -1,0 +1,7 @@
+namespace Lornelor.Domain.ValueObjects;
+
+/// <summary>The permission names (<see cref="Lornelor.Domain.Permissions"/>) a role is made of.</summary>
+public sealed class RolePermissions : Permissions
+{
+    private RolePermissions() { }
+}
