@@ -21,7 +21,7 @@ public sealed class ApplicationUser : BaseEntity
         string fullName,
         string email,
         UserRole role,
-        string hashedPassword,
+        string passwordHash,
         string deviceId,
         Guid companyId)
     {
@@ -31,8 +31,8 @@ public sealed class ApplicationUser : BaseEntity
         if (string.IsNullOrWhiteSpace(fullName))
             throw new ArgumentException("Full name cannot be empty.", nameof(fullName));
 
-        if (string.IsNullOrWhiteSpace(hashedPassword))
-            throw new ArgumentException("Password hash cannot be empty.", nameof(hashedPassword));
+        if (string.IsNullOrWhiteSpace(passwordHash))
+            throw new ArgumentException("Password hash cannot be empty.", nameof(passwordHash));
 
         if (companyId == Guid.Empty)
             throw new ArgumentException("Company is required.", nameof(companyId));
@@ -44,7 +44,7 @@ public sealed class ApplicationUser : BaseEntity
         // A null or blank email is stored as an empty string, never null.
         Email = email?.Trim().ToLowerInvariant() ?? string.Empty;
         Role = role;
-        PasswordHash = hashedPassword;
+        PasswordHash = passwordHash;
         DeviceId = deviceId;
         CompanyId = companyId;
         IsActive = true;
@@ -110,6 +110,9 @@ public sealed class ApplicationUser : BaseEntity
     public string? EmailKey { get; private set; }
 
     public DateTime? EmailVerifiedOn { get; private set; }
+
+    /// <summary>The email is proven (owned, or held through a link), so it signs this account in.</summary>
+    public bool SignsInWithEmail => EmailVerifiedOn.HasValue;
 
     public Guid? LinkedToId { get; private set; }
 

@@ -14,7 +14,7 @@ public sealed class CustomerCreditNote : BaseEntity
 
     public CustomerCreditNote(Guid companyId, string documentNumber, Guid customerId,
         decimal amount, DateTime creditDate, string? reason, string deviceId, string createdBy,
-        decimal subTotal = 0m, decimal taxAmount = 0m)
+        decimal goodsAmount = 0m, decimal salesTaxAmount = 0m)
     {
         if (string.IsNullOrWhiteSpace(documentNumber)) throw new ArgumentException("Document number is required.", nameof(documentNumber));
         // Only Amount is required to be positive.
@@ -23,10 +23,10 @@ public sealed class CustomerCreditNote : BaseEntity
         DocumentNumber = documentNumber.Trim();
         CustomerId = customerId;
         Amount = amount;
-        // A zero or negative subTotal is derived from the amount, e.g. amount 118 with tax 18
+        // A zero or negative goods amount is derived from the amount, e.g. amount 118 with tax 18
         // gives 100.
-        SubTotal = subTotal > 0m ? subTotal : amount - taxAmount;
-        TaxAmount = taxAmount;
+        SubTotal = goodsAmount > 0m ? goodsAmount : amount - salesTaxAmount;
+        TaxAmount = salesTaxAmount;
         // Only the date part of the credit date is kept.
         CreditDate = creditDate.Date;
         Reason = string.IsNullOrWhiteSpace(reason) ? null : reason.Trim();

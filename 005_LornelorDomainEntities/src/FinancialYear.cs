@@ -13,7 +13,7 @@ namespace Lornelor.Domain.Entities
         private FinancialYear() { }
 
         public FinancialYear(Guid companyId, string name, DateTime startDate, DateTime endDate,
-            string deviceId, string createdBy)
+            string deviceId, string performedBy)
         {
             // End must be strictly later than start. Equal values throw.
             if (endDate <= startDate)
@@ -25,8 +25,8 @@ namespace Lornelor.Domain.Entities
             EndDate = endDate.Date;
             Status = FinancialYearStatus.Active;
             DeviceId = deviceId;
-            CreatedBy = createdBy;
-            ModifiedBy = createdBy;
+            CreatedBy = performedBy;
+            ModifiedBy = performedBy;
         }
 
         public Guid CompanyId { get; private set; }

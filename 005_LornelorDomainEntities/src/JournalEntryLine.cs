@@ -18,6 +18,12 @@ public sealed class JournalEntryLine : BaseEntity
     /// </summary>
     public Guid? CostCentreId { get; private set; }
 
+    /// <summary>The entry this line belongs to.</summary>
+    public JournalEntry JournalEntry { get; private set; } = null!;
+
+    /// <summary>The account the line is booked to.</summary>
+    public ChartOfAccount Account { get; private set; } = null!;
+
     private JournalEntryLine() { }
 
     /// <summary>

@@ -30,10 +30,12 @@ public sealed class PendingCharge : BaseEntity
 
     public Guid CompanyId { get; private set; }
     public Guid CustomerId { get; private set; }
+    public Customer Customer { get; private set; } = null!;
     public DateTime ChargeDate { get; private set; }
     public decimal Amount { get; private set; }
     public string? Note { get; private set; }
     public Guid? BilledInvoiceId { get; private set; }
+    public SalesInvoice? BilledInvoice { get; private set; }
 
     /// <summary>
     /// A charge counts as waiting while BilledInvoiceId is null. Passing null here clears the link

@@ -47,6 +47,8 @@ public sealed class TransferOrder : BaseEntity
     public string? ChallanNo { get; private set; }
     public string? ApprovedBy { get; private set; }
     public DateTime? ApprovedDate { get; private set; }
+    /// <summary>Approve has run since the request was last changed.</summary>
+    public bool IsApproved => ApprovedDate.HasValue;
     public IReadOnlyCollection<TransferOrderLine> Lines => _lines.AsReadOnly();
     public void AddLine(TransferOrderLine line) => _lines.Add(line);
     /// <summary>

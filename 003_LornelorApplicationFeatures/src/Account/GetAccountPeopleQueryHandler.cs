@@ -2,7 +2,6 @@ using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
-using Lornelor.Application.Common.Security;
 using Lornelor.Domain.Entities;
 
 namespace Lornelor.Application.Features.Account;

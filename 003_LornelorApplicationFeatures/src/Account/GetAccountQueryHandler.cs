@@ -47,7 +47,7 @@ public sealed class GetAccountQueryHandler : IRequestHandler<GetAccountQuery, Re
         if (!m.IsOwner)
         {
             var managed = companies.Where(b => m.Manages.ContainsKey(b.Id)).ToList();
-            return Result.Success(new AccountSummaryDto(client.Id, string.Join(", ", managed.Select(b => b.Name)), null, false, managed.Select(b => new AccountBusinessDto(b.Id, b.Name, b.Code, independent: true)).ToList(), 0, 0, 0, null, null));
+            return Result.Success(new AccountSummaryDto(client.Id, string.Join(", ", managed.Select(b => b.Name)), null, false, managed.Select(b => new AccountBusinessDto(b.Id, b.Name, b.Code, IManage: true)).ToList(), 0, 0, 0, null, null));
         }
         // Licences are judged on the calendar date five hours ahead of UTC, so 20:00 UTC on the
         // 1st counts as the 2nd.
@@ -66,7 +66,7 @@ public sealed class GetAccountQueryHandler : IRequestHandler<GetAccountQuery, Re
         string name = client.Name;
         string code = client.Code;
         bool isOwner = true;
-        List<AccountBusinessDto> businesses = companies.Select(b => new AccountBusinessDto(b.Id, b.Name, b.Code, independent: true)).ToList();
+        List<AccountBusinessDto> businesses = companies.Select(b => new AccountBusinessDto(b.Id, b.Name, b.Code, IManage: true)).ToList();
         int network = licenses.Businesses;
         int users = licenses.Users;
         int online = onlineUsers;

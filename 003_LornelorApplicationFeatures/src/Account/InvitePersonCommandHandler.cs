@@ -3,11 +3,9 @@ using System.Security.Cryptography;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Common;
-using Lornelor.Application.Common.Extensions;
 using Lornelor.Application.Common.Interfaces;
 using Lornelor.Application.Features.Auth;
 using Lornelor.Application.Features.Auth.Commands;
-using Lornelor.Application.Features.Clients;
 using Lornelor.Domain.Entities;
 using Lornelor.Domain.Enums;
 

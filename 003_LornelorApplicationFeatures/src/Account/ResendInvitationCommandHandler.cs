@@ -1,11 +1,9 @@
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Common;
-using Lornelor.Application.Common.Extensions;
 using Lornelor.Application.Common.Interfaces;
 using Lornelor.Application.Features.Auth;
 using Lornelor.Application.Features.Auth.Commands;
-using Lornelor.Application.Features.Clients;
 using Lornelor.Domain.Entities;
 using Lornelor.Domain.Enums;
 

@@ -3,7 +3,6 @@ using MediatR;
 using Lornelor.Application.Common;
 using Lornelor.Domain.Entities;
 using Lornelor.Domain.Enums;
-using Lornelor.Domain.Interfaces;
 
 namespace Lornelor.Application.Features.Accounting
 {
@@ -64,6 +63,6 @@ namespace Lornelor.Application.Features.Accounting
         /// Fully qualified because inside this record the bare name would resolve to this property
         /// itself rather than the helper class. The words are recomputed from Amount on every read.
         /// </summary>
-        public string AmountInWords => global::Lornelor.Application.Common.AmountInWords.Rupees(Amount);
+        public string AmountInWords => global::Lornelor.Application.Features.Invoicing.AmountInWords.Rupees(Amount);
     }
 }

@@ -1,7 +1,6 @@
 using MediatR;
 using Lornelor.Application.Common;
 using Lornelor.Domain.Entities;
-using Lornelor.Domain.Interfaces;
 
 namespace Lornelor.Application.Features.Accounting;
 

@@ -282,7 +282,7 @@ public sealed class DeleteAccountCommandHandler : IRequestHandler<DeleteAccountC
         // Deleting an account is a journal edit, not a chart-of-accounts one — the
         // Accounts module lets its users manage their chart, whose own CanDeleteCOA
         // permission the delete-mode accounting roles never carry.
-        if (PermissionGuard.Deny(_currentUser, nameof(Lornelor.Application.Features.Rbac.SystemPermissions.CanDeleteJournalEntry), "delete accounts") is { } denied)
+        if (PermissionGuard.Deny(_currentUser, nameof(Lornelor.Domain.Permissions.CanDeleteJournalEntry), "delete accounts") is { } denied)
             return Result.Failure<string>(denied);
         // A company id in scope is not enough on its own; there must also be an active company.
         if (!TenantScope.TryGetCompanyId(out var companyId) || await CompanyContext.GetActiveCompanyAsync(_context, cancellationToken) is null)

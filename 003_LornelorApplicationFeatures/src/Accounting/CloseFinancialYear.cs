@@ -171,6 +171,6 @@ public sealed class CloseFinancialYearCommandHandler : IRequestHandler<CloseFina
             $"Closed the financial year ending {yearEnd:dd MMM yyyy}: net {(netProfit >= 0 ? "profit" : "loss")} {Math.Abs(netProfit):N2}. Books locked up to that date.",
             newValues: new { yearEnd, netProfit, journalEntryId = journalId }, cancellationToken: cancellationToken);
 
-        return Result.Success(new FinancialYearDto(closing.Id, yearEnd, netProfit, closing.CreatedOn, IsReopened: false, ReopenedOn: null, IsLatest: true));
+        return Result.Success(new FinancialYearDto(closing.Id, yearEnd, netProfit, closing.CreatedOn, IsReopened: false, ReopenedOn: null, CanReopen: true));
     }
 }

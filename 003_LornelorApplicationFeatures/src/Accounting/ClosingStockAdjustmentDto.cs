@@ -7,7 +7,7 @@ public sealed record ClosingStockAdjustmentDto(
     decimal BooksValue,
     decimal? PostedValue,
     string? EntryNumber,
-    string? LockedReason)
+    string? LockedReason = null)
 {
     /// True when a value has been saved for this date (even if it happens to equal the books).
     public bool IsPosted => PostedValue is not null;

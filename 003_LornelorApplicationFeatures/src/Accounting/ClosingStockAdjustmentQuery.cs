@@ -42,6 +42,6 @@ public sealed class GetClosingStockAdjustmentQueryHandler(IApplicationDbContext 
 
         return Result.Success(new ClosingStockAdjustmentDto(
             date, books, value, reference,
-            BooksLock: await BooksLock.CheckAsync(db, companyId, date, ct)));
+            LockedReason: await BooksLock.CheckAsync(db, companyId, date, ct)));
     }
 }

@@ -27,7 +27,7 @@ public static class ClosingStockAdjustments
     /// </summary>
     public static Task<List<JournalEntry>> EntriesAsync(IApplicationDbContext db, Guid companyId, DateTime date, CancellationToken ct) =>
         db.JournalEntries.Where(e => e.CompanyId == companyId && !e.IsDeleted
-            && e.EntryType == (int)TransactionType.ClosingStock
+            && e.EntryType == JournalEntryType.Adjustment
             && e.ReferenceType == null && e.ReferenceNumber == Reference(date.Date))
           .ToListAsync(ct);
 

@@ -72,7 +72,7 @@ public sealed class FillClosingStockCommandHandler(
                     // On the books, the month's book stock; otherwise rebuilt from
                     // the books, the month's cost and the carried adjustment, less
                     // the cost of the month's sales at the ratio.
-                    decimal stock = request.Basis == ClosingStockBasis.OnBooks
+                    decimal stock = request.Basis == ClosingStockBasis.Books
                         ? m.Books
                         : Math.Round(m.Books + m.Cost + adjBefore - (1m - ratio) * m.Sales, 2);
                     // Either basis can come out negative. Such a figure is stored as zero and the

@@ -2,11 +2,9 @@ using FluentValidation;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Common;
-using Lornelor.Application.Features.Catalog.Products;
 using Lornelor.Application.Features.Inventory;
 using Lornelor.Application.Features.Parties;
 using Lornelor.Shared;
-using Lornelor.Domain.Accounting.Entities;
 using Lornelor.Domain.Enums;
 
 namespace Lornelor.Application.Features.Accounting;

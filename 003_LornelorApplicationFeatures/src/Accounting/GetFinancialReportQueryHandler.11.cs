@@ -1,6 +1,5 @@
 using MediatR;
 using Lornelor.Application.Common;
-using Lornelor.Application.Interfaces;
 using Lornelor.Domain;
 using Lornelor.Domain.Entities;
 using Lornelor.Domain.Enums;

@@ -8,7 +8,6 @@ using Lornelor.Application.Common.Exceptions;
 using Lornelor.Application.Features.Company;
 using Lornelor.Domain.Entities;
 using Lornelor.Domain.Enums;
-using Lornelor.Domain.Interfaces;
 
 namespace Lornelor.Application.Features.Accounting;
 

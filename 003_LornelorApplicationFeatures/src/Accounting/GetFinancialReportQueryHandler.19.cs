@@ -4,7 +4,6 @@ using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
 using Lornelor.Domain.Entities;
 using Lornelor.Domain.Enums;
-using Lornelor.Domain.Interfaces;
 
 namespace Lornelor.Application.Features.Accounting;
 
@@ -50,7 +49,7 @@ public sealed partial class GetFinancialReportQueryHandler
         {
             // The closing entry brings the year's net profit into retained
             // earnings.
-            query = query.Where(x => x.EntryType != JournalEntryType.Closing);
+            query = query.Where(x => !ClosingTypes.Contains(x.EntryType));
         }
 
         // Accounts with no lines in range get no key, so callers must read a missing key as zero.

@@ -1,12 +1,7 @@
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Common;
-using Lornelor.Application.Features.Accounting.GetAccountStatement;
-using Lornelor.Application.Features.Accounting.GetCustomerStatement;
-using Lornelor.Application.Features.Accounting.GetSummaryTrialBalance;
-using Lornelor.Application.Features.Accounting.GetTrialBalance;
 using Lornelor.Application.Features.Parties;
-using Lornelor.Application.Interfaces;
 using Lornelor.Domain.Entities;
 
 namespace Lornelor.Application.Features.Accounting;

@@ -1,7 +1,6 @@
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Common;
-using Lornelor.Application.Features.Accounting.Ledgers;
 using Lornelor.Application.Features.Parties;
 using Lornelor.Domain.Entities;
 using Lornelor.Domain.Enums;

@@ -226,8 +226,11 @@ public sealed partial class GetFinancialReportQueryHandler
         return isCost ? -1m : 1m;
     }
 
-    private static bool IsClosing(JournalEntryType type) =>
-        type is JournalEntryType.Closing or JournalEntryType.YearClosing or JournalEntryType.YearEnd or JournalEntryType.EndOfYear;
+    /// <summary>The names a year's closing entry is posted under.</summary>
+    private static readonly HashSet<JournalEntryType> ClosingTypes =
+        [JournalEntryType.Closing, JournalEntryType.YearClosing, JournalEntryType.YearEnd, JournalEntryType.EndOfYear];
+
+    private static bool IsClosing(JournalEntryType type) => ClosingTypes.Contains(type);
 
     private async Task<DateTime> YearStartAsync(Guid companyId, DateTime to, CancellationToken ct)
     {

@@ -63,7 +63,7 @@ public sealed partial class GetFinancialReportQueryHandler
     {
         // Closing entries are left out because they would carry profit balances away and cancel
         // the period's profit.
-        var inPeriod = postings.Where(p => InPeriod(p, from, to) && p.Type != JournalEntryType.Closing).ToList();
+        var inPeriod = postings.Where(p => InPeriod(p, from, to) && !IsClosing(p.Type)).ToList();
         var moved = Nets(inPeriod);
         var profitAccounts = _accounts.Where(a => IsProfitAndLoss(a.AccountType)).Select(a => a.Id).ToHashSet();
         // These accounts are kept out of funds and shown only in the working-capital section.

@@ -1,6 +1,5 @@
 using MediatR;
 using Lornelor.Application.Common;
-using Lornelor.Application.Persistence;
 using Lornelor.Domain.Entities;
 using Lornelor.Domain.Enums;
 using Lornelor.Shared;

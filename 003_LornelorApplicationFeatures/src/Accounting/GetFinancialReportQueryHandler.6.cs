@@ -4,7 +4,6 @@ using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
 using Lornelor.Application.Features.Parties;
 using Lornelor.Domain.Entities;
-using Lornelor.Domain.Entities.Finance;
 using Lornelor.Domain.Enums;
 using Microsoft.EntityFrameworkCore;
 

@@ -22,7 +22,7 @@ public sealed class GetProfitAndLossQueryHandler
 
     public async Task<Result<IReadOnlyList<FinancialReportLineDto>>> Handle(GetProfitAndLossQuery request, CancellationToken cancellationToken)
     {
-        Company? company = await CompanyContext.GetActiveCompanyAsync(_context, cancellationToken);
+        Lornelor.Domain.Entities.Company? company = await CompanyContext.GetActiveCompanyAsync(_context, cancellationToken);
         // With no active company this returns an empty success, not a failure.
         if (company is null) return Result.Success<IReadOnlyList<FinancialReportLineDto>>(Array.Empty<FinancialReportLineDto>());
 

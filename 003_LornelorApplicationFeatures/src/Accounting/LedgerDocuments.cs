@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using Lornelor.Domain.Enums;
 
 namespace Lornelor.Application.Features.Accounting;
 

@@ -5,6 +5,7 @@ using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
 using Lornelor.Domain.Entities;
+using Lornelor.Domain.Enums;
 
 namespace Lornelor.Application.Features.Accounting;
 
@@ -60,13 +61,13 @@ public sealed class LinkProjectDocumentCommandHandler : IRequestHandler<LinkProj
         {
             "Sales invoice" => (await _db.SalesInvoices.AsNoTracking()
                     .Where(i => i.CompanyId == companyId && !i.IsDeleted && i.InvoiceNumber == number
-                                && i.Status != SalesInvoiceStatus.Cancelled)
+                                && i.Status != DocumentStatus.Cancelled)
                     .Select(i => new ProjectDocument("Sales invoice", i.Id, i.InvoiceNumber, i.InvoiceDate,
                         i.SubTotal - i.DiscountAmount))
                     .FirstOrDefaultAsync(ct)),
             "Purchase bill" => (await _db.PurchaseInvoices.AsNoTracking()
                     .Where(b => b.CompanyId == companyId && !b.IsDeleted && b.DocumentNumber == number
-                                && b.Status != PurchaseInvoiceStatus.Cancelled)
+                                && b.Status != DocumentStatus.Cancelled)
                     .Select(b => new ProjectDocument("Purchase bill", b.Id, b.DocumentNumber, b.InvoiceDate,
                         b.SubTotal - b.DiscountAmount + b.FurtherTaxAmount))
                     .FirstOrDefaultAsync(ct)),

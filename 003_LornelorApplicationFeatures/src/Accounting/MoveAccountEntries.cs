@@ -6,6 +6,7 @@ using Lornelor.Application.Common.Interfaces;
 using Lornelor.Application.Features.Company;
 using Lornelor.Application.Features.Products;
 using Lornelor.Domain.Entities;
+using Lornelor.Domain.Enums;
 
 namespace Lornelor.Application.Features.Accounting;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Lornelor.Application.Common;
-using Lornelor.Shared.Services;
 
 namespace Lornelor.Application.Features.Accounting;
 

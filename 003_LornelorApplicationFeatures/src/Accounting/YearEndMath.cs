@@ -15,7 +15,8 @@ internal static class YearEndMath
     // The account types the income statement carries.
     private static readonly AccountType[] ProfitAndLoss =
     [
-        AccountType.Income, AccountType.OtherIncome,
+        AccountType.Income, AccountType.OtherIncome, AccountType.ContraIncome,
+        AccountType.Expense, AccountType.CostOfGoodsSold, AccountType.ContraExpense,
         AccountType.DirectExpense, AccountType.OperatingExpense, AccountType.OtherExpense,
     ];
 
@@ -37,12 +38,13 @@ internal static class YearEndMath
 
         // Net is debit minus credit, so income accounts normally come out negative. Accounts with
         // no lines get no row here.
-        var nets = await context.JournalLines.AsNoTracking()
-            .Where(l => ids.Contains(l.ChartOfAccountId) && !l.IsDeleted
-                     && l.JournalEntry!.CompanyId == companyId
-                     && l.JournalEntry.Date <= end)
-            .GroupBy(l => l.ChartOfAccountId)
-            .Select(g => new { AccountId = g.Key, Net = g.Sum(x => x.Debit - x.Credit) })
+        var nets = await context.JournalEntryLines.AsNoTracking()
+            .Join(context.JournalEntries.AsNoTracking(), l => l.JournalEntryId, e => e.Id, (l, e) => new { l, e })
+            .Where(x => ids.Contains(x.l.AccountId) && !x.l.IsDeleted && !x.e.IsDeleted
+                     && x.e.CompanyId == companyId
+                     && x.e.EntryDate <= end)
+            .GroupBy(x => x.l.AccountId)
+            .Select(g => new { AccountId = g.Key, Net = g.Sum(x => x.l.DebitAmount - x.l.CreditAmount) })
             .ToListAsync(cancellationToken);
 
         // Accounts absent from the sums count as zero and are then dropped with other zero
@@ -66,7 +68,7 @@ internal static class YearEndMath
     /// month and amount of the entry in force. Zero and no account when manual closing stock is off,
     /// no entry is in force, or no stock account exists.
     /// </summary>
-    public static async Task<(decimal Amount, ChartOfAccount? Account, DateTime? Month, decimal Entered)>
+    public static async Task<(decimal Amount, ChartOfAccount? Account, DateTime? LookedUpAt, decimal Movement)>
         EnteredStockAsync(
             IApplicationDbContext context, Guid companyId, DateTime yearEnd, CancellationToken cancellationToken)
     {
@@ -91,7 +93,7 @@ internal static class YearEndMath
         var account = codes.FirstOrDefault(a => a.Code == "5101007")
                    ?? codes.FirstOrDefault(a => a.Code == "5101005");
 
-        // Amount is the computed adjustment, while Entered is the figure recorded in the entry in
+        // Amount is the computed adjustment, while Movement is the figure recorded in the entry in
         // force; the two can differ.
         return account is null ? (0m, null, null, 0m) : (adjustment, account, entered.Month, entered.Amount);
     }

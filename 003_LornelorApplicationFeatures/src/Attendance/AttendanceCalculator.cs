@@ -61,10 +61,10 @@ public static class AttendanceCalculator
 
             // A holiday that falls on an off day is reported as a holiday.
             var kind = holidays.Contains(d) ? AttendanceDayKind.Holiday
-                : o.OffDays.Contains(d.DayOfWeek) ? AttendanceDayKind.Off
-                : AttendanceDayKind.Workday;
+                : o.OffDays.Contains(d.DayOfWeek) ? AttendanceDayKind.WeeklyOff
+                : AttendanceDayKind.Working;
 
-            if (kind != AttendanceDayKind.Workday)
+            if (kind != AttendanceDayKind.Working)
             {
                 // On a holiday or off day every hour worked counts as overtime, not only hours
                 // beyond WorkHours.
@@ -200,16 +200,16 @@ public static class AttendanceCalculator
     /// </list>
     /// A machine no. already given to one employee is never handed to another.
     /// </summary>
-    public static Dictionary<Guid, (string Code, string HowLinked)> MachineIds(
+    public static Dictionary<Guid, (string MachineUserId, string MatchedBy)> MachineIds(
         IReadOnlyList<(Guid Id, string? EmployeeCode, string? PayrollKey)> employees)
     {
-        var result = new Dictionary<Guid, (string Code, string HowLinked)>();
+        var result = new Dictionary<Guid, (string MachineUserId, string MatchedBy)>();
 
         foreach (var e in employees.Where(e => !string.IsNullOrWhiteSpace(e.PayrollKey)))
             result[e.Id] = (e.PayrollKey!.Trim(), "typed");
 
         // a machine no. that is already a saved employee's must not be handed to somebody else
-        var taken = result.Values.Select(v => Key(v.Code)).ToHashSet();
+        var taken = result.Values.Select(v => Key(v.MachineUserId)).ToHashSet();
 
         foreach (var e in employees.Where(e => !result.ContainsKey(e.Id)
                                                && e.EmployeeCode?.Trim() is { Length: > 0 } c

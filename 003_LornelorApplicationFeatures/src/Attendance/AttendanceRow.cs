@@ -1,4 +1,3 @@
-using Lornelor.Application.Payroll;
 
 namespace Lornelor.Application.Features.Attendance;
 

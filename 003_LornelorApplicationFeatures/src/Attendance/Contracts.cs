@@ -7,7 +7,6 @@ namespace Lornelor.Application.Features.Attendance;
 /// From and To are nullable, so a result may carry no date span.
 /// </summary>
 public sealed record PunchesSaved(int Added, int AlreadyThere, DateTime? From, DateTime? To);
-public sealed record EmployeeAttendanceId(Guid EmployeeId, string AttendanceId);
 /// <summary>
 /// Decimal allows fractional unpaid days and overtime hours.
 /// </summary>

@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace Lornelor.Application.Features.Attendance;
 
 /// <summary>The attendance rule configured per employee.
-/// A null <see cref="ShiftId" /> leaves the employee's shift unset; <see cref="Punches" /> is the punch-shape override (<see cref="AttendancePunchRule.Default" /> when not changed).
+/// A null <see cref="ShiftId" /> leaves the employee's shift unset; <see cref="Punches" /> is the punch-shape override (<see cref="AttendancePunchRule.FirstAndLast" /> when not changed).
 /// A null <see cref="GraceMinutes" /> leaves the grace period unset. <see cref="WeeklyOff" /> lists the employee's week-off days (null when none are set).</summary>
 public sealed record EmployeeAttendanceRule
 {
@@ -28,5 +28,5 @@ public sealed record EmployeeAttendanceRule
 	/// counts as unset: an empty list still makes the rule non-plain.
 	/// </summary>
 	[JsonIgnore]
-	public bool IsPlain => ShiftId == null && Punches == AttendancePunchRule.Default && !NoLate && !NoEarlyLeave && !NoOvertime && !Exempt && GraceMinutes == null && WeeklyOff == null;
+	public bool IsPlain => ShiftId == null && Punches == AttendancePunchRule.FirstAndLast && !NoLate && !NoEarlyLeave && !NoOvertime && !Exempt && GraceMinutes == null && WeeklyOff == null;
 }

@@ -1,6 +1,5 @@
 using MediatR;
 
-using Lornelor.Application.Abstractions.Messaging;
 using Lornelor.Application.Common;
 using Lornelor.Domain.Enums;
 

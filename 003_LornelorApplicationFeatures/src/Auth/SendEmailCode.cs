@@ -39,6 +39,11 @@ public static class EmailCodes
     /// When the email cannot be sent, a locked copy of the code is kept with
     /// it so LORNELOR support can give it to the user.
     /// </summary>
+    public static Task<EmailCodeSent> SendAsync(
+        IApplicationDbContext db, IPasswordHasher hasher, ILornelorMailer mailer, EmailCodePurpose purpose,
+        string email, string name, CancellationToken ct, ISupportCodeLocker? locker = null)
+        => SendAsync(db, hasher, mailer, purpose, email, null, name, ct, locker);
+
     public static async Task<EmailCodeSent> SendAsync(
         IApplicationDbContext db,
         IPasswordHasher hasher,

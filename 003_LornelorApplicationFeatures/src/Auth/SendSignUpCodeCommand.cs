@@ -43,7 +43,7 @@ public sealed class SendSignUpCodeCommandHandler(
         if (name.Length > 60) name = name[..60];
 
         var sent = await EmailCodes.SendAsync(db, hasher, mailer,
-            EmailCodePurpose.SignIn, email, name: name, ct: ct, locker: locker);
+            EmailCodePurpose.SignUp, email, name: name, ct: ct, locker: locker);
         // A Problem from sending becomes the failure; otherwise the reply text is built from the
         // address and send outcome.
         return sent.Problem is null

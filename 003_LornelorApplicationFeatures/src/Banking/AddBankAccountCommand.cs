@@ -1,5 +1,4 @@
 using Lornelor.Application.Common;
-using Lornelor.Application.Abstractions;
 using Lornelor.Domain.Entities;
 using Lornelor.Domain.Enums;
 using MediatR;

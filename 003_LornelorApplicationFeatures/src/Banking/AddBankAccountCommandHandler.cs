@@ -72,14 +72,14 @@ public sealed class AddBankAccountCommandHandler : IRequestHandler<AddBankAccoun
         // Otherwise create a new leaf under this group with the next free code.
         var code = ChartRules.SuggestCode(group.Code, siblings.Select(a => a.Code), groups.Select(a => a.Code), false);
 
+        // Being under the group is what makes it a cash or bank account (see BankAccounts).
         var created = await _sender.Send(new SaveAccountCommand(
-            Id: null,
-            ParentAccountId: group.Id,
+            AccountId: null,
+            ParentId: group.Id,
             Code: code,
             Name: name,
             IsGroup: false,
-            AccountType: AccountType.Asset,
-            IsBankAccount: true), cancellationToken);
+            Type: AccountType.Asset), cancellationToken);
 
         // A new account is reported with a zero balance, and a failed save passes its error
         // through unchanged.

@@ -1,3 +1,4 @@
+using FluentValidation;
 using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;

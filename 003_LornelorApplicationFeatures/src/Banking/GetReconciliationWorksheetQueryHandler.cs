@@ -2,7 +2,7 @@ using MediatR;
 using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
 using Lornelor.Domain.Entities;
-using Lornelor.Shared.Constants;
+using Lornelor.Domain.Enums;
 using Microsoft.EntityFrameworkCore;
 
 namespace Lornelor.Application.Features.Banking;
@@ -45,7 +45,7 @@ public sealed class GetReconciliationWorksheetQueryHandler(IApplicationDbContext
                 .Where(x =>
                     x.rec.CompanyId == company.Id &&
                     x.rec.BankAccountId == account.Id &&
-                    x.rec.Status == BankReconciliationStatus.Finalised)
+                    x.rec.Status == ReconciliationStatus.Completed)
                 .Select(x => new
                 {
                     x.line.JournalEntryLineId,

@@ -255,4 +255,21 @@ public sealed record CompanyOptions
         IApplicationDbContext context, Guid companyId, CancellationToken cancellationToken)
         => Parse(await context.Companies.AsNoTracking().Where(c => c.Id == companyId)
             .Select(c => c.SettingsJson).FirstOrDefaultAsync(cancellationToken));
+
+    /// <summary>
+    /// The currency the books are kept in; <see cref="Currencies"/> lists the foreign ones.
+    /// </summary>
+    public const string BaseCurrency = "PKR";
+
+    /// <summary>
+    /// Puts these options on the company's row. Nothing is written until the caller saves, so the
+    /// options go in the same save as the rest of its work. An unknown company changes nothing.
+    /// </summary>
+    public static async Task SaveAsync(
+        IApplicationDbContext context, Guid companyId, CompanyOptions options, string modifiedBy,
+        CancellationToken cancellationToken)
+    {
+        var company = await context.Companies.FirstOrDefaultAsync(c => c.Id == companyId, cancellationToken);
+        company?.SetSettings(options.ToJson(), modifiedBy);
+    }
 }

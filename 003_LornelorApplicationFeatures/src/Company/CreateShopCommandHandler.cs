@@ -1,11 +1,9 @@
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Common;
-using Lornelor.Application.Common.Data;
 using Lornelor.Application.Common.Interfaces;
 using Lornelor.Application.Common.Licensing;
 using Lornelor.Domain.Entities;
-using Lornelor.Domain.Entities.Accounting;
 using Lornelor.Domain.Entities.Admin;
 using Lornelor.Domain.Enums;
 
@@ -19,97 +17,96 @@ public sealed class CreateShopCommandHandler(IApplicationDbContext db, IPassword
 
     public async Task<Result<CreateShopResult>> Handle(CreateShopCommand request, CancellationToken ct)
     {
-        // The trimmed key is used both to look up the code and as the code recorded on the
-        // licence, so both see the same value.
-        var key = request.Key.Trim();
+        // The trimmed key is used both for the licence check and as the key recorded on the
+        // business, so both see the same value. No key: a free trial.
+        var typedKey = request.LicenseKey?.Trim() ?? "";
+        var key = typedKey.Length == 0 ? "" : LicenseKeys.Normalize(typedKey);
+        if (typedKey.Length > 0 && key.Length == 0)
+            return Result<CreateShopResult>.Invalid(
+                "That isn't an LORNELOR license key (LORNELOR-XXXX-XXXX-XXXX-XXXX). Leave it empty for a free trial.");
+        var email = Lornelor.Application.Features.Auth.EmailAddresses.Normalize(request.Email) ?? "";
+        var now = clock.UtcNow;
 
-        // Throws NotFound when the code doesn't match.  The seller gets no reward until they activate,
-        // so no need to mark the code redeemed yet — a failed shop attempt must not burn their code.
-        var code = await licenses.GetUnusedForRedeemAsync(key, ct);
+        if (key.Length > 0)
+        {
+            // The licence server says whether this key may open a business; its refusal is the answer.
+            var licence = await licenses.CheckAsync(key, ct);
+            if (licence.IsFailure)
+                return Result.Failure<CreateShopResult>(licence.Error);
+        }
+        else if (!await Lornelor.Application.Features.Auth.EmailCodes.CheckAsync(
+                     db, passwords, EmailCodePurpose.SignUp, email, null, request.EmailCode ?? "", ct))
+        {
+            // A trial is tied to an email proven with the sign-up code.
+            return Result<CreateShopResult>.Invalid(Lornelor.Application.Features.Auth.EmailCodes.WrongCodeMessage);
+        }
 
-        var company = new Lornelor.Domain.Entities.Company(request.Name, "");
+        // An email that already signs in to LORNELOR signs in there; it can't be a second owner login.
+        if (email.Length > 0 && await Lornelor.Application.Features.Auth.EmailHolder.FindAsync(db, email, Guid.Empty, ct) is not null)
+            return Result.Failure<CreateShopResult>(
+                "This email already signs in to LORNELOR. Sign in with it, then add the business from Account.");
+
+        var by = email.Length > 0 ? email : request.Username.Trim().ToLowerInvariant();
+        var shopName = Truncate(request.ShopName.Trim(), 200);
+        var shopCode = await ShopCodes.GenerateAsync(db, shopName, ct);
+
+        // The account (group) the business and its owner belong to.
+        var account = new Client(shopName, shopCode, device.DeviceId, by);
+        db.Clients.Add(account);
+
+        var company = new Lornelor.Domain.Entities.Company(shopName, device.DeviceId, by);
+        company.SetCode(shopCode);
+        company.JoinClient(account.Id);
+        company.SetIndustry(request.Industry, by);
+        if (key.Length > 0)
+        {
+            company.LinkLicense(key);
+            db.ClientLicenses.Add(new ClientLicense(account.Id, key, null, device.DeviceId, by));
+        }
+        else
+        {
+            company.SetPlan("trial");
+            company.StartTrial(ApplicationUser.PakistanDate(now).AddDays(CreateShopCommand.TrialDays));
+        }
         db.Companies.Add(company);
-        await db.SaveChangesAsync(ct);
 
-        var email = request.Email.Trim().ToLowerInvariant();
-        var account = Client.Register(company.Id,
-            await licenses.PlanAsync(code.LicenseType, ct), clock.UtcNow, by: email, code: key);
-        db.Licenses.Add(account);
-        var username = await UsernameFromEmailAsync(null, email, ct);
+        var username = email.Length > 0
+            ? await UsernameFromEmailAsync(account.Id, email, ct)
+            : request.Username.Trim().ToLowerInvariant();
         ApplicationUser user;
         try
         {
             // The user constructor rejects bad input with ArgumentException. That becomes an
             // Invalid result instead of an exception.
-            user = new ApplicationUser(company.Id, username, passwords.HashPassword(request.Password),
-                "Administrator", new[] { Roles.Admin }, request.ConfirmPassword);
+            user = new ApplicationUser(username, Truncate(request.OwnerName.Trim(), 100), email,
+                UserRole.Administrator, passwords.HashPassword(request.Password), device.DeviceId, company.Id);
         }
         catch (ArgumentException ex)
         {
             return Result<CreateShopResult>.Invalid(ex.Message);
         }
-        user.Promote(new[] { Roles.Admin }, user.Id);
-        // Falls back to the username when the email is empty.
-        user.Update(email.Length > 0 ? email : username, "Administrator", emailCandidate: email);
-        var emailVerification = user.IssueEmailVerification(clock.UtcNow, user.Id);
-        // The new admin stays locked until the verification wait has passed.
-        user.Lock(clock.UtcNow.Add(Lornelor.Application.Features.Auth.AuthController.MailVerificationToken.WaitAfterRequest));
-        db.ApplicationUsers.Add(user);
+        user.JoinClient(account.Id);
+        user.SetOwner(true);
+        user.CreatedBy = by;
+        user.ModifiedBy = by;
+        if (PakistanMobile.Normalize(request.Mobile) is { } mobile)
+            user.SetProfileDetails(mobile, null, null, null, null);
+        // The sign-up code proved the email, so the owner signs in with it from the start.
+        if (key.Length == 0)
+            user.VerifyEmail(email, now);
+        db.Users.Add(user);
 
-        using var watch = new LornelorWatch(db, null, "admin");
-        // No default AR/AP — sale and purchase debtors are created per invoice.
-        await accounting.EnsureDefaultAccountsAsync(company.Id, code.Email?.Trim().ToLowerInvariant() ?? "system", ct);
-
-        // The activation code itself lives as the licence (the code IS the licence); no separate activation row or code.
-        var activatedAt = clock.UtcNow;      // code activated → the 12-month licence clock starts
-        account.Activate(device.Fingerprint, activatedAt, key);   // the payment IS the device slot — this device
+        if (!string.IsNullOrWhiteSpace(request.AcceptedTerms))
+            db.AppSettings.Add(new AppSetting(company.Id, TermsAcceptedKey,
+                Truncate(request.AcceptedTerms.Trim(), 200), "Legal", device.DeviceId, by));
 
         await db.SaveChangesAsync(ct);
-        if (!string.IsNullOrWhiteSpace(emailVerification))
-        {
-            // Remove a seeded admin only after the replacement has reached the user's mailbox.
-            // A later resend gets a fresh token and must not remove an admin that is already unverified.
-            try
-            {
-                // Role strings narrow the query in the database. IsInRole then confirms each match
-                // in memory.
-                var admins = (await db.ApplicationUsers.IncludeDeleted().Where(u =>
-                        u.CompanyId == company.Id && u.Id != user.Id && u.Email == null && !u.IsDeleted && (u.Role == "Admin" || u.Role == "Administrator"))
-                    .ToListAsync(ct))
-                    .Where(u => u.IsInRole(Roles.Admin))
-                    .ToList();
-                foreach (var admin in admins)
-                {
-                    admin.MarkDeleted(user.Id);
-                }
-                if (admins.Count > 0)
-                    await db.SaveChangesAsync(ct);
-            }
-            catch
-            {
-                // If removing the seeded admins fails, the pending verification and the lock are
-                // undone and saved before rethrowing. This keeps the new admin from being left
-                // locked out.
-                user.CancelEmailVerification();
-                user.Unlock();
-                await db.SaveChangesAsync(ct);
-                throw;
-            }
-        }
-        await ShopStarter.AddAsync(db, accounting, company.Id, key, ct);
 
-        // The link is only mailed once every save above has gone through.
-        if (!string.IsNullOrWhiteSpace(emailVerification))
-            await mailer.SendVerificationLinkAsync(user.Email!, Lornelor.Application.Features.Auth.AuthController.MailVerificationToken.VerificationLink(emailVerification), ct);
+        // The standard chart of accounts, a main warehouse and a unit, as every new business gets.
+        await ShopStarter.AddAsync(db, accounting, company.Id, by, ct);
 
-        // Remaining sellable days at activation time + the plan total, so the client can show "X of Y days".
-        double week = 604_800_000d;
-        // Remaining time is rounded up to whole weeks, then given in days. For example, 10 days
-        // left gives ceil(10/7) = 2 weeks, so 14. A past ActivateBy gives 0. With no ActivateBy
-        // the result is 0.
-        var left = code.ActivateBy is null ? 0
-            : Math.Max(0, (long)Math.Ceiling(code.ActivateBy.Value.Subtract(activatedAt).TotalMilliseconds / week) * 7d);
-        return Result<CreateShopResult>.Created(new CreateShopResult(company.Id, account.Id, left, code.Days ?? 0));
+        return Result<CreateShopResult>.Created(
+            new CreateShopResult(company.Id, shopCode, user.Username, company.TrialEndsOn));
     }
 
     private static string Truncate(string text, int length)

@@ -92,7 +92,7 @@ public sealed class GetSetupChecklistQueryHandler
                 "What you have in stock today, at cost.",
                 await _db.StockLedgerEntries.AnyAsync(
                     s => s.CompanyId == companyId
-                      && s.ReferenceType == StockRefType.Adjustment, ct),
+                      && s.ReferenceType == DocumentReferenceType.OpeningBalance, ct),
                 "opening-stock"));
 
         // The WALKIN customer doesn't count, so only a customer the owner adds completes the step.

@@ -4,6 +4,7 @@ using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
 using Lornelor.Domain.Entities;
 using Lornelor.Domain.Enums;
+using Lornelor.Application.Features.Setup;
 
 namespace Lornelor.Application.Features.Company;
 
@@ -94,7 +95,7 @@ public sealed class GetSampleDataStateQueryHandler : IRequestHandler<GetSampleDa
                         || await _db.Suppliers.AnyAsync(s => s.CompanyId == companyId && !s.IsDeleted
                             && s.Code.StartsWith(SampleData.Prefix), ct);
 
-        return Result.Success(new SampleDataStateDto(HasProducts: !anyProduct, HasSampleData: anySample));
+        return Result.Success(new SampleDataStateDto(CanAdd: !anyProduct, HasSample: anySample));
     }
 }
 
@@ -162,7 +163,7 @@ public sealed class AddSampleDataCommandHandler : IRequestHandler<AddSampleDataC
                     name + SampleData.Mark, device, userId);
                 // Services carry a cost of 0, so only the sale price is set.
                 p.UpdateDetails(null, null, null, null, null, null, null, 0m, price, null, null, null, userId);
-                p.SetItemDetails(isService: true, serviceType: null, conversionFactor: 1m, deviceId: userId);
+                p.SetItemDetails(isService: true, secondUnit: null, secondUnitFactor: 1m, modifiedBy: userId);
                 _db.Products.Add(p);
                 added++;
             }

@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Common.Interfaces;
 using Lornelor.Domain.Entities;
-using Lornelor.Domain.Entities.Accounting;
 
 namespace Lornelor.Application.Features.Company;
 

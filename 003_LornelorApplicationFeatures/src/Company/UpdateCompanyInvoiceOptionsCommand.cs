@@ -1,7 +1,6 @@
 using FluentValidation;
 using MediatR;
 using Lornelor.Application.Common.Interfaces;
-using Lornelor.Shared.Results;
 
 namespace Lornelor.Application.Features.Company;
 

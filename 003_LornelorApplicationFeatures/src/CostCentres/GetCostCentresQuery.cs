@@ -2,6 +2,7 @@ using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
+using Lornelor.Domain.Enums;
 
 namespace Lornelor.Application.Features.CostCentres;
 
@@ -28,7 +29,8 @@ public sealed class GetCostCentresQueryHandler
     public async Task<Result<IReadOnlyList<CostCentreDto>>> Handle(
         GetCostCentresQuery request, CancellationToken ct)
     {
-        var companyId = _db.CompanyId;
+        if (!TenantScope.TryGetCompanyId(out var companyId))
+            return TenantScope.MissingCompany<IReadOnlyList<CostCentreDto>>();
 
         // ----- references -----
         // The parent's Name is resolved here rather than left for the page to join.
@@ -59,18 +61,18 @@ public sealed class GetCostCentresQueryHandler
 
             var postedEntries = _db.JournalEntries
                 .Where(e => e.CompanyId == companyId
-                            && e.Status == TransactionStatus.Posted
-                            && !e.IsArchived
-                            && e.Date.Date >= start
-                            && e.Date.Date <= today);
+                            && e.IsPosted
+                            && !e.IsDeleted
+                            && e.EntryDate >= start
+                            && e.EntryDate < today.AddDays(1));
 
             // Income is credit-normal, Expenses are debit-normal. Anything else (Asset,
             // Liability, Equity) is a balance, not a period figure, and is left out.
-            var totals = await _db.JournalLines
-                .Where(l => l.CompanyId == companyId && l.CostCentreId != null)
+            var totals = await _db.JournalEntryLines
+                .Where(l => !l.IsDeleted && l.CostCentreId != null)
                 .Join(postedEntries, l => l.JournalEntryId, e => e.Id, (l, e) => l)
-                .Join(_db.Accounts, l => l.AccountId, a => a.Id,
-                    (l, a) => new { l.CostCentreId, l.Debit, l.Credit, a.AccountType })
+                .Join(_db.ChartOfAccounts, l => l.AccountId, a => a.Id,
+                    (l, a) => new { l.CostCentreId, Debit = l.DebitAmount, Credit = l.CreditAmount, a.AccountType })
                 .GroupBy(x => x.CostCentreId!.Value)
                 .Select(g => new
                 {

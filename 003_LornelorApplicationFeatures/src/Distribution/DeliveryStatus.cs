@@ -1,7 +1,6 @@
 namespace Lornelor.Application.Features.Distribution;
 
 using MediatR;
-using Lornelor.Domain.Constants;
 using Lornelor.Application.Common;
 using FluentValidation;
 using Lornelor.Domain;

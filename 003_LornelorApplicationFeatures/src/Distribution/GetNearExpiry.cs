@@ -16,10 +16,10 @@ public sealed record NearExpiryRowDto(
     Guid ProductId,
     string Code,
     string Name,
-    string Warehouse,
+    string WarehouseName,
     string BatchNo,
     DateTime ExpiryDate,
     decimal Quantity,
     int DaysLeft,
-    decimal Value,
-    string Principal);
+    decimal ValueCost,
+    string? SupplierName);

@@ -3,7 +3,6 @@ using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
-using Lornelor.Application.Features.CostCentres.Shared;
 using Lornelor.Domain.Entities;
 
 namespace Lornelor.Application.Features.Distribution;

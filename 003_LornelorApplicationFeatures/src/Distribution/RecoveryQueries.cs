@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using Microsoft.EntityFrameworkCore;
 using MediatR;
-using Lornelor.Application.Abstractions;
 using Lornelor.Application.Common;
-using Lornelor.Shared.Enums;
 
 namespace Lornelor.Application.Features.Distribution;
 
@@ -16,8 +14,3 @@ public sealed record RecoveryLineDto(Guid InvoiceId, string InvoiceNumber, DateT
     string CustomerCode, string CustomerName, string? Address, string? Phone, Guid? RouteId, string? Route,
     decimal Total, decimal Paid, int Days, int CreditDays, bool Overdue)
 { public decimal Balance => Total - Paid; }
-
-/// <summary>
-/// Only Date is required; route, salesperson and overdue filters are optional.
-/// </summary>
-public sealed record GetRecoverySheetQuery(DateTime Date, Guid? RouteId = null, Guid? SalesmanId = null, bool OverdueOnly = false) : IRequest<Result<IReadOnlyList<RecoveryLineDto>>>;

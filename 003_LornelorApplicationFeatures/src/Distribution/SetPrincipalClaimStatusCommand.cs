@@ -104,7 +104,7 @@ public sealed class SetPrincipalClaimStatusCommandHandler(
                         amount,
                         date,
                         "Claim " + claim.Number + ": " + PrincipalClaims.KindName(claim.Kind),
-                        Description: claim.Description), ct);
+                        Memo: claim.Description), ct);
                     if (note.IsFailure) return Result.Failure(note.Error!);
 
                     number = note.Value!.DocumentNumber;

@@ -19,7 +19,3 @@ public sealed record VehicleCostRowDto(
     /// <summary>The vehicle's costs as a percentage of the value it delivered.</summary>
     public decimal CostPercent => Delivered > 0 ? Math.Round(Costs * 100m / Delivered, 2) : 0m;
 }
-
-/// <summary>Vehicle costs aggregated over a date range.</summary>
-public sealed record GetVehicleCostsQuery(DateTime From, DateTime To)
-    : IRequest<Result<IReadOnlyList<VehicleCostRowDto>>>;

@@ -9,6 +9,8 @@ using Lornelor.Domain.Entities;
 
 namespace Lornelor.Application.Features.Fbr;
 
+using Company = Lornelor.Domain.Entities.Company;
+
 /// <summary>Builds and serializes the FBR <c>POST /invoices</c> request object.</summary>
 public static class FbrInvoiceBuilder
 {

@@ -3,11 +3,9 @@ using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Lornelor.Application.Common;
-using Lornelor.Application.Features.Annex.Queries;
 using Lornelor.Application.Features.Company.Commands;
 using Lornelor.Application.Features.Sales;
 using MediatR;
-using Lornelor.Domain.Constants;
 using Microsoft.EntityFrameworkCore;
 
 namespace Lornelor.Application.Features.Fbr;

@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Common.Interfaces;
+using Lornelor.Domain.Enums;
 
 namespace Lornelor.Application.Features.Fbr;
 
@@ -38,7 +39,7 @@ internal static class FedAnnexWork
                           join i in db.SalesInvoices.AsNoTracking() on l.SalesInvoiceId equals i.Id
                           where i.CompanyId == companyId && !i.IsDeleted
                              && i.InvoiceDate >= @from && i.InvoiceDate < to
-                             && i.Status != 0 && i.Status != 4
+                             && i.Status != 0 && i.Status != DocumentStatus.Cancelled
                              && ids.Contains(l.ProductId) && !l.IsDeleted
                           group l by l.ProductId into g
                           select new { ProductId = g.Key, Quantity = g.Sum(x => x.Quantity) })
@@ -48,7 +49,7 @@ internal static class FedAnnexWork
                               join r in db.CustomerReturns.AsNoTracking() on l.CustomerReturnId equals r.Id
                               where r.CompanyId == companyId && !r.IsDeleted
                                  && r.ReturnDate >= @from && r.ReturnDate < to
-                                 && r.Status != 4
+                                 && r.Status != DocumentStatus.Cancelled
                                  && ids.Contains(l.ProductId) && !l.IsDeleted
                               group l by l.ProductId into g
                               select new { ProductId = g.Key, Quantity = g.Sum(x => x.Quantity) })

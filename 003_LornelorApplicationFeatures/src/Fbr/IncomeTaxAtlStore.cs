@@ -441,6 +441,52 @@ public sealed class IncomeTaxAtlStore : IIncomeTaxAtl, IDisposable
         }
     }
 
+    /// <summary>
+    /// True when the NTN or CNIC is on the list, false when it is not; null when there is no list
+    /// to look in, or the text is not an NTN or a CNIC. The sorted file is searched in place.
+    /// </summary>
+    public bool? Contains(string ntnOrCnic)
+    {
+        if (!IncomeTaxAtlKey.TryEncode(ntnOrCnic, out var key))
+        {
+            return null;
+        }
+
+        lock (_gate)
+        {
+            if (_index is null || _count <= 0)
+            {
+                return null;
+            }
+
+            var buffer = new byte[sizeof(long)];
+            long low = 0, high = _count - 1;
+            while (low <= high)
+            {
+                var middle = low + (high - low) / 2;
+                _index.Seek(middle * sizeof(long), SeekOrigin.Begin);
+                _index.ReadExactly(buffer);
+                // BinaryWriter wrote each number little-endian.
+                var found = System.Buffers.Binary.BinaryPrimitives.ReadInt64LittleEndian(buffer);
+                if (found == key)
+                {
+                    return true;
+                }
+
+                if (found < key)
+                {
+                    low = middle + 1;
+                }
+                else
+                {
+                    high = middle - 1;
+                }
+            }
+
+            return false;
+        }
+    }
+
     public void Dispose()
     {
         // Cancelling ends the loop's delay with OperationCanceledException, which the loop

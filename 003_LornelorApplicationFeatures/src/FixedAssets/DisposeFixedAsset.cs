@@ -26,12 +26,12 @@ public sealed record DisposeFixedAssetCommand(
     /// <summary>Dispose can lose the seller money, so it's gated behind approval
     /// too; the lookup supplies the asset's cost and code.</summary>
     ApprovalTicket INeedsApproval.Approval => new(
-        DocumentArea: "fixed-asset",
+        Document: "fixed-asset",
         Action: ApprovalAction.Dispose,
         Amount: 0m,
-        Summary: $"Dispose (sold for Rs {Proceeds:N0})",
+        Description: $"Dispose (sold for Rs {Proceeds:N0})",
         Date: Date,
-        DocumentId: AssetId)
+        TargetId: AssetId)
     {
         Lookup = async (db, ct) =>
         {

@@ -74,7 +74,7 @@ public sealed class UndoDepreciationCommandHandler : IRequestHandler<UndoDepreci
         // "MMM yyyy" form. If the month was charged more than once, the latest charge is reversed.
         var entry = await _context.JournalEntries.AsNoTracking()
             .Where(e => e.CompanyId == company.Id && !e.IsDeleted
-                        && e.ReferenceType == (int)DocumentReferenceType.FixedAsset
+                        && e.ReferenceType == DocumentReferenceType.FixedAsset
                         && e.ReferenceId == asset.Id
                         && e.Description.StartsWith(charged))
             .OrderByDescending(e => e.CreatedOn)

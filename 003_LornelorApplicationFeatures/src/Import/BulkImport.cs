@@ -1,18 +1,10 @@
 using System.IO.Compression;
 using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Common;
-using Lornelor.Application.Features.Audit.Commands;
-using Lornelor.Application.Features.Audit.Queries;
 using Lornelor.Application.Features.Company;
-using Lornelor.Application.Features.Common;
-using Lornelor.Application.Features.Finance.Commands;
-using Lornelor.Application.Features.Finance.Queries;
-using Lornelor.Application.Features.Parties.Queries;
-using Lornelor.Application.Features.Products.Queries;
 using Lornelor.Application.Features.Purchases;
 using Lornelor.Application.Features.Sales;
 using MediatR;
-using Lornelor.Domain.Constants;
 using Lornelor.Domain;
 using Lornelor.Domain.Entities;
 using Lornelor.Domain.Enums;
@@ -22,7 +14,14 @@ namespace Lornelor.Application.Features.Import;
 /// <summary>
 /// Outcome of one import row; Ready is 0 and the default.
 /// </summary>
-public enum ImportRowStatus { Ready, Update, Skip, Error }
+public enum ImportRowStatus
+{
+    Ready, Update, Skip, Error,
+    /// <summary>The names the planners use: a new row is Ready, a row already saved the same way
+    /// is skipped, and one saved differently before is an error that is not imported.</summary>
+    New = Ready, Create = Ready, AlreadyThere = Skip, Done = Skip, AlreadyInLornelor = Skip,
+    WillChange = Error, Conflict = Error, ExistsButDifferent = Error,
+}
 
 public enum ImportKind
 {

@@ -7,8 +7,6 @@ using Lornelor.Application.Features.Fbr;
 
 namespace Lornelor.Application.Features.Import;
 
-public sealed record GetImportPickListsQuery(bool CheckWithFbr = false) : IRequest<Result<ImportPickLists>>;
-
 public sealed class GetImportPickListsQueryHandler(
     IApplicationDbContext context,
     IIncomeTaxAtl? atl = null,

@@ -66,8 +66,8 @@ public static class ImportLayouts
 
     /// <summary>The optional Dr/Cr column for an opening balance.</summary>
     private static ImportColumn DrCr(string normal, string example = "") => new(
-        Key: "drcr", Name: "Dr/Cr", Required: false,
-        Description: $"Dr or Cr for the opening balance. Empty means {normal}. A minus amount means the other side.",
+        Key: "drcr", Heading: "Dr/Cr", Required: false,
+        Help: $"Dr or Cr for the opening balance. Empty means {normal}. A minus amount means the other side.",
         Example: example,
         Aliases: ["Dr Cr", "Balance Type", "Type of Balance", "Side"]);
 
@@ -540,8 +540,8 @@ public static class ImportLayouts
     /// one that built layouts from Columns would instead read null here.
     /// </summary>
     private static readonly ImportColumn Opening = new(
-        Key: "opening", Name: "Opening Balance", Required: false,
-        Description: "Balance at the opening date (the date chosen on the import screen). Leave empty for none.",
+        Key: "opening", Heading: "Opening Balance", Required: false,
+        Help: "Balance at the opening date (the date chosen on the import screen). Leave empty for none.",
         Example: "5000",
         Aliases: ["Opening", "Balance", "Op Balance", "Opening Amount"]);
 

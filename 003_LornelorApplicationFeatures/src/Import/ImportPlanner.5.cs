@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using Lornelor.Application.Abstractions;
 using Lornelor.Application.Features.Accounting;
 using Lornelor.Domain.Entities;
 using Lornelor.Domain.Enums;

@@ -1,10 +1,8 @@
 using System.Data;
 using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore;
-using Lornelor.Application.Abstractions.Services;
 using Lornelor.Application.Features.Parties;
 using Lornelor.Domain.Entities;
-using Lornelor.Shared.Interfaces;
 
 namespace Lornelor.Application.Features.Import;
 

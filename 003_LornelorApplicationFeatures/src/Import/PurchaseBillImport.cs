@@ -30,7 +30,7 @@ internal static class PurchaseBillImport
 
         // Existing bills, so a re-run skips them.
         var existing = await db.PurchaseInvoices.AsNoTracking()
-            .Where(i => i.CompanyId == companyId && !i.IsDeleted && i.Status != DocumentStatuses.Cancelled
+            .Where(i => i.CompanyId == companyId && !i.IsDeleted && i.Status != DocumentStatus.Cancelled
                         && i.SupplierBillNumber != null)
             .Select(i => new { i.SupplierId, i.SupplierBillNumber, i.DocumentNumber })
             .ToListAsync(ct);
@@ -196,7 +196,7 @@ internal static class PurchaseBillImport
                 var notes = firstRow.OrNull("notes");
                 var warehouseId = rowWarehouse!.Id;
                 var command = new CreatePurchaseInvoiceCommand(
-                    supplierId, lineInputs, AdditionalCharges: discount, PostingDate: billDate,
+                    supplierId, lineInputs, TaxAmount: discount, Date: billDate,
                     SupplierBillNumber: billNumber, DueDate: due, Notes: notes,
                     WarehouseId: warehouseId,
                     Extras: further > 0 || advance > 0

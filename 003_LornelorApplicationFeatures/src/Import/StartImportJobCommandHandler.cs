@@ -5,6 +5,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Lornelor.Application.Common;
 using Lornelor.Application.Common.Exceptions;
 using Lornelor.Application.Common.Interfaces;
+using Lornelor.Domain.Entities;
 
 namespace Lornelor.Application.Features.Import;
 

@@ -132,22 +132,17 @@ internal static class TransferImport
             // row left above.
             planned.Message = $"{amount:N2} from {from!.Code} {from.Name} to {to!.Code} {to.Name} on {date:dd MMM yyyy}";
             var command = new SaveVoucherCommand(
-                CompanyId: null,
-                Kind: VoucherKind.TransferVoucher,
+                VoucherId: null,
+                Kind: VoucherKind.Transfer,
                 Mode: VoucherMode.Transfer,
                 Date: date!.Value,
-                BankAccountId: from.Id,
-                Party: null,
-                PartyRefId: null,
+                CashBankAccountId: from.Id,
                 Amount: amount,
-                Lines: null,
-                JournalLines: null,
-                Method: method.Value,
-                DateBasis: null,
-                TransferBankAccountId: to.Id,
+                PaymentMethod: method.Value,
+                ToAccountId: to.Id,
                 Reference: v.OrNull("reference"),
-                Notes: v.OrNull("narration"),
-                VoucherNo: voucherNo);
+                Narration: v.OrNull("narration"),
+                VoucherNumber: voucherNo);
 
             // importIdent is set: a row with no errors has a date and a positive amount, so the
             // ident block ran.

@@ -38,7 +38,7 @@ internal static partial class VoucherImport
     /// </summary>
     internal sealed record ImportedVoucher(string Fingerprint, string Numbers, bool Waiting = false);
 
-    internal sealed class LegacyCheck
+    internal sealed partial class LegacyCheck
     {
         readonly List<Pending> _pending = [];
 
@@ -56,6 +56,10 @@ internal static partial class VoucherImport
             // Shapes are taken when the voucher is added; the book is not read until ResolveAsync.
             _pending.Add(new Pending(rows, head, commands.Select(ShapeOf).ToList(), key));
         }
+
+        /// <summary>One row that is one voucher on its own.</summary>
+        public void Add(PlannedRow row, PlannedRow head, SaveVoucherCommand command, string key)
+            => Add([row], head, [command], key);
 
         /// <summary>
         /// The book holds a voucher of the same number, kind, date and total —
@@ -77,27 +81,48 @@ internal static partial class VoucherImport
             List<decimal> totals = [.. shapes.Select(s => s.Total).Distinct()];
             // Oldest first, so the first candidate in a group is always the earliest saved.
             var heads = await (from h in db.Vouchers
-                               where h.CompanyId == companyId && kinds.Contains(h.Kind)
-                               && h.Date >= @from && h.Date <= to && totals.Contains(h.Total)
-                               orderby h.CreatedAt
-                               select new { h.Id, h.Kind, h.Number, h.Date, h.Total, h.Reference })
+                               where h.CompanyId == companyId && !h.IsDeleted && kinds.Contains(h.Kind)
+                               && h.VoucherDate >= @from && h.VoucherDate <= to && totals.Contains(h.Amount)
+                               orderby h.CreatedOn
+                               select new { h.Id, h.Kind, Number = h.VoucherNumber, Date = h.VoucherDate, Total = h.Amount, h.Reference,
+                                   h.Party, h.CustomerId, h.SupplierId, h.CashBankAccountId, h.AccountId })
                 .ToListAsync(ct);
             if (heads.Count == 0) return;
 
             List<Guid> ids = [.. heads.Select(h => h.Id)];
             var lines = (await (from l in db.VoucherLines
-                                where l.CompanyId == companyId && ids.Contains(l.VoucherId)
-                                select new { l.VoucherId, l.SubAccountId, l.DebitAmount, l.CreditAmount })
+                                where ids.Contains(l.VoucherId) && l.AccountId != null && !l.IsDeleted
+                                select new { l.VoucherId, l.AccountId, l.DebitAmount, l.CreditAmount })
                     .ToListAsync(ct))
                 .ToLookup(l => l.VoucherId);
 
-            // Each line enters the fingerprint as its sub-account (empty when none) and its net
-            // amount, debit minus credit: debit 100 gives 100, credit 40 gives -40.
-            List<Candidate> candidates = [.. heads.Select(h => new Candidate(h.Id, h.Number,
-                new Shape(h.Kind, h.Date, h.Total,
-                    Fingerprint(lines[h.Id].Select(l => (l.SubAccountId?.ToString() ?? "",
-                        l.DebitAmount - l.CreditAmount))),
-                    h.Reference, h.Number)))];
+            // Each saved voucher is reduced to the parts ShapeOf takes from a command: the cash or
+            // bank account, the customer or supplier, and each detail account with its net amount,
+            // debit minus credit (debit 100 gives 100, credit 40 gives -40).
+            List<Candidate> candidates = [.. heads.Select(h =>
+            {
+                var keys = new List<(string, decimal)>();
+                var total = Math.Round(h.Total, 2);
+                if (h.Kind is VoucherKind.Receipt or VoucherKind.Payment or VoucherKind.ContraTransfer && h.CashBankAccountId is { } bank)
+                    keys.Add(($"B{bank}", total));
+                if (h.Kind == VoucherKind.ContraTransfer && h.AccountId is { } toAccount)
+                    keys.Add(($"A{toAccount}", total));
+                if (h.Kind is VoucherKind.Receipt or VoucherKind.Payment or VoucherKind.DebitNote or VoucherKind.CreditNote)
+                {
+                    if (h.Party == VoucherParty.Customer && h.CustomerId is { } customer) keys.Add(($"C{customer}", total));
+                    if (h.Party == VoucherParty.Supplier && h.SupplierId is { } supplier) keys.Add(($"S{supplier}", total));
+                    // A note's counter party is stored in the other party slot.
+                    if (h.Kind is VoucherKind.DebitNote or VoucherKind.CreditNote)
+                    {
+                        if (h.Party == VoucherParty.Customer && h.SupplierId is { } kinS) keys.Add(($"S{kinS}", total));
+                        if (h.Party == VoucherParty.Supplier && h.CustomerId is { } kinC) keys.Add(($"C{kinC}", total));
+                    }
+                }
+                if (h.Kind is VoucherKind.Journal or VoucherKind.Receipt or VoucherKind.Payment or VoucherKind.DebitNote or VoucherKind.CreditNote)
+                    keys.AddRange(lines[h.Id].Select(l => ($"A{l.AccountId}", l.DebitAmount - l.CreditAmount)));
+                return new Candidate(h.Id, h.Number,
+                    new Shape(h.Kind, h.Date.Date, h.Total, Canonical(keys), Clean(h.Reference), h.Number));
+            })];
             // The query bounds kinds, dates and totals separately, so it can return combinations
             // no shape has; this lookup narrows to the exact triple.
             var byTotal = candidates.ToLookup(c => (c.Shape.Kind, c.Shape.Date, c.Shape.Total));
@@ -143,7 +168,7 @@ internal static partial class VoucherImport
                         + " it also gives";
 
                 foreach ((Shape s, Candidate c) in kept)
-                    Waiting(plan, rows => s.Kind.ToString().ToLower() + " voucher " + CarrierNumber(s),
+                    Waiting(p, rows => s.Kind.ToString().ToLower() + " voucher " + CarrierNumber(s),
                         kept.Count == 1, $"A {s.Kind.ToString().ToLower()} voucher called {Quote(key)} — " +
                         "the same key this file gives one further up — is in the book, but it " +
                         $"says a different thing: {Difference(s, c.Shape)}. Two screens cannot be posted " +
@@ -170,6 +195,30 @@ internal static partial class VoucherImport
             => s.Lines != saved.Lines ? "other accounts or amounts"
                 : s.Reference is not null && !string.Equals(s.Reference, saved.Reference, StringComparison.OrdinalIgnoreCase) ? "another reference"
                 : "another voucher number";
+
+        /// <summary>
+        /// Holds one voucher of the file back: its rows are not saved, the head row carries the
+        /// message, and every other row points at the head. Where the voucher had two shapes and
+        /// only one of them is in the book (<paramref name="onlyShape"/> false), the rows still wait.
+        /// </summary>
+        static void Waiting(Pending p, Func<IReadOnlyList<PlannedRow>, string> label, bool onlyShape, string message)
+        {
+            foreach (var row in p.Rows)
+            {
+                row.Run = null;
+                row.AfterSave = null;
+                row.Status = ImportRowStatus.Error;
+                row.Message = ReferenceEquals(row, p.Head) || p.Rows.Count == 1
+                    ? message
+                    : $"Waits with row {p.Head.RowNumber}: the {label(p.Rows)} is held back{(onlyShape ? "" : " in part")}.";
+            }
+        }
+
+        /// <summary>A key as it is shown in a message: in quotes, unless it already reads as a phrase.</summary>
+        static string Quote(string key) => key.StartsWith("the key ", StringComparison.Ordinal) ? key : $"'{key}'";
+
+        /// <summary>The number a voucher carries, or its date and total when it has none.</summary>
+        static string CarrierNumber(Shape s) => s.Number is { Length: > 0 } n ? n : $"of {s.Date:dd MMM yyyy} for {s.Total:N2}";
 
         private sealed record Pending(IReadOnlyList<PlannedRow> Rows, PlannedRow Head,
             IReadOnlyList<Shape> Shapes, string Key);

@@ -1,7 +1,6 @@
 using FluentValidation;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
-using Lornelor.Application.Common.Behaviours;
 using Lornelor.Application.Common.Interfaces;
 using Lornelor.Application.Features.Company;
 using Lornelor.Domain.Common;

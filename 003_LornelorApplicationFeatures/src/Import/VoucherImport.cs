@@ -7,9 +7,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
-using Lornelor.Application.Common.Mediator;
 using Lornelor.Application.Features.Sales;
-using Lornelor.Application.Features.Users;
 using Lornelor.Application.Features.Vouchers;
 using Lornelor.Domain.Entities;
 using Lornelor.Domain.Enums;
@@ -22,7 +20,7 @@ internal static partial class VoucherImport
     private static async Task<List<Account>> AccountsAsync(IApplicationDbContext db, Guid companyId, CancellationToken ct) =>
         await db.Accounts.AsNoTracking()
             .Where(a => a.CompanyId == companyId)
-            .Select(a => new Account(a.Id, a.Code, a.Name, a.IsGroup, a.IsActive, a.ParentId))
+            .Select(a => new Account(a.Id, a.Code, a.Name, a.IsGroup, a.IsActive, a.ParentAccountId))
             .ToListAsync(ct);
 
     private static string? Either(RowValues v, string codeKey, string nameKey, List<Account> accounts, List<string> errors)
@@ -184,6 +182,9 @@ internal static partial class VoucherImport
     /// Without the stamp a later upload could not tell imported vouchers from
     /// vouchers entered by hand.
     /// </summary>
+    internal static Task<string?> SaveMarkedAsync(ImportRunContext ctx, SaveVoucherCommand command, string importKey)
+        => SaveMarkedAsync(ctx, [command], importKey);
+
     internal static Task<string?> SaveMarkedAsync(
         ImportRunContext ctx, IReadOnlyList<SaveVoucherCommand> commands, string importKey)
     {
@@ -304,11 +305,20 @@ internal static partial class VoucherImport
         return new Shape(c.Kind, c.Date.Date, total, Canonical(postings), Clean(c.Reference), Clean(c.VoucherNumber));
     }
 
-    private static async Task<List<PartyRef>> PartiesAsync(IApplicationDbContext db, Guid companyId, CancellationToken ct) =>
-        await db.Parties.AsNoTracking()
-            .Where(p => p.CompanyId == companyId)
-            .Select(p => new PartyRef(p.Id, p.Code, p.Name, p.PartyType == PartyType.Supplier, p.IsInputOutputTaxable, (decimal)p.TaxRate.Rate))
+    private static async Task<List<PartyRef>> PartiesAsync(IApplicationDbContext db, Guid companyId, CancellationToken ct)
+    {
+        // Customers and suppliers together; a code may stand on both sides, and the caller asks
+        // which one is meant.
+        var customers = await db.Customers.AsNoTracking()
+            .Where(c => c.CompanyId == companyId && !c.IsDeleted)
+            .Select(c => new PartyRef(c.Id, c.Code, c.Name, true))
             .ToListAsync(ct);
+        var suppliers = await db.Suppliers.AsNoTracking()
+            .Where(s => s.CompanyId == companyId && !s.IsDeleted)
+            .Select(s => new PartyRef(s.Id, s.Code, s.Name, false))
+            .ToListAsync(ct);
+        return [.. customers, .. suppliers];
+    }
 
     private static List<PartyRef> PartiesByCode(List<PartyRef> parties, string given) =>
         parties.Where(p => string.Equals(p.Code, given, StringComparison.OrdinalIgnoreCase)).ToList();

@@ -31,7 +31,7 @@ public sealed class GetLandedCostPurchasesQueryHandler
             .Where(p => p.CompanyId == companyId && !p.IsDeleted
                 && p.InvoiceDate >= request.From.Date
                 && p.InvoiceDate <= request.To.Date
-                && p.Status != Lornelor.Domain.Enums.PurchaseInvoiceStatus.Cancelled)
+                && p.Status != Lornelor.Domain.Enums.DocumentStatus.Cancelled)
             .OrderByDescending(p => p.InvoiceDate)
             .Take(candidateLimit)
             .Select(p => new

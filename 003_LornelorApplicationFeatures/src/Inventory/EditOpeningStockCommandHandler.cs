@@ -89,7 +89,8 @@ public sealed class EditOpeningStockCommandHandler
                 e.Id == entryId
                 && e.CompanyId == companyId
                 && !e.IsDeleted
-                && e.TransactionType == StockTransactionType.Opening,
+                && (e.TransactionType == StockTransactionType.Opening
+                    || e.TransactionType == StockTransactionType.OpeningAdjustment),
             ct
         );
         // A second edit or delete of the same line lands here, because the first one marks it

@@ -22,37 +22,39 @@ public sealed class GetStockLedgerQueryHandler : IRequestHandler<GetStockLedgerQ
 
     public async Task<Result<IReadOnlyList<StockLedgerDto>>> Handle(GetStockLedgerQuery request, CancellationToken cancellationToken)
     {
-        var q = _context.StockTransactions.AsNoTracking()
-            .Include(t => t.Product).Include(t => t.Warehouse).AsQueryable();
-        if (request.ProductId.HasValue) q = q.Where(t => t.ProductId == request.ProductId.Value);
-        if (request.WarehouseId.HasValue) q = q.Where(t => t.WarehouseId == request.WarehouseId.Value);
-        if (request.Type.HasValue) q = q.Where(t => t.TransactionType == request.Type.Value);
-        if (request.FromDate.HasValue) q = q.Where(t => t.TransactionDate >= request.FromDate.Value);
+        var q = from t in _context.StockTransactions.AsNoTracking()
+                join p in _context.Products.AsNoTracking() on t.ProductId equals p.Id
+                join w in _context.Warehouses.AsNoTracking() on t.WarehouseId equals w.Id
+                select new { t, Product = p, Warehouse = w };
+        if (request.ProductId.HasValue) q = q.Where(x => x.t.ProductId == request.ProductId.Value);
+        if (request.WarehouseId.HasValue) q = q.Where(x => x.t.WarehouseId == request.WarehouseId.Value);
+        if (request.Type.HasValue) q = q.Where(x => x.t.TransactionType == request.Type.Value);
+        if (request.FromDate.HasValue) q = q.Where(x => x.t.TransactionDate >= request.FromDate.Value);
         // Both date bounds are inclusive and compare full timestamps, so a ToDate at midnight
         // excludes later entries that day.
-        if (request.ToDate.HasValue) q = q.Where(t => t.TransactionDate <= request.ToDate.Value);
+        if (request.ToDate.HasValue) q = q.Where(x => x.t.TransactionDate <= request.ToDate.Value);
         if (!string.IsNullOrWhiteSpace(request.Search))
         {
             // Trimmed so padding is not part of the substring match. A whitespace-only search
             // applies no filter.
             var s = request.Search.Trim();
-            q = q.Where(t => t.Product.Name.Contains(s) || (t.ReferenceNumber != null && t.ReferenceNumber.Contains(s)));
+            q = q.Where(x => x.Product.Name.Contains(s) || (x.t.ReferenceNumber != null && x.t.ReferenceNumber.Contains(s)));
         }
 
-        // Newest first. Entries sharing a TransactionDate are ordered by CreatedDate, newest
+        // Newest first. Entries sharing a TransactionDate are ordered by CreatedOn, newest
         // first.
-        var rows = await q.OrderByDescending(t => t.TransactionDate).ThenByDescending(t => t.CreatedDate)
+        var rows = await q.OrderByDescending(x => x.t.TransactionDate).ThenByDescending(x => x.t.CreatedOn)
             .Take(Math.Clamp(request.Limit, 1, 1000))
-            .Select(t => new
+            .Select(x => new
             {
-                t.TransactionDate,
-                ProductName = t.Product.Name,
-                WarehouseName = t.Warehouse.Name,
-                t.TransactionType,
-                t.Quantity,
-                t.UnitCost,
-                t.BalanceAfter,
-                t.ReferenceNumber
+                x.t.TransactionDate,
+                ProductName = x.Product.Name,
+                WarehouseName = x.Warehouse.Name,
+                x.t.TransactionType,
+                x.t.Quantity,
+                x.t.UnitCost,
+                x.t.BalanceAfter,
+                x.t.ReferenceNumber
             })
             .ToListAsync(cancellationToken);
 

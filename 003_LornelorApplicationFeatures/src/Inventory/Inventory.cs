@@ -2,16 +2,12 @@ using FluentValidation;
 using MediatR;
 using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
-using Lornelor.Application.Features.Posting;
-using Lornelor.Application.Features.Prefabrication;
 using Lornelor.Application.Features.Vouchers;
 using Lornelor.Domain.Entities;
 using Lornelor.Domain.Enums;
-using Lornelor.Shared.DTOs;
 using Lornelor.Domain;
 using Lornelor.Domain.Exceptions;
 using Microsoft.EntityFrameworkCore;
-using Lornelor.Application.Features.Library;
 using OpeningStockBooks = Lornelor.Application.Features.Inventory.OpeningStockBooks;
 
 namespace Lornelor.Application.Features.Inventory;

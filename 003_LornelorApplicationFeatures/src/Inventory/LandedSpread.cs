@@ -1,8 +1,5 @@
 namespace Lornelor.Application.Features.Inventory;
 
-using Lornelor.Application.Features.Common;
-using Lornelor.Application.Features.Parties.Commands;
-using Lornelor.Domain.Constants;
 using FluentValidation;
 using Lornelor.Domain;
 using Lornelor.Domain.Entities;

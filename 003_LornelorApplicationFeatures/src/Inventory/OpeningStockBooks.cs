@@ -77,7 +77,9 @@ internal static class OpeningStockBooks
                         .Distinct().ToList();
         var journals = await db.JournalEntries.AsNoTracking()
             .Where(j => j.CompanyId == companyId && !j.IsDeleted
-                     && j.ReferenceType == DocumentReferenceType.None
+                     && (j.ReferenceType == DocumentReferenceType.None
+                         || j.ReferenceType == DocumentReferenceType.OpeningBalance
+                         || j.ReferenceType == DocumentReferenceType.Opening)
                      && (j.ReferenceId == null || keys.Contains(j.ReferenceId)))
             .Select(j => new { j.Id, j.ReferenceId, j.EntryDate, j.CreatedOn })
             .ToListAsync(ct);

@@ -1,5 +1,4 @@
 using Lornelor.Application.Common;
-using Lornelor.Domain.Inventory;
 using MediatR;
 
 namespace Lornelor.Application.Features.Inventory;

@@ -1,11 +1,8 @@
 using System.Text.Json;
 using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
-using Lornelor.Application.Features.Settings.Dto;
-using Lornelor.Application.Features.Suppliers.Dto;
 using Lornelor.Domain.Entities;
 using Lornelor.Domain.Enums;
-using Lornelor.Domain.Identity;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 

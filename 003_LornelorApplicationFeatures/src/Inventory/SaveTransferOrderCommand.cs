@@ -1,7 +1,6 @@
 using MediatR;
 using Microsoft.Extensions.Logging;
 using Lornelor.Application.Common;
-using Lornelor.Domain.Entities.Inventory;
 
 namespace Lornelor.Application.Features.Inventory;
 

@@ -3,7 +3,6 @@ using Lornelor.Application.Common.Interfaces;
 using Lornelor.Application.Features.Company;
 using Lornelor.Domain.Common;
 using Lornelor.Domain.Entities;
-using Lornelor.Shared.Common;
 
 namespace Lornelor.Application.Features.Inventory;
 

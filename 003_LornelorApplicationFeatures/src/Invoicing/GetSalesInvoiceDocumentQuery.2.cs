@@ -94,10 +94,10 @@ public sealed class GetSalesInvoiceDocumentQueryHandler(IApplicationDbContext co
             Phone: customer?.Phone,
             Email: customer?.Email,
             Address: customer?.Address,
-            NTN: customer?.NTNCNIC,
-            Province: customer?.Province,
-            STRN: customer?.SalesTaxRegistrationNo,
-            CNIC: customer?.Cnic,
+            TaxNumber: customer?.NTNCNIC,
+            Province: customer?.Province ?? "",
+            SalesTaxRegistrationNo: customer?.SalesTaxRegistrationNo,
+            Cnic: customer?.Cnic,
             City: customer?.City);
 
         var termsOpts = await CompanyOptions.LoadAsync(_context, company.Id, cancellationToken);

@@ -33,8 +33,8 @@ public record InvoicePartyDocumentDto(
     string? Phone,
     string? Email,
     string? Address,
-    string? TaxNumber,
-    string Province,
+    string? TaxNumber = null,
+    string Province = "",
     string? SalesTaxRegistrationNo = null,
     string? Cnic = null,
     string? City = null);

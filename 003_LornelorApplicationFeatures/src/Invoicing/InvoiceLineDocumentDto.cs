@@ -16,10 +16,11 @@ namespace Lornelor.Application.Features.Invoicing;
 /// <param name="RetailValue">The retail value a 3rd schedule supply is taxed on.</param>
 /// <param name="SroScheduleNo">The SRO schedule number.</param>
 /// <param name="SroItemSerialNo">The SRO item serial number.</param>
-/// <param name="DisplayQuantityText">The quantity text as displayed.</param>
+/// <param name="DisplayQuantity">The quantity text as displayed.</param>
 /// <param name="LineDescription">The line's own description.</param>
 /// <param name="FbrQuantity">The quantity in the FBR unit, where one is kept.</param>
 /// <param name="FbrUnit">The FBR unit, where one is kept.</param>
+/// <param name="FbrScenario">The FBR scenario's description, where one is printed.</param>
 public record InvoiceLineDocumentDto(
     int LineNumber,
     string ProductCode,
@@ -36,10 +37,11 @@ public record InvoiceLineDocumentDto(
     decimal RetailValue = 0m,
     string? SroScheduleNo = null,
     string? SroItemSerialNo = null,
-    string? DisplayQuantityText = null,
+    string? DisplayQuantity = null,
     string? LineDescription = null,
     decimal? FbrQuantity = null,
-    string? FbrUnit = null)
+    string? FbrUnit = null,
+    string? FbrScenario = null)
 {
     /// <summary>The quantity times the unit price, to 2dp.</summary>
     public decimal GrossAmount => Math.Round(this.Quantity * this.UnitPrice, 2);

@@ -69,7 +69,7 @@ namespace Lornelor.Application.Features.Invoicing
                 FbrReference = null,
                 // A heading set on the document is kept; otherwise a sales invoice that is not a draft is
                 // headed "INVOICE".
-                Heading = doc.Heading ?? (doc.Kind == Lornelor.Domain.Entities.AccountTxnKind.SalesInvoice
+                Heading = doc.Heading ?? (doc.Kind == InvoiceDocumentKind.Sales
                           && !string.Equals(doc.Status, "Draft", StringComparison.OrdinalIgnoreCase)
                         ? "INVOICE"
                         : null)

@@ -1,6 +1,4 @@
 using MediatR;
-using Lornelor.Application.Common.Messages;
-using Lornelor.Application.Contracts.Messages;
 using Microsoft.EntityFrameworkCore;
 using Lornelor.Domain;
 using Lornelor.Domain.Entities;

@@ -14,9 +14,8 @@ namespace Lornelor.Application.Features.Orders;
 public record CancelOrderCommand(Guid Id) : IRequest<Result>, INeedsApproval
 {
     // Carries against the source order (the action's CheckKey is "purchase-order" either way).
-    ApprovalTicket? INeedsApproval.Approval => new("purchase-order", ApprovalAction.Cancel)
+    ApprovalTicket? INeedsApproval.Approval => new("purchase-order", ApprovalAction.Cancel, 0m, "", TargetId: Id)
     {
-        EntryId = Id,
         Lookup = async (db, ct) => await db.OrderDocuments
             .Where(o => o.Id == Id)
             .Select(o => new ApprovalFacts(null, o.Number, ApprovalDocuments.OrderKey(o.Kind)))

@@ -103,7 +103,7 @@ public sealed class ConvertOrderCommandHandler(
         }
         else // purchase order → purchase bill
         {
-            var r = await mediator.Send(new CreatePurchaseInvoiceCommand(so.PartyId, lines.Select(l => new DocumentLineInput(l.ProductId, l.Quantity, l.Rate)).ToList(), null, so.TaxAmount, request.Date.Date, null, null, $"From purchase order {so.Number}", null, null, Tax: 0m), ct);
+            var r = await mediator.Send(new CreatePurchaseInvoiceCommand(so.PartyId, lines.Select(l => new DocumentLineInput(l.ProductId, l.Quantity, l.Rate)).ToList(), null, so.TaxAmount, request.Date.Date, null, null, $"From purchase order {so.Number}", null, null), ct);
             if (r.IsFailure) return Result.Failure<OrderConversionResult>(r.Error);
             result = new OrderConversionResult(OrderTarget.PurchaseInvoice, r.Value.Id, r.Value.DocumentNumber);
         }

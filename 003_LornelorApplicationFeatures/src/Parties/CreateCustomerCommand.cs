@@ -2,7 +2,6 @@ using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
-using Lornelor.Application.Common.Tenancy;
 using Lornelor.Application.Features.Auth.Roles;
 using Lornelor.Application.Features.Company;
 using Lornelor.Domain.Entities;
@@ -61,7 +60,7 @@ public sealed class CreateCustomerCommandHandler(
         if (denied is not null)
             return Result.Failure<Guid>(denied);
 
-        var company = await CompanyContext.GetActiveCompanyAsync(context, ct: cancellationToken);
+        var company = await CompanyContext.GetActiveCompanyAsync(context, cancellationToken);
         if (company is null)
             return Result.Failure<Guid>("No active company for this account. Please sign in again.");
 

@@ -49,7 +49,7 @@ public sealed class CreateSupplierCommandHandler : IRequestHandler<CreateSupplie
         // Typed codes are trimmed and upper-cased before the duplicate check, so " ab12 " is
         // looked up as "AB12".
         var code = string.IsNullOrWhiteSpace(request.Code)
-            ? await PartyCodes.NextAsync(_context, company.Id, customer: false, cancellationToken)
+            ? await PartyCodes.NextAsync(_context, company.Id, isCustomer: false, cancellationToken)
             : request.Code.Trim().ToUpperInvariant();
 
         // Query filters are bypassed so every supplier is seen, then the check is narrowed by hand

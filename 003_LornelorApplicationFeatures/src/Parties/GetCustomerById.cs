@@ -33,7 +33,7 @@ public sealed class GetCustomerByIdQueryHandler : IRequestHandler<GetCustomerByI
             c.Id, c.Code, c.Name, c.Phone, c.Email, c.Address, c.NTNCNIC, c.Province, c.RegistrationType,
             c.CreditLimit, c.OutstandingBalance, c.IsActive,
             SalesTaxRegistrationNo: c.SalesTaxRegistrationNo, Cnic: c.Cnic, City: c.City, AdvanceTaxSection: c.AdvanceTaxSection,
-            Stamp: UpdateCustomerCommandHandler.StampOf(c),
+            EditStamp: UpdateCustomerCommandHandler.StampOf(c),
             PrintName: c.PrintName,
             ParentCustomerId: c.ParentCustomerId)
         {

@@ -119,7 +119,7 @@ public sealed class GetCustomerStatementQueryHandler
                 .AsNoTracking()
                 .Where(r => r.CompanyId == companyId
                     && !r.IsDeleted
-                    && r.Status != OrderStatus.Cancelled
+                    && r.Status != DocumentStatus.Cancelled
                     && r.SalesInvoiceId != null
                     && creditInvoiceIds.Contains(r.SalesInvoiceId.Value)
                     && r.ReturnDate >= from
@@ -135,7 +135,7 @@ public sealed class GetCustomerStatementQueryHandler
             // value. For example, -250 becomes a credit of 250, and zero gives neither. Order -1
             // puts it before same-day documents.
             lines.AddRange(period
-                .Select(o => (o.Date, o.Number, "Opening balance", Debit: o.Balance > 0 ? o.Balance : 0m, Credit: o.Balance < 0 ? -o.Balance : 0m, Order: -1)));
+                .Select(o => (o.Date, o.Item2, "Opening balance", Debit: o.Item3 > 0 ? o.Item3 : 0m, Credit: o.Item3 < 0 ? -o.Item3 : 0m, Order: -1)));
 
             lines.AddRange(invoices.Select(i => (i.InvoiceDate, i.InvoiceNumber, "Sales Invoice", i.TotalAmount, 0m, 0)));
             // The suffix marks receipts tied to a journal entry. It becomes part of the number

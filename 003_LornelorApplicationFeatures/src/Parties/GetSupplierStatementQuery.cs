@@ -2,7 +2,6 @@ using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
-using Lornelor.Domain.Entities.Constants;
 
 namespace Lornelor.Application.Features.Parties;
 

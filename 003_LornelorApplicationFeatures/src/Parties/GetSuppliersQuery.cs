@@ -32,13 +32,12 @@ public sealed class GetSuppliersQueryHandler : IRequestHandler<GetSuppliersQuery
             return Result.Success<IReadOnlyList<PartyDto>>(Array.Empty<PartyDto>());
 
         // Read-only projection, so change tracking is skipped. Rows with equal names have no
-        // guaranteed order. CustomerLocationId and SecondaryCode are always null and Balance its
-        // default, so callers must not rely on them here.
+        // guaranteed order. The sub-customer fields stay null for suppliers.
         var suppliers = await _context.Suppliers
             .AsNoTracking()
             .Where(s => s.CompanyId == company.Id && !s.IsDeleted)
             .OrderBy(s => s.Name)
-            .Select(s => new PartyDto(s.Id, s.Code, s.Name, s.Phone, s.Email, s.CreditLimit, s.OutstandingBalance, s.IsActive, s.PrintName, CustomerLocationId: null, SecondaryCode: null, Balance: default)
+            .Select(s => new PartyDto(s.Id, s.Code, s.Name, s.Phone, s.Email, s.CreditLimit, s.OutstandingBalance, s.IsActive, s.PrintName)
             {                
                 IsBlocked = s.IsBlocked
             })

@@ -18,13 +18,13 @@ public static partial class PartyCodes
     /// case-insensitively so <c>cust-0009</c> counts, and returns one past the highest
     /// used number. Manually entered codes (<c>WOW-2026</c>, <c>RK001</c>) are left alone.
     /// </summary>
-    public static async Task<string> NextAsync(IApplicationDbContext db, Guid companyId, bool customers, CancellationToken ct)
+    public static async Task<string> NextAsync(IApplicationDbContext db, Guid companyId, bool isCustomer, CancellationToken ct)
     {
-        var prefix = customers ? CustomerPrefix : SupplierPrefix;
+        var prefix = isCustomer ? CustomerPrefix : SupplierPrefix;
         var like = prefix + "-%";
 
         // Query filters are ignored so that codes on rows those filters hide still count as used.
-        var existing = customers
+        var existing = isCustomer
             ? await db.Customers.IgnoreQueryFilters().Where(c => c.CompanyId == companyId && EF.Functions.Like(c.Code.ToUpper(), like)).Select(c => c.Code).ToListAsync(ct)
             : await db.Suppliers.IgnoreQueryFilters().Where(s => s.CompanyId == companyId && EF.Functions.Like(s.Code.ToUpper(), like)).Select(s => s.Code).ToListAsync(ct);
 

@@ -53,11 +53,11 @@ public static class PartyItems
 
     /// <summary>Resumen de ítems por número de documento de una contraparte.</summary>
     public static async Task<Dictionary<string, string>> ByNumberAsync(
-        IApplicationDbContext db, Guid companyId, bool customer, Guid partyId, CancellationToken ct)
+        IApplicationDbContext db, Guid companyId, bool isCustomer, Guid partyId, CancellationToken ct)
     {
         var docs = new List<(Guid Id, string Number)>();
 
-        if (customer)
+        if (isCustomer)
         {
             var invoices = await db.SalesInvoices.AsNoTracking()
                 .Where(i => i.CompanyId == companyId && i.CustomerId == partyId)

@@ -12,19 +12,19 @@ public static class SubCustomers
 {
     /// <summary>
     /// A human-readable reason why <paramref name="parentId"/> can't be the main customer
-    /// for this (new or existing) customer, or <c>null</c> when it can. <paramref name="selfId"/>
+    /// for this (new or existing) customer, or <c>null</c> when it can. <paramref name="excludingCustomerId"/>
     /// is the customer being saved, which is <c>null</c> for a brand-new one.
     /// </summary>
     public static async Task<string?> RefusesAsync(
-        IApplicationDbContext db, Guid companyId, Guid? selfId, Guid? parentId, CancellationToken ct)
+        IApplicationDbContext db, Guid companyId, Guid? excludingCustomerId, Guid? parentId, CancellationToken ct)
     {
         // No main customer chosen, including an empty Guid, means there is nothing to check.
         if (parentId is null || parentId == Guid.Empty)
             return null;
 
-        // A new customer has a null selfId, so this check only applies when updating an existing
+        // A new customer has a null excludingCustomerId, so this check only applies when updating an existing
         // one.
-        if (parentId == selfId)
+        if (parentId == excludingCustomerId)
             return "A customer can't be its own sub-customer.";
 
         // The main customer must exist in this company and itself be top-level.
@@ -40,9 +40,9 @@ public static class SubCustomers
             return $"{main.Name} is itself a sub-customer. Choose a main customer.";
 
         // A customer that already has sub-customers can't also become one (one level only).
-        var hasSubs = selfId is { } id && await db.Customers
+        var hasSubs = excludingCustomerId is { } id && await db.Customers
             .AnyAsync(c => c.ParentCustomerId == id && c.CompanyId == companyId && !c.IsDeleted, ct);
-        // A new customer (null selfId) can't have sub-customers yet, so the query is skipped and
+        // A new customer (null excludingCustomerId) can't have sub-customers yet, so the query is skipped and
         // this is false.
         if (hasSubs)
             return "This customer has sub-customers of its own, so it can't be a sub-customer.";

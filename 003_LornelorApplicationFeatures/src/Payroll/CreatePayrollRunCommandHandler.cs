@@ -95,7 +95,7 @@ public sealed class CreatePayrollRunCommandHandler(
                 // planned net salary.
                 return new PayrollLineInput(
                     e.Id,
-                    PlannedNetSalary: !paid,
+                    IncludesSalary: !paid,
                     UnpaidDays: paid ? 0 : unpaidLeave.GetValueOrDefault(e.Id),
                     Items: pay);
             })

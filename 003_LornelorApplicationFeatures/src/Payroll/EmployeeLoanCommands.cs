@@ -24,7 +24,7 @@ namespace Lornelor.Application.Features.Payroll;
 /// <param name="MonthlyInstalment">How much of the loan to take off each pay; zero leaves it to the next payroll entry. Ignored on a repayment paid in.</param>
 /// <param name="AccountId">The cash or bank account the money came out of, or went in to. Not used for a repayment taken off the pay packet.</param>
 /// <param name="Notes">What it is for.</param>
-public sealed record RecordEmployeeLoanCommand(
+public sealed partial record RecordEmployeeLoanCommand(
     Guid EmployeeId, EmployeeLoanKind Kind, EmployeeLoanEntry Entry, DateTime Date, decimal Amount,
     decimal MonthlyInstalment, Guid? AccountId, string? Notes) : IRequest<Result<Guid>>;
 

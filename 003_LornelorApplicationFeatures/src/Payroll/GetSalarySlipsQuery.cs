@@ -1,5 +1,4 @@
 using Lornelor.Application.Common;
-using Lornelor.Domain.Payroll;
 
 namespace Lornelor.Application.Features.Payroll;
 

@@ -2,7 +2,6 @@ using FluentValidation;
 using MediatR;
 using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
-using Lornelor.Domain.Entities.Hr;
 using Lornelor.Domain.Enums;
 
 namespace Lornelor.Application.Features.Payroll;

@@ -14,7 +14,7 @@ namespace Lornelor.Application.Features.Payroll;
 /// working. Month falls back to Date, then to today. Bonus and OtherDeductions only feed that
 /// working.
 /// </summary>
-public sealed record PaySalaryCommand(
+public sealed partial record PaySalaryCommand(
     Guid   EmployeeId,
     Guid   PaidFromAccountId,
     decimal GrossAmount,

@@ -9,15 +9,7 @@ namespace Lornelor.Application.Features.Payroll;
 /// Records an employee loan or advance entry — given, paid back, or a balance
 /// brought forward from before.
 /// </summary>
-public sealed record RecordEmployeeLoanCommand(
-    Guid EmployeeId,
-    EmployeeLoanKind Kind,
-    EmployeeLoanEntry Entry,
-    DateTime Date,
-    decimal Amount,
-    decimal MonthlyInstalment,
-    Guid? AccountId,
-    string? Notes) : IRequest<Result<Guid>>, IPostsToBooks
+public sealed partial record RecordEmployeeLoanCommand : IPostsToBooks
 {
     /// <summary>
     /// The date this entry posts to the books; null for a

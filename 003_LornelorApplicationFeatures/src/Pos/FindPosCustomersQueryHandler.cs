@@ -1,3 +1,4 @@
+using Lornelor.Domain.Enums;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
@@ -53,7 +54,7 @@ public sealed class FindPosCustomersQueryHandler : IRequestHandler<FindPosCustom
 
         var ids = hits.Select(h => h.Id).ToList();
         var last = await _db.SalesInvoices.AsNoTracking()
-            .Where(i => i.CustomerId != null && ids.Contains(i.CustomerId.Value) && i.Status == SalesInvoiceStatus.Posted && !i.IsDeleted)
+            .Where(i => i.CustomerId != null && ids.Contains(i.CustomerId.Value) && i.Status == DocumentStatus.Posted && !i.IsDeleted)
             .GroupBy(i => i.CustomerId!.Value)
             .Select(g => new { CustomerId = g.Key, On = g.Max(i => i.InvoiceDate) })
             .ToListAsync(ct);
@@ -63,7 +64,7 @@ public sealed class FindPosCustomersQueryHandler : IRequestHandler<FindPosCustom
             // Several posted invoices can share the latest date, so the newest CreatedOn supplies
             // the total. This runs once per hit, at most eight.
             lastTotals[l.CustomerId] = await _db.SalesInvoices.AsNoTracking()
-                .Where(i => i.CustomerId == l.CustomerId && i.InvoiceDate == l.On && i.Status == SalesInvoiceStatus.Posted && !i.IsDeleted)
+                .Where(i => i.CustomerId == l.CustomerId && i.InvoiceDate == l.On && i.Status == DocumentStatus.Posted && !i.IsDeleted)
                 .OrderByDescending(i => i.CreatedOn).Select(i => i.TotalAmount).FirstAsync(ct);
         }
         var lastOn = last.ToDictionary(l => l.CustomerId, l => l.On);

@@ -4,6 +4,7 @@ using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
 using Lornelor.Application.Features.Company;
 using Lornelor.Domain.Entities;
+using Lornelor.Domain.Enums;
 
 namespace Lornelor.Application.Features.Pos;
 

@@ -78,7 +78,7 @@ public sealed class RecallPosSaleCommandHandler
 
         await _audit.LogAsync(
             "POS", nameof(SalesInvoice), bill.Id, AuditAction.Update,
-            $"Held bill {bill.InvoiceNumber} recalled to the till", ct: ct);
+            $"Held bill {bill.InvoiceNumber} recalled to the till", cancellationToken: ct);
 
         // Products with no live stock row in the chosen warehouse come back with zero on hand
         // rather than failing.

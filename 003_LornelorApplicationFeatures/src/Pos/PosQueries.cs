@@ -1,3 +1,4 @@
+using Lornelor.Domain.Enums;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Common;
@@ -36,7 +37,7 @@ public sealed class GetPosHeldSalesQueryHandler
         // user.
         var rows = await _db.SalesInvoices.AsNoTracking()
             .Where(i => i.CompanyId == cid && i.IsPosSale
-                && i.Status == SalesInvoiceStatus.Draft && !i.IsDeleted)
+                && i.Status == DocumentStatus.Draft && !i.IsDeleted)
             .OrderByDescending(i => i.CreatedOn)
             .Take(50)
             .Select(i => new PosHeldSaleDto(i.Id, i.InvoiceNumber, i.CustomerName,

@@ -233,7 +233,7 @@ public sealed class ProcessPosSaleCommandHandler : IRequestHandler<ProcessPosSal
         var token = request.IssueToken ? company.GetNextPosTokenNumber(saleDate) : null;
         // PaidAmount holds what was handed over (the receipt's tendered figure); the split keeps
         // what each tender actually settled, which is what the till day counts.
-        invoice.MarkAsPosSale(token ?? string.Empty, method, onAccount > 0 ? cash + card + wallet : tendered + card + wallet, userId);
+        invoice.MarkAsPosSale(token!, method, onAccount > 0 ? cash + card + wallet : tendered + card + wallet, userId);
         invoice.SetPosPayments(cash, card, wallet, userId);
         invoice.SetDescription(onAccount > 0 ? "POS sale on account" : "POS sale", userId);
         invoice.SetCostOfGoodsSold(totalCogs, userId);

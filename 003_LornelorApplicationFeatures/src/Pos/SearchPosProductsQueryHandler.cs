@@ -54,7 +54,7 @@ public sealed class SearchPosProductsQueryHandler : IRequestHandler<SearchPosPro
                     .FirstOrDefaultAsync(cancellationToken);
                 // The barcode field carries the scanned label, not the product's own barcode.
                 var hit = new PosProductDto(weighedProduct.Id, weighedProduct.Code, term, weighedProduct.Name,
-                    weighedProduct.SalePrice, stock0, Quantity: quantity);
+                    weighedProduct.SalePrice, stock0, ScaleQuantity: quantity);
                 return Result.Success<IReadOnlyList<PosProductDto>>([hit]);
             }
         }

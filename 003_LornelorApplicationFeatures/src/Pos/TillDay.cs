@@ -19,7 +19,7 @@ internal static class TillDay
         var ctx = await db.SalesInvoices.AsNoTracking()
             .Where(i => i.CompanyId == companyId && !i.IsDeleted
                         && i.IsPosSale && i.InvoiceDate >= day && i.InvoiceDate < next
-                        && i.Status != SalesInvoiceStatus.Draft && i.Status != SalesInvoiceStatus.Cancelled)
+                        && i.Status != DocumentStatus.Draft && i.Status != DocumentStatus.Cancelled)
             .Select(i => new
             {
                 i.TotalAmount, i.DiscountAmount, i.TaxAmount,
@@ -33,7 +33,7 @@ internal static class TillDay
                   r => r.SalesInvoiceId, i => i.Id, (r, i) => new { r, i })
             .Where(x => x.r.CompanyId == companyId && !x.r.IsDeleted
                         && x.r.ReturnDate >= day && x.r.ReturnDate < next
-                        && x.r.Status != CustomerReturnStatus.Cancelled
+                        && x.r.Status != DocumentStatus.Cancelled
                         && x.i.IsPosSale)
             .Select(x => x.r.TotalAmount)
             .ToListAsync(ct);

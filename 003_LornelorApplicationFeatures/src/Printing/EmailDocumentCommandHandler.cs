@@ -152,7 +152,7 @@ public sealed class EmailDocumentCommandHandler(
         if (sent is not null) return Result.Failure(sent);
 
         await audit.LogAsync("Documents", kind, request.DocumentId, AuditAction.Exported,
-            $"{number} emailed to {request.To.Trim()} by {currentUser.FullName ?? currentUser.Username}", ct: ct);
+            $"{number} emailed to {request.To.Trim()} by {currentUser.FullName ?? currentUser.Username}", cancellationToken: ct);
 
         return Result.Success();
     }

@@ -14,7 +14,7 @@ public record PrintBatchItemDto(
     string PartyName,
     decimal Amount,
     bool IsCancelled,
-    int Attachments)
+    int Attachments = 0)
 {
     public int RunningNumber => PrintBatch.RunningNumber(Number);
 

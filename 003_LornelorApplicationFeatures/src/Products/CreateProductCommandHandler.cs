@@ -119,7 +119,7 @@ public sealed class CreateProductCommandHandler : IRequestHandler<CreateProductC
 
         // Maker-checker: new items wait for approval before they can be sold
         // when the setting is on and this user isn't exempt.
-        if (Lornelor.Application.Features.Company.MasterApprovals.MustWait(features, _currentUser.CurrentRole))
+        if (MasterApprovals.MustWait(features, _currentUser.CurrentRole))
         {
             product.SetAwaitingApproval(true, _currentUser.Username);
             // Tell the verifiers so nothing goes unnoticed.
@@ -132,7 +132,7 @@ public sealed class CreateProductCommandHandler : IRequestHandler<CreateProductC
         // Snap the item to one of FBR's units of measure unless the unit is explicitly kept.
         if (!request.KeepUnit)
             await Lornelor.Application.Features.Fbr.FbrItemUnits.CorrectAsync(
-                product, _context, _hsUnits, _settings, _currentUser.Username, cancellationToken, strict: true);
+                product, _context, _hsUnits, _settings, _currentUser.Username, cancellationToken, mayAskFbr: true);
 
         _context.Products.Add(product);
 

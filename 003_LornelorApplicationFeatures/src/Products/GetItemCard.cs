@@ -4,6 +4,7 @@ using Microsoft.EntityFrameworkCore;
 
 using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
+using Lornelor.Domain.Enums;
 
 namespace Lornelor.Application.Features.Products {
 
@@ -83,16 +84,15 @@ namespace Lornelor.Application.Features.Products {
             CancellationToken ct) {
 
             var id = request.ProductId;
-            // Assumes a session exists. Without one, the null-forgiving access throws before any
-            // query runs.
-            var companyId = _db.CurrentSession!.CompanyId;
+            // Without a company in scope nothing is queried at all.
+            if (!TenantScope.TryGetCompanyId(out var companyId))
+                return TenantScope.MissingCompany<ItemCardDto>();
             // Read once so the year start and every upper bound refer to the same day, even if the
             // request runs across midnight.
             var today = DateTime.Today;
             // This one flag zeroes each warehouse value and also gates the sales and purchase
             // sections below.
-            var hidesCosts = await _db.CurrentSession.HidesAmountsAsync(
-                _db.Users, _db.CorporateSessions, _db.UserAccount, ct);
+            var hidesCosts = Lornelor.Application.Features.Auth.Roles.ReportGate.HidesCosts;
 
             // The accounting year: April through March. Every figure on the
             // card is asked only of that range.
@@ -101,33 +101,35 @@ namespace Lornelor.Application.Features.Products {
                 : new DateTime(today.Year, 4, 1);
 
             // Stock by warehouse. Totals are quantity and value of the
-            // product's pieces per warehouse.
-            var warehouses = await _db.MaterialPieces
-                .AsNoTracking()
-                .Where(p => p.ProductId == id
-                    // A piece moved out on delete has its warehouse id
-                    // blanked; a left join keeps a stray row whose
-                    // warehouse id has no matching warehouse at all.
-                    && p.WarehouseId != Guid.Empty
-                    && !p.DeletedFlag)
-                .GroupJoin(_db.Warehouses.AsNoTracking(),
-                    p => p.WarehouseId,
-                    w => w.Id,
-                    (p, ws) => new { p.WarehouseId, p.Quantity, p.Value, ws })
-                .SelectMany(
-                    j => j.ws.DefaultIfEmpty(),
-                    (p, w) => new {
-                        Name = w != null ? w.Name : "WAREHOUSE " + p.WarehouseId.ToString(),
-                        p.Quantity,
-                        p.Value,
-                    })
+            // product's stock per warehouse.
+            var pieces = await (
+                    from p in _db.ProductStocks.AsNoTracking()
+                    where p.ProductId == id && p.CompanyId == companyId
+                        // A left join keeps a stray row whose
+                        // warehouse id has no matching warehouse at all.
+                        && p.WarehouseId != Guid.Empty
+                        && !p.IsDeleted
+                    join w in _db.Warehouses.AsNoTracking() on p.WarehouseId equals w.Id into ws
+                    from w in ws.DefaultIfEmpty()
+                    select new { p.WarehouseId, WarehouseName = w != null ? w.Name : null, p.Quantity, p.AverageCost })
+                .ToListAsync(ct);
+            var warehouses = pieces
+                .Select(p => new {
+                    Name = p.WarehouseName ?? "WAREHOUSE " + p.WarehouseId.ToString(),
+                    p.Quantity,
+                    Value = p.Quantity * p.AverageCost,
+                })
                 .GroupBy(p => p.Name)
                 .OrderBy(g => g.Key)
-                .Select(g => new ItemCardWarehouseDto(
-                    g.Key,
-                    g.Sum(p => p.Quantity),
-                    hidesCosts ? 0m : g.Sum(p => p.Value)))
-                .ToListAsync(ct);
+                .Select(g => {
+                    var quantity = g.Sum(p => p.Quantity);
+                    // The warehouse's cost per unit, so the card's value is quantity × cost.
+                    return new ItemCardWarehouseDto(
+                        g.Key,
+                        quantity,
+                        hidesCosts || quantity == 0m ? 0m : g.Sum(p => p.Value) / quantity);
+                })
+                .ToList();
 
             // Sales: all invoices of the year for this product.
             var recentSales = new List<ItemCardDocumentDto>();
@@ -140,54 +142,47 @@ namespace Lornelor.Application.Features.Products {
             if (sells) {
                 // Loads every matching line of the year so the totals below cover all of them, not
                 // just the entries kept by Take.
-                var salesLines = await _db.SaleItems
-                    .AsNoTracking()
-                    .Where(l => l.ProductId == id
-                        && l.DeletedFlag == 0
-                        && l.Invoice != null
-                        && l.Invoice.CompanyId == companyId
-                        && (l.Invoice.RemovalFlag == null
-                            || l.Invoice.RemovalFlag != "Y")
-                        && l.Invoice.InvoiceDate >= yearFrom
-                        && l.Invoice.InvoiceDate <= today)
-                    .Select(l => new { Id = l.InvoiceId, l.Quantity, l.Value })
+                var salesLines = await (
+                        from l in _db.SalesInvoiceLines.AsNoTracking()
+                        join v in _db.SalesInvoices.AsNoTracking() on l.SalesInvoiceId equals v.Id
+                        where l.ProductId == id
+                            && !l.IsDeleted
+                            && v.CompanyId == companyId
+                            && !v.IsDeleted
+                            && v.Status != DocumentStatus.Cancelled
+                            && v.InvoiceDate >= yearFrom
+                            && v.InvoiceDate <= today
+                        select new {
+                            Id = v.Id, v.InvoiceDate, v.InvoiceNumber, v.CustomerName,
+                            l.Quantity, Rate = l.UnitPrice, Value = l.LineTotal,
+                        })
                     .ToListAsync(ct);
 
-                // Totals are plain sums of the stored line Value, with no charges or VAT taken
-                // off. Lines with zero or negative quantity are included, unlike in the recent
-                // list.
+                // Totals are plain sums of the stored line totals. Lines with zero or negative
+                // quantity are included, unlike in the recent list.
                 soldQuantity = salesLines.Sum(s => s.Quantity);
                 soldValue = salesLines.Sum(s => s.Value);
                 // Counts invoices, not lines: an invoice with three lines for this product adds
                 // one.
                 soldInvoices = salesLines.Select(s => s.Id).Distinct().Count();
 
-                // Net of charges and VAT, one entry per invoice and rate.
-                var salesQuery = _db.SaleItems
-                    .AsNoTracking()
-                    .Where(l => l.ProductId == id
-                        && l.DeletedFlag == 0
-                        && l.Invoice != null
-                        && l.Invoice.CompanyId == companyId
-                        && (l.Invoice.RemovalFlag == null
-                            || l.Invoice.RemovalFlag != "Y")
-                        && l.Invoice.InvoiceDate >= yearFrom
-                        && l.Invoice.InvoiceDate <= today)
+                // Net of tax (line totals), one entry per invoice and rate.
+                var salesQuery = salesLines
                     .GroupBy(l => new {
-                        l.InvoiceId,
-                        Date = l.Invoice!.InvoiceDate,
-                        Number = l.Invoice.InvoiceNumber,
-                        Party = l.Invoice.PartyCode,
+                        l.Id,
+                        Date = l.InvoiceDate,
+                        Number = l.InvoiceNumber,
+                        Party = l.CustomerName,
                         l.Rate,
                     })
                     .Select(g => new {
-                        Id = g.Key.InvoiceId,
+                        Id = g.Key.Id,
                         InvoiceDate = g.Key.Date,
                         InvoiceNumber = g.Key.Number,
                         CustomerName = g.Key.Party,
                         Quantity = g.Sum(l => l.Quantity),
                         UnitPrice = g.Key.Rate,
-                        Value = g.Sum(l => l.Value - l.ItemCharges - l.ValueExpConSd - l.LineVat),
+                        Value = g.Sum(l => l.Value),
                     })
                     .Where(g => g.Quantity > 0m && g.Value > 0.01m)
                     .OrderByDescending(g => g.InvoiceDate)
@@ -195,7 +190,7 @@ namespace Lornelor.Application.Features.Products {
                     .ThenByDescending(g => g.Id)
                     .Take(request.Recent);
 
-                var salesRows = await salesQuery.ToListAsync(ct);
+                var salesRows = salesQuery.ToList();
                 // Values are rounded here rather than in SQL. Decimal Math.Round uses banker's
                 // rounding by default, so 12.345 becomes 12.34 and 12.355 becomes 12.36.
                 recentSales = salesRows
@@ -218,16 +213,22 @@ namespace Lornelor.Application.Features.Products {
             decimal boughtValue = 0m;
             int boughtBills = 0;
             if (buys) {
-                var purchaseLines = await _db.PurchaseItems
-                    .AsNoTracking()
-                    .Where(l => l.ProductId == id
-                        && l.Invoice != null
-                        && l.Invoice.CompanyId == companyId
-                        && (l.Invoice.RemovalFlag == null
-                            || l.Invoice.RemovalFlag != "Y")
-                        && l.Invoice.InvoiceDate >= yearFrom
-                        && l.Invoice.InvoiceDate <= today)
-                    .Select(l => new { Id = l.InvoiceId, l.Quantity, l.Value })
+                var purchaseLines = await (
+                        from l in _db.PurchaseInvoiceLines.AsNoTracking()
+                        join b in _db.PurchaseInvoices.AsNoTracking() on l.PurchaseInvoiceId equals b.Id
+                        join u in _db.Suppliers.AsNoTracking() on b.SupplierId equals u.Id into us
+                        from u in us.DefaultIfEmpty()
+                        where l.ProductId == id
+                            && !l.IsDeleted
+                            && b.CompanyId == companyId
+                            && !b.IsDeleted
+                            && b.Status != DocumentStatus.Cancelled
+                            && b.InvoiceDate >= yearFrom
+                            && b.InvoiceDate <= today
+                        select new {
+                            Id = b.Id, b.InvoiceDate, b.DocumentNumber, Supplier = u != null ? u.Name : "",
+                            l.Quantity, Rate = l.UnitPrice, Value = l.LineTotal,
+                        })
                     .ToListAsync(ct);
 
                 // Same gross sums as the sales totals: every line of the year, whatever its
@@ -242,30 +243,22 @@ namespace Lornelor.Application.Features.Products {
                 // value of a cent or less never use up a slot. The list can therefore be shorter
                 // than Recent even when more bills exist. Ordering by number and then id after
                 // date keeps Take stable for bills on the same day.
-                var purchaseQuery = _db.PurchaseItems
-                    .AsNoTracking()
-                    .Where(l => l.ProductId == id
-                        && l.Invoice != null
-                        && l.Invoice.CompanyId == companyId
-                        && (l.Invoice.RemovalFlag == null
-                            || l.Invoice.RemovalFlag != "Y")
-                        && l.Invoice.InvoiceDate >= yearFrom
-                        && l.Invoice.InvoiceDate <= today)
+                var purchaseQuery = purchaseLines
                     .GroupBy(l => new {
-                        l.InvoiceId,
-                        Date = l.Invoice!.InvoiceDate,
-                        Number = l.Invoice.InvoiceNumber,
-                        Party = l.Invoice.Supplier,
+                        l.Id,
+                        Date = l.InvoiceDate,
+                        Number = l.DocumentNumber,
+                        Party = l.Supplier,
                         l.Rate,
                     })
                     .Select(g => new {
-                        Id = g.Key.InvoiceId,
+                        Id = g.Key.Id,
                         InvoiceDate = g.Key.Date,
                         DocumentNumber = g.Key.Number,
                         Supplier = g.Key.Party,
                         Quantity = g.Sum(l => l.Quantity),
                         UnitPrice = g.Key.Rate,
-                        Value = g.Sum(l => l.Value - l.ItemCharges - l.ValueExpConSd - l.LineVat),
+                        Value = g.Sum(l => l.Value),
                     })
                     .Where(g => g.Quantity > 0m && g.Value > 0.01m)
                     .OrderByDescending(g => g.InvoiceDate)
@@ -274,7 +267,7 @@ namespace Lornelor.Application.Features.Products {
                     .Take(request.Recent);
 
                 // The first row is the newest entry, which LastPurchase relies on.
-                var purchaseRows = await purchaseQuery.ToListAsync(ct);
+                var purchaseRows = purchaseQuery.ToList();
                 recentPurchases = purchaseRows
                     .Select(p => new ItemCardDocumentDto(
                         p.InvoiceDate,

@@ -81,7 +81,7 @@ public sealed class GetProductsQueryHandler
                 p.TaxRate,
                 p.UnitOfMeasure,
                 p.SaleType,
-                HasBalance: stockTotals.ContainsKey(p.Id),
+                HasStockRecord: stockTotals.ContainsKey(p.Id),
                 SroScheduleNo: p.SroScheduleNo,
                 SroItemSerialNo: p.SroItemSerialNo,
                 RetailPrice: p.RetailPrice,
@@ -107,7 +107,7 @@ public sealed class GetProductsQueryHandler
                 TracksSerials = p.TracksSerials,
                 FedPerUnit = p.FedPerUnit,
                 FedDescription = p.FedDescription,
-                Stamp = UpdateProductCommandHandler.StampOf(p),
+                EditStamp = UpdateProductCommandHandler.StampOf(p),
             });
         }
 

@@ -13,6 +13,15 @@ public static class ItemAccounts
     public static readonly Lornelor.Domain.Enums.AccountType[] SalesTypes = [Lornelor.Domain.Enums.AccountType.Income];
     public static readonly Lornelor.Domain.Enums.AccountType[] PurchaseTypes = [Lornelor.Domain.Enums.AccountType.Expense, Lornelor.Domain.Enums.AccountType.CostOfSales];
 
+    /// <summary>Whether the code names an active, non-group account of the company of one of the
+    /// given types — the only accounts an item may carry as its own.</summary>
+    public static Task<bool> UsableAsync(
+        IApplicationDbContext db, Guid companyId, string code,
+        IReadOnlyCollection<Lornelor.Domain.Enums.AccountType> types, CancellationToken ct) =>
+        db.ChartOfAccounts.AsNoTracking()
+            .AnyAsync(a => a.CompanyId == companyId && a.Code == code
+                           && !a.IsDeleted && !a.IsGroup && a.IsActive && types.Contains(a.AccountType), ct);
+
     /// <summary>The revenue lines for a sale of net N, restating N as split per line. Per distinct
     /// item account (grouped, rounded 2dp, reconciled so the credits sum to **exactly** N) when the
     /// flag is on; lines without a usable item account go to 4101001. Otherwise one Cr 4101001

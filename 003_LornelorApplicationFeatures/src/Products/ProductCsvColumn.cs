@@ -1,10 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using Lornelor.Application.Common;
-using Lornelor.Application.Features.Finance.Commands;
 using Lornelor.Application.Features.Import;
 using Lornelor.Application.Features.Inventory;
-using Lornelor.Application.Features.Parties.Commands;
-using Lornelor.Application.Features.Vouchers.Commands;
 using MediatR;
 using FluentValidation;
 using Lornelor.Domain;

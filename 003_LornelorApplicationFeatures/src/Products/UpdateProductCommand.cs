@@ -106,7 +106,7 @@ public sealed class UpdateProductCommandHandler(
         // KeepUnit leaves the unit of measure exactly as set from the request above.
         if (!request.KeepUnit)
             await FbrItemUnits.CorrectAsync(entity, context, hsUnits, settings,
-                currentUser.Username, cancellationToken, forceListed: true);
+                currentUser.Username, cancellationToken, mayAskFbr: true);
 
         // A product given the same code after the duplicate check above surfaces here as a
         // DbUpdateException, reported as a duplicate code.

@@ -113,7 +113,7 @@ public sealed class CreateSupplierDebitNoteCommandHandler : IRequestHandler<Crea
 
             var returned = await context.SupplierReturns.AsNoTracking()
                 .Join(context.SupplierReturnLines.AsNoTracking(), r => r.Id, l => l.SupplierReturnId, (r, l) => new { r, l })
-                .Where(x => x.r.PurchaseInvoiceId == bill.Id && !x.r.IsDeleted && !x.l.IsDeleted && x.r.Status != ReturnStatus.Cancelled)
+                .Where(x => x.r.PurchaseInvoiceId == bill.Id && !x.r.IsDeleted && !x.l.IsDeleted && x.r.Status != DocumentStatus.Cancelled)
                 .Select(x => new { x.l.ProductId, x.l.Quantity })
                 .ToListAsync(cancellationToken);
 

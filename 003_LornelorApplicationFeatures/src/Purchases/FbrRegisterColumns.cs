@@ -1,14 +1,10 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Lornelor.Application.Common;
-using Lornelor.Application.Features.Annex.Queries;
 using Lornelor.Application.Features.Fbr;
 using Lornelor.Application.Features.Inventory;
-using Lornelor.Application.Features.Parties.Commands;
-using Lornelor.Application.Features.Purchases.Queries;
 using MediatR;
 using FluentValidation;
-using Lornelor.Domain.Constants;
 using Lornelor.Domain;
 using Lornelor.Domain.Entities;
 

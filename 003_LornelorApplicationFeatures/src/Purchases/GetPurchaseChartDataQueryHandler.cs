@@ -31,7 +31,7 @@ public sealed class GetPurchaseChartDataQueryHandler : IRequestHandler<GetPurcha
 
         var raw = await _context.PurchaseInvoices
             .AsNoTracking()
-            .Where(i => i.CompanyId == companyId && !i.IsDeleted && i.Status != Lornelor.Domain.Enums.PurchaseStatus.Cancelled
+            .Where(i => i.CompanyId == companyId && !i.IsDeleted && i.Status != Lornelor.Domain.Enums.DocumentStatus.Cancelled
                 && i.InvoiceDate >= startDate && i.InvoiceDate <= today)
             .GroupBy(i => i.InvoiceDate)
             .Select(g => new { Date = g.Key, Amount = g.Sum(i => i.TotalAmount) })

@@ -51,8 +51,8 @@ public sealed class GetPurchaseDocumentQueryHandler(IApplicationDbContext contex
 
     // Any of the bill's ledger rows says where the goods were received.
     var warehouseId = await context.StockLedgerEntries.AsNoTracking()
-      .Where(e => e.ReferenceType == StockReferenceType.PurchaseInvoice && e.ReferenceId == invoice.Id)
-      .Select(e => e.WarehouseId).FirstOrDefaultAsync(ct);
+      .Where(e => e.ReferenceType == DocumentReferenceType.PurchaseInvoice && e.ReferenceId == invoice.Id)
+      .Select(e => (Guid?)e.WarehouseId).FirstOrDefaultAsync(ct);
     string? grnNumber = null;
     // The note's warehouse is used only when no ledger row of the bill gave one.
     if (invoice.GoodsReceivedNoteId is { } grnId) {

@@ -3,6 +3,7 @@ using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
 using Lornelor.Domain.Entities;
+using Lornelor.Domain.Enums;
 
 namespace Lornelor.Application.Features.Purchases;
 
@@ -58,8 +59,8 @@ public sealed class GetQuotationComparisonQueryHandler
             .AsNoTracking()
             .Include(o => o.Lines)
             .Where(o => o.CompanyId == companyId
-                && o.Kind == OrderDocumentKind.Quotation
-                && o.Status == OrderDocumentStatus.Active);
+                && o.Kind == OrderKind.Quotation
+                && o.Status == OrderStatus.Open);
 
         // No RequisitionId → compare every active quotation, with no requisition baseline.
         OrderDocument? requisition = null;

@@ -2,6 +2,7 @@ using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Common;
 using Lornelor.Domain.Entities;
+using Lornelor.Domain.Enums;
 
 namespace Lornelor.Application.Features.Purchases;
 
@@ -28,7 +29,7 @@ public sealed class GetUnbilledGrnsQueryHandler : IRequestHandler<GetUnbilledGrn
             .Where(g => g.CompanyId == companyId &&
                         g.SupplierId == request.SupplierId &&
                         !g.IsDeleted &&
-                        (int)g.Status != (int)GrnStatus.Cancelled)
+                        (int)g.Status != (int)DocumentStatus.Cancelled)
             .OrderBy(g => g.ReceivedDate)
             .Select(g => new
             {
@@ -70,7 +71,7 @@ public sealed class GetUnbilledGrnsQueryHandler : IRequestHandler<GetUnbilledGrn
                         grnIds.Contains(x.i.GoodsReceivedNoteId!.Value) &&
                         !x.i.IsDeleted &&
                         !x.l.IsDeleted &&
-                        (int)x.i.Status != (int)InvoiceStatus.Cancelled)
+                        (int)x.i.Status != (int)DocumentStatus.Cancelled)
             .Select(x => new
             {
                 GrnId = x.i.GoodsReceivedNoteId!.Value,

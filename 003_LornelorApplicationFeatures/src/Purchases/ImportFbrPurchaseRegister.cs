@@ -1,11 +1,6 @@
 using MediatR;
 using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
-using Lornelor.Domain.Calendar;
-using Lornelor.Domain.Customers;
-using Lornelor.Domain.Documents;
-using Lornelor.Domain.Masters;
-using Lornelor.Domain.Procurement;
 
 namespace Lornelor.Application.Features.Purchases;
 

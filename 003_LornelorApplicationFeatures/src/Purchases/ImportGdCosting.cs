@@ -214,10 +214,10 @@ internal static class ImportGdCosting
 
         // A product not found leaves the code and name empty rather than failing.
         var lines = costing.Lines.Select((l, i) => new ImportGdCostLineDto(
-            LineNo: i + 1,
+            LineNumber: i + 1,
             ProductId: l.Input.ProductId,
-            Code: products.GetValueOrDefault(l.Input.ProductId)?.Code ?? "",
-            Name: products.GetValueOrDefault(l.Input.ProductId)?.Name ?? "",
+            ProductCode: products.GetValueOrDefault(l.Input.ProductId)?.Code ?? "",
+            ProductName: products.GetValueOrDefault(l.Input.ProductId)?.Name ?? "",
             Quantity: l.Input.Quantity,
             Unit: l.Input.Unit,
             DeclaredForeign: l.DeclaredForeign,

@@ -1,7 +1,6 @@
 using FluentValidation;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
-using Lornelor.Application.Abstractions;
 using Lornelor.Domain.Entities;
 using Lornelor.Shared;
 

@@ -1,10 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Common;
-using Lornelor.Application.Features.Audit.Commands;
-using Lornelor.Application.Features.Common;
 using Lornelor.Application.Features.Company;
-using Lornelor.Application.Features.Finance.Commands;
-using Lornelor.Application.Features.Parties.Commands;
 using Lornelor.Application.Features.Sales;
 using MediatR;
 using Lornelor.Domain;

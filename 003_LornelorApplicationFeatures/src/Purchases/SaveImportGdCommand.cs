@@ -25,12 +25,12 @@ public sealed record SaveImportGdCommand(Guid? Id, ImportGdInput Gd)
 /// </summary>
 internal static class ImportGdOwnership
 {
-    /// The number a document holds on a bill, or null if none. Only non-deleted, non-draft
-    /// rows count.
+    /// The number a document holds on a bill, or null if none. Only non-deleted, live (not
+    /// cancelled) GDs count.
     public static Task<string?> GdNumberAsync(IApplicationDbContext db, Guid billId, CancellationToken ct) =>
         db.ImportGds.AsNoTracking()
             .Where(g => g.PurchaseInvoiceId == billId && !g.IsDeleted
-                     && g.Status != PurchaseInvoiceStatus.Draft)
+                     && g.Status != ImportGdStatus.Cancelled)
             .Select(g => g.GdNumber)
             .FirstOrDefaultAsync(ct);
 }

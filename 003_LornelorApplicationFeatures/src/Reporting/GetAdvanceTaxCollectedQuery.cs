@@ -8,9 +8,6 @@ using Lornelor.Domain.Entities;
 
 namespace Lornelor.Application.Features.Reporting;
 
-public sealed record GetAdvanceTaxCollectedQuery(DateTime? FromDate, DateTime? ToDate)
-    : IRequest<Result<IReadOnlyList<AdvanceTaxCollectedRowDto>>>;
-
 /// <summary>
 /// Advance Tax Collected by Suppliers report. Source data: the advance-tax charge on confirmed purchase bills,
 /// offset by supplier returns and debit notes raised against a bill.

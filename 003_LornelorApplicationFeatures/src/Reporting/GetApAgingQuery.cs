@@ -1,4 +1,9 @@
+using MediatR;
+using Microsoft.EntityFrameworkCore;
+using Lornelor.Application.Common;
+using Lornelor.Application.Common.Interfaces;
 using Lornelor.Application.Features.Auth;
+using Roles = Lornelor.Application.Features.Auth.Roles;
 
 namespace Lornelor.Application.Features.Reporting;
 

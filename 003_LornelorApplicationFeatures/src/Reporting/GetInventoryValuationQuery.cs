@@ -24,9 +24,17 @@ public sealed class GetInventoryValuationQueryHandler : IRequestHandler<GetInven
     {
         var companyId = _context.CurrentCompanyId;
 
-        var query = _context.InventoryValuationView
-            .AsNoTracking()
-            .Where(v => v.CompanyId == companyId);
+        // One valuation row per product and warehouse stock line: quantity, carrying average cost
+        // and their value.
+        var query =
+            from st in _context.ProductStocks.AsNoTracking()
+            join p in _context.Products.AsNoTracking() on st.ProductId equals p.Id
+            from w in _context.Warehouses.AsNoTracking().Where(w => w.Id == st.WarehouseId).DefaultIfEmpty()
+            where !st.IsDeleted && !p.IsDeleted
+            select new { st.CompanyId, st.WarehouseId, p.BrandId,
+                Row = new InventoryValuationRowDto(p.Id, p.Code, p.Name, w != null ? w.Name : null,
+                    st.Quantity, st.AverageCost, st.Quantity * st.AverageCost) };
+        query = query.Where(v => v.CompanyId == companyId);
 
         if (request.WarehouseId is { } warehouseId)
             query = query.Where(v => v.WarehouseId == warehouseId);
@@ -35,21 +43,19 @@ public sealed class GetInventoryValuationQueryHandler : IRequestHandler<GetInven
             query = query.Where(v => v.BrandId == brandId);
 
         // Restating happens in memory after this load, not in the database query.
-        var rows = await query
-            .ToListAsync(cancellationToken);
+        var rows = (await query
+            .ToListAsync(cancellationToken)).Select(v => v.Row).ToList();
 
         // Booked figure per (product, warehouse) from the movement journal.
-        var journal = await _context.StockMovementJournal
+        var journal = await _context.StockLedgerEntries
             .AsNoTracking()
-            .Where(j => j.CompanyId == companyId
-                        && j.Status == Domain.Enums.ProductionStatus.Approved
-                        && !j.IsInitializedStock)
+            .Where(j => j.CompanyId == companyId && !j.IsDeleted)
             .GroupBy(j => new { j.ProductId, j.WarehouseId })
             .Select(g => new
             {
                 g.Key.ProductId,
                 g.Key.WarehouseId,
-                Value = g.Sum(j => j.Quantity)
+                Value = g.Sum(j => j.Quantity * j.UnitCost)
             })
             .ToListAsync(cancellationToken);
 

@@ -1,3 +1,5 @@
+using MediatR;
+using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
 using Lornelor.Domain;
@@ -169,11 +171,7 @@ public sealed class GetJournalCheckQueryHandler
         // Which accounts are control accounts. These are the accounts the sub-ledgers
         // must agree with, and they are always postable, so nothing else stops someone
         // typing a line straight onto one and unbalancing the books.
-        var controls = _db.CustomerGroups
-            .Select(g => g.ReceivableAccount.Code)
-            .Concat(_db.SupplierGroups.Select(g => g.PayableAccount.Code))
-            .Concat(_db.ProductBrands.Select(b => b.StockAccount.Code))
-            .ToArray();
+        var controls = new[] { SystemAccountCodes.TradeDebtors, SystemAccountCodes.TradeCreditors, SystemAccountCodes.StockInTrade };
 
         // The control codes are loaded into memory first, so Contains becomes a list of codes in
         // the query, and a code listed twice does no harm. Only entries marked manual are checked.
@@ -208,7 +206,7 @@ public sealed class GetJournalCheckQueryHandler
                          && i.JournalEntryId == null
                          && i.InvoiceDate >= f1
                          && i.InvoiceDate <= t1)
-                .Select(i => new { i.InvoiceNumber, i.InvoiceDate, CustomerName = i.Customer.Name, i.TotalAmount })
+                .Select(i => new { i.InvoiceNumber, i.InvoiceDate, i.CustomerName, i.TotalAmount })
                 .ToListAsync(ct))
             .Select(i => new JournalProblemDto(
                 JournalProblemLevel.Wrong, "Invoice with no entry in the books",

@@ -5,12 +5,12 @@ namespace Lornelor.Application.Features.Reporting;
 
 public sealed record OpenDocumentRowDto(
     Guid DocumentId,
-    Guid? PartyId,
+    Guid? SupplierId,
     string Party,
     string? Phone,
     string Number,
-    string? TheirNumber,
-    DateTime Date,
+    string? Reference,
+    DateTime InvoiceDate,
     DateTime? DueDate,
     int DaysOverdue,
     decimal Total,

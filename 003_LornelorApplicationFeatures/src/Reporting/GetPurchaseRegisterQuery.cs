@@ -11,10 +11,6 @@ namespace Lornelor.Application.Features.Reporting;
 /// Purchase Register: one row per confirmed supplier bill in a date range, with its
 /// tax, further tax, advance tax and settled amounts.
 /// </summary>
-public record GetPurchaseRegisterQuery(
-    DateTime? FromDate = null,
-    DateTime? ToDate = null) : IRequest<Result<IReadOnlyList<PurchaseRegisterRowDto>>>;
-
 public sealed class GetPurchaseRegisterQueryHandler : IRequestHandler<GetPurchaseRegisterQuery, Result<IReadOnlyList<PurchaseRegisterRowDto>>>
 {
     private readonly IApplicationDbContext _context;

@@ -3,6 +3,7 @@ using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
 using Lornelor.Application.Features.Auth;
+using Roles = Lornelor.Application.Features.Auth.Roles;
 
 namespace Lornelor.Application.Features.Reporting;
 

@@ -4,6 +4,7 @@ using Microsoft.EntityFrameworkCore;
 
 using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
+using Lornelor.Domain.Enums;
 
 namespace Lornelor.Application.Features.Reporting;
 
@@ -39,23 +40,25 @@ public sealed class GetSalesDetailQueryHandler : IRequestHandler<GetSalesDetailQ
         var t = (request.ToDate ?? DateTime.UtcNow.Date).AddDays(1);
 
         // One row per posted invoice line.
-        var lines = await _db.SalesInvoiceLines.IgnoreQueryFilters()
-            .Where(l => l.CompanyId == companyId && !l.IsDeleted
-                && l.SalesInvoice.PostingStatus == DocumentStatus.Posted
-                && l.SalesInvoice.InvoiceDate >= f && l.SalesInvoice.InvoiceDate < t
+        var lines = await (
+            from l in _db.SalesInvoiceLines.IgnoreQueryFilters()
+            join inv in _db.SalesInvoices.IgnoreQueryFilters() on l.SalesInvoiceId equals inv.Id
+            from p in _db.Products.IgnoreQueryFilters().Where(p => p.Id == l.ProductId).DefaultIfEmpty()
+            where inv.CompanyId == companyId && !l.IsDeleted
+                && inv.Status == DocumentStatus.Posted
+                && inv.InvoiceDate >= f && inv.InvoiceDate < t
                 && (request.ProductId  == null || l.ProductId   == request.ProductId)
-                && (request.BrandId    == null || l.Product.BrandId   == request.BrandId)
-                && (request.WarehouseId == null || l.WarehouseId == request.WarehouseId)
-                && (request.CustomerId  == null || l.SalesInvoice.CustomerId == request.CustomerId))
-            .Select(l => new
+                && (request.BrandId    == null || p.BrandId   == request.BrandId)
+                && (request.WarehouseId == null || inv.WarehouseId == request.WarehouseId)
+                && (request.CustomerId  == null || inv.CustomerId == request.CustomerId)
+            select new
             {
-                Id = l.SalesInvoiceId, l.SalesInvoice.InvoiceDate, l.SalesInvoice.InvoiceNumber,
-                CustomerId = l.SalesInvoice.CustomerId,
-                CustomerName = l.SalesInvoice.Customer != null ? l.SalesInvoice.Customer.Name
-                                  : (l.SalesInvoice.WalkInCustomerName ?? "Walk-in"),
-                l.WarehouseId, l.SalesInvoice.SubTotal, l.SalesInvoice.DiscountAmount, l.SalesInvoice.TaxAmount,
-                l.ProductId, ProductCode = l.Product.Code, ProductName = l.Product.Name,
-                l.Quantity, l.UnitPrice, l.LineTotal, l.Product.BrandId, l.TaxRate
+                Id = l.SalesInvoiceId, inv.InvoiceDate, inv.InvoiceNumber,
+                CustomerId = inv.CustomerId,
+                CustomerName = inv.CustomerName != "" ? inv.CustomerName : "Walk-in",
+                inv.WarehouseId, inv.SubTotal, inv.DiscountAmount, inv.TaxAmount,
+                l.ProductId, ProductCode = l.ProductCode, ProductName = l.ProductName,
+                l.Quantity, l.UnitPrice, l.LineTotal, BrandId = p != null ? p.BrandId : null, TaxRate = p != null ? p.TaxRate : null
             }).ToListAsync(ct);
 
         // Per-line weight (taxable × rate) per posted invoice, for proportional tax.
@@ -63,10 +66,13 @@ public sealed class GetSalesDetailQueryHandler : IRequestHandler<GetSalesDetailQ
         // Loads every line of each matched invoice and ignores the product, brand and warehouse
         // filters, so the weight covers the whole invoice and lines that are filtered out keep
         // their tax share.
-        var whLines = await _db.SalesInvoiceLines.IgnoreQueryFilters()
-            .Where(o => o.CompanyId == companyId && !o.IsDeleted && invIds.Contains(o.SalesInvoiceId)
-                     && o.SalesInvoice.PostingStatus == DocumentStatus.Posted)
-            .Select(o => new { o.SalesInvoiceId, o.LineTotal, o.TaxRate }).ToListAsync(ct);
+        var whLines = await (
+            from o in _db.SalesInvoiceLines.IgnoreQueryFilters()
+            join inv in _db.SalesInvoices.IgnoreQueryFilters() on o.SalesInvoiceId equals inv.Id
+            from p in _db.Products.IgnoreQueryFilters().Where(p => p.Id == o.ProductId).DefaultIfEmpty()
+            where inv.CompanyId == companyId && !o.IsDeleted && invIds.Contains(o.SalesInvoiceId)
+                && inv.Status == DocumentStatus.Posted
+            select new { o.SalesInvoiceId, o.LineTotal, TaxRate = p != null ? p.TaxRate : null }).ToListAsync(ct);
         // A null rate counts as 18% and an unparsable one as 0. E.g. lines of 100 and 200 at 18%
         // give a weight of 1800 + 3600 = 5400.
         var weights     = whLines.GroupBy(o => o.SalesInvoiceId).ToDictionary(g => g.Key, g => g.Sum(o => o.LineTotal * Rate(o.TaxRate)));

@@ -6,16 +6,6 @@ using Lornelor.Application.Features.Auth.Roles;
 
 namespace Lornelor.Application.Features.Reporting;
 
-/// <summary>
-/// Dokumentet që përbëjnë një total taksash (sipas normës ose skenarit FBR), të grupuara sipas dokumentit.
-/// </summary>
-public sealed record GetTaxReportDocumentsQuery(Guid CompanyId, DateOnly? FromDate, DateOnly? ToDate,
-    bool Sales, bool ByScenario, string Key) : IRequest<Result<IReadOnlyList<TaxReportDocumentRowDto>>>;
-
-/// <summary>Rreshti i dokumentit: data, numri, klienti (shitje) / furnitori (blerje) dhe shumat e taksave.</summary>
-public sealed record TaxReportDocumentRowDto(Guid Id, DateTime Date, string Number, string Counterparty,
-    decimal Value, decimal SalesTax, decimal FurtherTax);
-
 public sealed class GetTaxReportDocumentsQueryHandler
     : IRequestHandler<GetTaxReportDocumentsQuery, Result<IReadOnlyList<TaxReportDocumentRowDto>>>
 {

@@ -5,7 +5,6 @@ using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
 using Lornelor.Application.Features.Auth.Roles;
-using Lornelor.Application.Features.Shared;
 using Lornelor.Domain.Entities;
 
 namespace Lornelor.Application.Features.Reporting;

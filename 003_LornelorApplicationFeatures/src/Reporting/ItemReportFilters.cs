@@ -1,3 +1,6 @@
+using Microsoft.EntityFrameworkCore;
+using Lornelor.Application.Common.Interfaces;
+
 namespace Lornelor.Application.Features.Reporting;
 
 /// <summary>
@@ -30,9 +33,9 @@ internal static class ItemReportFilters
         {
             var ids = batch;
 
-            keep.UnionWith(await db.StockLedgers.AsNoTracking()
-                .Where(s => s.CompanyId == companyId && s.WarehouseId == w && ids.Contains(s.DocumentId))
-                .Select(s => s.DocumentId).Distinct().ToListAsync(ct));
+            keep.UnionWith(await db.StockLedgerEntries.AsNoTracking()
+                .Where(s => s.CompanyId == companyId && s.WarehouseId == w && s.ReferenceId != null && ids.Contains(s.ReferenceId.Value))
+                .Select(s => s.ReferenceId!.Value).Distinct().ToListAsync(ct));
         }
         // A line survives only if its document has a ledger row for this warehouse in this
         // company.

@@ -2,7 +2,6 @@ namespace Lornelor.Application.Features.Reporting;
 
 using MediatR;
 using FluentValidation;
-using Lornelor.Domain.Constants;
 using Lornelor.Domain;
 using Lornelor.Domain.Entities;
 

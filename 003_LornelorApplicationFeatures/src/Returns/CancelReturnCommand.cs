@@ -195,6 +195,6 @@ public sealed class CancelReturnCommandHandler : IRequestHandler<CancelReturnCom
         string? reason, CancellationToken ct) =>
         _audit.LogAsync(module, entity, id, AuditAction.Status,
             $"Cancelled return {number} of {total:N2}.{(string.IsNullOrWhiteSpace(reason) ? "" : " Reason: " + reason.Trim())}",
-            oldValues: new { Number = number, Status = DocumentStatus.Active, total },
+            previousValues: new { Number = number, Status = DocumentStatus.Active, total },
             newValues: new { Status = DocumentStatus.Cancelled, reason }, ct);
 }

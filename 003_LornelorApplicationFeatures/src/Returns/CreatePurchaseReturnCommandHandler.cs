@@ -181,7 +181,7 @@ public sealed class CreatePurchaseReturnCommandHandler
                         -qty, cost,
                         DocumentReferenceType.SupplierReturn, entity.Id, number,
                         $"Return {number} to supplier, bill {bill.DocumentNumber}",
-                        SourceReferenceId: bill.Id), userName, ct);
+                        TrackingReferenceId: bill.Id), userName, ct);
 
                 // Each line's share of goodsFt follows its price. For example, a 600 line in 2,000
                 // of goods with goodsFt of 1,900 takes 570.
@@ -242,7 +242,7 @@ public sealed class CreatePurchaseReturnCommandHandler
 
         await _audit.LogAsync("Purchases", "SupplierReturn", entity.Id, AuditAction.Create,
             $"Purchase return {number} of {gross:N2} (goods {goodsFt:N2}, tax {tax:N2}) on bill {bill.DocumentNumber}.",
-            newValues: new { ReturnNumber = number, bill.DocumentNumber, goods = goodsFt, tax, round = roundOff, gross, reason = request.Reason }, ct: ct);
+            newValues: new { ReturnNumber = number, bill.DocumentNumber, goods = goodsFt, tax, round = roundOff, gross, reason = request.Reason }, cancellationToken: ct);
 
         return Result.Success(new ReturnResultDto(entity.Id, number, goodsFt, tax, gross, journalId, roundOff));
     }

@@ -72,7 +72,7 @@ public sealed class CreateSalesReturnCommandHandler : IRequestHandler<CreateSale
 
     public async Task<Result<ReturnResultDto>> Handle(CreateSalesReturnCommand request, CancellationToken ct)
     {
-        var denied = PermissionGuard.Deny(_currentUser, nameof(IPermissionChecker.CanCreateInvoice), "record sales returns");
+        var denied = PermissionGuard.Deny(_currentUser, nameof(ICurrentUserService.CanCreateInvoice), "record sales returns");
         if (denied != null) return Result.Failure<ReturnResultDto>(denied);
 
         var company = await CompanyContext.GetActiveCompanyAsync(_context, ct);
@@ -95,7 +95,7 @@ public sealed class CreateSalesReturnCommandHandler : IRequestHandler<CreateSale
 
         // Goods at this invoice's own prices, less its discount, and its taxes split pro rata to
         // the goods.
-        decimal goodsGross = Math.Round(items.Sum(i => i.TakenQty * i.Item.UnitPrice), 2);
+        decimal goodsGross = Math.Round(items.Sum(i => i.Qty * i.Line.UnitPrice), 2);
         // Share of the invoice's pre-discount subtotal being returned. It is zero when the
         // subtotal is zero, so then no discount or tax is taken back. E.g. 250 of a 1,000 subtotal
         // gives 0.25: a 40 discount takes 10 off and 170 sales tax returns 42.50.
@@ -109,7 +109,7 @@ public sealed class CreateSalesReturnCommandHandler : IRequestHandler<CreateSale
         // Round-off baked into the original invoice is handed back too.
         decimal roundOff = await ReturnRoundOff.SalesAsync(_context, invoice.Id,
             invoice.RoundOffAmount,
-            items.Select(i => (i.Item.ProductId, i.TakenQty)), ct);
+            items.Select(i => (i.Line.ProductId, i.Qty)), ct);
         // Each part is rounded on its own before summing, so total can differ by a cent from
         // rounding the unrounded sum.
         decimal total = goods + taxes + roundOff;
@@ -197,7 +197,7 @@ public sealed class CreateSalesReturnCommandHandler : IRequestHandler<CreateSale
                     line.ProductId, warehouseId, StockTransactionType.Return, qty, returnCost,
                     DocumentReferenceType.CustomerReturn, ret.Id, number,
                     $"Return {number} from {invoice.InvoiceNumber}",
-                    ReferenceId: invoice.Id), userId, ct);
+                    TrackingReferenceId: invoice.Id), userId, ct);
                 cost += Math.Round(qty * returnCost, 2);
             }
 
@@ -223,7 +223,7 @@ public sealed class CreateSalesReturnCommandHandler : IRequestHandler<CreateSale
 
         var journalId = await _accounting.PostJournalEntryAsync(company.Id, date, JournalEntryType.SalesReturn,
             $"Sales return {number} — {invoice.CustomerName} (invoice {invoice.InvoiceNumber})", entries,
-            DocumentReferenceType.CustomerReturn, ret.Id, number, userId: userId, ct: ct);
+            DocumentReferenceType.CustomerReturn, ret.Id, number, userId: userId, cancellationToken: ct);
         ret.SetJournalEntry(journalId, userId);
 
         // The second save stores the journal link on the return.

@@ -1,3 +1,4 @@
+using Lornelor.Domain.Enums;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Common;
@@ -26,7 +27,7 @@ public sealed class GetReturnableDocumentsQueryHandler(IApplicationDbContext con
         if (request.Kind == ReturnKind.Sales)
         {
             var sales = await _context.SalesInvoices.AsNoTracking()
-                .Where(i => i.CompanyId == companyId && !i.IsDeleted && i.Status == InvoiceStatus.Posted
+                .Where(i => i.CompanyId == companyId && !i.IsDeleted && i.Status == DocumentStatus.Posted
                             && (term == "" || i.InvoiceNumber.Contains(term) || i.CustomerName.Contains(term)))
                 .OrderByDescending(i => i.InvoiceDate).ThenByDescending(i => i.InvoiceNumber)
                 .Take(pageSize).Select(i => new ReturnableDocumentDto(i.Id, i.InvoiceNumber, i.InvoiceDate, i.CustomerName, i.TotalAmount))
@@ -39,7 +40,7 @@ public sealed class GetReturnableDocumentsQueryHandler(IApplicationDbContext con
         var like = term.ToLowerInvariant();
         var purchases = await (
                 from i in _context.PurchaseInvoices.AsNoTracking()
-                where i.CompanyId == companyId && !i.IsDeleted && i.Status == InvoiceStatus.Posted
+                where i.CompanyId == companyId && !i.IsDeleted && i.Status == DocumentStatus.Posted
                 join sup in _context.Suppliers.AsNoTracking() on i.SupplierId equals sup.Id into sj
                 from sup in sj.DefaultIfEmpty()
                 select new { i.Id, i.DocumentNumber, i.InvoiceDate, i.TotalAmount, i.SupplierBillNumber, Name = sup != null ? sup.Name : "Supplier" }

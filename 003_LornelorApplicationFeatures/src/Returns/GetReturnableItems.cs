@@ -11,7 +11,7 @@ public record ReturnableLineDto(
     Guid ProductId,
     string ProductCode,
     string ProductName,
-    decimal Quantity,
+    decimal Sold,
     decimal Returned,
     decimal UnitPrice)
 {
@@ -19,7 +19,7 @@ public record ReturnableLineDto(
     /// Clamped at zero so an over-returned line never goes negative.
     /// </summary>
     public decimal Returnable =>
-        Math.Max(0, Quantity - Returned);
+        Math.Max(0, Sold - Returned);
 }
 
 public record ReturnSourceDto(

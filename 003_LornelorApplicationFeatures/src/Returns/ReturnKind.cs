@@ -12,5 +12,10 @@ namespace Lornelor.Application.Features.Returns;
 public enum ReturnKind
 {
   Sales,
-  Purchase
+  Purchase,
+
+  /// <summary>The same as Sales: a customer's (sales) return.</summary>
+  SalesReturn = Sales,
+  /// <summary>The same as Sales: a customer's (sales) return.</summary>
+  Customer = Sales
 }

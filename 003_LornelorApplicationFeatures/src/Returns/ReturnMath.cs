@@ -69,9 +69,9 @@ internal static class ReturnMath
             invoice.SubTotal, tax, invoice.TotalAmount,
             // A consumer is never scanned or loaded on, so no returnable line is a goods line;
             // the over-the-counter return applies instead.
-            IsServiceOnly: invoice.IsCollectedOnIssue || invoice.IsPosSale,
+            IsCashSale: invoice.IsCollectedOnIssue || invoice.IsPosSale,
             Lines: lines,
-            RoundOffAmount: roundOff));
+            RoundOff: roundOff));
     }
 
     // What a purchase bill brought in, less what has already gone back to the supplier.
@@ -128,7 +128,7 @@ internal static class ReturnMath
 
     // Checks the rows being returned against what is still returnable. Each row is measured
     // against its own remaining quantity.
-    public static (List<(ReturnableLineDto Line, decimal Quantity)> Picked, string? Error) Pick(
+    public static (List<(ReturnableLineDto Line, decimal Qty)> Picked, string? Error) Pick(
         ReturnSourceDto source, IReadOnlyList<ReturnLineInput> requested)
     {
         var picked = new List<(ReturnableLineDto, decimal)>();

@@ -37,7 +37,7 @@ public static class ReturnRoundOff
         var returned = await context.CustomerReturns.AsNoTracking()
             .Join(context.CustomerReturnLines.AsNoTracking(), r => r.Id, l => l.CustomerReturnId, (r, l) => new { r, l })
             .Where(x => x.r.SalesInvoiceId == invoiceId && !x.r.IsDeleted && !x.l.IsDeleted
-                && x.r.Status != CustomerReturnStatus.Rejected)
+                && x.r.Status != DocumentStatus.Rejected)
             .Select(x => new { x.l.ProductId, x.l.Quantity })
             .ToListAsync(ct);
         var credited = await context.CustomerCreditNoteLines.AsNoTracking()
@@ -68,7 +68,7 @@ public static class ReturnRoundOff
         var given = await context.SupplierReturns.AsNoTracking()
             .Join(context.SupplierReturnLines.AsNoTracking(), r => r.Id, l => l.SupplierReturnId, (r, l) => new { r, l })
             .Where(x => x.r.PurchaseInvoiceId == billId && !x.r.IsDeleted && !x.l.IsDeleted
-                && x.r.Status != CustomerReturnStatus.Rejected)
+                && x.r.Status != DocumentStatus.Rejected)
             .Select(x => new { x.l.ProductId, x.l.Quantity })
             .ToListAsync(ct);
         var debited = await context.SupplierDebitNoteLines.AsNoTracking()
@@ -88,12 +88,12 @@ public static class ReturnRoundOff
 // non-zero amount to refund.
     public static async Task<bool> TakenOnSaleAsync(IApplicationDbContext context, Guid invoiceId, CancellationToken ct)
         => await context.CustomerReturns.AsNoTracking().Where(r => r.SalesInvoiceId == invoiceId && !r.IsDeleted
-                && r.Status != CustomerReturnStatus.Rejected && r.RoundOffAmount != 0m).AnyAsync(ct)
+                && r.Status != DocumentStatus.Rejected && r.RoundOffAmount != 0m).AnyAsync(ct)
             || await context.CustomerCreditNotes.AsNoTracking().Where(n => n.SalesInvoiceId == invoiceId && !n.IsDeleted && n.RoundOffAmount != 0m).AnyAsync(ct);
 
     public static async Task<bool> TakenOnBillAsync(IApplicationDbContext context, Guid billId, CancellationToken ct)
         => await context.SupplierReturns.AsNoTracking().Where(r => r.PurchaseInvoiceId == billId && !r.IsDeleted
-                && r.Status != CustomerReturnStatus.Rejected && r.RoundOffAmount != 0m).AnyAsync(ct)
+                && r.Status != DocumentStatus.Rejected && r.RoundOffAmount != 0m).AnyAsync(ct)
             || await context.SupplierDebitNotes.AsNoTracking().Where(n => n.PurchaseInvoiceId == billId && !n.IsDeleted && n.RoundOffAmount != 0m).AnyAsync(ct);
 
     public static bool IsFull(IEnumerable<(Guid productId, decimal qty)> onDocument,

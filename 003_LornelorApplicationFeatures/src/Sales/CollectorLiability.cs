@@ -51,7 +51,8 @@ internal static class CollectorBalanceCalculator
 {
     /// <summary>
     /// Cash receipts the collector took, plus live invoices collected on issue by the collector
-    /// (POS cash sales included), less the collector's remittances. Never below zero.
+    /// (of a POS sale split across tenders, only its cash part), less the collector's
+    /// remittances. Never below zero.
     /// </summary>
     public static async Task<decimal> GetAmountOwedAsync(
         IApplicationDbContext context, Guid companyId, Guid collectorUserId, CancellationToken cancellationToken)
@@ -64,7 +65,9 @@ internal static class CollectorBalanceCalculator
         var invoices = await context.SalesInvoices.AsNoTracking()
             .Where(i => i.CompanyId == companyId && !i.IsDeleted && i.CollectedByUserId == collectorUserId
                         && i.Status != DocumentStatus.Draft && i.Status != DocumentStatus.Cancelled)
-            .SumAsync(i => (decimal?)i.TotalAmount, cancellationToken) ?? 0m;
+            .SumAsync(i => (decimal?)(i.IsPosSale && i.PosCashPaid + i.PosCardPaid + i.PosWalletPaid > 0
+                ? i.PosCashPaid
+                : i.TotalAmount), cancellationToken) ?? 0m;
 
         var remitted = await context.CollectorRemittances.AsNoTracking()
             .Where(r => r.CompanyId == companyId && !r.IsDeleted && r.CollectorUserId == collectorUserId)

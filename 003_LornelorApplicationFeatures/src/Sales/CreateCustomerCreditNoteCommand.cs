@@ -41,12 +41,12 @@ public record CreateCustomerCreditNoteCommand(
     /// reference is empty.
     /// </summary>
     ApprovalTicket INeedsApproval.Approval => new(
-        DocumentKind: "credit-note",
+        Document: "credit-note",
         Action: ApprovalAction.Create,
         Amount: Amount + SalesTaxAmount,
-        Reference: Reason ?? "",
+        Description: Reason ?? "",
         Date: Date,
-        ReferenceCustomerId: CustomerId);
+        CustomerId: CustomerId);
 
     /// <summary>
     /// Null when no date was given.

@@ -257,7 +257,7 @@ public sealed class CreateCustomerCreditNoteCommandHandler : IRequestHandler<Cre
                     if (product.IsService) continue;
                     var atCost = await _context.ProductStocks.AsNoTracking()
                         .Where(s => s.CompanyId == company.Id && s.ProductId == product.Id && s.WarehouseId == warehouseId && !s.IsDeleted)
-                        .Select(s => s.AverageCost)
+                        .Select(s => (decimal?)s.AverageCost)
                         .FirstOrDefaultAsync(cancellationToken) ?? product.CostPrice;
 
                     await _inventory.RecordMovementAsync(company.Id, new StockMovementRequest(

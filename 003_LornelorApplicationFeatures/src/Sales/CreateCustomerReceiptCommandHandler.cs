@@ -197,13 +197,13 @@ public sealed class CreateCustomerReceiptCommandHandler
 
         await _auditService.LogAsync(
             module: "Sales",
-            entityType: "CustomerReceipt",
+            entityName: "CustomerReceipt",
             entityId: receipt.Id,
             action: AuditAction.Create,
             description: $"Recorded customer payment {receiptNumber} of {request.Amount:N2} " +
                          $"({request.PaymentMode}). Collector {collectorUserId}. " +
                          $"Dr {debitAccount} / Cr {revenueAccount}. Journal {journalEntryId}.",
-            oldValues: new
+            previousValues: new
             {
                 outstandingBalance = outstandingBefore,
                 invoiceBalanceDue = invoiceBalanceBefore,

@@ -353,9 +353,8 @@ public sealed class CreateFullSalesInvoiceCommandHandler : IRequestHandler<Creat
                         null,
                         BatchNo: line.BatchNo,
                         ExpiryDate: null,
-                        SerialNumbers: line.SerialList,
-                        ProjectId: null,
-                        TransactionDate: null),
+                        Serials: line.SerialList,
+                        Date: null),
                     userId,
                     cancellationToken);
                 movedCost += movement.IssueCost;

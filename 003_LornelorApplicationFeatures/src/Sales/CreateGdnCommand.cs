@@ -25,7 +25,7 @@ public sealed record CreateGdnCommand(
     /// </summary>
     Vouchers.ApprovalTicket INeedsApproval.Approval => new("gdn",
         ApprovalAction.Post, Vouchers.ApprovalDocuments.LinesTotal(Lines),
-        Reference ?? $"{Lines.Count} line(s)", Date, CounterpartyId: CustomerId);
+        Reference ?? $"{Lines.Count} line(s)", Date, CustomerId: CustomerId);
 }
 
 public sealed class CreateGdnCommandHandler : IRequestHandler<CreateGdnCommand, Result<GoodsDispatchNoteDto>>

@@ -22,8 +22,8 @@ public record CreateSalesInvoiceCommand(
     /// (a draft never needs approval — it is filed, not committed).
     /// </summary>
     ApprovalTicket? INeedsApproval.Approval => SaveAsDraft ? null : new(
-        CommandType: "sales-invoice", Action: ApprovalAction.Create,
-        Amount: TotalAmount, Description: Description, PostingDate: InvoiceDate,
+        Document: "sales-invoice", Action: ApprovalAction.Create,
+        Amount: TotalAmount, Description: Description, Date: InvoiceDate,
         CustomerId: CustomerId);
 
     /// <summary>The day this invoice hits the books — its invoice date.</summary>

@@ -94,6 +94,7 @@ public sealed class CreateSalesInvoiceCommandHandler
         Result<string> invoiceNumberResult = await DocumentNumbers.NextSalesInvoiceAsync(
             _context,
             company,
+            typed: null,
             cancellationToken: cancellationToken);
         // If DocumentNumbers yields no value, the company's own counter supplies the number
         // instead.

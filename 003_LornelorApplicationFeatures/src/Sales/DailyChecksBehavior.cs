@@ -256,7 +256,7 @@ public sealed class DailyChecksBehavior<TRequest, TResponse> : IPipelineBehavior
             // undeleted invoices count. With 0 credit days, only the due date matters.
             var overdueAmounts = await db.SalesInvoices.AsNoTracking()
                 .Where(i => i.CompanyId == companyId && i.CustomerId == customerId && !i.IsDeleted
-                            && i.Status == SalesInvoiceStatus.Posted
+                            && i.Status == DocumentStatus.Posted
                             && ((i.DueDate != null && i.DueDate < today) || (creditDays > 0 && i.InvoiceDate < creditFrom))
                             && i.TotalAmount > i.PaidAmount)
                 .Select(i => i.TotalAmount - i.PaidAmount).ToListAsync(ct);
@@ -275,7 +275,7 @@ public sealed class DailyChecksBehavior<TRequest, TResponse> : IPipelineBehavior
             var next = day.AddDays(1);
             var cashToday = await db.SalesInvoices.AsNoTracking()
                 .Where(i => i.CompanyId == companyId && i.CustomerId == customerId && !i.IsDeleted
-                            && i.Status == SalesInvoiceStatus.Posted && i.PaymentMode == InvoicePaymentMode.Cash
+                            && i.Status == DocumentStatus.Posted && i.PaymentMode == InvoicePaymentMode.Cash
                             && i.InvoiceDate >= day && i.InvoiceDate < next).Select(i => i.TotalAmount).ToListAsync(ct);
             // The total is today's posted cash sales to this customer plus this sale. For example,
             // with a limit of 100,000, an earlier 60,000 plus this 50,000 makes 110,000, which
@@ -437,7 +437,7 @@ public sealed class DailyChecksBehavior<TRequest, TResponse> : IPipelineBehavior
         var number = bill.SupplierBillNumber.Trim();
         var existing = await db.PurchaseInvoices.AsNoTracking()
             .Where(i => i.CompanyId == companyId && i.SupplierId == bill.SupplierId && !i.IsDeleted
-                        && i.Status != Domain.Enums.PurchaseInvoiceStatus.Cancelled && i.SupplierBillNumber == number)
+                        && i.Status != Domain.Enums.DocumentStatus.Cancelled && i.SupplierBillNumber == number)
             .Select(i => i.DocumentNumber).FirstOrDefaultAsync(ct);
         return existing is not null && Apply(f.DuplicateSupplierBill, "check-bill", "Bill number already entered",
             $"This supplier's bill {number} is already entered on {existing}.") is { } dup ? dup : null;

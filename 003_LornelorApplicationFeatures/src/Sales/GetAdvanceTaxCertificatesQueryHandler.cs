@@ -1,3 +1,4 @@
+using Lornelor.Domain.Enums;
 using FluentValidation;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
@@ -35,8 +36,8 @@ public sealed class GetAdvanceTaxCertificatesQueryHandler
                 && i.AdvanceTaxAmount > 0
                 && i.InvoiceDate >= from && i.InvoiceDate <= to
                 // Uploaded/External invoices are never withholding-eligible
-                && i.Status != Lornelor.Domain.Enums.InvoiceStatus.Uploaded
-                && i.Status != Lornelor.Domain.Enums.InvoiceStatus.External)
+                && i.Status != DocumentStatus.Uploaded
+                && i.Status != DocumentStatus.External)
             .Select(i => new
             {
                 i.Id, CustomerId = i.CustomerId!.Value, i.InvoiceDate, i.InvoiceNumber,
@@ -98,14 +99,14 @@ public sealed class GetAdvanceTaxCertificatesQueryHandler
                     c.Code,
                     c.Name,
                     // The single-line postal address; null when neither part is recorded.
-                    PartyAddress: string.Join(", ", new[] { c.Address, c.City }.Where(s => !string.IsNullOrWhiteSpace(s)).Select(s => s!.Trim())) is { Length: > 0 } address ? address : null,
-                    TaxpayerReference: string.IsNullOrWhiteSpace(c.NTNCNIC) ? null : c.NTNCNIC.Trim(),
-                    SalesTaxRegistration: string.IsNullOrWhiteSpace(c.Cnic) ? null : c.Cnic.Trim(),
+                    Address: string.Join(", ", new[] { c.Address, c.City }.Where(s => !string.IsNullOrWhiteSpace(s)).Select(s => s!.Trim())) is { Length: > 0 } address ? address : null,
+                    Ntn: string.IsNullOrWhiteSpace(c.NTNCNIC) ? null : c.NTNCNIC.Trim(),
+                    Cnic: string.IsNullOrWhiteSpace(c.Cnic) ? null : c.Cnic.Trim(),
                     Section: g.Key.Section,
                     From: from,
                     To: to,
-                    TotalTaxDeducted: invoices.Sum(l => l.Tax),
-                    TotalGrossAmount: invoices.Sum(l => l.Gross),
+                    Tax: invoices.Sum(l => l.Tax),
+                    Gross: invoices.Sum(l => l.Gross),
                     Invoices: invoices,
                     Months: months);
             })
@@ -117,8 +118,8 @@ public sealed class GetAdvanceTaxCertificatesQueryHandler
 
         return Result.Success(new AdvanceTaxCertificates(
             company.Name,
-            BranchAddress: branchParts.Count > 0 ? string.Join(", ", branchParts) : null,
-            TaxpayerReference: string.IsNullOrWhiteSpace(company.NTN) ? company.CNIC : company.NTN,
+            CompanyAddress: branchParts.Count > 0 ? string.Join(", ", branchParts) : null,
+            CompanyNtn: string.IsNullOrWhiteSpace(company.NTN) ? company.CNIC : company.NTN,
             From: from,
             To: to,
             Certificates: certificates));

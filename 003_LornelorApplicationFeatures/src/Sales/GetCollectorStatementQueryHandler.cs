@@ -47,7 +47,7 @@ public sealed class GetCollectorStatementQueryHandler : IRequestHandler<GetColle
         // hands.
         var receiptRows = await _context.CustomerReceipts.AsNoTracking()
             .Where(r => r.CompanyId == company.Id && !r.IsDeleted && r.CollectedByUserId == collector.Id &&
-                        r.PaymentMode == PaymentMode.Cash)
+                        r.PaymentMode == InvoicePaymentMode.Cash)
             .Select(r => new
             {
                 ReceiptDate = r.ReceiptDate,
@@ -64,8 +64,8 @@ public sealed class GetCollectorStatementQueryHandler : IRequestHandler<GetColle
         var invoiceRows = await _context.SalesInvoices.AsNoTracking()
             .Where(i => i.CompanyId == company.Id && !i.IsDeleted &&
                         i.CollectedByUserId == collector.Id &&
-                        i.Status != OrderStatus.Cancelled &&
-                        i.Status != OrderStatus.Draft &&
+                        i.Status != DocumentStatus.Cancelled &&
+                        i.Status != DocumentStatus.Draft &&
                         (i.PaymentMode == InvoicePaymentMode.Paid ||
                          (i.IsPosSale && i.PosPaymentMethod == PosPaymentMethod.Cash)))
             .Select(i => new

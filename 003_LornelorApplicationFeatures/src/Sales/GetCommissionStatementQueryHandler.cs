@@ -1,3 +1,4 @@
+using Lornelor.Domain.Enums;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Common;
@@ -29,13 +30,13 @@ public sealed class GetCommissionStatementQueryHandler(IApplicationDbContext db)
         // the invoice's own salesman wins, else the map
         var sales = (await db.SalesInvoices.AsNoTracking().Where(i => i.CompanyId == companyId && !i.IsDeleted
             && (i.SalesmanId != null || (i.CustomerId != null && customers.Contains(i.CustomerId.Value)))
-            && i.InvoiceDate >= from && i.InvoiceDate < to && i.Status != InvoiceStatus.Draft && i.Status != InvoiceStatus.Cancelled)
+            && i.InvoiceDate >= from && i.InvoiceDate < to && i.Status != DocumentStatus.Draft && i.Status != DocumentStatus.Cancelled)
             .Select(i => new { i.CustomerId, i.SalesmanId, Net = i.SubTotal - i.DiscountAmount }).ToListAsync(ct))
             .Select(i => new { i.Net, Salesman = i.SalesmanId ?? (i.CustomerId != null && map.TryGetValue(i.CustomerId.Value, out var m) ? (Guid?)m : null) })
             .ToList();
         // a customer's RETURNS are reversed against his salesman's customers
         var returns = await db.CustomerReturns.AsNoTracking().Where(r => r.CompanyId == companyId && !r.IsDeleted
-            && customers.Contains(r.CustomerId) && r.ReturnDate >= from && r.ReturnDate < to && r.Status != InvoiceStatus.Cancelled)
+            && customers.Contains(r.CustomerId) && r.ReturnDate >= from && r.ReturnDate < to && r.Status != DocumentStatus.Cancelled)
             .Select(r => new { r.CustomerId, Net = r.TotalAmount - r.TaxAmount - r.RoundOffAmount }).ToListAsync(ct);
         // receipts (collections)
         var receipts = await db.CustomerReceipts.AsNoTracking().Where(r => r.CompanyId == companyId && !r.IsDeleted
@@ -48,12 +49,12 @@ public sealed class GetCommissionStatementQueryHandler(IApplicationDbContext db)
             // Customer count, returns and collections follow the map alone, while sales also
             // include invoices naming this salesman directly.
             var mine = map.Where(kv => kv.Value == s.EmployeeId).Select(kv => kv.Key).ToHashSet();
-            // Net goes negative when returns exceed sales.
-            var net = sales.Where(x => x.Salesman == s.EmployeeId).Sum(x => x.Net)
-                      - returns.Where(x => mine.Contains(x.CustomerId)).Sum(x => x.Net);
+            // The line's base (sales less returns) goes negative when returns exceed sales.
+            var sold = sales.Where(x => x.Salesman == s.EmployeeId).Sum(x => x.Net);
+            var returned = returns.Where(x => mine.Contains(x.CustomerId)).Sum(x => x.Net);
             var collected = receipts.Where(x => mine.Contains(x.CustomerId)).Sum(x => x.Amount);
             // No commission is computed here; rate and flag pass through.
-            return new CommissionLine(s.EmployeeId, s.Name, mine.Count, net, collected, s.OnCollections, s.Percent);
+            return new CommissionLine(s.EmployeeId, s.Name, mine.Count, sold, returned, collected, s.OnCollections, s.Percent);
         }).ToList();
         return Result.Success<IReadOnlyList<CommissionLine>>(lines);
     }

@@ -1,3 +1,4 @@
+using Lornelor.Domain.Enums;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Common;
@@ -27,7 +28,7 @@ public sealed class GetCreditNoteSourcesQueryHandler : IRequestHandler<GetCredit
             .Where(i => i.CompanyId == companyId
                      && i.CustomerId == request.CustomerId
                      && !i.IsDeleted
-                     && i.Status == SalesInvoiceStatus.Posted)
+                     && i.Status == DocumentStatus.Posted)
             .OrderByDescending(i => i.InvoiceDate).ThenByDescending(i => i.CreatedOn)
             .Take(Math.Clamp(request.Take, 1, 1000))
             .ToListAsync(ct);
@@ -52,7 +53,7 @@ public sealed class GetCreditNoteSourcesQueryHandler : IRequestHandler<GetCredit
                 (r, l) => new { r, l })
             .Where(x => x.r.SalesInvoiceId != null && ids.Contains(x.r.SalesInvoiceId.Value)
                      && !x.r.IsDeleted && !x.l.IsDeleted
-                     && x.r.Status != SalesReturnStatus.Cancelled)
+                     && x.r.Status != DocumentStatus.Cancelled)
             .Select(x => new { InvoiceId = x.r.SalesInvoiceId!.Value, x.l.ProductId, x.l.Quantity })
             .ToListAsync(ct));
 
@@ -65,7 +66,7 @@ public sealed class GetCreditNoteSourcesQueryHandler : IRequestHandler<GetCredit
         {
             var fromReturns = await _db.CustomerReturns.AsNoTracking()
                 .Where(r => r.SalesInvoiceId != null && rounded.Contains(r.SalesInvoiceId.Value)
-                         && !r.IsDeleted && r.Status != SalesReturnStatus.Cancelled && r.RoundOffAmount != 0)
+                         && !r.IsDeleted && r.Status != DocumentStatus.Cancelled && r.RoundOffAmount != 0)
                 .Select(r => r.SalesInvoiceId!.Value).ToListAsync(ct);
             var fromNotes = await _db.CustomerCreditNotes.AsNoTracking()
                 .Where(n => n.SalesInvoiceId != null && rounded.Contains(n.SalesInvoiceId.Value)

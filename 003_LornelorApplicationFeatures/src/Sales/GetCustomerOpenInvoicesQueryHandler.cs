@@ -30,8 +30,8 @@ public sealed class GetCustomerOpenInvoicesQueryHandler : IRequestHandler<GetCus
             .Where(i => i.CompanyId == company.Id
                         && i.CustomerId == request.CustomerId
                         && !i.IsDeleted
-                        && i.Status != (int)InvoiceStatus.Draft
-                        && i.Status != (int)InvoiceStatus.Cancelled
+                        && i.Status != DocumentStatus.Draft
+                        && i.Status != DocumentStatus.Cancelled
                         && i.PaidAmount < i.TotalAmount)
             .OrderBy(i => i.InvoiceDate)
             .ThenBy(i => i.InvoiceNumber)

@@ -1,3 +1,4 @@
+using Lornelor.Domain.Enums;
 using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
 using Lornelor.Domain.Entities;
@@ -19,7 +20,7 @@ public sealed class GetDebitNoteSourcesQueryHandler : IRequestHandler<GetDebitNo
 
         // Take is clamped to 1..1000, so zero or a negative value still returns one bill.
         var bills = await _context.PurchaseInvoices.AsNoTracking().Include(b => b.Lines)
-            .Where(b => b.CompanyId == companyId && b.SupplierId == request.SupplierId && !b.IsDeleted && b.Status == InvoiceStatus.Posted)
+            .Where(b => b.CompanyId == companyId && b.SupplierId == request.SupplierId && !b.IsDeleted && b.Status == DocumentStatus.Posted)
             .OrderByDescending(b => b.InvoiceDate).ThenByDescending(b => b.CreatedOn).Take(Math.Clamp(request.Take, 1, 1000))
             .ToListAsync(ct);
         var ids = bills.Select(b => b.Id).ToList();
@@ -32,7 +33,7 @@ public sealed class GetDebitNoteSourcesQueryHandler : IRequestHandler<GetDebitNo
 
         // Supplier returns against these bills also reduce what is left to debit.
         debited.AddRange(await _context.SupplierReturns.AsNoTracking().Join(_context.SupplierReturnLines.AsNoTracking(), r => r.Id, l => l.SupplierReturnId, (r, l) => new { r, l })
-            .Where(x => x.r.PurchaseInvoiceId != null && ids.Contains(x.r.PurchaseInvoiceId.Value) && !x.r.IsDeleted && !x.l.IsDeleted && x.r.Status != CreditStatus.PendingStoreApproval)
+            .Where(x => x.r.PurchaseInvoiceId != null && ids.Contains(x.r.PurchaseInvoiceId.Value) && !x.r.IsDeleted && !x.l.IsDeleted && x.r.Status != DocumentStatus.Draft)
             .Select(x => new { BillId = x.r.PurchaseInvoiceId!.Value, x.l.ProductId, x.l.Quantity }).ToListAsync(ct));
 
         // Bills whose round-off a return or a debit note already carries.
@@ -47,7 +48,7 @@ public sealed class GetDebitNoteSourcesQueryHandler : IRequestHandler<GetDebitNo
         {
             // Returns pending store approval are ignored here, as in the quantity query above.
             var returned = await _context.SupplierReturns.AsNoTracking()
-                .Where(r => r.PurchaseInvoiceId != null && rounded.Contains(r.PurchaseInvoiceId.Value) && !r.IsDeleted && r.Status != CreditStatus.PendingStoreApproval && r.RoundOffAmount != 0)
+                .Where(r => r.PurchaseInvoiceId != null && rounded.Contains(r.PurchaseInvoiceId.Value) && !r.IsDeleted && r.Status != DocumentStatus.Draft && r.RoundOffAmount != 0)
                 .Select(r => r.PurchaseInvoiceId!.Value).ToListAsync(ct);
             var noted = await _context.SupplierDebitNotes.AsNoTracking()
                 .Where(n => n.PurchaseInvoiceId != null && rounded.Contains(n.PurchaseInvoiceId.Value) && !n.IsDeleted && n.RoundOffAmount != 0)

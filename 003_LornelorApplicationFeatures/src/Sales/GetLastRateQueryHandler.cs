@@ -1,3 +1,4 @@
+using Lornelor.Domain.Enums;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Common;
@@ -37,7 +38,7 @@ public sealed class GetLastRateQueryHandler :
                     && x.invoice.CustomerId == request.PartyId
                     && !x.invoice.IsDeleted && !x.line.IsDeleted
                     && x.invoice.Status == Domain.Enums.
-                        SalesInvoiceStatus.Posted
+                        DocumentStatus.Posted
                     && x.line.ProductId == request.ProductId)
                 .OrderByDescending(x => x.invoice.InvoiceDate)
                 .ThenByDescending(x => x.invoice.CreatedOn)
@@ -61,7 +62,7 @@ public sealed class GetLastRateQueryHandler :
             .Where(x => x.bill.CompanyId == companyId
                 && x.bill.SupplierId == request.PartyId
                 && !x.bill.IsDeleted && !x.line.IsDeleted
-                && x.bill.Status == Domain.Enums.ReceiptStatus.Posted
+                && x.bill.Status == Domain.Enums.DocumentStatus.Posted
                 && x.line.ProductId == request.ProductId)
             .OrderByDescending(x => x.bill.InvoiceDate)
             .ThenByDescending(x => x.bill.CreatedOn)

@@ -1,3 +1,4 @@
+using Lornelor.Domain.Enums;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Common;
@@ -30,7 +31,7 @@ public static class PartBilling
         return await (from l in db.SalesInvoiceLines.AsNoTracking()
                       join i in db.SalesInvoices.AsNoTracking() on l.SalesInvoiceId equals i.Id
                       where i.SourceOrderId == orderId && !i.IsDeleted
-                            && i.Status != SalesInvoiceStatus.Cancelled && !l.IsDeleted
+                            && i.Status != DocumentStatus.Cancelled && !l.IsDeleted
                       group l by l.ProductId into g
                       select new { g.Key, Quantity = g.Sum(x => x.Quantity) })
             .ToDictionaryAsync(x => x.Key, x => x.Quantity, ct);
@@ -39,7 +40,7 @@ public static class PartBilling
     /// <summary>Whether any non-cancelled invoice exists for the order.</summary>
     public static Task<bool> HasInvoicesAsync(IApplicationDbContext db, Guid orderId, CancellationToken ct) =>
         db.SalesInvoices.AsNoTracking().AnyAsync(
-            i => i.SourceOrderId == orderId && !i.IsDeleted && i.Status != SalesInvoiceStatus.Cancelled, ct);
+            i => i.SourceOrderId == orderId && !i.IsDeleted && i.Status != DocumentStatus.Cancelled, ct);
 
     /// <summary>Remaining per line = ordered − already billed across prior invoices.</summary>
     public static List<(OrderDocumentLine Line, decimal Remaining)> Remaining(IEnumerable<OrderDocumentLine> lines, Dictionary<Guid, decimal> billed)
@@ -85,7 +86,7 @@ public sealed class GetOrderBillingQueryHandler : IRequestHandler<GetOrderBillin
         // Same filter as BilledAsync, so the listed invoices are the ones whose quantities were
         // counted; oldest first.
         var invoices = await _db.SalesInvoices.AsNoTracking()
-            .Where(i => i.SourceOrderId == order.Id && !i.IsDeleted && i.Status != SalesInvoiceStatus.Cancelled)
+            .Where(i => i.SourceOrderId == order.Id && !i.IsDeleted && i.Status != DocumentStatus.Cancelled)
             .OrderBy(i => i.CreatedOn).Select(i => i.InvoiceNumber).ToListAsync(ct);
 
         return Result.Success(new OrderBillingDto(order.SubTotal, billedValue, invoices));

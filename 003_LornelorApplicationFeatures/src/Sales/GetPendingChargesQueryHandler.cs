@@ -35,13 +35,13 @@ public sealed class GetPendingChargesQueryHandler(IApplicationDbContext db)
         // Newest charge date first, and charges on the same date go newest-created first. Unbilled
         // rows get a null invoice number.
         var rows = await query
-            .OrderByDescending(p => p.Date)
-            .ThenByDescending(p => p.CreatedAt)
+            .OrderByDescending(p => p.ChargeDate)
+            .ThenByDescending(p => p.CreatedOn)
             .Select(p => new PendingChargeDto(
                 p.Id,
                 p.CustomerId,
                 p.Customer.Name,
-                p.Date,
+                p.ChargeDate,
                 p.ChargeName,
                 p.Amount,
                 p.Note,

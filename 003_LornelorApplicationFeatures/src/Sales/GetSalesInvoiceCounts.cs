@@ -22,7 +22,7 @@ public sealed record GetSalesInvoiceCountsQuery(string? InvoiceNumber = null, Li
 //   • Paid   → Confirmed AND payment is Paid or Returned
 //   • Not posted to FBR → Confirmed AND FbrPostedOn is empty
 //   • Posted to FBR → FbrPostedOn is set
-// Confirmed = ApprovalStatus.Confirmed.
+// Confirmed = DocumentStatus.Confirmed.
 internal static class InvoiceListFilters
 {
     /// <summary>
@@ -32,11 +32,11 @@ internal static class InvoiceListFilters
     /// </summary>
     public static IQueryable<SalesInvoice> Apply(IQueryable<SalesInvoice> query, InvoiceListFilter filter) => filter switch
     {
-        InvoiceListFilter.Unpaid => query.Where(i => i.Status == ApprovalStatus.Confirmed && (i.PaymentStatus == SalesPaymentStatus.NotPaid || i.PaymentStatus == SalesPaymentStatus.PartiallyPaid)),
-        InvoiceListFilter.Draft => query.Where(i => i.Status == ApprovalStatus.Draft),
-        InvoiceListFilter.Paid => query.Where(i => i.Status == ApprovalStatus.Confirmed && (i.PaymentStatus == SalesPaymentStatus.Paid || i.PaymentStatus == SalesPaymentStatus.Returned)),
+        InvoiceListFilter.Unpaid => query.Where(i => i.Status == DocumentStatus.Confirmed && (i.PaymentStatus == PaymentStatus.Unpaid || i.PaymentStatus == PaymentStatus.Partial)),
+        InvoiceListFilter.Draft => query.Where(i => i.Status == DocumentStatus.Draft),
+        InvoiceListFilter.Paid => query.Where(i => i.Status == DocumentStatus.Confirmed && (i.PaymentStatus == PaymentStatus.Paid || i.PaymentStatus == PaymentStatus.Refunded)),
         // Confirmed but not yet reported to FBR (no FbrPostedOn recorded).
-        InvoiceListFilter.NotPostedToFbr => query.Where(i => i.Status == ApprovalStatus.Confirmed && i.FbrPostedOn == null),
+        InvoiceListFilter.NotPostedToFbr => query.Where(i => i.Status == DocumentStatus.Confirmed && i.FbrPostedOn == null),
         InvoiceListFilter.PostedToFbr => query.Where(i => i.FbrPostedOn != null),
         _ => query
     };
@@ -79,10 +79,10 @@ internal static class InvoiceListFilters
     // invoices in draft stay visible.
     public static IQueryable<SalesInvoice> Base(IApplicationDbContext context, Guid companyId, string? search)
     {
-        var q = context.SalesInvoices.AsNoTracking().Where(i => i.CompanyId == companyId && !i.IsDeleted && i.Status != ApprovalStatus.Deleted);
+        var q = context.SalesInvoices.AsNoTracking().Where(i => i.CompanyId == companyId && !i.IsDeleted);
         // POS drafts are removed while manual drafts pass, so the Draft tab and its badge count
         // only manual invoices in Draft.
-        q = q.Where(i => !(i.IsPosSale && i.Status == ApprovalStatus.Draft));
+        q = q.Where(i => !(i.IsPosSale && i.Status == DocumentStatus.Draft));
         // Search is applied to the shared base, so the list and every badge count honour the same
         // text.
         return Search(q, search);

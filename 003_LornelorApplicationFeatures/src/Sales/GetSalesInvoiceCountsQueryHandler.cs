@@ -48,7 +48,7 @@ public sealed class GetSalesInvoiceCountsQueryHandler : IRequestHandler<GetSales
             Paid: rows.Count(r => IsFbrFiled(r.Status) && r.PaymentStatus is PaymentStatus.Paid or PaymentStatus.Partial),
             Draft: rows.Count(r => r.Status == DocumentStatus.Draft),
             Unpaid: rows.Count(r => IsFbrFiled(r.Status) && r.PaymentStatus is PaymentStatus.Unpaid or PaymentStatus.Overdue),
-            Failed: rows.Count(r => IsFbrFiled(r.Status) && !r.Posted),
-            Posted: rows.Count(r => r.Posted)));
+            NotPostedToFbr: rows.Count(r => IsFbrFiled(r.Status) && !r.Posted),
+            PostedToFbr: rows.Count(r => r.Posted)));
     }
 }

@@ -105,11 +105,10 @@ public sealed class GetSalesInvoiceDraftQueryHandler
                 DeliveryCharges: invoice.DeliveryCharges,
                 SalesmanId: invoice.SalesmanId ?? Guid.Empty,
                 SalesmanName: invoice.SalesmanName,
-                ExtraCharges: InvoiceExtraData.Charges(invoice.ExtraChargesJson),
+                Charges: InvoiceExtraData.Charges(invoice.ExtraChargesJson),
                 CustomFields: InvoiceExtraData.Fields(invoice.CustomFieldsJson),
                 Tag: invoice.Tag ?? "",
-                AttachmentIds: null,
                 PassDate: invoice.PassDate),
-            HasIssuedNumber: !string.IsNullOrWhiteSpace(invoice.FbrInvoiceNumber)));
+            IsFbrPosted: !string.IsNullOrWhiteSpace(invoice.FbrInvoiceNumber)));
     }
 }

@@ -16,8 +16,8 @@ public sealed partial record ReplaceCustomerCreditNoteCommand(Guid NoteId,
     /// </summary>
     ApprovalTicket INeedsApproval.Approval =>
         new("credit-note", Domain.Enums.ApprovalAction.Cancel,
-            Note.Amount + Note.SalesTaxAmount, Note.Reason ?? "", Note.Date, Id: NoteId,
-            Customer: Note.CustomerId)
+            Note.Amount + Note.SalesTaxAmount, Note.Reason ?? "", Note.Date, TargetId: NoteId,
+            CustomerId: Note.CustomerId)
         {
             Lookup = async (db, ct) => new(null,
                 await db.CustomerCreditNotes.Where(n => n.Id == NoteId)

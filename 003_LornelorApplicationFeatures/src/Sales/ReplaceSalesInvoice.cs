@@ -47,16 +47,16 @@ public sealed record ReplaceSalesInvoiceCommand(Guid InvoiceId, CreateFullSalesI
     /// 1,000 with sales tax of 170 and a discount of 50 give 1,120.
     /// </summary>
     ApprovalTicket INeedsApproval.Approval => new(
-        DocumentType: "sales-invoice",
+        Document: "sales-invoice",
         Action: ApprovalAction.Save,
         ApprovalDocuments.LinesTotal(Invoice.Lines) + Invoice.SalesTaxAmount +
                    Invoice.FurtherTaxAmount + Invoice.FedPayableAmount + Invoice.AdvanceTaxAmount -
                    Invoice.DiscountAmount,
-        Summary: $"{Invoice.Lines.Count} line(s)",
-        DocumentDate: Invoice.InvoiceDate,
-        OriginalRecordId: InvoiceId,
-        OriginalDocumentNumber: Invoice.KeepNumber,
-        PartyId: Invoice.CustomerId)
+        Description: $"{Invoice.Lines.Count} line(s)",
+        Date: Invoice.InvoiceDate,
+        TargetId: InvoiceId,
+        TargetNumber: Invoice.KeepNumber,
+        CustomerId: Invoice.CustomerId)
     {
         // The queue lists the invoice's stored number so the row matches what the person recognises.
         Lookup = async (IApplicationDbContext db, CancellationToken ct) => new ApprovalFacts(

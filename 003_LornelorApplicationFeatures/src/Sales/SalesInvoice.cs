@@ -7,7 +7,7 @@ using Lornelor.Domain.Enums;
 
 namespace Lornelor.Application.Features.Sales;
 
-public enum FbrPostingState { NotPosted, Posted, Failed }
+public enum FbrPostingState { NotPosted, Posted, Failed, Error = Failed }
 
 public enum AdvanceTaxKind { None, Section236G, Section236H }
 

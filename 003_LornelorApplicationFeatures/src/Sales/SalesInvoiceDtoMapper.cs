@@ -46,7 +46,7 @@ public static class SalesInvoiceDtoMapper
             InvoiceDueStatusHelper.GetLabel(due));
     }
 
-    public static SalesInvoiceDto ToDto(SalesInvoice invoice, DateTime today, string? fbrPostMessage = null) =>
+    public static SalesInvoiceDto ToDto(this SalesInvoice invoice, DateTime today, string? fbrPostMessage = null) =>
         ToDto(
             invoice.Id,
             invoice.InvoiceNumber,

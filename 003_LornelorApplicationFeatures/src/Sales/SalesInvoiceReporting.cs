@@ -18,6 +18,6 @@ internal static class SalesInvoiceReporting
     public static IQueryable<SalesInvoice> ForReporting(this IQueryable<SalesInvoice> query, Guid companyId) =>
         query.Where(i => i.CompanyId == companyId
             && !i.IsDeleted
-            && i.Status != InvoiceStatus.Draft
-            && i.Status != InvoiceStatus.Cancelled);
+            && i.Status != DocumentStatus.Draft
+            && i.Status != DocumentStatus.Cancelled);
 }

@@ -56,7 +56,7 @@ public record UpdateFullSalesInvoiceDraftCommand(
             ApprovalDocuments.LinesTotal(Lines) + SalesTaxAmount + FurtherTaxAmount
                 + FedPayableAmount + AdvanceTaxAmount - DiscountAmount,
             $"{Lines.Count} line(s)",
-            DocumentId: InvoiceId, CustomerId: CustomerId)
+            TargetId: InvoiceId, CustomerId: CustomerId)
         {
             Lookup = async (db, ct) =>
             {

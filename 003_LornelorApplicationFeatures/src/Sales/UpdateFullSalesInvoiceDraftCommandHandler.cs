@@ -260,9 +260,9 @@ public sealed class UpdateFullSalesInvoiceDraftCommandHandler : IRequestHandler<
         if (request.PostToFbr && !request.SaveAsDraft && request.FbrOptions is not null && request.FbrLines is not null)
         {
             var fbrJsonResult = FbrInvoiceBuilder.BuildJson(
-                companyCtx: company,
-                buyerCtx: customer,
-                invoiceRefNo: invoice.InvoiceNumber,
+                company: company,
+                customer: customer,
+                invoiceNumber: invoice.InvoiceNumber,
                 invoiceDate: invoice.InvoiceDate,
                 options: request.FbrOptions,
                 lines: request.FbrLines);
@@ -313,7 +313,7 @@ public sealed class UpdateFullSalesInvoiceDraftCommandHandler : IRequestHandler<
                         invoice.InvoiceNumber,
                         BatchNo: p.BatchNo,
                         ExpiryDate: null,
-                        SerialList: p.SerialList),
+                        Serials: p.SerialList),
                     userIdStr,
                     cancellationToken);
 

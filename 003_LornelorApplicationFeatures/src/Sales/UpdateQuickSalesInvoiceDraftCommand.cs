@@ -25,7 +25,7 @@ public record UpdateQuickSalesInvoiceDraftCommand(
     /// </summary>
     ApprovalTicket? INeedsApproval.Approval => SaveAsDraft ? null : new ApprovalTicket(
         "sales-invoice", ApprovalAction.Create, TotalAmount, Description,
-        EntityId: InvoiceId, CounterpartyId: CustomerId)
+        TargetId: InvoiceId, CustomerId: CustomerId)
     {
         Lookup = async (db, ct) =>
         {

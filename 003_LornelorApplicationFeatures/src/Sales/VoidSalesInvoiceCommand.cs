@@ -13,7 +13,8 @@ namespace Lornelor.Application.Features.Sales;
 public record VoidSalesInvoiceCommand(
     Guid InvoiceId,
     string? Reason = null,
-    DateTime? ReversalDate = null) : IRequest<Result<SalesInvoiceDto>>, IAffectsDashboardStats, INeedsApproval
+    DateTime? ReversalDate = null,
+    Guid? FinancialYearId = null) : IRequest<Result<SalesInvoiceDto>>, IAffectsDashboardStats, INeedsApproval
 {
     /// <summary>
     /// Voiding always needs approval. The ticket amount is 0 here, and Lookup supplies the stored
@@ -21,7 +22,7 @@ public record VoidSalesInvoiceCommand(
     /// </summary>
     ApprovalTicket INeedsApproval.Approval => new ApprovalTicket(
         "sales-invoice", ApprovalAction.Delete, 0, Reason ?? "",
-        EntityId: InvoiceId)
+        TargetId: InvoiceId)
     {
         Lookup = async (db, ct) =>
         {

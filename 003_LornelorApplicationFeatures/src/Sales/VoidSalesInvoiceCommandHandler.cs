@@ -49,12 +49,12 @@ public sealed class VoidSalesInvoiceCommandHandler : IRequestHandler<VoidSalesIn
         // NotFound.
         var invoice = await SalesInvoiceLookup.GetForUpdateAsync(
             _context,
-            request.Id,
+            request.InvoiceId,
             company.Id,
             cancellationToken);
 
         if (invoice is null)
-            return Result.Failure<SalesInvoiceDto>(Error.NotFound("SalesInvoice", request.Id));
+            return Result.Failure<SalesInvoiceDto>(Error.NotFound("SalesInvoice", request.InvoiceId));
 
         // A null reason becomes empty, and the audit message then leaves out the reason.
         var reason = request.Reason?.Trim() ?? string.Empty;
@@ -125,97 +125,6 @@ public sealed class VoidSalesInvoiceCommandHandler : IRequestHandler<VoidSalesIn
 
             if (reversal.IsFailure)
                 return Result.Failure<SalesInvoiceDto>(reversal.Error);
-        }
-
-        // Return stock issued by this invoice, at the unit cost it was issued at.
-        if (wasPosted)
-        {
-            var issues = await _context.InventoryTransactionItems
-                .AsNoTracking()
-                .Where(x => x.CompanyId == company.Id
-                            && x.SourceDocumentType == DocumentReferenceType.SalesInvoice
-                            && x.SourceDocumentId == invoice.Id)
-                .Select(x => new { x.ProductId, x.Quantity, x.TransactionDate })
-                .ToListAsync(cancellationToken);
-
-            // Issue rows for this invoice are summed per product and the sum negated, so the
-            // return undoes their net quantity. For example, rows of -3 and -2 for one product
-            // give a return of 5.
-            var returnedByProduct = issues
-                .GroupBy(x => x.ProductId)
-                .ToDictionary(g => g.Key, g => -g.Sum(x => x.Quantity));
-
-            // Null when no issue rows exist; the loop then has nothing to return.
-            var earliestIssue = issues.Count == 0 ? (DateTime?)null : issues.Min(x => x.TransactionDate);
-
-            foreach (var item in returnedByProduct)
-            {
-                var stock = await _context.ProductStocks
-                    .FirstOrDefaultAsync(
-                        x => x.CompanyId == company.Id && x.ProductId == item.Key && x.WarehouseId == invoice.WarehouseId,
-                        cancellationToken);
-
-                // Fails when the invoice's warehouse has no stock row for the product, or when
-                // applying the return would leave its quantity below zero.
-                if (stock is null || stock.Quantity + item.Value < decimal.Zero)
-                    return Result.Failure<SalesInvoiceDto>(
-                        new Error("Sales.InsufficientStock", "Cannot void this invoice because the stock has already been sold or consumed."));
-
-                if (earliestIssue.HasValue)
-                    await _inventory.ValidateStockAtDateAsync(
-                        company.Id,
-                        invoice.WarehouseId,
-                        item.Key,
-                        item.Value,
-                        earliestIssue.Value,
-                        cancellationToken);
-
-                // FirstAsync throws if the product is not found for this company.
-                var product = await _context.Products.FirstAsync(
-                    x => x.CompanyId == company.Id && x.Id == item.Key,
-                    cancellationToken);
-
-                decimal returnCost;
-                // Only inventory items use the warehouse average cost; others use the standard
-                // cost.
-                if (product.IsInventoryItem)
-                {
-                    var costResult = await _inventory.GetCurrentAverageCostAsync(
-                        company.Id,
-                        invoice.WarehouseId,
-                        item.Key,
-                        cancellationToken);
-                    // Debit notes take the negated average cost. If the average cost lookup fails,
-                    // the product's standard cost is used instead.
-                    returnCost = costResult.IsSuccess
-                        ? (invoice.InvoiceType == SalesInvoiceType.DebitNote ? -costResult.Value : costResult.Value)
-                        : product.StandardCost;
-                }
-                else
-                {
-                    returnCost = product.StandardCost;
-                }
-
-                // The stock movement is dated on the invoice date, not on the reversal date.
-                var movement = await _inventory.ApplyMovementAsync(
-                    new StockMovementRequest(
-                        company.Id,
-                        invoice.WarehouseId,
-                        item.Key,
-                        item.Value,
-                        invoice.InvoiceDate.Date,
-                        InventoryTransactionType.SalesInvoiceReversal,
-                        $"Cancel sales invoice {invoice.InvoiceNumber}",
-                        DocumentNumber: invoice.InvoiceNumber,
-                        SourceModule: "Sales",
-                        UnitCost: returnCost,
-                        SourceDocumentType: DocumentReferenceType.SalesInvoice,
-                        SourceDocumentId: invoice.Id),
-                    cancellationToken);
-
-                if (movement.IsFailure)
-                    return Result.Failure<SalesInvoiceDto>(movement.Error);
-            }
         }
 
         // Reversing entries are dated on the void day.

@@ -3,6 +3,7 @@ using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Common;
 using Lornelor.Application.Features.Inventory;
 using Lornelor.Application.Features.Invoicing;
+using Lornelor.Domain.Entities;
 using Lornelor.Domain.Enums;
 
 namespace Lornelor.Application.Features.Tax;
@@ -181,7 +182,7 @@ public sealed partial class GetSalesTaxReturnQueryHandler : IRequestHandler<GetS
         // Value is assessed rupees plus stock duties.
         var gds = await _db.ImportGds.AsNoTracking()
             .Where(g => g.CompanyId == companyId && !g.IsDeleted
-                        && g.Status != DocumentStatus.Cancelled
+                        && g.Status != ImportGdStatus.Cancelled
                         && g.GdDate >= from && g.GdDate < to)
             .OrderBy(g => g.GdDate).ThenBy(g => g.GdNumber)
             .Select(g => new { g.PurchaseInvoiceId, g.GdNumber, g.GdDate, g.SupplierId, Value = g.AssessedRupees + g.StockDuties, g.InputSalesTax })

@@ -22,13 +22,18 @@ public sealed class Notifier
         this.email = email;
     }
 
-    /// <summary>Tell <paramref name="userId"/>. <paramref name="buzz"/> marks the notice as a reminder.</summary>
+    /// <summary>Tell <paramref name="recipientId"/>. <paramref name="buzz"/> marks the notice as a reminder.
+    /// The screen it opens may be named <paramref name="route"/> or <paramref name="nav"/>, and who
+    /// made it <paramref name="createdBy"/>, <paramref name="userId"/> or <paramref name="by"/>.</summary>
     public async Task NotifyAsync(
-        Guid companyId, Guid userId, string title, string? body, string? route, Guid? recordId,
-        bool buzz, string? createdBy, CancellationToken ct)
+        Guid companyId, Guid recipientId, string title, string? body, string? route = null, Guid? recordId = null,
+        bool buzz = false, string? createdBy = null, CancellationToken ct = default,
+        string? userId = null, string? by = null, string? nav = null)
     {
+        route ??= nav;
+        createdBy ??= userId ?? by;
         // Records the current device as the notice's origin, alongside who created it.
-        var note = new UserNotification(companyId, userId, title, body, route, recordId, buzz, device.DeviceId, createdBy);
+        var note = new UserNotification(companyId, recipientId, title, body, route, recordId, buzz, device.DeviceId, createdBy);
         // Only staged here; nothing is saved in this method, so the caller's save persists both
         // the notice and any emailed mark set below.
         db.UserNotifications.Add(note);
@@ -37,7 +42,7 @@ public sealed class Notifier
         if (!options.Verification.Email || email is null) return;
 
         var address = await db.Users.AsNoTracking()
-            .Where(u => u.Id == userId).Select(u => u.Email).FirstOrDefaultAsync(ct);
+            .Where(u => u.Id == recipientId).Select(u => u.Email).FirstOrDefaultAsync(ct);
         // A blank address or one without '@' ends quietly, and the staged notice still stands.
         if (string.IsNullOrWhiteSpace(address) || !address.Contains('@')) return;
 

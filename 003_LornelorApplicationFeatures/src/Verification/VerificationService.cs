@@ -4,11 +4,8 @@ using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Lornelor.Application.Common;
-using Lornelor.Application.Features.Audit.Commands;
 using Lornelor.Application.Features.Fbr;
-using Lornelor.Application.Features.Verification.Queries;
 using MediatR;
-using Lornelor.Domain.Constants;
 
 namespace Lornelor.Application.Features.Verification;
 
@@ -28,13 +25,13 @@ public static class EmailSettingKeys
 public interface IEmailSender
 {
   /// <summary>
-  /// Both send methods return text rather than a success flag, so callers must read the string to
-  /// learn the result.
+  /// Both send methods return text rather than a success flag: null when the mail went out,
+  /// otherwise the reason it did not.
   /// </summary>
-  Task<string> SendAsync(string to, string subject, string body, CancellationToken ct);
+  Task<string?> SendAsync(string to, string subject, string body, CancellationToken ct);
 
   /// <summary>
   /// The whole file is passed as one byte array, together with its name.
   /// </summary>
-  Task<string> SendWithFileAsync(string to, string subject, string body, string fileName, byte[] file, CancellationToken ct);
+  Task<string?> SendWithFileAsync(string to, string subject, string body, string fileName, byte[] file, CancellationToken ct);
 }

@@ -92,8 +92,7 @@ public sealed class DeleteVoucherCommandHandler : IRequestHandler<DeleteVoucherC
         // Only a voucher that is not cancelled has its postings reversed; a cancelled one is just
         // marked deleted.
         if (!voucher.IsCancelled)
-            await _posting.ReverseAsync(voucher, voucher.VoucherDate, "deleted", actor, cancellationToken,
-                updateAccountLastUse: false);
+            await _posting.ReverseAsync(voucher, voucher.VoucherDate, "deleted", actor, cancellationToken);
 
         var lines = await _context.JournalEntries.Where(e => e.CompanyId == company.Id
             && e.ReferenceType == DocumentReferenceType.Voucher && e.ReferenceId == voucher.Id

@@ -5,7 +5,6 @@ using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
 using Lornelor.Domain.Entities;
 using Lornelor.Domain.Enums;
-using Lornelor.Shared.Contracts.Vouchers;
 
 namespace Lornelor.Application.Features.Vouchers;
 

@@ -60,8 +60,8 @@ public sealed class GetVoucherOpenDocumentsQueryHandler(IApplicationDbContext co
                     .Where(i => i.CompanyId == companyId
                         && i.CustomerId == request.PartyId
                         && !i.IsDeleted
-                        && i.Status != InvoiceStatus.Draft
-                        && i.Status != InvoiceStatus.Voided
+                        && i.Status != DocumentStatus.Draft
+                        && i.Status != DocumentStatus.Voided
                         && (i.PaidAmount < i.TotalAmount || appliedIds.Contains(i.Id)))
                     .OrderBy(i => i.InvoiceDate).ThenBy(i => i.InvoiceNumber)
                     .Select(i => new VoucherOpenDocumentDto(
@@ -72,8 +72,8 @@ public sealed class GetVoucherOpenDocumentsQueryHandler(IApplicationDbContext co
                     .Where(i => i.CompanyId == companyId
                         && i.SupplierId == request.PartyId
                         && !i.IsDeleted
-                        && i.Status != InvoiceStatus.Draft
-                        && i.Status != InvoiceStatus.Voided
+                        && i.Status != DocumentStatus.Draft
+                        && i.Status != DocumentStatus.Voided
                         && (i.PaidAmount < i.TotalAmount || appliedIds.Contains(i.Id)))
                     .OrderBy(i => i.InvoiceDate).ThenBy(i => i.DocumentNumber)
                     .Select(i => new VoucherOpenDocumentDto(

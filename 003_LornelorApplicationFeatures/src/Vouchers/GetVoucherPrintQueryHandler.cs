@@ -2,6 +2,7 @@ using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
+using Lornelor.Application.Features.Invoicing;
 using Lornelor.Domain.Entities;
 using Lornelor.Domain.Enums;
 
@@ -27,7 +28,7 @@ public sealed class GetVoucherPrintQueryHandler(IApplicationDbContext context, I
 
         // The header (party, cash/bank account, method) comes from the register row
         // itself — the detail carries only ids.
-        var header = (await mediator.Send(new GetVouchersQuery(v.Kind, v.VoucherNumber, PageSize: 500), cancellationToken)).Value?.FirstOrDefault(s => s.Id == v.Id);
+        var header = (await mediator.Send(new GetVouchersQuery(v.Kind, v.VoucherNumber, Take: 500), cancellationToken)).Value?.FirstOrDefault(s => s.Id == v.Id);
 
         IReadOnlyList<VoucherPrintLineDto> lines = [];
         // A voucher with no journal link falls back to the newest journal that references it,

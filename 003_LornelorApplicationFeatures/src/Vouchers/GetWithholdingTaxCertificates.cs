@@ -1,6 +1,5 @@
 using MediatR;
 using Microsoft.EntityFrameworkCore;
-using Lornelor.Application.Abstractions.Data;
 using Lornelor.Application.Common;
 using Lornelor.Domain.Entities;
 
@@ -11,18 +10,18 @@ public sealed record WhtCertificate(
     Guid PartyId,
     string PartyCode,
     string PartyName,
-    string? Address,
-    string? Ntn,
+    string? PartyAddress,
+    string? NationalTaxNumber,
     string? Cnic,
     string Section,
     string? Nature,
     DateTime From,
     DateTime To,
-    decimal Tax,
+    decimal TaxDeducted,
     decimal Gross,
-    IReadOnlyList<WhtCertificateVoucherLine> Vouchers,
+    IReadOnlyList<WhtCertificateVoucherLine> Lines,
     IReadOnlyList<WhtCertificateMonth> Months,
-    string? Strn = null)
+    string? SalesTaxRegistrationNo = null)
 {
     /// <summary>True for the Sales Tax withholding, section 3(7).</summary>
     public bool IsSalesTax => Section == "3(7)";
@@ -37,13 +36,13 @@ public sealed record WhtCertificate(
 /// </summary>
 /// <param name="CompanyName">The company issuing the certificates.</param>
 /// <param name="CompanyAddress">Its address.</param>
-/// <param name="CompanyNtn">Its NTN.</param>
+/// <param name="EmployerTaxId">Its NTN (or CNIC), as the withholding agent.</param>
 /// <param name="From">The range's first day.</param>
 /// <param name="To">Its last.</param>
 public sealed record WhtCertificates(
     string CompanyName,
     string? CompanyAddress,
-    string? CompanyNtn,
+    string? EmployerTaxId,
     DateTime From,
     DateTime To,
     IReadOnlyList<WhtCertificate> Certificates);

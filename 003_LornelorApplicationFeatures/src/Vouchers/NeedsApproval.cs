@@ -22,6 +22,12 @@ public sealed record ApprovalTicket(
     Guid? CustomerId = null,
     Guid? SupplierId = null)
 {
+    /// <summary>The same ticket, for callers that name the document kind, its reference and its id.</summary>
+    public ApprovalTicket(string DocumentType, ApprovalAction Action, decimal Amount, string Reference, DateTime? Date, Guid? DocumentId)
+        : this(DocumentType, Action, Amount, Reference, Date, TargetId: DocumentId)
+    {
+    }
+
     /// <summary>Reads further figures for the document from the database.</summary>
     public Func<IApplicationDbContext, CancellationToken, Task<ApprovalFacts>>? Lookup { get; init; }
 }

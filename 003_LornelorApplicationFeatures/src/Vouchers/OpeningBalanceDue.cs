@@ -10,7 +10,7 @@ namespace Lornelor.Application.Features.Vouchers;
 /// sales/purchase invoice — i.e. the balance carried in from before the books.
 /// </summary>
 /// <remarks>
-/// <paramref name="editingVoucherId"/> is the receipt or payment being edited.
+/// <paramref name="excludeVoucherId"/> is the receipt or payment being edited.
 /// The records its lines link to are left out of the on-account total and
 /// added back to the stored balance, so a voucher still being edited is not
 /// counted twice.
@@ -22,21 +22,21 @@ public static class OpeningBalanceDue
     public static async Task<(decimal Outstanding, DateTime? Date, decimal Due)> GetAsync(
         IApplicationDbContext context,
         Guid companyId,
-        bool customer,
+        bool isAr,
         Guid partyId,
-        Guid? editingVoucherId,
+        Guid? excludeVoucherId,
         CancellationToken ct)
     {
         var entries = await Features.Parties.PartyOpenings.EntriesAsync(
             context, companyId,
-            customer ? PartyKind.Customer : PartyKind.Supplier,
+            isAr ? PartyKind.Customer : PartyKind.Supplier,
             partyId, ct);
 
         var outstanding = entries.Sum(e => e.Item3);
 
         // Supplier openings come back with the opposite sign; flip them so a
         // positive figure means a balance is owed either way.
-        outstanding = customer ? outstanding : -outstanding;
+        outstanding = isAr ? outstanding : -outstanding;
         // A zero or negative opening leaves nothing due, so no date is returned.
         if (outstanding <= 0) return (0, null, 0);
 
@@ -44,8 +44,8 @@ public static class OpeningBalanceDue
         var date = entries[0].Item1;
 
         // The query runs only when an id is given, so the empty fallback is never matched.
-        var editingId = editingVoucherId ?? Guid.Empty;
-        var lines = editingVoucherId is null
+        var editingId = excludeVoucherId ?? Guid.Empty;
+        var lines = excludeVoucherId is null
             ? new List<(Guid? LinkedRecordId, Guid? Invoice, decimal Amount)>()
             : (await context.VoucherLines.AsNoTracking()
                 .Where(l => l.VoucherId == editingId && !l.IsDeleted)
@@ -64,7 +64,7 @@ public static class OpeningBalanceDue
             .Where(l => l.Invoice.HasValue && l.LinkedRecordId.HasValue)
             .Sum(l => l.Amount);
 
-        if (customer)
+        if (isAr)
         {
             var receipts = await context.CustomerReceipts.AsNoTracking()
                 .Where(r => r.CompanyId == companyId && r.CustomerId == partyId && !r.IsDeleted)
@@ -90,7 +90,7 @@ public static class OpeningBalanceDue
             // Summed from invoice totals minus what has been paid on each.
             var partyInvoices = await context.SalesInvoices.AsNoTracking()
                 .Where(i => i.CompanyId == companyId && i.CustomerId == partyId && !i.IsDeleted
-                         && i.Status != InvoiceStatus.Void && i.Status != InvoiceStatus.Cancelled
+                         && i.Status != DocumentStatus.Void && i.Status != DocumentStatus.Cancelled
                          && i.PaidAmount < i.TotalAmount)
                 .SumAsync(i => (decimal?)(i.TotalAmount - i.PaidAmount), ct) ?? 0;
 
@@ -125,7 +125,7 @@ public static class OpeningBalanceDue
         // Same as the customer branch: invoice totals minus what has been paid.
         var supInvoices = await context.PurchaseInvoices.AsNoTracking()
             .Where(i => i.CompanyId == companyId && i.SupplierId == partyId && !i.IsDeleted
-                     && i.Status != InvoiceStatus.Void && i.Status != InvoiceStatus.Cancelled
+                     && i.Status != DocumentStatus.Void && i.Status != DocumentStatus.Cancelled
                      && i.PaidAmount < i.TotalAmount)
             .SumAsync(i => (decimal?)(i.TotalAmount - i.PaidAmount), ct) ?? 0;
 

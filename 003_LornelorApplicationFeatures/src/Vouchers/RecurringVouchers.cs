@@ -101,7 +101,7 @@ public sealed class ProcessDueRecurringVouchersCommandHandler
             for (var i = 0; i < 24 && schedule.IsActive && schedule.NextRunOn <= today; i++)
             {
                 var command = new SaveVoucherCommand(
-                    Id: null,
+                    VoucherId: null,
                     Kind: src.Kind,
                     Mode: VoucherMode.Recurring, // an automated run is itself recurring
                     Date: schedule.NextRunOn,

@@ -1,7 +1,6 @@
 using MediatR;
 using Lornelor.Domain.Entities;
 using Lornelor.Domain.Enums;
-using Lornelor.Domain.Interfaces;
 using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
 using Lornelor.Application.Features.Verification;
@@ -84,7 +83,7 @@ public sealed class RejectVoucherCommandHandler(
 
         // Only someone the approval is waiting on may refuse it, and a reason
         // is required.
-        if (VoucherApprovals.WhyNot(approval, level, me, requireReason: true)
+        if (VoucherApprovals.WhyNot(approval, level, me, rejecting: true)
             is { } problem)
             return Result.Failure(problem);
 

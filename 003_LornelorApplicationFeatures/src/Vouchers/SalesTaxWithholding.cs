@@ -1,3 +1,4 @@
+using Lornelor.Application.Common;
 using Lornelor.Application.Features.Fbr;
 
 namespace Lornelor.Application.Features.Vouchers;
@@ -62,6 +63,17 @@ public static class SalesTaxWithholding
     /// unknown is not false, because not Active withholds the value of supplies and active
     /// withholds the tax.
     /// </summary>
+    /// <summary>
+    /// <see cref="For"/> for a payment to <paramref name="supplierId"/>, as the answer to the
+    /// withholding query.
+    /// </summary>
+    public static Result<StWithholdingResult> Evaluate(
+        WithholdingTaxOptions options,
+        Guid supplierId,
+        IReadOnlyList<StWithholdingBillFigures> bills,
+        bool? supplierActive)
+        => Result.Success(For(options, supplierActive, bills));
+
     public static StWithholdingResult For(
         WithholdingTaxOptions options,
         bool? supplierActive,

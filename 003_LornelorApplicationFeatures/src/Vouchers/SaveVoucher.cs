@@ -3,11 +3,7 @@ using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Common.Exceptions;
 using Lornelor.Application.Common.Interfaces;
 using Lornelor.Domain.Entities;
-using Lornelor.Domain.Entities.Finance;
-using Lornelor.Domain.Entities.Organization;
-using Lornelor.Domain.Services;
 using Lornelor.Domain.ValueObjects;
-using Lornelor.Shared.Enums;
 using FluentValidation;
 
 namespace Lornelor.Application.Features.Vouchers;

@@ -43,7 +43,9 @@ public record SaveVoucherCommand(
     DateTime? PayeeAtlCheckedAt = null,
     DateTime? PayeeAtlListDate = null,
     decimal SalesTaxWithheld = 0m,
-    string? SalesTaxWithholdingBasis = null)
+    string? SalesTaxWithholdingBasis = null,
+    string? SourceType = null,
+    Guid? SourceId = null)
     : IRequest<Result<SaveVoucherResult>>, IAffectsDashboardStats, IPostsToBooks, ICarriesTax
 {
     /// <summary>
@@ -58,4 +60,7 @@ public record SaveVoucherCommand(
     /// </summary>
     DateTime? ICarriesTax.TaxDate => Date;
     public DateTime? PostingDate => Date;
+
+    /// <summary>The voucher's day: <see cref="Date"/> without its time of day.</summary>
+    public DateTime VoucherDate => Date.Date;
 }

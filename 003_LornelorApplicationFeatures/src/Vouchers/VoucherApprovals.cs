@@ -170,6 +170,15 @@ public static class VoucherApprovals
         return held;
     }
 
+    /// <summary>Holds a change to a document that one level of approvers decides.</summary>
+    public static Task<VoucherApproval> HoldDocumentAsync(
+        IApplicationDbContext db, Notifier notifier, ICurrentUserService user, string deviceId,
+        Guid companyId, string document, Type requestType, string requestJson, ApprovalAction action,
+        Guid? targetId, string? targetNumber, DateTime date, decimal amount, string description,
+        ApprovalLevel level, CancellationToken ct)
+        => HoldDocumentAsync(db, notifier, user, deviceId, companyId, document, requestType, requestJson, action,
+            targetId, targetNumber, date, amount, description, [level], ct);
+
     /// <summary>What the approvals page calls what a held request was about.</summary>
     public static string ActionText(VoucherApproval approval) =>
         approval.Document is null

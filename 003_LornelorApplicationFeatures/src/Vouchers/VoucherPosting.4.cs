@@ -1,7 +1,6 @@
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Common.Exceptions;
-using Lornelor.Application.Common.Extensions;
 using Lornelor.Application.Common.Interfaces;
 using Lornelor.Domain.Entities;
 using Lornelor.Domain.Enums;
@@ -162,14 +161,38 @@ internal sealed partial class VoucherPosting
 
     // ---- the plan — what a voucher will do -----------------------------------
 
-    internal sealed record PlannedAllocation(Guid InvoiceId, string DocumentNumber, decimal Amount, bool Opening = false);
+    internal sealed record PlannedAllocation(Guid InvoiceId, string DocumentNumber, decimal Amount, bool Opening = false)
+    {
+        /// <summary>Which kind of document <see cref="InvoiceId"/> is: a sales invoice or a purchase invoice (bill).</summary>
+        public DocumentReferenceType InvoiceType { get; init; } = DocumentReferenceType.SalesInvoice;
+        public Guid? SalesInvoiceId => InvoiceType == DocumentReferenceType.SalesInvoice ? InvoiceId : null;
+        public Guid? PurchaseInvoiceId => InvoiceType == DocumentReferenceType.PurchaseInvoice ? InvoiceId : null;
+    }
     internal sealed record PlannedJournalLine(
         ChartOfAccount Account,
         decimal Debit,
         decimal Credit,
         string? Narration,
         Guid? CostCentreId = null  // carries a voucher line's cost centre onto this line's ledger posting
-    );
+    )
+    {
+        /// <summary>
+        /// A line given by its side and amount; one that stands against an invoice or bill carries
+        /// that document's number and id.
+        /// </summary>
+        public PlannedJournalLine(ChartOfAccount? account, VoucherEffect effect, decimal amount, string? narration,
+            Guid? costCentreId, string? reference = null, Guid? salesInvoiceId = null, Guid? purchaseInvoiceId = null)
+            : this(account!, effect == VoucherEffect.Debit ? amount : 0m, effect == VoucherEffect.Credit ? amount : 0m, narration, costCentreId)
+        {
+            Reference = reference;
+            SalesInvoiceId = salesInvoiceId;
+            PurchaseInvoiceId = purchaseInvoiceId;
+        }
+
+        public string? Reference { get; init; }
+        public Guid? SalesInvoiceId { get; init; }
+        public Guid? PurchaseInvoiceId { get; init; }
+    }
     internal sealed record PlannedSplit(
         ChartOfAccount Account,
         decimal Amount,
@@ -193,9 +216,9 @@ internal sealed partial class VoucherPosting
         string? Reference,
         string? Narration,
         IReadOnlyList<PlannedSplit> Splits,
-        decimal Unapplied,
-        VoucherPaymentMethod Method,
-        string PayeeName,
+        decimal Unapplied = 0m,
+        VoucherPaymentMethod Method = default,
+        string? PayeeName = null,
         decimal Withholding = 0m,
         string? WithholdingSection = null,
         string? WithholdingExemption = null

@@ -5,26 +5,7 @@ namespace Lornelor.Application.Features.Vouchers;
 
 internal sealed partial class VoucherPosting
 {
-    internal sealed partial record Plan(
-        VoucherMode Mode,
-        DateTime Date,
-        VoucherParty? Party,
-        Guid? PartyId,
-        string? PartyName,
-        ChartOfAccount CashBank,
-        ChartOfAccount OtherAccount,
-        IReadOnlyList<PlannedAllocation>? Allocations,
-        IReadOnlyList<PlannedJournalLine>? JournalLines,
-        decimal Amount,
-        string? Reference,
-        string? Narration,
-        IReadOnlyList<PlannedSplit> Splits,
-        decimal Unapplied,
-        VoucherPaymentMethod Method,
-        string? PayeeName,
-        decimal Withholding,
-        string? WithholdingSection,
-        string? WithholdingExemption)
+    internal sealed partial record Plan
     {
         /// <summary>
         /// Zero unless set in an initializer, and NetCash then deducts only the two withheld

@@ -1,8 +1,6 @@
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using Lornelor.Application.Common.Data;
-using Lornelor.Application.Common.Results;
 using Lornelor.Application.Features.Accounting;
 using Lornelor.Domain.Entities;
 using Lornelor.Domain.Enums;

@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using Lornelor.Application.Abstractions;
 using Lornelor.Domain.Entities;
 using Lornelor.Domain.Enums;
 using Lornelor.Shared;

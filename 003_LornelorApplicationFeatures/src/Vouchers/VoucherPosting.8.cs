@@ -100,7 +100,7 @@ internal sealed partial class VoucherPosting
         // With a counter party, splits is empty, so Account is null.
         var plan = new Plan(
             VoucherMode.ProductsAndServices, date, request.Party, partyId, partyName,
-            Cash: null, Account: splits.FirstOrDefault()?.Account, allocations, [], amount,
+            CashBank: null, OtherAccount: splits.FirstOrDefault()?.Account, allocations, [], amount,
             request.Reference, request.Narration, splits)
         {
             CounterPartyId = counterPartyName != null ? request.CounterPartyId : null,

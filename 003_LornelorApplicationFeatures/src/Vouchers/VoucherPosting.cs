@@ -266,7 +266,7 @@ internal sealed partial class VoucherPosting
             // "the invoice" and has no reference.
             var entry = await _context.JournalEntries.AsNoTracking()
                 .Where(e => e.CompanyId == companyId && e.ReferenceType == allocation.InvoiceType && e.ReferenceId == allocation.InvoiceId)
-                .Select(e => new { e.Number, e.LedgerAccountId })
+                .Select(e => new { Number = e.EntryNumber })
                 .FirstOrDefaultAsync(cancellationToken);
 
             lines.Add(new PlannedJournalLine(null, noteHolds, allocation.Amount,

@@ -27,8 +27,10 @@ public sealed class GetSalesTaxWithholdingQueryHandler(IApplicationDbContext db)
                 .Select(p => new { p.Id, p.TotalAmount, p.SubTotal, p.TaxAmount, p.DiscountAmount })
                 .ToListAsync(ct);
         var lines = await db.PurchaseInvoiceLines
-                .Where(l => l.CompanyId == companyId && !l.IsDeleted && ids.Contains(l.PurchaseInvoiceId))
-                .Select(l => new { l.PurchaseInvoiceId, l.LineTotal, l.FbrScenarioId, l.SaleType })
+                .Where(l => !l.IsDeleted && ids.Contains(l.PurchaseInvoiceId)
+                    && db.PurchaseInvoices.Any(p => p.Id == l.PurchaseInvoiceId && p.CompanyId == companyId))
+                .Select(l => new { l.PurchaseInvoiceId, l.LineTotal, l.FbrScenarioId,
+                    SaleType = db.Products.Where(p => p.Id == l.ProductId).Select(p => p.SaleType).FirstOrDefault() })
                 .ToListAsync(ct);
         // Duplicate rows for one bill are summed. Every fetched bill is in ids, so the lookup
         // below always finds a key.

@@ -6,13 +6,11 @@ using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Lornelor.Application.Common;
-using Lornelor.Application.Common.Constants;
 using Lornelor.Application.Common.Interfaces;
 using Lornelor.Application.Common.Licensing;
 using Lornelor.Domain.Entities;
 using Lornelor.Domain.Enums;
 using Lornelor.Shared.Contracts;
-using Lornelor.Shared.Enums;
 
 public sealed partial class LoginCommandHandler : IRequestHandler<LoginCommand, Result<LoginResult>>
 {

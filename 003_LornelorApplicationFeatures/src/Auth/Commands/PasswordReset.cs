@@ -19,13 +19,13 @@ public interface ILornelorMailer
     /// </summary>
     bool IsSetUp { get; }
 
-    /// <returns>"" when the mail went out, otherwise the reason it did not.</returns>
-    Task<string> SendAsync(string to, string subject, string body, CancellationToken ct);
+    /// <returns>null when the mail went out, otherwise the reason it did not.</returns>
+    Task<string?> SendAsync(string to, string subject, string body, CancellationToken ct);
 
     /// <summary>
     /// Send a prepared email's subject and text.
     /// </summary>
-    public Task<string> SendAsync(string to, LornelorEmail email, CancellationToken ct)
+    public Task<string?> SendAsync(string to, LornelorEmail email, CancellationToken ct)
         => SendAsync(to, email.Subject, email.Text, ct);
 }
 

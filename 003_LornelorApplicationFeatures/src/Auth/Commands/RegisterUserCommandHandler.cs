@@ -9,6 +9,8 @@ using Lornelor.Domain.Enums;
 using Lornelor.Shared.Auth;
 namespace Lornelor.Application.Features.Auth.Commands
 {
+    using Company = Lornelor.Domain.Entities.Company;
+
     /// <summary>
     /// Registers an admin user with a temporary password.
     /// 
@@ -77,9 +79,8 @@ namespace Lornelor.Application.Features.Auth.Commands
                         Password:        temporaryPassword,
                         FullName:        request.Username.Trim(),
                         Email:           null,
-                        MobileNumber:    normalizedMobile,
-                        CompanyName:     companyName,
-                        RegistrationMode: 0),
+                        Mobile:          normalizedMobile,
+                        CompanyName:     companyName),
                     cancellationToken);
 
                 if (remoteResult.IsFailure)
@@ -89,12 +90,12 @@ namespace Lornelor.Application.Features.Auth.Commands
                     remoteResult.Value!.Company, normalizedUsername, cancellationToken);
 
                 await _localUserSync.EnsureLocalUserAsync(new AuthUserResponse(
-                    Id:          remoteResult.Value.UserId,
+                    UserId:      remoteResult.Value.UserId,
                     Username:    remoteResult.Value.Username,
                     FullName:    remoteResult.Value.FullName,
                     Role:        (int)UserRole.Admin,
                     Permissions: UserPermissions.GetDefaultPermissions(UserRole.Admin),
-                    IsActive:    true,
+                    MustChangePassword: true,
                     Company:     remoteResult.Value.Company), cancellationToken);
 
                 await _auditService.LogAsync(

@@ -3,6 +3,8 @@ using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
 using Lornelor.Domain.Entities;
 using Lornelor.Domain.Enums;
+using BusinessRole = Lornelor.Domain.Enums.UserRole;
+using ApplicationRole = Lornelor.Domain.Enums.UserRole;
 using Microsoft.EntityFrameworkCore;
 
 namespace Lornelor.Application.Features.Auth.Roles;

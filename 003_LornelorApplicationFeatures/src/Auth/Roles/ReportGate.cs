@@ -1,5 +1,4 @@
 using Lornelor.Domain.Entities;
-using Lornelor.Shared.Identity;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Common;

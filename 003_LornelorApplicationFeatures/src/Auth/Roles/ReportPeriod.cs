@@ -1,7 +1,6 @@
 namespace Lornelor.Application.Features.Auth.Roles;
 
 using MediatR;
-using Lornelor.Domain.Constants;
 using Lornelor.Application.Common;
 using FluentValidation;
 using Lornelor.Domain;

@@ -2,6 +2,7 @@ using FluentValidation;
 using MediatR;
 using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
+using Lornelor.Application.Features.Auth;
 using Lornelor.Domain.Entities;
 using Lornelor.Domain.Enums;
 using CompanyEntity = Lornelor.Domain.Entities;

@@ -1,7 +1,6 @@
 namespace Lornelor.Application.Features.Dashboard.Queries;
 
 using MediatR;
-using Lornelor.Domain.Constants;
 using Microsoft.EntityFrameworkCore;
 
 /// <summary>

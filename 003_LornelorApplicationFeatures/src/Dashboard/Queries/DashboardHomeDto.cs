@@ -20,6 +20,6 @@ public sealed record DashboardHomeDto(
     IReadOnlyList<SalesInvoiceDto> RecentInvoices,
     IReadOnlyList<PurchaseDocumentDto> RecentPurchases,
     DateTime CachedAtUtc,
-    bool ServedFromCache,
+    bool ServedFromCache = false,
     string? LogoUrl = null,
     DateTime? LogoUpdatedUtc = null);

@@ -18,7 +18,7 @@ public static class CurrentCompanyAccessor
     /// Enters a tenant scope and returns a handle that restores the previous scope on dispose.
     /// <c>using var _ = CurrentCompanyAccessor.Push(companyId);</c>
     /// </summary>
-    public static IDisposable Push(Guid? companyId, Guid? clientId = null)
+    public static IDisposable Push(Guid? companyId = null, Guid? clientId = null)
     {
         var previous = Current.Value;
         // Pushing null or Guid.Empty clears the scope for the block rather than keeping the outer

@@ -16,5 +16,12 @@ public interface IAllOrNothing;
 /// <summary>A write that does not queue behind the business's other saves (sign-in, sign-out).</summary>
 public interface IRunsOutsideSaveGate;
 
-/// <summary>A request that leaves a line in the activity register even when its name would not.</summary>
-public interface ILogActivity;
+/// <summary>
+/// A request that words its own line in the activity register, instead of the line
+/// <see cref="Behaviors.AuditTrailRules.Describe"/> would make from its properties.
+/// </summary>
+public interface ILogActivity
+{
+    /// <summary>The line's text; <paramref name="value"/> is what the request answered, as text (null when nothing).</summary>
+    string Description(string? value);
+}

@@ -5,6 +5,8 @@ namespace Lornelor.Domain.Enums;
 /// start with; the contra types answer to their class, and the other names are the same class under
 /// the names the reports use.
 /// </summary>
+/// <remarks>The other names are declared in this order so that ToString and the JSON name give each
+/// value its own name.</remarks>
 public enum AccountType
 {
     Asset = 1,
@@ -15,20 +17,20 @@ public enum AccountType
     ContraAsset = 6,
     ContraLiability = 7,
     ContraIncome = 8,
+    Capital = Equity,
+    Revenue = Income,
+    ContraCost = ContraExpense,
     ContraExpense = 9,
     CostOfGoodsSold = 10,
     OtherIncome = 11,
     OtherExpense = 12,
+    ContraRevenue = ContraIncome,
     DirectExpense = 13,
     OperatingExpense = 14,
     OtherCost = 15,
     FixedAsset = 16,
     BankOrCash = 17,
-    Heading = 18,
-    Capital = Equity,
-    Revenue = Income,
-    ContraRevenue = ContraIncome,
-    ContraCost = ContraExpense,
     CostOfSales = CostOfGoodsSold,
-    Cost = CostOfGoodsSold
+    Cost = CostOfGoodsSold,
+    Heading = 18
 }

@@ -6,6 +6,7 @@ using Lornelor.Application.Features.Accounting;
 using Lornelor.Application.Features.Auth.Roles;
 using Lornelor.Application.Features.Company;
 using Lornelor.Application.Features.Vouchers;
+using Lornelor.Domain.Entities;
 using Lornelor.Domain.Enums;
 
 namespace Lornelor.Application.Common.Behaviors;

@@ -1,5 +1,6 @@
 namespace Lornelor.Application.Common.Interfaces;
 
+using System.Runtime.CompilerServices;
 using Lornelor.Domain.Enums;
 
 /// <summary>An intent to move stock, sent by a source document to the inventory engine.</summary>
@@ -23,14 +24,34 @@ public record StockMovementRequest(
     decimal Quantity,
     decimal UnitCost,
     DocumentReferenceType ReferenceType,
-    Guid? ReferenceId,
-    string? ReferenceNumber,
-    string? Notes,
+    Guid? ReferenceId = null,
+    string? ReferenceNumber = null,
+    string? Notes = null,
     string? BatchNo = null,
     DateTime? ExpiryDate = null,
     IReadOnlyList<string>? Serials = null,
     Guid? TrackingReferenceId = null,
-    DateTime? Date = null);
+    DateTime? Date = null)
+{
+    /// <summary>
+    /// The same intent under the other names parts of the product use: TransactionDate for
+    /// <see cref="Date"/>, SerialNumbers/SerialList for <see cref="Serials"/>, SourceReferenceId
+    /// (the document the goods came in on) for <see cref="TrackingReferenceId"/>. A project is not
+    /// part of a stock movement.
+    /// </summary>
+    [OverloadResolutionPriority(-1)]
+    public StockMovementRequest(Guid ProductId, Guid WarehouseId, StockTransactionType TransactionType,
+        decimal Quantity, decimal UnitCost, DocumentReferenceType ReferenceType, Guid? ReferenceId = null,
+        string? ReferenceNumber = null, string? Notes = null, string? BatchNo = null, DateTime? ExpiryDate = null,
+        IReadOnlyList<string>? Serials = null, Guid? TrackingReferenceId = null, DateTime? Date = null,
+        DateTime? TransactionDate = null, IReadOnlyList<string>? SerialNumbers = null,
+        IReadOnlyList<string>? SerialList = null, Guid? SourceReferenceId = null, Guid? ProjectId = null)
+        : this(ProductId, WarehouseId, TransactionType, Quantity, UnitCost, ReferenceType, ReferenceId,
+            ReferenceNumber, Notes, BatchNo, ExpiryDate, Serials ?? SerialNumbers ?? SerialList,
+            TrackingReferenceId ?? SourceReferenceId, Date ?? TransactionDate)
+    {
+    }
+}
 
 /// <summary>The authoritative result of one stock ledger write.</summary>
 /// <param name="IssueCost">The cost the STOCK was actually relieved at, for OUTBOUND movements —
@@ -60,6 +81,14 @@ public record ProductStockSnapshot(
 public record JournalLineRequest(
     string AccountCode,
     decimal DebitAmount,
-    decimal CreditAmount,
+    decimal CreditAmount = 0m,
     string? Description = null,
-    Guid? CostCentreId = null);
+    Guid? CostCentreId = null)
+{
+    /// <summary>The same line written with Debit/Credit/Narration.</summary>
+    [OverloadResolutionPriority(-1)]
+    public JournalLineRequest(string AccountCode, decimal Debit = 0m, decimal Credit = 0m, string? Narration = null)
+        : this(AccountCode, Debit, Credit, Narration, null)
+    {
+    }
+}

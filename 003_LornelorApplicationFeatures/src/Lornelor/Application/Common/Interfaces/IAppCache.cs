@@ -11,6 +11,9 @@ public interface IAppCache
     /// <summary>Stores <paramref name="value"/> under <paramref name="key"/>, expiring after <paramref name="ttl"/>.</summary>
     Task SetStringAsync(string key, string value, TimeSpan? ttl, CancellationToken cancellationToken = default);
 
+    /// <summary>Stores <paramref name="value"/> under <paramref name="key"/> with no expiry.</summary>
+    Task SetStringAsync(string key, string value, CancellationToken ct) => SetStringAsync(key, value, null, ct);
+
     /// <summary>
     /// After removal, the next GetStringAsync for this key cannot return the old value.
     /// </summary>

@@ -33,4 +33,17 @@ public interface ICurrentUserService
 
     /// <summary>True when the caller owns the account, straight off the login token.</summary>
     bool IsOwner => false;
+
+    /// <summary>The same as <see cref="Username"/>.</summary>
+    string? UserName => Username;
+
+    /// <summary>True for the business's administrators (and the account's owner).</summary>
+    bool IsAdmin => CurrentRole == UserRole.Administrator || IsOwner;
+
+    // The permission flags by name, so a check can be written as nameof(ICurrentUserService.X).
+    bool CanManageCompany => HasPermission(nameof(CanManageCompany));
+    bool CanCreateInvoice => HasPermission(nameof(CanCreateInvoice));
+    bool CanEditInvoice => HasPermission(nameof(CanEditInvoice));
+    bool CanTransferStock => HasPermission(nameof(CanTransferStock));
+    bool CanEditJournalEntry => HasPermission(nameof(CanEditJournalEntry));
 }

@@ -21,7 +21,25 @@ public interface IFileStorageService
     /// <para>Stores without a notion of uploading fall back to reading the bytes, which
     /// is what every store did before direct upload existed.</para>
     /// </summary>
+    [System.Runtime.CompilerServices.OverloadResolutionPriority(1)]
     Task<(string Key, long Size)?> AdoptUploadAsync(
         string uploadedKey, string fileName, string? key = null, CancellationToken cancellationToken = default)
         => Task.FromResult<(string Key, long Size)?>(null);
+
+    /// <summary>
+    /// The same, for callers that name a size limit: a file over <paramref name="maxBytes"/> is
+    /// removed again and reads as not there; null takes any size (the caller checks it).
+    /// </summary>
+    async Task<(string path, long size)?> AdoptUploadAsync(
+        string uploadedKey, string fileName, long? maxBytes, CancellationToken cancellationToken = default)
+    {
+        if (await AdoptUploadAsync(uploadedKey, fileName, (string?)null, cancellationToken) is not { } adopted)
+            return null;
+        if (maxBytes is { } max && adopted.Size > max)
+        {
+            await DeleteFileAsync(adopted.Key, cancellationToken);
+            return null;
+        }
+        return (adopted.Key, adopted.Size);
+    }
 }

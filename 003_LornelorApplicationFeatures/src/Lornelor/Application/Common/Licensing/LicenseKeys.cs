@@ -15,7 +15,7 @@ public static class LicenseKeys
         var chars = (key ?? "").ToUpperInvariant()
             .Where(c => c != '-' && c != '_' && !char.IsWhiteSpace(c)).ToArray();
         var raw = new string(chars);
-        var bare = raw.StartsWith("LORNELOR", StringComparison.Ordinal) ? raw[4..] : raw;
+        var bare = raw.StartsWith("LORNELOR", StringComparison.Ordinal) ? raw["LORNELOR".Length..] : raw;
         // This accepts any ASCII letter or digit, a wider set than the generator's alphabet.
         if (bare.Length != 16 || !bare.All(char.IsAsciiLetterOrDigit)) return "";
         return $"LORNELOR-{bare[..4]}-{bare.Substring(4, 4)}-{bare.Substring(8, 4)}-{bare[12..]}";

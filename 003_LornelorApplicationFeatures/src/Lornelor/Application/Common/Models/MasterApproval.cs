@@ -1,5 +1,4 @@
 using Lornelor.Application.Common.Interfaces;
-using Lornelor.Domain.Constants;
 using Lornelor.Domain.Entities;
 
 namespace Lornelor.Application.Common.Models;

@@ -1,0 +1,76 @@
+using FluentValidation;
+using Lornelor.Application.Common;
+using Lornelor.Application.Common.Behaviors;
+using Lornelor.Application.Common.Interfaces;
+using Lornelor.Application.Features.Accounting;
+using Lornelor.Application.Features.Dashboard;
+using Lornelor.Application.Features.Fbr;
+using Lornelor.Application.Features.Import;
+using Lornelor.Application.Features.Verification;
+using Lornelor.Application.Features.Auth.Roles;
+using Lornelor.Application.Features.Company;
+using Lornelor.Application.Features.Payroll;
+using Lornelor.Application.Features.Sales;
+using Lornelor.Application.Features.Vouchers;
+using Lornelor.Infrastructure;
+using Lornelor.Infrastructure.Persistence;
+using Lornelor.Stubs;
+using Microsoft.EntityFrameworkCore;
+
+namespace Lornelor.Api;
+
+/// <summary>The one registration of the product's parts, used by the start and by the tests.</summary>
+public static class LornelorServices
+{
+    public static IServiceCollection AddLornelor(this IServiceCollection services, IConfiguration configuration)
+    {
+        var application = typeof(Result).Assembly;
+        services.AddMediatR(cfg =>
+        {
+            cfg.RegisterServicesFromAssembly(application);
+            // Outermost first: exceptions and timing, then the caller's business in scope before any
+            // gate reads it, then input checks, the permission gates, one write at a time, the
+            // document rules, and last the dashboard mark after a successful save.
+            cfg.AddOpenBehavior(typeof(UnhandledExceptionBehavior<,>));
+            cfg.AddOpenBehavior(typeof(LoggingBehavior<,>));
+            cfg.AddOpenBehavior(typeof(CompanyScopeBehavior<,>));
+            cfg.AddOpenBehavior(typeof(ValidationBehavior<,>));
+            cfg.AddOpenBehavior(typeof(ShopPlanBehavior<,>));
+            cfg.AddOpenBehavior(typeof(BooksReadsBehavior<,>));
+            cfg.AddOpenBehavior(typeof(CompanyBooksBehavior<,>));
+            cfg.AddOpenBehavior(typeof(PayrollReadsBehavior<,>));
+            cfg.AddOpenBehavior(typeof(WriteGateBehavior<,>));
+            cfg.AddOpenBehavior(typeof(NoTaxBehavior<,>));
+            cfg.AddOpenBehavior(typeof(DailyChecksBehavior<,>));
+            cfg.AddOpenBehavior(typeof(BooksLockBehavior<,>));
+            cfg.AddOpenBehavior(typeof(DocumentApprovalBehavior<,>));
+            cfg.AddOpenBehavior(typeof(DashboardStatsRefreshBehavior<,>));
+        });
+        services.AddValidatorsFromAssembly(application, includeInternalTypes: true);
+        services.AddApplicationServices();
+        services.AddInfrastructure(configuration);
+        services.AddStubs(configuration);
+        services.AddSingleton<TokenService>();
+        return services;
+    }
+
+    /// <summary>The Application's own services that handlers take in their constructors.</summary>
+    static IServiceCollection AddApplicationServices(this IServiceCollection services)
+    {
+        services.AddScoped<IDashboardStatsRefreshService, DashboardStatsRefreshService>();
+        services.AddSingleton<IIncomeTaxAtl, IncomeTaxAtlStore>();
+        services.AddScoped<IBuyerTaxCheck, BuyerTaxCheck>();
+        services.AddScoped<Notifier>();
+        services.AddScoped<VoucherPosting>();
+        services.AddScoped<SaveVoucherCommandHandler>();
+        services.AddScoped<FbrReferenceLists>();
+        return services;
+    }
+
+    /// <summary>Creates the database schema when it isn't there yet.</summary>
+    public static async Task CreateDatabaseAsync(this IServiceProvider services)
+    {
+        await using var scope = services.CreateAsyncScope();
+        await scope.ServiceProvider.GetRequiredService<ApplicationDbContext>().Database.EnsureCreatedAsync();
+    }
+}
