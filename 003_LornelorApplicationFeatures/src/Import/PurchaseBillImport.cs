@@ -5,6 +5,7 @@ using Lornelor.Application.Features.Fbr;
 using Lornelor.Application.Features.Inventory;
 using Lornelor.Application.Features.Purchases;
 using Lornelor.Domain.Entities;
+using Lornelor.Domain.Enums;
 
 namespace Lornelor.Application.Features.Import;
 

@@ -36,7 +36,15 @@ internal static partial class VoucherImport
     /// A voucher the book already holds: the fingerprint of its lines, its
     /// numbers, and whether it waits.
     /// </summary>
-    internal sealed record ImportedVoucher(string Fingerprint, string Numbers, bool Waiting = false);
+    internal sealed record ImportedVoucher(string Fingerprint, string Numbers, bool Waiting = false)
+    {
+        /// <summary>With the voucher's identity (prefix|number) it is filed under.</summary>
+        public ImportedVoucher(string key, string numbers, bool waiting, string fingerprint)
+            : this(fingerprint, numbers, waiting) => Key = key;
+
+        /// <summary>The voucher's identity, prefix|number; empty when it was not read from a key.</summary>
+        public string Key { get; init; } = string.Empty;
+    }
 
     internal sealed partial class LegacyCheck
     {

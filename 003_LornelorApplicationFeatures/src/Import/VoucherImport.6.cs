@@ -54,6 +54,17 @@ internal static partial class VoucherImport
         return result;
     }
 
+    /// <summary>
+    /// An import key reads prefix|identity|fingerprint: the first two parts name the voucher (the
+    /// identity lower-cased, as Ident gives it) and the rest is its fingerprint. A key with fewer
+    /// parts cannot be split and gives null.
+    /// </summary>
+    private static (string Identity, string Fingerprint)? ParseKey(string importKey)
+    {
+        var parts = importKey.Split('|', 3);
+        return parts.Length < 3 ? null : (parts[0] + "|" + parts[1].ToLowerInvariant(), parts[2]);
+    }
+
     /// <summary>Customers and suppliers in one catalog.</summary>
     private static async Task<List<PartyRef>> ReadPartiesAsync(Guid companyId, IApplicationDbContext db, CancellationToken ct)
     {

@@ -114,12 +114,12 @@ internal static partial class VoucherImport
         // Only pending approvals count, so a rejected one no longer blocks the same voucher being
         // uploaded again.
         var waiting = await db.VoucherApprovals.AsNoTracking()
-            .Where(a => a.CompanyId == companyId && a.Status == VoucherApprovalStatus.Pending && a.ImportKey != null)
+            .Where(a => a.CompanyId == companyId && a.Status == ApprovalStatus.Pending && a.ImportKey != null)
             .Select(a => new { a.Id, a.ImportKey })
             .ToListAsync(ct);
         var posted = await db.Vouchers.AsNoTracking()
             .Where(v => v.CompanyId == companyId && v.ImportKey != null)
-            .Select(v => new { v.VoucherNo, v.ImportKey })
+            .Select(v => new { VoucherNo = v.VoucherNumber, v.ImportKey })
             .ToListAsync(ct);
 
         // An import key reads prefix|identity|fingerprint.
@@ -305,20 +305,8 @@ internal static partial class VoucherImport
         return new Shape(c.Kind, c.Date.Date, total, Canonical(postings), Clean(c.Reference), Clean(c.VoucherNumber));
     }
 
-    private static async Task<List<PartyRef>> PartiesAsync(IApplicationDbContext db, Guid companyId, CancellationToken ct)
-    {
-        // Customers and suppliers together; a code may stand on both sides, and the caller asks
-        // which one is meant.
-        var customers = await db.Customers.AsNoTracking()
-            .Where(c => c.CompanyId == companyId && !c.IsDeleted)
-            .Select(c => new PartyRef(c.Id, c.Code, c.Name, true))
-            .ToListAsync(ct);
-        var suppliers = await db.Suppliers.AsNoTracking()
-            .Where(s => s.CompanyId == companyId && !s.IsDeleted)
-            .Select(s => new PartyRef(s.Id, s.Code, s.Name, false))
-            .ToListAsync(ct);
-        return [.. customers, .. suppliers];
-    }
+    private static Task<List<PartyRef>> PartiesAsync(IApplicationDbContext db, Guid companyId, CancellationToken ct) =>
+        ReadPartiesAsync(companyId, db, ct);
 
     private static List<PartyRef> PartiesByCode(List<PartyRef> parties, string given) =>
         parties.Where(p => string.Equals(p.Code, given, StringComparison.OrdinalIgnoreCase)).ToList();
