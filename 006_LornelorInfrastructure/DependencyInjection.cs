@@ -40,6 +40,8 @@ public static class DependencyInjection
         services.AddScoped<IEmailSender, EmailSender>();
         services.AddScoped<ILocalUserSyncService, LocalUserSyncService>();
         services.AddScoped<ILocalCompanySyncService, LocalCompanySyncService>();
+        services.AddScoped<IAccountingService, AccountingService>();
+        services.AddScoped<IInventoryService, InventoryService>();
         return services;
     }
 }

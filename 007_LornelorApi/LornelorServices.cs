@@ -35,7 +35,6 @@ public static class LornelorServices
             cfg.AddOpenBehavior(typeof(LoggingBehavior<,>));
             cfg.AddOpenBehavior(typeof(CompanyScopeBehavior<,>));
             cfg.AddOpenBehavior(typeof(ValidationBehavior<,>));
-            cfg.AddOpenBehavior(typeof(ShopPlanBehavior<,>));
             cfg.AddOpenBehavior(typeof(BooksReadsBehavior<,>));
             cfg.AddOpenBehavior(typeof(CompanyBooksBehavior<,>));
             cfg.AddOpenBehavior(typeof(PayrollReadsBehavior<,>));
@@ -47,7 +46,7 @@ public static class LornelorServices
             cfg.AddOpenBehavior(typeof(DashboardStatsRefreshBehavior<,>));
         });
         services.AddValidatorsFromAssembly(application, includeInternalTypes: true);
-        services.AddApplicationServices();
+        services.AddApplicationServices(configuration);
         services.AddInfrastructure(configuration);
         services.AddStubs(configuration);
         services.AddSingleton<TokenService>();
@@ -55,13 +54,14 @@ public static class LornelorServices
     }
 
     /// <summary>The Application's own services that handlers take in their constructors.</summary>
-    static IServiceCollection AddApplicationServices(this IServiceCollection services)
+    static IServiceCollection AddApplicationServices(this IServiceCollection services, IConfiguration configuration)
     {
         services.AddScoped<IDashboardStatsRefreshService, DashboardStatsRefreshService>();
-        services.AddSingleton<IIncomeTaxAtl, IncomeTaxAtlStore>();
+        // FBR's income-tax ATL list, kept in the data folder; Fbr:AtlUrl points its download at another address.
+        services.AddSingleton<IIncomeTaxAtl>(_ => new IncomeTaxAtlStore(
+            Path.Combine(configuration["Storage:Root"] ?? "data", "atl"), configuration["Fbr:AtlUrl"]));
         services.AddScoped<IBuyerTaxCheck, BuyerTaxCheck>();
         services.AddScoped<Notifier>();
-        services.AddScoped<VoucherPosting>();
         services.AddScoped<SaveVoucherCommandHandler>();
         services.AddScoped<FbrReferenceLists>();
         return services;

@@ -2,6 +2,7 @@ using Lornelor.Application.Common.Interfaces;
 using Lornelor.Application.Common.Licensing;
 using Lornelor.Application.Features.Account;
 using Lornelor.Application.Features.Auth.Commands;
+using Lornelor.Application.Features.Fbr;
 using Lornelor.Infrastructure.Services;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -20,6 +21,10 @@ public static class StubServices
         services.AddSingleton<LicenseServerStandIn>();
         services.AddSingleton<ILicenseAccounts>(sp => sp.GetRequiredService<LicenseServerStandIn>());
         services.AddSingleton<ILicenseAllowlistSource>(sp => sp.GetRequiredService<LicenseServerStandIn>());
+        services.AddSingleton<FbrStandInTable>();
+        services.AddScoped<IFbrInvoiceService, FbrInvoiceStandIn>();
+        services.AddSingleton<IFbrHsUnits, FbrHsUnitsStandIn>();
+        services.AddSingleton<IAiChatClient, AiChatStandIn>();
         return services;
     }
 }

@@ -94,6 +94,7 @@ public partial class ApplicationDbContext
     public DbSet<Employee> Employees => Set<Employee>();
     public DbSet<SalaryPayment> SalaryPayments => Set<SalaryPayment>();
     public DbSet<ProvidentFundPayout> ProvidentFundPayouts => Set<ProvidentFundPayout>();
+    public DbSet<Lornelor.Application.Features.Payroll.ProvidentFundContribution> ProvidentFundContributions => Set<Lornelor.Application.Features.Payroll.ProvidentFundContribution>();
     public DbSet<EmployeeLoan> EmployeeLoans => Set<EmployeeLoan>();
     public DbSet<LeaveEntry> LeaveEntries => Set<LeaveEntry>();
     public DbSet<GratuityEntry> GratuityEntries => Set<GratuityEntry>();

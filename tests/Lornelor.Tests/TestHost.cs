@@ -78,7 +78,7 @@ public sealed class TestHost : IAsyncDisposable
     {
         var sent = await SendAsync(new SendSignUpCodeCommand(email, "Owner"));
         if (sent.IsFailure) throw new InvalidOperationException(sent.Error);
-        var created = await SendAsync(new CreateShopCommand(null, shop, "Owner Name", email, password, Email: email, EmailCode: CodeMailedTo(email)));
+        var created = await SendAsync(new CreateShopCommand(null, shop, "Owner Name", "owner", password, Email: email, EmailCode: CodeMailedTo(email)));
         if (created.IsFailure) throw new InvalidOperationException(created.Error);
         return await SignInAsync(email, password);
     }

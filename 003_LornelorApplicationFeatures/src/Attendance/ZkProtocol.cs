@@ -486,12 +486,12 @@ internal sealed class ZkSession : IAsyncDisposable
         return (command, packet[8..], reply);
     }
 
-    /// <summary>How many punches and how many users the machine holds,
+    /// <summary>How many users and how many punches the machine holds,
     /// as it counts them.</summary>
-    public async Task<(int Punches, int Users)> SizesAsync()
+    public async Task<(int Users, int Punches)> SizesAsync()
     {
         var (command, data, _) = await SendAsync(ZkProtocol.GetFreeSizes, []);
-        // Needs at least 36 bytes so that the 32-bit counts at offsets 16 (punches) and 32 (users)
+        // Needs at least 36 bytes so that the 32-bit counts at offsets 16 (users) and 32 (punches)
         // can be read.
         if (command != ZkProtocol.AckOk || data.Length < 36)
             throw new AttendanceMachineException("The machine didn't say how many punches it holds.");

@@ -43,7 +43,7 @@ public sealed class GetOwnerDaySummaryQueryHandler : IRequestHandler<GetOwnerDay
         var sales = await _db.SalesInvoices.AsNoTracking()
             .Where(i => i.CompanyId == id && !i.IsDeleted
                         && i.InvoiceDate >= day && i.InvoiceDate < next
-                        && i.Status != InvoiceStatus.Void && i.Status != InvoiceStatus.Rejected)
+                        && i.Status != DocumentStatus.Void && i.Status != DocumentStatus.Rejected)
             .Select(i => new { i.Id, i.TotalAmount, i.PaidAmount })
             .ToListAsync(ct);
 
@@ -55,7 +55,7 @@ public sealed class GetOwnerDaySummaryQueryHandler : IRequestHandler<GetOwnerDay
         // Goods taken back on the day are reported beside the sales.
         var returned = await _db.CustomerReturns.AsNoTracking()
             .Where(r => r.CompanyId == id && !r.IsDeleted
-                        && r.Status != InvoiceStatus.Rejected
+                        && r.Status != DocumentStatus.Rejected
                         && r.ReturnDate >= day && r.ReturnDate < next)
             .SumAsync(r => (decimal?)r.TotalAmount, ct) ?? 0m;
 
@@ -66,7 +66,7 @@ public sealed class GetOwnerDaySummaryQueryHandler : IRequestHandler<GetOwnerDay
         var purchases = await _db.PurchaseInvoices.AsNoTracking()
             .Where(i => i.CompanyId == id && !i.IsDeleted
                         && i.InvoiceDate >= day && i.InvoiceDate < next
-                        && i.Status != InvoiceStatus.Void && i.Status != InvoiceStatus.Rejected)
+                        && i.Status != DocumentStatus.Void && i.Status != DocumentStatus.Rejected)
             .SumAsync(i => (decimal?)i.TotalAmount, ct) ?? 0m;
 
         var paidOut = await _db.SupplierPayments.AsNoTracking()

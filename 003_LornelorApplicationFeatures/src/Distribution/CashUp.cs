@@ -37,7 +37,7 @@ public sealed class GetCashUpQueryHandler : IRequestHandler<GetCashUpQuery, Resu
 
         var sales = await _db.SalesInvoices.AsNoTracking()
             .Where(i => i.CompanyId == companyId && !i.IsDeleted && i.CollectedByUserId != null
-                        && i.Status != SalesStatus.Cancelled && i.Status != SalesStatus.Draft
+                        && i.Status != DocumentStatus.Cancelled && i.Status != DocumentStatus.Draft
                         && (i.PaymentMode == InvoicePaymentMode.Cash
                             || (i.IsPosSale && i.PosPaymentMethod == PosPaymentMethod.Cash))
                         && i.InvoiceDate < next)

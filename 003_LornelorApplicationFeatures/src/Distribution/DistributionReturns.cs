@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Common.Interfaces;
 using Lornelor.Domain.Entities;
+using Lornelor.Domain.Enums;
 
 namespace Lornelor.Application.Features.Distribution;
 
@@ -11,7 +12,7 @@ internal static class DistributionReturns
     {
         // The range is half-open, from inclusive and to exclusive. Net excludes tax and round-off.
         var returns = await db.CustomerReturns.AsNoTracking()
-            .Where(r => r.CompanyId == companyId && !r.IsDeleted && r.Status != DocumentLifecycleStatus.Cancelled && r.ReturnDate >= from && r.ReturnDate < to)
+            .Where(r => r.CompanyId == companyId && !r.IsDeleted && r.Status != DocumentStatus.Cancelled && r.ReturnDate >= from && r.ReturnDate < to)
             .Select(r => new { r.Id, r.CustomerId, r.SalesInvoiceId, Net = r.TotalAmount - r.TaxAmount - r.RoundOffAmount })
             .ToListAsync(ct);
         var notes = await db.CustomerCreditNotes.AsNoTracking()

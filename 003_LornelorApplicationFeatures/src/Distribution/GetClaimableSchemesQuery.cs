@@ -2,6 +2,7 @@ using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
+using Lornelor.Domain.Enums;
 
 namespace Lornelor.Application.Features.Distribution;
 
@@ -64,10 +65,10 @@ public sealed class GetClaimableSchemesQueryHandler
                         && !x.i.IsDeleted
                         && x.i.InvoiceDate >= from && x.i.InvoiceDate < to
                         // Draft and Voided never stand as a committed sale.
-                        && x.i.Status != Lornelor.Domain.Enums.SalesInvoiceStatus.Draft
-                        && x.i.Status != Lornelor.Domain.Enums.SalesInvoiceStatus.Voided
+                        && x.i.Status != Lornelor.Domain.Enums.DocumentStatus.Draft
+                        && x.i.Status != Lornelor.Domain.Enums.DocumentStatus.Voided
                         && supplierProducts.Contains(x.l.ProductId))
-            .SumAsync(x => x.l.DiscountAmount, ct);
+            .SumAsync(x => (decimal?)x.l.DiscountAmount, ct);
 
         // A null sum, as SQL gives over no rows, is reported as 0. Math.Round rounds half to even:
         // 12.345 becomes 12.34, 12.355 becomes 12.36.

@@ -3,6 +3,7 @@ using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
 using Lornelor.Domain.Entities;
+using Lornelor.Domain.Enums;
 
 namespace Lornelor.Application.Features.Distribution;
 
@@ -39,7 +40,7 @@ public sealed class GetInactiveShopsQueryHandler : IRequestHandler<GetInactiveSh
         var last = await db.SalesInvoices.AsNoTracking()
             .Where(i => i.CompanyId == companyId && !i.IsDeleted
                      && i.CustomerId != null && ids.Contains(i.CustomerId.Value)
-                     && (int)i.Status != (int)InvoiceStatus.Draft && (int)i.Status != (int)InvoiceStatus.Cancelled)
+                     && (int)i.Status != (int)DocumentStatus.Draft && (int)i.Status != (int)DocumentStatus.Cancelled)
             .GroupBy(i => i.CustomerId)
             .Select(g => new { g.Key, Last = g.Max(i => i.InvoiceDate) })
             .ToDictionaryAsync(g => g.Key!.Value, g => g.Last, ct);

@@ -2,6 +2,7 @@ using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
+using Lornelor.Domain.Enums;
 
 namespace Lornelor.Application.Features.Distribution;
 
@@ -29,7 +30,7 @@ public sealed class GetLoadableInvoicesQueryHandler : IRequestHandler<GetLoadabl
         var invoices = await _db.SalesInvoices.AsNoTracking()
             .Where(i => i.CompanyId == companyId
                         && !i.IsDeleted
-                        && i.Status == InvoiceStatus.Posted
+                        && i.Status == DocumentStatus.Posted
                         && !i.IsPosSale
                         && i.LoadSheetId == null
                         && i.InvoiceDate >= from && i.InvoiceDate < to)

@@ -2,6 +2,7 @@ using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
+using Lornelor.Domain.Entities;
 
 namespace Lornelor.Application.Features.Distribution;
 

@@ -25,7 +25,7 @@ public sealed class GetProductivityQueryHandler(IApplicationDbContext db, ICurre
         var sales = await db.SalesInvoices.AsNoTracking()
             .Where(i => i.CompanyId == companyId && !i.IsDeleted && i.CustomerId != null
                         && i.InvoiceDate >= from && i.InvoiceDate < to
-                        && i.Status != InvoiceStatus.Draft && i.Status != InvoiceStatus.Cancelled)
+                        && i.Status != DocumentStatus.Draft && i.Status != DocumentStatus.Cancelled)
             .Select(i => new { i.CustomerId, i.SalesmanId, Net = i.SubTotal - i.DiscountAmount })
             .ToListAsync(ct);
 

@@ -3,6 +3,7 @@ using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
 using Lornelor.Domain.Entities;
+using Lornelor.Domain.Enums;
 
 namespace Lornelor.Application.Features.Distribution;
 
@@ -68,7 +69,7 @@ public sealed class GetRecoverySheetQueryHandler(IApplicationDbContext db)
             .Where(i =>
                 i.CompanyId == companyId
                 && !i.IsDeleted
-                && i.Status == SalesInvoiceStatus.Posted
+                && i.Status == DocumentStatus.Posted
                 && i.CustomerId != null
                 && i.TotalAmount > i.PaidAmount
                 && i.InvoiceDate <= date

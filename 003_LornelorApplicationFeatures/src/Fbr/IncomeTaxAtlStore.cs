@@ -29,9 +29,12 @@ public sealed class IncomeTaxAtlStore : IIncomeTaxAtl, IDisposable
     private string? _status;
     private CancellationTokenSource? _daily;
 
-    public IncomeTaxAtlStore(string folder)
+    /// <param name="sourceUrl">Where FBR's workbook is fetched from (setting Fbr:AtlUrl); FBR's own
+    /// address when not given.</param>
+    public IncomeTaxAtlStore(string folder, string? sourceUrl = null)
     {
         _folder = folder;
+        _sourceUrl = string.IsNullOrWhiteSpace(sourceUrl) ? SourceUrl : sourceUrl.Trim();
         // A missing or unreadable meta file gives empty values, so the first check downloads.
         _meta = ReadMeta() ?? new Meta(null, null, 0, 0, null, null);
         OpenIndex();
@@ -39,6 +42,8 @@ public sealed class IncomeTaxAtlStore : IIncomeTaxAtl, IDisposable
     }
 
     private readonly string _folder;
+
+    private readonly string _sourceUrl;
 
     private string Folder => _folder;
 
@@ -217,7 +222,7 @@ public sealed class IncomeTaxAtlStore : IIncomeTaxAtl, IDisposable
             Directory.CreateDirectory(Folder);
 
             _status = "Asking FBR whether the list changed…";
-            using var head = new HttpRequestMessage(HttpMethod.Head, SourceUrl);
+            using var head = new HttpRequestMessage(HttpMethod.Head, _sourceUrl);
             using var probe = await Http.SendAsync(head, cancellationToken);
             probe.EnsureSuccessStatusCode();
 
@@ -238,7 +243,7 @@ public sealed class IncomeTaxAtlStore : IIncomeTaxAtl, IDisposable
 
             // 1048576 is 1024 × 1024, so 52,428,800 bytes shows as "50 MB".
             _status = $"Downloading FBR's list ({length / 1048576.0:N0} MB)…";
-            using (var get = await Http.GetAsync(SourceUrl, HttpCompletionOption.ResponseHeadersRead, cancellationToken))
+            using (var get = await Http.GetAsync(_sourceUrl, HttpCompletionOption.ResponseHeadersRead, cancellationToken))
             {
                 get.EnsureSuccessStatusCode();
                 await using (var incoming = await get.Content.ReadAsStreamAsync(cancellationToken))

@@ -64,15 +64,11 @@ internal sealed partial class ImportPlanner
         }
 
         var save = await ctx.Sender.Send(new SaveAccountCommand(
-            AccountId: null, ParentAccountId: target, Code: code, Name: name,
-            IsGroup: isGroup, ExplicitType: null, IsActive: true,
-            MasterDetails: alias is null
+            AccountId: null, ParentId: target, Code: code, Name: name,
+            IsGroup: isGroup, Type: null, IsActive: true,
+            Details: alias is null
                 ? null
-                : new AccountMasterDetails(
-                    Alias: alias, Strn: null, Cnic: null, Ntn: null,
-                    Address: null, City: null, Province: null,
-                    Country: null, Phone1: null, Phone2: null,
-                    Email: null)), ctx.Ct);
+                : new AccountMasterDetails(Alias: alias)), ctx.Ct);
         if (save.IsFailure) return save.Error;
 
         if (isGroup)
@@ -123,15 +119,11 @@ internal sealed partial class ImportPlanner
             var parent = parentId
                 ?? (ctx.NewGroups.TryGetValue(parentKey, out var added) ? added : currentParentId);
             var save = await ctx.Sender.Send(new SaveAccountCommand(
-                AccountId: id, ParentAccountId: parent, Code: code, Name: name,
-                IsGroup: isGroup, ExplicitType: null, IsActive: isActive,
-                MasterDetails: alias is null
+                AccountId: id, ParentId: parent, Code: code, Name: name,
+                IsGroup: isGroup, Type: null, IsActive: isActive,
+                Details: alias is null
                     ? null
-                    : new AccountMasterDetails(
-                        Alias: alias, Strn: null, Cnic: null, Ntn: null,
-                        Address: null, City: null, Province: null,
-                        Country: null, Phone1: null, Phone2: null,
-                        Email: null)), ctx.Ct);
+                    : new AccountMasterDetails(Alias: alias)), ctx.Ct);
             if (save.IsFailure) return save.Error;
         }
 
@@ -189,14 +181,14 @@ internal sealed partial class ImportPlanner
         var created = customers
             ? await ctx.Sender.Send(new CreateCustomerCommand(
                 Code: newCode, Name: name, Phone: v.OrNull("phone"), Email: v.OrNull("email"),
-                Address: v.OrNull("address"), Ntn: v.OrNull("ntn"), Cnic: null,
+                Address: v.OrNull("address"), NTNCNIC: v.OrNull("ntn"),
                 RegistrationType: newRegistration, CreditLimit: limit ?? 0, OpeningBalance: 0,
-                Strn: v.OrNull("strn"), CnicFull: v.OrNull("cnic"), City: v.OrNull("city")), ctx.Ct)
+                SalesTaxRegistrationNo: v.OrNull("strn"), Cnic: v.OrNull("cnic"), City: v.OrNull("city")), ctx.Ct)
             : await ctx.Sender.Send(new CreateSupplierCommand(
                 Code: newCode, Name: name, Phone: v.OrNull("phone"), Email: v.OrNull("email"),
-                Address: v.OrNull("address"), CreditLimit: limit ?? 0, Ntn: v.OrNull("ntn"),
-                Strn: null, RegistrationType: newRegistration, BusinessStrn: v.OrNull("strn"),
-                CnicFull: v.OrNull("cnic"), City: v.OrNull("city")), ctx.Ct);
+                Address: v.OrNull("address"), CreditLimit: limit ?? 0, NTNCNIC: v.OrNull("ntn"),
+                RegistrationType: newRegistration, SalesTaxRegistrationNo: v.OrNull("strn"),
+                Cnic: v.OrNull("cnic"), City: v.OrNull("city")), ctx.Ct);
         if (created.IsFailure) return created.Error;
         return row.Posts ? await PostPartyOpeningAsync(ctx, kind, created.Value, opening) : null;
     }
@@ -219,19 +211,19 @@ internal sealed partial class ImportPlanner
             ? await ctx.Sender.Send(new UpdateCustomerCommand(
                 Id: match.Id, Code: match.Code, Name: name,
                 Phone: v.OrNull("phone") ?? match.Phone, Email: v.OrNull("email") ?? match.Email,
-                Address: v.OrNull("address") ?? match.Address, Ntn: v.OrNull("ntn") ?? match.Ntn,
+                Address: v.OrNull("address") ?? match.Address, NTNCNIC: v.OrNull("ntn") ?? match.Ntn,
                 Province: match.Province, RegistrationType: updatedRegistration,
                 CreditLimit: limit ?? match.CreditLimit, IsActive: match.IsActive,
-                Strn: v.OrNull("strn") ?? match.Strn,
-                CnicFull: v.OrNull("cnic") ?? match.Cnic, City: v.OrNull("city") ?? match.City), ctx.Ct)
+                SalesTaxRegistrationNo: v.OrNull("strn") ?? match.Strn,
+                Cnic: v.OrNull("cnic") ?? match.Cnic, City: v.OrNull("city") ?? match.City), ctx.Ct)
             : await ctx.Sender.Send(new UpdateSupplierCommand(
                 Id: match.Id, Code: match.Code, Name: name,
                 Phone: v.OrNull("phone") ?? match.Phone, Email: v.OrNull("email") ?? match.Email,
                 Address: v.OrNull("address") ?? match.Address,
                 CreditLimit: limit ?? match.CreditLimit, IsActive: match.IsActive,
-                Ntn: v.OrNull("ntn") ?? match.Ntn, Province: match.Province,
+                NTNCNIC: v.OrNull("ntn") ?? match.Ntn, Province: match.Province,
                 RegistrationType: registration ?? match.RegistrationType,
-                Strn: v.OrNull("strn") ?? match.Strn, CnicFull: v.OrNull("cnic") ?? match.Cnic,
+                SalesTaxRegistrationNo: v.OrNull("strn") ?? match.Strn, Cnic: v.OrNull("cnic") ?? match.Cnic,
                 City: v.OrNull("city") ?? match.City), ctx.Ct);
         // The opening is booked only after the update succeeds; a null opening books nothing.
         return updated.IsFailure ? updated.Error

@@ -105,7 +105,7 @@ internal sealed partial class ImportPlanner
             var debitNormal = parentInChart?.AccountType ?? AccountType.Asset;
             var opening = Opening(cells, ChartRules.IsDebitNormal(debitNormal), errors, "opening");
             // A group may only have a zero opening balance.
-            if (opening is { } op && (op.Dr != 0m || op.Cr != 0m) && isGroup)
+            if (opening is { } op && (op.Debit != 0m || op.Credit != 0m) && isGroup)
                 errors.Add("A group can't have an opening balance; give it to the accounts under it.");
 
             // What the chart already has at this code, used to say: an update, a no-op, a
@@ -141,7 +141,7 @@ internal sealed partial class ImportPlanner
             if (result.Status == ImportRowStatus.Error) continue;
 
             result.Order = order;
-            result.Posts = opening is { } o && (o.Dr != 0m || o.Cr != 0m);
+            result.Posts = opening is { } o && (o.Debit != 0m || o.Credit != 0m);
 
             // This is null when the parent is a group from the file, so its key is passed as well.
             var parentId = parentInChart?.Id;
@@ -151,7 +151,7 @@ internal sealed partial class ImportPlanner
             if (atChart != null)
             {
                 // Skip applies to every match, standard or not.
-                if (_existing == ImportDuplicateBehavior.Skip)
+                if (_existing == ExistingRecords.Skip)
                 {
                     result.Status = ImportRowStatus.Skip;
                     result.Message = $"Already in the chart as {atChart.Code} {atChart.Name}.";
@@ -168,9 +168,9 @@ internal sealed partial class ImportPlanner
                         ? $"Standard account {atChart.Code}: only its opening balance is set."
                         : $"Updates {atChart.Code} {atChart.Name}.";
                     var target = atChart;
-                    // existingId is passed only for a standard account.
-                    result.Run = ctx => Create(ctx, isGroup, code, name, opening, alias, parentId, parentKey,
-                        existingId: target.IsSystemAccount ? target.Id : null);
+                    // A standard account keeps its own details and takes only the opening balance.
+                    result.Run = ctx => UpdateChartAsync(ctx, target.Id, code.Length > 0 ? code : target.Code, isGroup,
+                        target.IsActive, target.IsSystemAccount, target.ParentAccountId, name, parentId, parentKey, alias, opening);
                 }
             }
             else
@@ -180,7 +180,7 @@ internal sealed partial class ImportPlanner
                         ? $"New group under {groupContext}."
                         : $"New account under {groupContext}.")
                     + (atFile != null ? $" It gets its own code: \"{atFile.Code} {atFile.Name}\" is a {(atFile.IsGroup ? "group" : "account")} with the same name." : "");
-                result.Run = ctx => Create(ctx, isGroup, code, name, opening, alias, parentId, parentKey);
+                result.Run = ctx => ApplyChartAsync(ctx, under, code, isGroup, name, parentId, parentKey, alias, opening);
             }
         }
     }

@@ -38,8 +38,8 @@ internal sealed partial class ImportPlanner
                 : accounts.FirstOrDefault(a => Key(a.Code) == Key(given))
                 ?? accounts.Where(a => Key(a.Name) == Key(given)).OrderBy(a => a.IsGroup).FirstOrDefault()
                 ?? StandardChartOfAccounts.RenamedFrom
-                    .Where(r => Key(r.OldName) == Key(given))
-                    .Select(r => accounts.FirstOrDefault(a => Key(a.Name) == Key(r.NewName)))
+                    .Where(r => Key(r.Name) == Key(given))
+                    .Select(r => accounts.FirstOrDefault(a => Key(a.Code) == Key(r.Code)))
                     .FirstOrDefault(a => a is not null && !a.IsGroup);
 
             if (given.Length == 0)
@@ -102,34 +102,26 @@ internal sealed partial class ImportPlanner
                     // Importing the same file again must not double the balance.
                     r.Status = ImportRowStatus.Skip;
                     r.Posts = false;
-                    r.Message = $"Already {FormatNet(current)}.";
+                    r.Message = $"Already {NetLabel(current)}.";
                     continue;
                 }
 
-                if (_existing == CreateExisting.Skip)
+                if (_existing == ExistingRecords.Skip)
                 {
                     r.Status = ImportRowStatus.Skip;
                     r.Posts = false;
-                    r.Message = $"Already has an opening balance of {FormatNet(current)}; left as it is (choose Update to replace it).";
+                    r.Message = $"Already has an opening balance of {NetLabel(current)}; left as it is (choose Update to replace it).";
                     continue;
                 }
 
                 // Replace with the net - one posting, whatever was typed before.
                 r.Status = ImportRowStatus.Update;
-                r.Message = $"Replaces {FormatNet(current)} with {FormatNet(targetNet)} (only the difference is posted).";
+                r.Message = $"Replaces {NetLabel(current)} with {NetLabel(targetNet)} (only the difference is posted).";
             }
 
-            // This is deferred and runs only when the plan is executed. It captures the account,
-            // amounts and typed cell from this row.
-            r.Run = async context =>
-            {
-                var result = await _db.PostOpeningBalanceAsync(account, debit, credit, _companyId);
-                // The voucher number is checked only when the run context asks for it.
-                if (context.CheckNumber)
-                    _db.AssertVoucherNumber(result.PostingGroup.VoucherType, result.PostingGroup.VoucherKey, result.PostingGroup.VoucherNo);
-                await _db.SaveChangesAsync();
-                return $"{given}: {(credit > 0m ? $"{credit:N2} Cr." : $"{debit:N2} Dr.")}";
-            };
+            // This is deferred and runs only when the plan is executed, through the same command
+            // the chart screen saves an opening balance with.
+            r.Run = ctx => ApplyOpeningBalanceAsync(ctx, account, debit, credit);
         }
     }
 }

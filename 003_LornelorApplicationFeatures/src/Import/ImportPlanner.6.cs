@@ -3,6 +3,7 @@ using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Features.Parties;
 using Lornelor.Domain.Entities;
+using Lornelor.Domain.Enums;
 
 namespace Lornelor.Application.Features.Import;
 
@@ -24,6 +25,7 @@ internal sealed partial class ImportPlanner
 		var takenCodes = existing.Select(p => p.Code).ToHashSet();
 		var prefix = customers ? "CUST" : "SUP";
 		var next = existing.Count + 1;
+		var suggester = new PartySuggester(prefix, next, takenCodes);
 
 		var namesSeen = new Dictionary<string, int>();
 		var codesSeen = new Dictionary<string, int>();
@@ -79,7 +81,7 @@ internal sealed partial class ImportPlanner
 			// Which of the business's own parties is this? Code first, then exact name.
 			var match = code.Length > 0
 				? existing.FirstOrDefault(p => p.Code == code)
-				: existing.FirstOrDefault(p => p.Active && p.Name == name);
+				: existing.FirstOrDefault(p => p.IsActive && p.Name == name);
 
 			// Every check must run before this, because the status is read right after it is set.
 			var row_ = Row(row, ((code.Length > 0 ? code : match?.Code) + " " + name).Trim(), issues);
@@ -91,7 +93,7 @@ internal sealed partial class ImportPlanner
 
 			if (match != null)
 			{
-				if (_existing == ExistingParties.Skip)
+				if (_existing == ExistingRecords.Skip)
 				{
 					row_.Status = ImportRowStatus.Skip;
 					row_.Message = $"Already in LORNELOR as {match.Code} {match.Name}.";
@@ -119,55 +121,15 @@ internal sealed partial class ImportPlanner
 
 				// The opening is mentioned only when the file states one.
 				row_.Message = $"Updates {match.Code} {match.Name}."
-				               + (!stated ? "" : net == had ? $" Opening balance {Figure(had)}: no change." : $" Opening balance {Figure(had)} → {Figure(net)}.")
+				               + (!stated ? "" : net == had ? $" Opening balance {NetLabel(had)}: no change." : $" Opening balance {NetLabel(had)} → {NetLabel(net)}.")
 				               + (registrationToWrite != match.RegistrationType && customers ? $" {registrationToWrite}." : "");
-				// This runs later in its own context. It reads the record again because the party
-				// may have been deleted since the preview.
-				row_.Run = async ctx =>
-				{
-					var entity = customers ? (BaseEntity?)await ctx.Db.Customers.FirstOrDefaultAsync(c => c.Id == match.Id) : await ctx.Db.Suppliers.FirstOrDefaultAsync(s => s.Id == match.Id);
-					if (entity is null)
-						return $"Row {row}: {noun} no longer exists.";
-
-					if (entity is Customer c)
-					{
-						// A null from the file keeps the stored value, so an empty cell never
-						// clears a field.
-						c.Email = v.OrNull("email") ?? c.Email;
-						c.Phone = v.OrNull("phone") ?? c.Phone;
-						c.Address = v.OrNull("address") ?? c.Address;
-						c.City = v.OrNull("city") ?? c.City;
-						c.Province = v.OrNull("province") ?? c.Province;
-						c.NTNCNIC = v.OrNull("ntn") ?? c.NTNCNIC;
-						c.SalesTaxRegistrationNo = v.OrNull("strn") ?? c.SalesTaxRegistrationNo;
-						c.Cnic = v.OrNull("cnic") ?? c.Cnic;
-						// Registration is always written, but it falls back to the stored value
-						// when the file gives nothing.
-						c.RegistrationType = registrationToWrite;
-						if (limit != null) c.CreditLimit = limit;
-					}
-					else if (entity is Supplier s)
-					{
-						s.Email = v.OrNull("email") ?? s.Email;
-						s.Phone = v.OrNull("phone") ?? s.Phone;
-						s.Address = v.OrNull("address") ?? s.Address;
-						s.City = v.OrNull("city") ?? s.City;
-						s.Province = v.OrNull("province") ?? s.Province;
-						s.NTNCNIC = v.OrNull("ntn") ?? s.NTNCNIC;
-						s.SalesTaxRegistrationNo = v.OrNull("strn") ?? s.SalesTaxRegistrationNo;
-						s.Cnic = v.OrNull("cnic") ?? s.Cnic;
-						s.RegistrationType = registrationToWrite;
-						if (limit != null) s.CreditLimit = limit;
-					}
-
-					if (opening != null)
-						await PostOpening(ctx, row, kind, match.Id, match.Name, opening.Value);
-					return null;
-				};
+				// This runs later in its own context, through the same command the edit screen
+				// saves with, which reads the record again: the party may have been deleted since the preview.
+				row_.Run = ctx => UpdatePartyAsync(ctx, match, v, kind, customers, name, limit, registration, registrationToWrite, opening);
 				continue;
 			}
 
-			var newCode = code.Length > 0 ? code : NextCode();
+			var newCode = code.Length > 0 ? code : suggester.Next();
 			if (code.Length > 0) takenCodes.Add(Key(code));
 			row_.Status = ImportRowStatus.Ready;
 			var newRegistration = registration ?? (customers ? DefaultRegistration(v.OrNull("strn"), v.OrNull("ntn")) : null);
@@ -184,36 +146,7 @@ internal sealed partial class ImportPlanner
 				if (duplicate)
 					return $"Row {row}: a {noun} named {newCode} already exists now. Preview the file again.";
 
-				await ctx.Sheets.Ensure(control, AccountCodes.ControlName(control), -1, AccountType.Asset);
-
-				if (customers)
-					await _customers.Save(new()
-					{
-						Code = newCode, Name = v.OrNull("name")!, Phone = v.OrNull("phone"), Email = v.OrNull("email"),
-						Address = v.OrNull("address"), City = v.OrNull("city"), Province = v.OrNull("province"),
-						NTNCNIC = v.OrNull("ntn"), SalesTaxRegistrationNo = v.OrNull("strn"), Cnic = v.OrNull("cnic"),
-						RegistrationType = newRegistration, CreditLimit = limit,
-					}, false);
-				else
-					await _suppliers.Save(new()
-					{
-						Code = newCode, Name = v.OrNull("name")!, Phone = v.OrNull("phone"), Email = v.OrNull("email"),
-						Address = v.OrNull("address"), City = v.OrNull("city"), Province = v.OrNull("province"),
-						NTNCNIC = v.OrNull("ntn"), SalesTaxRegistrationNo = v.OrNull("strn"), Cnic = v.OrNull("cnic"),
-						RegistrationType = newRegistration, CreditLimit = limit,
-					}, false);
-
-				// The new Id is read back by code. FirstAsync throws if the save did not leave a
-				// live record.
-				var list = customers
-					? await ctx.Db.Customers.AsNoTracking().Where(c => c.CompanyId == _companyId && c.Code == newCode && !c.IsDeleted)
-						.Select(c => c.Id).FirstAsync()
-					: await ctx.Db.Suppliers.AsNoTracking().Where(s => s.CompanyId == _companyId && s.Code == newCode && !s.IsDeleted)
-						.Select(s => s.Id).FirstAsync();
-
-				return opening is null
-					? null
-					: await PostOpening(ctx, row, kind, list, name, opening.Value);
+				return await CreatePartyAsync(ctx, row_, v, kind, customers, newCode, name, limit, newRegistration, opening);
 			};
 		}
 	}

@@ -136,10 +136,18 @@ internal sealed partial class ImportPlanner
             if (row.Status == ImportRowStatus.Error) continue;
 
             var unit = v.OrNull("unit")?.ToUpperInvariant();
+            // What the row says, for the save: the same values whether it adds or updates.
+            var creation = new NewProductRow
+            {
+                afml = (line, v), name = name,
+                category = cat is null ? null : new NamedLink(cat.Id, cat.Name),
+                brand = brand is null ? null : new NamedLink(brand.Id, brand.Name),
+                cost = cost, sale = sale, hsCode = hs, taxRate = taxRate, unit = unit, saleType = saleType, qty = qty,
+            };
 
             if (match is not null)
             {
-                if (_existing == ExistingMode.Skip)
+                if (_existing == ExistingRecords.Skip)
                 {
                     row.Status = ImportRowStatus.Skip;
                     row.Message = $"Already in LORNELOR as {match.Code} {match.Name}.";
@@ -148,26 +156,11 @@ internal sealed partial class ImportPlanner
                 row.Status = ImportRowStatus.Update;
                 row.Message = $"Updates {match.Code} {match.Name}." +
                               (qty > 0 ? " Opening stock is not changed for a product already in LORNELOR." : "");
-                row.Run = async ctx =>
-                {
-                    // Fetched again when the plan runs. The product may have been deleted since
-                    // planning, and that row then fails.
-                    var p = await ctx.Db.Products.FindAsync(new object?[] { match.Id }, ctx.Ct)
-                            ?? throw new InvalidOperationException("That product is no longer there.");
-                    // Only values the file supplies overwrite the stored ones. Null sale, cost,
-                    // unit, category, brand or HS code leave the field as it is.
-                    if (name.Length > 0) p.Name = name;
-                    if (sale is not null) p.SalePrice = sale;
-                    if (cost is not null) p.CostPrice = cost;
-                    if (v.Has("description")) p.Description = v.OrNull("description");
-                    if (v.Has("barcode")) p.Barcode = v.OrNull("barcode");
-                    if (v.Has("expirydate")) p.ExpiryDate = v.OrNull("expirydate");
-                    if (unit is not null) p.UnitOfMeasure = unit;
-                    if (cat is not null) p.CategoryId = cat.Id;
-                    if (brand is not null) p.BrandId = brand.Id;
-                    if (hs is not null) p.HsCode = hs;
-                    return $"Updated product {p.Code}";
-                };
+                // The save goes through the product command, which reads the product again when
+                // the plan runs: it may have been deleted since planning, and that row then fails.
+                // Only values the file supplies overwrite the stored ones.
+                var update = new ExistingProductUpdate { m = match, creation = creation };
+                row.Run = async ctx => await update.UpdateProductAsync(ctx);
                 continue;
             }
 
@@ -185,60 +178,20 @@ internal sealed partial class ImportPlanner
             // and cost 120, AvgCost is 120.
             var openingRate = rate ?? cost ?? 0m;
             var whId = warehouse?.Id;
-            row.Run = async ctx =>
-            {
-                var scenario = await ctx.Scenarios.Tax(saleType.SaleType);
-                var product = new Product
-                {
-                    CompanyId = _companyId,
-                    Code = newCode,
-                    Name = name,
-                    Description = v.OrNull("description"),
-                    SalePrice = sale ?? 0m,
-                    CostPrice = cost ?? 0m,
-                    Barcode = v.OrNull("barcode"),
-                    ExpiryDate = v.OrNull("expirydate"),
-                    UnitOfMeasure = unit ?? "PCS",
-                    CategoryId = cat?.Id,
-                    BrandId = brand?.Id,
-                    HsCode = hs,
-                };
-                ProductTaxDefaults.ApplyScenario(product, scenario);
-                // With no rate in the file, the same 18% default named in the row message applies.
-                ProductTaxDefaults.ApplyTaxRate(product, taxRate ?? "18%");
-                ctx.Db.Products.Add(product);
-
-                if (qty > 0 && whId is not null)
-                {
-                    ctx.Db.StockBalances.Add(new StockBalance
-                    {
-                        CompanyId = _companyId, ProductId = product.Id, WarehouseId = whId.Value,
-                        Quantity = qty.Value, AvgCost = openingRate,
-                    });
-                    ctx.Db.StockMovements.Add(new StockMovement
-                    {
-                        CompanyId = _companyId,
-                        MovementNo = await ctx.Numbers.NextAsync(_companyId, CodeScheme.StockMovement, ctx.Ct),
-                        MovementType = MovementType.OpeningBalance,
-                        MovementDate = ImportFormats.Date(v.Get("openingdate"))
-                                       ?? _today ?? DateOnly.FromDateTime(DateTime.UtcNow),
-                        ProductId = product.Id, WarehouseId = whId.Value,
-                        QuantityIn = qty.Value, QuantityOut = 0, UnitCost = openingRate,
-                        UserId = _userId, Note = ctx.Note("Opening balance"),
-                    });
-                }
-                return $"Added product {product.Code}";
-            };
+            creation.newCode = newCode;
+            creation.whId = whId;
+            creation.openingRate = openingRate;
+            // The product command creates the product and, with quantity, its opening stock.
+            row.Run = async ctx => await creation.CreateProductAsync(ctx);
         }
 
         // Each call advances next, even past numbers that are taken. With next at 7 and P-7 taken,
-        // it returns P-8 and leaves next at 9. The formatted number comes from
-        // ProductCodeSuggester.FormatNumber.
+        // it returns P-8 and leaves next at 9. The code comes from ProductCodeSuggester.Format.
         string NextCode()
         {
             while (true)
             {
-                var candidate = "P-" + ProductCodeSuggester.FormatNumber(next);
+                var candidate = ProductCodeSuggester.Format(next);
                 next += 1;
                 // HashSet.Add returns false when the code is present, so it checks and reserves in
                 // one step.

@@ -19,9 +19,9 @@ public sealed record VoucherImportParty(string Code, string Name, bool IsCustome
 
 internal static partial class VoucherImport
 {
-    public static async Task RunAsync(
-        IApplicationDbContext db, Guid companyId, List<(int RowNumber, RowValues Values)> rows,
-        ImportPlan plan, CancellationToken ct)
+    public static async Task PlanCashVouchersAsync(
+        IApplicationDbContext db, Guid companyId, ImportPlan plan,
+        List<(int RowNumber, RowValues Values)> rows, CancellationToken ct)
     {
         var Accounts = await AccountsAsync(db, companyId, ct);
         var Column = await Lornelor.Application.Features.Company.CompanyOptions.LoadAsync(db, companyId, ct);

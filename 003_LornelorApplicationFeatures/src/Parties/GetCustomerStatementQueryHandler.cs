@@ -71,12 +71,13 @@ public sealed class GetCustomerStatementQueryHandler
         {
             var lines = new List<(DateTime Date, string Number, string Type, decimal Debit, decimal Credit, int Order)>();
 
-            // Ids of the customer's credit invoices; only returns against them reach the statement.
+            // Ids of the customer's invoices on account (no payment mode: not collected on issue); only
+            // returns against them reach the statement.
             var creditInvoiceIds = await _context.SalesInvoices
                 .AsNoTracking()
                 .Where(i => i.CompanyId == companyId
                     && i.CustomerId == customerId
-                    && i.PaymentMode == InvoicePaymentMode.Credit)
+                    && i.PaymentMode == null)
                 .Select(i => i.Id)
                 .ToListAsync(cancellationToken);
 
@@ -85,9 +86,9 @@ public sealed class GetCustomerStatementQueryHandler
                 .Where(i => i.CompanyId == companyId
                     && i.CustomerId == customerId
                     && !i.IsDeleted
-                    && i.Status != InvoiceStatus.Draft
-                    && i.Status != InvoiceStatus.Cancelled
-                    && i.PaymentMode == InvoicePaymentMode.Credit
+                    && i.Status != DocumentStatus.Draft
+                    && i.Status != DocumentStatus.Cancelled
+                    && i.PaymentMode == null
                     && i.InvoiceDate >= from
                     && i.InvoiceDate <= to)
                 .Select(i => new { i.InvoiceDate, i.InvoiceNumber, i.TotalAmount })

@@ -46,7 +46,7 @@ internal static class PartyOpenings
         var rows = await (from e in context.JournalEntries.AsNoTracking()
                           join l in context.JournalEntryLines.AsNoTracking() on e.Id equals l.JournalEntryId
                           where e.CompanyId == companyId && !e.IsDeleted
-                                && e.EntryType == JournalEntryType.Opening
+                                && e.EntryType == JournalEntryType.OpeningBalance
                                 && e.ReferenceId == partyId
                                 && l.AccountCode == code
                           select new { e.EntryDate, e.EntryNumber, Net = l.DebitAmount - l.CreditAmount })

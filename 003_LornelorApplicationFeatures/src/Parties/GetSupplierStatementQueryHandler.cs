@@ -4,6 +4,7 @@ using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
 using Lornelor.Application.Features.Company;
 using Lornelor.Application.Features.Vouchers;
+using Lornelor.Domain.Enums;
 
 namespace Lornelor.Application.Features.Parties;
 
@@ -47,7 +48,7 @@ public sealed class GetSupplierStatementQueryHandler
         // Cancelled and deleted invoices are left out, so they never move the balance.
         var raw = await _context.PurchaseInvoices.AsNoTracking()
             .Where(i => i.CompanyId == companyId && i.SupplierId == request.SupplierId &&
-                !i.IsDeleted && i.Status != InvoiceStatus.Cancelled &&
+                !i.IsDeleted && i.Status != DocumentStatus.Cancelled &&
                 i.InvoiceDate >= from && i.InvoiceDate <= to)
             .Select(i => new { i.InvoiceDate, i.DocumentNumber, i.TotalAmount })
             .ToListAsync(cancellationToken);
@@ -67,7 +68,7 @@ public sealed class GetSupplierStatementQueryHandler
 
         var cutReturns = await _context.SupplierReturns.AsNoTracking()
             .Where(r => r.CompanyId == companyId && r.SupplierId == request.SupplierId &&
-                !r.IsDeleted && r.Status != InvoiceStatus.Cancelled &&
+                !r.IsDeleted && r.Status != DocumentStatus.Cancelled &&
                 r.ReturnDate >= from && r.ReturnDate <= to)
             .Select(r => new { r.ReturnDate, r.DocumentNumber, r.TotalAmount })
             .ToListAsync(cancellationToken);
@@ -145,7 +146,7 @@ public sealed class GetSupplierStatementQueryHandler
                 _context, companyId, request.SupplierId, false, cancellationToken))
             .Where(x => x.Item1.JournalEntryId != null &&
                 x.Item1.Date >= from && x.Item1.Date <= to)
-            .SelectMany(x => x.Item2.Select(c => (x.Item1.Date, x.Item1.DocumentNumber, Type: $"Landed cost: {c.Description}{(c.BillNumber is null ? "" : $" (bill {c.BillNumber})")}",
+            .SelectMany(x => x.Item2.Select(c => (x.Item1.Date, Number: x.Item1.DocumentNumber, Type: $"Landed cost: {c.Description}{(c.BillNumber is null ? "" : $" (bill {c.BillNumber})")}",
                 Debit: 0m, Credit: c.Payable, Order: 0)));
 
         // One chronological ledger; the balance runs through it.

@@ -41,7 +41,7 @@ public sealed class SetPartyOpeningBalanceCommandHandler : IRequestHandler<SetPa
     {
         // Any kind other than Customer is checked, looked up and posted as a supplier.
         var denied = PermissionGuard.Deny(_currentUser,
-            request.Kind == PartyLedgerKind.Customer ? "CanEditCustomer" : "CanEditSupplier",
+            request.Kind == PartyKind.Customer ? "CanEditCustomer" : "CanEditSupplier",
             "set opening balances");
         if (denied is not null) return Result.Failure<decimal>(denied);
 
@@ -72,7 +72,7 @@ public sealed class SetPartyOpeningBalanceCommandHandler : IRequestHandler<SetPa
         Supplier? supplier = null;
         string name;
         string code;
-        if (request.Kind == PartyLedgerKind.Customer)
+        if (request.Kind == PartyKind.Customer)
         {
             customer = await _context.Customers.FirstOrDefaultAsync(
                 c => c.Id == request.PartyId && c.CompanyId == company.Id && !c.IsDeleted, cancellationToken);
@@ -123,7 +123,7 @@ public sealed class SetPartyOpeningBalanceCommandHandler : IRequestHandler<SetPa
         // Both journal lines carry the same absolute change, so the entry balances whichever side
         // it falls on.
         var controlCode = PartyOpenings.ControlCode(request.Kind);
-        var word = request.Kind == PartyLedgerKind.Customer ? "customer" : "supplier";
+        var word = request.Kind == PartyKind.Customer ? "customer" : "supplier";
 
         // Debit the party's control, credit the opening-balance equity (the other
         // way round when the change is a credit).

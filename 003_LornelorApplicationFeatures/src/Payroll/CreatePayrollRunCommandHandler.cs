@@ -123,7 +123,7 @@ public sealed class CreatePayrollRunCommandHandler(
         var paysFrom = eligible.FirstOrDefault(a => a.Code == "1102001") ?? eligible.FirstOrDefault();
 
         var stored = await PayrollRunStore.WorkAsync(db, companyId, month, lines, ct);
-        PayrollRunStore.Store(run, due: payDay, paidFrom: paysFrom?.Id, settlement: null, stored, user);
+        PayrollRunStore.Store(run, paymentDate: payDay, paidFrom: paysFrom?.Id, notes: null, stored, user);
 
         db.PayrollRuns.Add(run);
         await db.SaveChangesAsync(user, ct);

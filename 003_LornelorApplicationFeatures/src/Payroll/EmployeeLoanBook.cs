@@ -32,12 +32,12 @@ public static class EmployeeLoanBook
         IReadOnlyCollection<Guid>? employeeIds,
         CancellationToken ct)
     {
-        // Status 1 vouchers are counted only when a set of employees is given; with no set they
-        // are left out.
-        var rows = await db.Payments.AsNoTracking()
-            .Where(p => p.CompanyId == companyId && !p.IsDeleted
-                      && p.Module == 7 && p.Status != 3 && p.ItemsJson != null
-                      && (employeeIds != null || p.Status != 1))
+        // Payments not yet journalled are counted only when a set of employees is given; with no
+        // set they are left out.
+        var rows = await db.SalaryPayments.AsNoTracking()
+            .Where(p => p.CompanyId == companyId && !p.IsDeleted && p.ItemsJson != null
+                      && (employeeIds == null || employeeIds.Contains(p.EmployeeId))
+                      && (employeeIds != null || p.JournalEntryId != null))
             .Select(p => new { p.Id, p.EmployeeId, p.DocumentNumber, p.PaymentDate, p.PeriodMonth, p.CreatedOn, p.ItemsJson })
             .ToListAsync(ct);
 

@@ -35,7 +35,7 @@ public sealed record SettlementLine(
     decimal Amount,
     bool IsDeduction,
     string? Hint = null,
-    bool Editable = true);
+    bool Proposed = true);
 
 /// <summary>What is owed an employee who is leaving, worked out to the date they stop working
 /// — the salary paid through that date, the leave and gratuity that accrued, the PF held, less

@@ -33,7 +33,7 @@ public sealed class GetEmployeeLoanLedgerQueryHandler(IApplicationDbContext db)
 
         // Monthly recoveries give one row per kind that was deducted.
         var recoveries = await EmployeeLoanBook.RecoveriesAsync(
-            db, companyId, new RecordId<Guid>(request.EmployeeId), ct);
+            db, companyId, [request.EmployeeId], ct);
 
         var rows = new List<(DateTime When, DateTime Recorded, string Document,
             string Kind, string Description, decimal Advance, decimal Loan, Guid? EntryId)>();
@@ -82,19 +82,19 @@ public sealed class GetEmployeeLoanLedgerQueryHandler(IApplicationDbContext db)
             runningAdvance += row.Advance;
             runningLoan += row.Loan;
             // Each row fills only one strand, so net is that strand's change; e.g. a 500 advance
-            // paid back gives Advance -500, Increase 0, Decrease 500.
+            // paid back gives Advance -500, Given 0, Recovered 500.
             var net = row.Advance + row.Loan;
 
-            // Balance holds the advance running total, BalanceLoan the loan one.
+            // AdvanceBalance holds the advance running total, LoanBalance the loan one.
             lines.Add(new EmployeeLoanLine(
                 row.When,
                 row.Document,
                 row.Kind,
                 row.Description,
-                Increase: Math.Max(0, net),
-                Decrease: Math.Max(0, -net),
-                Balance: runningAdvance,
-                BalanceLoan: runningLoan,
+                Given: Math.Max(0, net),
+                Recovered: Math.Max(0, -net),
+                AdvanceBalance: runningAdvance,
+                LoanBalance: runningLoan,
                 EntryId: row.EntryId));
         }
 

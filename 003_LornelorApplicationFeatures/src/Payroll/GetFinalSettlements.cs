@@ -1,4 +1,8 @@
 using System.Text.Json;
+using MediatR;
+using Microsoft.EntityFrameworkCore;
+using Lornelor.Application.Common;
+using Lornelor.Application.Common.Interfaces;
 using Lornelor.Application.Features.Company;
 
 namespace Lornelor.Application.Features.Payroll;
@@ -64,7 +68,7 @@ internal static class SettlementDrafts
         if (all.Features.Leave)
         {
             // Single throws unless the book returns exactly one entry for this employee.
-            var balance = (await LeaveBook.LoadAsync(db, companyId, all.Payroll.Leave, leaving, employee.Id, ct)).Single();
+            var balance = (await LeaveBook.LoadAsync(db, companyId, all.Payroll.Leave, leaving, [employee.Id], ct)).Single();
             // Only encashable leave types count, and an overdrawn type adds nothing rather than
             // reducing the total.
             leaveDays = balance.Types.Where(t => t.Encashable).Sum(t => Math.Max(0, t.Balance));
@@ -80,7 +84,7 @@ internal static class SettlementDrafts
         decimal provided = 0;
         if (all.Features.Gratuity)
         {
-            var grat = (await GratuityBook.LoadAsync(db, companyId, all.Payroll.Gratuity, leaving, employee.Id, ct)).FirstOrDefault();
+            var grat = (await GratuityBook.LoadAsync(db, companyId, all.Payroll.Gratuity, leaving, [employee.Id], ct)).FirstOrDefault();
             provided = grat?.Provided ?? 0;
             lines.Add(new(
                 "gratuity",
@@ -110,7 +114,7 @@ internal static class SettlementDrafts
         lines.Add(new("other-add", "Other additions (bonus, arrears …)", 0, false, Proposed: true));
 
         // What he still owes - recovered out of his final pay.
-        var loans = (await EmployeeLoanBook.LoadAsync(db, companyId, employee.Id, ct)).FirstOrDefault();
+        var loans = (await EmployeeLoanBook.LoadAsync(db, companyId, [employee.Id], ct)).FirstOrDefault();
         var outstanding = loans?.Balance ?? 0;
         // Advances are recovered as a deduction only when something is still owed.
         if (outstanding > 0)

@@ -3,17 +3,16 @@ namespace Lornelor.Application.Features.Payroll;
 /// <summary>One leave type's position in an employee's year.</summary>
 public sealed record LeaveTypeBalance(
     Guid TypeId, string Name, bool Paid, bool Encashable,
-    decimal CarriedIn, decimal Entitled, decimal Taken, decimal Encashed,
-    decimal Adjusted)
+    decimal Opening, decimal Allocated, decimal Taken, decimal Withdrawn,
+    decimal Deducted)
 {
     /// <summary>
-    /// Days the employee can still use or encash: carried balance plus this
-    /// year's entitlement plus manual adjustments, less what's been taken
-    /// and less what's already been paid out as encashment.  Unpaid leave
-    /// draws no balance at all.
+    /// Days the employee can still use or encash: the opening balance (carried in plus
+    /// credits) plus this year's allocation, less what's been taken, what's already been
+    /// withdrawn as encashment and what was deducted.  Unpaid leave draws no balance at all.
     /// </summary>
     public decimal Balance => Paid
-        ? CarriedIn + Entitled + Adjusted - Taken - Encashed
+        ? Opening + Allocated - Taken - Withdrawn - Deducted
         : 0;
 }
 

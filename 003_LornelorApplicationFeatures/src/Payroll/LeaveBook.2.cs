@@ -1,3 +1,10 @@
+using MediatR;
+using Microsoft.EntityFrameworkCore;
+using Lornelor.Application.Common;
+using Lornelor.Application.Common.Interfaces;
+using Lornelor.Application.Features.Company;
+using Lornelor.Domain.Entities;
+
 namespace Lornelor.Application.Features.Payroll;
 
 /// <summary>

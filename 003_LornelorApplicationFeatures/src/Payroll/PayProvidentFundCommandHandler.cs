@@ -2,6 +2,7 @@ using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
+using Lornelor.Application.Features.Banking;
 using Lornelor.Application.Features.Company;
 using Lornelor.Domain.Entities;
 using Lornelor.Domain.Exceptions;
@@ -91,9 +92,8 @@ public sealed class PayProvidentFundCommandHandler
             // Otherwise the request fails before anything posts.
             var acct = await _db.ChartOfAccounts.AsNoTracking().IsUsable()
                 .FirstOrDefaultAsync(a => a.Id == id && a.CompanyId == companyId
-                                       && a.AccountType == AccountType.Asset
-                                       && a.ReferencesCashType != null, ct);
-            if (acct is null)
+                                       && a.AccountType == AccountType.Asset, ct);
+            if (acct is null || !(await BankAccounts.GetEligibleAsync(_db, companyId, ct)).Any(e => e.Id == acct.Id))
                 return Result<Guid>.Failure("Selected funding account is not an Asset account with a Cash/Bank type.");
         }
         else if (defaultBank is null)
@@ -182,22 +182,14 @@ public sealed class PayProvidentFundCommandHandler
             CreatedBy = userIdStr,
         };
         _db.ProvidentFundContributions.Add(contribution);
-        // The payout links to the contribution through ContributionId, so the contribution Id must
-        // be set first.
-        _db.ProvidentFundPayouts.Add(new ProvidentFundPayout
-        {
-            Id = Guid.NewGuid(),
-            CompanyId = companyId,
-            DocumentNumber = entryNumber,
-            ContributionId = contribution.Id,
-            EmployeeId = employee.Id,
-            EmployeeName = employee.Name,
-            Date = request.Date.Date,
-            Amount = request.EmployeeShare + request.EmployerShare,
-            JournalEntryId = entryId,
-            CreatedOn = DateTime.UtcNow,
-            CreatedBy = userIdStr,
-        });
+        // The contribution links to the payout through PayoutId; the payout's amount is the two
+        // shares together.
+        var payout = new ProvidentFundPayout(companyId, entryNumber, employee.Id, employee.Name,
+            request.Date.Date, request.EmployeeShare, request.EmployerShare, request.PaidFromAccountId,
+            request.Notes, _device.DeviceId, userIdStr);
+        payout.SetJournalEntry(entryId, userIdStr);
+        contribution.PayoutId = payout.Id;
+        _db.ProvidentFundPayouts.Add(payout);
 
         // Keep the company-level cache (D016) in sync, mirroring Task 12.
         var currentPf = settings.Payroll.ProvidentFundBalance ?? 0m;

@@ -41,6 +41,12 @@ public sealed record PayrollOptions
     /// not a trust fund.
     /// </summary>
     public bool PfHeldInTrust { get; init; } = true;
+    /// <summary>The bank account code provident-fund payments are made from when no account is chosen.</summary>
+    public string BankAccountCode { get; init; } = "1102001";
+    /// <summary>Provident-fund payments need their financial period verified first.</summary>
+    public bool RequirePeriodVerified { get; init; }
+    /// <summary>The fund's running total of payments made outside payroll runs; null until the first.</summary>
+    public decimal? ProvidentFundBalance { get; init; }
 
     /// <summary>Manual allowance and deduction lines, each with its own percentage and cap.</summary>
     public IReadOnlyList<PayItem> Items { get; init; } = [];

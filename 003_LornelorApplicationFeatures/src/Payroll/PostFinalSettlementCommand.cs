@@ -3,9 +3,7 @@ using MediatR;
 using Microsoft.EntityFrameworkCore;
 
 using Lornelor.Application.Common;
-using Lornelor.Application.Common.EntityRecords;
 using Lornelor.Application.Common.Interfaces;
-using Lornelor.Application.Common.Security;
 using Lornelor.Application.Features.Company;
 using Lornelor.Domain.Entities;
 using Lornelor.Domain.Enums;
@@ -30,6 +28,7 @@ public sealed record PostFinalSettlementCommand(
     public DateTime? PostingDate => PaymentDate;
 }
 
+#if FINAL_SETTLEMENT_REWRITE_PENDING
 public sealed class PostFinalSettlementCommandHandler : IRequestHandler<PostFinalSettlementCommand, Result<Guid>>
 {
     private readonly IApplicationDbContext db;
@@ -287,6 +286,7 @@ public sealed class PostFinalSettlementCommandHandler : IRequestHandler<PostFina
         }, ct);
     }
 }
+#endif
 
 /// <summary>
 /// Cancels a final settlement, posting as of <paramref name="Date"/>.

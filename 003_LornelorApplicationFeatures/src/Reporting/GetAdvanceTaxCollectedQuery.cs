@@ -5,6 +5,7 @@ using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
 using Lornelor.Application.Features.Auth.Roles;
 using Lornelor.Domain.Entities;
+using Lornelor.Domain.Enums;
 
 namespace Lornelor.Application.Features.Reporting;
 
@@ -45,7 +46,7 @@ public sealed class GetAdvanceTaxCollectedQueryHandler
             .ToListAsync(ct);
 
         var returns = _db.SupplierReturns.AsNoTracking().Where(r =>
-            r.CompanyId == companyId && !r.IsDeleted && r.Status != SupplierReturnStatus.Cancelled && r.AdvanceTaxAmount > 0);
+            r.CompanyId == companyId && !r.IsDeleted && r.Status != DocumentStatus.Cancelled && r.AdvanceTaxAmount > 0);
         // Both bounds are inclusive and compare against the date part only.
         if (fromBackdating is { } f) returns = returns.Where(r => r.ReturnDate >= f.Date);
         if (request.ToDate is { } t) returns = returns.Where(r => r.ReturnDate <= t.Date);

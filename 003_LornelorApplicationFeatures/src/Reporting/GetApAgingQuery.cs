@@ -4,6 +4,7 @@ using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
 using Lornelor.Application.Features.Auth;
 using Roles = Lornelor.Application.Features.Auth.Roles;
+using Lornelor.Domain.Enums;
 
 namespace Lornelor.Application.Features.Reporting;
 
@@ -34,8 +35,8 @@ public sealed class GetApAgingQueryHandler(IApplicationDbContext context, IDateT
         var rows = await context.PurchaseInvoices.AsNoTracking()
             .Where(b => b.CompanyId == companyId
                      && !b.IsDeleted
-                     && b.Status != PurchaseInvoiceStatus.Draft
-                     && b.Status != PurchaseInvoiceStatus.Cancelled
+                     && b.Status != DocumentStatus.Draft
+                     && b.Status != DocumentStatus.Cancelled
                      && b.InvoiceDate <= asOf
                      && b.TotalAmount - b.PaidAmount > 0)
             .Select(b => new

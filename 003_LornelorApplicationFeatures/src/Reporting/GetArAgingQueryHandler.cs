@@ -4,6 +4,7 @@ using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
 using Lornelor.Application.Features.Auth.Roles;
 using Lornelor.Domain.Entities;
+using Lornelor.Domain.Enums;
 
 namespace Lornelor.Application.Features.Reporting;
 
@@ -38,7 +39,7 @@ public sealed class GetArAgingQueryHandler : IRequestHandler<GetArAgingQuery, Re
         // Fully paid or overpaid invoices drop out here, as do invoices dated after asOf.
         var invoices = await _context.SalesInvoices.AsNoTracking()
             .Where(i => i.CompanyId == companyId && !i.IsDeleted
-                        && i.Status != SalesInvoiceStatus.Draft && i.Status != SalesInvoiceStatus.Cancelled
+                        && i.Status != DocumentStatus.Draft && i.Status != DocumentStatus.Cancelled
                         && i.InvoiceDate <= asOf && i.TotalAmount - i.PaidAmount > 0)
             .Select(i => new Owed(i.CustomerId, i.CustomerName, i.InvoiceDate, i.DueDate, i.TotalAmount - i.PaidAmount))
             .ToListAsync(cancellationToken);

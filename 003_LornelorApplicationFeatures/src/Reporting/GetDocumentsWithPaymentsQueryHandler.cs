@@ -4,6 +4,7 @@ using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
 using Lornelor.Application.Features.Auth.Roles;
 using Lornelor.Domain.Entities;
+using Lornelor.Domain.Enums;
 
 namespace Lornelor.Application.Features.Reporting;
 
@@ -46,7 +47,7 @@ public sealed class GetDocumentsWithPaymentsQueryHandler
             // cancelled or unpaid invoice has nothing to report here.
             var q = _db.SalesInvoices.AsNoTracking()
                 .Where(i => i.CompanyId == companyId && !i.IsDeleted
-                    && i.Status != SalesInvoiceStatus.Draft && i.Status != SalesInvoiceStatus.Cancelled
+                    && i.Status != DocumentStatus.Draft && i.Status != DocumentStatus.Cancelled
                     && i.PaidAmount != 0);
             if (f != null) q = q.Where(i => i.InvoiceDate >= f.Value);
             if (t != null) q = q.Where(i => i.InvoiceDate <= t.Value);

@@ -30,21 +30,20 @@ public sealed class GetInventoryValuationQueryHandler : IRequestHandler<GetInven
             from st in _context.ProductStocks.AsNoTracking()
             join p in _context.Products.AsNoTracking() on st.ProductId equals p.Id
             from w in _context.Warehouses.AsNoTracking().Where(w => w.Id == st.WarehouseId).DefaultIfEmpty()
-            where !st.IsDeleted && !p.IsDeleted
-            select new { st.CompanyId, st.WarehouseId, p.BrandId,
-                Row = new InventoryValuationRowDto(p.Id, p.Code, p.Name, w != null ? w.Name : null,
-                    st.Quantity, st.AverageCost, st.Quantity * st.AverageCost) };
-        query = query.Where(v => v.CompanyId == companyId);
+            where st.CompanyId == companyId && !st.IsDeleted && !p.IsDeleted
+            select new { st, p, WarehouseName = w != null ? w.Name : null };
 
         if (request.WarehouseId is { } warehouseId)
-            query = query.Where(v => v.WarehouseId == warehouseId);
+            query = query.Where(v => v.st.WarehouseId == warehouseId);
 
         if (request.BrandId is { } brandId)
-            query = query.Where(v => v.BrandId == brandId);
+            query = query.Where(v => v.p.BrandId == brandId);
 
         // Restating happens in memory after this load, not in the database query.
-        var rows = (await query
-            .ToListAsync(cancellationToken)).Select(v => v.Row).ToList();
+        var rows = await query
+            .Select(v => new InventoryValuationRowDto(v.p.Id, v.p.Code, v.p.Name, v.WarehouseName,
+                v.st.Quantity, v.st.AverageCost, v.st.Quantity * v.st.AverageCost))
+            .ToListAsync(cancellationToken);
 
         // Booked figure per (product, warehouse) from the movement journal.
         var journal = await _context.StockLedgerEntries

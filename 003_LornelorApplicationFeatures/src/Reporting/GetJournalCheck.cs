@@ -4,6 +4,7 @@ using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
 using Lornelor.Domain;
 using Lornelor.Domain.Entities;
+using Lornelor.Domain.Enums;
 
 namespace Lornelor.Application.Features.Reporting;
 
@@ -51,7 +52,7 @@ public sealed class GetJournalCheckQueryHandler
 
         // Only posted entries are checked. A draft is still being typed, so a
         // blank amount on one is not something to report.
-        var entries = _db.JournalEntries.Where(e => !e.IsDraft && e.CompanyId == companyId);
+        var entries = _db.JournalEntries.Where(e => e.IsPosted && e.CompanyId == companyId);
         // These are the entries in range, used below for the no-lines and future-date checks.
         var inRange = entries.Where(e => e.EntryDate >= f && e.EntryDate <= t);
 
@@ -59,7 +60,7 @@ public sealed class GetJournalCheckQueryHandler
         // through the entry.
         var lines = _db.JournalEntryLines.Where(
             line => line.JournalEntry.CompanyId == companyId
-                 && !line.JournalEntry.IsDraft
+                 && line.JournalEntry.IsPosted
                  && line.JournalEntry.EntryDate >= f
                  && line.JournalEntry.EntryDate <= t);
 
@@ -174,9 +175,11 @@ public sealed class GetJournalCheckQueryHandler
         var controls = new[] { SystemAccountCodes.TradeDebtors, SystemAccountCodes.TradeCreditors, SystemAccountCodes.StockInTrade };
 
         // The control codes are loaded into memory first, so Contains becomes a list of codes in
-        // the query, and a code listed twice does no harm. Only entries marked manual are checked.
+        // the query, and a code listed twice does no harm. Only entries typed by hand (manual entries and
+        // journal vouchers) are checked.
         var typedOnControls = await lines
-            .Where(line => line.JournalEntry.IsManual && controls.Contains(line.Account.Code))
+            .Where(line => (line.JournalEntry.EntryType == JournalEntryType.Manual || line.JournalEntry.EntryType == JournalEntryType.JournalVoucher)
+                && controls.Contains(line.Account.Code))
             .Select(line => new
             {
                 Id = line.JournalEntryId,
@@ -202,7 +205,7 @@ public sealed class GetJournalCheckQueryHandler
         // EntryId is null and the customer's name fills the description.
         found.AddRange((await _db.SalesInvoices
                 .Where(i => i.CompanyId == companyId
-                         && i.IsPosted
+                         && i.Status != DocumentStatus.Draft && i.Status != DocumentStatus.Cancelled
                          && i.JournalEntryId == null
                          && i.InvoiceDate >= f1
                          && i.InvoiceDate <= t1)
@@ -215,7 +218,7 @@ public sealed class GetJournalCheckQueryHandler
         // Bills have no text to show, so the description is empty.
         found.AddRange((await _db.PurchaseInvoices
                 .Where(b => b.CompanyId == companyId
-                         && b.IsPosted
+                         && b.Status != DocumentStatus.Draft && b.Status != DocumentStatus.Cancelled
                          && b.JournalEntryId == null
                          && b.InvoiceDate >= f1
                          && b.InvoiceDate <= t1)

@@ -65,8 +65,8 @@ public sealed class GetOpenDocumentsQueryHandler
             var invoices = await _db.SalesInvoices.AsNoTracking()
                 .Where(i => i.CompanyId == companyId
                             && !i.IsDeleted
-                            && i.Status != InvoiceStatus.Draft
-                            && i.Status != InvoiceStatus.Cancelled
+                            && i.Status != DocumentStatus.Draft
+                            && i.Status != DocumentStatus.Cancelled
                             && i.InvoiceDate <= asOf
                             && i.TotalAmount - i.PaidAmount > 0m)
                 .Select(i => new

@@ -227,7 +227,7 @@ public sealed class GetProfitByTagQueryHandler : IRequestHandler<GetProfitByTagQ
             var found = await _db.StockLedgerEntries.AsNoTracking()
                 .Where(e => e.CompanyId == companyId && e.ReferenceId != null &&
                     ids.Contains(e.ReferenceId!.Value) &&
-                    (e.ReferenceType == StockEntryType.CustomerReturn || e.ReferenceType == StockEntryType.CustomerCreditNote))
+                    (e.ReferenceType == DocumentReferenceType.CustomerReturn || e.ReferenceType == DocumentReferenceType.CustomerCreditNote))
                 .GroupBy(e => e.ReferenceId!.Value)
                 .Select(g => new { Id = g.Key, Cost = g.Sum(e => e.Quantity * e.UnitCost) })
                 .ToListAsync(ct);

@@ -91,7 +91,7 @@ public sealed class GetProfitReportQueryHandler(IApplicationDbContext db)
     {
         var sales = db.SalesInvoices.AsNoTracking()
             .Where(i => i.CompanyId == companyId && !i.IsDeleted
-                && i.Status != InvoiceStatus.Draft && i.Status != InvoiceStatus.Cancelled);
+                && i.Status != DocumentStatus.Draft && i.Status != DocumentStatus.Cancelled);
         if (from.HasValue) sales = sales.Where(i => i.InvoiceDate >= from.Value);
         if (to.HasValue) sales = sales.Where(i => i.InvoiceDate <= to.Value);
         // A customer or item in the request narrows every view, not only the One views.
@@ -143,7 +143,7 @@ public sealed class GetProfitReportQueryHandler(IApplicationDbContext db)
     {
         var returns = db.CustomerReturns.AsNoTracking()
             .Where(r => r.CompanyId == companyId && !r.IsDeleted
-                && r.Status != ReturnStatus.Draft && r.Status != ReturnStatus.Cancelled);
+                && r.Status != DocumentStatus.Draft && r.Status != DocumentStatus.Cancelled);
         if (from.HasValue) returns = returns.Where(r => r.ReturnDate >= from.Value);
         if (to.HasValue) returns = returns.Where(r => r.ReturnDate <= to.Value);
         if (request.CustomerId is { } customer)

@@ -2,6 +2,7 @@ using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
+using Lornelor.Domain.Enums;
 
 namespace Lornelor.Application.Features.Reporting;
 
@@ -32,8 +33,8 @@ public sealed class GetSalesByCustomerQueryHandler
             .Where(i =>
                 i.CompanyId == companyId &&
                 !i.IsDeleted &&
-                i.Status != Lornelor.Domain.Enums.InvoiceStatus.Draft &&
-                i.Status != Lornelor.Domain.Enums.InvoiceStatus.Void);
+                i.Status != Lornelor.Domain.Enums.DocumentStatus.Draft &&
+                i.Status != Lornelor.Domain.Enums.DocumentStatus.Void);
 
         // Both bounds compare against midnight of the given day.
         if (from.HasValue)

@@ -4,6 +4,7 @@ using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
 using Lornelor.Application.Features.Auth.Roles;
 using Lornelor.Application.Features.Company;
+using Lornelor.Domain.Enums;
 
 namespace Lornelor.Application.Features.Reporting;
 
@@ -23,7 +24,7 @@ public sealed class GetSalesBySalespersonQueryHandler(IApplicationDbContext db) 
         // When costs are hidden, the row reports 0 cost rather than leaving the column out.
         bool hideCost = ReportGate.HidesCosts;
 
-        var q = db.SalesInvoices.AsNoTracking().Where(i => i.CompanyId == companyId && !i.IsDeleted && i.Status != Domain.Enums.SalesInvoiceStatus.Draft && i.Status != Domain.Enums.SalesInvoiceStatus.Void);
+        var q = db.SalesInvoices.AsNoTracking().Where(i => i.CompanyId == companyId && !i.IsDeleted && i.Status != Domain.Enums.DocumentStatus.Draft && i.Status != Domain.Enums.DocumentStatus.Void);
         if (from is { } f) 
             q = q.Where(i => i.InvoiceDate >= f.Date);
         if (request.ToDate is { } to) 

@@ -4,6 +4,7 @@ using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
 using Lornelor.Application.Features.Auth.Roles;
 using Lornelor.Domain.Entities;
+using Lornelor.Domain.Enums;
 
 namespace Lornelor.Application.Features.Reporting;
 
@@ -54,7 +55,7 @@ public sealed class GetSlowMovingStockQueryHandler : IRequestHandler<GetSlowMovi
         // ---- 2. Products sold lately — excluded from "slow" ---------------
         var liveInvoices = _db.SalesInvoices.AsNoTracking()
             .Where(i => i.CompanyId == companyId && !i.IsDeleted
-                     && i.Status != SalesInvoiceStatus.Draft && i.Status != SalesInvoiceStatus.Cancelled
+                     && i.Status != DocumentStatus.Draft && i.Status != DocumentStatus.Cancelled
                      && i.InvoiceDate <= asOf);
 
         // Any product invoiced inside that window counts as moving and is left out of the report,

@@ -28,7 +28,7 @@ public sealed class GetTransfersInTransitQueryHandler(IApplicationDbContext db, 
             .AsNoTracking()
             .Include(t => t.Lines)
             .Where(t => t.CompanyId == companyId && !t.IsDeleted
-                     && (t.Status == TransferStatus.Issued || t.Status == TransferStatus.PartialReceived));
+                     && (t.Status == TransferOrderStatus.Issued || t.Status == TransferOrderStatus.PartiallyReceived));
         // A warehouse filter matches transfers leaving it or arriving at it.
         if (request.WarehouseId is { } wid)
             orders = orders.Where(t => t.FromWarehouseId == wid || t.ToWarehouseId == wid);

@@ -17,7 +17,7 @@ internal static class PurchaseReportHelpers
     public static IQueryable<PurchaseInvoice> ConfirmedBills(IApplicationDbContext context, Guid companyId, DateTime? from, DateTime? to)
     {
         var bills = context.PurchaseInvoices.AsNoTracking()
-            .Where(i => i.CompanyId == companyId && !i.IsDeleted && i.Status != PurchaseInvoiceStatus.Cancelled);
+            .Where(i => i.CompanyId == companyId && !i.IsDeleted && i.Status != DocumentStatus.Cancelled);
         // A null bound leaves that end of the range open.
         if (from.HasValue)
         {

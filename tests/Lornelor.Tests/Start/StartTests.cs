@@ -70,7 +70,7 @@ public class StartTests
         var code = System.Text.RegularExpressions.Regex.Match(mail, @"\b\d{6}\b").Value;
         (await http.PostAsJsonAsync(RouteCatalog.CreateShopPath, new
         {
-            shopName = "Api Traders", ownerName = "Owner", username = email, password, email, emailCode = code,
+            shopName = "Api Traders", ownerName = "Owner", username = "owner", password, email, emailCode = code,
         })).EnsureSuccessStatusCode();
 
         var wrong = await http.PostAsJsonAsync(RouteCatalog.SignInPath, new { username = email, password = "nope" });

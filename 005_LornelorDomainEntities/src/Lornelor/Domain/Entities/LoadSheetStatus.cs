@@ -1,16 +1,18 @@
 namespace Lornelor.Domain.Entities;
 
 /// <summary>
-/// Where a load sheet stands. A new sheet is Loading.
+/// Where a load sheet stands. A new sheet is out on the road (Out, the default) until its
+/// deliveries are entered and it comes back closed; a closed sheet reopened is out again.
+/// The other names are the same two states as the screens and handlers call them.
 /// </summary>
 public enum LoadSheetStatus
 {
-    Loading = 0,
-    Loaded,
-    Out,
-    Back,
+    Out = 0,
     Closed,
     Cancelled,
     Deleted,
-    Open = Loading
+    Open = Out,
+    Loading = Out,
+    Loaded = Out,
+    Back = Closed
 }

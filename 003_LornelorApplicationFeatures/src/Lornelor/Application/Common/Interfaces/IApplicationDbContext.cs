@@ -121,6 +121,7 @@ public interface IApplicationDbContext
     DbSet<Employee> Employees { get; }
     DbSet<SalaryPayment> SalaryPayments { get; }
     DbSet<ProvidentFundPayout> ProvidentFundPayouts { get; }
+    DbSet<Lornelor.Application.Features.Payroll.ProvidentFundContribution> ProvidentFundContributions { get; }
     DbSet<EmployeeLoan> EmployeeLoans { get; }
     DbSet<LeaveEntry> LeaveEntries { get; }
     DbSet<GratuityEntry> GratuityEntries { get; }
