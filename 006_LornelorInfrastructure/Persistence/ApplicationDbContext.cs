@@ -16,8 +16,10 @@ namespace Lornelor.Infrastructure.Persistence;
 public partial class ApplicationDbContext(DbContextOptions<ApplicationDbContext> options,
     ICurrentUserService? currentUser = null, IDeviceService? device = null) : DbContext(options), IApplicationDbContext
 {
-    /// <summary>The company whose rows the query filters let through; null lets every company through.</summary>
-    public Guid? FilterCompanyId => TenantScope.TryGetCompanyId(out var id) ? id : currentUser?.CompanyId;
+    /// <summary>The company whose rows the query filters let through; null lets every company through.
+    /// It is the request's tenant scope (CompanyScopeBehavior opens the caller's own), so code that
+    /// pushes no company (CurrentCompanyAccessor.Push(null)) reads under no tenant, as it means to.</summary>
+    public Guid? FilterCompanyId => TenantScope.TryGetCompanyId(out var id) ? id : null;
 
     public DbConnection Connection => Database.GetDbConnection();
 
@@ -30,6 +32,14 @@ public partial class ApplicationDbContext(DbContextOptions<ApplicationDbContext>
             if (!typeof(BaseEntity).IsAssignableFrom(clr)) continue;
             modelBuilder.Entity(clr).Ignore(nameof(BaseEntity.DomainEvents));
             if (entity.BaseType is null) modelBuilder.Entity(clr).HasQueryFilter(Filter(clr));
+            // The entities leave text blank with null whether or not the property is marked nullable,
+            // so no text column outside a key is NOT NULL.
+            foreach (var text in entity.GetDeclaredProperties().Where(p => p.ClrType == typeof(string) && !p.IsKey()))
+                text.IsNullable = true;
+            // Every entity takes its Guid id when it is constructed, so a new line added to a loaded
+            // document is inserted, not taken for an existing row to update.
+            if (entity.BaseType is null && entity.FindPrimaryKey()?.Properties is [{ ClrType: var keyType } key] && keyType == typeof(Guid))
+                key.ValueGenerated = ValueGenerated.Never;
         }
     }
 

@@ -31,7 +31,7 @@ public sealed class ApplyAttendanceToPayrollCommandHandler(IApplicationDbContext
         var run = await db.PayrollRuns.FirstOrDefaultAsync(
             r => r.Id == request.RunId && r.CompanyId == companyId && !r.IsDeleted, ct);
         if (run is null) return Result.Failure<AttendanceApplied>("Payroll run not found.");
-        if (run.Status != PayrollRunStatus.Pending)
+        if (run.Status != PayrollRunStatus.Draft)
             return Result.Failure<AttendanceApplied>(
                 $"The payroll for {run.Month:MMMM yyyy} is posted; cancel it first to change it.");
 

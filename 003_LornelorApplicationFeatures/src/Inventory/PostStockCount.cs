@@ -107,7 +107,7 @@ public sealed class PostStockCountCommandHandler
                     TransactionType: diff > 0 ? StockTransactionType.AdjustmentIn : StockTransactionType.AdjustmentOut,
                     Quantity: diff,
                     UnitCost: unitCost,
-                    ReferenceType: DocumentReferenceType.Voucher,
+                    ReferenceType: DocumentReferenceType.StockCount,
                     ReferenceId: sc.Id, ReferenceNumber: sc.DocumentNumber,
                     Notes: $"Stock count {sc.DocumentNumber}"), userId, ct);
 
@@ -156,7 +156,7 @@ public sealed class PostStockCountCommandHandler
             {
                 entryId = await _accounting.PostJournalEntryAsync(companyId, sc.CountDate,
                     JournalEntryType.Adjustment, tag, postings,
-                    DocumentReferenceType.Voucher, sc.Id, sc.DocumentNumber, userId, ct);
+                    DocumentReferenceType.StockCount, sc.Id, sc.DocumentNumber, userId, ct);
             }
             catch (Exception ex) when (ex is DomainException or InvalidOperationException)
             {

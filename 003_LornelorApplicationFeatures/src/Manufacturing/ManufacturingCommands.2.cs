@@ -54,8 +54,9 @@ public sealed class IssueProductionMaterialsCommandHandler : IRequestHandler<Iss
         var order = await _db.ProductionOrders
             .FirstOrDefaultAsync(o => o.Id == request.OrderId && o.CompanyId == companyId && !o.IsDeleted, ct);
         if (order is null) return Result.Failure<ProductionOrderDto>("Production order not found.");
-        // Only a Planned order can be issued, which stops the same materials being drawn twice.
-        if (order.Status != ProductionStatus.Planned)
+        // Only a new (planned) order can be issued, which stops the same materials being drawn
+        // twice. New orders start as Draft.
+        if (order.Status is not (ProductionStatus.Draft or ProductionStatus.Planned))
             return Result.Failure<ProductionOrderDto>("The materials for this order are issued already.");
 
         // Falls back to the username when there is no user id.

@@ -82,18 +82,20 @@ public static class EmployeeLoanBook
         {
             var mine = entries.Where(x => x.EmployeeId == e.Id).ToList();
             var paid = recoveries.Where(r => r.EmployeeId == e.Id).ToList();
-            // Reversals are kept out of the granted amount and counted as repaid instead. For
-            // example, granted 1000, a 200 reversal and 300 recovered gives granted 1000 and
-            // repaid 500.
+            // Reversals, repayments and recoveries are kept out of the granted amount and counted
+            // as repaid instead. For example, granted 1000, a 200 reversal and 300 recovered gives
+            // granted 1000 and repaid 500.
+            static bool Back(EmployeeLoanEntry entry) =>
+                entry is EmployeeLoanEntry.Reversal or EmployeeLoanEntry.In or EmployeeLoanEntry.Recovery;
             decimal Sum(EmployeeLoanKind k) =>
-                mine.Where(x => x.Kind == k && x.Entry != EmployeeLoanEntry.Reversal).Sum(x => x.Amount);
+                mine.Where(x => x.Kind == k && !Back(x.Entry)).Sum(x => x.Amount);
             decimal Restated(EmployeeLoanKind k) =>
-                mine.Where(x => x.Kind == k && x.Entry == EmployeeLoanEntry.Reversal).Sum(x => x.Amount);
+                mine.Where(x => x.Kind == k && Back(x.Entry)).Sum(x => x.Amount);
 
-            // The instalment comes from the latest non-reversal entry by Date, then CreatedOn. It
-            // is 0 when that kind has no such entry.
+            // The instalment comes from the latest entry that gave money, by Date, then CreatedOn.
+            // It is 0 when that kind has no such entry.
             decimal Instalment(EmployeeLoanKind k) =>
-                mine.Where(x => x.Kind == k && x.Entry != EmployeeLoanEntry.Reversal)
+                mine.Where(x => x.Kind == k && !Back(x.Entry))
                     .OrderByDescending(x => x.Date).ThenByDescending(x => x.CreatedOn)
                     .Select(x => x.MonthlyInstalment).FirstOrDefault();
 

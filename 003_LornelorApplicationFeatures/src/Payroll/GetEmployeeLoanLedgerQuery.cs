@@ -39,11 +39,12 @@ public sealed class GetEmployeeLoanLedgerQueryHandler(IApplicationDbContext db)
             string Kind, string Description, decimal Advance, decimal Loan, Guid? EntryId)>();
         foreach (var e in entries)
         {
-            // Only a PaidBack entry lowers the balance; a given entry or a brought-forward balance
-            // raises it.
-            var sign = e.Entry == EmployeeLoanEntry.PaidBack ? -1 : 1;
+            // A PaidBack, recovered or reversed entry lowers the balance, as in the loan book; a
+            // given entry or a brought-forward balance raises it.
+            var sign = e.Entry is EmployeeLoanEntry.PaidBack or EmployeeLoanEntry.Recovery or EmployeeLoanEntry.Reversal ? -1 : 1;
             var label = e.Entry switch
             {
+                EmployeeLoanEntry.Recovery => "Taken from salary",
                 EmployeeLoanEntry.BalanceBroughtForward => "Balance before LORNELOR",
                 EmployeeLoanEntry.PaidBack => "Paid back in cash / bank",
                 _ => e.MonthlyInstalment > 0 ? $"Given · {e.MonthlyInstalment:N0} a month" : "Given",

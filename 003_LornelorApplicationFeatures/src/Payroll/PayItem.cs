@@ -22,7 +22,7 @@ public sealed record PayItem
     public bool AffectsTax { get; init; } = true;
     /// <summary>The grade account a slip's amount for this item is coded against — so payday DR'ing each line
     /// into its own account produces the final journal. Blank → falls back to the run's ledger code.</summary>
-    public string AccountCode { get; init; } = string.Empty;
+    public string? AccountCode { get; init; }
     public bool IsActive { get; init; } = true;
 
     /// <summary>

@@ -1,12 +1,17 @@
+using System.Text.Json;
 using MediatR;
 
 using Microsoft.EntityFrameworkCore;
 
 using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
+using Lornelor.Application.Features.Accounting;
+using Lornelor.Application.Features.Banking;
 using Lornelor.Application.Features.Company;
+using Lornelor.Application.Features.Vouchers;
 using Lornelor.Domain.Entities;
 using Lornelor.Domain.Enums;
+using Lornelor.Domain.Exceptions;
 
 namespace Lornelor.Application.Features.Payroll;
 
@@ -28,7 +33,6 @@ public sealed record PostFinalSettlementCommand(
     public DateTime? PostingDate => PaymentDate;
 }
 
-#if FINAL_SETTLEMENT_REWRITE_PENDING
 public sealed class PostFinalSettlementCommandHandler : IRequestHandler<PostFinalSettlementCommand, Result<Guid>>
 {
     private readonly IApplicationDbContext db;
@@ -50,243 +54,204 @@ public sealed class PostFinalSettlementCommandHandler : IRequestHandler<PostFina
 
     public async Task<Result<Guid>> Handle(PostFinalSettlementCommand request, CancellationToken ct)
     {
+        var denied = PermissionGuard.Deny(currentUser, "CanManageCompany", "post a final settlement");
+        if (denied is not null) return Result.Failure<Guid>(denied);
+        if (!TenantScope.TryGetCompanyId(out var companyId)) return TenantScope.MissingCompany<Guid>();
+
         // The admin's amount for a key, summed over its lines and rounded to cents.
         decimal Amount(string key) =>
             Math.Round(request.Amounts.Where(a => a.Key == key).Sum(a => a.Amount), 2);
 
-        var draft = await new GetFinalSettlementDraft.Handler(
-                db, new SettlementEngine())
-            .Handle(new GetFinalSettlementDraft.Query(request.EmployeeId, request.LeavingDate), ct);
+        var draft = await SettlementDrafts.WorkAsync(db, companyId, request.EmployeeId, request.LeavingDate, ct);
+        if (draft is null) return Result.Failure<Guid>("Employee not found.");
 
-        // Lines: every engine key so the complement is COMPLETE (unused
-        // complements render by Editable rule at print), plus the admin's
-        // custom lines.
+        // Lines: every draft key so the settlement is COMPLETE, plus the admin's custom lines.
         var lines = new List<SettlementLine>();
         foreach (var line in draft.Lines)
         {
-            // Engine lines that are not Editable always store 0 here, whatever amount the request
+            // Draft lines that are not Proposed always store 0 here, whatever amount the request
             // sent for that key.
             lines.Add(line with
             {
-                Amount = line.Editable ? Amount(line.Key) : 0,
+                Amount = line.Proposed ? Amount(line.Key) : 0,
             });
         }
-        var engineKeys = draft.Lines.Select(l => l.Key).ToHashSet();
-        // Custom lines are the request keys the engine did not produce. Each request line becomes
+        var draftKeys = draft.Lines.Select(l => l.Key).ToHashSet();
+        // Custom lines are the request keys the draft did not produce. Each request line becomes
         // its own line, so two lines with one key stay two lines.
         lines.AddRange(request.Amounts
-            .Where(a => !engineKeys.Contains(a.Key))
-            .Select(a => new SettlementLine(
-                a.Key, a.Amount, a.IsDeduction, draft.Currency, a.Notes, a.Editable,
-                a.Label ?? a.Key, a.Label))
-            // A custom line left at 0 is dropped; gratuity always stays.
-            .Where(l => l.Amount != 0 || l.Key == "gratuity"));
-        var earned = request.Amounts.Where(a => a.Amount < 0).Sum(a => -a.Amount);
+            .Where(a => !draftKeys.Contains(a.Key))
+            .Select(a => new SettlementLine(a.Key, a.Key, a.Amount, SettlementParts.IsDeduction(a.Key)))
+            // A custom line left at 0 is dropped.
+            .Where(l => l.Amount != 0));
         var net = lines.Sum(l => l.IsDeduction ? -l.Amount : l.Amount);
+        decimal Line(string key) => lines.Where(l => l.Key == key).Sum(l => l.Amount);
 
-        var companyId = device.CompanyId;
+        var by = currentUser.UserId?.ToString() ?? currentUser.Username;
+        var options = await CompanyOptions.LoadAsync(db, companyId, ct);
+        // Default accounts must exist before any account code below is resolved.
+        await accounting.EnsureDefaultAccountsAsync(companyId, by, ct);
+
         // With no account chosen, the company's default payment account is used. The account name
         // is appended to every narration below.
-        var fromId = request.PaidFromAccountId ?? await FoAccount.RequireDefault(db, currentUser, companyId);
-        var from = await db.ChartOfAccounts.FirstOrDefaultAsync(a => a.Id == fromId, ct)
-            ?? throw new InvalidOperationException("The payment account was not found.");
-        FoAccount.Require(from, currentUser);
+        var from = request.PaidFromAccountId is { } fromId
+            ? (await BankAccounts.GetEligibleAsync(db, companyId, ct)).FirstOrDefault(a => a.Id == fromId)
+            : await db.ChartOfAccounts.AsNoTracking().FirstOrDefaultAsync(a =>
+                a.CompanyId == companyId && !a.IsDeleted && a.Code == options.Payroll.BankAccountCode, ct);
+        if (from is null) return Result.Failure<Guid>("The payment account was not found.");
 
         var postings = new List<JournalLineRequest>();
         var text = from.Name;
-        // Only positive amounts post. Zero or negative amounts for a debit key add no journal
-        // line.
-        void Debit(string code, decimal amount, string what)
+        // Zero amounts add no journal line; a negative amount posts on the other side.
+        void Post(string code, decimal amount, bool debit, string what)
         {
-            if (amount > 0)
-                postings.Add(new JournalLineRequest(code, amount, 0, what + " — " + text));
+            if (amount == 0) return;
+            if (amount < 0) { amount = -amount; debit = !debit; }
+            postings.Add(new JournalLineRequest(code, debit ? amount : 0, debit ? 0 : amount, what + " — " + text));
         }
 
-        // As with Debit, a zero or negative amount is skipped rather than reversed.
-        void Credit(string code, decimal amount, string what)
-        {
-            if (amount > 0)
-                postings.Add(new JournalLineRequest(code, 0, amount, what + " — " + text));
-        }
+        Task<string> Ensure(string name, string group, AccountType type) =>
+            PayrollAccounts.EnsureAsync(db, companyId, name, group, type, device.DeviceId, by, ct);
 
-        // Postings go line by line over the request, not over the summed Amount(key). Keys without
-        // a case here post nothing.
-        foreach (var a in request.Amounts)
+        // Gratuity is paid out of the provision first; what the provision does not cover is
+        // expensed now.
+        var fromProvision = Math.Clamp(Line(SettlementParts.Gratuity), 0, Math.Max(0, draft.GratuityProvided));
+
+        // Postings go line by line over the settlement: additions are debits, deductions credits.
+        foreach (var l in lines)
         {
-            switch (a.Key)
+            var what = $"Final settlement ({l.Title}) — {draft.Name}";
+            switch (l.Key)
             {
-                case "basic_pay":
-                    Debit("5100", a.Amount, "Final settlement (basic salary)");
+                case SettlementParts.Leave:
+                    Post(await Ensure(PayrollAccounts.LeaveEncashment, "6101", AccountType.Expense), l.Amount, true, what);
                     break;
-                case "housing_pay":
-                    Debit("5110", a.Amount, "Final settlement (housing allowance)");
+                case SettlementParts.Gratuity:
+                    Post(await Ensure(PayrollAccounts.GratuityProvision, PayrollAccounts.DeferredLiabilities, AccountType.Liability), fromProvision, true, what);
+                    Post(await Ensure(PayrollAccounts.GratuityExpense, "6101", AccountType.Expense), l.Amount - fromProvision, true, what);
                     break;
-                case "transport_pay":
-                    Debit("5120", a.Amount, "Final settlement (transport allowance)");
+                case SettlementParts.Pf:
+                    Post(await PayrollAccounts.EnsurePfAsync(db, companyId, options.Payroll, device.DeviceId, by, ct), l.Amount, true, what);
                     break;
-                case "leave_encashment":
-                    Debit("5600", a.Amount, "Final settlement (leave encashment)");
+                case SettlementParts.Advances:
+                    Post(StandardChartOfAccounts.Current("1105002"), l.Amount, false, what);
                     break;
-                case "gratuity":
-                    Debit("5300", a.Amount, "Final settlement (gratuity)");
+                case SettlementParts.Notice:
+                    Post(await Ensure(PayrollAccounts.NoticePayRecovered, PayrollAccounts.OtherIncome, AccountType.Income), l.Amount, false, what);
                     break;
-                case "provident_fund":
-                    Credit("2300", a.Amount, "Final settlement (allowance fund)");
+                case SettlementParts.Tax:
+                    Post(await WhtAccounts.EnsureAsync(db, companyId, "149", device.DeviceId, by, ct), l.Amount, false, what);
                     break;
-                case "fx_adjustment":
-                    // The sign picks the side. +40 debits 7000 with 40, and -25 credits 7100 with
-                    // 25.
-                    if (a.Amount > 0)
-                        Debit("7000", a.Amount, "Final settlement (FX adjustment)");
-                    else if (a.Amount < 0)
-                        Credit("7100", -a.Amount, "Final settlement (FX adjustment)");
-                    break;
-                case "income_tax":
-                case "social_contribution":
-                    Credit(
-                        a.Key == "income_tax" ? "2200" : "2210",
-                        a.Amount,
-                        "Final settlement ("
-                            + (a.Key == "income_tax" ? "income tax" : "social insurance")
-                            + ")");
-                    break;
-                case "net_payable":
-                    // Funded above by the accrued-salary debits — no standing
-                    // payable accrues.
+                default:
+                    // Salary, other additions and custom lines are salary; other deductions are
+                    // recovered from the employee.
+                    if (l.IsDeduction)
+                        Post(await Ensure(PayrollAccounts.StaffRecoveries, PayrollAccounts.OtherIncome, AccountType.Income), l.Amount, false, what);
+                    else
+                        Post("6101001", l.Amount, true, what);
                     break;
             }
         }
+        // The net leaves the payment account; a negative net is paid in by the employee.
+        Post(from.Code, net, false, $"Final settlement net pay — {draft.Name}");
 
-        // FirstAsync throws when the employee does not exist, before anything is posted.
-        var employee = await db.Employees.AsNoTracking()
-            .FirstAsync(e => e.Id == request.EmployeeId, ct);
-
-        // Remaining loan balances are computed OUTSIDE the transaction — a query
-        // issued while the execution strategy has admitted a transaction fails.
-        var outstanding = await new GetEmployeesByOutstandingLoanBalances.Handler(db)
-            .Handle(new GetEmployeesByOutstandingLoanBalances.Query(request.LeavingDate), ct);
-        // No row means no outstanding loan, so nothing is repaid below. SingleOrDefault throws if
-        // the employee appears twice.
-        var preview = outstanding.SingleOrDefault(r => r.EmployeeId == employee.Id);
-
-        // Leave-encashment balances, fetched here for the same reason.
-        var leaveBalances = await new GetLeaveBalances.Handler(db)
-            .Handle(new GetLeaveBalances.Query(employee.Id), ct);
+        // The books are read before anything is written: the PF shares, the loan balances and the
+        // encashable leave as on the leaving date.
+        var pfRow = (await GetProvidentFundBookQueryHandler.LoadAsync(db, companyId, ct)).FirstOrDefault(r => r.EmployeeId == draft.EmployeeId);
+        var loanRow = (await EmployeeLoanBook.LoadAsync(db, companyId, [draft.EmployeeId], ct)).FirstOrDefault();
+        var leaveRow = options.Features.Leave
+            ? (await LeaveBook.LoadAsync(db, companyId, options.Payroll.Leave, draft.LeavingDate, [draft.EmployeeId], ct)).FirstOrDefault()
+            : null;
+        var settlements = await db.FinalSettlements.IgnoreQueryFilters().CountAsync(f => f.CompanyId == companyId, ct);
+        var loanSerial = await db.EmployeeLoans.IgnoreQueryFilters().CountAsync(l => l.CompanyId == companyId, ct);
+        var number = $"FS-{request.PaymentDate:yyyyMM}-{settlements + 1:D4}";
 
         // The journal and every record below commit or roll back together.
         return await db.RunInTransactionAsync(async txCt =>
         {
-            var post = await device.ExecuteAsync(async dvct => await accounting.PostAsync(
-                new JournalDocument(
-                    companyId,
-                    request.PaymentDate,
-                    $"Final settlement — {employee.FirstName} {employee.LastName}",
-                    request.Reason,
-                    BusinessProcess.HumanResources,
-                    lines: postings),
-                dvct), txCt);
-            // Returning here adds no settlement, accrual, payout, loan or leave record.
-            if (!post.Success)
-            {
-                return Result<Guid>.Failure(post.ErrorMessage);
-            }
-
-            // post.Revision ties each record created here to this journal posting.
-            var settlement = FinalSettlement.Create(
-                employee.Id, request.LeavingDate, request.PaymentDate,
-                draft.Usd, request.Reason,
-                basicPay: Amount("basic_pay"),
-                housingPay: Amount("housing_pay"),
-                transportPay: Amount("transport_pay"),
-                leaveEncashment: Amount("leave_encashment"),
-                gratuity: Amount("gratuity"),
-                providentFund: Amount("provident_fund"),
-                incomeTax: Amount("income_tax"),
-                socialInsuranceContribution: Amount("social_contribution"),
-                paidFromAccountId: fromId,
-                notes: request.Notes,
-                postingRevision: post.Revision);
-            settlement.CompanyId = companyId;
-            // Non-base currencies settle at the exchange rate of the draft.
-            settlement.ExchangeRate = draft.ExchangeRate;
-            settlement.SummaryIncomes = draft.SummaryIncomes;
-            settlement.SummaryDeductions = draft.SummaryDeductions;
-            // ApprovedBy is set only for base-currency settlements, compared case-insensitively.
-            // Other currencies are left without an approver.
-            if (string.Equals(draft.Currency, CompanyOptions.BaseCurrency, StringComparison.OrdinalIgnoreCase))
-            {
-                settlement.ApprovedBy = currentUser.UserName;
-            }
-            settlement.SetLines(lines);
+            var settlement = new FinalSettlement(
+                companyId, number, draft.EmployeeId, draft.Name, draft.LeavingDate, request.PaymentDate,
+                request.Reason, JsonSerializer.Serialize(lines), net, from.Id, request.Notes ?? "",
+                device.DeviceId, by);
             db.FinalSettlements.Add(settlement);
+            // Saves any accounts created above before the journal entry is posted against their codes.
+            await db.SaveChangesAsync(by, txCt);
 
-            // A gratuity entry is written only for a key whose summed amount is above 0.
-            // GratuityMeta must hold every key in GratuityKeys, or the indexer throws.
-            foreach (var key in SettlementEngine.GratuityKeys)
+            Guid? entryId = null;
+            if (postings.Count > 0)
             {
-                var amount = Amount(key);
-                if (amount <= 0)
+                try
                 {
-                    continue;
+                    entryId = await accounting.PostJournalEntryAsync(
+                        companyId, request.PaymentDate.Date, JournalEntryType.Payment,
+                        $"Final settlement {number} — {draft.Name}", postings,
+                        DocumentReferenceType.FinalSettlement, settlement.Id, number, by, txCt);
                 }
+                catch (Exception ex) when (ex is DomainException or InvalidOperationException)
+                {
+                    // Returning a failure here rolls back the settlement saved above.
+                    return Result.Failure<Guid>(ex.Message);
+                }
+                settlement.SetJournalEntry(entryId.Value, by);
+            }
 
-                var (years, service, multiplier) = SettlementEngine.GratuityMeta[key];
-                var entry = GratuityEntry.Create(
-                    employee.Id, AccrualKind.Settlement, request.PaymentDate, amount,
-                    serviceYears: years, service: service,
-                    coefficient: multiplier, postingRevision: post.Revision);
-                entry.CompanyId = companyId;
-                entry.SettlementId = settlement.Id;
+            // The provision used up comes off the employee's gratuity ledger.
+            if (fromProvision > 0)
+            {
+                var entry = new GratuityEntry(companyId, draft.EmployeeId, draft.Name, GratuityEntryKind.Provision,
+                    request.PaymentDate, -fromProvision, $"Paid in final settlement {number}", device.DeviceId, by);
+                entry.Link(null, settlement.Id, entryId, by);
                 db.GratuityEntries.Add(entry);
             }
 
-            // The payout carries the settlement id in both its notes and SettlementId.
-            if (Amount("provident_fund") > 0)
+            // The payout takes the employee's own share first, then the company's.
+            var pf = Line(SettlementParts.Pf);
+            if (pf > 0)
             {
-                var pf = ProvidentFundPayout.Create(
-                    employee.Id, request.PaymentDate, Amount("provident_fund"),
-                    request.Reason, notes: "Settlement " + settlement.Id, postingRevision: post.Revision);
-                pf.CompanyId = companyId;
-                pf.SettlementId = settlement.Id;
-                db.ProvidentFundPayouts.Add(pf);
+                var own = Math.Min(pf, Math.Max(0, pfRow?.BalanceEmployee ?? 0));
+                var payout = new ProvidentFundPayout(companyId, number, draft.EmployeeId, draft.Name,
+                    request.PaymentDate, own, pf - own, from.Id, $"Final settlement {number}", device.DeviceId, by);
+                payout.SetJournalEntry(entryId!.Value, by);
+                db.ProvidentFundPayouts.Add(payout);
             }
 
-            // The outstanding balance is cleared by a negative prepayment. A balance of 1,200
-            // writes a loan record of -1,200 linked to this settlement.
-            var remaining = preview?.Balance ?? 0;
-            if (remaining > 0)
+            // What is recovered clears the advance first, then the loan.
+            var recovered = Line(SettlementParts.Advances);
+            var advance = Math.Min(Math.Max(0, recovered), Math.Max(0, loanRow?.AdvanceBalance ?? 0));
+            foreach (var (kind, amount) in new[] { (EmployeeLoanKind.Advance, advance), (EmployeeLoanKind.Loan, recovered - advance) })
             {
-                var repayment = EmployeeLoan.Create(
-                    employee.Id, LoanKind.Prepayment, request.PaymentDate, -remaining,
-                    "Settled with final settlement", settlement.Id, post.Revision);
-                repayment.CompanyId = companyId;
-                db.EmployeeLoans.Add(repayment);
+                if (amount <= 0) continue;
+                var loan = new EmployeeLoan(companyId,
+                    $"{(kind == EmployeeLoanKind.Loan ? "LN" : "ADV")}-{request.PaymentDate:yyyyMM}-{++loanSerial:D4}",
+                    draft.EmployeeId, draft.Name, kind, EmployeeLoanEntry.Recovery, request.PaymentDate, amount, 0,
+                    null, $"Recovered in final settlement {number}", device.DeviceId, by);
+                loan.SetJournalEntry(entryId!.Value, by);
+                db.EmployeeLoans.Add(loan);
             }
 
             // Encashed leave is consumed at settlement — it leaves the employee's
             // leave balance even though the days remain on their service history.
-            if ((int)Amount("leave_days") is var days and > 0)
+            if (Line(SettlementParts.Leave) > 0 && leaveRow is not null)
             {
-                // leave_days is rounded to cents and then truncated by the int cast, so 4.75 gives
-                // 4 and anything under 1 adds no leave request. The balance passed on comes from
-                // the first encashable type with a positive balance, or 0 if there is none.
-                var balance = leaveBalances
-                                  .FirstOrDefault(x => x.Encashable && x.Balance > 0)?.Balance
-                              ?? 0;
-                db.LeaveRequests.Add(LeaveRequest.Settlement(employee.Id, request.LeavingDate, days, balance));
+                foreach (var t in leaveRow.Types.Where(t => t.Encashable && t.Balance > 0))
+                {
+                    var leave = new LeaveEntry(companyId, draft.EmployeeId, draft.Name, t.TypeId, t.Name,
+                        LeaveEntryKind.Encashment, draft.LeavingDate, draft.LeavingDate, t.Balance,
+                        $"Encashed in final settlement {number}", device.DeviceId, by);
+                    leave.SetFinalSettlement(settlement.Id, by);
+                    db.LeaveEntries.Add(leave);
+                }
             }
 
             // Payroll switches off with employment.
-            employee.CarryPaidSalaryByCompany = false;
-            if (request.Reason == EmployeeLeavingReason.VacationWithoutPay)
-            {
-                employee.ReceivesVacationWithoutPaySalary = true;
-            }
-            return Result<Guid>.Success(settlement.Id);
+            var employee = await db.Employees.FirstAsync(e => e.Id == draft.EmployeeId, txCt);
+            employee.Deactivate(draft.LeavingDate, request.Reason, by);
+
+            await db.SaveChangesAsync(by, txCt);
+            return Result.Success(settlement.Id);
         }, ct);
     }
 }
-#endif
 
 /// <summary>
 /// Cancels a final settlement, posting as of <paramref name="Date"/>.

@@ -6,8 +6,8 @@ public static class EmailDocument
     public const int MaxBase64Length = 14_000_000; // mirrors the validator
 
     /// <summary>
-    /// The email subject from the company template: {number} → document no,
-    /// {company} → company display name, {customer} → counterparty.
+    /// The email subject from the company template: {number} (or the settings' {no} and
+    /// {invoice}) → document no, {company} → company display name, {customer} → counterparty.
     /// Line breaks and tabs are removed.
     /// </summary>
     public static string SubjectFrom(string template, string number, string company, string? customer)
@@ -15,6 +15,8 @@ public static class EmailDocument
         // Placeholders match in any case; a missing customer becomes empty text.
         var subject = template
             .Replace("{number}", number, StringComparison.OrdinalIgnoreCase)
+            .Replace("{no}", number, StringComparison.OrdinalIgnoreCase)
+            .Replace("{invoice}", number, StringComparison.OrdinalIgnoreCase)
             .Replace("{company}", company, StringComparison.OrdinalIgnoreCase)
             .Replace("{customer}", customer ?? string.Empty, StringComparison.OrdinalIgnoreCase);
         // Each run of line breaks and tabs becomes one space, e.g. "Invoice

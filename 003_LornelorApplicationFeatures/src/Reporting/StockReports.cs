@@ -30,7 +30,7 @@ internal static class StockReports
 
     /// <summary>
     /// Cost-of-sales (negated signed quantity × unit cost) summed per
-    /// <c>(invoice, product)</c> over ledger rows with reference type 11.
+    /// <c>(invoice, product)</c> over ledger rows that reference a sales invoice.
     /// The caller supplies the invoice-id set to scope by; the ids are queried
     /// in batches of 2000.
     /// </summary>
@@ -45,7 +45,7 @@ internal static class StockReports
             var ids = batch.ToList();
             var rows = await db.StockLedgerEntries.AsNoTracking()
                 .Where(e => e.CompanyId == companyId
-                    && (int)e.ReferenceType == 11
+                    && e.ReferenceType == Lornelor.Domain.Enums.DocumentReferenceType.SalesInvoice
                     && e.ReferenceId != null
                     && ids.Contains(e.ReferenceId.Value))
                 .GroupBy(e => new { Invoice = e.ReferenceId!.Value, e.ProductId })

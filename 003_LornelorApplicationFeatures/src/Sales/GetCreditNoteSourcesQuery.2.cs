@@ -42,7 +42,7 @@ public sealed class GetCreditNoteSourcesQueryHandler : IRequestHandler<GetCredit
         var credited = await _db.CustomerCreditNotes.AsNoTracking()
             .Where(n => n.SalesInvoiceId != null && ids.Contains(n.SalesInvoiceId.Value) && !n.IsDeleted
                      && n.Id != request.ExceptNoteId)
-            .SelectMany(n => n.Lines.Where(l => !l.IsDeleted).Select(l => new { InvoiceId = n.SalesInvoiceId!.Value, l.ProductId, l.Quantity }))
+            .SelectMany(n => n.Lines.Where(l => !l.IsDeleted), (n, l) => new { InvoiceId = n.SalesInvoiceId!.Value, l.ProductId, l.Quantity })
             .ToListAsync(ct);
 
         // Quantity already taken back by a sales return on those invoices

@@ -28,7 +28,7 @@ public sealed class GetDebitNoteSourcesQueryHandler : IRequestHandler<GetDebitNo
         // The note named by ExceptNoteId is left out so that editing a note does not count its own
         // quantities against itself.
         var debited = await _context.SupplierDebitNotes.AsNoTracking().Where(n => n.PurchaseInvoiceId != null && ids.Contains(n.PurchaseInvoiceId.Value) && !n.IsDeleted && n.Id != request.ExceptNoteId)
-            .SelectMany(n => n.Lines.Where(l => !l.IsDeleted).Select(l => new { BillId = n.PurchaseInvoiceId!.Value, l.ProductId, l.Quantity }))
+            .SelectMany(n => n.Lines.Where(l => !l.IsDeleted), (n, l) => new { BillId = n.PurchaseInvoiceId!.Value, l.ProductId, l.Quantity })
             .ToListAsync(ct);
 
         // Supplier returns against these bills also reduce what is left to debit.

@@ -125,6 +125,10 @@ public sealed class VoidSalesInvoiceCommandHandler : IRequestHandler<VoidSalesIn
 
             if (reversal.IsFailure)
                 return Result.Failure<SalesInvoiceDto>(reversal.Error);
+
+            // The receivable the reversal takes out of the books comes off the customer's balance too.
+            if (!invoice.IsCollectedOnIssue)
+                await TakeOffAccountAsync(invoice, invoice.TotalAmount, userId, cancellationToken);
         }
 
         // Reversing entries are dated on the void day.
@@ -201,6 +205,11 @@ public sealed class VoidSalesInvoiceCommandHandler : IRequestHandler<VoidSalesIn
         if (reversal.IsFailure)
             return Result.Failure<SalesInvoiceDto>(reversal.Error);
 
+        // The part of the sale put on the customer's account comes off it again.
+        var onAccount = invoice.TotalAmount - invoice.PosCashPaid - invoice.PosCardPaid - invoice.PosWalletPaid;
+        if (!invoice.IsCollectedOnIssue && onAccount > 0)
+            await TakeOffAccountAsync(invoice, onAccount, userId, cancellationToken);
+
         invoice.Cancel(userId, reason);
 
         await PendingCharges.ReleaseAsync(_context, invoice.Id, userId, cancellationToken);
@@ -219,6 +228,13 @@ public sealed class VoidSalesInvoiceCommandHandler : IRequestHandler<VoidSalesIn
             invoice,
             _dateTime.LocalNow.Date,
             $"POS sale cancelled. Its entries are reversed on {reversalDate:dd MMM yyyy}."));
+    }
+
+    /// <summary>Takes what the invoice left owing off its customer's balance (saved with the void).</summary>
+    private async Task TakeOffAccountAsync(SalesInvoice invoice, decimal amount, string userId, CancellationToken cancellationToken)
+    {
+        var customer = await _context.Customers.FirstOrDefaultAsync(c => c.Id == invoice.CustomerId, cancellationToken);
+        customer?.AdjustBalance(-amount, userId);
     }
 
     /// <summary>

@@ -142,7 +142,7 @@ internal sealed partial class VoucherPosting
         // Transfers and expense claims do not take alreadyApplied; only notes and the remaining
         // kinds use it.
         return kind is VoucherKind.DebitNote or VoucherKind.CreditNote
-            ? await PrepareNoteAsync(companyId, kind, request, request.VoucherDate, alreadyApplied, cancellationToken)
+            ? await PlanAsync(companyId, kind, request, alreadyApplied, request.VoucherDate, cancellationToken)
         : kind == VoucherKind.Transfer
             ? await PrepareTransferAsync(companyId, request, request.VoucherDate, cancellationToken)
         : kind == VoucherKind.Expense

@@ -1,5 +1,6 @@
 using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
+using Lornelor.Application.Features.Company;
 using Lornelor.Domain.Entities;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
@@ -17,8 +18,7 @@ public sealed class GetSalesTaxWithholdingQueryHandler(IApplicationDbContext db)
         CancellationToken ct)
     {
         var companyId = await db.CurrentCompanyIdAsync(ct);
-        var options = WithholdingTaxOptions.Of(await SqliteQueries.GetJsonSettingAsync(
-            db.Connection, SettingsCategories.WithholdingTax, WithholdingTaxOptions.SettingKey, ct));
+        var options = (await CompanyOptions.LoadAsync(db, companyId, ct)).WithholdingTax;
 
         // Only bills with a positive applied amount are loaded and evaluated.
         var ids = request.Bills.Where(b => b.Applied > 0).Select(b => b.BillId).ToList();

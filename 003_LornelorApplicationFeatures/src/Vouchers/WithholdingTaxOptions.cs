@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace Lornelor.Application.Features.Vouchers;
 
 /// <summary>
@@ -63,27 +61,6 @@ public sealed record WithholdingTaxOptions
     /// <summary>The reason list in force — the saved one, or the defaults while none is saved.</summary>
     public IReadOnlyList<string> ReasonsOrDefault =>
         ExemptionReasons is { Count: > 0 } saved ? saved : DefaultReasons;
-
-    /// <summary>The key the options are stored under, in the withholding-tax settings category.</summary>
-    public const string SettingKey = "Options";
-
-    /// <summary>
-    /// The options read from their stored JSON; the defaults when nothing is stored or the text
-    /// can't be read.
-    /// </summary>
-    public static WithholdingTaxOptions Of(string? json)
-    {
-        if (string.IsNullOrWhiteSpace(json)) return new();
-        try
-        {
-            return JsonSerializer.Deserialize<WithholdingTaxOptions>(json,
-                new JsonSerializerOptions { PropertyNameCaseInsensitive = true }) ?? new();
-        }
-        catch (JsonException)
-        {
-            return new();
-        }
-    }
 
     /// <summary>The default reasons.</summary>
     public static IReadOnlyList<string> DefaultReasons { get; } =

@@ -1,0 +1,57 @@
+using System.Security.Cryptography;
+using System.Text;
+using Lornelor.Application.Features.Auth;
+using Lornelor.Application.Features.Auth.Commands;
+using Lornelor.Application.Features.Company;
+using Xunit;
+
+namespace Lornelor.Tests.Jobs.A;
+
+public class MyProfileTests
+{
+    [Fact]
+    public async Task Profile_email_sign_in_safety_fingerprint_and_shortcuts()
+    {
+        await using var host = new TestHost();
+        var me = await host.SignUpAsync();
+
+        Assert.Equal(new MyEmailDto("owner@example.com", true, false), (await host.SendAsync(new GetMyEmailQuery())).Value);
+        var profile = await host.SendAsync(new UpdateUserProfileCommand(me.UserId, "Owner Renamed", "owner@example.com", "0300 1234567", "Director", null, null, null));
+        Assert.True(profile.IsSuccess, profile.Error);
+
+        Assert.True((await host.SendAsync(new ConfirmMyPasswordCommand("Wrong#2024"))).IsFailure);
+        Assert.True((await host.SendAsync(new ConfirmMyPasswordCommand("Secret#2024"))).IsSuccess);
+
+        Assert.True((await host.SendAsync(new SendMyEmailCodeCommand("boss@example.com"))).IsSuccess);
+        var code = host.CodeMailedTo("boss@example.com");
+        Assert.True((await host.SendAsync(new ConfirmMyEmailCommand("boss@example.com", code == "123456" ? "654321" : "123456"))).IsFailure);
+        var confirmed = await host.SendAsync(new ConfirmMyEmailCommand("boss@example.com", code));
+        Assert.True(confirmed.IsSuccess, confirmed.Error);
+        Assert.Equal("boss@example.com", (await host.SendAsync(new GetMyEmailQuery())).Value.Email);
+
+        Assert.Equal("Lock after 0 (never) to 240 minutes.", (await host.SendAsync(new SaveSignInSafetyCommand(false, 500))).Error);
+        var safety = await host.SendAsync(new SaveSignInSafetyCommand(true, 30));
+        Assert.True(safety.IsSuccess, safety.Error);
+        var read = (await host.SendAsync(new GetSignInSafetyQuery())).Value;
+        Assert.Equal((true, 30), (read.TwoStep, read.IdleLockMinutes));
+
+        using var rsa = RSA.Create(2048);
+        var publicKey = Convert.ToBase64String(rsa.ExportSubjectPublicKeyInfo());
+        var challenge = FingerprintSignIn.NewChallenge("laptop-1");
+        var signature = Convert.ToBase64String(rsa.SignData(Encoding.UTF8.GetBytes(challenge), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+        Assert.Equal("Your password isn't right.", (await host.SendAsync(new EnableFingerprintSignInCommand("laptop-1", publicKey, challenge, signature, "Front desk", "Wrong#2024"))).Error);
+        var enabled = await host.SendAsync(new EnableFingerprintSignInCommand("laptop-1", publicKey, challenge, signature, "Front desk", "Secret#2024"));
+        Assert.True(enabled.IsSuccess, enabled.Error);
+        Assert.Equal("Front desk", Assert.Single((await host.SendAsync(new GetFingerprintLaptopsQuery())).Value).ComputerName);
+        Assert.True((await host.SendAsync(new DisableFingerprintSignInCommand("laptop-1"))).IsSuccess);
+        Assert.Empty((await host.SendAsync(new GetFingerprintLaptopsQuery())).Value);
+
+        Assert.Equal("The key F2 is on more than one screen.", (await host.SendAsync(new SaveMyShortcutsCommand(false,
+            new Dictionary<string, string> { ["payment-voucher"] = "F2", ["receipt-voucher"] = "F2" }))).Error);
+        var keys = new Dictionary<string, string> { ["payment-voucher"] = "F2", ["receipt-voucher"] = "F3" };
+        Assert.True((await host.SendAsync(new SaveMyShortcutsCommand(false, keys))).IsSuccess);
+        var shortcuts = (await host.SendAsync(new GetMyShortcutsQuery())).Value;
+        Assert.False(shortcuts.FollowBusiness);
+        Assert.Equal("F3", shortcuts.Keys["receipt-voucher"]);
+    }
+}

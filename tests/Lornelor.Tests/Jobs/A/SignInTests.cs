@@ -1,0 +1,109 @@
+using Lornelor.Api;
+using Lornelor.Application.Common.Exceptions;
+using Lornelor.Application.Common.Interfaces;
+using Lornelor.Application.Common.Licensing;
+using Lornelor.Application.Features.Auth.Commands;
+using Lornelor.Application.Features.Company;
+using Lornelor.Domain.Enums;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+namespace Lornelor.Tests.Jobs.A;
+
+public class SignInTests
+{
+    const string Email = "owner@example.com", Password = "Secret#2024";
+
+    [Fact]
+    public async Task Sign_in_answers_owner_refuses_wrong_password_renews_and_signs_out()
+    {
+        await using var host = new TestHost();
+        var token = await host.SignUpAsync(Email, Password);
+
+        Assert.Equal((int)UserRole.Administrator, token.Role);
+        Assert.True(token.IsOwner);
+        Assert.Equal("Test Traders", token.BusinessName);
+        Assert.StartsWith("Free trial: 14 days left", token.Notice);
+
+        var login = await host.SendAsync(new LoginCommand(Email, Password));
+        Assert.True(login.IsSuccess, login.Error);
+        Assert.Equal(token.CompanyId, login.Value.CompanyId);
+        Assert.Equal(UserRole.Administrator, login.Value.Role);
+        Assert.False(string.IsNullOrEmpty(login.Value.Permissions));
+
+        var wrong = await host.SendAsync(new LoginCommand(Email, "Wrong#2024"));
+        Assert.Equal(LoginCommandHandler.EmailWrongMessage, wrong.Error);
+        var byName = await host.SendAsync(new LoginCommand("nobody", Password));
+        Assert.Equal(LoginCommandHandler.WrongDetailsMessage, byName.Error);
+
+        var renewed = await host.WithScopeAsync(sp => Sessions.RenewAsync(sp, token.RefreshToken!, default));
+        Assert.NotNull(renewed);
+        Assert.NotEqual(token.AccessToken, renewed!.AccessToken);
+
+        Assert.True((await host.SendAsync(new LogoutCommand(token.UserId))).IsSuccess);
+        Assert.Null(await host.WithScopeAsync(sp => Sessions.RenewAsync(sp, renewed.RefreshToken!, default)));
+    }
+
+    [Fact]
+    public async Task Sign_up_without_key_starts_trial_with_chart_and_a_key_is_refused_by_the_licence_server()
+    {
+        await using var host = new TestHost();
+        var token = await host.SignUpAsync(Email, Password);
+
+        var (plan, trialEnds, accounts, owner) = await host.WithScopeAsync(async sp =>
+        {
+            var db = sp.GetRequiredService<IApplicationDbContext>();
+            var company = await db.Companies.IgnoreQueryFilters().SingleAsync();
+            var chart = await db.ChartOfAccounts.IgnoreQueryFilters().CountAsync(a => a.CompanyId == company.Id);
+            var user = await db.Users.IgnoreQueryFilters().SingleAsync(u => u.CompanyId == company.Id);
+            return (company.Plan, company.TrialEndsOn, chart, user.IsOwner);
+        });
+        Assert.Equal("trial", plan);
+        Assert.Equal(14, (trialEnds!.Value.Date - ApplicationUserDate()).Days);
+        Assert.True(accounts > 10);
+        Assert.True(owner);
+
+        var keyed = await host.SendAsync(new CreateShopCommand("LORNELOR-ABCD-EFGH-JKLM-NPQR", "Keyed Shop", "Keyed Owner",
+            "", Password, Email: "keyed@example.com"));
+        Assert.Equal(LicenseAccount.NotIssued, keyed.Error);
+        await Assert.ThrowsAsync<ValidationException>(() => host.SendAsync(new CreateShopCommand("1234", "Bad Key Shop",
+            "Owner", "", Password, Email: "bad@example.com")));
+        // A trial needs the emailed sign-up code.
+        var noCode = await host.SendAsync(new CreateShopCommand(null, "No Code", "Owner", "", Password,
+            Email: "nocode@example.com", EmailCode: "000000"));
+        Assert.True(noCode.IsFailure);
+        Assert.Equal(1, await host.WithScopeAsync(sp =>
+            sp.GetRequiredService<IApplicationDbContext>().Companies.IgnoreQueryFilters().CountAsync()));
+    }
+
+    static DateTime ApplicationUserDate() => Lornelor.Domain.Entities.ApplicationUser.PakistanDate(DateTime.UtcNow).Date;
+
+    [Fact]
+    public async Task Forgotten_password_code_from_the_outbox_resets_once()
+    {
+        await using var host = new TestHost();
+        await host.SignUpAsync(Email, Password);
+
+        var sent = await host.SendAsync(new RequestPasswordResetCommand("", Email));
+        Assert.Equal(PasswordReset.SentMessage, sent.Value);
+        var code = host.CodeMailedTo(Email);
+        Assert.Matches(@"^\d{6}$", code);
+
+        var wrongCode = code == "111111" ? "222222" : "111111";
+        var wrong = await host.SendAsync(new ResetForgottenPasswordCommand("", Email, wrongCode, "Fresh#Pass2025"));
+        Assert.Equal(PasswordReset.WrongCodeMessage, wrong.Error);
+
+        Assert.True((await host.SendAsync(new ResetForgottenPasswordCommand("", Email, code, "Fresh#Pass2025"))).IsSuccess);
+        var again = await host.SendAsync(new ResetForgottenPasswordCommand("", Email, code, "Other#Pass2026"));
+        Assert.Equal(PasswordReset.WrongCodeMessage, again.Error);
+
+        Assert.True((await host.SendAsync(new LoginCommand(Email, Password))).IsFailure);
+        Assert.True((await host.SendAsync(new LoginCommand(Email, "Fresh#Pass2025"))).IsSuccess);
+
+        // An unknown address gets the same answer, and no mail.
+        var mails = host.Outbox().Count;
+        Assert.Equal(PasswordReset.SentMessage, (await host.SendAsync(new RequestPasswordResetCommand("", "ghost@example.com"))).Value);
+        Assert.Equal(mails, host.Outbox().Count);
+    }
+}

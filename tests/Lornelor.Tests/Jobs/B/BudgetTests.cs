@@ -1,0 +1,29 @@
+using Lornelor.Application.Features.Budgeting;
+using Xunit;
+using static Lornelor.Tests.Jobs.B.Books;
+
+namespace Lornelor.Tests.Jobs.B;
+
+public class BudgetTests
+{
+    [Fact]
+    public async Task Budget_against_posted_actuals_with_variance()
+    {
+        await using var host = new TestHost();
+        await host.SignUpAsync();
+        await SampleYearAsync(host, Day);
+        var year = Day.Year;
+
+        Assert.True((await host.SendAsync(new SetBudgetEntryCommand(year, "6101002", 900m))).IsSuccess);
+        Assert.True((await host.SendAsync(new SetBudgetEntryCommand(year, "6101002", 1000m))).IsSuccess);
+        Assert.True((await host.SendAsync(new SetBudgetEntryCommand(year, "4101001", 2000m))).IsSuccess);
+        Assert.Contains("heading", (await host.SendAsync(new SetBudgetEntryCommand(year, "6101", 5m))).Error);
+        Assert.Contains("no account", (await host.SendAsync(new SetBudgetEntryCommand(year, "999", 5m))).Error);
+
+        var rows = await Ok(host.SendAsync(new GetBudgetVsActualQuery(year)));
+        Assert.Equal(
+            [("4101001", 2000m, 500m, 1500m), ("6101002", 1000m, 300m, 700m)],
+            rows.Select(r => (r.AccountCode, r.Budget, r.Actual, r.Variance)));
+        Assert.Empty(await Ok(host.SendAsync(new GetBudgetVsActualQuery(year - 1))));
+    }
+}

@@ -1,0 +1,28 @@
+using Lornelor.Application.Features.CostCentres;
+using Xunit;
+using static Lornelor.Tests.Jobs.B.Books;
+
+namespace Lornelor.Tests.Jobs.B;
+
+public class CostCentresTests
+{
+    [Fact]
+    public async Task Centres_are_saved_nested_and_show_the_year_figures_tagged_to_them()
+    {
+        await using var host = new TestHost();
+        await host.SignUpAsync();
+        var north = await Ok(host.SendAsync(new SaveCostCentreCommand(null, "N", "North", AnnualBudget: 100m)));
+        var lahore = await Ok(host.SendAsync(new SaveCostCentreCommand(null, "N-LHR", "Lahore", ParentId: north)));
+        Assert.Contains("already used", await Refused(host.SendAsync(new SaveCostCentreCommand(null, "N", "Again"))));
+        Assert.Contains("under itself", await Refused(host.SendAsync(new SaveCostCentreCommand(north, "N", "North", ParentId: lahore))));
+        Assert.Contains("end date", await Refused(host.SendAsync(new SaveCostCentreCommand(null, "S", "South", StartDate: Day, EndDate: Day.AddDays(-1)))));
+        await Ok(host.SendAsync(new SaveCostCentreCommand(lahore, "N-LHR", "Lahore", IsActive: false)));
+
+        await JournalAsync(host, DateTime.Today, "North costs", new("6101002", 150m, 0m, null, north), new("4101001", 0m, 400m, null, north), Dr("1101001", 250m));
+
+        var all = await Ok(host.SendAsync(new GetCostCentresQuery(WithFigures: true)));
+        var row = all.Single(c => c.Id == north);
+        Assert.Equal((400m, 150m, 250m, true), (row.Income, row.Expenses, row.Net, row.OverBudget));
+        Assert.Equal([north], (await Ok(host.SendAsync(new GetCostCentresQuery(ActiveOnly: true)))).Select(c => c.Id));
+    }
+}

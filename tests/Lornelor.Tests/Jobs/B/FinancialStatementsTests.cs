@@ -1,0 +1,52 @@
+using Lornelor.Application.Features.Accounting;
+using Microsoft.EntityFrameworkCore;
+using Xunit;
+using static Lornelor.Tests.Jobs.B.Books;
+
+namespace Lornelor.Tests.Jobs.B;
+
+public class FinancialStatementsTests
+{
+    [Fact]
+    public async Task Trial_balance_profit_and_loss_and_balance_sheet_agree_with_the_journals()
+    {
+        await using var host = new TestHost();
+        await host.SignUpAsync();
+        await SampleYearAsync(host, Day);
+
+        var tb = await Ok(host.SendAsync(new GetTrialBalanceQuery()));
+        Assert.Equal(1500m, tb.Sum(l => l.Debit));
+        Assert.Equal(tb.Sum(l => l.Debit), tb.Sum(l => l.Credit));
+        Assert.Equal(tb, await Ok(host.SendAsync(new GetTrialBalanceQuery(Day))));
+        Assert.Empty(await Ok(host.SendAsync(new GetTrialBalanceQuery(Day.AddDays(-1)))));
+
+        var pl = await Ok(host.SendAsync(new GetProfitAndLossQuery(Day, Day)));
+        Assert.Equal(100m, pl.Single(l => l.Label == "Net Profit / Loss").Amount);
+        Assert.Equal(500m, pl.Single(l => l.Label.StartsWith("4101001")).Amount);
+
+        // Assets less what is owed to others leave the capital plus the year's profit.
+        var bs = await Ok(host.SendAsync(new GetBalanceSheetQuery(Day)));
+        Assert.Equal(1100m, bs.Where(l => l.Label.StartsWith("Asset")).Sum(l => l.Amount));
+        Assert.Equal(1000m, bs.Where(l => l.Label.StartsWith("Equity")).Sum(l => l.Amount));
+
+        foreach (var kind in new[] { FinancialReportKind.TrialBalance, FinancialReportKind.ProfitAndLoss, FinancialReportKind.BalanceSheet })
+        foreach (var compare in new[] { CompareMode.None, CompareMode.PreviousPeriod, CompareMode.Monthly })
+        {
+            var report = await Ok(host.SendAsync(new GetFinancialReportQuery(kind, Day.AddDays(-30), Day, new ReportOptions(Compare: compare))));
+            Assert.True(report.IsBalanced, $"{kind} {compare}");
+            Assert.NotEmpty(report.Rows);
+        }
+
+        var layout = new StatementLayout
+        {
+            Name = "Short statement", Kind = nameof(FinancialReportKind.ProfitAndLoss),
+            Lines = [new() { Key = "S", Caption = "Sales", Type = StatementLineType.Accounts, Codes = "4101" },
+                     new() { Key = "E", Caption = "Expenses", Type = StatementLineType.Accounts, Codes = "6" },
+                     new() { Key = "N", Caption = "Net", Type = StatementLineType.Sum, Formula = "S-E" }],
+        };
+        Assert.True((await host.SendAsync(new SaveStatementSetupCommand([layout], "Owner", "Auditor", []))).IsSuccess);
+        Assert.Contains("Short statement", await ReadAsync(host, db => db.Companies.Select(c => c.SettingsJson).SingleAsync()));
+        var bad = layout with { Lines = [.. layout.Lines.Take(2), new() { Caption = "Net", Type = StatementLineType.Sum, Formula = "S-X" }] };
+        Assert.Contains("isn't a line above it", (await host.SendAsync(new SaveStatementSetupCommand([bad], "Owner", "Auditor", []))).Error);
+    }
+}

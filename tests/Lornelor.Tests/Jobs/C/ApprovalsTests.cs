@@ -1,0 +1,65 @@
+using Lornelor.Application.Common.Interfaces;
+using Lornelor.Application.Features.Auth.Commands;
+using Lornelor.Application.Features.Vouchers;
+using Lornelor.Domain.Enums;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+namespace Lornelor.Tests.Jobs.C;
+
+/// <summary>Job 116: a cashier's vouchers wait for approval; approve replays and posts, reject leaves the books alone.</summary>
+public class ApprovalsTests
+{
+    [Fact]
+    public async Task Held_voucher_posts_on_approve_and_not_on_reject()
+    {
+        await using var host = new TestHost();
+        await host.SignUpAsync();
+        var clerk = await host.SendAsync(new CreateUserCommand("clerk", "Desk Clerk", "clerk@example.com", "Clerk#2024", UserRole.Cashier));
+        Assert.True(clerk.IsSuccess, clerk.Error);
+        // A cashier may not post journals by default; the clerk is given that one right.
+        await host.WithScopeAsync(async sp =>
+        {
+            var db = sp.GetRequiredService<IApplicationDbContext>();
+            const string rights = "{\"CanCreateJournalEntry\":true,\"CanViewAccounts\":true}";
+            (await db.Users.FirstAsync(u => u.Id == clerk.Value)).UpdatePermissions(rights);
+            foreach (var access in await db.BusinessAccess.Where(a => a.UserId == clerk.Value).ToListAsync())
+                access.SetRole(access.Role, access.ShopRoleId, rights, "test");
+            return await db.SaveChangesAsync("test");
+        });
+        var cash = await Books.AccountAsync(host, "1101001");
+        var capital = await Books.AccountAsync(host, "3101001");
+        SaveVoucherCommand Journal(decimal amount) => new(null, VoucherKind.Journal, VoucherMode.General, DateTime.Today,
+            JournalLines: [new(cash, amount, 0m), new(capital, 0m, amount)], Narration: $"Capital {amount}");
+
+        await host.SignInAsync("clerk", "Clerk#2024");
+        var first = await host.SendAsync(Journal(5_000m));
+        var second = await host.SendAsync(Journal(700m));
+        Assert.True(first.IsSuccess && second.IsSuccess, first.Error ?? second.Error);
+        Assert.True(first.Value.PendingApproval);
+        Assert.Equal(Guid.Empty, first.Value.JournalEntryId);
+        Assert.Equal(0m, await Books.BalanceAsync(host, "1101001"));
+        Assert.Equal("You can't approve your own request: another approver must.",
+            (await host.SendAsync(new ApproveVoucherCommand(first.Value.VoucherId))).Error);
+
+        await host.SignInAsync("owner@example.com", "Secret#2024");
+        var queue = (await host.SendAsync(new GetVoucherApprovalsQuery(PendingOnly: true))).Value;
+        Assert.Equal([700m, 5_000m], queue.Select(a => a.Amount).Order().ToList());
+        Assert.All(queue, a => Assert.True(a.CanDecide, a.WaitingFor + "|" + a.RequestedBy));
+
+        var approved = await host.SendAsync(new ApproveVoucherCommand(first.Value.VoucherId, "ok"));
+        Assert.True(approved.IsSuccess, approved.Error);
+        Assert.StartsWith("JV", approved.Value);
+        Assert.Equal(5_000m, await Books.BalanceAsync(host, "1101001"));
+        Assert.Equal("It has been decided already.", (await host.SendAsync(new ApproveVoucherCommand(first.Value.VoucherId))).Error);
+
+        var rejected = await host.SendAsync(new RejectVoucherCommand(second.Value.VoucherId, "Wrong amount"));
+        Assert.True(rejected.IsSuccess, rejected.Error);
+        Assert.Equal(5_000m, await Books.BalanceAsync(host, "1101001"));
+        Assert.Empty((await host.SendAsync(new GetVoucherApprovalsQuery(PendingOnly: true))).Value);
+        var all = (await host.SendAsync(new GetVoucherApprovalsQuery())).Value;
+        Assert.Equal([ApprovalStatus.Approved, ApprovalStatus.Rejected], all.OrderByDescending(a => a.Amount).Select(a => a.Status).ToList());
+        Assert.Equal(1, (await host.SendAsync(new CountVouchersQuery(VoucherKind.Journal))).Value);
+    }
+}

@@ -1,0 +1,78 @@
+using System.IO.Compression;
+using System.Text;
+using Lornelor.Application.Features.Fbr;
+using Lornelor.Application.Features.Parties;
+using Lornelor.Application.Features.Vouchers;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+namespace Lornelor.Tests.Jobs.C;
+
+/// <summary>Job 45: the income tax ATL comes down from a workbook served on this machine, then answers lookups.</summary>
+public class IncomeTaxAtlTests
+{
+    /// <summary>An ATL workbook as FBR lays it out: serial, then the NTN or CNIC in the second cell of each row.</summary>
+    static byte[] Workbook(IEnumerable<string> numbers)
+    {
+        var sheet = new StringBuilder("<worksheet xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\"><sheetData>");
+        sheet.Append("<row><c t=\"str\"><v>SR</v></c><c t=\"str\"><v>NTN</v></c><c t=\"str\"><v>NAME</v></c></row>");
+        var i = 0;
+        foreach (var n in numbers)
+            sheet.Append($"<row><c><v>{++i}</v></c><c t=\"str\"><v>{n}</v></c><c t=\"str\"><v>Taxpayer {i}</v></c></row>");
+        sheet.Append("</sheetData></worksheet>");
+        using var bytes = new MemoryStream();
+        using (var zip = new ZipArchive(bytes, ZipArchiveMode.Create))
+        using (var writer = new StreamWriter(zip.CreateEntry("xl/worksheets/sheet1.xml").Open()))
+            writer.Write(sheet);
+        return bytes.ToArray();
+    }
+
+    [Fact]
+    public async Task List_downloads_from_the_served_file_and_answers_listed_and_unlisted_numbers()
+    {
+        var file = Workbook(Enumerable.Range(0, 1200).Select(i => (3520200000000L + i).ToString()).Append("0788762"));
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        await using var server = builder.Build();
+        server.MapMethods("/ATL_IT.xlsx", ["GET", "HEAD"], () => Results.File(file, "application/octet-stream"));
+        await server.StartAsync();
+        var url = server.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
+
+        await using var host = new TestHost(new() { ["Fbr:AtlUrl"] = url + "/ATL_IT.xlsx" });
+        await host.SignUpAsync();
+        var listed = (await host.SendAsync(new CreateSupplierCommand("S-1", "Listed Traders", NTNCNIC: "0788762-1"))).Value;
+        var unlisted = (await host.SendAsync(new CreateSupplierCommand("S-2", "Unlisted Traders", NTNCNIC: "7654321"))).Value;
+
+        // No list yet: lookups answer unknown, not "not on list".
+        Assert.False((await host.SendAsync(new GetIncomeTaxAtlInfoQuery())).Value.HasList);
+        Assert.Null((await host.SendAsync(new CheckIncomeTaxAtlQuery(["0788762"]))).Value.OnList);
+        Assert.Null((await host.SendAsync(new GetSupplierIncomeTaxAtlQuery(listed))).Value);
+        Assert.Equal("\"12, abc\" isn't an NTN (7 digits) or CNIC (13 digits).",
+            (await host.SendAsync(new CheckIncomeTaxAtlQuery(["12", " ", "abc"]))).Error);
+
+        Assert.StartsWith("Getting FBR's latest", (await host.SendAsync(new UpdateIncomeTaxAtlCommand())).Value);
+        var info = await host.SendAsync(new GetIncomeTaxAtlInfoQuery());
+        for (var tries = 0; tries < 300 && (info.Value.Count == 0 || info.Value.IsUpdating) && !(info.Value.Status ?? "").StartsWith("Couldn't"); tries++)
+        {
+            await Task.Delay(100);
+            info = await host.SendAsync(new GetIncomeTaxAtlInfoQuery());
+        }
+        Assert.Equal(1201, info.Value.Count);
+        Assert.Equal("Updated: 1,201 taxpayers on the list of " + $"{info.Value.ListDate:dd MMM yyyy}.", info.Value.Status);
+
+        var hit = (await host.SendAsync(new CheckIncomeTaxAtlQuery(["7654321", "35202-0000001-5", "0788762"]))).Value;
+        Assert.Equal((true, "35202-0000001-5"), (hit.OnList, hit.Number));
+        Assert.Equal("Income tax ATL: not on list", (await host.SendAsync(new CheckIncomeTaxAtlQuery(["7654321", "4210100000000"]))).Value.Text);
+
+        Assert.True((await host.SendAsync(new GetSupplierIncomeTaxAtlQuery(listed))).Value);
+        Assert.False((await host.SendAsync(new GetSupplierIncomeTaxAtlQuery(unlisted))).Value);
+        Assert.Null((await host.SendAsync(new GetSupplierIncomeTaxAtlQuery(Guid.NewGuid()))).Value);
+        var stamp = (await host.SendAsync(new GetSupplierIncomeTaxAtlStatusQuery(listed))).Value;
+        Assert.Equal((true, info.Value.ListDate), (stamp.OnList, stamp.ListDate));
+        await server.StopAsync();
+    }
+}

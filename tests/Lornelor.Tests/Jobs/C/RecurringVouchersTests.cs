@@ -1,0 +1,40 @@
+using Lornelor.Application.Features.Vouchers;
+using Lornelor.Domain.Enums;
+using Xunit;
+
+namespace Lornelor.Tests.Jobs.C;
+
+/// <summary>Job 117: a recurring voucher posts once per due period, catching up missed ones.</summary>
+public class RecurringVouchersTests
+{
+    [Fact]
+    public async Task Due_periods_post_once_each_and_stop_ends_the_schedule()
+    {
+        await using var host = new TestHost();
+        await host.SignUpAsync();
+        var rent = await Books.AccountAsync(host, "6101002");
+        var accrued = await Books.AccountAsync(host, "2101002");
+        var start = DateTime.Today.AddMonths(-1);
+        var source = await host.SendAsync(new SaveVoucherCommand(null, VoucherKind.Journal, VoucherMode.General, start,
+            JournalLines: [new(rent, 1_000m, 0m, "Rent"), new(accrued, 0m, 1_000m, "Rent due")], Narration: "Monthly rent"));
+        Assert.True(source.IsSuccess, source.Error);
+
+        Assert.True((await host.SendAsync(new SaveRecurringVoucherCommand(null, Guid.NewGuid(), RecurringFrequency.Monthly, start, null))).IsFailure);
+        var schedule = await host.SendAsync(new SaveRecurringVoucherCommand(null, source.Value.VoucherId, RecurringFrequency.Monthly, start, null));
+        Assert.True(schedule.IsSuccess, schedule.Error);
+
+        // Last month's and this month's runs are both due: two vouchers, then nothing more this month.
+        var made = await host.SendAsync(new ProcessDueRecurringVouchersCommand());
+        Assert.True(made.IsSuccess, made.Error);
+        Assert.Equal(2, made.Value.Count);
+        Assert.Empty((await host.SendAsync(new ProcessDueRecurringVouchersCommand())).Value);
+        Assert.Equal(3_000m, await Books.BalanceAsync(host, "6101002"));
+        Assert.Equal(3_000m, await Books.BalanceAsync(host, "2101002"));
+
+        var row = Assert.Single((await host.SendAsync(new GetRecurringVouchersQuery())).Value);
+        Assert.Equal((2, made.Value[1], start.AddMonths(2), "Every month"), (row.TimesMade, row.LastVoucherNumber, row.NextRunOn, row.EveryText));
+
+        Assert.True((await host.SendAsync(new StopRecurringVoucherCommand(schedule.Value))).IsSuccess);
+        Assert.False(Assert.Single((await host.SendAsync(new GetRecurringVouchersQuery())).Value).IsActive);
+    }
+}

@@ -1,0 +1,71 @@
+using Lornelor.Application.Features.Company.Commands;
+using Lornelor.Application.Features.Company.Queries;
+using Lornelor.Application.Features.Fbr;
+using Lornelor.Application.Features.Parties;
+using Lornelor.Application.Features.Sales;
+using Lornelor.Domain.Enums;
+using Microsoft.EntityFrameworkCore;
+using Xunit;
+using static Lornelor.Tests.Jobs.D.SalesShop;
+
+namespace Lornelor.Tests.Jobs.D;
+
+public class InvoiceScheduleTests
+{
+    [Fact]
+    public async Task Batch_post_to_fbr_stores_the_stand_ins_number_once()
+    {
+        await using var shop = await OpenAsync();
+        Ok(await shop.Send(new UpdateFbrSettingsCommand(FbrSettingKeys.SandboxUrlSuggestion, "api-token")));
+        var c = Ok(await shop.Send(new GetCompanyQuery()));
+        Ok(await shop.Send(new UpdateCompanyCommand(c.Id, c.Name, null, null, "8885801", null, null, null, c.Phone, null, c.Email, null,
+            "12 Mall Road", null, "Lahore", "Punjab", null, "Pakistan", c.CurrencyCode, c.CurrencySymbol, c.DecimalPlaces, c.SalesTaxRatePercent,
+            c.ValuationMethod, c.InvoicePrefix, c.InvoiceNumberLength, c.PurchasePrefix, c.QuotationPrefix, c.PaymentPrefix)));
+        var buyer = Ok(await shop.Send(new CreateCustomerCommand("", "Noor Mills", Address: "5 Canal Road", NTNCNIC: "2046004",
+            Province: "Sindh", RegistrationType: "Registered")));
+        var invoice = Ok(await shop.Send(shop.Invoice(taxPercent: 18) with { CustomerId = buyer }));
+
+        var batch = Ok(await shop.Send(new PostSalesInvoicesToFbrCommand([invoice.Id, Guid.NewGuid()])));
+        Assert.Equal("An invoice wasn't found.", Assert.Single(batch.Problems));
+        Assert.Equal(1, batch.Posted);
+        var number = await shop.Db(db => db.SalesInvoices.Where(i => i.Id == invoice.Id).Select(i => i.FbrInvoiceNumber).SingleAsync());
+        Assert.Matches(@"DI\d+", number);
+        Assert.Equal(0, Ok(await shop.Send(new PostSalesInvoicesToFbrCommand([invoice.Id]))).Posted);
+        Assert.Equal(1, Ok(await shop.Send(new GetSalesInvoiceCountsQuery())).PostedToFbr);
+    }
+
+    [Fact]
+    public async Task Recurring_invoice_makes_one_draft_per_due_date()
+    {
+        await using var shop = await OpenAsync();
+        // Issued a week ago, weekly: due again today.
+        Ok(await shop.Send(shop.Invoice() with
+        {
+            InvoiceDate = DateTime.Today.AddDays(-7), Recurring = new RecurringInvoiceInput(true, RecurringFrequency.Weekly, NextRunOn: DateTime.Today),
+        }));
+
+        var run = Ok(await shop.Send(new ProcessDueRecurringInvoicesCommand()));
+        Assert.Equal((1, 0), (run.DraftCount, run.ConfirmedCount));
+        Assert.Equal(0, Ok(await shop.Send(new ProcessDueRecurringInvoicesCommand())).TotalCount);
+        var made = await shop.Db(db => db.SalesInvoices.SingleAsync(i => i.InvoiceNumber == run.InvoiceNumbers[0]));
+        Assert.Equal((DocumentStatus.Draft, 2000m), (made.Status, made.TotalAmount));
+        Assert.Equal(DateTime.Today.AddDays(7), await shop.Db(db => db.RecurringInvoiceSchedules.Select(s => s.NextRunOn).SingleAsync()));
+    }
+
+    [Fact]
+    public async Task Dues_list_what_is_due_today_and_soon_and_reminders_need_a_due_date()
+    {
+        await using var shop = await OpenAsync();
+        var today = Ok(await shop.Send(shop.Invoice() with { DueDate = DateTime.Today }));
+        var soon = Ok(await shop.Send(shop.Invoice() with { DueDate = DateTime.Today.AddDays(3) }));
+        var none = Ok(await shop.Send(shop.Invoice()));
+
+        Assert.Equal(today.Id, Assert.Single(Ok(await shop.Send(new GetInvoicesDueTodayQuery()))).Id);
+        Assert.Equal([today.Id, soon.Id], Ok(await shop.Send(new GetUpcomingDueInvoicesQuery())).Select(i => i.Id));
+        var summary = Ok(await shop.Send(new GetInvoiceDueSummaryQuery()));
+        Assert.Equal((1, 0), (summary.DueTodayCount, summary.OverdueCount));
+
+        Assert.False(string.IsNullOrEmpty(Ok(await shop.Send(new ScheduleInvoiceReminderCommand(soon.Id)))));
+        Assert.Equal("This invoice has no due date.", (await shop.Send(new ScheduleInvoiceReminderCommand(none.Id))).Error);
+    }
+}

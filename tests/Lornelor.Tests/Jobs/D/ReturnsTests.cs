@@ -1,0 +1,48 @@
+using Lornelor.Application.Features.Parties;
+using Lornelor.Application.Features.Purchases;
+using Lornelor.Application.Features.Returns;
+using Lornelor.Domain.Enums;
+using Xunit;
+using static Lornelor.Tests.Jobs.D.SalesShop;
+
+namespace Lornelor.Tests.Jobs.D;
+
+public class ReturnsTests
+{
+    [Fact]
+    public async Task Sales_and_purchase_returns_bring_stock_and_balances_back_and_cancel()
+    {
+        await using var shop = await OpenAsync();
+        // With FBR digital invoicing on, an issued return can't be cancelled.
+        await shop.SetFeaturesAsync(f => f with { FbrIntegration = false });
+        var invoice = Ok(await shop.Send(shop.Invoice()));
+        Assert.Contains(Ok(await shop.Send(new GetReturnableDocumentsQuery(ReturnKind.Sales))), d => d.Id == invoice.Id);
+        Assert.Equal(2, Ok(await shop.Send(new GetReturnSourceQuery(ReturnKind.Sales, invoice.Id))).Lines.Count);
+
+        // More than was sold is refused.
+        Assert.StartsWith("Only 10 of Green Tea Box", (await shop.Send(new CreateSalesReturnCommand(invoice.Id, [new(shop.Tea, 11)]))).Error);
+
+        var back = Ok(await shop.Send(new CreateSalesReturnCommand(invoice.Id, [new(shop.Tea, 4), new(shop.Sugar, 1)], Reason: "Damaged box")));
+        Assert.Equal(600m, back.TotalAmount);
+        Assert.Equal(44m, await shop.StockAsync(shop.Tea));
+        Assert.Equal(16m, await shop.StockAsync(shop.Sugar));
+        Assert.Equal(1400m, await shop.BalanceAsync());
+        var books = await shop.BooksAsync(back.ReturnId);
+        Assert.Equal(0m, books.Values.Sum());
+        Assert.Equal((600m, -600m, 390m, -390m), (books["4101099"], books["1103001"], books["1104001"], books["5101005"]));
+        Assert.Equal("Damaged box", Assert.Single(Ok(await shop.Send(new GetReturnsQuery(ReturnKind.Sales)))).Reason);
+
+        Ok(await shop.Send(new CancelReturnCommand(ReturnKind.Sales, back.ReturnId, "Entered twice")));
+        Assert.Equal(40m, await shop.StockAsync(shop.Tea));
+        Assert.Equal(2000m, await shop.BalanceAsync());
+
+        // A purchase bill of 10 tea at 60, then 3 sent back to the supplier.
+        var supplier = Ok(await shop.Send(new CreateSupplierCommand("", "Tea Growers")));
+        var bill = Ok(await shop.Send(new CreatePurchaseInvoiceCommand(supplier, [new DocumentLineInput(shop.Tea, 10, 60)], WarehouseId: shop.Warehouse)));
+        Assert.Equal(50m, await shop.StockAsync(shop.Tea));
+        var sent = Ok(await shop.Send(new CreatePurchaseReturnCommand(bill.Id, [new(shop.Tea, 3)])));
+        Assert.Equal(180m, sent.TotalAmount);
+        Assert.Equal(47m, await shop.StockAsync(shop.Tea));
+        Assert.Equal(0m, (await shop.BooksAsync(sent.ReturnId)).Values.Sum());
+    }
+}

@@ -1,0 +1,80 @@
+using Lornelor.Application.Features.Purchases;
+using Lornelor.Application.Features.Sales;
+using Lornelor.Domain.Enums;
+using Microsoft.EntityFrameworkCore;
+using Xunit;
+using static Lornelor.Tests.Jobs.D.SalesShop;
+
+namespace Lornelor.Tests.Jobs.D;
+
+public class SalesInvoiceTests
+{
+    [Fact]
+    public async Task Invoice_issues_with_stock_books_and_balance_then_voids_back()
+    {
+        await using var shop = await OpenAsync();
+
+        // A line of nought is refused and leaves nothing behind.
+        var bad = await shop.Send(shop.Invoice() with { Lines = [new DocumentLineInput(shop.Tea, 0, 100), new DocumentLineInput(shop.Sugar, 5, 200)] });
+        Assert.Equal("Line quantity must be greater than zero.", bad.Error);
+
+        // 1,000 + 1,000 less 10% = 1,800, plus 18% tax 324 = 2,124.
+        var issued = Ok(await shop.Send(shop.Invoice(discountPercent: 10, taxPercent: 18)));
+        Assert.Equal(2124m, issued.TotalAmount);
+        Assert.Equal(DocumentStatus.Posted, issued.Status);
+        Assert.Equal(40m, await shop.StockAsync(shop.Tea));
+        Assert.Equal(15m, await shop.StockAsync(shop.Sugar));
+        Assert.Equal(2124m, await shop.BalanceAsync());
+        var books = await shop.BooksAsync(issued.Id);
+        Assert.Equal(0m, books.Values.Sum());
+        Assert.Equal(2124m, books["1103001"]);
+        Assert.Equal(-324m, books["2102001"]);
+        Assert.Equal(600m + 750m, books["5101005"]);
+        Assert.Equal(-1350m, books["1104001"]);
+        Assert.Equal(-1800m, books.Where(b => b.Key.StartsWith('4')).Sum(b => b.Value));
+        Assert.Equal(1350m, await shop.Db(db => db.SalesInvoices.Where(i => i.Id == issued.Id).Select(i => i.CostOfGoodsSold).SingleAsync()));
+
+        var list = Ok(await shop.Send(new GetSalesInvoicesQuery()));
+        Assert.Equal(issued.InvoiceNumber, Assert.Single(list.Items).InvoiceNumber);
+        Assert.Equal(100m, Ok(await shop.Send(new GetLastRateQuery(true, shop.Customer, shop.Tea)))!.Rate);
+
+        var voided = Ok(await shop.Send(new VoidSalesInvoiceCommand(issued.Id, "Wrong customer")));
+        Assert.Equal(DocumentStatus.Cancelled, voided.Status);
+        Assert.Equal(50m, await shop.StockAsync(shop.Tea));
+        Assert.Equal(20m, await shop.StockAsync(shop.Sugar));
+        Assert.All((await shop.BooksAsync(issued.Id)).Values, v => Assert.Equal(0m, v));
+        Assert.Equal(0m, await shop.BalanceAsync());
+        Assert.False((await shop.Send(new VoidSalesInvoiceCommand(issued.Id))).IsSuccess);
+    }
+
+    [Fact]
+    public async Task Draft_is_saved_updated_issued_by_update_and_another_discarded_then_replaced_and_exported()
+    {
+        await using var shop = await OpenAsync();
+        var draft = Ok(await shop.Send(shop.Invoice(draft: true)));
+        Assert.Equal((DocumentStatus.Draft, 50m), (draft.Status, await shop.StockAsync(shop.Tea)));
+        Assert.Empty(await shop.BooksAsync(draft.Id));
+        Assert.Equal(1, Ok(await shop.Send(new GetSalesInvoiceCountsQuery())).Draft);
+
+        // Edited to one line of 3 tea and kept as a draft; then confirmed by the same update.
+        var update = new UpdateFullSalesInvoiceDraftCommand(draft.Id, shop.Customer, shop.Warehouse, [new DocumentLineInput(shop.Tea, 3, 110)]);
+        Assert.Equal(330m, Ok(await shop.Send(update)).TotalAmount);
+        Assert.Equal(110m, Assert.Single(Ok(await shop.Send(new GetSalesInvoiceDraftQuery(draft.Id))).Lines).UnitPrice);
+        var issued = Ok(await shop.Send(update with { SaveAsDraft = false }));
+        Assert.Equal((DocumentStatus.Posted, 47m, 330m), (issued.Status, await shop.StockAsync(shop.Tea), await shop.BalanceAsync()));
+
+        var other = Ok(await shop.Send(shop.Invoice(draft: true)));
+        Ok(await shop.Send(new DiscardSalesInvoiceDraftCommand(other.Id)));
+        Assert.False((await shop.Send(new DiscardSalesInvoiceDraftCommand(issued.Id))).IsSuccess);
+
+        // Replaced by 5 sugar: the old goods come back, the new go out, under the same number.
+        var replaced = Ok(await shop.Send(new ReplaceSalesInvoiceCommand(issued.Id,
+            new CreateFullSalesInvoiceCommand(shop.Customer, shop.Warehouse, [new DocumentLineInput(shop.Sugar, 5, 200)]))));
+        Assert.Equal((issued.InvoiceNumber, 1000m), (replaced.InvoiceNumber, replaced.TotalAmount));
+        Assert.Equal((50m, 15m, 1000m), (await shop.StockAsync(shop.Tea), await shop.StockAsync(shop.Sugar), await shop.BalanceAsync()));
+
+        var export = Ok(await shop.Send(new ExportSalesInvoicesQuery(Status: DocumentStatus.Posted)));
+        Assert.Equal(1, export.RowCount);
+        Assert.Contains(replaced.InvoiceNumber, export.CsvContent);
+    }
+}

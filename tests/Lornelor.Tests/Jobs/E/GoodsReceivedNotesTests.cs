@@ -1,0 +1,45 @@
+using Lornelor.Application.Features.Purchases;
+using Lornelor.Domain.Enums;
+using Xunit;
+using static Lornelor.Tests.Jobs.E.Shop;
+
+namespace Lornelor.Tests.Jobs.E;
+
+public class GoodsReceivedNotesTests
+{
+    [Fact]
+    public async Task Grn_raises_stock_is_billed_once_and_cancels_after_its_bill()
+    {
+        await using var host = new TestHost();
+        var shop = await OpenAsync(host);
+
+        var grn = Ok(await host.SendAsync(new CreateGrnCommand(shop.Supplier, shop.Main,
+            [new DocumentLineInput(shop.Widget, 10m, 5m), new DocumentLineInput(shop.Gadget, 2m, 30m)])));
+        Assert.Equal(10m, await shop.OnHand(shop.Widget, shop.Main));
+        Assert.Equal(110m, await shop.Net("1104001"));
+        Assert.Equal(-110m, await shop.Net("2101005"));
+        var unbilled = Assert.Single(Ok(await host.SendAsync(new GetUnbilledGrnsQuery(shop.Supplier))));
+        Assert.Equal(grn.DocumentNumber, unbilled.DocumentNumber);
+        Assert.Equal(2, unbilled.Lines.Count);
+
+        // Billed at 6 instead of 5: the difference goes to 5101005 and no new stock comes in.
+        var bill = Ok(await host.SendAsync(new CreatePurchaseInvoiceCommand(shop.Supplier,
+            [new DocumentLineInput(shop.Widget, 10m, 6m), new DocumentLineInput(shop.Gadget, 2m, 30m)], GrnId: grn.Id)));
+        Assert.Equal(10m, await shop.OnHand(shop.Widget, shop.Main));
+        Assert.Equal(10m, await shop.Net("5101005"));
+        Assert.Equal(0m, await shop.Net("2101005"));
+        Assert.Empty(Ok(await host.SendAsync(new GetUnbilledGrnsQuery(shop.Supplier))));
+        var again = await host.SendAsync(new CreatePurchaseInvoiceCommand(shop.Supplier, [new DocumentLineInput(shop.Widget, 1m, 6m)], GrnId: grn.Id));
+        Assert.EndsWith("is already billed in full.", again.Error);
+
+        Assert.StartsWith("Purchase invoice", (await host.SendAsync(new CancelGrnCommand(grn.Id))).Error);
+        Ok(await host.SendAsync(new CancelPurchaseInvoiceCommand(bill.Id, "Wrong price")));
+        Ok(await host.SendAsync(new CancelGrnCommand(grn.Id, "Returned")));
+        Assert.Equal(0m, await shop.OnHand(shop.Widget, shop.Main));
+        Assert.Equal(0m, await shop.Net("1104001"));
+        Assert.Equal(0m, await shop.Net("2101001"));
+        await shop.AssertBooksBalance();
+        var doc = Ok(await host.SendAsync(new GetPurchaseDocumentQuery(grn.Id, IsGrn: true)));
+        Assert.Equal(DocumentStatus.Cancelled, doc.Status);
+    }
+}

@@ -1,0 +1,38 @@
+using Lornelor.Application.Features.Inventory;
+using Lornelor.Domain.Entities;
+using Xunit;
+using static Lornelor.Tests.Jobs.E.Shop;
+
+namespace Lornelor.Tests.Jobs.E;
+
+public class StockCountTests
+{
+    [Fact]
+    public async Task Count_start_save_post_books_the_difference_and_cancel_undoes_it()
+    {
+        await using var host = new TestHost();
+        var shop = await OpenAsync(host);
+        Ok(await host.SendAsync(new PostOpeningStockCommand(shop.Main,
+            [new OpeningStockLine(shop.Widget, 10m, 4m), new OpeningStockLine(shop.Gadget, 5m, 8m)])));
+        var today = DateTime.Today;
+
+        var count = Ok(await host.SendAsync(new StartStockCountCommand(shop.Main, today, Notes: "Year end")));
+        Assert.Equal([10m, 5m], count.Lines.OrderBy(l => l.Code == "G-1").Select(l => l.SystemQuantity));
+        Assert.Equal("Enter what was counted first.", (await host.SendAsync(new PostStockCountCommand(count.Id))).Error);
+
+        count = Ok(await host.SendAsync(new SaveStockCountCommand(count.Id, today, "Year end",
+            new Dictionary<Guid, decimal?> { [shop.Widget] = 8m, [shop.Gadget] = 6m })));
+        Assert.Equal(2, count.Differences);
+        var posted = Ok(await host.SendAsync(new PostStockCountCommand(count.Id)));
+        Assert.Equal((StockCountStatus.Posted, 8m, 8m), (posted.Status, posted.ShortageValue, posted.SurplusValue));
+        Assert.Equal((8m, 6m), (await shop.OnHand(shop.Widget, shop.Main), await shop.OnHand(shop.Gadget, shop.Main)));
+        Assert.Equal(80m, await shop.Net("1104001"));
+        await shop.AssertBooksBalance();
+        Assert.Equal("This count is posted already.", (await host.SendAsync(new PostStockCountCommand(count.Id))).Error);
+
+        Ok(await host.SendAsync(new CancelStockCountCommand(count.Id, today)));
+        Assert.Equal((10m, 5m), (await shop.OnHand(shop.Widget, shop.Main), await shop.OnHand(shop.Gadget, shop.Main)));
+        Assert.Equal(80m, await shop.Net("1104001"));
+        Assert.Equal(StockCountStatus.Cancelled, Assert.Single(Ok(await host.SendAsync(new GetStockCountsQuery()))).Status);
+    }
+}
