@@ -66,7 +66,7 @@ public partial class ApplicationDbContext(DbContextOptions<ApplicationDbContext>
     public Task<int> SaveChangesAsync(string userId, CancellationToken cancellationToken = default)
     {
         var channel = device?.Channel ?? default;
-        foreach (var entry in ChangeTracker.Entries<BaseEntity>())
+        foreach (var entry in ChangeTracker.Entries<BaseEntity>().ToList())
         {
             if (entry.State == EntityState.Added)
             {
@@ -74,6 +74,16 @@ public partial class ApplicationDbContext(DbContextOptions<ApplicationDbContext>
                 entry.Entity.ModifiedVia = channel;
                 if (string.IsNullOrEmpty(entry.Entity.CreatedBy)) entry.Entity.CreatedBy = userId;
                 if (string.IsNullOrEmpty(entry.Entity.DeviceId)) entry.Entity.DeviceId = device?.DeviceId ?? "";
+            }
+            else if (entry.State == EntityState.Deleted)
+            {
+                // Removing a row marks it deleted and keeps it (the query filters hide it);
+                // PurgeAsync is what takes rows out for good.
+                entry.State = EntityState.Modified;
+                entry.Entity.IsDeleted = true;
+                entry.Entity.ModifiedOn = DateTime.UtcNow;
+                entry.Entity.ModifiedVia = channel;
+                if (!string.IsNullOrEmpty(userId)) entry.Entity.ModifiedBy = userId;
             }
             else if (entry.State == EntityState.Modified)
             {

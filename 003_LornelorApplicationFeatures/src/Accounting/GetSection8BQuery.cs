@@ -30,18 +30,20 @@ public sealed class GetSection8BQueryHandler : IRequestHandler<GetSection8BQuery
     /// </summary>
     internal static readonly HashSet<JournalEntryType> OutputTaxEntries = new()
     {
-        JournalEntryType.Billing,
-        JournalEntryType.BillingIssue,
-        JournalEntryType.BillingCancellation,
-        JournalEntryType.RevenueChange,
+        JournalEntryType.Sales,
+        JournalEntryType.SalesInvoice,
+        JournalEntryType.CreditNote,
+        JournalEntryType.SalesReturn,
+        JournalEntryType.Return,
     };
 
     internal static readonly HashSet<JournalEntryType> InputTaxEntries = new()
     {
-        JournalEntryType.NfeIssue,
-        JournalEntryType.NfeCancellation,
-        JournalEntryType.PurchaseCnvChange,
-        JournalEntryType.NfeAdjustment,
+        JournalEntryType.Purchase,
+        JournalEntryType.PurchaseInvoice,
+        JournalEntryType.PurchaseReturn,
+        JournalEntryType.DebitNote,
+        JournalEntryType.SupplierDebitNote,
     };
 
     public async Task<Result<Section8BSummary>> Handle(GetSection8BQuery request, CancellationToken ct)

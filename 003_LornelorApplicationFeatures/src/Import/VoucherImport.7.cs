@@ -58,10 +58,9 @@ internal static partial class VoucherImport
 
             // A non-blank party code takes precedence over the party name.
             var given = values.Get("partycode").Trim().Length > 0 ? values.Get("partycode").Trim() : values.Get("party").Trim();
-            // Only x.Name is compared, with exact case-sensitive equality, even when the value
-            // came from the party code column.
+            // The name is compared with exact case-sensitive equality; a code matches in any case.
             PartyRef? Match(bool customer) =>
-                PartyRefs.FirstOrDefault(x => x.IsCustomer == customer && x.Name == given);
+                PartyRefs.FirstOrDefault(x => x.IsCustomer == customer && (x.Name == given || string.Equals(x.Code, given, StringComparison.OrdinalIgnoreCase)));
 
             var role = VoucherParty.Account;
             var accountId = Guid.Empty;
@@ -212,13 +211,9 @@ internal static partial class VoucherImport
                 0m, autoNumbers, null, null, 0m, 0m, null, null, null, null, 0m, null, null, null, null, null, 0m,
                 null, null, null, null, 0m, null);
             var key = KeyOf(identity!, documentDate.Value, amount);
-            // Saving is deferred to Run, which returns the key used to recognise the voucher
-            // afterwards.
-            planned.Run = async context =>
-            {
-                await context.Sender.Send(command);
-                return key;
-            };
+            // Saving is deferred to Run, which stamps the voucher with the key used to recognise it
+            // afterwards and returns the save's error, or null.
+            planned.Run = context => SaveMarkedAsync(context, command, key);
             Check.Add([planned], planned, [command], key);
         }
 

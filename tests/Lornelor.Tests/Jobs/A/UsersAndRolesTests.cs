@@ -77,6 +77,9 @@ public class UsersAndRolesTests
         Assert.True((await host.SendAsync(new AssignShopRoleCommand(sara, second.Value))).IsFailure);
         Assert.True((await host.SendAsync(new DeleteShopRoleCommand(second.Value))).IsSuccess);
         Assert.Single((await host.SendAsync(new GetShopRolesQuery())).Value);
+        Assert.True((await host.SendAsync(new RestoreShopRoleCommand(second.Value))).IsSuccess);
+        Assert.Equal(2, (await host.SendAsync(new GetShopRolesQuery())).Value.Count);
+        Assert.True((await host.SendAsync(new DeleteShopRoleCommand(second.Value))).IsSuccess);
 
         await host.SignInAsync("sara@example.com", "Start#2024");
         Assert.Equal("Counter", (await host.SendAsync(new GetMyShopRoleQuery())).Value!.Name);

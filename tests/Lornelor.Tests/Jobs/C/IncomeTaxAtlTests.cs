@@ -4,6 +4,7 @@ using Lornelor.Application.Features.Fbr;
 using Lornelor.Application.Features.Parties;
 using Lornelor.Application.Features.Vouchers;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Http;
@@ -54,15 +55,18 @@ public class IncomeTaxAtlTests
         Assert.Equal("\"12, abc\" isn't an NTN (7 digits) or CNIC (13 digits).",
             (await host.SendAsync(new CheckIncomeTaxAtlQuery(["12", " ", "abc"]))).Error);
 
-        Assert.StartsWith("Getting FBR's latest", (await host.SendAsync(new UpdateIncomeTaxAtlCommand())).Value);
-        var info = await host.SendAsync(new GetIncomeTaxAtlInfoQuery());
-        for (var tries = 0; tries < 300 && (info.Value.Count == 0 || info.Value.IsUpdating) && !(info.Value.Status ?? "").StartsWith("Couldn't"); tries++)
+        // The download runs in the background: wait until its status line changes and it is done.
+        async Task<IncomeTaxAtlInfo> UpdateAsync(bool force, string? before)
         {
-            await Task.Delay(100);
-            info = await host.SendAsync(new GetIncomeTaxAtlInfoQuery());
+            Assert.StartsWith("Getting FBR's latest", (await host.SendAsync(new UpdateIncomeTaxAtlCommand(force))).Value);
+            var now = (await host.SendAsync(new GetIncomeTaxAtlInfoQuery())).Value;
+            for (var tries = 0; tries < 300 && (now.Status == before || now.IsUpdating); tries++, await Task.Delay(100))
+                now = (await host.SendAsync(new GetIncomeTaxAtlInfoQuery())).Value;
+            return now;
         }
-        Assert.Equal(1201, info.Value.Count);
-        Assert.Equal("Updated: 1,201 taxpayers on the list of " + $"{info.Value.ListDate:dd MMM yyyy}.", info.Value.Status);
+        var info = await UpdateAsync(false, null);
+        Assert.Equal(1201, info.Count);
+        Assert.Equal($"Updated: 1,201 taxpayers on the list of {info.ListDate:dd MMM yyyy}.", info.Status);
 
         var hit = (await host.SendAsync(new CheckIncomeTaxAtlQuery(["7654321", "35202-0000001-5", "0788762"]))).Value;
         Assert.Equal((true, "35202-0000001-5"), (hit.OnList, hit.Number));
@@ -72,7 +76,15 @@ public class IncomeTaxAtlTests
         Assert.False((await host.SendAsync(new GetSupplierIncomeTaxAtlQuery(unlisted))).Value);
         Assert.Null((await host.SendAsync(new GetSupplierIncomeTaxAtlQuery(Guid.NewGuid()))).Value);
         var stamp = (await host.SendAsync(new GetSupplierIncomeTaxAtlStatusQuery(listed))).Value;
-        Assert.Equal((true, info.Value.ListDate), (stamp.OnList, stamp.ListDate));
+        Assert.Equal((true, info.ListDate), (stamp.OnList, stamp.ListDate));
+
+        // The same file again is not fetched; a forced fetch of a file too short to be FBR's keeps the list.
+        Assert.Equal("FBR's list hasn't changed.", (info = await UpdateAsync(false, info.Status)).Status);
+        file = Workbook(["0788762", "7654321"]);
+        info = await UpdateAsync(true, info.Status);
+        Assert.StartsWith("Couldn't get FBR's list: FBR's file had only 2 numbers; the list LORNELOR has was kept.", info.Status);
+        Assert.Equal(1201, info.Count);
+        Assert.False((await host.SendAsync(new CheckIncomeTaxAtlQuery(["7654321"]))).Value.OnList);
         await server.StopAsync();
     }
 }

@@ -1,3 +1,4 @@
+using Lornelor.Application.Features.Inventory;
 using Lornelor.Application.Features.Purchases;
 using Lornelor.Domain.Entities;
 using Microsoft.EntityFrameworkCore;
@@ -36,7 +37,7 @@ public class ImportGdTests
         var id = Ok(await host.SendAsync(new SaveImportGdCommand(null, Gd(shop))));
         foreach (var account in preview.Postings.GroupBy(p => p.AccountCode))
             Assert.Equal(account.Sum(p => p.Debit - p.Credit), await shop.Net(account.Key));
-        Assert.Equal([348m, 1272m], Ok(await host.SendAsync(new Lornelor.Application.Features.Inventory.GetCurrentStockQuery(shop.Main)))
+        Assert.Equal([348m, 1272m], Ok(await host.SendAsync(new GetCurrentStockQuery(shop.Main)))
             .Select(s => s.AverageCost).Order());
         Assert.Equal((10m, 5m), (await shop.OnHand(shop.Widget, shop.Main), await shop.OnHand(shop.Gadget, shop.Main)));
         await shop.AssertBooksBalance();
@@ -46,9 +47,15 @@ public class ImportGdTests
         var detail = Ok(await host.SendAsync(new GetImportGdQuery(id)));
         Assert.Equal((ImportGdStatus.Confirmed, 2, 9840m), (detail.Status, detail.Input.Lines.Count, detail.Costing.LandedTotal));
 
-        Assert.Equal("GD KAPE-HC-1001 is already recorded.", (await host.SendAsync(new SaveImportGdCommand(null, Gd(shop, " kape-hc-1001 ")))).Error);
+        Assert.Equal("GD kape-hc-1001 is already recorded.", (await host.SendAsync(new SaveImportGdCommand(null, Gd(shop, " kape-hc-1001 ")))).Error);
         Assert.StartsWith("\"XD\" isn't a duty or tax", (await host.SendAsync(new SaveImportGdCommand(null, Gd(shop, "GD-2", "XD")))).Error);
 
+        // A landed cost on the GD's goods holds the GD until it is cancelled.
+        var extra = Ok(await host.SendAsync(new PostLandedCostCommand(DateTime.Today, [row.PurchaseInvoiceId!.Value],
+            [new LandedCharge("Clearing", 150m, "2101004")], LandedSpread.ByQuantity, null)));
+        Assert.Equal("Landed cost LCV-00001 was added to GD KAPE-HC-1001's goods. Cancel it first, then the GD.",
+            (await host.SendAsync(new CancelImportGdCommand(id))).Error);
+        Ok(await host.SendAsync(new CancelLandedCostCommand(extra, DateTime.Today)));
         Ok(await host.SendAsync(new CancelImportGdCommand(id, "Wrong GD")));
         Assert.Equal((0m, 0m), (await shop.OnHand(shop.Widget, shop.Main), await shop.OnHand(shop.Gadget, shop.Main)));
         foreach (var account in preview.Postings.Select(p => p.AccountCode).Distinct())

@@ -1,5 +1,7 @@
 using Lornelor.Application.Features.Purchases;
 using Lornelor.Application.Features.Vouchers;
+using Lornelor.Domain.Entities;
+using Lornelor.Domain.Enums;
 using Microsoft.EntityFrameworkCore;
 using Xunit;
 using static Lornelor.Tests.Jobs.E.Shop;
@@ -30,6 +32,8 @@ public class LettersOfCreditTests
         Ok(await host.SendAsync(new AddLcEventCommand { LcId = lc, Kind = LcEventKind.Retirement, Amount = 5_000m, AccountId = bank, BillId = bill.Id }));
         Assert.Equal("Enter the amount.", (await host.SendAsync(new AddLcEventCommand { LcId = lc, Amount = 0m, AccountId = bank })).Error);
 
+        Ok(await host.SendAsync(new SetLcStatusCommand(lc, LcStatus.Open)));
+        Assert.Equal("LC not found.", (await host.SendAsync(new SetLcStatusCommand(Guid.NewGuid(), LcStatus.Open))).Error);
         var dto = Assert.Single(Ok(await host.SendAsync(new GetLettersOfCreditQuery())));
         Assert.Equal((280_000m, 3_000m, 0m, 500m, 5_000m), (dto.RupeeAmount, dto.MarginPaid, dto.MarginLeft, dto.Charges, dto.Retired));
         Assert.Equal(4_500m, await shop.Net("1102001"));
