@@ -1,6 +1,6 @@
 // Stand-in for LORNELOR's central sign-in server, used only when AuthGateway:Enabled is set. It keeps
 // its own users and their businesses in a JSON file (setting AuthGateway:StandInStore, default
-// data/central-auth.json): RegisterAsync adds a user with a new business, LoginAsync checks the password.
+// data/central-auth.json): RegisterAsync adds a user (with its role's standard permissions) and a new business, LoginAsync checks the password.
 using System.Text.Json;
 using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
@@ -42,7 +42,8 @@ public sealed class CentralAuthStandIn(IConfiguration configuration, IPasswordHa
                 return Result.Failure<AuthRegisterResponse>("That username is taken.");
             var company = new AuthCompanyResponse(Guid.NewGuid(), request.CompanyName ?? request.FullName, null, null,
                 request.Mobile, request.Email, null, null, "Pakistan", "PKR", "Rs");
-            var user = new AuthUserResponse(Guid.NewGuid(), username, request.FullName, request.Role, "", false, company);
+            var user = new AuthUserResponse(Guid.NewGuid(), username, request.FullName, request.Role,
+                Lornelor.Domain.Entities.UserPermissions.GetDefaultPermissions((Lornelor.Domain.Enums.UserRole)request.Role), false, company);
             users.Add(new StoredUser(user, hasher.HashPassword(request.Password)));
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(StorePath))!);
             await File.WriteAllTextAsync(StorePath, JsonSerializer.Serialize(users), cancellationToken);

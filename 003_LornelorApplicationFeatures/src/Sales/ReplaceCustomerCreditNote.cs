@@ -92,7 +92,7 @@ public sealed class ReplaceCustomerCreditNoteCommandHandler(
         // A failed reversal returns here, before the customer's balance or the invoice payment is
         // touched.
         var reversal = await DocumentReversal.ReverseAsync(context, accounting, inventory,
-            companyId, DocumentReferenceType.CreditNote, old.Id, number, JournalEntryType.CreditNote,
+            companyId, DocumentReferenceType.CustomerCreditNote, old.Id, number, JournalEntryType.CreditNote,
             old.CreditDate, $"Edit credit note {number}", userId, ct);
         if (reversal.IsFailure) return Result.Failure<CreateCustomerCreditNoteResult>(reversal.Error);
 

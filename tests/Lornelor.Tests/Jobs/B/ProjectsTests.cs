@@ -1,5 +1,10 @@
 using Lornelor.Application.Features.Accounting;
+using Lornelor.Application.Features.Parties;
+using Lornelor.Application.Features.Products;
+using Lornelor.Application.Features.Purchases;
+using Lornelor.Application.Features.Sales;
 using Lornelor.Domain.Entities;
+using Microsoft.EntityFrameworkCore;
 using Xunit;
 using static Lornelor.Tests.Jobs.B.Books;
 
@@ -26,5 +31,38 @@ public class ProjectsTests
 
         Assert.StartsWith("No sales invoice", (await host.SendAsync(new LinkProjectDocumentCommand(id, "Sales invoice", "INV-404"))).Error);
         Assert.Equal("Project not found.", (await host.SendAsync(new LinkProjectDocumentCommand(Guid.NewGuid(), "Sales invoice", "INV-1"))).Error);
+    }
+
+    [Fact]
+    public async Task A_real_invoice_and_bill_link_onto_one_project_only()
+    {
+        await using var host = new TestHost();
+        await host.SignUpAsync();
+        var warehouse = await ReadAsync(host, db => db.Warehouses.Select(w => w.Id).SingleAsync());
+        var supplier = await Ok(host.SendAsync(new CreateSupplierCommand("S-1", "Acme Supply")));
+        var customer = await Ok(host.SendAsync(new CreateCustomerCommand("", "Ali Traders", Phone: "03001234567")));
+        var tiles = await Ok(host.SendAsync(new CreateProductCommand("T-1", "Tiles", CostPrice: 100m, SalePrice: 250m, HsCode: "6907.2100", UnitOfMeasure: "Numbers, pieces, units", SaleType: "Goods at Standard Rate (default)")));
+        var glue = await Ok(host.SendAsync(new CreateProductCommand("G-1", "Glue", CostPrice: 40m, SalePrice: 50m, HsCode: "3506.1000", UnitOfMeasure: "KG", SaleType: "Goods at Standard Rate (default)")));
+        var bill = await Ok(host.SendAsync(new CreatePurchaseInvoiceCommand(supplier,
+            [new DocumentLineInput(tiles, 10m, 100m), new DocumentLineInput(glue, 5m, 40m)], WarehouseId: warehouse)));
+        var invoice = await Ok(host.SendAsync(new CreateFullSalesInvoiceCommand(customer, warehouse,
+            [new DocumentLineInput(tiles, 4m, 250m), new DocumentLineInput(glue, 2m, 50m)], DiscountAmount: 100m)));
+        var id = await Ok(host.SendAsync(new SaveProjectCommand(null, "P-1", "Shop fit-out", customer, 5000m, 2000m, Day, null, ProjectStatus.Active, null)));
+        var other = await Ok(host.SendAsync(new SaveProjectCommand(null, "P-2", "Store room", null, 0m, 0m, Day, null, ProjectStatus.Active, null)));
+
+        Assert.True((await host.SendAsync(new LinkProjectDocumentCommand(id, ProjectDocument.SalesInvoice, invoice.InvoiceNumber))).IsSuccess);
+        Assert.True((await host.SendAsync(new LinkProjectDocumentCommand(id, ProjectDocument.PurchaseBill, $" {bill.DocumentNumber} "))).IsSuccess);
+        Assert.Equal($"{bill.DocumentNumber} is on this project already.", (await host.SendAsync(new LinkProjectDocumentCommand(id, ProjectDocument.PurchaseBill, bill.DocumentNumber))).Error);
+        Assert.Equal($"{invoice.InvoiceNumber} is on project P-1.", (await host.SendAsync(new LinkProjectDocumentCommand(other, ProjectDocument.SalesInvoice, invoice.InvoiceNumber))).Error);
+
+        // Income is the invoice less its discount (1,100 - 100); cost is the bill's 1,200.
+        var project = (await Ok(host.SendAsync(new GetProjectsQuery()))).Single(p => p.Id == id);
+        Assert.Equal((1000m, 1200m, -200m), (project.Income, project.Costs, project.Profit));
+        Assert.Equal(new[] { bill.Id, invoice.Id }.Order(), project.Documents.Select(d => d.Id).Order());
+
+        Assert.True((await host.SendAsync(new LinkProjectDocumentCommand(id, ProjectDocument.SalesInvoice, invoice.InvoiceNumber.ToLowerInvariant(), Unlink: true))).IsSuccess);
+        project = (await Ok(host.SendAsync(new GetProjectsQuery()))).Single(p => p.Id == id);
+        Assert.Equal((0m, 1200m, ProjectDocument.PurchaseBill), (project.Income, project.Costs, project.Documents.Single().Kind));
+        Assert.True((await host.SendAsync(new LinkProjectDocumentCommand(other, ProjectDocument.SalesInvoice, invoice.InvoiceNumber))).IsSuccess);
     }
 }
