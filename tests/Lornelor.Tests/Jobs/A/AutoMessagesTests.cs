@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using Lornelor.Application.Features.Accounting;
 using Lornelor.Application.Features.Auth.Commands;
 using Lornelor.Application.Features.Company;
@@ -19,8 +18,7 @@ namespace Lornelor.Tests.Jobs.A;
 public class AutoMessagesTests
 {
     /// <summary>The loopback SMTP catcher of the e-mail settings test, one message per call.</summary>
-    static readonly Func<TcpListener, Task<string>> CatchOneMail = typeof(VerificationAndEmailTests)
-        .GetMethod("CatchOneMailAsync", BindingFlags.NonPublic | BindingFlags.Static)!.CreateDelegate<Func<TcpListener, Task<string>>>();
+    static readonly Func<TcpListener, Task<string>> CatchOneMail = VerificationAndEmailTests.CatchOneMailAsync;
 
     static async Task<List<string>> CatchMailsAsync(TcpListener listener, int count)
     {

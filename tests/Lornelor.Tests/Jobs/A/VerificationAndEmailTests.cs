@@ -72,7 +72,7 @@ public class VerificationAndEmailTests
     }
 
     /// <summary>A minimal SMTP server on loopback that takes one message and returns the dialogue.</summary>
-    static async Task<string> CatchOneMailAsync(TcpListener listener)
+    internal static async Task<string> CatchOneMailAsync(TcpListener listener)
     {
         using var client = await listener.AcceptTcpClientAsync();
         using var stream = client.GetStream();

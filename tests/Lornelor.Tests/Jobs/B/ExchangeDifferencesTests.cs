@@ -3,6 +3,8 @@ using Lornelor.Application.Features.Currencies;
 using Lornelor.Application.Features.Parties;
 using Lornelor.Application.Features.Products;
 using Lornelor.Application.Features.Purchases;
+using Lornelor.Application.Features.Vouchers;
+using Lornelor.Domain.Enums;
 using Microsoft.EntityFrameworkCore;
 using Xunit;
 using static Lornelor.Tests.Jobs.B.Books;
@@ -67,5 +69,17 @@ public class ExchangeDifferencesTests
         var posted = await Ok(host.SendAsync(new GetExchangeAdjustmentsQuery(Day, Day)));
         Assert.Equal([(prefix + "00002", "USD", "Loss 700.00"), (prefix + "00001", "EUR", "Gain 100.00")], posted.Select(a => (a.DocumentNumber, a.Currency, a.ResultText)));
         Assert.All(posted, a => Assert.Equal("Acme Supply", a.SupplierName));
+
+        // Paying USD 140 at 290 (40,600) settles the dollars: the 700 left over is a realised loss.
+        await JournalAsync(host, Day, "Capital", Dr("1101001", 50000m), Cr("3101001", 50000m));
+        var paid = await host.SendAsync(new SaveVoucherCommand(null, VoucherKind.Payment, VoucherMode.General, Day,
+            CashBankAccountId: (await AccountAsync(host, "1101001")).Id, Party: VoucherParty.Supplier, PartyId: supplier,
+            Amount: 40600m, Currency: "USD", ExchangeRate: 290m, ForeignAmount: 140m));
+        Assert.True(paid.IsSuccess, paid.Error);
+        var settled = Assert.Single(await Ok(host.SendAsync(new GetExchangeDifferencesQuery(Day, rates))));
+        Assert.Equal(("USD", 0m, -700m, 700m, "Realised (settled)"), (settled.Currency, settled.ForeignBalance, settled.BookedRupees, settled.Difference, settled.KindText));
+        await Ok(host.SendAsync(new PostExchangeDifferencesCommand(Day, [new(supplier, "USD")], rates)));
+        Assert.True(Assert.Single(await Ok(host.SendAsync(new GetExchangeAdjustmentsQuery(Day, Day))), a => a.DocumentNumber == prefix + "00003").IsRealised);
+        Assert.Equal(1400m, await ReadAsync(host, db => db.JournalEntryLines.Where(l => l.AccountCode == "6104099").SumAsync(l => l.DebitAmount)));
     }
 }
