@@ -53,5 +53,9 @@ public class LettersOfCreditTests
         Assert.Equal(-5_000m, await shop.Net("2101001"));
         Assert.Equal(0m, await shop.Read(db => db.PurchaseInvoices.Where(i => i.Id == bill.Id).Select(i => i.PaidAmount).FirstAsync()));
         await shop.AssertBooksBalance();
+
+        Ok(await host.SendAsync(new SetLcStatusCommand(lc, LcStatus.Closed)));
+        Assert.Equal("LC LC-555 is closed.",
+            (await host.SendAsync(new AddLcEventCommand { LcId = lc, Kind = LcEventKind.Charges, Amount = 100m, AccountId = bank })).Error);
     }
 }
