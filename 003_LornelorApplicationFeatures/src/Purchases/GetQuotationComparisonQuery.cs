@@ -59,7 +59,7 @@ public sealed class GetQuotationComparisonQueryHandler
             .AsNoTracking()
             .Include(o => o.Lines)
             .Where(o => o.CompanyId == companyId
-                && o.Kind == OrderKind.Quotation
+                && o.Kind == OrderKind.SupplierQuotation
                 && o.Status == OrderStatus.Open);
 
         // No RequisitionId → compare every active quotation, with no requisition baseline.

@@ -1,4 +1,8 @@
 using Lornelor.Application.Features.Accounting;
+using Lornelor.Application.Features.Purchases;
+using Lornelor.Application.Features.Vouchers;
+using Lornelor.Domain.Enums;
+using Microsoft.EntityFrameworkCore;
 using Xunit;
 using static Lornelor.Tests.Jobs.B.Books;
 
@@ -37,5 +41,33 @@ public class LedgersTests
             "This entry has no screen of its own.",
             await Refused(host.SendAsync(new GetEntryScreenQuery(journal.Entries[0].Id))));
         Assert.Equal("Entry not found.", await Refused(host.SendAsync(new GetEntryScreenQuery(Guid.NewGuid()))));
+    }
+
+    [Fact]
+    public async Task Entry_lines_open_the_voucher_or_bill_they_came_from()
+    {
+        await using var host = new TestHost();
+        var shop = await E.Shop.OpenAsync(host);
+        await JournalAsync(host, Day, "Capital", Dr("1101001", 1000m), Cr("3101001", 1000m));
+        var bill = E.Shop.Ok(await host.SendAsync(new CreatePurchaseInvoiceCommand(shop.Supplier, [new DocumentLineInput(shop.Widget, 10m, 10m)])));
+        E.Shop.Ok(await host.SendAsync(new CreateSupplierPaymentCommand(shop.Supplier, 40m, bill.Id)));
+        E.Shop.Ok(await host.SendAsync(new CreateSupplierPaymentCommand(shop.Supplier, 5m)));
+        var pv = E.Shop.Ok(await host.SendAsync(new SaveVoucherCommand(null, VoucherKind.Payment, VoucherMode.Transaction, Day,
+            CashBankAccountId: (await AccountAsync(host, "1101001")).Id, PartyId: shop.Supplier, Allocations: [new(bill.Id, 60m)])));
+        var paid = await ReadAsync(host, db => db.SupplierPayments.Where(p => p.Amount != 60m).OrderByDescending(p => p.Amount).Select(p => p.Id).ToListAsync());
+        var byVoucher = await ReadAsync(host, db => db.VoucherLines.Where(l => l.VoucherId == pv.VoucherId).Select(l => l.LinkedRecordId!.Value).SingleAsync());
+
+        // A bill and a voucher open as they are; a payment opens the voucher that made it, else the bill it paid.
+        Assert.Equal(new EntryDocumentDto(DocumentReferenceType.Voucher, pv.VoucherId),
+            await Ok(host.SendAsync(new GetEntryDocumentQuery(DocumentReferenceType.Voucher, pv.VoucherId))));
+        Assert.Equal(new EntryDocumentDto(DocumentReferenceType.Voucher, pv.VoucherId),
+            await Ok(host.SendAsync(new GetEntryDocumentQuery(DocumentReferenceType.SupplierPayment, byVoucher))));
+        Assert.Equal(new EntryDocumentDto(DocumentReferenceType.PurchaseInvoice, bill.Id),
+            await Ok(host.SendAsync(new GetEntryDocumentQuery(DocumentReferenceType.SupplierPayment, paid[0]))));
+        // A payment on account, an unknown receipt and a manual entry have nothing to open.
+        const string none = "This entry has no voucher or invoice to open; its lines are shown here.";
+        Assert.Equal(none, await Refused(host.SendAsync(new GetEntryDocumentQuery(DocumentReferenceType.SupplierPayment, paid[1]))));
+        Assert.Equal(none, await Refused(host.SendAsync(new GetEntryDocumentQuery(DocumentReferenceType.CustomerReceipt, Guid.NewGuid()))));
+        Assert.Equal(none, await Refused(host.SendAsync(new GetEntryDocumentQuery(DocumentReferenceType.Manual, Guid.NewGuid()))));
     }
 }

@@ -1,4 +1,7 @@
+using Lornelor.Application.Features.Company;
 using Lornelor.Application.Features.Parties;
+using Lornelor.Application.Features.Payroll;
+using Lornelor.Application.Features.Purchases;
 using Lornelor.Application.Features.Vouchers;
 using Lornelor.Domain.Enums;
 using Xunit;
@@ -104,5 +107,61 @@ public class VouchersTests
         Assert.True((await host.SendAsync(new CancelVoucherCommand(note.Value.VoucherId))).IsSuccess);
         Assert.Equal(0m, await Books.BalanceAsync(host, "1103001"));
         Assert.Equal(0m, await Books.BalanceAsync(host, "4101099"));
+    }
+
+    [Fact]
+    public async Task Open_bills_sales_tax_withholding_and_expense_claims_read_back()
+    {
+        await using var host = new TestHost();
+        var shop = await E.Shop.OpenAsync(host);
+        var today = DateTime.Today;
+        var cash = await Books.AccountAsync(host, "1101001");
+        E.Shop.Ok(await host.SendAsync(new SaveVoucherCommand(null, VoucherKind.Journal, VoucherMode.General, today,
+            JournalLines: [new(cash, 5_000m, 0m), new(await Books.AccountAsync(host, "3101001"), 0m, 5_000m)])));
+        var b1 = E.Shop.Ok(await host.SendAsync(new CreatePurchaseInvoiceCommand(shop.Supplier, [new DocumentLineInput(shop.Widget, 10m, 10m)], TaxAmount: 18m, Date: today.AddDays(-1))));
+        var b2 = E.Shop.Ok(await host.SendAsync(new CreatePurchaseInvoiceCommand(shop.Supplier, [new DocumentLineInput(shop.Gadget, 5m, 20m)], TaxAmount: 18m, Date: today)));
+
+        // Both bills are open, oldest first; a payment settles the first and part of the second.
+        var open = E.Shop.Ok(await host.SendAsync(new GetVoucherOpenDocumentsQuery(VoucherKind.Payment, shop.Supplier)));
+        Assert.Equal([(b1.Id, 118m), (b2.Id, 118m)], open.Select(d => (d.Id, d.BalanceDue)));
+        var pv = E.Shop.Ok(await host.SendAsync(new SaveVoucherCommand(null, VoucherKind.Payment, VoucherMode.Transaction, today,
+            CashBankAccountId: cash, PartyId: shop.Supplier, Allocations: [new(b1.Id, 118m), new(b2.Id, 18m)])));
+        open = E.Shop.Ok(await host.SendAsync(new GetVoucherOpenDocumentsQuery(VoucherKind.Payment, shop.Supplier)));
+        Assert.Equal([(b2.Id, 18m, 100m)], open.Select(d => (d.Id, d.PaidAmount, d.BalanceDue)));
+        // Opened again for editing, the voucher's own amounts are folded back.
+        open = E.Shop.Ok(await host.SendAsync(new GetVoucherOpenDocumentsQuery(VoucherKind.Payment, shop.Supplier, pv.VoucherId)));
+        Assert.Equal([(0m, 118m), (0m, 118m)], open.Select(d => (d.PaidAmount, d.BalanceDue)));
+        Assert.Empty(E.Shop.Ok(await host.SendAsync(new GetVoucherOpenDocumentsQuery(VoucherKind.Journal, shop.Supplier))));
+        // The supplier's opening balance heads the list only when asked for.
+        E.Shop.Ok(await host.SendAsync(new SetPartyOpeningBalanceCommand(PartyKind.Supplier, shop.Supplier, today.AddDays(-10), 0m, 250m)));
+        var first = E.Shop.Ok(await host.SendAsync(new GetVoucherOpenDocumentsQuery(VoucherKind.Payment, shop.Supplier, IncludeOpening: true)))[0];
+        Assert.Equal((true, shop.Supplier, 250m), (first.IsOpeningBalance, first.Id, first.BalanceDue));
+
+        // Sales tax withholding on half of the second bill: off until switched on in the company's settings.
+        StWithholdingBill[] half = [new(b2.Id, 59m)];
+        Assert.Equal(0m, E.Shop.Ok(await host.SendAsync(new GetSalesTaxWithholdingQuery(shop.Supplier, half, false))).Amount);
+        var options = E.Shop.Ok(await host.SendAsync(new GetCompanyOptionsQuery()));
+        E.Shop.Ok(await host.SendAsync(new SaveCompanyOptionsCommand(options with { WithholdingTax = options.WithholdingTax with { SalesTaxOnPayments = true } })));
+        Assert.Equal(2.50m, E.Shop.Ok(await host.SendAsync(new GetSalesTaxWithholdingQuery(shop.Supplier, half, false))).Amount);
+        Assert.Equal(0m, E.Shop.Ok(await host.SendAsync(new GetSalesTaxWithholdingQuery(shop.Supplier, half, true))).Amount);
+        Assert.Null(E.Shop.Ok(await host.SendAsync(new GetSalesTaxWithholdingQuery(shop.Supplier, half, null))).Amount);
+
+        // An expense claim, paid in part and then in full from Expense Claims Payable.
+        var ali = E.Shop.Ok(await host.SendAsync(new CreateEmployeeCommand("E-01", "Ali Khan", "Clerk", 60_000m)));
+        var fuel = await Books.AccountAsync(host, "6101003");
+        Assert.Equal("Choose the employee who paid.", (await host.SendAsync(new SaveVoucherCommand(null, VoucherKind.ExpenseClaim,
+            VoucherMode.General, today, Splits: [new(fuel, 700m)]))).Error);
+        var claim = E.Shop.Ok(await host.SendAsync(new SaveVoucherCommand(null, VoucherKind.ExpenseClaim, VoucherMode.General, today,
+            EmployeeId: ali, Splits: [new(fuel, 700m, "Fuel"), new(await Books.AccountAsync(host, "6101002"), 300m, "Hotel")])));
+        var payable = await Books.AccountAsync(host, "2101006");
+        SaveVoucherCommand Pay(decimal amount) => new(null, VoucherKind.Payment, VoucherMode.General, today,
+            CashBankAccountId: cash, Party: VoucherParty.OtherAccount, PartyId: payable, Amount: amount, SettlesVoucherId: claim.VoucherId);
+        var part = E.Shop.Ok(await host.SendAsync(Pay(400m)));
+        Assert.Equal($"{claim.VoucherNumber} has only 600.00 left to pay.", (await host.SendAsync(Pay(700m))).Error);
+        var row = Assert.Single(E.Shop.Ok(await host.SendAsync(new GetExpenseClaimsQuery(OpenOnly: true))));
+        Assert.Equal(("Ali Khan", 1_000m, 400m, 600m, "Part paid", part.VoucherNumber), (row.EmployeeName, row.Amount, row.Paid, row.Outstanding, row.StatusText, row.PaidBy));
+        E.Shop.Ok(await host.SendAsync(Pay(600m)));
+        Assert.Empty(E.Shop.Ok(await host.SendAsync(new GetExpenseClaimsQuery(OpenOnly: true))));
+        Assert.Equal("Paid", Assert.Single(E.Shop.Ok(await host.SendAsync(new GetExpenseClaimsQuery()))).StatusText);
     }
 }

@@ -1,4 +1,6 @@
 using Lornelor.Application.Features.Orders;
+using Lornelor.Application.Features.Parties;
+using Lornelor.Application.Features.Purchases;
 using Lornelor.Application.Features.Sales;
 using Lornelor.Domain.Enums;
 using Microsoft.EntityFrameworkCore;
@@ -44,5 +46,32 @@ public class OrdersTests
         Ok(await shop.Send(new CancelOrderCommand(third.Id)));
         Assert.Equal(OrderStatus.Cancelled, Ok(await shop.Send(new GetOrdersQuery(OrderKind.Quotation))).Single(o => o.Id == third.Id).Status);
         Assert.Equal(50m, await shop.StockAsync(shop.Tea));
+    }
+
+    [Fact]
+    public async Task Supplier_quotations_raised_from_a_requisition_are_compared_by_rate_and_total()
+    {
+        await using var shop = await OpenAsync();
+        var karachi = Ok(await shop.Send(new CreateSupplierCommand("", "Karachi Mills")));
+        var lahore = Ok(await shop.Send(new CreateSupplierCommand("", "Lahore Foods")));
+        var requisition = Ok(await shop.Send(new SaveOrderCommand(null, OrderKind.Requisition, karachi, DateTime.Today, null, null, null,
+            [new OrderLineInput(shop.Tea, 10, 60, 0), new OrderLineInput(shop.Sugar, 4, 150, 0)])));
+        async Task<Guid> Quote(Guid supplier, params OrderLineInput[] lines)
+        {
+            var sq = Ok(await shop.Send(new ConvertOrderCommand(requisition.Id, OrderTarget.SupplierQuotation, DateTime.Today)));
+            return Ok(await shop.Send(new SaveOrderCommand(sq.Id, OrderKind.SupplierQuotation, supplier, DateTime.Today, null, null, null, lines))).Id;
+        }
+
+        // Karachi quotes both (550 + 4 x 160 + 10% = 1,254); Lahore only tea, cheaper after its 5% tax. A sales quotation stays out.
+        var full = await Quote(karachi, new(shop.Tea, 10, 55, 0), new(shop.Sugar, 4, 160, 10));
+        var part = await Quote(lahore, new OrderLineInput(shop.Tea, 10, 50, 5));
+        Ok(await shop.Send(new SaveOrderCommand(null, OrderKind.Quotation, shop.Customer, DateTime.Today, null, null, null, [new OrderLineInput(shop.Tea, 10, 1, 0)])));
+
+        var grid = Ok(await shop.Send(new GetQuotationComparisonQuery(requisition.Id)));
+        Assert.Equal(new[] { ("Green Tea Box", 10m), ("Sugar Bag", 4m) }, grid.Rows.Select(r => (r.Name, r.Requested)));
+        Assert.Equal(new[] { (part, 52.5m, true), (full, 55m, false) }, grid.Rows[0].Offers.Select(o => (o.QuotationId, o.RateWithTax, o.IsBest)));
+        Assert.Equal(new[] { (part, 525m, 1, false), (full, 1254m, 2, true) }, grid.Totals.Select(t => (t.QuotationId, t.Total, t.Items, t.IsBest)));
+        Assert.Equal(grid.Totals, Ok(await shop.Send(new GetQuotationComparisonQuery(null))).Totals);
+        Assert.Equal("Requisition not found.", (await shop.Send(new GetQuotationComparisonQuery(Guid.NewGuid()))).Error);
     }
 }

@@ -1,3 +1,4 @@
+using Lornelor.Application.Features.Parties;
 using Lornelor.Application.Features.Purchases;
 using Lornelor.Application.Features.Sales;
 using Lornelor.Domain.Enums;
@@ -76,5 +77,44 @@ public class SalesInvoiceTests
         var export = Ok(await shop.Send(new ExportSalesInvoicesQuery(Status: DocumentStatus.Posted)));
         Assert.Equal(1, export.RowCount);
         Assert.Contains(replaced.InvoiceNumber, export.CsvContent);
+    }
+
+    [Fact]
+    public async Task Quick_draft_is_edited_and_issued_and_the_invoice_lists_follow()
+    {
+        await using var shop = await OpenAsync();
+        var other = Ok(await shop.Send(new CreateCustomerCommand("", "Bilal Stores")));
+        var quick = Ok(await shop.Send(new CreateSalesInvoiceCommand(shop.Customer, "", 500, "Repair", SaveAsDraft: true)));
+        var older = Ok(await shop.Send(shop.Invoice() with { InvoiceDate = DateTime.Today.AddDays(-1) }));
+        var today = Ok(await shop.Send(shop.Invoice()));
+
+        // Moved to the other customer and kept as a draft: nothing on the books or the balance yet.
+        var edit = new UpdateQuickSalesInvoiceDraftCommand(quick.Id, other, 750, " Repair and service ");
+        var saved = Ok(await shop.Send(edit));
+        Assert.Equal((DocumentStatus.Draft, 750m, "Bilal Stores", "Draft updated."), (saved.Status, saved.TotalAmount, saved.CustomerName, saved.FbrPostMessage));
+        Assert.Equal(0m, await shop.BalanceAsync(other));
+        Assert.Empty(await shop.BooksAsync(quick.Id));
+
+        // Issued by the same update, on account: the new total goes on the balance and into the books.
+        var issued = Ok(await shop.Send(edit with { SaveAsDraft = false }));
+        Assert.Equal((DocumentStatus.Confirmed, 750m), (issued.Status, await shop.BalanceAsync(other)));
+        var books = await shop.BooksAsync(quick.Id);
+        Assert.Equal((750m, -750m), (books["1103001"], books["4101001"]));
+        Assert.Equal("Only draft invoices can be updated.", (await shop.Send(edit)).Error);
+
+        // The sequence runs oldest first, keeps the voided one and leaves out the line-less quick invoice.
+        Ok(await shop.Send(new VoidSalesInvoiceCommand(older.Id, "Duplicate")));
+        var steps = Ok(await shop.Send(new GetSalesInvoiceSequenceQuery()));
+        Assert.Equal(new[] { (older.Id, DocumentStatus.Cancelled), (today.Id, DocumentStatus.Posted) }, steps.Select(s => (s.Id, s.Status)));
+
+        // Recent: newest first (same day: the later made first), voided left out, capped at the limit.
+        Assert.Equal(new[] { today.Id, quick.Id }, Ok(await shop.Send(new GetRecentInvoicesQuery())).Select(r => r.Id));
+        Assert.Equal(today.Id, Assert.Single(Ok(await shop.Send(new GetRecentInvoicesQuery(1)))).Id);
+
+        var filters = Ok(await shop.Send(new GetInvoiceFilterOptionsQuery()));
+        Assert.Equal(new[] { (shop.Customer.ToString(), "Ali Traders"), (other.ToString(), "Bilal Stores") }, filters.Customers.Select(c => (Guid.Parse(c.Id).ToString(), c.Name)));
+        // Sellers: each invoice's raw creator (the quick one stores the username) plus every active user, once each.
+        Assert.Equal(1, filters.Sellers.Count(s => s.Name == "owner"));
+        Assert.All(filters.Sellers, s => Assert.Equal(s.Id, s.Name));
     }
 }

@@ -42,4 +42,31 @@ public class GoodsReceivedNotesTests
         var doc = Ok(await host.SendAsync(new GetPurchaseDocumentQuery(grn.Id, IsGrn: true)));
         Assert.Equal(DocumentStatus.Cancelled, doc.Status);
     }
+
+    [Fact]
+    public async Task Replacing_a_grn_keeps_its_number_and_moves_stock_and_books_to_the_new_figures()
+    {
+        await using var host = new TestHost();
+        var shop = await OpenAsync(host);
+        var grn = Ok(await host.SendAsync(new CreateGrnCommand(shop.Supplier, shop.Main,
+            [new DocumentLineInput(shop.Widget, 10m, 5m), new DocumentLineInput(shop.Gadget, 2m, 30m)])));
+        Assert.Equal("Add a product line.", (await host.SendAsync(new ReplaceGrnCommand(grn.Id, new CreateGrnCommand(shop.Supplier, shop.Main, [])))).Error);
+        Assert.Equal("Goods received note not found.", (await host.SendAsync(new ReplaceGrnCommand(Guid.NewGuid(),
+            new CreateGrnCommand(shop.Supplier, shop.Main, [new DocumentLineInput(shop.Widget, 1m, 5m)])))).Error);
+        Assert.Equal(10m, await shop.OnHand(shop.Widget, shop.Main));
+
+        // Received again into the branch, at other quantities and a new widget price.
+        var edited = Ok(await host.SendAsync(new ReplaceGrnCommand(grn.Id, new CreateGrnCommand(shop.Supplier, shop.Branch,
+            [new DocumentLineInput(shop.Widget, 4m, 6m), new DocumentLineInput(shop.Gadget, 3m, 30m)]))));
+        Assert.Equal(grn.DocumentNumber, edited.DocumentNumber);
+        Assert.NotEqual(grn.Id, edited.Id);
+        Assert.Equal((0m, 0m, 4m, 3m), (await shop.OnHand(shop.Widget, shop.Main), await shop.OnHand(shop.Gadget, shop.Main),
+            await shop.OnHand(shop.Widget, shop.Branch), await shop.OnHand(shop.Gadget, shop.Branch)));
+        Assert.Equal((114m, -114m), (await shop.Net("1104001"), await shop.Net("2101005")));
+        await shop.AssertBooksBalance();
+        var old = Ok(await host.SendAsync(new GetPurchaseDocumentQuery(grn.Id, IsGrn: true)));
+        Assert.Equal((DocumentStatus.Cancelled, grn.DocumentNumber + " (edited 1)"), (old.Status, old.DocumentNumber));
+        var unbilled = Assert.Single(Ok(await host.SendAsync(new GetUnbilledGrnsQuery(shop.Supplier))));
+        Assert.Equal(grn.DocumentNumber, unbilled.DocumentNumber);
+    }
 }

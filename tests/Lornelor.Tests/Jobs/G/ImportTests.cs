@@ -1,5 +1,6 @@
 using Lornelor.Application.Common.Interfaces;
 using Lornelor.Application.Features.Import;
+using Lornelor.Application.Features.MasterData;
 using Lornelor.Application.Features.Parties;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -60,5 +61,36 @@ public class ImportTests
         while (status.Running && ++waited < 100);
         Assert.Equal((false, 2), (status.Running, status.Result?.Added ?? -1));
         Assert.Equal(3, (await host.SendAsync(new GetSuppliersQuery())).Value.Count);
+    }
+
+    [Fact]
+    public async Task Pick_lists_name_what_the_sheets_can_match()
+    {
+        await using var host = new TestHost();
+        var s = await GSeed.CreateAsync(host);
+        GSeed.Ok(await host.SendAsync(new CreateWarehouseCommand("Branch Store", "BS")));
+
+        var picks = GSeed.Ok(await host.SendAsync(new GetImportPickListsQuery()));
+        Assert.Equal(["Ali Stores"], picks.Customers);
+        Assert.Equal(["Blue Pen", "Ink Bottle"], picks.Products);
+        Assert.NotEmpty(picks.Units);
+        Assert.Equal(("9608.1000", 10m), picks.ProductInfo.Where(p => p.Name == "Blue Pen").Select(p => (p.HsCode, p.SalePrice)).Single());
+        Assert.Equal(("Ali Stores", "Unknown"), picks.CustomerInfo.Select(c => (c.Name, c.SalesTaxAtl)).Single());
+        Assert.Null(picks.CheckedWithFbrOn);
+
+        // Voucher sheets: postable accounts in code order, cash and bank marked; customers, then suppliers.
+        var vouchers = GSeed.Ok(await host.SendAsync(new GetVoucherImportListsQuery()));
+        Assert.Equal([("C1", true), ("S1", false)], vouchers.Parties.Select(p => (p.Code, p.IsCustomer)));
+        Assert.Equal(vouchers.Accounts.Select(a => a.Code).Order(StringComparer.Ordinal), vouchers.Accounts.Select(a => a.Code));
+        Assert.DoesNotContain(vouchers.Accounts, a => a.Code == "1101");
+        Assert.Equal((true, true, false), (vouchers.Accounts.Single(a => a.Code == "1101001").IsCashOrBank,
+            vouchers.Accounts.Single(a => a.Code == "1102001").IsCashOrBank, vouchers.Accounts.Single(a => a.Code == "6101002").IsCashOrBank));
+
+        // Purchase sheets: suppliers and items by name, warehouses oldest first.
+        var purchase = GSeed.Ok(await host.SendAsync(new GetPurchaseImportListsQuery()));
+        Assert.Equal(["Karachi Mills"], purchase.Suppliers);
+        Assert.Equal(["Blue Pen", "Ink Bottle"], purchase.Products);
+        Assert.Equal("Branch Store", purchase.Warehouses[^1]);
+        Assert.Equal(2, purchase.Warehouses.Count);
     }
 }

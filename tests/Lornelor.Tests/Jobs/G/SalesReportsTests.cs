@@ -1,4 +1,9 @@
+using Lornelor.Application.Features.MasterData;
+using Lornelor.Application.Features.Parties;
+using Lornelor.Application.Features.Products;
+using Lornelor.Application.Features.Purchases;
 using Lornelor.Application.Features.Reporting;
+using Lornelor.Application.Features.Sales;
 using Xunit;
 
 namespace Lornelor.Tests.Jobs.G;
@@ -30,5 +35,21 @@ public class SalesReportsTests
 
         Assert.Equal(300m, (await host.SendAsync(new GetSalesBySalespersonQuery())).Value.Sum(r => r.NetSales));
         Assert.Empty((await host.SendAsync(new GetSalesByCustomerQuery(DateTime.Today.AddDays(1)))).Value);
+
+        // Pens get a brand, ink an item group, and a branch of the customer buys 4 pens (40.00).
+        var brand = GSeed.Ok(await host.SendAsync(new CreateBrandCommand("Dollar")));
+        Assert.True((await host.SendAsync(new UpdateProductCommand(s.Pen, "PEN", null, "Blue Pen", null, null, brand, null, null, null, null, null, null, HsCode: "9608.1000"))).IsSuccess);
+        GSeed.Ok(await host.SendAsync(new CreateItemGroupCommand("Stationery", false)));
+        Assert.True((await host.SendAsync(new SetItemDetailsCommand(s.Ink, false, "", 0m, "Stationery"))).IsSuccess);
+        var branch = GSeed.Ok(await host.SendAsync(new CreateCustomerCommand("C2", "Ali Stores Branch", ParentCustomerId: s.Customer)));
+        GSeed.Ok(await host.SendAsync(new CreateFullSalesInvoiceCommand(branch, s.Warehouse, [new DocumentLineInput(s.Pen, 4, 10m)])));
+
+        var byBrand = (await host.SendAsync(new GetSalesByBrandQuery(WarehouseId: s.Warehouse))).Value;
+        Assert.Equal(new[] { ("Dollar", 19m, 190m, 114m), ("(No brand)", 3m, 150m, 90m) }, byBrand.Select(r => (r.Brand, r.QuantitySold, r.Sales, r.Cost)));
+        var byGroup = (await host.SendAsync(new GetSalesByItemGroupQuery())).Value;
+        Assert.Equal(new[] { ("(No group)", 190m, 114m), ("Stationery", 150m, 90m) }, byGroup.Select(r => (r.ItemGroup, r.Sales, r.Cost)));
+        var group = Assert.Single((await host.SendAsync(new GetSalesByCustomerGroupQuery())).Value);
+        Assert.Equal((s.Customer, "C1", 2, 3, 340m, 204m), (group.MainCustomerId, group.Code, group.Customers, group.Invoices, group.Sales, group.Cost));
+        Assert.Empty((await host.SendAsync(new GetSalesByCustomerGroupQuery(DateTime.Today.AddDays(1)))).Value);
     }
 }

@@ -55,8 +55,8 @@ public record StockMovementRequest(
 
 /// <summary>The authoritative result of one stock ledger write.</summary>
 /// <param name="IssueCost">The cost the STOCK was actually relieved at, for OUTBOUND movements —
-/// zero on inbound. For an AverageCost issue this equals <see cref="AverageCost"/> (the moving average
-/// is frozen until the next receipt). For a DeliveryNote/Consignment/Replacement issue it is the
+/// zero on inbound: the whole issue's cost, which callers add up. For an AverageCost issue it is the
+/// quantity at <see cref="AverageCost"/> (the moving average is frozen until the next receipt). For a DeliveryNote/Consignment/Replacement issue it is the
 /// consignment's own batch cost, which a standards-driven document prices the earned revenue at.</param>
 public record StockMovementResult(
     Guid LedgerEntryId,
