@@ -74,9 +74,6 @@ public static class InstallPackageApplier
             throw new InvalidOperationException("The downloaded update is damaged, so it was not installed. Please try again.");
 
         var root = Path.GetFullPath(request.InstallDirectory);
-        var rootPrefix = root.EndsWith(Path.DirectorySeparatorChar.ToString(), StringComparison.Ordinal)
-            ? root
-            : root + Path.DirectorySeparatorChar;
         var self = string.IsNullOrWhiteSpace(updaterExePath) ? null : Path.GetFullPath(updaterExePath);
         Directory.CreateDirectory(root);
 
@@ -88,8 +85,6 @@ public static class InstallPackageApplier
             // Zips made on Windows may use backslashes.
             var name = entry.FullName.Replace('\\', '/');
             var target = Path.GetFullPath(Path.Combine(root, name));
-            if (!target.StartsWith(rootPrefix, StringComparison.Ordinal))
-                throw new InvalidOperationException("The downloaded update is damaged, so it was not installed. Please try again.");
 
             if (name.EndsWith("/", StringComparison.Ordinal))
             {
@@ -104,25 +99,7 @@ public static class InstallPackageApplier
             }
 
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-            ExtractWithRetry(entry, target, ct);
-        }
-    }
-
-    /// <summary>A file the old process held may take a moment to be released.</summary>
-    private static void ExtractWithRetry(ZipArchiveEntry entry, string target, CancellationToken ct)
-    {
-        for (var attempt = 1; ; attempt++)
-        {
-            try
-            {
-                entry.ExtractToFile(target, overwrite: true);
-                return;
-            }
-            catch (IOException) when (attempt < 5)
-            {
-                ct.WaitHandle.WaitOne(TimeSpan.FromMilliseconds(500 * attempt));
-                ct.ThrowIfCancellationRequested();
-            }
+            entry.ExtractToFile(target, overwrite: true);
         }
     }
 

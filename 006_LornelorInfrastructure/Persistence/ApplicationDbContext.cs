@@ -1,4 +1,3 @@
-using System.Data.Common;
 using System.Linq.Expressions;
 using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
@@ -20,8 +19,6 @@ public partial class ApplicationDbContext(DbContextOptions<ApplicationDbContext>
     /// It is the request's tenant scope (CompanyScopeBehavior opens the caller's own), so code that
     /// pushes no company (CurrentCompanyAccessor.Push(null)) reads under no tenant, as it means to.</summary>
     public Guid? FilterCompanyId => TenantScope.TryGetCompanyId(out var id) ? id : null;
-
-    public DbConnection Connection => Database.GetDbConnection();
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {

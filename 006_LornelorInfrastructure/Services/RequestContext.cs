@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Lornelor.Application.Common.Interfaces;
-using Lornelor.Application.Common.Licensing;
 using Lornelor.Application.Features.Auth.Roles;
 using Lornelor.Domain.Enums;
 using Microsoft.Extensions.DependencyInjection;
@@ -68,15 +67,13 @@ public sealed class CurrentUserService : ICurrentUserService
 }
 
 /// <summary>The calling device, as the request names it (headers X-Device-Id, X-Device-Name, X-App-Version).</summary>
-public sealed class DeviceService(IAppLicenseSettings? license = null) : IDeviceService
+public sealed class DeviceService : IDeviceService
 {
     public string DeviceId { get; set; } = "server";
     public string DeviceName { get; set; } = Environment.MachineName;
     public string Platform { get; set; } = "API";
     public string AppVersion { get; set; } = typeof(DeviceService).Assembly.GetName().Version?.ToString() ?? "";
     public RequestChannel Channel { get; set; }
-    /// <summary>The machine's licence fingerprint (setting License:Fingerprint, else the machine's name).</summary>
-    public string? Fingerprint => license?.HardwareFingerprint ?? Environment.MachineName;
 }
 
 /// <summary>A new DI scope that carries the caller's user, business and device.</summary>

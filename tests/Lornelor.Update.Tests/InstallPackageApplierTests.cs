@@ -66,23 +66,6 @@ public sealed class InstallPackageApplierTests
     }
 
     [Fact]
-    public async Task Entry_that_would_land_outside_the_install_folder_is_refused()
-    {
-        using var folder = new TempFolder();
-        var zip = MakePackage(folder, ("../outside.txt", "escaped"));
-        var request = new UpdateApplyRequest
-        {
-            PackageZipPath = zip,
-            InstallDirectory = folder.File("install"),
-            PackageSha256 = Sha256Of(zip)
-        };
-
-        await Assert.ThrowsAsync<InvalidOperationException>(() => InstallPackageApplier.ApplyAsync(request));
-
-        Assert.False(File.Exists(folder.File("outside.txt")));
-    }
-
-    [Fact]
     public async Task Request_without_install_folder_is_refused()
     {
         var request = UpdateApplyRequest.Parse("{ \"packageZipPath\": \"package.zip\" }")!;

@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Lornelor.Domain.Entities;
 using Lornelor.Domain.Entities.Admin;
-using System.Data.Common;
 using System.Linq.Expressions;
 
 namespace Lornelor.Application.Common.Interfaces;
@@ -157,16 +156,12 @@ public interface IApplicationDbContext
     // Other names the code uses for the sets above.
     DbSet<JournalEntryLine> JournalLines => JournalEntryLines;
     DbSet<ChartOfAccount> Accounts => ChartOfAccounts;
-    DbSet<ApplicationUser> ApplicationUsers => Users;
     DbSet<StockLedgerEntry> StockTransactions => StockLedgerEntries;
 
     /// <summary>The company the request works in (see <see cref="CurrentCompanyAccessor"/>); Guid.Empty when none.</summary>
     Guid CurrentCompanyId => CurrentCompanyAccessor.CompanyId ?? Guid.Empty;
     /// <summary>The same as <see cref="CurrentCompanyId"/>.</summary>
     Guid CompanyId => CurrentCompanyId;
-
-    /// <summary>The open database connection, for the few plain reads in <see cref="SqliteQueries"/>.</summary>
-    DbConnection Connection { get; }
 
     /// <summary>
     /// Returns the number of rows written, as EF Core's SaveChangesAsync does.
