@@ -15,6 +15,7 @@ using Lornelor.Application.Features.Vouchers;
 using Lornelor.Infrastructure;
 using Lornelor.Infrastructure.Persistence;
 using Lornelor.Stubs;
+using Lornelor.Update.Core;
 using Microsoft.EntityFrameworkCore;
 
 namespace Lornelor.Api;
@@ -68,6 +69,16 @@ public static class LornelorServices
         services.AddScoped<SaveVoucherCommandHandler>();
         services.AddScoped<FbrReferenceLists>();
         return services;
+    }
+
+    /// <summary>Keeps FBR's income-tax ATL list (Fbr:AtlUrl) and the signed WHT rate card
+    /// (LORNELOR_PUBLIC_FILES_URL) current in the background, the saved card put in force first.</summary>
+    public static void StartDailyChecks(this IServiceProvider services)
+    {
+        ((IncomeTaxAtlStore)services.GetRequiredService<IIncomeTaxAtl>()).StartDailyCheck();
+        var rateCard = new WhtRateCardStore();
+        rateCard.LoadSaved();
+        rateCard.StartDailyCheck();
     }
 
     /// <summary>Creates the database schema when it isn't there yet.</summary>

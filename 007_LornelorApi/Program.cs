@@ -5,6 +5,7 @@ builder.Services.AddLornelor(builder.Configuration);
 
 var app = builder.Build();
 await app.Services.CreateDatabaseAsync();
+app.Services.StartDailyChecks();
 app.UseLornelorSession();
 app.MapLornelor();
 app.Run();

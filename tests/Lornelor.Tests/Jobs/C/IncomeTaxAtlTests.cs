@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using System.Text;
+using Lornelor.Api;
 using Lornelor.Application.Features.Fbr;
 using Lornelor.Application.Features.Parties;
 using Lornelor.Application.Features.Vouchers;
@@ -13,7 +14,7 @@ using Xunit;
 
 namespace Lornelor.Tests.Jobs.C;
 
-/// <summary>Job 45: the income tax ATL comes down from a workbook served on this machine, then answers lookups.</summary>
+/// <summary>Job 45: the start's daily check takes the income tax ATL in from a workbook served on this machine, then it answers lookups.</summary>
 public class IncomeTaxAtlTests
 {
     /// <summary>An ATL workbook as FBR lays it out: serial, then the NTN or CNIC in the second cell of each row.</summary>
@@ -64,7 +65,14 @@ public class IncomeTaxAtlTests
                 now = (await host.SendAsync(new GetIncomeTaxAtlInfoQuery())).Value;
             return now;
         }
-        var info = await UpdateAsync(false, null);
+        // The first list comes from the start's daily check (its first look is 15 seconds in); the
+        // rate card it also starts reads its saved copy from this test's folder.
+        Environment.SetEnvironmentVariable("LORNELOR_DATA_DIR", host.Folder);
+        host.Services.StartDailyChecks();
+        Environment.SetEnvironmentVariable("LORNELOR_DATA_DIR", null);
+        var info = (await host.SendAsync(new GetIncomeTaxAtlInfoQuery())).Value;
+        for (var tries = 0; tries < 300 && (info.Status is null || info.IsUpdating); tries++, await Task.Delay(100))
+            info = (await host.SendAsync(new GetIncomeTaxAtlInfoQuery())).Value;
         Assert.Equal(1201, info.Count);
         Assert.Equal($"Updated: 1,201 taxpayers on the list of {info.ListDate:dd MMM yyyy}.", info.Status);
 
