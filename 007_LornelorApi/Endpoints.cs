@@ -115,6 +115,7 @@ public static class Endpoints
         catch (ValidationException ex) { return Results.Json(new ApiErrorResponse(ex.Message, ex.Errors), Json, statusCode: 400); }
         catch (ConfirmationRequiredException ex) { return Results.Json(new { error = ex.Message, code = ex.Code, title = ex.Title }, Json, statusCode: 409); }
         catch (DomainException ex) { return Error(400, ex.Message); }
+        catch (ArgumentException ex) { return Error(400, ex.Message.Replace($" (Parameter '{ex.ParamName}')", "")); }
         catch (UnauthorizedAccessException ex) { return Error(403, ex.Message); }
     }
 

@@ -5,6 +5,7 @@ builder.Services.AddLornelor(builder.Configuration);
 
 var app = builder.Build();
 await app.Services.CreateDatabaseAsync();
+app.UseStaticFiles(new StaticFileOptions { RequestPath = "/objects", ServeUnknownFileTypes = true, FileProvider = new Microsoft.Extensions.FileProviders.PhysicalFileProvider(Directory.CreateDirectory(app.Configuration["ObjectStorage:Root"] ?? Path.Combine("data", "objects")).FullName) });
 app.UseLornelorSession();
 app.MapLornelor();
 app.Run();

@@ -1,6 +1,9 @@
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Text.Json.Serialization.Metadata;
 using Lornelor.Api;
 using Lornelor.Application.Common.Routing;
 using Lornelor.Shared.Contracts;
@@ -45,6 +48,25 @@ public class StartTests
     }
 
     [Fact]
+    public void Every_catalog_request_reads_from_json_with_every_field_filled()
+    {
+        var json = new JsonSerializerOptions(JsonSerializerDefaults.Web) { TypeInfoResolver = new DefaultJsonTypeInfoResolver() };
+        JsonNode? Filled(Type type, int depth) => json.GetTypeInfo(type) switch
+        {
+            { Kind: JsonTypeInfoKind.Object } info when depth < 5 =>
+                new JsonObject(info.Properties.Select(p => KeyValuePair.Create(p.Name, Filled(p.PropertyType, depth + 1)))),
+            { Kind: JsonTypeInfoKind.Enumerable } info when depth < 5 => new JsonArray(Filled(info.ElementType!, depth + 1)),
+            { Kind: JsonTypeInfoKind.Dictionary } => new JsonObject(),
+            _ => type == typeof(string) ? "x" : JsonSerializer.SerializeToNode(type.IsValueType ? Activator.CreateInstance(Nullable.GetUnderlyingType(type) ?? type) : null, type, json),
+        };
+        var unread = new List<string>();
+        foreach (var route in RouteCatalog.Shared.Routes)
+            try { JsonSerializer.Deserialize(Filled(route.RequestType, 0)!.ToJsonString(), route.RequestType, json); }
+            catch (Exception ex) { unread.Add(route.RequestType.Name + ": " + ex.Message); }
+        Assert.Empty(unread);
+    }
+
+    [Fact]
     public async Task Api_signs_in_serves_catalog_and_refuses_without_token()
     {
         var folder = Directory.CreateTempSubdirectory("lornelor-api-").FullName;
@@ -80,6 +102,9 @@ public class StartTests
 
         http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token.AccessToken);
         Assert.Equal(HttpStatusCode.OK, (await http.PostAsJsonAsync(companyPath, new { })).StatusCode);
+        var unnamed = await http.PostAsJsonAsync(RouteCatalog.Shared.Routes.Single(r => r.RequestType.Name == "CreateCustomerCommand").Path, new { code = "C1", name = "" });
+        Assert.Equal(HttpStatusCode.BadRequest, unnamed.StatusCode);
+        Assert.Equal("Customer name is required.", (await unnamed.Content.ReadFromJsonAsync<ApiErrorResponse>())!.Error);
 
         var renewed = await http.PostAsJsonAsync(RouteCatalog.RenewPath, new RefreshTokenRequest(token.RefreshToken!));
         Assert.NotEqual(token.AccessToken, (await renewed.Content.ReadFromJsonAsync<TokenResponse>())!.AccessToken);

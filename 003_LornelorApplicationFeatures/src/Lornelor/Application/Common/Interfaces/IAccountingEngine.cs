@@ -78,6 +78,7 @@ public record ProductStockSnapshot(
     decimal AverageCost);
 
 /// <summary>One line of an intent to post a journal entry to the GL.</summary>
+[method: System.Text.Json.Serialization.JsonConstructor]
 public record JournalLineRequest(
     string AccountCode,
     decimal DebitAmount,
