@@ -124,8 +124,9 @@ public class VouchersTests
         // Both bills are open, oldest first; a payment settles the first and part of the second.
         var open = E.Shop.Ok(await host.SendAsync(new GetVoucherOpenDocumentsQuery(VoucherKind.Payment, shop.Supplier)));
         Assert.Equal([(b1.Id, 118m), (b2.Id, 118m)], open.Select(d => (d.Id, d.BalanceDue)));
-        var pv = E.Shop.Ok(await host.SendAsync(new SaveVoucherCommand(null, VoucherKind.Payment, VoucherMode.Transaction, today,
+        var pv = E.Shop.Ok(await host.SendAsync(new SaveVoucherCommand(null, VoucherKind.Payment, VoucherMode.AgainstDocuments, today,
             CashBankAccountId: cash, PartyId: shop.Supplier, Allocations: [new(b1.Id, 118m), new(b2.Id, 18m)])));
+        Assert.Equal("Against bill", E.Shop.Ok(await host.SendAsync(new GetVouchersQuery(VoucherKind.Payment))).Single().ModeLabel);
         open = E.Shop.Ok(await host.SendAsync(new GetVoucherOpenDocumentsQuery(VoucherKind.Payment, shop.Supplier)));
         Assert.Equal([(b2.Id, 18m, 100m)], open.Select(d => (d.Id, d.PaidAmount, d.BalanceDue)));
         // Opened again for editing, the voucher's own amounts are folded back.
