@@ -36,7 +36,7 @@ public sealed class GetProfitAndLossQueryHandler
         // With a period the lines come from the balances in that range; without one,
         // they are the standing balances.
         PeriodBalances? period = (request.From is not null || request.To is not null)
-            ? await PeriodBalances.LoadAsync(_context, company.Id, request.From, request.To, cancellationToken)
+            ? await PeriodBalances.LoadAsync(_context, company.Id, request.From, request.To, cancellationToken, leaveOutClosing: true)
             : null;
 
         decimal Of(ChartOfAccount a) => period?.Of(a) ?? a.CurrentBalance;

@@ -86,7 +86,7 @@ internal sealed class PeriodBalances
 
     public static async Task<PeriodBalances> LoadAsync(
         IApplicationDbContext context, Guid companyId,
-        DateTime? from, DateTime? to, CancellationToken cancellationToken)
+        DateTime? from, DateTime? to, CancellationToken cancellationToken, bool leaveOutClosing = false)
     {
         // Day-normalised bounds (the period matches by whole day).
         var fromDay = from?.Date;
@@ -103,7 +103,8 @@ internal sealed class PeriodBalances
             .Where(x => x.entry.CompanyId == companyId
                 && !x.entry.IsDeleted
                 && (fromDay == null || x.entry.EntryDate >= fromDay)
-                && (afterTo == null || x.entry.EntryDate < afterTo))
+                && (afterTo == null || x.entry.EntryDate < afterTo)
+                && !(leaveOutClosing && x.entry.EntryType == JournalEntryType.Closing))
             .GroupBy(x => x.line.AccountId, x => x.line)
             .Select(g => new
             {

@@ -50,6 +50,7 @@ public sealed class GetBudgetVsActualQueryHandler
             join j in _context.JournalEntries.AsNoTracking() on l.JournalEntryId equals j.Id
             where j.CompanyId == companyId && !l.IsDeleted && !j.IsDeleted
                   && j.EntryDate >= start && j.EntryDate <= end && codes.Contains(l.AccountCode)
+                  && j.EntryType != JournalEntryType.Closing
             select new { l.AccountCode, l.DebitAmount, l.CreditAmount })
             .ToListAsync(cancellationToken);
 

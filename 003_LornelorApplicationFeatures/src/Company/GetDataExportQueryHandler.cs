@@ -193,7 +193,7 @@ public sealed class GetDataExportQueryHandler : IRequestHandler<GetDataExportQue
 
             "journal" => await DataExport.PageAsync(
                 db,
-                await db.JournalEntries.AsNoTracking()
+                await db.JournalEntries.AsNoTracking().Include(e => e.Lines)
                     .Where(e => !e.IsDeleted && e.EntryDate >= from && e.EntryDate < to)
                     .OrderBy(e => e.EntryDate).ThenBy(e => e.EntryNumber).ToListAsync(ct),
                 ct),

@@ -83,9 +83,11 @@ public sealed class ExportSalesInvoicesQueryHandler : IRequestHandler<ExportSale
 
         if (!string.IsNullOrWhiteSpace(request.SellerUsername))
         {
-            // Matches the creator's username ignoring case.
+            // Matches the creator, kept as the user's id or username, by username ignoring case.
             var seller = request.SellerUsername.Trim().ToLower();
-            query = query.Where(i => i.CreatedBy.ToLower() == seller);
+            var sellerIds = (await _context.Users.AsNoTracking().Where(u => u.Username.ToLower() == seller)
+                .Select(u => u.Id).ToListAsync(cancellationToken)).ConvertAll(id => id.ToString());
+            query = query.Where(i => i.CreatedBy.ToLower() == seller || sellerIds.Contains(i.CreatedBy));
         }
 
         if (request.Status.HasValue)
@@ -125,6 +127,10 @@ public sealed class ExportSalesInvoicesQueryHandler : IRequestHandler<ExportSale
                 i.PaymentMode
             })
             .ToListAsync(cancellationToken);
+        // The seller is kept as the user's id; it shows as the name, as the list shows it.
+        var sellerNames = await _context.Users.AsNoTracking().Select(u => new { u.Id, u.FullName, u.Username })
+            .ToDictionaryAsync(u => u.Id.ToString(), u => string.IsNullOrWhiteSpace(u.FullName) ? u.Username : u.FullName,
+                StringComparer.OrdinalIgnoreCase, cancellationToken);
 
         var sb = new StringBuilder();
         // Thirteen columns; every row must append its fields in this same order.
@@ -146,7 +152,7 @@ public sealed class ExportSalesInvoicesQueryHandler : IRequestHandler<ExportSale
             sb.Append(index.ToString(CultureInfo.InvariantCulture)).Append(',')
                 .Append(Csv(r.InvoiceNumber)).Append(',')
                 .Append(Csv(r.CustomerName)).Append(',')
-                .Append(Csv(string.IsNullOrWhiteSpace(r.SellerUsername) ? "" : r.SellerUsername)).Append(',')
+                .Append(Csv(string.IsNullOrWhiteSpace(r.SellerUsername) ? "" : sellerNames.GetValueOrDefault(r.SellerUsername, r.SellerUsername))).Append(',')
                 .Append(r.InvoiceDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)).Append(',')
                 .Append(r.DueDate?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) ?? "").Append(',')
                 .Append(r.TotalAmount.ToString("0.00", CultureInfo.InvariantCulture)).Append(',')

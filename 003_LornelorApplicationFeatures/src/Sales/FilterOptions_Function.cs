@@ -40,7 +40,10 @@ public sealed class GetInvoiceFilterOptionsQueryHandler(IApplicationDbContext co
             .Select(u => u.Username)
             .ToListAsync(cancellationToken);
 
-        var sellers = sellersFromInvoices
+        // Invoices keep the seller's user id; the option is the username the seller filter reads.
+        var usernames = await context.Users.AsNoTracking().Select(u => new { u.Id, u.Username })
+            .ToDictionaryAsync(u => u.Id.ToString(), u => u.Username, StringComparer.OrdinalIgnoreCase, cancellationToken);
+        var sellers = sellersFromInvoices.Select(s => usernames.GetValueOrDefault(s, s))
             .Concat(sellersFromUsers)
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .OrderBy(s => s)

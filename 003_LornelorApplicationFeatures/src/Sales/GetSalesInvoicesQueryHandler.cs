@@ -65,9 +65,12 @@ public sealed class GetSalesInvoicesQueryHandler : IRequestHandler<GetSalesInvoi
             query = query.Where(i => i.CustomerId == request.CustomerId.Value);
         if (!string.IsNullOrWhiteSpace(request.SellerUsername))
         {
-            // Both sides are lowered, so the seller name matches regardless of case.
+            // Both sides are lowered, so the seller name matches regardless of case; an invoice
+            // kept under the seller's user id matches too.
             var seller = request.SellerUsername.Trim().ToLower();
-            query = query.Where(i => i.CreatedBy.ToLower() == seller);
+            var sellerIds = (await _context.Users.AsNoTracking().Where(u => u.Username.ToLower() == seller)
+                .Select(u => u.Id).ToListAsync(cancellationToken)).ConvertAll(id => id.ToString());
+            query = query.Where(i => i.CreatedBy.ToLower() == seller || sellerIds.Contains(i.CreatedBy));
         }
 
         // Asking for a status, Cancelled included, replaces the hiding of cancelled invoices.
