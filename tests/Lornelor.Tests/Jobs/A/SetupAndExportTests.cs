@@ -51,6 +51,8 @@ public class SetupAndExportTests
         Assert.Contains(page.Rows, r => r.Contains(invoice.InvoiceNumber));
         Assert.Contains(page.Columns, c => c == "InvoiceNumber");
         Assert.NotEmpty((await host.SendAsync(new GetDataExportQuery("accounts"))).Value.Rows);
+        var journal = (await host.SendAsync(new GetDataExportQuery("journal", month))).Value;
+        Assert.Contains(journal.Rows, r => r[journal.Columns.ToList().IndexOf("TotalDebit")] == "1500.00");
 
         Assert.Equal("There is no such list to download.", (await host.SendAsync(new GetDataExportQuery("secrets"))).Error);
         Assert.Equal("Say which month.", (await host.SendAsync(new GetDataExportQuery("sales-invoices"))).Error);

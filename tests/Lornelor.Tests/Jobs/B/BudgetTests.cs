@@ -1,3 +1,4 @@
+using Lornelor.Application.Features.Accounting;
 using Lornelor.Application.Features.Budgeting;
 using Xunit;
 using static Lornelor.Tests.Jobs.B.Books;
@@ -25,5 +26,9 @@ public class BudgetTests
             [("4101001", 2000m, 500m, 1500m), ("6101002", 1000m, 300m, 700m)],
             rows.Select(r => (r.AccountCode, r.Budget, r.Actual, r.Variance)));
         Assert.Empty(await Ok(host.SendAsync(new GetBudgetVsActualQuery(year - 1))));
+
+        // The year-end closing entry is no income or expense of the year.
+        await Ok(host.SendAsync(new CloseFinancialYearCommand(DateTime.Today.AddDays(-1))));
+        Assert.Equal(rows, await Ok(host.SendAsync(new GetBudgetVsActualQuery(year))));
     }
 }

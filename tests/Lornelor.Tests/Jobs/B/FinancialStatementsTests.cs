@@ -48,5 +48,9 @@ public class FinancialStatementsTests
         Assert.Contains("Short statement", await ReadAsync(host, db => db.Companies.Select(c => c.SettingsJson).SingleAsync()));
         var bad = layout with { Lines = [.. layout.Lines.Take(2), new() { Caption = "Net", Type = StatementLineType.Sum, Formula = "S-X" }] };
         Assert.Contains("isn't a line above it", (await host.SendAsync(new SaveStatementSetupCommand([bad], "Owner", "Auditor", []))).Error);
+
+        // After the year is closed, its profit and loss still reads the year's trade.
+        await Ok(host.SendAsync(new CloseFinancialYearCommand(DateTime.Today.AddDays(-1))));
+        Assert.Equal(100m, (await Ok(host.SendAsync(new GetProfitAndLossQuery(Day, DateTime.Today)))).Last().Amount);
     }
 }

@@ -113,8 +113,9 @@ public class SalesInvoiceTests
 
         var filters = Ok(await shop.Send(new GetInvoiceFilterOptionsQuery()));
         Assert.Equal(new[] { (shop.Customer.ToString(), "Ali Traders"), (other.ToString(), "Bilal Stores") }, filters.Customers.Select(c => (Guid.Parse(c.Id).ToString(), c.Name)));
-        // Sellers: each invoice's raw creator (the quick one stores the username) plus every active user, once each.
-        Assert.Equal(1, filters.Sellers.Count(s => s.Name == "owner"));
-        Assert.All(filters.Sellers, s => Assert.Equal(s.Id, s.Name));
+        // Sellers: the quick invoice keeps the owner's username, the full ones the owner's id; both read as "owner".
+        Assert.Equal(("owner", "owner"), (Assert.Single(filters.Sellers).Id, filters.Sellers[0].Name));
+        Assert.Equal(2, Ok(await shop.Send(new GetSalesInvoicesQuery(SellerUsername: "owner"))).TotalCount);
+        Assert.Contains(",Owner Name,", Ok(await shop.Send(new ExportSalesInvoicesQuery(SellerUsername: "owner"))).CsvContent);
     }
 }

@@ -45,6 +45,9 @@ public class DistributionReportsTests
         var van = GSeed.Ok(await host.SendAsync(new SaveVehicleCommand(null, "LEA-1", "Van", "Akram", "", null, null)));
         var sheet = GSeed.Ok(await host.SendAsync(new SaveLoadSheetCommand(null, today, van, route, null, null, null, [sale.Id])));
         await host.SendAsync(new CloseLoadSheetCommand(sheet, [new LoadDeliveryInput(sale.Id, DeliveryStatus.Delivered, null, null)]));
+        // A cancelled sheet is no load.
+        var cancelled = GSeed.Ok(await host.SendAsync(new SaveLoadSheetCommand(null, today, van, route, null, null, null, [(await s.SellAsync(host, today)).Id])));
+        Assert.True((await host.SendAsync(new ChangeLoadSheetCommand(cancelled, true))).IsSuccess);
         var costs = (await host.SendAsync(new GetVehicleCostsQuery(today, today))).Value.Single();
         Assert.Equal(("LEA-1 · Van", 1, 1, 200m), (costs.Vehicle, costs.Loads, costs.Invoices, costs.Delivered));
     }
