@@ -73,8 +73,8 @@ public static class Sessions
         var access = await AccountAccess.InBusinessAsync(db, user, session.CompanyId, ct);
         if (access is null) return null;
         session.Resume(DateTime.UtcNow);
-        var response = await IssueAsync(services, session, user.Username, user.FullName, (int)access.Role, access.Permissions,
-            user.MustChangePassword, null, ct);
+        var response = await IssueAsync(services, session, user.Username, user.FullName, (int)access.Role,
+            await TeamRoleRules.PermissionsAsync(db, session.CompanyId, access, ct), user.MustChangePassword, null, ct);
         row.Revoke();
         await db.SaveChangesAsync(ct);
         return response;
@@ -88,11 +88,20 @@ public static class Sessions
         var session = await db.SignInSessions.IgnoreQueryFilters().FirstOrDefaultAsync(s => s.Id == current.SessionId, ct);
         var user = await db.Users.IgnoreQueryFilters().FirstOrDefaultAsync(u => u.Id == current.UserId, ct);
         if (session is null || user is null) return null;
-        var access = await AccountAccess.InBusinessAsync(db, user, businessId, ct);
+        // Found as sign-in finds it: with a confirmed email, the business may be reached through another
+        // account of the person's (a group joined by invitation).
+        var account = (await EmailFamily.BusinessesAsync(db, user, ct)).FirstOrDefault(f => f.Business.Id == businessId).Account;
+        var access = account is null ? null : await AccountAccess.InBusinessAsync(db, account, businessId, ct);
         if (access is null) return null;
-        session.MoveTo(businessId, session.LicenseKey);
-        return await IssueAsync(services, session, user.Username, user.FullName, (int)access.Role, access.Permissions,
-            user.MustChangePassword, null, ct);
+        if (account!.Id == user.Id) session.MoveTo(businessId, session.LicenseKey);
+        else
+        {
+            // That account works in a session of its own, as when it signs in.
+            session.End(DateTime.UtcNow);
+            db.SignInSessions.Add(session = new SignInSession(businessId, account.Id, session.DeviceId, session.LicenseKey, DateTime.UtcNow));
+        }
+        return await IssueAsync(services, session, account.Username, account.FullName, (int)access.Role,
+            await TeamRoleRules.PermissionsAsync(db, businessId, access, ct), account.MustChangePassword, null, ct);
     }
 
     /// <summary>Ends the caller's session and revokes its refresh tokens.</summary>
@@ -124,7 +133,7 @@ public static class Sessions
         if (access.ShopRoleId is { } roleId)
             limits = RoleLimits.FromJson(await db.ShopRoles.IgnoreQueryFilters().Where(r => r.Id == roleId).Select(r => r.LimitsJson).FirstOrDefaultAsync(ct));
         services.GetRequiredService<CurrentUserService>().SignIn(user.Id, user.Username, user.FullName, claims.CompanyId,
-            access.Role, access.Permissions, limits, user.ClientId, user.IsOwner, company?.Plan, session.DeviceId, session.Id);
+            access.Role, await TeamRoleRules.PermissionsAsync(db, claims.CompanyId, access, ct), limits, user.ClientId, user.IsOwner, company?.Plan, session.DeviceId, session.Id);
         return true;
     }
 }

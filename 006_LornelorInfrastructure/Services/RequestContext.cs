@@ -8,16 +8,18 @@ namespace Lornelor.Infrastructure.Services;
 
 /// <summary>
 /// Who is calling, filled by the start once per request from the caller's sign-in (user, business,
-/// role, permissions and role limits); empty for an anonymous call.
+/// role, permissions and role limits); empty for an anonymous call, but for the device the request names.
 /// </summary>
-public sealed class CurrentUserService : ICurrentUserService
+public sealed class CurrentUserService(DeviceService device) : ICurrentUserService
 {
     public Guid? UserId { get; private set; }
     public Guid? CompanyId { get; private set; }
     public string? Username { get; private set; }
     public string? FullName { get; private set; }
     public bool IsAuthenticated => UserId is not null;
-    public string? DeviceId { get; private set; }
+    /// <summary>The session's device; before sign-in, the one the request names (X-Device-Id), if any.</summary>
+    public string? DeviceId => _deviceId ?? (device.DeviceId == DeviceService.Server ? null : device.DeviceId);
+    string? _deviceId;
     public UserRole? CurrentRole { get; private set; }
     public RoleLimits? Limits { get; private set; }
     public string? Plan { get; private set; }
@@ -30,7 +32,7 @@ public sealed class CurrentUserService : ICurrentUserService
         string? permissionsJson, RoleLimits? limits, Guid? clientId, bool isOwner, string? plan, string? deviceId, Guid? sessionId = null)
     {
         (UserId, Username, FullName, CompanyId, CurrentRole) = (userId, username, fullName, companyId, role);
-        (Limits, ClientId, IsOwner, Plan, DeviceId, SessionId) = (limits, clientId, isOwner, plan, deviceId, sessionId);
+        (Limits, ClientId, IsOwner, Plan, _deviceId, SessionId) = (limits, clientId, isOwner, plan, deviceId, sessionId);
         _permissions = ReadPermissions(permissionsJson);
     }
 
@@ -38,7 +40,7 @@ public sealed class CurrentUserService : ICurrentUserService
     public void CopyFrom(ICurrentUserService other)
     {
         if (other is not CurrentUserService o) return;
-        (UserId, CompanyId, Username, FullName, DeviceId, CurrentRole) = (o.UserId, o.CompanyId, o.Username, o.FullName, o.DeviceId, o.CurrentRole);
+        (UserId, CompanyId, Username, FullName, _deviceId, CurrentRole) = (o.UserId, o.CompanyId, o.Username, o.FullName, o._deviceId, o.CurrentRole);
         (Limits, Plan, ClientId, IsOwner, SessionId, _permissions) = (o.Limits, o.Plan, o.ClientId, o.IsOwner, o.SessionId, o._permissions);
     }
 
@@ -69,7 +71,9 @@ public sealed class CurrentUserService : ICurrentUserService
 /// <summary>The calling device, as the request names it (headers X-Device-Id, X-Device-Name, X-App-Version).</summary>
 public sealed class DeviceService : IDeviceService
 {
-    public string DeviceId { get; set; } = "server";
+    /// <summary>The id when the request names no device: the server itself.</summary>
+    public const string Server = "server";
+    public string DeviceId { get; set; } = Server;
     public string DeviceName { get; set; } = Environment.MachineName;
     public string Platform { get; set; } = "API";
     public string AppVersion { get; set; } = typeof(DeviceService).Assembly.GetName().Version?.ToString() ?? "";

@@ -40,7 +40,7 @@ public sealed class GetAccountQueryHandler : IRequestHandler<GetAccountQuery, Re
             return Result.Failure<AccountSummaryDto>("Group not found.");
         }
         var companies = await _db.Companies.AsNoTracking().Where((Lornelor.Domain.Entities.Company c) => c.ClientId == (Guid?)m.ClientId && !c.IsDeleted).OrderBy((Lornelor.Domain.Entities.Company c) => c.Name)
-            .Select((Lornelor.Domain.Entities.Company c) => new { c.Id, c.Name, c.Code })
+            .Select((Lornelor.Domain.Entities.Company c) => new { c.Id, c.Name, c.Code, c.TrialEndsOn })
             .ToListAsync(ct);
         // Non-owners get only the businesses they manage. Their name is those business names
         // joined by commas, with no code and zero totals.
@@ -75,6 +75,6 @@ public sealed class GetAccountQueryHandler : IRequestHandler<GetAccountQuery, Re
         DateTime? between = activeLicenses.Count != 0 && !activeLicenses.Any((ClientLicense k) => !k.ExpiresOn.HasValue)
             ? activeLicenses.Max((ClientLicense k) => k.ExpiresOn)
             : null;
-        return Result.Success(new AccountSummaryDto(id, name, code, isOwner, businesses, network, users, online, between, client.TrialEndsOn));
+        return Result.Success(new AccountSummaryDto(id, name, code, isOwner, businesses, network, users, online, between, companies.Max(b => b.TrialEndsOn)));
     }
 }

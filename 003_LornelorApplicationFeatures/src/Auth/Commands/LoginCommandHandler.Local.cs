@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Lornelor.Application.Common;
+using Lornelor.Application.Features.Auth.Roles;
 using Lornelor.Application.Features.Company;
 using Lornelor.Domain.Entities;
 using Lornelor.Domain.Enums;
@@ -194,7 +195,7 @@ public sealed partial class LoginCommandHandler
             account.Username,
             account.FullName,
             access.Role,
-            access.Permissions,
+            await TeamRoleRules.PermissionsAsync(_context, company.Id, access, cancellationToken),
             now,
             account.MustChangePassword,
             company.Id,

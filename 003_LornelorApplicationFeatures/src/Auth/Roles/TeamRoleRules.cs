@@ -85,6 +85,11 @@ public static class TeamRoleRules
         return role is not null ? ShopRolePermissions.From(role.Actions) : Parse(member.Permissions);
     }
 
+    /// <summary>The permissions a person signs in with, by the same rule: their active, undeleted shop
+    /// role of this business, else the stored ones.</summary>
+    public static async Task<string> PermissionsAsync(IApplicationDbContext db, Guid companyId, EffectiveAccess access, CancellationToken ct) =>
+        await RoleOfAsync(db, companyId, access.ShopRoleId, ct) is { } role ? ShopRolePermissions.JsonFrom(role.Actions) : access.Permissions;
+
     /// <summary>Whether every flag set in <paramref name="asked"/> is one the actor holds, read the same
     /// way the rest of the application reads them (<see cref="ICurrentUserService.HasPermission"/>).</summary>
     private static bool Within(ICurrentUserService actor, UserPermissions asked) =>
