@@ -18,6 +18,7 @@ public class AccountTests
         Assert.True(account.IsSuccess, account.Error);
         Assert.Equal(("Test Traders", true, 0, 0), (account.Value.Name, account.Value.IAmOwner, account.Value.BusinessesAllowed, account.Value.UsersAllowed));
         Assert.Equal(owner.CompanyId, Assert.Single(account.Value.Businesses).Id);
+        Assert.Equal(Lornelor.Domain.Entities.ApplicationUser.PakistanDate(DateTime.UtcNow).Date.AddDays(14), account.Value.TrialEndsOn);
 
         var added = await host.SendAsync(new AddAccountBusinessCommand("Second Branch"));
         Assert.StartsWith("LORNELOR couldn't confirm your licence", added.Error);

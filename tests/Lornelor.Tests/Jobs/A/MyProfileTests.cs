@@ -1,8 +1,12 @@
 using System.Security.Cryptography;
 using System.Text;
+using Lornelor.Application.Common;
 using Lornelor.Application.Features.Auth;
 using Lornelor.Application.Features.Auth.Commands;
 using Lornelor.Application.Features.Company;
+using Lornelor.Infrastructure.Services;
+using MediatR;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace Lornelor.Tests.Jobs.A;
@@ -43,6 +47,17 @@ public class MyProfileTests
         var enabled = await host.SendAsync(new EnableFingerprintSignInCommand("laptop-1", publicKey, challenge, signature, "Front desk", "Secret#2024"));
         Assert.True(enabled.IsSuccess, enabled.Error);
         Assert.Equal("Front desk", Assert.Single((await host.SendAsync(new GetFingerprintLaptopsQuery())).Value).ComputerName);
+        // Signed in by fingerprint on the laptop the request names; new to it, the mailed code is asked too.
+        Task<Result<LoginResult>> OnLaptop(string? code) => host.WithScopeAsync(sp =>
+        {
+            sp.GetRequiredService<DeviceService>().DeviceId = "LAPTOP-1";
+            var line = FingerprintSignIn.NewChallenge("laptop-1");
+            var proof = Convert.ToBase64String(rsa.SignData(Encoding.UTF8.GetBytes(line), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+            return sp.GetRequiredService<ISender>().Send(new LoginCommand("boss@example.com", "", "laptop-1", proof, FingerprintChallenge: line, SignInCode: code));
+        });
+        Assert.StartsWith(TwoStepSignIn.CodeNeeded, (await OnLaptop(null)).Error);
+        var byFinger = await OnLaptop(host.CodeMailedTo("boss@example.com"));
+        Assert.True(byFinger.IsSuccess, byFinger.Error);
         Assert.True((await host.SendAsync(new DisableFingerprintSignInCommand("laptop-1"))).IsSuccess);
         Assert.Empty((await host.SendAsync(new GetFingerprintLaptopsQuery())).Value);
 

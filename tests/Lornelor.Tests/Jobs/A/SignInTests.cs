@@ -2,9 +2,12 @@ using Lornelor.Api;
 using Lornelor.Application.Common.Exceptions;
 using Lornelor.Application.Common.Interfaces;
 using Lornelor.Application.Common.Licensing;
+using Lornelor.Application.Features.Account;
+using Lornelor.Application.Features.Auth;
 using Lornelor.Application.Features.Auth.Commands;
 using Lornelor.Application.Features.Company;
 using Lornelor.Domain.Enums;
+using Lornelor.Shared.Contracts;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
@@ -75,6 +78,28 @@ public class SignInTests
         Assert.True(noCode.IsFailure);
         Assert.Equal(1, await host.WithScopeAsync(sp =>
             sp.GetRequiredService<IApplicationDbContext>().Companies.IgnoreQueryFilters().CountAsync()));
+    }
+
+    [Fact]
+    public async Task Switch_reaches_a_business_of_a_group_joined_by_invitation_and_no_other()
+    {
+        await using var host = new TestHost();
+        await host.SignUpAsync(Email, Password);
+        var third = await host.SignUpAsync("third@example.com", shop: "Third Traders");
+        var second = await host.SignUpAsync("second@example.com", shop: "Second Traders");
+        await host.SendAsync(new InvitePersonCommand("Owner", Email, [new BusinessAccessInput(second.CompanyId, UserRole.Manager)]));
+        await host.SignInAsync(Email, Password);
+        var invitation = Assert.Single((await host.SendAsync(new GetMyInvitationsQuery())).Value);
+        Assert.True((await host.SendAsync(new AcceptInvitationCommand(invitation.Id))).IsSuccess);
+
+        Task<TokenResponse?> SwitchTo(Guid businessId) => host.WithScopeAsync(async sp =>
+        {
+            await Sessions.ResumeAsync(sp, sp.GetRequiredService<TokenService>().Read(host.Session!.AccessToken, DateTime.UtcNow)!, default);
+            return await Sessions.SwitchAsync(sp, businessId, default);
+        });
+        Assert.Null(await SwitchTo(third.CompanyId));
+        var switched = await SwitchTo(second.CompanyId);
+        Assert.Equal((second.CompanyId, (int)UserRole.Manager), (switched!.CompanyId, switched.Role));
     }
 
     static DateTime ApplicationUserDate() => Lornelor.Domain.Entities.ApplicationUser.PakistanDate(DateTime.UtcNow).Date;

@@ -2,6 +2,7 @@ using Lornelor.Application.Common.Interfaces;
 using Lornelor.Application.Features.Auth.Commands;
 using Lornelor.Application.Features.Auth.Queries;
 using Lornelor.Application.Features.Auth.Roles;
+using Lornelor.Application.Features.Parties;
 using Lornelor.Application.Features.Reporting;
 using Lornelor.Domain.Enums;
 using Microsoft.EntityFrameworkCore;
@@ -85,6 +86,8 @@ public class UsersAndRolesTests
         Assert.Equal("Counter", (await host.SendAsync(new GetMyShopRoleQuery())).Value!.Name);
         var refused = await host.SendAsync(new GetSalesBySalespersonQuery());
         Assert.Equal("Your role can't open Sales by Salesperson.", refused.Error);
+        // The role's actions replace a salesman's own rights: no customers.
+        Assert.Equal("You do not have permission to add customers.", (await host.SendAsync(new CreateCustomerCommand("C1", "Ahmed"))).Error);
         Assert.True((await host.SendAsync(new SaveShopRoleCommand(null, "Mine", ["Sales"], []))).IsFailure);
     }
 }

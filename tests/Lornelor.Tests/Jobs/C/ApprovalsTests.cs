@@ -1,9 +1,7 @@
-using Lornelor.Application.Common.Interfaces;
 using Lornelor.Application.Features.Auth.Commands;
+using Lornelor.Application.Features.Auth.Roles;
 using Lornelor.Application.Features.Vouchers;
 using Lornelor.Domain.Enums;
-using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace Lornelor.Tests.Jobs.C;
@@ -18,16 +16,9 @@ public class ApprovalsTests
         await host.SignUpAsync();
         var clerk = await host.SendAsync(new CreateUserCommand("clerk", "Desk Clerk", "clerk@example.com", "Clerk#2024", UserRole.Cashier));
         Assert.True(clerk.IsSuccess, clerk.Error);
-        // A cashier may not post journals by default; the clerk is given that one right.
-        await host.WithScopeAsync(async sp =>
-        {
-            var db = sp.GetRequiredService<IApplicationDbContext>();
-            const string rights = "{\"CanCreateJournalEntry\":true,\"CanViewAccounts\":true}";
-            (await db.Users.FirstAsync(u => u.Id == clerk.Value)).UpdatePermissions(rights);
-            foreach (var access in await db.BusinessAccess.Where(a => a.UserId == clerk.Value).ToListAsync())
-                access.SetRole(access.Role, access.ShopRoleId, rights, "test");
-            return await db.SaveChangesAsync("test");
-        });
+        // A cashier may not post journals by default; the clerk's role gives that one right.
+        var role = await host.SendAsync(new SaveShopRoleCommand(null, "Journal Clerk", ["Accounts"], ["CanCreateJournalEntry", "CanViewAccounts"]));
+        Assert.True((await host.SendAsync(new AssignShopRoleCommand(clerk.Value, role.Value))).IsSuccess);
         var cash = await Books.AccountAsync(host, "1101001");
         var capital = await Books.AccountAsync(host, "3101001");
         SaveVoucherCommand Journal(decimal amount) => new(null, VoucherKind.Journal, VoucherMode.General, DateTime.Today,
