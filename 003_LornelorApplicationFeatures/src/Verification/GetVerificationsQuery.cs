@@ -53,7 +53,7 @@ public sealed record VerificationDto(
     public string StatusText => Status switch
     {
         VerificationStatus.Verified  => "Verified",
-        VerificationStatus.Returned  => "Needs changes",
+        VerificationStatus.Rejected or VerificationStatus.Returned => "Needs changes",
         VerificationStatus.Cancelled => "Taken back",
         _ => IsOverdue ? "Waiting (overdue)" : "Waiting"
     };

@@ -43,7 +43,8 @@ public class VerificationAndEmailTests
         var waiting = Assert.Single((await host.SendAsync(new GetVerificationsQuery(ToMe: true, PendingOnly: true))).Value);
         Assert.Equal((first.InvoiceNumber, "Please check the rate"), (waiting.DocumentNumber, waiting.Note));
         Assert.Equal("Say what needs to change.", (await host.SendAsync(new RespondToVerificationCommand(waiting.Id, false, " "))).Error);
-        Assert.True((await host.SendAsync(new RespondToVerificationCommand(waiting.Id, true, "Rate is right"))).IsSuccess);
+        Assert.True((await host.SendAsync(new RespondToVerificationCommand(waiting.Id, false, "Rate is wrong"))).IsSuccess);
+        Assert.Equal("Needs changes", (await host.SendAsync(new GetVerificationsQuery(ToMe: true))).Value.Single(v => v.Id == waiting.Id).StatusText);
         Assert.Equal("It has already been answered.", (await host.SendAsync(new RespondToVerificationCommand(waiting.Id, true, null))).Error);
         Assert.Empty((await host.SendAsync(new GetVerificationsQuery(ToMe: true, PendingOnly: true))).Value);
     }
