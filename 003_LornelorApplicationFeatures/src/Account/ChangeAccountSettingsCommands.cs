@@ -47,8 +47,8 @@ internal sealed class AccountManager
     // An administrator may give any role below their own; a manager only those below manager.
     private static bool Allowed(UserRole mine, UserRole role) => mine switch
     {
-        UserRole.Administrator => role is UserRole.Manager or UserRole.Viewer or UserRole.Staff,
-        UserRole.Manager       => role is UserRole.Viewer or UserRole.Staff,
+        UserRole.Administrator => role is UserRole.Manager or UserRole.Viewer or UserRole.Staff or UserRole.Cashier,
+        UserRole.Manager       => role is UserRole.Viewer or UserRole.Staff or UserRole.Cashier,
         _                      => false,
     };
 

@@ -68,6 +68,12 @@ public class AccountTests
         var nadiaIn = await host.SendAsync(new LoginCommand("nadia@example.com", "Nadia#2024"));
         Assert.True(nadiaIn.IsSuccess, nadiaIn.Error);
         Assert.Equal(UserRole.Salesman, nadiaIn.Value.Role);
+
+        Assert.True((await host.SendAsync(new SaveAccountPersonCommand(null, "sana", "Sana Butt", "sana@example.com", "Sana#2024",
+            [new BusinessAccessInput(owner.CompanyId, UserRole.Manager)]))).IsSuccess);
+        await host.SignInAsync("sana", "Sana#2024");
+        var cashier = await host.SendAsync(new InvitePersonCommand("Asif Raza", "asif@example.com", [new BusinessAccessInput(owner.CompanyId, UserRole.Cashier)]));
+        Assert.True(cashier.IsSuccess, cashier.Error);
     }
 
     [Fact]
