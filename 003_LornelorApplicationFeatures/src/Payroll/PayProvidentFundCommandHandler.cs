@@ -101,7 +101,6 @@ public sealed class PayProvidentFundCommandHandler
             return Result<Guid>.Failure($"Account code {payroll.BankAccountCode} not found in this company's chart.");
         }
 
-        var pfAccounts = await PayrollAccountRouter.Resolve(_db, companyId);
         var balances = await _accounting.GetPfBalancesAsync(companyId, ct, request.Date);
         var balance = balances.FirstOrDefault(r => r.EmployeeId == employee.Id);
         // An existing balance row fixes the employee's PF account. Otherwise the router chooses
@@ -118,7 +117,7 @@ public sealed class PayProvidentFundCommandHandler
         // deliberately same-feature (PF) only. Also serialises concurrent contributions.
         await SubsidiaryReconciler.ReconcileAsync(_db, _accounting, balance?.AccountId, request.Date, userIdStr, ct);
 
-        // Example: employee 500, employer 300 gives Dr PF payable 500, Dr PF expense 300 and Cr
+        // Example: employee 500, employer 300 gives Dr PF payable 500, Dr PF payable 300 and Cr
         // bank 800.
         var lines = new List<JournalLineRequest>();
         // D155: skip the 0-share leg. A journal needs at least one debit and one
@@ -127,7 +126,7 @@ public sealed class PayProvidentFundCommandHandler
             lines.Add(new JournalLineRequest(pfAccountCode, request.EmployeeShare, 0m,
                 $"Provident Fund — employee share — {employee.Name}", employee.Id));
         if (request.EmployerShare > 0)
-            lines.Add(new JournalLineRequest(pfAccounts.PfExpenseCode, request.EmployerShare, 0m,
+            lines.Add(new JournalLineRequest(pfAccountCode, request.EmployerShare, 0m,
                 $"Provident Fund — employer share — {employee.Name}"));
 
         // The chosen account is read again only for its code. It was validated above.

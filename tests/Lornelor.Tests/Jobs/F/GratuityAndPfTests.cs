@@ -45,6 +45,7 @@ public sealed class GratuityAndPfTests
         Assert.Equal(27_000m, ledger[^1].Balance);
         var lines = await staff.Read(db => db.JournalEntryLines.Where(l => l.JournalEntryId == entry).ToListAsync());
         Assert.Equal(8_000m, lines.Where(l => l.AccountCode == "1102001").Sum(l => l.CreditAmount));
+        Assert.Equal(8_000m, lines.Where(l => l.AccountName == PayrollAccounts.PfFund).Sum(l => l.DebitAmount));   // both shares leave the fund
 
         // Cancelling the payout puts the balance back.
         var payout = await staff.Read(db => db.ProvidentFundPayouts.Where(p => p.EmployeeId == staff.Sara).Select(p => p.Id).SingleAsync());
