@@ -163,13 +163,13 @@ public sealed class PaySalaryCommandHandler : IRequestHandler<PaySalaryCommand, 
             if (working.EobiEmployee + working.EobiEmployer > 0)
             {
                 // Both parties' shares owe to EOBI until it is paid over.
-                var eobi = await PayrollAccounts.EnsureAsync(_context, company.Id, "EOBI Payable", "2110",
+                var eobi = await PayrollAccounts.EnsureAsync(_context, company.Id, "EOBI Payable", "2101",
                     AccountType.Liability, _deviceService.DeviceId, userId, cancellationToken);
                 lines.Add(new(eobi, 0, working.EobiEmployee + working.EobiEmployer, $"EOBI — {employee.Name}"));
 
                 if (working.EobiEmployer > 0)
                 {
-                    var eobiExpense = await PayrollAccounts.EnsureAsync(_context, company.Id, "EOBI Contribution (employer)", "6100",
+                    var eobiExpense = await PayrollAccounts.EnsureAsync(_context, company.Id, "EOBI Contribution (employer)", "6101",
                         AccountType.Expense, _deviceService.DeviceId, userId, cancellationToken);
                     lines.Add(new(eobiExpense, working.EobiEmployer, 0, $"EOBI employer's share — {employee.Name}"));
                 }

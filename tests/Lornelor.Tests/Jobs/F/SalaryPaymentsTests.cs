@@ -20,9 +20,12 @@ public sealed class SalaryPaymentsTests
 
         var paid = Ok(await host.SendAsync(new PaySalaryCommand(staff.Ali, cash, 60_000m, 2_000m, day, "Salary")));
         Assert.Equal(58_000m, paid.NetAmount);
-        // Worked out by the month: Sara's whole salary, no tax set for her.
+        // Worked out by the month: Sara's whole salary less her EOBI share, no tax set for her.
+        Ok(await host.SendAsync(Payroll(staff.Sara, "Sara Malik", 90_000m, 10_000m, new DateTime(2020, 1, 1)) with { EobiApplies = true }));
         var worked = Ok(await host.SendAsync(new PaySalaryCommand(staff.Sara, cash, 0m, Date: day, WorkOutTax: true, Month: day)));
-        Assert.Equal(100_000m, worked.NetAmount);
+        Assert.Equal(99_630m, worked.NetAmount);
+        // The EOBI payable it opens sits under Trade and Other Payables (2101), as the payroll run's does.
+        Assert.StartsWith("2101", await staff.Read(db => db.ChartOfAccounts.Where(a => a.Name == PayrollAccounts.EobiPayable).Select(a => a.Code).SingleAsync()));
         Assert.Contains("already paid", (await host.SendAsync(new PaySalaryCommand(staff.Sara, cash, 0m, Date: day, WorkOutTax: true, Month: day))).Error);
 
         var recent = Ok(await host.SendAsync(new GetRecentSalaryPaymentsQuery()));
