@@ -66,7 +66,7 @@ public sealed class PostStockAdjustmentCommandHandler : IRequestHandler<PostStoc
             var result = await _inventory.RecordMovementAsync(company.Id,
                 new StockMovementRequest(line.ProductId, request.WarehouseId, type,
                     line.QuantityDelta, line.UnitCost,
-                    DocumentReferenceType.StockAdjustment, adjustment.Id, docNo, request.Reason),
+                    DocumentReferenceType.StockAdjustment, adjustment.Id, docNo, request.Reason, Date: date),
                 userId, cancellationToken);
 
             adjustment.AddLine(new StockAdjustmentLine(adjustment.Id, lineNo++,

@@ -16,7 +16,7 @@ public class StockAdjustmentTests
         var shop = await OpenAsync(host);
 
         var up = Ok(await host.SendAsync(new PostStockAdjustmentCommand(shop.Main,
-            [new AdjustmentLine(shop.Widget, 10m, 4m), new AdjustmentLine(shop.Gadget, 5m, 8m)], "Found in store")));
+            [new AdjustmentLine(shop.Widget, 10m, 4m), new AdjustmentLine(shop.Gadget, 5m, 8m)], "Found in store", DateTime.Today.AddDays(-3))));
         Assert.StartsWith("ADJ-", up);
         Ok(await host.SendAsync(new PostStockAdjustmentCommand(shop.Main, [new AdjustmentLine(shop.Widget, -3m)])));
 
@@ -24,6 +24,7 @@ public class StockAdjustmentTests
         Assert.Equal([("G-1", 5m), ("W-1", 7m)], stock.Select(s => (s.ProductCode, s.Quantity)));
         var ledger = Ok(await host.SendAsync(new GetStockLedgerQuery(ProductId: shop.Widget)));
         Assert.Equal(2, ledger.Count);
+        Assert.Equal(DateTime.Today.AddDays(-3), ledger.Min(l => l.Date)); // the adjustment's own date
         // In at 10×4 + 5×8 = 80 against 3101001; out 3 at the average cost of 4 = 12 to 5101005.
         Assert.Equal(80m - 12m, await shop.Net("1104001"));
         Assert.Equal(-80m, await shop.Net("3101001"));
