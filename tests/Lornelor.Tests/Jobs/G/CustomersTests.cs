@@ -46,6 +46,7 @@ public class CustomersTests
 
         var list = (await host.SendAsync(new GetCustomersQuery())).Value;
         Assert.Equal(new[] { "Ali General Stores", "Bilal Traders" }, list.Select(c => c.Name));
+        Assert.Equal(("ali@example.com", 8000m), (list[0].Email, list[0].CreditLimit));
 
         // The opening balance posted a balanced journal against receivables.
         var journal = await host.WithScopeAsync(sp => sp.GetRequiredService<IApplicationDbContext>().JournalEntries
