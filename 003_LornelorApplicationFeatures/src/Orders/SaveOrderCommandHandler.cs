@@ -48,8 +48,8 @@ public sealed class SaveOrderCommandHandler : IRequestHandler<SaveOrderCommand, 
             ? await _db.Customers.AsNoTracking().Where(c => c.Id == request.PartyId && c.CompanyId == companyId).Select(c => c.Name).FirstOrDefaultAsync(ct)
             : await _db.Suppliers.AsNoTracking().Where(s => s.Id == request.PartyId && s.CompanyId == companyId).Select(s => s.Name).FirstOrDefaultAsync(ct);
 
-        // A GRN may be saved without a supplier chosen.
-        var partyName = party ?? (request.Kind == OrderKind.Grn && request.PartyId == Guid.Empty ? "Supplier not chosen" : null);
+        // A requisition may be saved without a supplier chosen.
+        var partyName = party ?? (request.Kind == OrderKind.PurchaseRequisition && request.PartyId == Guid.Empty ? Requisitions.NoSupplier : null);
         if (partyName is null) return Result.Failure<OrderDto>(sales ? "Choose the customer." : "Choose the supplier.");
 
         // A line without a product, or with no quantity, is left out, so the

@@ -73,5 +73,10 @@ public class OrdersTests
         Assert.Equal(new[] { (part, 525m, 1, false), (full, 1254m, 2, true) }, grid.Totals.Select(t => (t.QuotationId, t.Total, t.Items, t.IsBest)));
         Assert.Equal(grid.Totals, Ok(await shop.Send(new GetQuotationComparisonQuery(null))).Totals);
         Assert.Equal("Requisition not found.", (await shop.Send(new GetQuotationComparisonQuery(Guid.NewGuid()))).Error);
+
+        // A requisition is saved before its supplier is known; it can't go out for quotes until one is chosen.
+        var unnamed = Ok(await shop.Send(new SaveOrderCommand(null, OrderKind.Requisition, Guid.Empty, DateTime.Today, null, null, null, [new OrderLineInput(shop.Tea, 5, 60, 0)])));
+        Assert.Equal("Choose the supplier on the requisition and save it first.",
+            (await shop.Send(new ConvertOrderCommand(unnamed.Id, OrderTarget.SupplierQuotation, DateTime.Today))).Error);
     }
 }
