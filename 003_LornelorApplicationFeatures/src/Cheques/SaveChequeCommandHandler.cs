@@ -68,9 +68,10 @@ public sealed class SaveChequeCommandHandler : IRequestHandler<SaveChequeCommand
         PostDatedCheque cheque;
         if (request.Id is { } id)
         {
-            cheque = await _context.PostDatedCheques.FirstOrDefaultAsync(
-                         c => c.Id == id && c.CompanyId == companyId, cancellationToken)
-                     ?? throw new InvalidOperationException("Cheque not found.");
+            var found = await _context.PostDatedCheques.FirstOrDefaultAsync(
+                         c => c.Id == id && c.CompanyId == companyId, cancellationToken);
+            if (found == null) return Result.Failure<Guid>("Cheque not found.");
+            cheque = found;
             if (cheque.Status != ChequeStatus.Pending)
                 return Result.Failure<Guid>("Only a pending cheque can be changed.");
             cheque.Update(request.PartyId, partyName, number, request.BankName, request.ChequeDate, request.Amount,

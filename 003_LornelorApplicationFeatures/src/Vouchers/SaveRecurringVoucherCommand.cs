@@ -58,11 +58,10 @@ public sealed class SaveRecurringVoucherCommandHandler : IRequestHandler<SaveRec
         RecurringVoucherSchedule schedule;
         if (request.Id is Guid id)
         {
-            // An id from another company, or one that does not exist, throws rather than returning
-            // a failure result.
-            RecurringVoucherSchedule existing = await _db.RecurringVoucherSchedules
-                .FirstOrDefaultAsync(s => s.Id == id && s.CompanyId == companyId, ct)
-                ?? throw new InvalidOperationException("Not found.");
+            // An id from another company, or one that does not exist, reads as not found.
+            RecurringVoucherSchedule? existing = await _db.RecurringVoucherSchedules
+                .FirstOrDefaultAsync(s => s.Id == id && s.CompanyId == companyId, ct);
+            if (existing is null) return Result.Failure<Guid>("Not found.");
             // Edited in place; the source, description and amount are taken afresh from the chosen voucher.
             existing.Change(source.Id, source.VoucherNumber, source.Kind, description, source.Amount, request.Frequency, request.NextRunOn, request.EndOn, userId);
             schedule = existing;

@@ -26,6 +26,8 @@ public class ChequesTests
         Assert.True(received.IsSuccess, received.Error);
         Assert.EndsWith("is already in the register.", (await host.SendAsync(new SaveChequeCommand(null, ChequeDirection.Receivable,
             customer, " 000451", "UBL", due, 25_000m, bank, null))).Error);
+        Assert.Equal("Cheque not found.", (await host.SendAsync(new SaveChequeCommand(Guid.NewGuid(), ChequeDirection.Receivable,
+            customer, "000452", "UBL", due, 1_000m, bank, null))).Error);
         var issued = await host.SendAsync(new SaveChequeCommand(null, ChequeDirection.Payable, supplier, "900100", "HBL", due, 8_000m, bank, null));
         Assert.True(issued.IsSuccess, issued.Error);
 

@@ -22,6 +22,7 @@ public class RecurringVouchersTests
         Assert.True((await host.SendAsync(new SaveRecurringVoucherCommand(null, Guid.NewGuid(), RecurringFrequency.Monthly, start, null))).IsFailure);
         var schedule = await host.SendAsync(new SaveRecurringVoucherCommand(null, source.Value.VoucherId, RecurringFrequency.Monthly, start, null));
         Assert.True(schedule.IsSuccess, schedule.Error);
+        Assert.Equal("Not found.", (await host.SendAsync(new SaveRecurringVoucherCommand(Guid.NewGuid(), source.Value.VoucherId, RecurringFrequency.Monthly, start, null))).Error);
 
         // Last month's and this month's runs are both due: two vouchers, then nothing more this month.
         var made = await host.SendAsync(new ProcessDueRecurringVouchersCommand());
