@@ -16,6 +16,7 @@ public class ApprovalsTests
         await host.SignUpAsync();
         var clerk = await host.SendAsync(new CreateUserCommand("clerk", "Desk Clerk", "clerk@example.com", "Clerk#2024", UserRole.Cashier));
         Assert.True(clerk.IsSuccess, clerk.Error);
+        Assert.True((await host.SendAsync(new CreateUserCommand("boss", "Floor Manager", "boss@example.com", "Boss#2024", UserRole.Manager))).IsSuccess);
         // A cashier may not post journals by default; the clerk's role gives that one right.
         var role = await host.SendAsync(new SaveShopRoleCommand(null, "Journal Clerk", ["Accounts"], ["CanCreateJournalEntry", "CanViewAccounts"]));
         Assert.True((await host.SendAsync(new AssignShopRoleCommand(clerk.Value, role.Value))).IsSuccess);
@@ -34,7 +35,8 @@ public class ApprovalsTests
         Assert.Equal("You can't approve your own request: another approver must.",
             (await host.SendAsync(new ApproveVoucherCommand(first.Value.VoucherId))).Error);
 
-        await host.SignInAsync("owner@example.com", "Secret#2024");
+        // A manager decides at the default level without the right to post journals himself.
+        await host.SignInAsync("boss", "Boss#2024");
         var queue = (await host.SendAsync(new GetVoucherApprovalsQuery(PendingOnly: true))).Value;
         Assert.Equal([700m, 5_000m], queue.Select(a => a.Amount).Order().ToList());
         Assert.All(queue, a => Assert.True(a.CanDecide, a.WaitingFor + "|" + a.RequestedBy));
@@ -45,6 +47,7 @@ public class ApprovalsTests
         Assert.Equal(5_000m, await Books.BalanceAsync(host, "1101001"));
         Assert.Equal("It has been decided already.", (await host.SendAsync(new ApproveVoucherCommand(first.Value.VoucherId))).Error);
 
+        await host.SignInAsync("owner@example.com", "Secret#2024");
         var rejected = await host.SendAsync(new RejectVoucherCommand(second.Value.VoucherId, "Wrong amount"));
         Assert.True(rejected.IsSuccess, rejected.Error);
         Assert.Equal(5_000m, await Books.BalanceAsync(host, "1101001"));

@@ -8,7 +8,9 @@ public static class PermissionGuard
     /// <summary>
     /// Null when the caller holds <paramref name="permission"/>; otherwise the refusal, naming
     /// <paramref name="action"/> ("create invoices" → "You do not have permission to create invoices.").
+    /// While an approval applies a held request, the approver's level decides, not this check
+    /// (as <see cref="EditSteps.DenyEdit"/>).
     /// </summary>
     public static string? Deny(ICurrentUserService user, string permission, string action)
-        => user.HasPermission(permission) ? null : $"You do not have permission to {action.Trim().TrimEnd('.')}.";
+        => Features.Vouchers.VoucherApprovals.IsApproving || user.HasPermission(permission) ? null : $"You do not have permission to {action.Trim().TrimEnd('.')}.";
 }
