@@ -230,8 +230,8 @@ public sealed partial class GetFinancialReportQueryHandler : IRequestHandler<Get
         // only implied by the Balance Sheet matching it.
         var profitAccounts = _accounts.Where(a => IsProfitAndLoss(a.AccountType)).Select(a => a.Id).ToHashSet();
         var profitOpening = -before.Where(p => profitAccounts.Contains(p.AccountId)).Sum(p => p.Debit - p.Credit);
-        var profitForPeriod = -within.Where(p => profitAccounts.Contains(p.AccountId)).Sum(p => p.Debit - p.Credit);
-        var profitMoved = -within.Where(p => profitAccounts.Contains(p.AccountId)).Sum(p => p.Debit - p.Credit);
+        var profitForPeriod = -within.Where(p => profitAccounts.Contains(p.AccountId) && !IsClosing(p.Type)).Sum(p => p.Debit - p.Credit);
+        var profitMoved = -within.Where(p => profitAccounts.Contains(p.AccountId) && IsClosing(p.Type)).Sum(p => p.Debit - p.Credit);
         var profitClosing = profitOpening + profitForPeriod + profitMoved;
         // This row is added even when all its figures are zero.
         rows.Add(new ReportRow(

@@ -36,6 +36,9 @@ public class FinancialStatementsTests
             Assert.True(report.IsBalanced, $"{kind} {compare}");
             Assert.NotEmpty(report.Rows);
         }
+        // The changes in equity close on the balance sheet's capital plus the profit not yet closed.
+        var equity = await Ok(host.SendAsync(new GetFinancialReportQuery(FinancialReportKind.EquityStatement, Day.AddDays(-30), Day)));
+        Assert.Equal(1100m, equity.Rows[^1].Values[4]);
 
         var layout = new StatementLayout
         {
