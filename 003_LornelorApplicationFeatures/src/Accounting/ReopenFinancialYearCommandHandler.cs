@@ -61,7 +61,7 @@ public sealed class ReopenFinancialYearCommandHandler(
                     var reversalId = await accounting.PostJournalEntryAsync(
                         companyId,
                         entryDate: closeEntry.EntryDate.Date,
-                        entryType: JournalEntryType.Adjustment,
+                        entryType: JournalEntryType.YearEnd,
                         description: $"Reversal of year close {closing.YearEnd:dd MMM yyyy} (entry {closeEntry.EntryNumber}): the close was undone",
                         lines: closeLines.Select(l => new JournalLineRequest(l.AccountCode, l.CreditAmount, l.DebitAmount, "Year close undone")).ToList(),
                         referenceNumber: $"FY {closing.YearEnd:yyyy-MM-dd}",

@@ -39,6 +39,7 @@ public class YearCloseTests
         await Ok(host.SendAsync(new ReopenFinancialYearCommand(closed.Id)));
         Assert.Equal(500m, (await AccountAsync(host, "4101001")).CurrentBalance);
         Assert.Equal(0m, (await AccountAsync(host, "3101003")).CurrentBalance);
+        Assert.Equal(100m, (await Ok(host.SendAsync(new GetProfitAndLossQuery(Day, yearEnd)))).Last().Amount);
         Assert.Contains("not closed", await Refused(host.SendAsync(new ReopenFinancialYearCommand(closed.Id))));
         await JournalAsync(host, Day, "after reopen", Dr("6101002", 5m), Cr("1101001", 5m));
     }
