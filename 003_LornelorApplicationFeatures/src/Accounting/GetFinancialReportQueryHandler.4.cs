@@ -95,7 +95,7 @@ namespace Lornelor.Application.Features.Accounting
                 bool shown = _accounts.Any(a => a.ParentAccountId == account.Id);
                 decimal?[] amounts = shown ? Array.Empty<decimal?>() : new decimal?[] { Debit(opening, account.Id), Credit(opening, account.Id), debits.GetValueOrDefault(account.Id), credits.GetValueOrDefault(account.Id), Debit(closing, account.Id), Credit(closing, account.Id) };
                 rows.Add(new ReportRow(account.Code, account.Name, depth, shown ? ReportRowStyle.Heading : ReportRowStyle.Detail, amounts, account.Id));
-                foreach (ChartOfAccount child in _accounts.Where(a => a.ParentAccountId == account.Id))
+                foreach (ChartOfAccount child in Kids(account))
                 {
                     Walk(child, depth + 1);
                 }

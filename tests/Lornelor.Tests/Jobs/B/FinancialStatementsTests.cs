@@ -39,6 +39,10 @@ public class FinancialStatementsTests
         // The changes in equity close on the balance sheet's capital plus the profit not yet closed.
         var equity = await Ok(host.SendAsync(new GetFinancialReportQuery(FinancialReportKind.EquityStatement, Day.AddDays(-30), Day)));
         Assert.Equal(1100m, equity.Rows[^1].Values[4]);
+        // The activity trial balance walks the chart in code order, as the closing one does.
+        var activity = await Ok(host.SendAsync(new GetFinancialReportQuery(FinancialReportKind.TrialBalance, Day.AddDays(-30), Day, new ReportOptions(TrialBalanceMode.Activity))));
+        var codes = activity.Rows.Where(r => r.Code != null).Select(r => r.Code).ToList();
+        Assert.Equal(codes.Order(StringComparer.Ordinal), codes);
 
         var layout = new StatementLayout
         {
