@@ -43,7 +43,7 @@ public static class JournalKinds
     public const string Stock = "Stock";
     public const string Payroll = "Payroll and expenses";
     /// <summary>
-    /// Reached only for AssetDepreciation references, and only when the entry is flagged as an
+    /// Reached only for FixedAsset references, and only when the entry is flagged as an
     /// asset or its description starts with "Depreciation" in any case; a null description never
     /// matches, and the rest fall to Journals.
     /// </summary>
@@ -76,23 +76,23 @@ public static class JournalKinds
         _ => reference switch
         {
             DocumentReferenceType.Voucher => Vouchers,
-            DocumentReferenceType.Invoice
+            DocumentReferenceType.SalesInvoice
                 or DocumentReferenceType.CreditMemo
                 or DocumentReferenceType.DebitMemo
                 or DocumentReferenceType.SalesSettlement => Sales,
-            DocumentReferenceType.Purchase
-                or DocumentReferenceType.GRN
+            DocumentReferenceType.PurchaseInvoice
+                or DocumentReferenceType.GoodsReceivedNote
                 or DocumentReferenceType.BillOfEntry
-                or DocumentReferenceType.LandedCostVoucher
+                or DocumentReferenceType.LandedCost
                 or DocumentReferenceType.PurchaseSettlement => Purchases,
             DocumentReferenceType.StockTransfer
                 or DocumentReferenceType.StockAdjustment => Stock,
             DocumentReferenceType.Payroll => Payroll,
-            DocumentReferenceType.UnrealizedExchangeGainLoss => Exchange,
+            DocumentReferenceType.ExchangeAdjustment => Exchange,
             DocumentReferenceType.BankStatement
                 or DocumentReferenceType.Commission
                 or DocumentReferenceType.CreditCardCharge => Bank,
-            DocumentReferenceType.AssetDepreciation
+            DocumentReferenceType.FixedAsset
                 => isAsset || (description ?? "").StartsWith(
                     "Depreciation", StringComparison.OrdinalIgnoreCase)
                     ? FixedAssets : Journals,

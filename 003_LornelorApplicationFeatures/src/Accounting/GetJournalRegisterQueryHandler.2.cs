@@ -6,11 +6,11 @@ namespace Lornelor.Application.Features.Accounting;
 public sealed partial class GetJournalRegisterQueryHandler
 {
     private static readonly DocumentReferenceType[] SalesReferences =
-        [DocumentReferenceType.Invoice, DocumentReferenceType.CreditMemo, DocumentReferenceType.DebitMemo, DocumentReferenceType.SalesSettlement];
+        [DocumentReferenceType.SalesInvoice, DocumentReferenceType.CreditMemo, DocumentReferenceType.DebitMemo, DocumentReferenceType.SalesSettlement];
 
     private static readonly DocumentReferenceType[] PurchaseReferences =
-        [DocumentReferenceType.Purchase, DocumentReferenceType.GRN, DocumentReferenceType.BillOfEntry,
-         DocumentReferenceType.LandedCostVoucher, DocumentReferenceType.PurchaseSettlement];
+        [DocumentReferenceType.PurchaseInvoice, DocumentReferenceType.GoodsReceivedNote, DocumentReferenceType.BillOfEntry,
+         DocumentReferenceType.LandedCost, DocumentReferenceType.PurchaseSettlement];
 
     private static readonly DocumentReferenceType[] StockReferences =
         [DocumentReferenceType.StockTransfer, DocumentReferenceType.StockAdjustment];
@@ -29,7 +29,7 @@ public sealed partial class GetJournalRegisterQueryHandler
         if (kind == JournalKinds.YearEnd) return entries.Where(e => e.EntryType == JournalEntryType.YearEnd);
 
         var byReference = entries.Where(e => e.EntryType != JournalEntryType.Opening && e.EntryType != JournalEntryType.YearEnd);
-        var depreciation = DocumentReferenceType.AssetDepreciation;
+        var depreciation = DocumentReferenceType.FixedAsset;
         return kind switch
         {
             JournalKinds.Vouchers => byReference.Where(e => e.ReferenceType == DocumentReferenceType.Voucher),
@@ -37,7 +37,7 @@ public sealed partial class GetJournalRegisterQueryHandler
             JournalKinds.Purchases => byReference.Where(e => e.ReferenceType != null && PurchaseReferences.Contains(e.ReferenceType.Value)),
             JournalKinds.Stock => byReference.Where(e => e.ReferenceType != null && StockReferences.Contains(e.ReferenceType.Value)),
             JournalKinds.Payroll => byReference.Where(e => e.ReferenceType == DocumentReferenceType.Payroll),
-            JournalKinds.Exchange => byReference.Where(e => e.ReferenceType == DocumentReferenceType.UnrealizedExchangeGainLoss),
+            JournalKinds.Exchange => byReference.Where(e => e.ReferenceType == DocumentReferenceType.ExchangeAdjustment),
             JournalKinds.Bank => byReference.Where(e => e.ReferenceType != null && BankReferences.Contains(e.ReferenceType.Value)),
             JournalKinds.FixedAssets => byReference.Where(e => e.ReferenceType == depreciation
                 && ((e.ReferenceId != null && assetIds.Contains(e.ReferenceId.Value))
@@ -46,7 +46,7 @@ public sealed partial class GetJournalRegisterQueryHandler
             JournalKinds.Journals => byReference.Where(e => e.ReferenceType == null
                 || (e.ReferenceType != DocumentReferenceType.Voucher
                     && e.ReferenceType != DocumentReferenceType.Payroll
-                    && e.ReferenceType != DocumentReferenceType.UnrealizedExchangeGainLoss
+                    && e.ReferenceType != DocumentReferenceType.ExchangeAdjustment
                     && !SalesReferences.Contains(e.ReferenceType.Value)
                     && !PurchaseReferences.Contains(e.ReferenceType.Value)
                     && !StockReferences.Contains(e.ReferenceType.Value)

@@ -69,5 +69,8 @@ public class LedgersTests
         Assert.Equal(none, await Refused(host.SendAsync(new GetEntryDocumentQuery(DocumentReferenceType.SupplierPayment, paid[1]))));
         Assert.Equal(none, await Refused(host.SendAsync(new GetEntryDocumentQuery(DocumentReferenceType.CustomerReceipt, Guid.NewGuid()))));
         Assert.Equal(none, await Refused(host.SendAsync(new GetEntryDocumentQuery(DocumentReferenceType.Manual, Guid.NewGuid()))));
+        // The bill's entry is filed in the purchases journal.
+        var purchases = await Ok(host.SendAsync(new GetJournalRegisterQuery(null, DateTime.Today.AddDays(1), JournalKinds.Purchases)));
+        Assert.Contains(purchases.Entries, e => e.ReferenceId == bill.Id && e.Kind == JournalKinds.Purchases);
     }
 }
