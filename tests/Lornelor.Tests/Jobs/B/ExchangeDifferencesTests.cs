@@ -1,3 +1,4 @@
+using Lornelor.Application.Features.Accounting;
 using Lornelor.Application.Features.Company;
 using Lornelor.Application.Features.Currencies;
 using Lornelor.Application.Features.Parties;
@@ -62,6 +63,8 @@ public class ExchangeDifferencesTests
         Assert.Equal((700m, -100m, -42800m, 0m), (net["6104099"], net["4201099"], net["2101001"], net.Values.Sum()));
         Assert.Equal(42800m, await ReadAsync(host, db => db.Suppliers.Where(s => s.Id == supplier).Select(s => s.OutstandingBalance).SingleAsync()));
         Assert.Equal(2, await ReadAsync(host, db => db.ExchangeAdjustments.CountAsync(a => a.JournalEntryId != null)));
+        var entry = await ReadAsync(host, db => db.ExchangeAdjustments.Select(a => a.JournalEntryId!.Value).FirstAsync());
+        Assert.Equal("exchange-differences", (await Ok(host.SendAsync(new GetEntryScreenQuery(entry)))).Route);
 
         // Booked once: the same rates find nothing more.
         Assert.Empty(await Ok(host.SendAsync(new GetExchangeDifferencesQuery(Day, rates))));
