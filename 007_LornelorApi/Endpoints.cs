@@ -107,6 +107,7 @@ public static class Endpoints
                 var valueProperty = response.GetType().GetProperty("Value");
                 var value = valueProperty?.GetValue(response);
                 if (valueProperty is null) return Results.Ok(new { result.IsSuccess });
+                if (value is null) return Results.Text("null", "application/json");
                 return response.GetType().GetProperty("IsCreated")?.GetValue(response) is true
                     ? Results.Json(value, Json, statusCode: 201) : Results.Json(value, Json);
             }
