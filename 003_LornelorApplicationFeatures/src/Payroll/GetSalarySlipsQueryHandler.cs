@@ -161,9 +161,10 @@ public sealed class GetSalarySlipsQueryHandler(IApplicationDbContext db) : IRequ
             SlipLoans? loanSummary = null;
             var given = loans.Where(l => l.EmployeeId == p.EmployeeId && l.Date <= p.PaymentDate).ToList();
             var back = takenBack.Where(x => x.EmployeeId == p.EmployeeId && (x.Month < month || (x.Month == month && x.CreatedOn <= p.CreatedOn))).ToList();
-            // A Recovery entry counts against the balance, as do salary recoveries. Example:
-            // 50,000 given, a 10,000 Recovery entry and 5,000 taken from salary leave 35,000.
-            decimal Balance(EmployeeLoanKind kind) => given.Where(l => l.Kind == kind).Sum(l => l.Entry == EmployeeLoanEntry.Recovery ? -l.Amount : l.Amount)
+            // A repayment, Recovery or reversal entry counts against the balance, as do salary
+            // recoveries. Example: 50,000 given, a 10,000 Recovery entry and 5,000 taken from
+            // salary leave 35,000.
+            decimal Balance(EmployeeLoanKind kind) => given.Where(l => l.Kind == kind).Sum(l => l.Entry is EmployeeLoanEntry.In or EmployeeLoanEntry.Recovery or EmployeeLoanEntry.Reversal ? -l.Amount : l.Amount)
                                                       - back.Sum(x => kind == EmployeeLoanKind.Loan ? x.Loan : x.Advance);
             // Shown only when something was given or recovered by this slip's date.
             if (given.Count > 0 || back.Count > 0)

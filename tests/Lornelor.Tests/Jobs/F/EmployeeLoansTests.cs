@@ -43,6 +43,8 @@ public sealed class EmployeeLoansTests
         Assert.Equal(5, ledger.Count);
         Assert.Equal((0m, 24_000m), (ledger[^1].AdvanceBalance, ledger[^1].LoanBalance));
         Assert.Equal(2_000m + 14_000m, ledger.Sum(l => l.Recovered));
+        // The slip's loan balance counts the repayment paid in as well.
+        Assert.Equal(24_000m, Ok(await host.SendAsync(new GetSalarySlipsQuery(RunId: runId))).Single(s => s.EmployeeId == staff.Ali).Loans!.Loan);
 
         // An advance already taken back can't be cancelled; a fresh one can, and its entry is reversed.
         Assert.Contains("taken back", (await host.SendAsync(new CancelEmployeeLoanCommand(advance, month))).Error);
