@@ -354,7 +354,7 @@ public sealed class CreateFullSalesInvoiceCommandHandler : IRequestHandler<Creat
                         BatchNo: line.BatchNo,
                         ExpiryDate: null,
                         Serials: line.SerialList,
-                        Date: null),
+                        Date: invoiceDate),
                     userId,
                     cancellationToken);
                 movedCost += movement.IssueCost;

@@ -68,4 +68,15 @@ public class StockReportsTests
         var transit = Assert.Single(GSeed.Ok(await host.SendAsync(new GetTransfersInTransitQuery())));
         Assert.Equal((onRoad.OrderNumber, "PEN", 5m, 30m, 0, "0–7 days", false), (transit.OrderNumber, transit.ProductCode, transit.Quantity, transit.Value, transit.Days, transit.Age, transit.Overdue));
     }
+
+    [Fact]
+    public async Task A_back_dated_sale_leaves_stock_in_its_own_month()
+    {
+        await using var host = new TestHost();
+        var s = await GSeed.CreateAsync(host);
+        var lastMonth = DateTime.Today.AddDays(1 - DateTime.Today.Day).AddDays(-1);
+        await s.SellAsync(host, lastMonth);
+        var pen = GSeed.Ok(await host.SendAsync(new GetStockMovementQuery(lastMonth.AddDays(1 - lastMonth.Day), lastMonth))).Single(r => r.ProductCode == "PEN");
+        Assert.Equal(10m, pen.Out);
+    }
 }
