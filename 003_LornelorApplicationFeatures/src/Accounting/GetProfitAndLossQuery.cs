@@ -29,7 +29,8 @@ public sealed class GetProfitAndLossQueryHandler
         var accounts = await _context.ChartOfAccounts
             .AsNoTracking()
             .Where(a => a.CompanyId == company.Id && !a.IsDeleted && !a.IsGroup &&
-                        (a.AccountType == AccountType.Income || a.AccountType == AccountType.Expense))
+                        (a.AccountType == AccountType.Income || a.AccountType == AccountType.Expense ||
+                         a.AccountType == AccountType.ContraIncome || a.AccountType == AccountType.ContraExpense))
             .OrderBy(a => a.Code)
             .ToListAsync(cancellationToken);
 
@@ -39,13 +40,14 @@ public sealed class GetProfitAndLossQueryHandler
             ? await PeriodBalances.LoadAsync(_context, company.Id, request.From, request.To, cancellationToken, leaveOutClosing: true)
             : null;
 
-        decimal Of(ChartOfAccount a) => period?.Of(a) ?? a.CurrentBalance;
+        // A contra account (purchase returns, sales returns) is taken off its family's total.
+        decimal Of(ChartOfAccount a) => (a.AccountType is AccountType.ContraIncome or AccountType.ContraExpense ? -1 : 1) * (period?.Of(a) ?? a.CurrentBalance);
 
         // Lines follow account code order, and the net line is always appended last.
         var lines = accounts.Select(a => new FinancialReportLineDto(a.Code + " - " + a.Name, Of(a))).ToList();
 
-        decimal totalIncome = accounts.Where(a => a.AccountType == AccountType.Income).Sum(Of);
-        decimal totalExpenses = accounts.Where(a => a.AccountType == AccountType.Expense).Sum(Of);
+        decimal totalIncome = accounts.Where(a => ChartRules.ClassOf(a.AccountType) == AccountType.Income).Sum(Of);
+        decimal totalExpenses = accounts.Where(a => ChartRules.ClassOf(a.AccountType) == AccountType.Expense).Sum(Of);
 
         // Income minus expenses, so income 1000 and expenses 600 give 400. A negative value is a
         // loss.

@@ -60,4 +60,17 @@ public class FinancialStatementsTests
         await Ok(host.SendAsync(new CloseFinancialYearCommand(DateTime.Today.AddDays(-1))));
         Assert.Equal(100m, (await Ok(host.SendAsync(new GetProfitAndLossQuery(Day, DateTime.Today)))).Last().Amount);
     }
+
+    [Fact]
+    public async Task Profit_and_loss_takes_purchase_returns_off_the_expenses()
+    {
+        await using var host = new TestHost();
+        await host.SignUpAsync();
+        await JournalAsync(host, Day, "Rent", Dr("6101002", 300m), Cr("1101001", 300m));
+        await JournalAsync(host, Day, "Goods sent back", Dr("1101001", 50m), Cr("5101003", 50m));
+
+        var pl = await Ok(host.SendAsync(new GetProfitAndLossQuery(Day, Day)));
+        Assert.Equal(-50m, pl.Single(l => l.Label.StartsWith("5101003")).Amount);
+        Assert.Equal(-250m, pl.Single(l => l.Label == "Net Profit / Loss").Amount);
+    }
 }
