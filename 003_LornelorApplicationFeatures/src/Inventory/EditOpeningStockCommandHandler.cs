@@ -277,7 +277,7 @@ public sealed class EditOpeningStockCommandHandler
             );
 
             // Re-derive the original warehouse's average after the reversal.
-            if (!averageCosting)
+            if (averageCosting)
             {
                 var level = _db.ProductStocks.Local.FirstOrDefault(s =>
                     s.CompanyId == companyId

@@ -1,4 +1,5 @@
 using Lornelor.Application.Features.Inventory;
+using Microsoft.EntityFrameworkCore;
 using Xunit;
 using static Lornelor.Tests.Jobs.E.Shop;
 
@@ -25,6 +26,7 @@ public class OpeningStockTests
         Ok(await host.SendAsync(new EditOpeningStockCommand(widget.Id, widget.Date, 12m, 3m)));
         Assert.Equal(12m, await shop.OnHand(shop.Widget, shop.Main));
         Assert.Equal(56m, await shop.Net("1104001"));
+        Assert.Equal(3m, await shop.Read(db => db.ProductStocks.Where(s => s.ProductId == shop.Widget && s.WarehouseId == shop.Main).Select(s => s.AverageCost).FirstAsync()));
 
         var gadget = rows.Single(r => r.ProductId == shop.Gadget);
         Ok(await host.SendAsync(new DeleteOpeningStockCommand(gadget.Id)));
