@@ -52,7 +52,8 @@ public sealed class SetShopRoleActiveCommandHandler
         // restores the same access — which is why this is a switch and not a delete.
         var members = request.Active
             ? 0
-            : await ShopRoleMapping.TakeAwayAsync(_db, companyId, role.Id, userId, ct);
+            : await _db.Users.CountAsync(u => u.CompanyId == companyId && u.ShopRoleId == role.Id, ct)
+              + await _db.BusinessAccess.CountAsync(a => a.ShopRoleId == role.Id && !a.IsDeleted, ct);
 
         role.SetActive(request.Active, userId);
         // The audit entry is written only after this save. If the save throws, nothing is logged.

@@ -70,6 +70,9 @@ public class UsersAndRolesTests
         var second = await host.SendAsync(new SaveShopRoleCommand(null, "Stock Keeper", ["Inventory"], []));
 
         Assert.True((await host.SendAsync(new AssignShopRoleCommand(sara, role.Value))).IsSuccess);
+        // Switched off and on again, the role is still Sara's.
+        Assert.True((await host.SendAsync(new SetShopRoleActiveCommand(role.Value, false))).IsSuccess);
+        Assert.True((await host.SendAsync(new SetShopRoleActiveCommand(role.Value, true))).IsSuccess);
         var roles = await host.SendAsync(new GetShopRolesQuery());
         Assert.Equal(["Counter", "Stock Keeper"], roles.Value.Select(r => r.Name).Order());
         Assert.Contains(new ShopRoleAssignmentDto(sara, role.Value), (await host.SendAsync(new GetShopRoleAssignmentsQuery())).Value);
