@@ -109,7 +109,7 @@ public sealed class PostStockCountCommandHandler
                     UnitCost: unitCost,
                     ReferenceType: DocumentReferenceType.StockCount,
                     ReferenceId: sc.Id, ReferenceNumber: sc.DocumentNumber,
-                    Notes: $"Stock count {sc.DocumentNumber}"), userId, ct);
+                    Notes: $"Stock count {sc.DocumentNumber}", Date: sc.CountDate), userId, ct);
 
                 // A surplus is valued at the unit cost, a shortage at the issue cost the movement
                 // reports. Each line is rounded before adding, e.g. 3 × 4.125 = 12.375 → 12.38.

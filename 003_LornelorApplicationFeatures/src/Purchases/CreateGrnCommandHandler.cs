@@ -106,7 +106,7 @@ public sealed class CreateGrnCommandHandler
                     ReferenceNumber: docNo,
                     BatchNo: line.BatchNo,
                     ExpiryDate: line.ExpiryDate,
-                    Serials: line.SerialList),
+                    Serials: line.SerialList, Date: date),
                 userId,
                 cancellationToken);
 

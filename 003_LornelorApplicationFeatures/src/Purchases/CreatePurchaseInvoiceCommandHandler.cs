@@ -419,7 +419,7 @@ public sealed class CreatePurchaseInvoiceCommandHandler
                     $"Bill {number}",
                     source.BatchNo,
                     source.ExpiryDate,
-                    source.SerialList),
+                    source.SerialList, Date: invoiceDate),
                 username,
                 cancellationToken);
         }

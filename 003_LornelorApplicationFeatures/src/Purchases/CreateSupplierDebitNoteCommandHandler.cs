@@ -316,7 +316,7 @@ public sealed class CreateSupplierDebitNoteCommandHandler : IRequestHandler<Crea
                     var movement = await inventory.RecordMovementAsync(
                         company.Id,
                         new StockMovementRequest(product.Id, warehouseId, StockTransactionType.PurchaseReturn, -quantity, rate,
-                            DocumentReferenceType.SupplierDebitNote, debitNote.Id, number, $"Debit note {number}"),
+                            DocumentReferenceType.SupplierDebitNote, debitNote.Id, number, $"Debit note {number}", Date: date),
                         createdBy,
                         cancellationToken);
 

@@ -181,7 +181,7 @@ public sealed class CreatePurchaseReturnCommandHandler
                         -qty, cost,
                         DocumentReferenceType.SupplierReturn, entity.Id, number,
                         $"Return {number} to supplier, bill {bill.DocumentNumber}",
-                        TrackingReferenceId: bill.Id), userName, ct);
+                        TrackingReferenceId: bill.Id, Date: date), userName, ct);
 
                 // Each line's share of goodsFt follows its price. For example, a 600 line in 2,000
                 // of goods with goodsFt of 1,900 takes 570.

@@ -197,7 +197,7 @@ public sealed class CreateSalesReturnCommandHandler : IRequestHandler<CreateSale
                     line.ProductId, warehouseId, StockTransactionType.Return, qty, returnCost,
                     DocumentReferenceType.CustomerReturn, ret.Id, number,
                     $"Return {number} from {invoice.InvoiceNumber}",
-                    TrackingReferenceId: invoice.Id), userId, ct);
+                    TrackingReferenceId: invoice.Id, Date: date), userId, ct);
                 cost += Math.Round(qty * returnCost, 2);
             }
 

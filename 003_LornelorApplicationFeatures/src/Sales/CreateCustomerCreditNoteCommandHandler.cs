@@ -263,7 +263,7 @@ public sealed class CreateCustomerCreditNoteCommandHandler : IRequestHandler<Cre
                     await _inventory.RecordMovementAsync(company.Id, new StockMovementRequest(
                         product.Id, warehouseId, StockTransactionType.SaleReturn, quantity, atCost,
                         DocumentReferenceType.CustomerCreditNote, credit.Id, documentNumber,
-                        $"Credit note {documentNumber}"), user, cancellationToken);
+                        $"Credit note {documentNumber}", Date: date), user, cancellationToken);
 
                     costOfGoods += Math.Round(quantity * atCost, 2);
                 }

@@ -313,7 +313,7 @@ public sealed class UpdateFullSalesInvoiceDraftCommandHandler : IRequestHandler<
                         invoice.InvoiceNumber,
                         BatchNo: p.BatchNo,
                         ExpiryDate: null,
-                        Serials: p.SerialList),
+                        Serials: p.SerialList, Date: invoice.InvoiceDate),
                     userIdStr,
                     cancellationToken);
 

@@ -70,13 +70,15 @@ public class StockReportsTests
     }
 
     [Fact]
-    public async Task A_back_dated_sale_leaves_stock_in_its_own_month()
+    public async Task Back_dated_sale_and_bill_leave_stock_in_their_own_month()
     {
         await using var host = new TestHost();
         var s = await GSeed.CreateAsync(host);
         var lastMonth = DateTime.Today.AddDays(1 - DateTime.Today.Day).AddDays(-1);
         await s.SellAsync(host, lastMonth);
+        GSeed.Ok(await host.SendAsync(new CreatePurchaseInvoiceCommand(s.Supplier, [new DocumentLineInput(s.Pen, 25, 6m)],
+            WarehouseId: s.Warehouse, Date: lastMonth)));
         var pen = GSeed.Ok(await host.SendAsync(new GetStockMovementQuery(lastMonth.AddDays(1 - lastMonth.Day), lastMonth))).Single(r => r.ProductCode == "PEN");
-        Assert.Equal(10m, pen.Out);
+        Assert.Equal((10m, 25m), (pen.Out, pen.In));
     }
 }
