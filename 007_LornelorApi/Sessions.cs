@@ -130,8 +130,9 @@ public static class Sessions
         if (access is null) return false;
         var company = await db.Companies.IgnoreQueryFilters().AsNoTracking().FirstOrDefaultAsync(c => c.Id == claims.CompanyId, ct);
         RoleLimits? limits = null;
-        if (access.ShopRoleId is { } roleId)
-            limits = RoleLimits.FromJson(await db.ShopRoles.IgnoreQueryFilters().Where(r => r.Id == roleId && r.IsActive && !r.IsDeleted).Select(r => r.LimitsJson).FirstOrDefaultAsync(ct));
+        if (access.ShopRoleId is { } roleId && await db.ShopRoles.IgnoreQueryFilters()
+                .FirstOrDefaultAsync(r => r.Id == roleId && r.IsActive && !r.IsDeleted, ct) is { } role)
+            limits = RoleLimits.FromJson(role.LimitsJson);
         services.GetRequiredService<CurrentUserService>().SignIn(user.Id, user.Username, user.FullName, claims.CompanyId,
             access.Role, await TeamRoleRules.PermissionsAsync(db, claims.CompanyId, access, ct), limits, user.ClientId, user.IsOwner, company?.Plan, session.DeviceId, session.Id);
         return true;

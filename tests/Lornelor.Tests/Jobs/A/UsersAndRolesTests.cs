@@ -1,4 +1,5 @@
 using Lornelor.Application.Common.Interfaces;
+using Lornelor.Application.Features.Accounting;
 using Lornelor.Application.Features.Auth.Commands;
 using Lornelor.Application.Features.Auth.Queries;
 using Lornelor.Application.Features.Auth.Roles;
@@ -92,5 +93,11 @@ public class UsersAndRolesTests
         // The role's actions replace a salesman's own rights: no customers.
         Assert.Equal("You do not have permission to add customers.", (await host.SendAsync(new CreateCustomerCommand("C1", "Ahmed"))).Error);
         Assert.True((await host.SendAsync(new SaveShopRoleCommand(null, "Mine", ["Sales"], []))).IsFailure);
+
+        // Switched off, the role no longer stands in for her own rights, which don't open the books.
+        await host.SignInAsync("owner@example.com", "Secret#2024");
+        Assert.True((await host.SendAsync(new SetShopRoleActiveCommand(role.Value, false))).IsSuccess);
+        await host.SignInAsync("sara@example.com", "Start#2024");
+        Assert.Equal("You do not have permission to see the accounts.", (await host.SendAsync(new GetTrialBalanceQuery())).Error);
     }
 }
