@@ -67,7 +67,7 @@ public static class FbrInvoiceBuilder
             // The invoice date is clamped to the Pakistan calendar day (see FbrInvoiceDate).
             invoiceDate = FbrInvoiceDate.Format(invoiceDate, utcNow ?? DateTime.UtcNow),
             sellerNTNCNIC = FbrBuyerRules.DigitsOnly(ResolveSellerNtnCnic(company)),
-            sellerBusinessName = company.TradingName ?? company.Name,
+            sellerBusinessName = string.IsNullOrWhiteSpace(company.TradingName) ? company.Name : company.TradingName,
             sellerProvince = FbrBuyerRules.NormalizeProvince(company.State),
             sellerAddress = FormatCompanyAddress(company),
             buyerNTNCNIC = FbrBuyerRules.DigitsOnly(BuyerNumber(customer)),

@@ -60,7 +60,7 @@ public static class FbrScenarios
         // Null, blank or unknown ids are skipped. With no lines, or none that resolve, the first
         // entry of All (SN001) leads.
         var lead = lineScenarioIds
-            .Select(id => Find(id ?? string.Empty))
+            .Select(Resolve)
             .FirstOrDefault(s => s is not null) ?? All[0];
 
         // Only the SN001/SN002 pair is rechecked against the buyer, so a lead SN002 becomes SN001

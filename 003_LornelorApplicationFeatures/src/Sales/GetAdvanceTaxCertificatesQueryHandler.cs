@@ -37,7 +37,8 @@ public sealed class GetAdvanceTaxCertificatesQueryHandler
                 && i.InvoiceDate >= from && i.InvoiceDate <= to
                 // Uploaded/External invoices are never withholding-eligible
                 && i.Status != DocumentStatus.Uploaded
-                && i.Status != DocumentStatus.External)
+                && i.Status != DocumentStatus.External
+                && i.Status != DocumentStatus.Draft && i.Status != DocumentStatus.Cancelled)
             .Select(i => new
             {
                 i.Id, CustomerId = i.CustomerId!.Value, i.InvoiceDate, i.InvoiceNumber,
