@@ -24,9 +24,10 @@ public class TaxCertificatesTests
         var first = SalesShop.Ok(await shop.Send(Sale(20m)));
         SalesShop.Ok(await shop.Send(Sale(10m)));
         SalesShop.Ok(await shop.Send(Sale(0m)));
+        SalesShop.Ok(await shop.Send(new VoidSalesInvoiceCommand(SalesShop.Ok(await shop.Send(Sale(20m))).Id, "Wrong buyer")));
 
         var advance = SalesShop.Ok(await host.SendAsync(new GetAdvanceTaxCertificatesQuery(today.AddDays(-1), today)));
-        // One certificate per customer and section: 20 on 400 (5%) is 236G, 10 on 400 (2.5%) reads as 236H.
+        // One certificate per customer and section, the voided sale left out: 20 on 400 (5%) is 236G, 10 on 400 (2.5%) reads as 236H.
         Assert.Equal([("236G", 20m, 400m), ("236H", 10m, 400m)], advance.Certificates.Select(c => (c.Section, c.Tax, c.Gross)).ToList());
         var cert = advance.Certificates[0];
         Assert.Equal(("Zafar Mills", "0788762", first.InvoiceNumber), (cert.CustomerName, cert.Ntn, Assert.Single(cert.Invoices).Number));

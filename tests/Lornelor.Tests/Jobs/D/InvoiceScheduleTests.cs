@@ -2,6 +2,7 @@ using Lornelor.Application.Features.Company.Commands;
 using Lornelor.Application.Features.Company.Queries;
 using Lornelor.Application.Features.Fbr;
 using Lornelor.Application.Features.Parties;
+using Lornelor.Application.Features.Purchases;
 using Lornelor.Application.Features.Sales;
 using Lornelor.Domain.Enums;
 using Microsoft.EntityFrameworkCore;
@@ -18,18 +19,23 @@ public class InvoiceScheduleTests
         await using var shop = await OpenAsync();
         Ok(await shop.Send(new UpdateFbrSettingsCommand(FbrSettingKeys.SandboxUrlSuggestion, "api-token")));
         var c = Ok(await shop.Send(new GetCompanyQuery()));
-        Ok(await shop.Send(new UpdateCompanyCommand(c.Id, c.Name, null, null, "8885801", null, null, null, c.Phone, null, c.Email, null,
+        Ok(await shop.Send(new UpdateCompanyCommand(c.Id, c.Name, "", null, "8885801", null, null, null, c.Phone, null, c.Email, null,
             "12 Mall Road", null, "Lahore", "Punjab", null, "Pakistan", c.CurrencyCode, c.CurrencySymbol, c.DecimalPlaces, c.SalesTaxRatePercent,
             c.ValuationMethod, c.InvoicePrefix, c.InvoiceNumberLength, c.PurchasePrefix, c.QuotationPrefix, c.PaymentPrefix)));
         var buyer = Ok(await shop.Send(new CreateCustomerCommand("", "Noor Mills", Address: "5 Canal Road", NTNCNIC: "2046004",
             Province: "Sindh", RegistrationType: "Registered")));
-        var invoice = Ok(await shop.Send(shop.Invoice(taxPercent: 18) with { CustomerId = buyer }));
+        // A blank trading name posts under the company name; the first line's sale type picks the scenario.
+        var invoice = Ok(await shop.Send(shop.Invoice(taxPercent: 18) with { CustomerId = buyer,
+            Lines = [new DocumentLineInput(shop.Tea, 10, 100, FbrScenarioId: "Goods at Reduced Rate"), new DocumentLineInput(shop.Sugar, 5, 200)] }));
 
         var batch = Ok(await shop.Send(new PostSalesInvoicesToFbrCommand([invoice.Id, Guid.NewGuid()])));
         Assert.Equal("An invoice wasn't found.", Assert.Single(batch.Problems));
         Assert.Equal(1, batch.Posted);
         var number = await shop.Db(db => db.SalesInvoices.Where(i => i.Id == invoice.Id).Select(i => i.FbrInvoiceNumber).SingleAsync());
         Assert.Matches(@"DI\d+", number);
+        var sent = await shop.Db(db => db.SalesInvoices.Where(i => i.Id == invoice.Id).Select(i => i.FbrInvoiceData).SingleAsync());
+        Assert.Contains("\"scenarioId\":\"SN005\"", sent);
+        Assert.Contains($"\"sellerBusinessName\":\"{c.Name}\"", sent);
         Assert.Equal(0, Ok(await shop.Send(new PostSalesInvoicesToFbrCommand([invoice.Id]))).Posted);
         Assert.Equal(1, Ok(await shop.Send(new GetSalesInvoiceCountsQuery())).PostedToFbr);
     }
