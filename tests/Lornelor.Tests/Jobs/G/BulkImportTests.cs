@@ -45,6 +45,10 @@ public class BulkImportTests
             ["J2", day, "6102001", "100", "", "Short"], ["J2", day, "1101001", "", "90", ""]);
         Assert.Equal(1, (await CheckThenRunAsync(host, ImportKind.JournalVouchers, journals, ready: 2, errors: 2)).Added);
         Assert.Equal(1500m, await NetAsync(host, "6102001"));
+        // A customer credited against a supplier debited is a set-off note: the supplier's debit note against the customer.
+        var setOff = Sheet(["Voucher No", "Date", "Party Code", "Debit", "Credit"], ["J3", day, "C1", "", "300"], ["J3", day, "S1", "300", ""]);
+        Assert.Equal(1, (await CheckThenRunAsync(host, ImportKind.JournalVouchers, setOff, ready: 2, errors: 0)).Added);
+        Assert.Equal((-300m, 300m), (await NetAsync(host, "1103001"), await NetAsync(host, "2101001")));
 
         // A receipt from a customer named by code, a payment to a supplier named by name, and a bad amount.
         var cash = Sheet(["Type", "Date", "Cash / Bank Code", "Party Code", "Received From / Paid To", "Amount"],
