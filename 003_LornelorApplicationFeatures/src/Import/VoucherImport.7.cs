@@ -204,7 +204,7 @@ internal static partial class VoucherImport
 
             // Party rows pass the party id and no splits. Account rows pass no party id and a
             // single split for the full amount.
-            var command = new SaveVoucherCommand(null, kind.Value, VoucherMode.Legacy, documentDate!.Value, cashBank.Id, role,
+            var command = new SaveVoucherCommand(null, kind.Value, VoucherMode.General, documentDate!.Value, cashBank.Id, role,
                 role != VoucherParty.Account ? accountId : null, amount, null, null,
                 values.OrNull("reference"), values.OrNull("narration"), method.Value, null,
                 role != VoucherParty.Account ? null : [new VoucherSplitInput(accountId, amount, values.OrNull("narration"), null)],

@@ -50,12 +50,12 @@ public class BulkImportTests
         Assert.Equal(1, (await CheckThenRunAsync(host, ImportKind.JournalVouchers, setOff, ready: 2, errors: 0)).Added);
         Assert.Equal((-300m, 300m), (await NetAsync(host, "1103001"), await NetAsync(host, "2101001")));
 
-        // A receipt from a customer named by code, a payment to a supplier named by name, and a bad amount.
+        // A receipt from a customer named by code, a payment to a supplier named by name, one to an account, and a bad amount.
         var cash = Sheet(["Type", "Date", "Cash / Bank Code", "Party Code", "Received From / Paid To", "Amount"],
-            ["RV", day, "1101001", "C1", "", "5000"], ["PV", day, "1101001", "", "Karachi Mills", "2000"], ["PV", day, "1101001", "S1", "", "abc"]);
-        Assert.Equal(2, (await CheckThenRunAsync(host, ImportKind.CashVouchers, cash, ready: 2, errors: 1)).Added);
-        Assert.Equal(50000m - 1500m + 5000m - 2000m, await NetAsync(host, "1101001"));
-        Assert.Equal(2, GSeed.Ok(await host.SendAsync(new CheckImportQuery(ImportKind.CashVouchers, cash, ExistingRecords.Skip))).Skipped);
+            ["RV", day, "1101001", "C1", "", "5000"], ["PV", day, "1101001", "", "Karachi Mills", "2000"], ["PV", day, "1101001", "6102001", "", "400"], ["PV", day, "1101001", "S1", "", "abc"]);
+        Assert.Equal(3, (await CheckThenRunAsync(host, ImportKind.CashVouchers, cash, ready: 3, errors: 1)).Added);
+        Assert.Equal((50000m - 1500m + 5000m - 2000m - 400m, 1900m), (await NetAsync(host, "1101001"), await NetAsync(host, "6102001")));
+        Assert.Equal(3, GSeed.Ok(await host.SendAsync(new CheckImportQuery(ImportKind.CashVouchers, cash, ExistingRecords.Skip))).Skipped);
 
         // Invoices: one per Invoice No; a blank rate takes the sale price; the unregistered buyer pays 4% further tax.
         var invoices = Sheet(["Invoice No", "Date", "Customer", "Product", "Quantity", "Rate", "Save as"],
