@@ -154,6 +154,7 @@ public sealed class VoidSalesInvoiceCommandHandler : IRequestHandler<VoidSalesIn
 
         // Release the pending charges held against this invoice.
         await PendingCharges.ReleaseAsync(_context, invoice.Id, userId, cancellationToken);
+        await Distribution.LoadSheetInvoices.CancelledAsync(_context, invoice, userId, cancellationToken);
 
         await _context.SaveChangesAsync(userId, cancellationToken);
 

@@ -1,4 +1,5 @@
 using Lornelor.Application.Features.Distribution;
+using Lornelor.Application.Features.Sales;
 using Lornelor.Domain.Entities;
 using Xunit;
 
@@ -52,5 +53,19 @@ public class LoadSheetsTests
         Assert.Single((await host.SendAsync(new GetLoadableInvoicesQuery(today, today))).Value);
         Assert.True((await host.SendAsync(new ChangeLoadSheetCommand(id, Cancel: true))).IsSuccess);
         Assert.Equal(2, (await host.SendAsync(new GetLoadableInvoicesQuery(today, today))).Value.Count);
+    }
+
+    [Fact]
+    public async Task Voiding_an_invoice_on_an_open_load_sheet_takes_it_off_the_sheet()
+    {
+        await using var host = new TestHost();
+        var s = await GSeed.CreateAsync(host);
+        var a = await s.SellAsync(host, DateTime.Today);
+        var b = await s.SellAsync(host, DateTime.Today, 5, 1);
+        var id = GSeed.Ok(await host.SendAsync(new SaveLoadSheetCommand(null, DateTime.Today, null, null, null, null, null, [a.Id, b.Id])));
+
+        Assert.True((await host.SendAsync(new VoidSalesInvoiceCommand(b.Id, "wrong shop"))).IsSuccess);
+        var sheet = (await host.SendAsync(new GetLoadSheetQuery(id))).Value;
+        Assert.Equal((a.Id, 200m), (sheet.Invoices.Single().InvoiceId, sheet.Amount));
     }
 }
