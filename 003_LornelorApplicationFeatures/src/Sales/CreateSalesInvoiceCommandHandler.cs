@@ -81,6 +81,7 @@ public sealed class CreateSalesInvoiceCommandHandler
             // they are issued, so they are never credit.
             if (!request.SaveAsDraft
                 && !SalesInvoicePaymentHelper.IsPaidOnIssue(request.PaymentMode)
+                && CompanyOptions.Parse(company.SettingsJson).Features.EnforceCreditLimits
                 && !customer.HasAvailableCredit(request.TotalAmount))
             {
                 return Result.Failure<SalesInvoiceDto>(

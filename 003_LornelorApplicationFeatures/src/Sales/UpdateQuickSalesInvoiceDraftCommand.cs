@@ -121,6 +121,7 @@ public sealed class UpdateQuickSalesInvoiceDraftCommandHandler
         // than the stored one. Drafts and paid-on-issue modes skip it.
         if (!request.SaveAsDraft
             && !SalesInvoicePaymentHelper.IsPaidOnIssue(request.PaymentMode)
+            && Company.CompanyOptions.Parse(company.SettingsJson).Features.EnforceCreditLimits
             && !customer.HasAvailableCredit(request.TotalAmount))
         {
             return Result.Failure<SalesInvoiceDto>(

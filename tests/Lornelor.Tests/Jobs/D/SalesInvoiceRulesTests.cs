@@ -23,6 +23,11 @@ public class SalesInvoiceRulesTests
             (await shop.Send(shop.Invoice() with { CustomerId = limited })).Error);
         Ok(await shop.Send(shop.Invoice() with { CustomerId = limited, PaymentMode = InvoicePaymentMode.Cash }));
         Assert.Equal(0m, await shop.BalanceAsync(limited));
+        // With limits switched off the quick invoice is not refused on a limit either.
+        var quick = new CreateSalesInvoiceCommand(limited, "Limited Stores", 2000m, "Repair");
+        Assert.StartsWith("Credit limit exceeded.", (await shop.Send(quick)).Error);
+        await shop.SetFeaturesAsync(f => f with { EnforceCreditLimits = false });
+        Ok(await shop.Send(quick));
 
         // A typed number is used when automatic numbering is off, and only once.
         var options = Ok(await shop.Send(new GetCompanyOptionsQuery()));
