@@ -1,4 +1,7 @@
+using Lornelor.Application.Features.Auth.Commands;
+using Lornelor.Application.Features.Company;
 using Lornelor.Application.Features.Inventory;
+using Lornelor.Application.Features.Vouchers;
 using Lornelor.Domain.Enums;
 using Lornelor.Domain.Exceptions;
 using Microsoft.EntityFrameworkCore;
@@ -35,5 +38,21 @@ public class StockAdjustmentTests
             host.SendAsync(new PostStockAdjustmentCommand(shop.Main, [new AdjustmentLine(shop.Widget, -8m)])));
         Assert.Equal(7m, await shop.OnHand(shop.Widget, shop.Main));
         Assert.Equal("Add at least one line.", (await host.SendAsync(new PostStockAdjustmentCommand(shop.Main, []))).Error);
+    }
+
+    [Fact]
+    public async Task A_new_adjustment_waits_under_its_document_rule()
+    {
+        await using var host = new TestHost();
+        var shop = await OpenAsync(host);
+        var options = Ok(await host.SendAsync(new GetCompanyOptionsQuery()));
+        Ok(await host.SendAsync(new SaveCompanyOptionsCommand(options with { VoucherApprovalRules =
+            [new(VoucherKind.Journal, true, false, [new(0m, [ApprovalRules.Administrators])], "stock-adjustment")] })));
+        Assert.True((await host.SendAsync(new CreateUserCommand("boss", "Floor Manager", "boss@example.com", "Boss#2024", UserRole.Manager))).IsSuccess);
+
+        await host.SignInAsync("boss", "Boss#2024");
+        var held = await host.SendAsync(new PostStockAdjustmentCommand(shop.Main, [new AdjustmentLine(shop.Widget, 10m, 4m)]));
+        Assert.True(DocumentApprovalMessages.IsHeld(held.Error), held.Error);
+        Assert.Equal(0m, await shop.OnHand(shop.Widget, shop.Main));
     }
 }

@@ -11,7 +11,6 @@ public enum ApprovalAction
     Update = 1,
     Delete = 2,
     Cancel = 3,
-    Post = 4,
     Payment = 5,
     Return = 6,
     Dispose = 7,
@@ -25,5 +24,6 @@ public enum ApprovalAction
     Change = Update,
     Amend = Update,
     Insert = Create,
-    New = Create
+    New = Create,
+    Post = Create
 }
