@@ -121,10 +121,12 @@ public sealed class UndoDepreciationCommandHandler : IRequestHandler<UndoDepreci
 
         // Debit and credit are swapped on each line. A 250 debit to Depreciation becomes a 250
         // credit, the mirror of the charge. The reversal is dated on the original entry's date, so
-        // it falls in the charged month.
+        // it falls in the charged month. The accumulated-depreciation line goes to the asset's
+        // current group, where a change of group has moved the balance.
         var reversalEntryId = await _accounting.PostJournalEntryAsync(
             company.Id, entry.EntryDate, JournalEntryType.Reversal, reversal,
-            lines.Select(l => new JournalLineRequest(l.AccountCode, l.CreditAmount, l.DebitAmount, reversal)).ToList(),
+            lines.Select(l => new JournalLineRequest(FixedAssetGroups.IsAccumulatedAccount(l.AccountCode)
+                ? FixedAssetGroups.AccumulatedAccountCode(asset.Group) : l.AccountCode, l.CreditAmount, l.DebitAmount, reversal)).ToList(),
             DocumentReferenceType.FixedAsset, asset.Id, null, username, ct);
 
         return Result.Success(new UndoDepreciationResult(reversalEntryId, amount, depreciatedThrough, asset.BookValue));

@@ -39,4 +39,19 @@ public class DepreciationTests
         Assert.Contains("monthly run", await Refused(host.SendAsync(new UndoDepreciationCommand(van))));
         Assert.Contains("hasn't started", await Refused(host.SendAsync(new PostAllDepreciationCommand(DateTime.Today.AddMonths(2)))));
     }
+
+    [Fact]
+    public async Task Undo_after_a_change_of_group_takes_the_month_back_from_the_new_group()
+    {
+        await using var host = new TestHost();
+        await host.SignUpAsync();
+        var lastMonth = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1).AddMonths(-1);
+        var van = await Ok(host.SendAsync(new CreateFixedAssetCommand("Van", lastMonth, 12000m, 5, FixedAssetGroup.Vehicles, "1102001")));
+        await Ok(host.SendAsync(new PostDepreciationCommand(van)));
+        Assert.True((await host.SendAsync(new UpdateFixedAssetCommand(van, "Van", FixedAssetGroup.MachineryAndEquipment, 5,
+            DepreciationMethod.StraightLine, 0m, 0m, "", "", ""))).IsSuccess);
+
+        await Ok(host.SendAsync(new UndoDepreciationCommand(van)));
+        Assert.Equal((0m, 0m), ((await AccountAsync(host, "1202004")).CurrentBalance, (await AccountAsync(host, "1202002")).CurrentBalance));
+    }
 }
