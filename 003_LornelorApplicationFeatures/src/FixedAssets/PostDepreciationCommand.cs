@@ -2,6 +2,7 @@ using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
+using Lornelor.Application.Features.Accounting;
 using Lornelor.Application.Features.Company;
 using Lornelor.Domain.Entities;
 using Lornelor.Domain.Enums;
@@ -89,6 +90,10 @@ public sealed class PostDepreciationCommandHandler : IRequestHandler<PostDepreci
         // For March, a run on 14 March posts on 14 March and a run on 2 April posts on 31 March. A
         // supplied date is used as given, with its time dropped.
         var date = (request.Date ?? (monthEnd <= today ? monthEnd : today)).Date;
+        // The books lock ahead of this handler sees no date when none is given, so the date worked
+        // out here is checked against closed months.
+        if (await BooksLock.CheckAsync(_context, company.Id, date, cancellationToken) is { } locked)
+            return Result.Failure<PostDepreciationResult>(locked);
 
         // The default accounts must exist before the class account codes below are posted to.
         await _accounting.EnsureDefaultAccountsAsync(company.Id, userId, cancellationToken);

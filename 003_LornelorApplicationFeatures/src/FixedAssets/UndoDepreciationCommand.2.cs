@@ -7,6 +7,7 @@ using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
+using Lornelor.Application.Features.Accounting;
 using Lornelor.Domain.Entities;
 using Lornelor.Domain.Enums;
 
@@ -113,6 +114,10 @@ public sealed class UndoDepreciationCommandHandler : IRequestHandler<UndoDepreci
         var amount = lines.Sum(l => l.DebitAmount);
         // Zero also covers an entry whose lines are all deleted or all zero.
         if (amount <= 0) return Result.Failure<UndoDepreciationResult>("That depreciation entry has no amount to take back.");
+        // The reversal is dated on the charge's date, which the books lock ahead of this handler
+        // never sees, so a closed month is checked here.
+        if (await BooksLock.CheckAsync(_context, company.Id, entry.EntryDate, ct) is { } locked)
+            return Result.Failure<UndoDepreciationResult>(locked);
 
         var username = _currentUser.UserId?.ToString() ?? _currentUser.Username;
         // Uses the same summed amount that the reversal lines total, so book value and ledger move

@@ -1,3 +1,4 @@
+using Lornelor.Application.Features.Accounting;
 using Lornelor.Application.Features.FixedAssets;
 using Lornelor.Domain.Enums;
 using Xunit;
@@ -41,7 +42,7 @@ public class DepreciationTests
     }
 
     [Fact]
-    public async Task Undo_after_a_change_of_group_takes_the_month_back_from_the_new_group()
+    public async Task Undo_after_a_change_of_group_uses_the_new_group_and_a_closed_month_is_neither_charged_nor_undone()
     {
         await using var host = new TestHost();
         await host.SignUpAsync();
@@ -51,7 +52,13 @@ public class DepreciationTests
         Assert.True((await host.SendAsync(new UpdateFixedAssetCommand(van, "Van", FixedAssetGroup.MachineryAndEquipment, 5,
             DepreciationMethod.StraightLine, 0m, 0m, "", "", ""))).IsSuccess);
 
+        await Ok(host.SendAsync(new SetMonthClosingCommand(lastMonth, false)));
+        Assert.Contains("is closed", await Refused(host.SendAsync(new UndoDepreciationCommand(van))));
+        await Ok(host.SendAsync(new SetMonthClosingCommand(null, false)));
         await Ok(host.SendAsync(new UndoDepreciationCommand(van)));
         Assert.Equal((0m, 0m), ((await AccountAsync(host, "1202004")).CurrentBalance, (await AccountAsync(host, "1202002")).CurrentBalance));
+
+        await Ok(host.SendAsync(new SetMonthClosingCommand(lastMonth, false)));
+        Assert.Contains("is closed", await Refused(host.SendAsync(new PostDepreciationCommand(van))));
     }
 }
