@@ -41,7 +41,7 @@ public sealed class SaveSalesSchemeCommandHandler : IRequestHandler<SaveSalesSch
             return Result.Failure<Guid>("Give the scheme a name.");
 
         // For this kind Value is a percentage: 100 is accepted, 0 and 100.5 are rejected.
-        if (r.Kind == Domain.Entities.SchemeKind.HeaderDiscount)
+        if (r.Kind == Domain.Entities.SchemeKind.Percent)
         {
             var off = r.Value;
             if (off <= 0 || off > 100)

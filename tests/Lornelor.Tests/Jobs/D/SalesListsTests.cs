@@ -24,6 +24,8 @@ public class SalesListsTests
             SchemeKind.BuyXGetY, 0, 10, 1, 0, [])));
         Assert.Equal("Enter how many to buy and how many are free.", (await shop.Send(new SaveSalesSchemeCommand(null, "Bad", true, null, null, shop.Tea, null,
             SchemeKind.BuyXGetY, 0, 0, 1, 0, []))).Error);
+        Assert.Equal("The percentage off is more than 0 and up to 100.", (await shop.Send(new SaveSalesSchemeCommand(null, "Bad", true, null, null, shop.Tea, null,
+            SchemeKind.Percent, 150, 0, 0, 0, []))).Error);
         Assert.Single(Ok(await shop.Send(new GetSalesSchemesQuery())));
 
         var terms = Ok(await shop.Send(new GetSalesTermsQuery(shop.Customer, DateTime.Today)));
