@@ -70,7 +70,7 @@ public sealed class CancelProductionCommandHandler(
                     e.Quantity > 0 ? StockTransactionType.Adjustment : StockTransactionType.Consumption,
                     -e.Quantity, e.UnitCost,
                     DocumentReferenceType.ProductionOrder, order.Id, order.DocumentNumber,
-                    $"Cancelled {order.DocumentNumber}"),
+                    $"Cancelled {order.DocumentNumber}", Date: request.Date),
                     userId, ct);
 
             // And reverse the GL the same way (dated at the request date, stamped

@@ -63,7 +63,7 @@ public sealed class IssueProductionMaterialsCommandHandler : IRequestHandler<Iss
         var userId = _currentUser.UserId?.ToString() ?? _currentUser.Username;
         try
         {
-            var (materials, totalCost) = await ProductionIssue.IssueAsync(_inventory, companyId, order, userId, ct);
+            var (materials, totalCost) = await ProductionIssue.IssueAsync(_inventory, companyId, order, request.Date, userId, ct);
 
             Guid? issueJournal = null;
             // A zero-cost issue posts no journal; the order is still marked issued, with a null
@@ -184,7 +184,7 @@ public sealed class CompleteProductionCommandHandler : IRequestHandler<CompleteP
             var materialsJson = order.MaterialsJson;
             if (!viaWip)
             {
-                var (materials, drawn) = await ProductionIssue.IssueAsync(_inventory, companyId, order, userId, ct);
+                var (materials, drawn) = await ProductionIssue.IssueAsync(_inventory, companyId, order, request.Date, userId, ct);
                 materialsCost = drawn;
                 materialsJson = JsonSerializer.Serialize(materials);
             }
@@ -205,7 +205,7 @@ public sealed class CompleteProductionCommandHandler : IRequestHandler<CompleteP
                 await _inventory.RecordMovementAsync(companyId, new StockMovementRequest(
                     order.ProductId, order.WarehouseId, StockTransactionType.Production,
                     made, cost, DocumentReferenceType.ProductionOrder, order.Id, order.DocumentNumber,
-                    Notes: $"Made on {order.DocumentNumber}"), userId, ct);
+                    Notes: $"Made on {order.DocumentNumber}", Date: request.Date), userId, ct);
             }
 
             // ── Books ──────────────────────────────────────────────────────────────

@@ -146,7 +146,7 @@ public sealed class CreateProductionOrderCommandHandler
 internal static class ProductionIssue
 {
     public static async Task<(List<ProductionMaterial> Materials, decimal Total)> IssueAsync(
-        IInventoryService inventory, Guid companyId, ProductionOrder order, string userId, CancellationToken ct)
+        IInventoryService inventory, Guid companyId, ProductionOrder order, DateTime date, string userId, CancellationToken ct)
     {
         var materials = new List<ProductionMaterial>();
         decimal total = 0;
@@ -162,7 +162,7 @@ internal static class ProductionIssue
             var result = await inventory.RecordMovementAsync(companyId, new StockMovementRequest(m.ProductId,
                 order.MaterialsFrom, StockTransactionType.ProductionConsume, -m.Required,
                 stock?.AverageCost ?? 0, DocumentReferenceType.ProductionOrder, order.Id,
-                order.DocumentNumber, "Materials for " + order.DocumentNumber), userId, ct);
+                order.DocumentNumber, "Materials for " + order.DocumentNumber, Date: date), userId, ct);
             // The total is the sum of already-rounded line costs, so it always matches the lines
             // shown.
             var cost = Math.Round(result.IssueCost, 2);

@@ -27,11 +27,14 @@ public class ManufacturingTests
 
         var order = Ok(await host.SendAsync(new CreateProductionOrderCommand(recipe, table, shop.Main, DateTime.Today, 2m)));
         Assert.Equal([8m, 2m], order.Materials.OrderBy(m => m.Code == "G-1").Select(m => m.Required));
-        order = Ok(await host.SendAsync(new IssueProductionMaterialsCommand(order.Id, DateTime.Today)));
+        order = Ok(await host.SendAsync(new IssueProductionMaterialsCommand(order.Id, DateTime.Today.AddDays(-2))));
         Assert.Equal((12m, 8m), (await shop.OnHand(shop.Widget, shop.Main), await shop.OnHand(shop.Gadget, shop.Main)));
         Assert.Equal(38m, order.MaterialsCost);
 
-        var done = Ok(await host.SendAsync(new CompleteProductionCommand(order.Id, DateTime.Today, 2m)));
+        var done = Ok(await host.SendAsync(new CompleteProductionCommand(order.Id, DateTime.Today.AddDays(-1), 2m)));
+        // Stock moves on the dates the materials were issued and the goods were made.
+        Assert.Equal([DateTime.Today.AddDays(-2), DateTime.Today.AddDays(-1)], await shop.Read(db => db.StockLedgerEntries
+            .Where(e => e.ReferenceId == order.Id).Select(e => e.TransactionDate).Distinct().OrderBy(d => d).ToListAsync()));
         Assert.Equal(ProductionStatus.Completed, done.Status);
         Assert.Equal(2m, await shop.OnHand(table, shop.Main));
         Assert.Equal(done.UnitCost, await shop.Read(db => db.ProductStocks.Where(s => s.ProductId == table).Select(s => s.AverageCost).FirstAsync()));
