@@ -23,6 +23,10 @@ public sealed class ConfirmMyPasswordCommandHandler(
             return Result.Failure("Sign in again.");
 
         var user = await db.Users.FirstOrDefaultAsync(u => u.Id == me && !u.IsDeleted, ct);
+        // An account in a joined group signs in with its root's password, held in the root's group.
+        if (user?.LinkedToId is { } rootId)
+            using (CurrentCompanyAccessor.Push(null, null))
+                user = await db.Users.FirstOrDefaultAsync(u => u.Id == rootId && !u.IsDeleted, ct);
         if (user is null || !user.IsActive)
             return Result.Failure("Sign in again.");
         // A locked account is refused before the password is verified, so no guess is tried while

@@ -167,8 +167,10 @@ public sealed partial class LoginCommandHandler : IRequestHandler<LoginCommand, 
         if (string.IsNullOrWhiteSpace(deviceId) || deviceId == "unknown")
             return false;
 
+        // A session in a joined group's business is held by the account linked to this person.
         return await _context.SignInSessions.AsNoTracking()
-            .AnyAsync(s => s.UserId == userId && s.DeviceId == deviceId, cancellationToken);
+            .AnyAsync(s => s.DeviceId == deviceId && (s.UserId == userId
+                || _context.Users.Any(u => u.Id == s.UserId && u.LinkedToId == userId)), cancellationToken);
     }
 
     /// <summary>

@@ -1,4 +1,5 @@
 using Lornelor.Api;
+using Lornelor.Application.Common;
 using Lornelor.Application.Common.Exceptions;
 using Lornelor.Application.Common.Interfaces;
 using Lornelor.Application.Common.Licensing;
@@ -7,7 +8,9 @@ using Lornelor.Application.Features.Auth;
 using Lornelor.Application.Features.Auth.Commands;
 using Lornelor.Application.Features.Company;
 using Lornelor.Domain.Enums;
+using Lornelor.Infrastructure.Services;
 using Lornelor.Shared.Contracts;
+using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
@@ -100,6 +103,36 @@ public class SignInTests
         Assert.Null(await SwitchTo(third.CompanyId));
         var switched = await SwitchTo(second.CompanyId);
         Assert.Equal((second.CompanyId, (int)UserRole.Manager), (switched!.CompanyId, switched.Role));
+    }
+
+    [Fact]
+    public async Task A_joined_group_account_keeps_its_computer_known_and_unlocks_with_the_person_s_password()
+    {
+        await using var host = new TestHost();
+        await host.SignUpAsync(Email, Password);
+        var second = await host.SignUpAsync("second@example.com", shop: "Second Traders");
+        await host.SendAsync(new InvitePersonCommand("Owner", Email, [new BusinessAccessInput(second.CompanyId, UserRole.Manager)]));
+        await host.SignInAsync(Email, Password);
+        await host.SendAsync(new AcceptInvitationCommand(Assert.Single((await host.SendAsync(new GetMyInvitationsQuery())).Value).Id));
+        await host.SendAsync(new SaveSignInSafetyCommand(true, 15));
+
+        Task<Result<LoginResult>> OnPc(string? code) => host.WithScopeAsync(sp =>
+        {
+            sp.GetRequiredService<DeviceService>().DeviceId = "PC-1";
+            return sp.GetRequiredService<ISender>().Send(new LoginCommand(Email, Password, SignInCode: code, BusinessId: second.CompanyId));
+        });
+        Assert.StartsWith(TwoStepSignIn.CodeNeeded, (await OnPc(null)).Error);
+        Assert.True((await OnPc(host.CodeMailedTo(Email))).IsSuccess);
+        var again = await OnPc(null);
+        Assert.True(again.IsSuccess, again.Error);
+
+        var unlocked = await host.WithScopeAsync(async sp =>
+        {
+            var opened = await Sessions.OpenAsync(sp, again.Value, default);
+            await Sessions.ResumeAsync(sp, sp.GetRequiredService<TokenService>().Read(opened.AccessToken, DateTime.UtcNow)!, default);
+            return await sp.GetRequiredService<ISender>().Send(new ConfirmMyPasswordCommand(Password));
+        });
+        Assert.True(unlocked.IsSuccess, unlocked.Error);
     }
 
     static DateTime ApplicationUserDate() => Lornelor.Domain.Entities.ApplicationUser.PakistanDate(DateTime.UtcNow).Date;
