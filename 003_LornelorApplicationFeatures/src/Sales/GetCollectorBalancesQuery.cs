@@ -50,7 +50,7 @@ public sealed class GetCollectorBalancesQueryHandler : IRequestHandler<GetCollec
                         !u.IsDeleted &&
                         !u.IsLornelorSupport &&
                         u.IsActive &&
-                        (u.Role == UserRole.Collector || u.Role == UserRole.SalesRepresentative));
+                        (u.Role == UserRole.Salesman || u.Role == UserRole.Cashier));
 
         // Non-managers are limited to their own row. The earlier return ensures currentUserId is
         // non-null here. A collector who is inactive or deleted gets an empty list, not a failure.

@@ -60,14 +60,14 @@ public sealed class GetCollectorStatementQueryHandler : IRequestHandler<GetColle
             .ToListAsync(cancellationToken);
 
         // Cancelled and draft invoices are excluded; only paid invoices and POS sales paid in cash
-        // count as money collected.
+        // count as money collected (of a POS sale split across tenders, only its cash part).
         var invoiceRows = await _context.SalesInvoices.AsNoTracking()
             .Where(i => i.CompanyId == company.Id && !i.IsDeleted &&
                         i.CollectedByUserId == collector.Id &&
                         i.Status != DocumentStatus.Cancelled &&
                         i.Status != DocumentStatus.Draft &&
                         (i.PaymentMode == InvoicePaymentMode.Paid ||
-                         (i.IsPosSale && i.PosPaymentMethod == PosPaymentMethod.Cash)))
+                         (i.IsPosSale && (i.PosPaymentMethod == PosPaymentMethod.Cash || i.PosCashPaid > 0))))
             .Select(i => new
             {
                 ReceiptDate = i.InvoiceDate,
@@ -76,7 +76,7 @@ public sealed class GetCollectorStatementQueryHandler : IRequestHandler<GetColle
                     ? "POS cash sale"
                     : "Paid invoice (cash)",
                 Kind = "Collection",
-                Debit = i.TotalAmount,
+                Debit = i.IsPosSale && i.PosCashPaid + i.PosCardPaid + i.PosWalletPaid > 0 ? i.PosCashPaid : i.TotalAmount,
                 Credit = 0m
             })
             .ToListAsync(cancellationToken);

@@ -1,4 +1,6 @@
 using Lornelor.Application.Features.Auth.Commands;
+using Lornelor.Application.Features.Pos;
+using Lornelor.Application.Features.Purchases;
 using Lornelor.Application.Features.Returns;
 using Lornelor.Application.Features.Sales;
 using Lornelor.Domain.Enums;
@@ -31,6 +33,21 @@ public class CollectorsTests
         Assert.Equal(300m, statement.AmountOwed);
         Assert.Equal([800m, 0m], statement.Lines.Select(l => l.Debit));
         Assert.Equal(300m, statement.Lines[^1].Balance);
+    }
+
+    [Fact]
+    public async Task Cashiers_till_cash_of_a_split_sale_is_owed_and_on_the_statement()
+    {
+        await using var shop = await OpenAsync();
+        var cashier = Ok(await shop.Send(new CreateUserCommand("sana", "Sana Malik", "sana@example.com", "Secret#2024", UserRole.Cashier)));
+        await shop.Host.SignInAsync("sana", "Secret#2024");
+        // 354 with tax: card 100, wallet 50, cash 204.
+        Ok(await shop.Send(new ProcessPosSaleCommand(shop.Warehouse, [new DocumentLineInput(shop.Tea, 3, 100)], 204,
+            PosPaymentMethod.Card, CardPaid: 100, WalletPaid: 50)));
+        await shop.Host.SignInAsync("owner@example.com", "Secret#2024");
+
+        Assert.Equal(204m, Ok(await shop.Send(new GetCollectorBalancesQuery())).Single(b => b.UserId == cashier).AmountOwed);
+        Assert.Equal([204m], Ok(await shop.Send(new GetCollectorStatementQuery(cashier))).Lines.Select(l => l.Debit));
     }
 
     [Fact]
