@@ -37,6 +37,11 @@ internal static class ReturnMath
                 && x.r.Status != DocumentStatus.Cancelled)
             .Select(x => new { x.l.ProductId, x.l.Quantity })
             .ToListAsync(ct);
+        // Goods a credit note against the invoice took back are back as well.
+        returned.AddRange(await context.CustomerCreditNotes
+            .Where(n => n.CompanyId == companyId && n.SalesInvoiceId == invoiceId && !n.IsDeleted)
+            .SelectMany(n => n.Lines.Where(l => !l.IsDeleted).Select(l => new { l.ProductId, l.Quantity }))
+            .ToListAsync(ct));
 
         // Service lines and lines with no positive quantity never appear as returnable, so a
         // request naming only such a product fails the lookup below.
@@ -100,6 +105,11 @@ internal static class ReturnMath
                 && x.r.Status != DocumentStatus.Cancelled)
             .Select(x => new { x.l.ProductId, x.l.Quantity })
             .ToListAsync(ct);
+        // So are goods a debit note against the bill sent back.
+        returned.AddRange(await context.SupplierDebitNotes
+            .Where(n => n.CompanyId == companyId && n.PurchaseInvoiceId == billId && !n.IsDeleted)
+            .SelectMany(n => n.Lines.Where(l => !l.IsDeleted).Select(l => new { l.ProductId, l.Quantity }))
+            .ToListAsync(ct));
 
         var lines = bill.Lines
             .Where(l => l.Quantity > 0)

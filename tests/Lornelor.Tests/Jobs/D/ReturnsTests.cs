@@ -1,6 +1,7 @@
 using Lornelor.Application.Features.Parties;
 using Lornelor.Application.Features.Purchases;
 using Lornelor.Application.Features.Returns;
+using Lornelor.Application.Features.Sales;
 using Lornelor.Domain.Enums;
 using Xunit;
 using static Lornelor.Tests.Jobs.D.SalesShop;
@@ -35,6 +36,9 @@ public class ReturnsTests
         Ok(await shop.Send(new CancelReturnCommand(ReturnKind.Sales, back.ReturnId, "Entered twice")));
         Assert.Equal(40m, await shop.StockAsync(shop.Tea));
         Assert.Equal(2000m, await shop.BalanceAsync());
+        // What a credit note took back can't come back again on a return.
+        Ok(await shop.Send(new CreateCustomerCreditNoteCommand(shop.Customer, 0, Lines: [new DocumentLineInput(shop.Tea, 2, 100)], SalesInvoiceId: invoice.Id)));
+        Assert.StartsWith("Only 8 of Green Tea Box", (await shop.Send(new CreateSalesReturnCommand(invoice.Id, [new(shop.Tea, 9)]))).Error);
 
         // A purchase bill of 10 tea at 60, then 3 sent back to the supplier.
         var supplier = Ok(await shop.Send(new CreateSupplierCommand("", "Tea Growers")));
@@ -44,5 +48,7 @@ public class ReturnsTests
         Assert.Equal(180m, sent.TotalAmount);
         Assert.Equal(47m, await shop.StockAsync(shop.Tea));
         Assert.Equal(0m, (await shop.BooksAsync(sent.ReturnId)).Values.Sum());
+        Ok(await shop.Send(new CreateSupplierDebitNoteCommand(supplier, 0, Lines: [new DocumentLineInput(shop.Tea, 2, 60)], PurchaseInvoiceId: bill.Id)));
+        Assert.StartsWith("Only 5 of Green Tea Box", (await shop.Send(new CreatePurchaseReturnCommand(bill.Id, [new(shop.Tea, 6)]))).Error);
     }
 }
