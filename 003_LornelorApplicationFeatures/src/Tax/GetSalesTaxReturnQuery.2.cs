@@ -147,8 +147,11 @@ public sealed partial class GetSalesTaxReturnQueryHandler : IRequestHandler<GetS
         var notes = await _db.CustomerCreditNotes.AsNoTracking()
             .Where(n => n.CompanyId == companyId && !n.IsDeleted && n.CreditDate >= from && n.CreditDate < to && n.TaxAmount > 0)
             .OrderBy(n => n.CreditDate).ThenBy(n => n.DocumentNumber)
-            .Select(n => new { n.DocumentNumber, n.CreditDate, n.CustomerId, n.SubTotal, n.TaxAmount })
+            .Select(n => new { n.DocumentNumber, n.CreditDate, n.CustomerId, n.SubTotal, n.TaxAmount, n.SalesInvoiceId })
             .ToListAsync(ct);
+        // A note against a sale took back its share of the sale's further tax, as it was booked.
+        var noteSaleIds = notes.Where(n => n.SalesInvoiceId.HasValue).Select(n => n.SalesInvoiceId!.Value).Distinct().ToList();
+        var noteSales = await _db.SalesInvoices.AsNoTracking().Where(i => noteSaleIds.Contains(i.Id)).ToDictionaryAsync(i => i.Id, ct);
 
         var noteCustomerIds = notes.Select(n => n.CustomerId).Distinct().ToList();
         var noteCustomerNames = await _db.Customers.AsNoTracking()
@@ -161,7 +164,8 @@ public sealed partial class GetSalesTaxReturnQueryHandler : IRequestHandler<GetS
             rows.Add(new SalesRegisterRow(
                 c?.NTNCNIC ?? "", c?.Cnic ?? "", noteCustomerNames.GetValueOrDefault(n.CustomerId, "Customer"),
                 BuyerType(c?.RegistrationType, c?.NTNCNIC), ownProvince, c?.Province ?? "", "Credit Note", n.DocumentNumber, n.CreditDate, "", "", "", "Credit note",
-                0m, "", -n.SubTotal, 0m, -n.TaxAmount, 0m, "", ""));
+                0m, "", -n.SubTotal, 0m, -n.TaxAmount,
+                n.SalesInvoiceId is { } saleId && noteSales.TryGetValue(saleId, out var sale) ? -Sales.OtherTaxes.Share(sale, n.SubTotal).FurtherTax : 0m, "", ""));
         }
 
         // Purchase side: bills, goods declarations, supplier returns, debit notes,

@@ -46,5 +46,10 @@ public class SalesTaxReturnTests
         SalesShop.Ok(await shop.Send(new VoidSalesInvoiceCommand(second.Id, "Wrong buyer")));
         Assert.Equal(360m, SalesShop.Ok(await shop.Send(new GetSalesTaxReturnQuery(today.Year, today.Month))).OutputTax);
         Assert.Equal(360m, SalesShop.Ok(await shop.Send(new GetSection8BQuery())).Months[0].Output);
+
+        // A credit note against a sale with further tax takes back its share of it: 8 of the 80.
+        var further = SalesShop.Ok(await shop.Send(shop.Invoice(taxPercent: 18) with { FurtherTaxPercent = 4 }));
+        SalesShop.Ok(await shop.Send(new CreateCustomerCreditNoteCommand(shop.Customer, 0, SalesTaxAmount: 36, Lines: [new DocumentLineInput(shop.Tea, 2, 100)], SalesInvoiceId: further.Id)));
+        Assert.Equal(72m, SalesShop.Ok(await shop.Send(new GetSalesTaxReturnQuery(today.Year, today.Month))).FurtherTax);
     }
 }
