@@ -39,6 +39,7 @@ public sealed class GetDashboardSummaryQueryHandler : IRequestHandler<GetDashboa
         // All periods come from the same instant. Today starts at local midnight, so an invoice
         // due today is not yet overdue.
         var todayStart = now.Date;
+        var tomorrow = todayStart.AddDays(1);
         var monthStart = new DateTime(now.Year, now.Month, 1);
         var yearStart = new DateTime(now.Year, 1, 1);
 
@@ -54,7 +55,7 @@ public sealed class GetDashboardSummaryQueryHandler : IRequestHandler<GetDashboa
         // today and month totals are conditional sums in the same grouped query.
         var sales = await _context.SalesInvoices.AsNoTracking()
             .ForReporting(companyId)
-            .Where(i => i.InvoiceDate >= yearStart)
+            .Where(i => i.InvoiceDate >= yearStart && i.InvoiceDate < tomorrow)
             .GroupBy(i => 1)
             .Select(g => new
             {
@@ -71,7 +72,7 @@ public sealed class GetDashboardSummaryQueryHandler : IRequestHandler<GetDashboa
             .Where(i => i.CompanyId == companyId
                         && !i.IsDeleted
                         && i.Status != DocumentStatus.Cancelled
-                        && i.InvoiceDate >= monthStart)
+                        && i.InvoiceDate >= monthStart && i.InvoiceDate < tomorrow)
             .GroupBy(i => 1)
             .Select(g => new
             {

@@ -43,5 +43,10 @@ public class DashboardTests
         Assert.Equal(300m, chart.Sum(p => p.Amount));
         Assert.Equal(0m, (await host.SendAsync(new GetPurchaseChartDataQuery(7))).Value.Sum(p => p.Amount));
         Assert.True((await host.SendAsync(new GetDashboardAlertsQuery())).IsSuccess);
+
+        // A bill dated tomorrow is not one of today's sales.
+        await s.SellAsync(host, DateTime.Today.AddDays(1));
+        summary = (await host.SendAsync(new GetDashboardSummaryQuery())).Value;
+        Assert.Equal((300m, 2), (summary.SalesToday, summary.SalesTodayCount));
     }
 }
