@@ -169,7 +169,7 @@ public static class StockTracking
             // The row records request.ReferenceId, which is what later by-reference lookups match
             // against.
             db.StockBatchMovements.Add(new StockBatchMovement(companyId, batch.Id, product.Id, request.WarehouseId, ledgerEntryId, change, (int)request.ReferenceType,
-                request.ReferenceId, request.ReferenceNumber, DateTime.UtcNow, product.DeviceId, userId));
+                request.ReferenceId, request.ReferenceNumber, request.Date ?? DateTime.UtcNow, product.DeviceId, userId));
         }
     }
 

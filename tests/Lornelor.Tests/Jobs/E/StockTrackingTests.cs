@@ -25,7 +25,7 @@ public class StockTrackingTests
             new DocumentLineInput(shop.Widget, 6m, 10m, BatchNo: "B1", ExpiryDate: today.AddDays(30)),
             new DocumentLineInput(shop.Widget, 4m, 10m, BatchNo: "B2", ExpiryDate: today.AddDays(10)),
             new DocumentLineInput(shop.Gadget, 2m, 20m, Serials: "SN-1, SN-2"),
-        ])));
+        ], Date: today.AddDays(-2))));
         var batches = Ok(await host.SendAsync(new GetBatchesQuery()));
         Assert.Equal([("B2", 4m, 10), ("B1", 6m, 30)], batches.Select(b => (b.BatchNo, b.Quantity, b.DaysLeft ?? 0)));
         Assert.Equal("B2", Assert.Single(Ok(await host.SendAsync(new GetBatchesQuery(ExpiringWithinDays: 15)))).BatchNo);
@@ -36,6 +36,7 @@ public class StockTrackingTests
         Assert.Equal(("B1", 5m), (left.BatchNo, left.Quantity));
         var moves = Ok(await host.SendAsync(new GetBatchMovementsQuery(left.BatchId)));
         Assert.Equal([6m, -1m], moves.Select(m => m.Quantity));
+        Assert.Equal(today.AddDays(-2), moves[0].Date);
 
         var serials = Ok(await host.SendAsync(new GetSerialNumbersQuery(InStockOnly: true)));
         Assert.Equal(["SN-1", "SN-2"], serials.Select(s => s.Serial).Order());
