@@ -95,7 +95,7 @@ public sealed class ProcessDueRecurringInvoicesCommandHandler
                 }
 
                 var generated = await GenerateOccurrenceAsync(schedule, occurrence, cancellationToken);
-                // A null result means one of three things: the source invoice is gone, it has no
+                // A null result means one of three things: the source invoice is gone or voided, it has no
                 // usable lines, or every creation attempt failed. In each case the schedule is
                 // deactivated.
                 if (generated is null)
@@ -127,7 +127,8 @@ public sealed class ProcessDueRecurringInvoicesCommandHandler
             .Include(i => i.Lines)
             .FirstOrDefaultAsync(i => i.Id == schedule.SourceInvoiceId
                                       && i.CompanyId == schedule.CompanyId
-                                      && !i.IsDeleted, cancellationToken);
+                                      && !i.IsDeleted
+                                      && i.Status != Lornelor.Domain.Enums.DocumentStatus.Cancelled, cancellationToken);
 
         if (source is null)
         {

@@ -44,18 +44,20 @@ public class InvoiceScheduleTests
     public async Task Recurring_invoice_makes_one_draft_per_due_date()
     {
         await using var shop = await OpenAsync();
-        // Issued a week ago, weekly: due again today.
-        Ok(await shop.Send(shop.Invoice() with
+        // Issued a week ago, weekly: due again today. A voided one makes no more.
+        var weekly = shop.Invoice() with
         {
             InvoiceDate = DateTime.Today.AddDays(-7), Recurring = new RecurringInvoiceInput(true, RecurringFrequency.Weekly, NextRunOn: DateTime.Today),
-        }));
+        };
+        Ok(await shop.Send(weekly));
+        Ok(await shop.Send(new VoidSalesInvoiceCommand(Ok(await shop.Send(weekly)).Id)));
 
         var run = Ok(await shop.Send(new ProcessDueRecurringInvoicesCommand()));
         Assert.Equal((1, 0), (run.DraftCount, run.ConfirmedCount));
         Assert.Equal(0, Ok(await shop.Send(new ProcessDueRecurringInvoicesCommand())).TotalCount);
         var made = await shop.Db(db => db.SalesInvoices.SingleAsync(i => i.InvoiceNumber == run.InvoiceNumbers[0]));
         Assert.Equal((DocumentStatus.Draft, 2000m), (made.Status, made.TotalAmount));
-        Assert.Equal(DateTime.Today.AddDays(7), await shop.Db(db => db.RecurringInvoiceSchedules.Select(s => s.NextRunOn).SingleAsync()));
+        Assert.Equal(DateTime.Today.AddDays(7), await shop.Db(db => db.RecurringInvoiceSchedules.Where(s => s.IsActive).Select(s => s.NextRunOn).SingleAsync()));
     }
 
     [Fact]
