@@ -29,7 +29,8 @@ public sealed class ScheduleInvoiceReminderCommandHandler
         var invoice = await _context.SalesInvoices
             .AsNoTracking()
             .FirstOrDefaultAsync(
-                i => i.Id == request.InvoiceId && i.CompanyId == companyId && !i.IsDeleted,
+                i => i.Id == request.InvoiceId && i.CompanyId == companyId && !i.IsDeleted
+                     && i.Status != Lornelor.Domain.Enums.DocumentStatus.Cancelled,
                 cancellationToken);
 
         if (invoice is null)

@@ -75,5 +75,7 @@ public class InvoiceScheduleTests
 
         Assert.False(string.IsNullOrEmpty(Ok(await shop.Send(new ScheduleInvoiceReminderCommand(soon.Id)))));
         Assert.Equal("This invoice has no due date.", (await shop.Send(new ScheduleInvoiceReminderCommand(none.Id))).Error);
+        Ok(await shop.Send(new VoidSalesInvoiceCommand(soon.Id)));
+        Assert.Equal("Invoice not found.", (await shop.Send(new ScheduleInvoiceReminderCommand(soon.Id))).Error);
     }
 }
