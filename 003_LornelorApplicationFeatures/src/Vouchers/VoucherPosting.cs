@@ -141,13 +141,18 @@ internal sealed partial class VoucherPosting
 
         // Transfers and expense claims do not take alreadyApplied; only notes and the remaining
         // kinds use it.
-        return kind is VoucherKind.DebitNote or VoucherKind.CreditNote
+        var (plan, error) = kind is VoucherKind.DebitNote or VoucherKind.CreditNote
             ? await PlanAsync(companyId, kind, request, alreadyApplied, request.VoucherDate, cancellationToken)
         : kind == VoucherKind.Transfer
             ? await PrepareTransferAsync(companyId, request, request.VoucherDate, cancellationToken)
         : kind == VoucherKind.Expense
             ? await PrepareClaimAsync(companyId, request, request.VoucherDate, cancellationToken)
         : await PrepareVoucherAsync(companyId, kind, request, request.VoucherDate, alreadyApplied, cancellationToken);
+        // Cheque details are kept on a receipt, payment or transfer paid by cheque, as PlanPrepareAsync does.
+        return plan is not null && kind is VoucherKind.Receipt or VoucherKind.Payment or VoucherKind.Transfer
+            && request.PaymentMethod == VoucherPaymentMethod.Cheque
+            ? (plan with { ChequeDate = request.ChequeDate?.Date, ChequeBank = string.IsNullOrWhiteSpace(request.ChequeBank) ? null : request.ChequeBank.Trim() }, null)
+            : (plan, error);
     }
 
     /// <summary>

@@ -35,7 +35,8 @@ public class VouchersTests
         // Payment split over two expense heads.
         var pv = await host.SendAsync(new SaveVoucherCommand(null, VoucherKind.Payment, VoucherMode.General, today,
             CashBankAccountId: cash, Party: VoucherParty.OtherAccount,
-            Splits: [new(rent, 3_000m, "June rent"), new(power, 1_000m, "Electricity")], Narration: "Office"));
+            Splits: [new(rent, 3_000m, "June rent"), new(power, 1_000m, "Electricity")], Narration: "Office",
+            PaymentMethod: VoucherPaymentMethod.Cheque, ChequeBank: "MCB"));
         Assert.True(pv.IsSuccess, pv.Error);
         Assert.Equal(4_000m, pv.Value.Amount);
         Assert.Equal([(4_000m, 4_000m)], await Books.EntriesForAsync(host, pv.Value.VoucherId));
@@ -63,7 +64,7 @@ public class VouchersTests
             CashBankAccountId: cash, Party: VoucherParty.OtherAccount, PartyId: rent, Amount: 100m)));
         Assert.True(check.IsSuccess, check.Error);
         var detail = (await host.SendAsync(new GetVoucherByIdQuery(pv.Value.VoucherId))).Value;
-        Assert.Equal((4_000m, 2), (detail.Amount, detail.Splits!.Count));
+        Assert.Equal((4_000m, 2, "MCB"), (detail.Amount, detail.Splits!.Count, detail.ChequeBank));
         var list = (await host.SendAsync(new GetVouchersQuery(VoucherKind.Payment))).Value;
         Assert.Equal(pv.Value.VoucherNumber, Assert.Single(list).VoucherNumber);
         Assert.Equal(1, (await host.SendAsync(new CountVouchersQuery(VoucherKind.Receipt))).Value);
