@@ -119,7 +119,7 @@ public sealed class ProcessDueRecurringVouchersCommandHandler
                         ? $"Repeats {src.VoucherNumber}" : src.Narration,
                     PaymentMethod: src.PaymentMethod,
                     PayeeName: src.PayeeName,
-                    Splits: src.Party == Domain.Enums.VoucherParty.Expense
+                    Splits: src.Party == Domain.Enums.VoucherParty.Account
                         ? src.Splits?.Select(sp => new VoucherSplitInput(sp.AccountId, sp.Amount, sp.Narration)).ToList()
                         : null,
                     Withholding: src.Withholding);

@@ -41,10 +41,10 @@ internal sealed partial class VoucherPosting
             return (null, "Choose how the money was paid.");
         }
 
-        // Split lines apply only to a General voucher against other accounts. In that case partyId
-        // is taken from the first non-zero split line's account, so a split with every amount zero
-        // fails the party check below.
-        var split = party == VoucherParty.OtherAccount && request.Mode == VoucherMode.General && request.Splits is { Count: > 0 };
+        // Split lines apply only to a General (or recurring) voucher against other accounts. In that
+        // case partyId is taken from the first non-zero split line's account, so a split with every
+        // amount zero fails the party check below.
+        var split = party == VoucherParty.OtherAccount && request.Mode is VoucherMode.General or VoucherMode.Recurring && request.Splits is { Count: > 0 };
         var partyId = split ? request.Splits!.FirstOrDefault(s => s.Amount != decimal.Zero)?.AccountId : request.PartyId;
         if (party is null || partyId is not { } pid || pid == Guid.Empty)
         {

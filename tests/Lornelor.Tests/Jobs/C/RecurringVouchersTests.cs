@@ -38,4 +38,22 @@ public class RecurringVouchersTests
         Assert.True((await host.SendAsync(new StopRecurringVoucherCommand(schedule.Value))).IsSuccess);
         Assert.False(Assert.Single((await host.SendAsync(new GetRecurringVouchersQuery())).Value).IsActive);
     }
+
+    [Fact]
+    public async Task A_split_payment_repeats_with_each_of_its_lines()
+    {
+        await using var host = new TestHost();
+        await host.SignUpAsync();
+        var (cash, capital) = (await Books.AccountAsync(host, "1101001"), await Books.AccountAsync(host, "3101001"));
+        var (rent, power) = (await Books.AccountAsync(host, "6101002"), await Books.AccountAsync(host, "6101003"));
+        var today = DateTime.Today;
+        await host.SendAsync(new SaveVoucherCommand(null, VoucherKind.Journal, VoucherMode.General, today,
+            JournalLines: [new(cash, 5_000m, 0m), new(capital, 0m, 5_000m)]));
+        var pv = await host.SendAsync(new SaveVoucherCommand(null, VoucherKind.Payment, VoucherMode.General, today,
+            CashBankAccountId: cash, Party: VoucherParty.OtherAccount, Splits: [new(rent, 1_000m), new(power, 500m)]));
+        Assert.True((await host.SendAsync(new SaveRecurringVoucherCommand(null, pv.Value.VoucherId, RecurringFrequency.Monthly, today, null))).IsSuccess);
+
+        Assert.Single((await host.SendAsync(new ProcessDueRecurringVouchersCommand())).Value);
+        Assert.Equal((2_000m, 1_000m), (await Books.BalanceAsync(host, "6101002"), await Books.BalanceAsync(host, "6101003")));
+    }
 }
