@@ -57,7 +57,7 @@ public static class Endpoints
         {
             var request = await http.Request.ReadFromJsonAsync<SwitchBusinessRequest>(Json, http.RequestAborted);
             var switched = request is null ? null : await Sessions.SwitchAsync(http.RequestServices, request.BusinessId, http.RequestAborted);
-            return switched is null ? Error(403, "You don't have access to this business.") : Results.Ok(switched);
+            return switched is null || switched.IsFailure ? Error(403, switched?.Error ?? Sessions.NoAccess) : Results.Ok(switched.Value);
         });
     }
 

@@ -1,3 +1,4 @@
+using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
 using Lornelor.Application.Features.Auth;
 using Lornelor.Application.Features.Auth.Commands;
@@ -71,7 +72,7 @@ public static class Sessions
         var user = await db.Users.IgnoreQueryFilters().FirstOrDefaultAsync(u => u.Id == row.UserId, ct);
         if (session is null || !session.AcceptsRefresh(id) || user is null || !user.IsActive) return null;
         var access = await AccountAccess.InBusinessAsync(db, user, session.CompanyId, ct);
-        if (access is null) return null;
+        if (access is null || await TrialOverAsync(db, session.CompanyId, ct) is not null) return null;
         session.Resume(DateTime.UtcNow);
         var response = await IssueAsync(services, session, user.Username, user.FullName, (int)access.Role,
             await TeamRoleRules.PermissionsAsync(db, session.CompanyId, access, ct), user.MustChangePassword, null, ct);
@@ -81,18 +82,19 @@ public static class Sessions
     }
 
     /// <summary>Moves the caller's session to another business they have access to.</summary>
-    public static async Task<TokenResponse?> SwitchAsync(IServiceProvider services, Guid businessId, CancellationToken ct)
+    public static async Task<Result<TokenResponse>> SwitchAsync(IServiceProvider services, Guid businessId, CancellationToken ct)
     {
         var db = services.GetRequiredService<IApplicationDbContext>();
         var current = services.GetRequiredService<CurrentUserService>();
         var session = await db.SignInSessions.IgnoreQueryFilters().FirstOrDefaultAsync(s => s.Id == current.SessionId, ct);
         var user = await db.Users.IgnoreQueryFilters().FirstOrDefaultAsync(u => u.Id == current.UserId, ct);
-        if (session is null || user is null) return null;
+        if (session is null || user is null) return Result.Failure<TokenResponse>(NoAccess);
         // Found as sign-in finds it: with a confirmed email, the business may be reached through another
         // account of the person's (a group joined by invitation).
         var account = (await EmailFamily.BusinessesAsync(db, user, ct)).FirstOrDefault(f => f.Business.Id == businessId).Account;
         var access = account is null ? null : await AccountAccess.InBusinessAsync(db, account, businessId, ct);
-        if (access is null) return null;
+        if (access is null) return Result.Failure<TokenResponse>(NoAccess);
+        if (await TrialOverAsync(db, businessId, ct) is { } trialEnded) return Result.Failure<TokenResponse>(trialEnded);
         if (account!.Id == user.Id) session.MoveTo(businessId, session.LicenseKey);
         else
         {
@@ -100,8 +102,17 @@ public static class Sessions
             session.End(DateTime.UtcNow);
             db.SignInSessions.Add(session = new SignInSession(businessId, account.Id, session.DeviceId, session.LicenseKey, DateTime.UtcNow));
         }
-        return await IssueAsync(services, session, account.Username, account.FullName, (int)access.Role,
-            await TeamRoleRules.PermissionsAsync(db, businessId, access, ct), account.MustChangePassword, null, ct);
+        return Result.Success(await IssueAsync(services, session, account.Username, account.FullName, (int)access.Role,
+            await TeamRoleRules.PermissionsAsync(db, businessId, access, ct), account.MustChangePassword, null, ct));
+    }
+
+    public const string NoAccess = "You don't have access to this business.";
+
+    /// <summary>Sign-in's refusal when the business's free trial is over (on the Pakistan date), else null.</summary>
+    static async Task<string?> TrialOverAsync(IApplicationDbContext db, Guid businessId, CancellationToken ct)
+    {
+        var company = await db.Companies.IgnoreQueryFilters().AsNoTracking().FirstOrDefaultAsync(c => c.Id == businessId, ct);
+        return company is not null && company.TrialOver(ApplicationUser.PakistanDate(DateTime.UtcNow)) ? company.TrialEndedMessage : null;
     }
 
     /// <summary>Ends the caller's session and revokes its refresh tokens.</summary>

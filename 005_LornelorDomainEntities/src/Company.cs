@@ -143,6 +143,10 @@ public sealed class Company : BaseEntity
     public bool TrialOver(DateTime today) =>
         string.IsNullOrEmpty(LicenseKey) && TrialEndsOn.HasValue && today.Date > TrialEndsOn.Value;
 
+    /// The refusal read when a business whose trial is over is opened.
+    public string TrialEndedMessage =>
+        $"{Name}'s free trial ended on {TrialEndsOn:dd MMM yyyy}. Add your LORNELOR licence key to keep using it.";
+
     // ── Account ───────────────────────────────────────
 
     /// The cloud Account id this Business belongs to, or null until linked.

@@ -163,9 +163,7 @@ public sealed partial class LoginCommandHandler
         // A business on a free trial that has ended, with no licence key, can't be opened.
         var today = ApplicationUser.PakistanDate(now);
         if (company.TrialOver(today))
-            return Result.Failure<LoginResult>(
-                $"{company.Name}'s free trial ended on {company.TrialEndsOn:dd MMM yyyy}. "
-                + "Add your LORNELOR licence key to keep using it.");
+            return Result.Failure<LoginResult>(company.TrialEndedMessage);
 
         var accountCode = account.ClientId is { } clientId
             ? await _context.Clients.AsNoTracking().Where(c => c.Id == clientId).Select(c => c.Code).FirstOrDefaultAsync(cancellationToken)

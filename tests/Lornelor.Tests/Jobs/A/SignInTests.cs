@@ -95,14 +95,24 @@ public class SignInTests
         var invitation = Assert.Single((await host.SendAsync(new GetMyInvitationsQuery())).Value);
         Assert.True((await host.SendAsync(new AcceptInvitationCommand(invitation.Id))).IsSuccess);
 
-        Task<TokenResponse?> SwitchTo(Guid businessId) => host.WithScopeAsync(async sp =>
+        Task<Result<TokenResponse>> SwitchTo(Guid businessId, TokenResponse? from = null) => host.WithScopeAsync(async sp =>
         {
-            await Sessions.ResumeAsync(sp, sp.GetRequiredService<TokenService>().Read(host.Session!.AccessToken, DateTime.UtcNow)!, default);
+            await Sessions.ResumeAsync(sp, sp.GetRequiredService<TokenService>().Read((from ?? host.Session!).AccessToken, DateTime.UtcNow)!, default);
             return await Sessions.SwitchAsync(sp, businessId, default);
         });
-        Assert.Null(await SwitchTo(third.CompanyId));
-        var switched = await SwitchTo(second.CompanyId);
-        Assert.Equal((second.CompanyId, (int)UserRole.Manager), (switched!.CompanyId, switched.Role));
+        Assert.Equal(Sessions.NoAccess, (await SwitchTo(third.CompanyId)).Error);
+        var switched = (await SwitchTo(second.CompanyId)).Value;
+        Assert.Equal((second.CompanyId, (int)UserRole.Manager), (switched.CompanyId, switched.Role));
+
+        // A business whose free trial is over is refused as sign-in refuses it.
+        await host.WithScopeAsync(async sp =>
+        {
+            var db = sp.GetRequiredService<IApplicationDbContext>();
+            (await db.Companies.IgnoreQueryFilters().SingleAsync(c => c.Id == second.CompanyId)).StartTrial(new DateTime(2026, 11, 1));
+            return await db.SaveChangesAsync(default);
+        });
+        Assert.Equal("Second Traders's free trial ended on 01 Nov 2026. Add your LORNELOR licence key to keep using it.",
+            (await SwitchTo(second.CompanyId, switched)).Error);
     }
 
     [Fact]
