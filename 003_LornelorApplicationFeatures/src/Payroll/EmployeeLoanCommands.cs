@@ -82,9 +82,9 @@ public sealed class RecordEmployeeLoanCommandHandler : IRequestHandler<RecordEmp
         }
 
         string? cashCode = null;
-        // A recovery taken off the pay moves no cash, so it needs no account and posts no journal
-        // here.
-        if (request.Entry != EmployeeLoanEntry.Recovery)
+        // A recovery taken off the pay, or a balance from before LORNELOR, moves no cash, so it
+        // needs no account and posts no journal here.
+        if (request.Entry is not (EmployeeLoanEntry.Recovery or EmployeeLoanEntry.BalanceBroughtForward))
         {
             // An id that is not among the company's eligible accounts is treated the same as no
             // account picked.

@@ -53,4 +53,14 @@ public sealed class EmployeeLoansTests
         Assert.Equal(0m, await staff.Read(db => db.JournalEntryLines.Where(l => !l.IsDeleted && l.AccountCode == "1105002")
             .SumAsync(l => l.DebitAmount - l.CreditAmount)) - 24_000m);
     }
+
+    [Fact]
+    public async Task A_loan_from_before_is_owed_without_moving_cash()
+    {
+        await using var host = new TestHost();
+        var staff = await OpenAsync(host);
+        Ok(await host.SendAsync(new RecordEmployeeLoanCommand(staff.Sara, EmployeeLoanKind.Loan, EmployeeLoanEntry.BalanceBroughtForward, new DateTime(2024, 6, 30), 30_000m, 5_000m, null, "Old loan")));
+        Assert.Equal(30_000m, Ok(await host.SendAsync(new GetEmployeeLoansQuery())).Single().LoanBalance);
+        Assert.False(await staff.Read(db => db.JournalEntryLines.AnyAsync(l => l.AccountCode == "1105002")));
+    }
 }
