@@ -1,5 +1,6 @@
 using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
+using Lornelor.Application.Common.Licensing;
 using Lornelor.Application.Features.Auth;
 using Lornelor.Application.Features.Auth.Commands;
 using Lornelor.Application.Features.Auth.Roles;
@@ -63,6 +64,7 @@ public static class Sessions
     public static async Task<TokenResponse?> RenewAsync(IServiceProvider services, string refreshToken, CancellationToken ct)
     {
         var db = services.GetRequiredService<IApplicationDbContext>();
+        if ((await services.GetRequiredService<ILicenseAllowlistService>().EnsureInstallationAllowedAsync(ct)).IsFailure) return null;
         var hash = TokenService.Hash(refreshToken);
         var row = await db.RefreshTokens.FirstOrDefaultAsync(t => t.TokenHash == hash, ct);
         if (row is null || !row.IsActive) return null;

@@ -47,6 +47,12 @@ public class SignInTests
         Assert.NotNull(renewed);
         Assert.NotEqual(token.AccessToken, renewed!.AccessToken);
 
+        // A licence key off the installation allowlist stops renewal as it stops sign-in.
+        var settings = host.Services.GetRequiredService<Microsoft.Extensions.Configuration.IConfiguration>();
+        settings["License:Key"] = "LORNELOR-AAAA-BBBB-CCCC-DDDD";
+        Assert.Null(await host.WithScopeAsync(sp => Sessions.RenewAsync(sp, renewed.RefreshToken!, default)));
+        settings["License:Key"] = null;
+
         Assert.True((await host.SendAsync(new LogoutCommand(token.UserId))).IsSuccess);
         Assert.Null(await host.WithScopeAsync(sp => Sessions.RenewAsync(sp, renewed.RefreshToken!, default)));
     }
