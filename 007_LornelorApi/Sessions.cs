@@ -73,6 +73,8 @@ public static class Sessions
             .FirstOrDefaultAsync(s => s.UserId == row.UserId && (s.RefreshId == id || s.PreviousRefreshId == id), ct);
         var user = await db.Users.IgnoreQueryFilters().FirstOrDefaultAsync(u => u.Id == row.UserId, ct);
         if (session is null || !session.AcceptsRefresh(id) || user is null || !user.IsActive) return null;
+        // An account in a joined group signs in as its person, whose own sign-in may be switched off.
+        if (user.LinkedToId is { } rootId && !await db.Users.IgnoreQueryFilters().AnyAsync(u => u.Id == rootId && u.IsActive, ct)) return null;
         var access = await AccountAccess.InBusinessAsync(db, user, session.CompanyId, ct);
         if (access is null || await TrialOverAsync(db, session.CompanyId, ct) is not null) return null;
         session.Resume(DateTime.UtcNow);

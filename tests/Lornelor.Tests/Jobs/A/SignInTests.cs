@@ -110,6 +110,15 @@ public class SignInTests
         var switched = (await SwitchTo(second.CompanyId)).Value;
         Assert.Equal((second.CompanyId, (int)UserRole.Manager), (switched.CompanyId, switched.Role));
 
+        // The person's own sign-in switched off ends renewal there too, as sign-in refuses them.
+        await host.WithScopeAsync(async sp =>
+        {
+            var db = sp.GetRequiredService<IApplicationDbContext>();
+            (await db.Users.IgnoreQueryFilters().SingleAsync(u => u.EmailKey == Email)).Deactivate();
+            return await db.SaveChangesAsync(default);
+        });
+        Assert.Null(await host.WithScopeAsync(sp => Sessions.RenewAsync(sp, switched.RefreshToken!, default)));
+
         // A business whose free trial is over is refused as sign-in refuses it.
         await host.WithScopeAsync(async sp =>
         {
