@@ -47,6 +47,12 @@ public class SignInTests
         Assert.NotNull(renewed);
         Assert.NotEqual(token.AccessToken, renewed!.AccessToken);
 
+        // A licence key off the installation allowlist stops renewal as it stops sign-in.
+        var settings = host.Services.GetRequiredService<Microsoft.Extensions.Configuration.IConfiguration>();
+        settings["License:Key"] = "LORNELOR-AAAA-BBBB-CCCC-DDDD";
+        Assert.Null(await host.WithScopeAsync(sp => Sessions.RenewAsync(sp, renewed.RefreshToken!, default)));
+        settings["License:Key"] = null;
+
         Assert.True((await host.SendAsync(new LogoutCommand(token.UserId))).IsSuccess);
         Assert.Null(await host.WithScopeAsync(sp => Sessions.RenewAsync(sp, renewed.RefreshToken!, default)));
     }
@@ -103,6 +109,15 @@ public class SignInTests
         Assert.Equal(Sessions.NoAccess, (await SwitchTo(third.CompanyId)).Error);
         var switched = (await SwitchTo(second.CompanyId)).Value;
         Assert.Equal((second.CompanyId, (int)UserRole.Manager), (switched.CompanyId, switched.Role));
+
+        // The person's own sign-in switched off ends renewal there too, as sign-in refuses them.
+        await host.WithScopeAsync(async sp =>
+        {
+            var db = sp.GetRequiredService<IApplicationDbContext>();
+            (await db.Users.IgnoreQueryFilters().SingleAsync(u => u.EmailKey == Email)).Deactivate();
+            return await db.SaveChangesAsync(default);
+        });
+        Assert.Null(await host.WithScopeAsync(sp => Sessions.RenewAsync(sp, switched.RefreshToken!, default)));
 
         // A business whose free trial is over is refused as sign-in refuses it.
         await host.WithScopeAsync(async sp =>
