@@ -36,17 +36,17 @@ public class AddExpenseAccountHandler : IRequestHandler<AddExpenseAccountCommand
         if (existing is not null)
             return Result<ExpenseAccountDto>.Ok(new ExpenseAccountDto(existing.Id, existing.Code, existing.Name));
 
-        // next free 5xxx-series number
+        // next free code under Administrative Expenses (6101), as a bank account takes one under 1102
+        var group = await _db.ChartOfAccounts.AsNoTracking()
+            .FirstOrDefaultAsync(a => a.CompanyId == companyId && !a.IsDeleted && a.Code == "6101", ct);
         var last = await _db.ChartOfAccounts.AsNoTracking()
-            .Where(a => a.CompanyId == companyId && a.AccountType == AccountType.Expense)
+            .Where(a => a.CompanyId == companyId)
             .Select(a => a.Code).ToListAsync(ct);
-        // With no expense accounts the maximum is 4999, so the first code is 5000. With codes 5000
-        // and 5003 the next is 5004, and gaps are never reused.
-        var max = last.Select(c => Lornelor.Domain.NumberParsing.ParseInt(c, 4999)).DefaultIfEmpty(4999).Max();
-        // The code comes from the highest existing code, so two concurrent adds can both compute
+        // The code comes from the codes already there, so two concurrent adds can both compute
         // the same value.
         var by = _currentUser.UserId?.ToString() ?? _currentUser.Username ?? string.Empty;
-        var acc = new ChartOfAccount(companyId, (max + 1).ToString(), name, AccountType.Expense, false, _device.DeviceId, by);
+        var acc = new ChartOfAccount(companyId, Accounting.ChartRules.SuggestCode("6101", last, last), name, AccountType.Expense, false, _device.DeviceId, by);
+        acc.SetPlacement(group?.Id, false, by);
         _db.ChartOfAccounts.Add(acc);
         await _db.SaveChangesAsync(ct);
         return Result<ExpenseAccountDto>.Ok(new ExpenseAccountDto(acc.Id, acc.Code, acc.Name));

@@ -38,6 +38,7 @@ public class BankingTests
 
         var courier = await host.SendAsync(new AddExpenseAccountCommand("Courier Charges"));
         Assert.True(courier.IsSuccess, courier.Error);
+        Assert.Equal("6101009", courier.Value.Code);
         Assert.Contains((await host.SendAsync(new GetExpenseAccountsQuery())).Value, a => a.Id == courier.Value.Id);
         Assert.Contains((await host.SendAsync(new GetLiabilityAccountsQuery())).Value, a => a.Code == "2104002");
 
