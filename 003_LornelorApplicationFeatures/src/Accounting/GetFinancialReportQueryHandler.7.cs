@@ -114,8 +114,8 @@ public sealed partial class GetFinancialReportQueryHandler
                 null, null, null, true));
         }
 
-        Account("Owed to FBR", TaxOwed, -1, "Total tax payable");
-        Account("Recoverable / adjustable", TaxRecoverable, 1, "Total recoverable");
+        Account("Owed to FBR", TaxOwed, 1, "Total tax payable");
+        Account("Recoverable / adjustable", TaxRecoverable, -1, "Total recoverable");
 
         // This matches on each line's own account code, while the per-account rows above match
         // only non-group accounts by id.

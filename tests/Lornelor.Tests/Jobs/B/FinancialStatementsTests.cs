@@ -73,4 +73,16 @@ public class FinancialStatementsTests
         Assert.Equal(-50m, pl.Single(l => l.Label.StartsWith("5101003")).Amount);
         Assert.Equal(-250m, pl.Single(l => l.Label == "Net Profit / Loss").Amount);
     }
+
+    [Fact]
+    public async Task Tax_summary_shows_tax_owed_and_recoverable_as_positive_totals()
+    {
+        await using var host = new TestHost();
+        await host.SignUpAsync();
+        await JournalAsync(host, Day, "Output tax", Dr("1101001", 300m), Cr("2102001", 300m));
+        await JournalAsync(host, Day, "Input tax", Dr("1106001", 100m), Cr("1101001", 100m));
+
+        var tax = await Ok(host.SendAsync(new GetFinancialReportQuery(FinancialReportKind.TaxSummary, Day, Day)));
+        Assert.Equal(new decimal?[] { 300m, 100m }, tax.Rows.Where(r => r.Label is "Total tax payable" or "Total recoverable").Select(r => r.Values[3]));
+    }
 }
