@@ -109,7 +109,9 @@ public sealed class GetEntryScreenQueryHandler : IRequestHandler<GetEntryScreenQ
                 return new EntryScreenDto("debit-notes", "Debit Notes");
 
             // Voucher checks run in this order and the first table holding the id decides the
-            // screen.
+            // screen. The fixed-asset postings carry their asset or repair the same way.
+            case Domain.Enums.DocumentReferenceType.FixedAsset:
+            case Domain.Enums.DocumentReferenceType.FixedAssetMaintenance:
             case Domain.Enums.DocumentReferenceType.Voucher:
                 // Vouchers without a record are depreciation postings when the
                 // description says so.

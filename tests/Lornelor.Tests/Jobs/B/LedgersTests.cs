@@ -73,4 +73,16 @@ public class LedgersTests
         var purchases = await Ok(host.SendAsync(new GetJournalRegisterQuery(null, DateTime.Today.AddDays(1), JournalKinds.Purchases)));
         Assert.Contains(purchases.Entries, e => e.ReferenceId == bill.Id && e.Kind == JournalKinds.Purchases);
     }
+
+    [Fact]
+    public async Task A_depreciation_line_opens_its_asset_on_the_fixed_assets_screen()
+    {
+        await using var host = new TestHost();
+        await host.SignUpAsync();
+        var van = await Ok(host.SendAsync(new Lornelor.Application.Features.FixedAssets.CreateFixedAssetCommand("Van", Day.AddMonths(-1), 12000m, 5, FixedAssetGroup.Vehicles, "1102001")));
+        var month = await Ok(host.SendAsync(new Lornelor.Application.Features.FixedAssets.PostDepreciationCommand(van)));
+
+        var screen = await Ok(host.SendAsync(new GetEntryScreenQuery(month.JournalEntryId)));
+        Assert.Equal(("fixed-assets", (Guid?)van), (screen.Route, screen.RecordId));
+    }
 }
