@@ -122,8 +122,9 @@ public sealed class ReplaceSalesInvoiceCommandHandler : IRequestHandler<ReplaceS
 
         var number = old.InvoiceNumber;
         // Captured before the payment is reversed below, because this is the amount later carried
-        // to the replacement.
-        var received = old.PaidAmount;
+        // to the replacement. Money collected on issue isn't carried: the void takes it back out
+        // of cash or bank, and the replacement collects as its own payment mode says.
+        var received = old.IsCollectedOnIssue ? 0m : old.PaidAmount;
         // Editing never touches the receipt or the customer register: the invoice either becomes —
         // or stays — a credit invoice with the outstanding balance intact, and the issued
         // replacement is paid for that amount below.

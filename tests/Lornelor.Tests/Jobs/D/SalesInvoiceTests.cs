@@ -80,6 +80,17 @@ public class SalesInvoiceTests
     }
 
     [Fact]
+    public async Task Cash_invoice_is_edited_as_cash_and_the_till_follows_the_new_total()
+    {
+        await using var shop = await OpenAsync();
+        var cash = Ok(await shop.Send(shop.Invoice() with { PaymentMode = InvoicePaymentMode.Cash }));
+        var edited = Ok(await shop.Send(new ReplaceSalesInvoiceCommand(cash.Id,
+            shop.Invoice() with { Lines = [new DocumentLineInput(shop.Tea, 5, 100)], PaymentMode = InvoicePaymentMode.Cash })));
+        Assert.Equal((500m, 0m, 0m), (edited.TotalAmount, edited.BalanceDue, await shop.BalanceAsync()));
+        Assert.Equal((0m, 500m), ((await shop.BooksAsync(cash.Id))["1101001"], (await shop.BooksAsync(edited.Id))["1101001"]));
+    }
+
+    [Fact]
     public async Task Quick_draft_is_edited_and_issued_and_the_invoice_lists_follow()
     {
         await using var shop = await OpenAsync();
