@@ -91,7 +91,8 @@ public sealed class GetCustomerStatementQueryHandler
                     && i.PaymentMode == null
                     && i.InvoiceDate >= from
                     && i.InvoiceDate <= to)
-                .Select(i => new { i.InvoiceDate, i.InvoiceNumber, i.TotalAmount })
+                // A till sale on account owes only what wasn't paid at the till.
+                .Select(i => new { i.InvoiceDate, i.InvoiceNumber, TotalAmount = i.IsPosSale ? i.TotalAmount - i.PosCashPaid - i.PosCardPaid - i.PosWalletPaid : i.TotalAmount })
                 .ToListAsync(cancellationToken);
 
             var receipts = await _context.CustomerReceipts

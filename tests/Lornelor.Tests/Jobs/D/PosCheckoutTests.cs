@@ -95,6 +95,7 @@ public class PosCheckoutTests
         var sale = Ok(await shop.Send(new ProcessPosSaleCommand(shop.Warehouse, cart, 100, PosPaymentMethod.Cash, CustomerId: shop.Customer, OnAccount: true)));
         Assert.Equal((100m, 136m, 136m), (sale.CashPaid, sale.OnAccount, await shop.BalanceAsync()));
         Assert.Equal(136m, (await shop.BooksAsync(sale.InvoiceId))["1103001"]);
+        Assert.Equal(136m, Ok(await shop.Send(new Lornelor.Application.Features.Parties.GetCustomerStatementQuery(shop.Customer))).Single().Debit);
 
         Ok(await shop.Send(new Lornelor.Application.Features.Sales.VoidSalesInvoiceCommand(sale.InvoiceId, "Returned at the door")));
         Assert.Equal((0m, 20m), (await shop.BalanceAsync(), await shop.StockAsync(shop.Sugar)));
