@@ -48,7 +48,7 @@ public sealed class GetSalesByCustomerQueryHandler
             {
                 i.CustomerId,
                 i.CustomerName,
-                i.SubTotal,
+                SubTotal = i.SubTotal - i.DiscountAmount,
                 i.CostOfGoodsSold,
                 i.TaxAmount
             })

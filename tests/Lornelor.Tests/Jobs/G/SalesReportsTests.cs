@@ -52,4 +52,13 @@ public class SalesReportsTests
         Assert.Equal((s.Customer, "C1", 2, 3, 340m, 204m), (group.MainCustomerId, group.Code, group.Customers, group.Invoices, group.Sales, group.Cost));
         Assert.Empty((await host.SendAsync(new GetSalesByCustomerGroupQuery(DateTime.Today.AddDays(1)))).Value);
     }
+
+    [Fact]
+    public async Task Sales_by_customer_takes_the_invoice_discount_off_as_the_other_analyses_do()
+    {
+        await using var shop = await D.SalesShop.OpenAsync();
+        D.SalesShop.Ok(await shop.Send(shop.Invoice(discountPercent: 10)));
+        var row = D.SalesShop.Ok(await shop.Send(new GetSalesByCustomerQuery())).Single();
+        Assert.Equal((1800m, 450m), (row.NetSales, row.GrossProfit));
+    }
 }
