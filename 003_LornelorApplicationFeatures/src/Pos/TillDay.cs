@@ -34,7 +34,7 @@ internal static class TillDay
             .Where(x => x.r.CompanyId == companyId && !x.r.IsDeleted
                         && x.r.ReturnDate >= day && x.r.ReturnDate < next
                         && x.r.Status != DocumentStatus.Cancelled
-                        && x.i.IsPosSale)
+                        && x.i.IsPosSale && x.i.PaymentMode != null)
             .Select(x => x.r.TotalAmount)
             .ToListAsync(ct);
 

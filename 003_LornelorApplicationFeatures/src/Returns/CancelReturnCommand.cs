@@ -110,9 +110,8 @@ public sealed class CancelReturnCommandHandler : IRequestHandler<CancelReturnCom
             if (ret.SalesInvoiceId is { } invoiceId)
             {
                 var invoice = await _context.SalesInvoices.FirstOrDefaultAsync(i => i.Id == invoiceId, ct);
-                // Invoices collected on issue and POS sales get neither a balance nor a
-                // paid-amount change.
-                if (invoice is not null && !invoice.IsCollectedOnIssue && !invoice.IsPosSale)
+                // Invoices collected on issue get neither a balance nor a paid-amount change.
+                if (invoice is not null && !invoice.IsCollectedOnIssue)
                 {
                     // An invoice without a customer also keeps its paid amount, because the
                     // reclaim sits inside this check.

@@ -142,8 +142,9 @@ public sealed class CreateSalesReturnCommandHandler : IRequestHandler<CreateSale
         _context.CustomerReturns.Add(ret);
 
         // A credit sale takes the return off the customer's balance and off what's still open on the
-        // invoice; a cash sale pays it back out of the account it was collected into.
-        bool cashSale = invoice.IsCollectedOnIssue || invoice.IsPosSale || invoice.CustomerId is null;
+        // invoice; a cash sale pays it back out of the account it was collected into. A till sale
+        // put on account is a credit sale.
+        bool cashSale = invoice.IsCollectedOnIssue || invoice.CustomerId is null;
         string creditCode = cashSale
             ? SalesInvoicePaymentHelper.CollectionAccountCode(invoice.PaymentMode.GetValueOrDefault())
             : "1103001";

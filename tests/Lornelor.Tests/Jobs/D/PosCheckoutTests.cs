@@ -102,4 +102,15 @@ public class PosCheckoutTests
         Assert.All((await shop.BooksAsync(sale.InvoiceId)).Values, v => Assert.Equal(0m, v));
         Assert.Equal(0, Ok(await shop.Send(new GetTillDayQuery())).Receipts);
     }
+
+    [Fact]
+    public async Task Return_of_a_sale_on_account_comes_off_the_account_not_out_of_the_till()
+    {
+        await using var shop = await OpenAsync();
+        var sale = Ok(await shop.Send(new ProcessPosSaleCommand(shop.Warehouse, [new DocumentLineInput(shop.Sugar, 1, 200)], 100,
+            PosPaymentMethod.Cash, CustomerId: shop.Customer, OnAccount: true)));
+        var ret = Ok(await shop.Send(new Lornelor.Application.Features.Returns.CreateSalesReturnCommand(sale.InvoiceId, [new(shop.Sugar, 1)])));
+        Assert.Equal((-100m, 0m), (await shop.BalanceAsync(), Ok(await shop.Send(new GetTillDayQuery())).CashRefunds));
+        Assert.Equal(-236m, (await shop.BooksAsync(ret.ReturnId))["1103001"]);
+    }
 }
