@@ -63,6 +63,13 @@ public sealed class VoidSalesInvoiceCommandHandler : IRequestHandler<VoidSalesIn
         if (invoice.Status == DocumentStatus.Cancelled)
             return Result.Failure<SalesInvoiceDto>(new Error("Sales.AlreadyVoided", "The invoice is already voided."));
 
+        // A return against this invoice goes first: the void takes back all of the invoice.
+        var linkedReturns = await _context.CustomerReturns.AsNoTracking()
+            .Where(r => r.CompanyId == company.Id && r.SalesInvoiceId == invoice.Id && !r.IsDeleted && r.Status != DocumentStatus.Cancelled)
+            .Select(r => r.DocumentNumber).ToListAsync(cancellationToken);
+        if (linkedReturns.Count > 0)
+            return Result.Failure<SalesInvoiceDto>($"Invoice {invoice.InvoiceNumber} has return {string.Join(", ", linkedReturns)}. Cancel the return first.");
+
         // Only the date parts are compared, so a reversal later on the invoice's own day passes.
         if (request.ReversalDate.HasValue && request.ReversalDate.Value.Date < invoice.InvoiceDate.Date)
             return Result.Failure<SalesInvoiceDto>(

@@ -32,6 +32,10 @@ public class ReturnsTests
         Assert.Equal(0m, books.Values.Sum());
         Assert.Equal((600m, -600m, 390m, -390m), (books["4101099"], books["1103001"], books["1104001"], books["5101005"]));
         Assert.Equal("Damaged box", Assert.Single(Ok(await shop.Send(new GetReturnsQuery(ReturnKind.Sales)))).Reason);
+        // While the return stands the invoice isn't voided: the void would take the same goods back again.
+        Assert.Equal($"Invoice {invoice.InvoiceNumber} has return {back.Number}. Cancel the return first.",
+            (await shop.Send(new VoidSalesInvoiceCommand(invoice.Id))).Error);
+        Assert.Equal((44m, 1400m), (await shop.StockAsync(shop.Tea), await shop.BalanceAsync()));
 
         Ok(await shop.Send(new CancelReturnCommand(ReturnKind.Sales, back.ReturnId, "Entered twice")));
         Assert.Equal(40m, await shop.StockAsync(shop.Tea));
