@@ -45,9 +45,9 @@ public sealed class GetSalesInvoiceCountsQueryHandler : IRequestHandler<GetSales
 
         return Result.Success(new SalesInvoiceCounts(
             All: rows.Count,
-            Paid: rows.Count(r => IsFbrFiled(r.Status) && r.PaymentStatus is PaymentStatus.Paid or PaymentStatus.Partial),
+            Paid: rows.Count(r => IsFbrFiled(r.Status) && r.PaymentStatus is PaymentStatus.Paid or PaymentStatus.Refunded),
             Draft: rows.Count(r => r.Status == DocumentStatus.Draft),
-            Unpaid: rows.Count(r => IsFbrFiled(r.Status) && r.PaymentStatus is PaymentStatus.Unpaid or PaymentStatus.Overdue),
+            Unpaid: rows.Count(r => IsFbrFiled(r.Status) && r.PaymentStatus is PaymentStatus.Unpaid or PaymentStatus.Partial),
             NotPostedToFbr: rows.Count(r => IsFbrFiled(r.Status) && !r.Posted),
             PostedToFbr: rows.Count(r => r.Posted)));
     }

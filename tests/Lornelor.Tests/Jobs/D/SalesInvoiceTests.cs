@@ -91,6 +91,17 @@ public class SalesInvoiceTests
     }
 
     [Fact]
+    public async Task Part_paid_invoice_is_counted_on_the_unpaid_tab_it_is_listed_on()
+    {
+        await using var shop = await OpenAsync();
+        var issued = Ok(await shop.Send(shop.Invoice()));
+        Ok(await shop.Send(new CreateCustomerReceiptCommand(shop.Customer, 500, issued.Id)));
+        var counts = Ok(await shop.Send(new GetSalesInvoiceCountsQuery()));
+        Assert.Equal((1, 0), (counts.Unpaid, counts.Paid));
+        Assert.Equal(1, Ok(await shop.Send(new GetSalesInvoicesQuery(Filter: InvoiceListFilter.Unpaid))).TotalCount);
+    }
+
+    [Fact]
     public async Task Quick_draft_is_edited_and_issued_and_the_invoice_lists_follow()
     {
         await using var shop = await OpenAsync();
