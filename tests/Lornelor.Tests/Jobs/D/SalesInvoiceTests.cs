@@ -80,6 +80,28 @@ public class SalesInvoiceTests
     }
 
     [Fact]
+    public async Task Cash_invoice_is_edited_as_cash_and_the_till_follows_the_new_total()
+    {
+        await using var shop = await OpenAsync();
+        var cash = Ok(await shop.Send(shop.Invoice() with { PaymentMode = InvoicePaymentMode.Cash }));
+        var edited = Ok(await shop.Send(new ReplaceSalesInvoiceCommand(cash.Id,
+            shop.Invoice() with { Lines = [new DocumentLineInput(shop.Tea, 5, 100)], PaymentMode = InvoicePaymentMode.Cash })));
+        Assert.Equal((500m, 0m, 0m), (edited.TotalAmount, edited.BalanceDue, await shop.BalanceAsync()));
+        Assert.Equal((0m, 500m), ((await shop.BooksAsync(cash.Id))["1101001"], (await shop.BooksAsync(edited.Id))["1101001"]));
+    }
+
+    [Fact]
+    public async Task Part_paid_invoice_is_counted_on_the_unpaid_tab_it_is_listed_on()
+    {
+        await using var shop = await OpenAsync();
+        var issued = Ok(await shop.Send(shop.Invoice()));
+        Ok(await shop.Send(new CreateCustomerReceiptCommand(shop.Customer, 500, issued.Id)));
+        var counts = Ok(await shop.Send(new GetSalesInvoiceCountsQuery()));
+        Assert.Equal((1, 0), (counts.Unpaid, counts.Paid));
+        Assert.Equal(1, Ok(await shop.Send(new GetSalesInvoicesQuery(Filter: InvoiceListFilter.Unpaid))).TotalCount);
+    }
+
+    [Fact]
     public async Task Quick_draft_is_edited_and_issued_and_the_invoice_lists_follow()
     {
         await using var shop = await OpenAsync();
