@@ -22,7 +22,7 @@ namespace Lornelor.Application.Features.Inventory;
 /// Serial numbers: an out takes the serial numbers the document names (a document can't ship a serial
 /// that's not in stock); an in puts them back in — getting one back that was never recorded adds it
 /// as a new serial — and when no serials are typed, an in puts back the serials the referenced
-/// document took out.
+/// document took out, as an out puts out the serials it brought in.
 /// </summary>
 public static class StockTracking
 {
@@ -186,7 +186,7 @@ public static class StockTracking
         // A single load covers both the typed serials and those the reference sent out. Local then
         // also holds rows added earlier in this unit of work.
         await db.SerialNumbers.Where(s => s.CompanyId == companyId && s.ProductId == product.Id && !s.IsDeleted
-            && (serials.Contains(s.Serial) || (back != null && s.OutReferenceId == back))).LoadAsync(ct);
+            && (serials.Contains(s.Serial) || (back != null && (s.OutReferenceId == back || s.InReferenceId == back)))).LoadAsync(ct);
         var instk = db.SerialNumbers.Local.Where(s => s.CompanyId == companyId && s.ProductId == product.Id && !s.IsDeleted).ToList();
         var type = (int)request.ReferenceType;
 
@@ -213,7 +213,11 @@ public static class StockTracking
         }
         else                                                               // out
         {
-            // An out with no serials typed changes no serial rows.
+            // An out with no serials typed takes out the serials the reference brought in (a
+            // cancelled bill's); without a reference, no serial rows change.
+            if (serials.Count == 0)
+                foreach (var s in instk.Where(s => s.Status == SerialStatus.InStock && back.HasValue && s.InReferenceId == back && s.WarehouseId == request.WarehouseId).Take((int)Math.Ceiling(qty)))
+                    s.GoOut(type, request.ReferenceId, request.ReferenceNumber, DateTime.UtcNow, userId);
             foreach (var serial in serials)
             {
                 var row = instk.FirstOrDefault(x => string.Equals(x.Serial, serial, StringComparison.OrdinalIgnoreCase));

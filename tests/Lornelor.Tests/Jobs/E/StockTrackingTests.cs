@@ -49,6 +49,19 @@ public class StockTrackingTests
     }
 
     [Fact]
+    public async Task Cancelling_a_bill_takes_its_serials_out_so_they_can_be_billed_again()
+    {
+        await using var host = new TestHost();
+        var shop = await OpenAsync(host);
+        Ok(await host.SendAsync(new SetProductTrackingCommand(shop.Gadget, Batches: false, Serials: true)));
+        var bill = Ok(await host.SendAsync(new CreatePurchaseInvoiceCommand(shop.Supplier, [new DocumentLineInput(shop.Gadget, 2m, 20m, Serials: "SN-1, SN-2")])));
+        Ok(await host.SendAsync(new CancelPurchaseInvoiceCommand(bill.Id)));
+        Assert.Empty(Ok(await host.SendAsync(new GetSerialNumbersQuery(InStockOnly: true))));
+        Ok(await host.SendAsync(new CreatePurchaseInvoiceCommand(shop.Supplier, [new DocumentLineInput(shop.Gadget, 2m, 20m, Serials: "SN-1, SN-2")])));
+        Assert.Equal(2, Ok(await host.SendAsync(new GetSerialNumbersQuery(InStockOnly: true))).Count);
+    }
+
+    [Fact]
     public async Task Fifo_issues_the_oldest_cost_first_weighted_average_the_mean()
     {
         await using var host = new TestHost();
