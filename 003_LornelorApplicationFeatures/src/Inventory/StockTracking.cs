@@ -205,7 +205,7 @@ public static class StockTracking
                 var row = instk.FirstOrDefault(x => string.Equals(x.Serial, serial, StringComparison.OrdinalIgnoreCase));
                 if (row is null)
                     db.SerialNumbers.Add(new SerialNumber(companyId, product.Id, serial, request.WarehouseId, type,
-                        request.ReferenceId, request.ReferenceNumber, DateTime.UtcNow, product.DeviceId, userId));      // never recorded — it comes in as a new serial
+                        request.ReferenceId, request.ReferenceNumber, request.Date ?? DateTime.UtcNow, product.DeviceId, userId));      // never recorded — it comes in as a new serial
                 else if (row.Status == SerialStatus.InStock)
                     throw new BusinessRuleViolationException("Serials", $"{product.Name}: serial {serial} is in stock already.");
                 else row.ComeBack(request.WarehouseId, userId);          // it was sent out earlier (kept its history)
@@ -217,14 +217,14 @@ public static class StockTracking
             // cancelled bill's); without a reference, no serial rows change.
             if (serials.Count == 0)
                 foreach (var s in instk.Where(s => s.Status == SerialStatus.InStock && back.HasValue && s.InReferenceId == back && s.WarehouseId == request.WarehouseId).Take((int)Math.Ceiling(qty)))
-                    s.GoOut(type, request.ReferenceId, request.ReferenceNumber, DateTime.UtcNow, userId);
+                    s.GoOut(type, request.ReferenceId, request.ReferenceNumber, request.Date ?? DateTime.UtcNow, userId);
             foreach (var serial in serials)
             {
                 var row = instk.FirstOrDefault(x => string.Equals(x.Serial, serial, StringComparison.OrdinalIgnoreCase));
                 // The serial must be in stock in this same warehouse; stock elsewhere is rejected.
                 if (row is null || row.Status != SerialStatus.InStock || row.WarehouseId != request.WarehouseId)
                     throw new BusinessRuleViolationException("Serials", $"{product.Name}: serial {serial} isn't in stock in this warehouse.");
-                row.GoOut(type, request.ReferenceId, request.ReferenceNumber, DateTime.UtcNow, userId);
+                row.GoOut(type, request.ReferenceId, request.ReferenceNumber, request.Date ?? DateTime.UtcNow, userId);
             }
         }
     }

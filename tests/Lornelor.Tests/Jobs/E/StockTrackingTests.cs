@@ -40,7 +40,7 @@ public class StockTrackingTests
 
         var serials = Ok(await host.SendAsync(new GetSerialNumbersQuery(InStockOnly: true)));
         Assert.Equal(["SN-1", "SN-2"], serials.Select(s => s.Serial).Order());
-        Assert.All(serials, s => Assert.Equal((SerialStatus.InStock, "Main Store"), (s.Status, s.Warehouse)));
+        Assert.All(serials, s => Assert.Equal((SerialStatus.InStock, "Main Store", today.AddDays(-2)), (s.Status, s.Warehouse, s.InDate)));
         await Assert.ThrowsAsync<BusinessRuleViolationException>(() => host.SendAsync(new CreatePurchaseInvoiceCommand(shop.Supplier,
             [new DocumentLineInput(shop.Gadget, 1m, 20m, Serials: "SN-2")])));
         await Assert.ThrowsAsync<BusinessRuleViolationException>(() => host.SendAsync(new CreatePurchaseInvoiceCommand(shop.Supplier,
