@@ -94,11 +94,9 @@ namespace Lornelor.Application.Features.Products {
             // sections below.
             var hidesCosts = Lornelor.Application.Features.Auth.Roles.ReportGate.HidesCosts;
 
-            // The accounting year: April through March. Every figure on the
+            // The accounting year the company works in. Every figure on the
             // card is asked only of that range.
-            var yearFrom = today.Month < 4
-                ? new DateTime(today.Year - 1, 4, 1)
-                : new DateTime(today.Year, 4, 1);
+            var yearFrom = (await Features.Accounting.AccountingPeriod.CurrentAsync(_db, companyId, today, ct)).Start;
 
             // Stock by warehouse. Totals are quantity and value of the
             // product's stock per warehouse.

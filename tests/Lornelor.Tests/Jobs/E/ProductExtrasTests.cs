@@ -46,6 +46,7 @@ public class ProductExtrasTests
         Ok(await host.SendAsync(new CreatePurchaseInvoiceCommand(shop.Supplier, [new DocumentLineInput(shop.Gadget, 3m, 20m)], WarehouseId: shop.Branch)));
         var card = Ok(await host.SendAsync(new GetItemCardQuery(shop.Gadget)));
         Assert.Equal((3m, 60m, 3m, 60m, 1), (card.TotalQuantity, card.TotalValue, card.BoughtQuantity, card.BoughtValue, card.PurchaseBills));
+        Assert.Equal(Lornelor.Application.Features.Accounting.AccountingPeriod.Default(DateTime.Today).Start, card.YearFrom);
         Assert.Equal("Branch Store", Assert.Single(card.Warehouses, w => w.Quantity != 0).Warehouse);
     }
 
