@@ -320,7 +320,7 @@ public sealed class CreateSupplierDebitNoteCommandHandler : IRequestHandler<Crea
                         createdBy,
                         cancellationToken);
 
-                    cost += movement.IssueCost;
+                    cost += Math.Round(movement.IssueCost, 2);
                 }
 
                 // Inventory lines are added only when the issue cost is positive, so services and

@@ -36,6 +36,18 @@ public class SupplierDebitNotesTests
     }
 
     [Fact]
+    public async Task Debit_note_books_the_stock_it_takes_back_in_whole_paisa()
+    {
+        await using var host = new TestHost();
+        var shop = await OpenAsync(host);
+        Ok(await host.SendAsync(new CreatePurchaseInvoiceCommand(shop.Supplier,
+            [new DocumentLineInput(shop.Widget, 2m, 10m), new DocumentLineInput(shop.Widget, 1m, 11m)])));
+        Ok(await host.SendAsync(new CreateSupplierDebitNoteCommand(shop.Supplier, 0m, Lines: [new DocumentLineInput(shop.Widget, 1m, 11m)], ReduceStock: true)));
+        Assert.Equal((20.67m, 10.33m), (await shop.Net("1104001"), await shop.Net("5101005")));
+        await shop.AssertBooksBalance();
+    }
+
+    [Fact]
     public async Task Replacing_a_debit_note_keeps_its_number_and_undoes_the_old_one()
     {
         await using var host = new TestHost();
