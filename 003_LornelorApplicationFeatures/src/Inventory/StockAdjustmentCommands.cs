@@ -74,8 +74,8 @@ public sealed class PostStockAdjustmentCommandHandler : IRequestHandler<PostStoc
 
             // Increases are valued at the entered cost; decreases at the IssueCost the inventory
             // service returns, not the entered cost.
-            if (line.QuantityDelta > 0) increaseValue += line.QuantityDelta * line.UnitCost;
-            else decreaseValue += result.IssueCost;
+            if (line.QuantityDelta > 0) increaseValue += Math.Round(line.QuantityDelta * line.UnitCost, 2);
+            else decreaseValue += Math.Round(result.IssueCost, 2);
         }
 
         _context.StockAdjustments.Add(adjustment);

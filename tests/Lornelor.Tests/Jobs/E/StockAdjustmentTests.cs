@@ -38,6 +38,11 @@ public class StockAdjustmentTests
             host.SendAsync(new PostStockAdjustmentCommand(shop.Main, [new AdjustmentLine(shop.Widget, -8m)])));
         Assert.Equal(7m, await shop.OnHand(shop.Widget, shop.Main));
         Assert.Equal("Add at least one line.", (await host.SendAsync(new PostStockAdjustmentCommand(shop.Main, []))).Error);
+
+        // 2 more at 5 make the average 38 / 9; one out is booked at 4.22, in whole paisa.
+        Ok(await host.SendAsync(new PostStockAdjustmentCommand(shop.Main, [new AdjustmentLine(shop.Widget, 2m, 5m)])));
+        Ok(await host.SendAsync(new PostStockAdjustmentCommand(shop.Main, [new AdjustmentLine(shop.Widget, -1m)])));
+        Assert.Equal(16.22m, await shop.Net("5101005"));
     }
 
     [Fact]
