@@ -58,14 +58,14 @@ public sealed class CancelStockCountCommandHandler
                 .Where(l => l.CompanyId == companyId && l.ReferenceId == sc.Id
                     && l.ReferenceType == DocumentReferenceType.StockCount && !l.IsDeleted)
                 .ToListAsync(ct);
-            // Each movement is reversed at its own unit cost. For example, +5 is reversed by Out
-            // -5, and -3 by In +3.
+            // Each movement is reversed at its own unit cost, on the cancellation date. For example,
+            // +5 is reversed by Out -5, and -3 by In +3.
             foreach (var m in movements)
                 await _inventory.RecordMovementAsync(companyId, new StockMovementRequest(
                     m.ProductId, m.WarehouseId,
                     m.Quantity > 0 ? StockTransactionType.Out : StockTransactionType.In,
                     -m.Quantity, m.UnitCost, DocumentReferenceType.StockCount, sc.Id,
-                    sc.DocumentNumber, $"Cancelled stock count {sc.DocumentNumber}"), userId, ct);
+                    sc.DocumentNumber, $"Cancelled stock count {sc.DocumentNumber}", Date: request.Date.Date), userId, ct);
 
             // A posted count without a journal entry only reverses stock.
             if (sc.JournalEntryId is { } entryId)

@@ -14,7 +14,7 @@ public class StockCountTests
         var shop = await OpenAsync(host);
         Ok(await host.SendAsync(new PostOpeningStockCommand(shop.Main,
             [new OpeningStockLine(shop.Widget, 10m, 4m), new OpeningStockLine(shop.Gadget, 5m, 8m)])));
-        var today = DateTime.Today;
+        var today = DateTime.Today.AddDays(-2);
 
         var count = Ok(await host.SendAsync(new StartStockCountCommand(shop.Main, today, Notes: "Year end")));
         Assert.Equal([10m, 5m], count.Lines.OrderBy(l => l.Code == "G-1").Select(l => l.SystemQuantity));
@@ -30,7 +30,9 @@ public class StockCountTests
         await shop.AssertBooksBalance();
         Assert.Equal("This count is posted already.", (await host.SendAsync(new PostStockCountCommand(count.Id))).Error);
 
-        Ok(await host.SendAsync(new CancelStockCountCommand(count.Id, today)));
+        Ok(await host.SendAsync(new CancelStockCountCommand(count.Id, today.AddDays(1))));
+        var ledger = Ok(await host.SendAsync(new GetStockLedgerQuery(ProductId: shop.Widget)));
+        Assert.Equal(today.AddDays(1), ledger.Single(l => l.Reference == count.DocumentNumber && l.Quantity > 0).Date);
         Assert.Equal((10m, 5m), (await shop.OnHand(shop.Widget, shop.Main), await shop.OnHand(shop.Gadget, shop.Main)));
         Assert.Equal(80m, await shop.Net("1104001"));
         Assert.Equal(StockCountStatus.Cancelled, Assert.Single(Ok(await host.SendAsync(new GetStockCountsQuery()))).Status);
