@@ -149,12 +149,15 @@ public sealed class ReceiveTransferOrderCommandHandler(
                     // destination and the rest (Skip below) go with the short, so the received
                     // units must be listed first.
                     var receiveSerials = serials?.Take((int)toReceive).ToList();
+                    // Each receipt names how much of the line is in with it, so a second equal
+                    // receipt on the same day is a movement of its own, not a repeat of the first.
+                    var received = $"Received on {order.OrderNumber} ({TransferOrders.Qty(line.QuantityReceived + toReceive)} of {TransferOrders.Qty(line.QuantityIssued)})";
 
                     // Leg 1: out of transit; leg 2: into the destination warehouse.
                     await inventory.RecordMovementAsync(companyId, new StockMovementRequest(
                         line.ProductId, transit, StockTransactionType.TransferOut, -toReceive,
                         line.UnitCost, DocumentReferenceType.TransferOrderReceipt, order.Id,
-                        order.OrderNumber, $"Received on {order.OrderNumber}", line.BatchNo,
+                        order.OrderNumber, received, line.BatchNo,
                         Date: date,
                         Serials: receiveSerials),
                         userName, ct);
@@ -162,7 +165,7 @@ public sealed class ReceiveTransferOrderCommandHandler(
                     await inventory.RecordMovementAsync(companyId, new StockMovementRequest(
                         line.ProductId, order.ToWarehouseId, StockTransactionType.TransferIn, toReceive,
                         line.UnitCost, DocumentReferenceType.TransferOrderReceipt, order.Id,
-                        order.OrderNumber, $"Received on {order.OrderNumber}",
+                        order.OrderNumber, received,
                         Date: date), userName, ct);
 
                     line.Receive(toReceive);

@@ -45,7 +45,10 @@ public class StockTransfersTests
         Assert.Equal((TransferOrderStatus.InTransit, 7m, 33m), (sent.Status, sent.TotalInTransit, sent.InTransitValue));
         Assert.Equal((6m, 0m), (await shop.OnHand(shop.Widget, shop.Main), await shop.OnHand(shop.Widget, shop.Branch)));
 
-        var got = Ok(await host.SendAsync(new ReceiveTransferOrderCommand(order.Id)));
+        // The widgets arrive in two equal parts on the same day.
+        var widgetLine = sent.Lines.Single(l => l.ProductId == shop.Widget).Id;
+        Ok(await host.SendAsync(new ReceiveTransferOrderCommand(order.Id, null, [new TransferOrderQuantity(widgetLine, 2m)])));
+        var got = Ok(await host.SendAsync(new ReceiveTransferOrderCommand(order.Id, null, [new TransferOrderQuantity(widgetLine, 2m)])));
         Assert.Equal(TransferOrderStatus.Received, got.Status);
         Assert.Equal((4m, 3m), (await shop.OnHand(shop.Widget, shop.Branch), await shop.OnHand(shop.Gadget, shop.Branch)));
         Assert.True((await host.SendAsync(new CancelTransferOrderCommand(order.Id))).IsFailure);
