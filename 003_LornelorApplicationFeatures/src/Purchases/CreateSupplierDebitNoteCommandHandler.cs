@@ -313,10 +313,12 @@ public sealed class CreateSupplierDebitNoteCommandHandler : IRequestHandler<Crea
                     // price.
                     var rate = kept ?? product.CostPrice;
 
+                    // The goods leave from what the bill (or its GRN) brought in, so its batches and
+                    // serial numbers go back with them.
                     var movement = await inventory.RecordMovementAsync(
                         company.Id,
                         new StockMovementRequest(product.Id, warehouseId, StockTransactionType.PurchaseReturn, -quantity, rate,
-                            DocumentReferenceType.SupplierDebitNote, debitNote.Id, number, $"Debit note {number}", Date: date),
+                            DocumentReferenceType.SupplierDebitNote, debitNote.Id, number, $"Debit note {number}", TrackingReferenceId: bill?.GoodsReceivedNoteId ?? bill?.Id, Date: date),
                         createdBy,
                         cancellationToken);
 

@@ -48,6 +48,17 @@ public class SupplierDebitNotesTests
     }
 
     [Fact]
+    public async Task Debit_note_against_a_bill_takes_its_serial_numbers_back_out()
+    {
+        await using var host = new TestHost();
+        var shop = await OpenAsync(host);
+        Ok(await host.SendAsync(new Lornelor.Application.Features.Inventory.SetProductTrackingCommand(shop.Gadget, false, true)));
+        var bill = Ok(await host.SendAsync(new CreatePurchaseInvoiceCommand(shop.Supplier, [new DocumentLineInput(shop.Gadget, 1m, 20m, Serials: "SN-1")])));
+        Ok(await host.SendAsync(new CreateSupplierDebitNoteCommand(shop.Supplier, 0m, Lines: [new DocumentLineInput(shop.Gadget, 1m, 20m)], ReduceStock: true, PurchaseInvoiceId: bill.Id)));
+        Assert.Empty(Ok(await host.SendAsync(new Lornelor.Application.Features.Inventory.GetSerialNumbersQuery(InStockOnly: true))));
+    }
+
+    [Fact]
     public async Task Replacing_a_debit_note_keeps_its_number_and_undoes_the_old_one()
     {
         await using var host = new TestHost();
