@@ -40,12 +40,25 @@ public class StockTrackingTests
 
         var serials = Ok(await host.SendAsync(new GetSerialNumbersQuery(InStockOnly: true)));
         Assert.Equal(["SN-1", "SN-2"], serials.Select(s => s.Serial).Order());
-        Assert.All(serials, s => Assert.Equal((SerialStatus.InStock, "Main Store"), (s.Status, s.Warehouse)));
+        Assert.All(serials, s => Assert.Equal((SerialStatus.InStock, "Main Store", today.AddDays(-2)), (s.Status, s.Warehouse, s.InDate)));
         await Assert.ThrowsAsync<BusinessRuleViolationException>(() => host.SendAsync(new CreatePurchaseInvoiceCommand(shop.Supplier,
             [new DocumentLineInput(shop.Gadget, 1m, 20m, Serials: "SN-2")])));
         await Assert.ThrowsAsync<BusinessRuleViolationException>(() => host.SendAsync(new CreatePurchaseInvoiceCommand(shop.Supplier,
             [new DocumentLineInput(shop.Gadget, 2m, 20m, Serials: "SN-3")])));
         Assert.Equal(2, Ok(await host.SendAsync(new GetSerialNumbersQuery("gadget"))).Count);
+    }
+
+    [Fact]
+    public async Task Cancelling_a_bill_takes_its_serials_out_so_they_can_be_billed_again()
+    {
+        await using var host = new TestHost();
+        var shop = await OpenAsync(host);
+        Ok(await host.SendAsync(new SetProductTrackingCommand(shop.Gadget, Batches: false, Serials: true)));
+        var bill = Ok(await host.SendAsync(new CreatePurchaseInvoiceCommand(shop.Supplier, [new DocumentLineInput(shop.Gadget, 2m, 20m, Serials: "SN-1, SN-2")])));
+        Ok(await host.SendAsync(new CancelPurchaseInvoiceCommand(bill.Id)));
+        Assert.Empty(Ok(await host.SendAsync(new GetSerialNumbersQuery(InStockOnly: true))));
+        Ok(await host.SendAsync(new CreatePurchaseInvoiceCommand(shop.Supplier, [new DocumentLineInput(shop.Gadget, 2m, 20m, Serials: "SN-1, SN-2")])));
+        Assert.Equal(2, Ok(await host.SendAsync(new GetSerialNumbersQuery(InStockOnly: true))).Count);
     }
 
     [Fact]
