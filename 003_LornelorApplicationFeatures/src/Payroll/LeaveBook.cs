@@ -55,11 +55,11 @@ public static class LeaveBook
         Employee e, List<LeaveEntry> mine, IReadOnlyList<LeaveType> types, LeaveOptions options, DateTime thisYear)
     {
         // Years run from the year of the employee's earliest entry, or the current year if there
-        // are none. This never starts after the current year, and never before the joining year.
+        // are none. This never starts before the joining year, and never after the current year.
         var first = mine.Count == 0 ? thisYear : options.YearOf(mine.Min(l => l.FromDate));
-        if (first > thisYear) first = thisYear;
         if (e.JoinedOn is { } joined && options.YearOf(joined) > first)
             first = options.YearOf(joined);
+        if (first > thisYear) first = thisYear;
 
         var rows = new List<LeaveTypeBalance>();
         foreach (var t in types)

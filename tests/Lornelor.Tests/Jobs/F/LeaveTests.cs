@@ -47,4 +47,14 @@ public sealed class LeaveTests
         Assert.Equal(2, Ok(await host.SendAsync(new GetLeaveLedgerQuery(staff.Ali))).Count);
         Assert.NotEqual(Guid.Empty, sick);
     }
+
+    [Fact]
+    public async Task Leave_book_of_a_year_before_someone_joined_shows_them_with_nothing()
+    {
+        await using var host = new TestHost();
+        var staff = await OpenAsync(host, new DateTime(2026, 1, 1));
+
+        var ali = Ok(await host.SendAsync(new GetLeaveBookQuery(new DateTime(2025, 12, 31)))).Employees.Single(e => e.EmployeeId == staff.Ali);
+        Assert.Equal(0m, ali.Balance);
+    }
 }
