@@ -133,9 +133,9 @@ public sealed class ChartOfAccount : BaseEntity
 
     /// <summary>
     /// Applies a journal debit/credit to this account's running balance,
-    /// using the account type's normal balance convention: assets, expenses
-    /// and cost accounts grow on a debit and shrink on a credit; every other
-    /// type does the opposite.
+    /// using the account type's normal balance convention: assets, expenses,
+    /// cost accounts and contra-liability / contra-income accounts grow on a
+    /// debit and shrink on a credit; every other type does the opposite.
     /// </summary>
     public void ApplyBalance(decimal debit, decimal credit, string modifiedBy)
     {
@@ -144,7 +144,8 @@ public sealed class ChartOfAccount : BaseEntity
         var delta = AccountType switch
         {
             AccountType.Asset or AccountType.Expense
-                or AccountType.CostOfGoodsSold or AccountType.OtherExpense => debit - credit,
+                or AccountType.CostOfGoodsSold or AccountType.OtherExpense
+                or AccountType.ContraLiability or AccountType.ContraIncome => debit - credit,
             _ => credit - debit
         };
         CurrentBalance += delta;

@@ -84,5 +84,6 @@ public sealed class GetChartOfAccountsQueryHandler
 
     private static bool IsDebitNormal(AccountType type) =>
         type is AccountType.Asset or AccountType.Expense
-            or AccountType.CostOfGoodsSold or AccountType.OperatingExpense;
+            or AccountType.CostOfGoodsSold or AccountType.OperatingExpense
+            or AccountType.ContraLiability or AccountType.ContraIncome;
 }

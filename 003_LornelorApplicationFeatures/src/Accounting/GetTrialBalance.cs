@@ -57,7 +57,8 @@ public sealed class GetTrialBalanceQueryHandler
                 // opposite column. For example, an Asset at -150 shows 150 as credit, and any
                 // other type at -150 shows 150 as debit.
                 var debitSide = a.AccountType is AccountType.Asset or AccountType.Expense
-                    or AccountType.OtherExpense or AccountType.CostOfSales;
+                    or AccountType.OtherExpense or AccountType.CostOfSales
+                    or AccountType.ContraLiability or AccountType.ContraIncome;
                 var (debit, credit) = debitSide
                     ? (displayed >= 0 ? displayed : 0m, displayed < 0 ? Math.Abs(displayed) : 0m)
                     : (displayed < 0 ? Math.Abs(displayed) : 0m, displayed >= 0 ? displayed : 0m);

@@ -75,6 +75,19 @@ public class FinancialStatementsTests
     }
 
     [Fact]
+    public async Task Sales_returns_sit_on_the_debit_side_and_come_off_sales_dated_or_not()
+    {
+        await using var host = new TestHost();
+        await host.SignUpAsync();
+        await JournalAsync(host, Day, "Goods back", Dr("4101099", 40m), Cr("1101001", 40m));
+
+        var tb = await Ok(host.SendAsync(new GetTrialBalanceQuery(Day)));
+        Assert.Equal((40m, 0m), tb.Where(l => l.AccountCode == "4101099").Select(l => (l.Debit, l.Credit)).Single());
+        Assert.Equal(tb, await Ok(host.SendAsync(new GetTrialBalanceQuery())));
+        Assert.Equal(-40m, (await Ok(host.SendAsync(new GetProfitAndLossQuery()))).Last().Amount);
+    }
+
+    [Fact]
     public async Task Tax_summary_shows_tax_owed_and_recoverable_as_positive_totals()
     {
         await using var host = new TestHost();
