@@ -63,6 +63,11 @@ public sealed class VoidSalesInvoiceCommandHandler : IRequestHandler<VoidSalesIn
         if (invoice.Status == DocumentStatus.Cancelled)
             return Result.Failure<SalesInvoiceDto>(new Error("Sales.AlreadyVoided", "The invoice is already voided."));
 
+        // FBR holds a reported invoice, so it is corrected with a credit note, not voided (nor edited).
+        var fbrBlock = FbrCancelRule.Check(company, $"Invoice {invoice.InvoiceNumber}",
+            fbrInvoiceNumber: invoice.FbrInvoiceNumber, unpostedMayCancel: invoice.FbrPostedOn is null);
+        if (fbrBlock is not null) return Result.Failure<SalesInvoiceDto>(fbrBlock);
+
         // A return against this invoice goes first: the void takes back all of the invoice.
         var linkedReturns = await _context.CustomerReturns.AsNoTracking()
             .Where(r => r.CompanyId == company.Id && r.SalesInvoiceId == invoice.Id && !r.IsDeleted && r.Status != DocumentStatus.Cancelled)

@@ -38,6 +38,8 @@ public class InvoiceScheduleTests
         Assert.Contains($"\"sellerBusinessName\":\"{c.Name}\"", sent);
         Assert.Equal(0, Ok(await shop.Send(new PostSalesInvoicesToFbrCommand([invoice.Id]))).Posted);
         Assert.Equal(1, Ok(await shop.Send(new GetSalesInvoiceCountsQuery())).PostedToFbr);
+        // FBR holds it now: it is corrected with a credit note, not voided.
+        Assert.StartsWith($"Invoice {invoice.InvoiceNumber} was reported to FBR", (await shop.Send(new VoidSalesInvoiceCommand(invoice.Id))).Error);
     }
 
     [Fact]
