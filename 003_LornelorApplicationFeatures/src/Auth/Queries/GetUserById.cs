@@ -121,6 +121,13 @@ public sealed class GetUserByIdQueryHandler : IRequestHandler<GetUserByIdQuery, 
         if (userDetail is null)
             return Result.Failure<UserDetailDto>("User not found.");
 
+        // Under a group the role and the switch are the person's in this business, as the users list shows them.
+        if (CurrentCompanyAccessor.ClientId.HasValue && _currentUser.CompanyId is { } here)
+        {
+            var person = (await AccountAccess.PeopleInAsync(_context, here, cancellationToken)).FirstOrDefault(p => p.Id == userDetail.Id);
+            userDetail = person is null ? userDetail with { IsActive = false } : userDetail with { Role = person.Role, RoleName = person.Role.ToString() };
+        }
+
         return Result.Success(userDetail);
     }
 }

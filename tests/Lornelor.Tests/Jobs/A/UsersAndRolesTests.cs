@@ -48,6 +48,8 @@ public class UsersAndRolesTests
         });
         Assert.Equal(UserRole.Administrator, saraRole);
         Assert.False(aliActive);
+        Assert.Equal(UserRole.Administrator, (await host.SendAsync(new GetUserByIdQuery(sara.Value))).Value.Role);
+        Assert.False((await host.SendAsync(new GetUserByIdQuery(ali.Value))).Value.IsActive);
 
         // Switched off: Ali can't sign in; Sara, now an administrator, can.
         Assert.True((await host.SendAsync(new LoginCommand("ali@example.com", "Reset#2024"))).IsFailure);
