@@ -4,6 +4,7 @@ using Microsoft.Extensions.Logging;
 using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
 using Lornelor.Application.Features.Accounting;
+using Lornelor.Application.Features.Auth;
 using Lornelor.Application.Features.Company;
 using Lornelor.Application.Features.Parties;
 using Lornelor.Application.Features.Verification;
@@ -492,13 +493,12 @@ public sealed class RunAutoMessagesCommandHandler : IRequestHandler<RunAutoMessa
             return;
         }
 
-        // Support accounts are left out. With no matching users, the notices go to no one and
-        // nothing is counted.
-        var people = await _db.Users.AsNoTracking()
-            .Where(u => u.CompanyId == companyId && u.IsActive && !u.IsLornelorSupport
-                        && (u.Role == UserRole.Admin || u.Role == UserRole.Manager))
+        // The business's own people by their role here; support accounts are left out. With no
+        // matching users, the notices go to no one and nothing is counted.
+        var people = (await AccountAccess.PeopleInAsync(_db, companyId, ct))
+            .Where(u => u.Role == UserRole.Admin || u.Role == UserRole.Manager)
             .Select(u => u.Id)
-            .ToListAsync(ct);
+            .ToList();
 
         var title = alerts.Count == 1 ? alerts[0] : $"{alerts.Count} documents made or changed";
         // Capped at 50 lines. With 53 alerts the body lists 50, then "… and 3 more."

@@ -93,11 +93,17 @@ public class AutoMessagesTests
         var bilal = Ok(await shop.Send(new CreateCustomerCommand("", "Bilal Stores", Email: "bilal@example.com")));
         var today = DateTime.Today;
         var after = Ok(await shop.Send(shop.Invoice() with { CustomerId = bilal, InvoiceDate = today.AddDays(-1), DueDate = today.AddDays(-1) }));
-        Assert.Equal(1, Ok(await shop.Send(new RunAutoMessagesCommand(Daily: true, Today: today))));
-        Assert.EndsWith(": 1 sent. Some weren't sent: Email isn't set up yet. Enter the mail server in Email settings.",
+        // Alerts go by the role held here: Sara made an administrator gets one, Ali switched off here doesn't.
+        var sara = Ok(await shop.Send(new CreateUserCommand(null, "Sara Khan", "sara@example.com", "Start#2024", UserRole.Salesman)));
+        Ok(await shop.Send(new SetUserAdministratorCommand(sara, true)));
+        var ali = Ok(await shop.Send(new CreateUserCommand("ali", "Ali Raza", "ali@example.com", "Start#2024", UserRole.Manager)));
+        Ok(await shop.Send(new SetUserActiveCommand(ali, false)));
+        Assert.Equal(2, Ok(await shop.Send(new RunAutoMessagesCommand(Daily: true, Today: today))));
+        Assert.EndsWith(": 2 sent. Some weren't sent: Email isn't set up yet. Enter the mail server in Email settings.",
             Ok(await shop.Send(new GetAutoMessageResultQuery())));
-        var notice = Assert.Single(await shop.Db(db => db.UserNotifications.ToListAsync()));
-        Assert.Equal(($"Sales invoice {after.InvoiceNumber} made: Bilal Stores, 2,000.00", shop.Host.Session!.UserId), (notice.Title, notice.UserId));
-        Assert.DoesNotContain(before.InvoiceNumber, notice.Body);
+        var notices = await shop.Db(db => db.UserNotifications.ToListAsync());
+        Assert.Equal(new[] { shop.Host.Session!.UserId, sara }.Order(), notices.Select(n => n.UserId).Order());
+        Assert.All(notices, notice => Assert.Equal($"Sales invoice {after.InvoiceNumber} made: Bilal Stores, 2,000.00", notice.Title));
+        Assert.DoesNotContain(before.InvoiceNumber, notices[0].Body);
     }
 }
