@@ -83,7 +83,13 @@ public sealed class GetUsersQueryHandler(
         }
 
         if (request.RoleFilter.HasValue)
-            query = query.Where(u => u.Role == request.RoleFilter.Value);
+        {
+            // Under a group the filter reads the role each person holds here, as the list shows it.
+            var withRole = rolesHere?.Where(r => r.Value == request.RoleFilter.Value).Select(r => r.Key).ToList();
+            query = withRole is null
+                ? query.Where(u => u.Role == request.RoleFilter.Value)
+                : query.Where(u => withRole.Contains(u.Id));
+        }
 
         // Counted after every filter but before paging, so the total covers all pages.
         var total = await query.CountAsync(cancellationToken);

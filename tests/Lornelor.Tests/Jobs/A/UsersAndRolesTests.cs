@@ -49,6 +49,7 @@ public class UsersAndRolesTests
         Assert.Equal(UserRole.Administrator, saraRole);
         Assert.False(aliActive);
         Assert.Equal(UserRole.Administrator, (await host.SendAsync(new GetUserByIdQuery(sara.Value))).Value.Role);
+        Assert.Contains((await host.SendAsync(new GetUsersQuery(RoleFilter: UserRole.Administrator))).Value.Items, u => u.Id == sara.Value);
         Assert.False((await host.SendAsync(new GetUserByIdQuery(ali.Value))).Value.IsActive);
 
         // Switched off: Ali can't sign in; Sara, now an administrator, can.
