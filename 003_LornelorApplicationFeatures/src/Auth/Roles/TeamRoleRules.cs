@@ -182,10 +182,10 @@ public static class TeamRoleRules
         // Without a notifier, nothing is sent or saved.
         if (notifier is null || actor.CurrentRole == UserRole.Admin) return;
         var by = actor.UserId?.ToString() ?? actor.Username;
-        // Support accounts and inactive people are left out. The owner is included whatever their
-        // role.
-        var administrators = await AccountAccess.PeopleOf(db, companyId).AsNoTracking()
-            .Where(u => u.IsActive && !u.IsLornelorSupport && (u.Role == UserRole.Admin || u.IsOwner)).Select(u => u.Id).ToListAsync(ct);
+        // Support accounts and inactive people are left out. The role is the one held in this
+        // business, and the owner counts as an Administrator there.
+        var administrators = (await AccountAccess.PeopleInAsync(db, companyId, ct))
+            .Where(u => u.Role == UserRole.Admin).Select(u => u.Id).ToList();
         foreach (var id in administrators)
             await notifier.NotifyAsync(companyId, id,
                 "Role changed", $"{actor.FullName ?? actor.Username}: {what}.", nav: "users", by: by, ct: ct);

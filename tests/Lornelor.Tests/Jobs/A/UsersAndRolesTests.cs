@@ -102,5 +102,20 @@ public class UsersAndRolesTests
         Assert.True((await host.SendAsync(new SetShopRoleActiveCommand(role.Value, false))).IsSuccess);
         await host.SignInAsync("sara@example.com", "Start#2024");
         Assert.Equal("You do not have permission to see the accounts.", (await host.SendAsync(new GetTrialBalanceQuery())).Error);
+
+        // A manager whose role gives people roles tells the administrators here, one made so by promotion too.
+        await host.SignInAsync("owner@example.com", "Secret#2024");
+        Assert.True((await host.SendAsync(new SetShopRoleActiveCommand(role.Value, true))).IsSuccess);
+        var boss = (await host.SendAsync(new CreateUserCommand(null, "Boss", "boss@example.com", "Start#2024", UserRole.Salesman))).Value;
+        Assert.True((await host.SendAsync(new SetUserAdministratorCommand(boss, true))).IsSuccess);
+        var ali = (await host.SendAsync(new CreateUserCommand(null, "Ali", "ali@example.com", "Start#2024", UserRole.Manager))).Value;
+        var lead = (await host.SendAsync(new SaveShopRoleCommand(null, "Lead", ["Sales"], ["CanManageUsers", "CanAssignRoles", "CanCreateInvoice"]))).Value;
+        Assert.True((await host.SendAsync(new AssignShopRoleCommand(ali, lead))).IsSuccess);
+        var till = (await host.SendAsync(new SaveShopRoleCommand(null, "Till", ["Sales"], ["CanCreateInvoice"]))).Value;
+        await host.SignInAsync("ali@example.com", "Start#2024");
+        var given = await host.SendAsync(new AssignShopRoleCommand(sara, till));
+        Assert.True(given.IsSuccess, given.Error);
+        Assert.Contains(boss, await host.WithScopeAsync(sp => sp.GetRequiredService<IApplicationDbContext>().UserNotifications
+            .Where(n => n.Title == "Role changed").Select(n => n.UserId).ToListAsync()));
     }
 }
