@@ -37,6 +37,13 @@ public static class FingerprintSignIn
     public static bool IsAllowedFor(UserRole role) =>
         role == UserRole.Administrator || role == UserRole.Manager;
 
+    /// <summary>In a group the role on the login isn't used: the owner, or an active Administrator or
+    /// Manager access to any of its businesses, decides.</summary>
+    public static async Task<bool> IsAllowedForAsync(IApplicationDbContext db, ApplicationUser user, CancellationToken ct) =>
+        user.ClientId is null ? IsAllowedFor(user.Role)
+            : user.IsOwner || await db.BusinessAccess.AsNoTracking().AnyAsync(a => a.UserId == user.Id && a.IsActive && !a.IsDeleted
+                && (a.Role == UserRole.Administrator || a.Role == UserRole.Manager), ct);
+
     /// <summary>The line the Windows key signs, carrying the name the key answers to and the moment it was cut.</summary>
     public static string NewChallenge(string keyId)
     {

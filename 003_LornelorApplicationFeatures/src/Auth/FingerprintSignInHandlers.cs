@@ -82,7 +82,7 @@ public sealed class FingerprintSignInHandlers :
 
         // The role check comes before the password check, so a refused role never records a failed
         // login.
-        if (!FingerprintSignIn.IsAllowedFor(user.Role))
+        if (!await FingerprintSignIn.IsAllowedForAsync(_context, user, cancellationToken))
             return Result.Failure("Fingerprint sign-in is for administrators and managers.");
 
         // Hello alone must not be able to arm it: arming requires the account's password. A miss

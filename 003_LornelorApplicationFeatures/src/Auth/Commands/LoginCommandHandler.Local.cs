@@ -70,7 +70,7 @@ public sealed partial class LoginCommandHandler
 
         if (request.IsFingerprint)
         {
-            if (!FingerprintSignIn.IsAllowedFor(user.Role))
+            if (!await FingerprintSignIn.IsAllowedForAsync(_context, user, cancellationToken))
                 return Result.Failure<LoginResult>(FingerprintSignIn.NotAllowedMessage);
             if (!knownDevice)
                 return Result.Failure<LoginResult>("Fingerprint sign-in works only on your own laptop. Use your password.");

@@ -4,6 +4,7 @@ using Lornelor.Application.Common;
 using Lornelor.Application.Features.Auth;
 using Lornelor.Application.Features.Auth.Commands;
 using Lornelor.Application.Features.Company;
+using Lornelor.Domain.Enums;
 using Lornelor.Infrastructure.Services;
 using MediatR;
 using Microsoft.Extensions.DependencyInjection;
@@ -68,5 +69,15 @@ public class MyProfileTests
         var shortcuts = (await host.SendAsync(new GetMyShortcutsQuery())).Value;
         Assert.False(shortcuts.FollowBusiness);
         Assert.Equal("F3", shortcuts.Keys["receipt-voucher"]);
+
+        // A salesman made an administrator here turns it on for his own laptop too.
+        Assert.True((await host.SendAsync(new SaveSignInSafetyCommand(false, 30))).IsSuccess);
+        var sara = (await host.SendAsync(new CreateUserCommand(null, "Sara Khan", "sara@example.com", "Start#2024", UserRole.Salesman))).Value;
+        Assert.True((await host.SendAsync(new SetUserAdministratorCommand(sara, true))).IsSuccess);
+        await host.SignInAsync("sara@example.com", "Start#2024");
+        var line = FingerprintSignIn.NewChallenge("laptop-2");
+        var signed = Convert.ToBase64String(rsa.SignData(Encoding.UTF8.GetBytes(line), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+        var hers = await host.SendAsync(new EnableFingerprintSignInCommand("laptop-2", publicKey, line, signed, "Counter", "Start#2024"));
+        Assert.True(hers.IsSuccess, hers.Error);
     }
 }
