@@ -31,8 +31,8 @@ public static class LornelorServices
             cfg.RegisterServicesFromAssembly(application);
             // Outermost first: exceptions and timing, then the caller's business in scope before any
             // gate reads it, then input checks, the permission gates, the activity register line of a
-            // successful write, one write at a time, all-or-nothing units, the document rules, and
-            // last the dashboard mark after a successful save.
+            // successful write, one write at a time, the document rules, all-or-nothing units (after
+            // the rules, so a hold is not undone), and last the dashboard mark after a successful save.
             cfg.AddOpenBehavior(typeof(UnhandledExceptionBehavior<,>));
             cfg.AddOpenBehavior(typeof(LoggingBehavior<,>));
             cfg.AddOpenBehavior(typeof(CompanyScopeBehavior<,>));
@@ -42,11 +42,11 @@ public static class LornelorServices
             cfg.AddOpenBehavior(typeof(PayrollReadsBehavior<,>));
             cfg.AddOpenBehavior(typeof(AuditTrailBehavior<,>));
             cfg.AddOpenBehavior(typeof(WriteGateBehavior<,>));
-            cfg.AddOpenBehavior(typeof(AllOrNothingBehavior<,>));
             cfg.AddOpenBehavior(typeof(NoTaxBehavior<,>));
             cfg.AddOpenBehavior(typeof(DailyChecksBehavior<,>));
             cfg.AddOpenBehavior(typeof(BooksLockBehavior<,>));
             cfg.AddOpenBehavior(typeof(DocumentApprovalBehavior<,>));
+            cfg.AddOpenBehavior(typeof(AllOrNothingBehavior<,>));
             cfg.AddOpenBehavior(typeof(DashboardStatsRefreshBehavior<,>));
         });
         services.AddValidatorsFromAssembly(application, includeInternalTypes: true);

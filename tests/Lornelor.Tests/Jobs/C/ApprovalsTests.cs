@@ -1,7 +1,11 @@
 using Lornelor.Application.Features.Auth.Commands;
 using Lornelor.Application.Features.Auth.Roles;
+using Lornelor.Application.Features.Company;
+using Lornelor.Application.Features.Purchases;
 using Lornelor.Application.Features.Vouchers;
+using Lornelor.Domain.Entities;
 using Lornelor.Domain.Enums;
+using Microsoft.EntityFrameworkCore;
 using Xunit;
 
 namespace Lornelor.Tests.Jobs.C;
@@ -55,5 +59,25 @@ public class ApprovalsTests
         var all = (await host.SendAsync(new GetVoucherApprovalsQuery())).Value;
         Assert.Equal([ApprovalStatus.Approved, ApprovalStatus.Rejected], all.OrderByDescending(a => a.Amount).Select(a => a.Status).ToList());
         Assert.Equal(1, (await host.SendAsync(new CountVouchersQuery(VoucherKind.Journal))).Value);
+    }
+
+    [Fact]
+    public async Task Held_purchase_bill_is_kept_in_the_queue_and_posts_on_approve()
+    {
+        await using var host = new TestHost();
+        var shop = await E.Shop.OpenAsync(host);
+        var options = (await host.SendAsync(new GetCompanyOptionsQuery())).Value;
+        Assert.True((await host.SendAsync(new SaveCompanyOptionsCommand(options with { VoucherApprovalRules =
+            [new(VoucherKind.Receipt, true, true, [new ApprovalLevel(0m, null)], "purchase-invoice")] }))).IsSuccess);
+        Assert.True((await host.SendAsync(new CreateUserCommand("boss", "Floor Manager", "boss@example.com", "Boss#2024", UserRole.Manager))).IsSuccess);
+
+        await host.SignInAsync("boss", "Boss#2024");
+        var bill = await host.SendAsync(new CreatePurchaseInvoiceCommand(shop.Supplier, [new DocumentLineInput(shop.Widget, 5, 10m)], WarehouseId: shop.Main));
+        Assert.StartsWith("Sent for approval", bill.Error);
+
+        await host.SignInAsync("owner@example.com", "Secret#2024");
+        var held = Assert.Single((await host.SendAsync(new GetVoucherApprovalsQuery(PendingOnly: true))).Value);
+        Assert.True((await host.SendAsync(new ApproveVoucherCommand(held.Id))).IsSuccess);
+        Assert.Equal(1, await shop.Read(db => db.PurchaseInvoices.CountAsync()));
     }
 }
