@@ -48,7 +48,7 @@ public sealed record ReplaceSalesInvoiceCommand(Guid InvoiceId, CreateFullSalesI
     /// </summary>
     ApprovalTicket INeedsApproval.Approval => new(
         Document: "sales-invoice",
-        Action: ApprovalAction.Save,
+        Action: ApprovalAction.Edit,
         ApprovalDocuments.LinesTotal(Invoice.Lines) + Invoice.SalesTaxAmount +
                    Invoice.FurtherTaxAmount + Invoice.FedPayableAmount + Invoice.AdvanceTaxAmount -
                    Invoice.DiscountAmount,

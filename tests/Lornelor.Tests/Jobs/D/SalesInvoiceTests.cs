@@ -1,3 +1,5 @@
+using Lornelor.Application.Features.Auth.Commands;
+using Lornelor.Application.Features.Company;
 using Lornelor.Application.Features.Parties;
 using Lornelor.Application.Features.Purchases;
 using Lornelor.Application.Features.Sales;
@@ -88,6 +90,20 @@ public class SalesInvoiceTests
             shop.Invoice() with { Lines = [new DocumentLineInput(shop.Tea, 5, 100)], PaymentMode = InvoicePaymentMode.Cash })));
         Assert.Equal((500m, 0m, 0m), (edited.TotalAmount, edited.BalanceDue, await shop.BalanceAsync()));
         Assert.Equal((0m, 500m), ((await shop.BooksAsync(cash.Id))["1101001"], (await shop.BooksAsync(edited.Id))["1101001"]));
+    }
+
+    [Fact]
+    public async Task Cashier_edit_under_an_invoice_rule_is_refused_not_held_as_a_new_invoice()
+    {
+        await using var shop = await OpenAsync();
+        var options = Ok(await shop.Send(new GetCompanyOptionsQuery()));
+        Ok(await shop.Send(new SaveCompanyOptionsCommand(options with { VoucherApprovalRules =
+            [new(VoucherKind.Receipt, true, true, [new(0m, null)], "sales-invoice")] })));
+        var issued = Ok(await shop.Send(shop.Invoice()));
+        Ok(await shop.Send(new CreateUserCommand("till", "Till Clerk", "till@example.com", "Till#2024", UserRole.Cashier)));
+        await shop.Host.SignInAsync("till", "Till#2024");
+        Assert.Equal("You do not have permission to edit invoices.",
+            (await shop.Send(new ReplaceSalesInvoiceCommand(issued.Id, shop.Invoice()))).Error);
     }
 
     [Fact]
