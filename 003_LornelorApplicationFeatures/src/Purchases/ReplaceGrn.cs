@@ -18,7 +18,7 @@ public sealed record ReplaceGrnCommand(Guid GrnId, CreateGrnCommand Grn) : IRequ
     IAffectsDashboardStats, IPostsToBooks, IAllOrNothing, INeedsApproval
 {
     ApprovalTicket INeedsApproval.Approval => new(
-        "grn", ApprovalAction.Post, ApprovalDocuments.LinesTotal(Grn.Lines), $"{Grn.Lines.Count} line(s)",
+        "grn", ApprovalAction.Edit, ApprovalDocuments.LinesTotal(Grn.Lines), $"{Grn.Lines.Count} line(s)",
         Grn.Date, GrnId, Grn.KeepNumber, SupplierId: Grn.SupplierId)
     {
         Lookup = async (db, ct) => new ApprovalFacts(

@@ -1,3 +1,5 @@
+using Lornelor.Application.Features.Auth.Commands;
+using Lornelor.Application.Features.Company;
 using Lornelor.Application.Features.Purchases;
 using Lornelor.Domain.Enums;
 using Xunit;
@@ -41,6 +43,21 @@ public class GoodsReceivedNotesTests
         await shop.AssertBooksBalance();
         var doc = Ok(await host.SendAsync(new GetPurchaseDocumentQuery(grn.Id, IsGrn: true)));
         Assert.Equal(DocumentStatus.Cancelled, doc.Status);
+    }
+
+    [Fact]
+    public async Task A_grn_rule_for_new_notes_only_lets_a_manager_edit_one_straight_away()
+    {
+        await using var host = new TestHost();
+        var shop = await OpenAsync(host);
+        var options = Ok(await host.SendAsync(new GetCompanyOptionsQuery()));
+        Ok(await host.SendAsync(new SaveCompanyOptionsCommand(options with { VoucherApprovalRules =
+            [new(VoucherKind.Receipt, true, false, [new(100m, null)], "grn")] })));
+        var grn = Ok(await host.SendAsync(new CreateGrnCommand(shop.Supplier, shop.Main, [new DocumentLineInput(shop.Widget, 10m, 5m)])));
+        Ok(await host.SendAsync(new CreateUserCommand("mona", "Mona Manager", "mona@example.com", "Start#2024", UserRole.Manager)));
+        await host.SignInAsync("mona", "Start#2024");
+        Ok(await host.SendAsync(new ReplaceGrnCommand(grn.Id, new CreateGrnCommand(shop.Supplier, shop.Main, [new DocumentLineInput(shop.Widget, 30m, 5m)]))));
+        Assert.Equal(30m, await shop.OnHand(shop.Widget, shop.Main));
     }
 
     [Fact]
