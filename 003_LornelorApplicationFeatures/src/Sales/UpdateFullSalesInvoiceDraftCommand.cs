@@ -52,7 +52,7 @@ public record UpdateFullSalesInvoiceDraftCommand(
     /// that keeps it a draft needs none.</summary>
     ApprovalTicket? INeedsApproval.Approval => !SaveAsDraft
         ? new ApprovalTicket(
-            "sales-invoice", ApprovalAction.Update,
+            "sales-invoice", ApprovalAction.Create,
             ApprovalDocuments.LinesTotal(Lines) + SalesTaxAmount + FurtherTaxAmount
                 + FedPayableAmount + AdvanceTaxAmount - DiscountAmount,
             $"{Lines.Count} line(s)",
