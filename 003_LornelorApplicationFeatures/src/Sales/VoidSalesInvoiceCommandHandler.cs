@@ -44,6 +44,7 @@ public sealed class VoidSalesInvoiceCommandHandler : IRequestHandler<VoidSalesIn
     /// </summary>
     public async Task<Result<SalesInvoiceDto>> Handle(VoidSalesInvoiceCommand request, CancellationToken cancellationToken)
     {
+        if (Purchases.CancelPermission.Deny(_currentUser, "invoices") is { } denied) return Result.Failure<SalesInvoiceDto>(denied);
         var company = await _context.RequireCompanyAsync(cancellationToken);
         // Lookup is scoped to the current company, so an invoice of another company reports
         // NotFound.

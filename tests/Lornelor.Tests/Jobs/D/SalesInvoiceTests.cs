@@ -93,7 +93,7 @@ public class SalesInvoiceTests
     }
 
     [Fact]
-    public async Task Cashier_under_an_invoice_rule_is_refused_an_edit_and_held_issuing_a_draft()
+    public async Task Cashier_under_an_invoice_rule_may_not_edit_or_void_and_issuing_a_draft_waits()
     {
         await using var shop = await OpenAsync();
         var options = Ok(await shop.Send(new GetCompanyOptionsQuery()));
@@ -104,6 +104,7 @@ public class SalesInvoiceTests
         await shop.Host.SignInAsync("till", "Till#2024");
         Assert.Equal("You do not have permission to edit invoices.",
             (await shop.Send(new ReplaceSalesInvoiceCommand(issued.Id, shop.Invoice()))).Error);
+        Assert.Equal("You do not have permission to cancel invoices.", (await shop.Send(new VoidSalesInvoiceCommand(issued.Id))).Error);
         var draft = Ok(await shop.Send(shop.Invoice(draft: true)));
         var issue = await shop.Send(new UpdateFullSalesInvoiceDraftCommand(draft.Id, shop.Customer, shop.Warehouse, [new DocumentLineInput(shop.Tea, 10, 100)], SaveAsDraft: false));
         Assert.StartsWith("Sent for approval: New sales invoice", issue.Error);
