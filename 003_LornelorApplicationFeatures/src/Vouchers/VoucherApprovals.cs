@@ -245,6 +245,9 @@ public static class VoucherApprovals
             : await db.BusinessAccess.AsNoTracking()
                 .Where(a => a.UserId == id && a.BusinessId == here && a.IsActive && !a.IsDeleted)
                 .Select(a => a.ShopRoleId).FirstOrDefaultAsync(ct);
+        // A switched-off or deleted shop role no longer makes its members approvers.
+        if (shopRole is { } held && !await db.ShopRoles.AsNoTracking().AnyAsync(r => r.Id == held && r.IsActive && !r.IsDeleted, ct))
+            shopRole = null;
         return new Approver(id.Value, role.Value, shopRole);
     }
 

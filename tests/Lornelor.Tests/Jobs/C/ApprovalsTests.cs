@@ -80,4 +80,28 @@ public class ApprovalsTests
         Assert.True((await host.SendAsync(new ApproveVoucherCommand(held.Id))).IsSuccess);
         Assert.Equal(1, await shop.Read(db => db.PurchaseInvoices.CountAsync()));
     }
+
+    [Fact]
+    public async Task A_switched_off_shop_role_no_longer_approves()
+    {
+        await using var host = new TestHost();
+        await host.SignUpAsync();
+        var clerk = (await host.SendAsync(new CreateUserCommand("clerk", "Desk Clerk", "clerk@example.com", "Clerk#2024", UserRole.Cashier))).Value;
+        var sara = (await host.SendAsync(new CreateUserCommand("sara", "Sara Khan", "sara@example.com", "Sara#2024", UserRole.Salesman))).Value;
+        var journals = (await host.SendAsync(new SaveShopRoleCommand(null, "Journal Clerk", ["Accounts"], ["CanCreateJournalEntry"]))).Value;
+        var checker = (await host.SendAsync(new SaveShopRoleCommand(null, "Checker", ["Accounts"], []))).Value;
+        Assert.True((await host.SendAsync(new AssignShopRoleCommand(clerk, journals))).IsSuccess);
+        Assert.True((await host.SendAsync(new AssignShopRoleCommand(sara, checker))).IsSuccess);
+        var options = (await host.SendAsync(new GetCompanyOptionsQuery())).Value;
+        Assert.True((await host.SendAsync(new SaveCompanyOptionsCommand(options with { VoucherApprovalRules =
+            [new(VoucherKind.Journal, true, false, [new ApprovalLevel(0m, [ApprovalRules.ShopRole(checker)])], null)] }))).IsSuccess);
+        Assert.True((await host.SendAsync(new SetShopRoleActiveCommand(checker, false))).IsSuccess);
+
+        await host.SignInAsync("clerk", "Clerk#2024");
+        var held = await host.SendAsync(new SaveVoucherCommand(null, VoucherKind.Journal, VoucherMode.General, DateTime.Today,
+            JournalLines: [new(await Books.AccountAsync(host, "1101001"), 900m, 0m), new(await Books.AccountAsync(host, "3101001"), 0m, 900m)]));
+        Assert.True(held.Value.PendingApproval);
+        await host.SignInAsync("sara", "Sara#2024");
+        Assert.Equal("You aren't an approver for this level.", (await host.SendAsync(new ApproveVoucherCommand(held.Value.VoucherId))).Error);
+    }
 }
