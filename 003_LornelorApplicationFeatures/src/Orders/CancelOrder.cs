@@ -44,9 +44,9 @@ public sealed class CancelOrderCommandHandler : IRequestHandler<CancelOrderComma
             o => o.Id == request.Id && o.CompanyId == companyId, ct);
         if (order is null) return Result.Failure("Not found.");
 
-        // Cancelling a purchase order is a purchase-desk act; an invoice order, sales.
+        // Cancelling a purchase order is a purchase-desk act; a quotation or sales order, sales.
         if (PermissionGuard.Deny(_currentUser,
-                order.Kind is OrderKind.SalesInvoice or OrderKind.PurchaseInvoice
+                OrderDto.IsSales(order.Kind)
                     ? "CanCreateInvoice" : "CanCreatePurchase",
                 "cancel it") is { } denied)
             return Result.Failure(denied);

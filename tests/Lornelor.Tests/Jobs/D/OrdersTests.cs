@@ -1,3 +1,4 @@
+using Lornelor.Application.Features.Auth.Commands;
 using Lornelor.Application.Features.Orders;
 using Lornelor.Application.Features.Parties;
 using Lornelor.Application.Features.Purchases;
@@ -38,10 +39,12 @@ public class OrdersTests
         Ok(await shop.Send(new BillOrderPartCommand(order.Id, 50, DateTime.Today)));
         Assert.Equal(OrderStatus.Converted, Assert.Single(Ok(await shop.Send(new GetOrdersQuery(OrderKind.SalesOrder)))).Status);
 
-        // A second quotation goes straight to a draft invoice; a third is cancelled.
+        // A second quotation goes straight to a draft invoice; a third, a salesman's, he cancels.
         var second = Ok(await shop.Send(Quote()));
         var invoice = Ok(await shop.Send(new ConvertOrderCommand(second.Id, OrderTarget.SalesInvoice, DateTime.Today)));
         Assert.Equal(DocumentStatus.Draft, await shop.Db(db => db.SalesInvoices.Where(i => i.Id == invoice.Id).Select(i => i.Status).SingleAsync()));
+        Ok(await shop.Send(new CreateUserCommand("sam", "Sam Sales", "sam@example.com", "Sam#2024x", UserRole.Salesman)));
+        await shop.Host.SignInAsync("sam", "Sam#2024x");
         var third = Ok(await shop.Send(Quote()));
         Ok(await shop.Send(new CancelOrderCommand(third.Id)));
         Assert.Equal(OrderStatus.Cancelled, Ok(await shop.Send(new GetOrdersQuery(OrderKind.Quotation))).Single(o => o.Id == third.Id).Status);
