@@ -132,8 +132,9 @@ public static class ApprovalDocuments
             : action == ApprovalAction.Edit ? "CanEditInvoice" : "CanCreateInvoice",
         PurchaseInvoice or Grn or LandedCost or DebitNote or PurchaseOrder => action != ApprovalAction.Create
             ? "CanEditPurchase" : "CanCreatePurchase",
-        Gdn or CreditNote or SalesOrder or Quotation => action != ApprovalAction.Create
-            ? "CanEditInvoice" : "CanCreateInvoice",
+        CreditNote => action != ApprovalAction.Create ? "CanEditInvoice" : "CanCreateInvoice",
+        // Made, changed and cancelled under the one right their handlers check.
+        Gdn or SalesOrder or Quotation => "CanCreateInvoice",
         OpeningStock or StockAdjustment or StockCount => "CanAdjustStock",
         StockTransfer => "CanTransferStock",
         FixedAsset or Payroll => "CanManageCompany",

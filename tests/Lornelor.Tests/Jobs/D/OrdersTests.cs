@@ -1,4 +1,5 @@
 using Lornelor.Application.Features.Auth.Commands;
+using Lornelor.Application.Features.Company;
 using Lornelor.Application.Features.Orders;
 using Lornelor.Application.Features.Parties;
 using Lornelor.Application.Features.Purchases;
@@ -49,6 +50,19 @@ public class OrdersTests
         Ok(await shop.Send(new CancelOrderCommand(third.Id)));
         Assert.Equal(OrderStatus.Cancelled, Ok(await shop.Send(new GetOrdersQuery(OrderKind.Quotation))).Single(o => o.Id == third.Id).Status);
         Assert.Equal(50m, await shop.StockAsync(shop.Tea));
+    }
+
+    [Fact]
+    public async Task A_cashiers_cancelled_quotation_waits_under_a_rule_that_covers_changes()
+    {
+        await using var shop = await OpenAsync();
+        var options = Ok(await shop.Send(new GetCompanyOptionsQuery()));
+        Ok(await shop.Send(new SaveCompanyOptionsCommand(options with { VoucherApprovalRules =
+            [new(VoucherKind.Receipt, true, true, [new(0m, null)], "quotation")] })));
+        var quote = Ok(await shop.Send(new SaveOrderCommand(null, OrderKind.Quotation, shop.Customer, DateTime.Today, null, null, null, [new OrderLineInput(shop.Tea, 1, 100, 0)])));
+        Ok(await shop.Send(new CreateUserCommand("till", "Till Clerk", "till@example.com", "Till#2024", UserRole.Cashier)));
+        await shop.Host.SignInAsync("till", "Till#2024");
+        Assert.StartsWith("Sent for approval: Cancel QT-", (await shop.Send(new CancelOrderCommand(quote.Id))).Error);
     }
 
     [Fact]
