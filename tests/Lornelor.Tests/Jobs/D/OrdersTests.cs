@@ -1,3 +1,5 @@
+using Lornelor.Application.Features.Auth.Commands;
+using Lornelor.Application.Features.Company;
 using Lornelor.Application.Features.Orders;
 using Lornelor.Application.Features.Parties;
 using Lornelor.Application.Features.Purchases;
@@ -38,14 +40,29 @@ public class OrdersTests
         Ok(await shop.Send(new BillOrderPartCommand(order.Id, 50, DateTime.Today)));
         Assert.Equal(OrderStatus.Converted, Assert.Single(Ok(await shop.Send(new GetOrdersQuery(OrderKind.SalesOrder)))).Status);
 
-        // A second quotation goes straight to a draft invoice; a third is cancelled.
+        // A second quotation goes straight to a draft invoice; a third, a salesman's, he cancels.
         var second = Ok(await shop.Send(Quote()));
         var invoice = Ok(await shop.Send(new ConvertOrderCommand(second.Id, OrderTarget.SalesInvoice, DateTime.Today)));
         Assert.Equal(DocumentStatus.Draft, await shop.Db(db => db.SalesInvoices.Where(i => i.Id == invoice.Id).Select(i => i.Status).SingleAsync()));
+        Ok(await shop.Send(new CreateUserCommand("sam", "Sam Sales", "sam@example.com", "Sam#2024x", UserRole.Salesman)));
+        await shop.Host.SignInAsync("sam", "Sam#2024x");
         var third = Ok(await shop.Send(Quote()));
         Ok(await shop.Send(new CancelOrderCommand(third.Id)));
         Assert.Equal(OrderStatus.Cancelled, Ok(await shop.Send(new GetOrdersQuery(OrderKind.Quotation))).Single(o => o.Id == third.Id).Status);
         Assert.Equal(50m, await shop.StockAsync(shop.Tea));
+    }
+
+    [Fact]
+    public async Task A_cashiers_cancelled_quotation_waits_under_a_rule_that_covers_changes()
+    {
+        await using var shop = await OpenAsync();
+        var options = Ok(await shop.Send(new GetCompanyOptionsQuery()));
+        Ok(await shop.Send(new SaveCompanyOptionsCommand(options with { VoucherApprovalRules =
+            [new(VoucherKind.Receipt, true, true, [new(0m, null)], "quotation")] })));
+        var quote = Ok(await shop.Send(new SaveOrderCommand(null, OrderKind.Quotation, shop.Customer, DateTime.Today, null, null, null, [new OrderLineInput(shop.Tea, 1, 100, 0)])));
+        Ok(await shop.Send(new CreateUserCommand("till", "Till Clerk", "till@example.com", "Till#2024", UserRole.Cashier)));
+        await shop.Host.SignInAsync("till", "Till#2024");
+        Assert.StartsWith("Sent for approval: Cancel QT-", (await shop.Send(new CancelOrderCommand(quote.Id))).Error);
     }
 
     [Fact]
