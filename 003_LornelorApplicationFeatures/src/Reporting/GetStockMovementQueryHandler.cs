@@ -67,14 +67,14 @@ public sealed class GetStockMovementQueryHandler : IRequestHandler<GetStockMovem
                 g.Key.ProductId,
                 g.Key.WarehouseId,
                 // Opening = everything posted before the report starts, plus opening-balance lines
-                Opening = g.Sum(e => e.TransactionDate < from || e.TransactionType == StockTransactionType.Opening ? e.Quantity : 0m),
+                Opening = g.Sum(e => e.TransactionDate < from || e.TransactionType == StockTransactionType.Opening || e.TransactionType == StockTransactionType.OpeningAdjustment ? e.Quantity : 0m),
                 // Transfers are stock moving between warehouses: what came in here from
                 // another warehouse and what left here for another.
                 TransferIn = g.Sum(e => e.TransactionDate >= from && e.TransactionType == StockTransactionType.TransferIn ? e.Quantity : 0m),
                 TransferOut = g.Sum(e => e.TransactionDate >= from && e.TransactionType == StockTransactionType.TransferOut ? -e.Quantity : 0m),
                 // Movement = the report period, excluding opening balances and transfers.
-                In = g.Sum(e => e.TransactionDate >= from && e.TransactionType != StockTransactionType.Opening && e.TransactionType != StockTransactionType.TransferIn && e.TransactionType != StockTransactionType.TransferOut && e.Quantity > 0 ? e.Quantity : 0m),
-                Out = g.Sum(e => e.TransactionDate >= from && e.TransactionType != StockTransactionType.Opening && e.TransactionType != StockTransactionType.TransferIn && e.TransactionType != StockTransactionType.TransferOut && e.Quantity < 0 ? -e.Quantity : 0m),
+                In = g.Sum(e => e.TransactionDate >= from && e.TransactionType != StockTransactionType.Opening && e.TransactionType != StockTransactionType.OpeningAdjustment && e.TransactionType != StockTransactionType.TransferIn && e.TransactionType != StockTransactionType.TransferOut && e.Quantity > 0 ? e.Quantity : 0m),
+                Out = g.Sum(e => e.TransactionDate >= from && e.TransactionType != StockTransactionType.Opening && e.TransactionType != StockTransactionType.OpeningAdjustment && e.TransactionType != StockTransactionType.TransferIn && e.TransactionType != StockTransactionType.TransferOut && e.Quantity < 0 ? -e.Quantity : 0m),
                 Closing = g.Sum(e => e.Quantity),
                 // Value on hand: each ledger line's quantity at its unit cost.
                 Value = g.Sum(e => e.Quantity * e.UnitCost)

@@ -81,4 +81,15 @@ public class StockReportsTests
         var pen = GSeed.Ok(await host.SendAsync(new GetStockMovementQuery(lastMonth.AddDays(1 - lastMonth.Day), lastMonth))).Single(r => r.ProductCode == "PEN");
         Assert.Equal((10m, 25m), (pen.Out, pen.In));
     }
+
+    [Fact]
+    public async Task Opening_stock_counts_in_the_movement_reports_opening_column()
+    {
+        await using var host = new TestHost();
+        var s = await GSeed.CreateAsync(host);
+        var nib = GSeed.Ok(await host.SendAsync(new CreateProductCommand("NIB", "Pen Nib", CostPrice: 2m, HsCode: "9608.9100")));
+        Assert.True((await host.SendAsync(new PostOpeningStockCommand(s.Warehouse, [new OpeningStockLine(nib, 8m, 2m)]))).IsSuccess);
+        var row = GSeed.Ok(await host.SendAsync(new GetStockMovementQuery(WarehouseId: s.Warehouse))).Single(r => r.ProductCode == "NIB");
+        Assert.Equal((8m, 0m, 8m), (row.Opening, row.In, row.Closing));
+    }
 }
