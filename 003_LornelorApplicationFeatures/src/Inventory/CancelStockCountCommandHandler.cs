@@ -58,14 +58,19 @@ public sealed class CancelStockCountCommandHandler
                 .Where(l => l.CompanyId == companyId && l.ReferenceId == sc.Id
                     && l.ReferenceType == DocumentReferenceType.StockCount && !l.IsDeleted)
                 .ToListAsync(ct);
-            // Each movement is reversed at its own unit cost, on the cancellation date. For example,
-            // +5 is reversed by Out -5, and -3 by In +3.
+            // Each movement is reversed on the cancellation date. For example, +5 is reversed by
+            // Out -5, and -3 by In +3 at its own unit cost. A surplus taken back leaves at the cost
+            // the stock gives up now; any difference from what it came in at goes to cost of stock sold.
+            var moved = 0m;
             foreach (var m in movements)
-                await _inventory.RecordMovementAsync(companyId, new StockMovementRequest(
+            {
+                var back = await _inventory.RecordMovementAsync(companyId, new StockMovementRequest(
                     m.ProductId, m.WarehouseId,
                     m.Quantity > 0 ? StockTransactionType.Out : StockTransactionType.In,
                     -m.Quantity, m.UnitCost, DocumentReferenceType.StockCount, sc.Id,
                     sc.DocumentNumber, $"Cancelled stock count {sc.DocumentNumber}", Date: request.Date.Date), userId, ct);
+                if (m.Quantity > 0) moved += Math.Round(back.IssueCost, 2) - Math.Round(m.Quantity * m.UnitCost, 2);
+            }
 
             // A posted count without a journal entry only reverses stock.
             if (sc.JournalEntryId is { } entryId)
@@ -77,7 +82,9 @@ public sealed class CancelStockCountCommandHandler
                 await _accounting.PostJournalEntryAsync(companyId, request.Date.Date,
                     JournalEntryType.Adjustment, $"Reversal of stock count {sc.DocumentNumber}",
                     lines.Select(l => new JournalLineRequest(
-                        l.AccountCode, l.CreditAmount, l.DebitAmount, "Cancelled: " + l.Description)).ToList(),
+                        l.AccountCode, l.CreditAmount, l.DebitAmount, "Cancelled: " + l.Description))
+                    .Concat(moved > 0 ? [new("5101005", moved, 0m), new("1104001", 0m, moved)]
+                        : moved < 0 ? [new("1104001", -moved, 0m), new("5101005", 0m, -moved)] : []).ToList(),
                     DocumentReferenceType.StockCount, sc.Id, sc.DocumentNumber, userId, ct);
             }
         }

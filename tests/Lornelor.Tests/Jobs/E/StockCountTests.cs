@@ -30,11 +30,15 @@ public class StockCountTests
         await shop.AssertBooksBalance();
         Assert.Equal("This count is posted already.", (await host.SendAsync(new PostStockCountCommand(count.Id))).Error);
 
+        // 6 more gadgets at 12 lift the average to 10, so the surplus leaves at 10, not the 8 it came in at.
+        Ok(await host.SendAsync(new Lornelor.Application.Features.Purchases.CreatePurchaseInvoiceCommand(shop.Supplier,
+            [new(shop.Gadget, 6m, 12m)], WarehouseId: shop.Main)));
         Ok(await host.SendAsync(new CancelStockCountCommand(count.Id, today.AddDays(1))));
         var ledger = Ok(await host.SendAsync(new GetStockLedgerQuery(ProductId: shop.Widget)));
         Assert.Equal(today.AddDays(1), ledger.Single(l => l.Reference == count.DocumentNumber && l.Quantity > 0).Date);
-        Assert.Equal((10m, 5m), (await shop.OnHand(shop.Widget, shop.Main), await shop.OnHand(shop.Gadget, shop.Main)));
-        Assert.Equal(80m, await shop.Net("1104001"));
+        Assert.Equal((10m, 11m), (await shop.OnHand(shop.Widget, shop.Main), await shop.OnHand(shop.Gadget, shop.Main)));
+        Assert.Equal(10m * 4m + 11m * 10m, await shop.Net("1104001"));
+        await shop.AssertBooksBalance();
         Assert.Equal(StockCountStatus.Cancelled, Assert.Single(Ok(await host.SendAsync(new GetStockCountsQuery()))).Status);
     }
 }
