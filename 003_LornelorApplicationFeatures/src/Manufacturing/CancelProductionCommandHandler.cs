@@ -62,16 +62,28 @@ public sealed class CancelProductionCommandHandler(
                          && !l.IsDeleted)
                 .ToListAsync(ct);
             // Largest quantities first, so received output is taken back before consumed inputs
-            // are returned. Each entry is undone by its negated quantity at the original unit
-            // cost.
+            // are returned. Each entry is undone by its negated quantity: inputs come back at their
+            // original unit cost, output leaves at the cost the stock gives up now.
+            var moved = 0m;
             foreach (var e in entries.OrderByDescending(m => m.Quantity))
-                await inventory.RecordMovementAsync(companyId, new StockMovementRequest(
+            {
+                var back = await inventory.RecordMovementAsync(companyId, new StockMovementRequest(
                     e.ProductId, e.WarehouseId,
                     e.Quantity > 0 ? StockTransactionType.Adjustment : StockTransactionType.Consumption,
                     -e.Quantity, e.UnitCost,
                     DocumentReferenceType.ProductionOrder, order.Id, order.DocumentNumber,
                     $"Cancelled {order.DocumentNumber}", Date: request.Date),
                     userId, ct);
+                if (e.Quantity > 0) moved += Math.Round(back.IssueCost, 2) - Math.Round(e.Quantity * e.UnitCost, 2);
+            }
+
+            // What the output left at beyond (or short of) what it was made at goes to cost of stock sold.
+            if (moved != 0)
+                await accounting.PostJournalEntryAsync(companyId, request.Date.Date, JournalEntryType.General,
+                    $"Reversal of {order.DocumentNumber} — stock cost moved since",
+                    moved > 0 ? [new("5101005", moved, 0m), new("1104001", 0m, moved)]
+                        : [new("1104001", -moved, 0m), new("5101005", 0m, -moved)],
+                    DocumentReferenceType.Production, order.Id, order.DocumentNumber, userId, ct);
 
             // And reverse the GL the same way (dated at the request date, stamped
             // as a reversal of the original run).

@@ -41,9 +41,13 @@ public class ManufacturingTests
         Assert.Equal(130m - 38m + done.TotalCost, await shop.Net("1104001"));
         await shop.AssertBooksBalance();
 
+        // Two more tables bought at 40 lift the average from 34 to 37; the made ones then leave at 37.
+        Ok(await host.SendAsync(new Lornelor.Application.Features.Purchases.CreatePurchaseInvoiceCommand(shop.Supplier,
+            [new(table, 2m, 40m)], WarehouseId: shop.Main)));
         Ok(await host.SendAsync(new CancelProductionCommand(order.Id, DateTime.Today)));
-        Assert.Equal((0m, 20m, 10m), (await shop.OnHand(table, shop.Main), await shop.OnHand(shop.Widget, shop.Main), await shop.OnHand(shop.Gadget, shop.Main)));
-        Assert.Equal(130m, await shop.Net("1104001"));
+        Assert.Equal((2m, 20m, 10m), (await shop.OnHand(table, shop.Main), await shop.OnHand(shop.Widget, shop.Main), await shop.OnHand(shop.Gadget, shop.Main)));
+        Assert.Equal(130m + 2m * 37m, await shop.Net("1104001"));
+        await shop.AssertBooksBalance();
         Assert.Single(Ok(await host.SendAsync(new GetProductionOrdersQuery())));
     }
 }
