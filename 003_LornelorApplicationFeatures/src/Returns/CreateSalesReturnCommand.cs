@@ -126,9 +126,15 @@ public sealed class CreateSalesReturnCommandHandler : IRequestHandler<CreateSale
             if (!known) return Result.Failure<ReturnResultDto>("Warehouse not found.");
             warehouseId = toWarehouse;
         }
-        // Write-off only when no specific warehouse is named and the user flags it damaged; naming a
-        // warehouse explicitly supersedes the flag (it goes onto that warehouse's shelf either way).
-        bool writeOff = request.DamagedGoods && request.ToWarehouseId == null;
+        // Damaged goods with no warehouse named land in the damaged-goods warehouse of the
+        // distribution settings, when one is set and damaged returns are on.
+        Guid? damagedTo = request.DamagedGoods && request.ToWarehouseId == null
+            && await Distribution.DistributionGuard.OffAsync(_context, company.Id, f => f.DistDamagedReturns, "", ct) is null
+            ? (await Company.CompanyOptions.LoadAsync(_context, company.Id, ct)).Distribution.DamagedWarehouseId : null;
+        if (damagedTo is { } damaged) warehouseId = damaged;
+        // Write-off only when no warehouse is named or set for damaged goods and the user flags it
+        // damaged; a named warehouse supersedes the flag (it goes onto that warehouse's shelf either way).
+        bool writeOff = request.DamagedGoods && request.ToWarehouseId == null && damagedTo == null;
 
         // A sale with no customer stores Guid.Empty as the customer.
         var ret = new CustomerReturn(company.Id, number, invoice.CustomerId ?? Guid.Empty, warehouseId,

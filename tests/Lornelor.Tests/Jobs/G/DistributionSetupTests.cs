@@ -1,5 +1,10 @@
+using Lornelor.Application.Common.Interfaces;
 using Lornelor.Application.Features.Distribution;
+using Lornelor.Application.Features.MasterData;
 using Lornelor.Application.Features.Parties;
+using Lornelor.Application.Features.Returns;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace Lornelor.Tests.Jobs.G;
@@ -53,5 +58,20 @@ public class DistributionSetupTests
         Assert.True((await host.SendAsync(new DeleteDistributionItemCommand(van, IsVehicle: true))).IsSuccess);
         Assert.Single((await host.SendAsync(new GetVehiclesQuery())).Value);
         Assert.Single((await host.SendAsync(new GetSalesRoutesQuery())).Value);
+    }
+
+    [Fact]
+    public async Task Damaged_goods_returned_land_in_the_damaged_warehouse_of_the_options()
+    {
+        await using var host = new TestHost();
+        var s = await GSeed.CreateAsync(host);
+        var damaged = GSeed.Ok(await host.SendAsync(new CreateWarehouseCommand("Damaged Store", "WH-DMG")));
+        Assert.True((await host.SendAsync(new SaveDistributionOptionsCommand([], damaged))).IsSuccess);
+        var sale = await s.SellAsync(host, DateTime.Today);
+
+        GSeed.Ok(await host.SendAsync(new CreateSalesReturnCommand(sale.Id, [new(s.Pen, 3)], DamagedGoods: true)));
+        var stock = await host.WithScopeAsync(sp => sp.GetRequiredService<IApplicationDbContext>().ProductStocks
+            .Where(x => x.ProductId == s.Pen).Select(x => new { x.WarehouseId, x.Quantity }).ToListAsync());
+        Assert.Equal((90m, 3m), (stock.Single(x => x.WarehouseId == s.Warehouse).Quantity, stock.Single(x => x.WarehouseId == damaged).Quantity));
     }
 }
