@@ -77,10 +77,12 @@ public sealed class GetSalesTermsQueryHandler : IRequestHandler<GetSalesTermsQue
             var db = await _db.SalesSchemes.AsNoTracking()
                 .Where(s => s.CompanyId == companyId && !s.IsDeleted && s.IsActive)
                 .ToListAsync(ct);
+            var items = db.Where(s => s.ProductId is not null).Select(s => s.ProductId!.Value).ToList();
+            var names = await _db.Products.AsNoTracking().Where(p => items.Contains(p.Id)).ToDictionaryAsync(p => p.Id, p => p.Name, ct);
             schemes = db
                 .Where(s => SalesTermsStore.InDates(s.ValidFrom, s.ValidTo, date)
                     && Applies(S.Ids(s.CustomerIdsJson), s.ShopTypesJson))
-                .Select(s => SalesTermsStore.ToDto(s, null))
+                .Select(s => SalesTermsStore.ToDto(s, s.ProductId is { } id ? names.GetValueOrDefault(id) : null))
                 .ToList();
         }
 

@@ -32,6 +32,7 @@ public class SalesListsTests
         Assert.Equal((90m, 185m), (terms.Prices[shop.Tea], terms.Prices[shop.Sugar]));
         // 11 at 90: one free unit spread over eleven.
         Assert.Equal(Math.Round(90m / 11m, 4), terms.SchemeFor(shop.Tea, null, 11, 90).Savings);
+        Assert.Equal("Green Tea Box", Assert.Single(terms.Schemes).AppliesTo);
         Assert.Empty(Ok(await shop.Send(new GetSalesTermsQuery(other, DateTime.Today))).Prices);
 
         Ok(await shop.Send(new DeleteSalesTermCommand(scheme, IsScheme: true)));
