@@ -1,5 +1,8 @@
+using Lornelor.Application.Features.Auth.Commands;
 using Lornelor.Application.Features.Distribution;
 using Lornelor.Application.Features.Payroll;
+using Lornelor.Application.Features.Pos;
+using Lornelor.Application.Features.Purchases;
 using Lornelor.Application.Features.Sales;
 using Lornelor.Domain.Enums;
 using Xunit;
@@ -34,5 +37,12 @@ public class RecoveryAndCashUpTests
         Assert.Equal((40m, 25m, 30m, 2), (cash.Opening, cash.CashCollected, cash.BankCollected, cash.Receipts));
         Assert.Equal(65m, cash.Closing);
         Assert.Empty((await host.SendAsync(new GetCashUpQuery(DateTime.Today.AddDays(-2)))).Value);
+
+        // A cashier's till sale paid part by card counts only its cash part as cash.
+        var cashier = GSeed.Ok(await host.SendAsync(new CreateUserCommand("sana", "Sana Malik", "sana@example.com", "Secret#2024", UserRole.Cashier)));
+        await host.SignInAsync("sana", "Secret#2024");
+        var till = GSeed.Ok(await host.SendAsync(new ProcessPosSaleCommand(s.Warehouse, [new DocumentLineInput(s.Ink, 2, 50m)], 500m, PosPaymentMethod.Card, CardPaid: 30m)));
+        await host.SignInAsync("owner@example.com", "Secret#2024");
+        Assert.Equal(till.TotalAmount - 30m, (await host.SendAsync(new GetCashUpQuery(DateTime.Today))).Value.Single(r => r.UserId == cashier).CashSales);
     }
 }
