@@ -35,7 +35,7 @@ internal static class TillDay
                         && x.r.ReturnDate >= day && x.r.ReturnDate < next
                         && x.r.Status != DocumentStatus.Cancelled
                         && x.i.IsPosSale && x.i.PaymentMode != null)
-            .Select(x => x.r.TotalAmount)
+            .Select(x => new { x.r.TotalAmount, Cash = x.i.PaymentMode == InvoicePaymentMode.Cash })
             .ToListAsync(ct);
 
         // Split a sale's currency per method. Mixed (split) sales carry the
@@ -92,7 +92,7 @@ internal static class TillDay
         return new TillDayDto(
             day, ctx.Count, salesGross, discount, tax,
             split.Sum(p => p.Cash), split.Sum(p => p.Card), split.Sum(p => p.Wallet),
-            refunds.Count, refunds.Sum(),
+            refunds.Count, refunds.Where(r => r.Cash).Sum(r => r.TotalAmount),
             cashiers,
             col is null ? null : new TillClosingDto(
                 col.OpeningFloat, col.ExpectedCash, col.CountedCash, col.Difference, col.Note,

@@ -67,7 +67,7 @@ public class PosCheckoutTests
     {
         await using var shop = await OpenAsync();
         Ok(await shop.Send(new ProcessPosSaleCommand(shop.Warehouse, [new DocumentLineInput(shop.Tea, 2, 100)], 236, PosPaymentMethod.Cash)));
-        Ok(await shop.Send(new ProcessPosSaleCommand(shop.Warehouse, [new DocumentLineInput(shop.Sugar, 1, 200)], 0, PosPaymentMethod.Card)));
+        var card = Ok(await shop.Send(new ProcessPosSaleCommand(shop.Warehouse, [new DocumentLineInput(shop.Sugar, 1, 200)], 0, PosPaymentMethod.Card)));
         Ok(await shop.Send(new ProcessPosSaleCommand(shop.Warehouse, [new DocumentLineInput(shop.Tea, 3, 100)], 204,
             PosPaymentMethod.Cash, CardPaid: 100, WalletPaid: 50)));
 
@@ -75,6 +75,9 @@ public class PosCheckoutTests
         var day = Ok(await shop.Send(new GetTillDayQuery()));
         Assert.Equal((3, 826m, 440m, 336m, 50m), (day.Receipts, day.Sales, day.CashSales, day.CardSales, day.WalletSales));
         Assert.Null(day.Closing);
+        // The card sale refunded goes back to the card, not out of the drawer.
+        Ok(await shop.Send(new Lornelor.Application.Features.Returns.CreateSalesReturnCommand(card.InvoiceId, [new(shop.Sugar, 1)])));
+        Assert.Equal(0m, Ok(await shop.Send(new GetTillDayQuery())).CashRefunds);
 
         Assert.False((await shop.Send(new CloseTillDayCommand(day.Date, -1, 0))).IsSuccess);
         var closed = Ok(await shop.Send(new CloseTillDayCommand(day.Date, 1000, 1430, "Short by ten")));
