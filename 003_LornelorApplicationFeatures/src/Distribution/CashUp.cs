@@ -41,7 +41,9 @@ public sealed class GetCashUpQueryHandler : IRequestHandler<GetCashUpQuery, Resu
                         && (i.PaymentMode == InvoicePaymentMode.Cash
                             || (i.IsPosSale && i.PosPaymentMethod == PosPaymentMethod.Cash))
                         && i.InvoiceDate < next)
-            .Select(i => new { User = i.CollectedByUserId!.Value, i.TotalAmount, Today = i.InvoiceDate >= day })
+            .Select(i => new { User = i.CollectedByUserId!.Value,
+                TotalAmount = i.IsPosSale && i.PosCashPaid + i.PosCardPaid + i.PosWalletPaid > 0 ? i.PosCashPaid : i.TotalAmount,
+                Today = i.InvoiceDate >= day })
             .ToListAsync(ct);
 
         var remitted = await _db.CollectorRemittances.AsNoTracking()

@@ -35,4 +35,17 @@ public class RecoveryAndCashUpTests
         Assert.Equal(65m, cash.Closing);
         Assert.Empty((await host.SendAsync(new GetCashUpQuery(DateTime.Today.AddDays(-2)))).Value);
     }
+
+    [Fact]
+    public async Task Cash_up_counts_only_the_cash_part_of_a_cashiers_split_till_sale()
+    {
+        await using var shop = await Lornelor.Tests.Jobs.D.SalesShop.OpenAsync();
+        await shop.Send(new Lornelor.Application.Features.Auth.Commands.CreateUserCommand("sana", "Sana Malik", "sana@example.com", "Secret#2024", UserRole.Cashier));
+        await shop.Host.SignInAsync("sana", "Secret#2024");
+        // 354 with tax: card 100, wallet 50, cash 204.
+        await shop.Send(new Lornelor.Application.Features.Pos.ProcessPosSaleCommand(shop.Warehouse, [new(shop.Tea, 3, 100)], 204,
+            PosPaymentMethod.Cash, CardPaid: 100, WalletPaid: 50));
+        await shop.Host.SignInAsync("owner@example.com", "Secret#2024");
+        Assert.Equal(204m, (await shop.Send(new GetCashUpQuery(DateTime.Today))).Value.Single().CashSales);
+    }
 }
