@@ -71,6 +71,12 @@ public sealed class GetPosReceiptQueryHandler : IRequestHandler<GetPosReceiptQue
             : null;
         // The walk-in customer gets no phone or balance.
         var hasCustomer = customer != null && customer.Code != "WALKIN";
+        // The cashier is who rang the sale up (CreatedBy: user id as text, or username), whoever prints it.
+        var soldBy = Guid.TryParse(invoice.CreatedBy, out var soldById) ? soldById : Guid.Empty;
+        var cashier = await _context.Users.AsNoTracking()
+            .Where(u => u.Id == soldBy || u.Username == invoice.CreatedBy)
+            .Select(u => string.IsNullOrWhiteSpace(u.FullName) ? u.Username : u.FullName)
+            .FirstOrDefaultAsync(cancellationToken);
 
         return Result.Success(new PosReceiptDto(
             invoice.Id,
@@ -79,7 +85,7 @@ public sealed class GetPosReceiptQueryHandler : IRequestHandler<GetPosReceiptQue
             company.Name,
             company.Phone,
             invoice.CustomerName,
-            _currentUser.FullName ?? _currentUser.Username,
+            cashier ?? _currentUser.FullName ?? _currentUser.Username,
             invoice.InvoiceDate,
             invoice.SubTotal,
             invoice.TaxAmount,

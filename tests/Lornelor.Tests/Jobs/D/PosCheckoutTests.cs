@@ -60,6 +60,13 @@ public class PosCheckoutTests
         Assert.Equal((shop.Sugar, 2m, 19m), (recalled.Lines[0].ProductId, recalled.Lines[0].Quantity, recalled.Lines[0].AvailableQty));
         Assert.False((await shop.Send(new RecallPosSaleCommand(tab.InvoiceId, shop.Warehouse))).IsSuccess);
         Assert.Empty(Ok(await shop.Send(new GetPosHeldSalesQuery())));
+
+        // A reprint names the cashier who rang the sale up, not whoever prints it.
+        Ok(await shop.Send(new Lornelor.Application.Features.Auth.Commands.CreateUserCommand("sana", "Sana Malik", "sana@example.com", "Secret#2024", UserRole.Cashier)));
+        await shop.Host.SignInAsync("sana", "Secret#2024");
+        var hers = Ok(await shop.Send(new ProcessPosSaleCommand(shop.Warehouse, [new DocumentLineInput(shop.Tea, 1, 100)], 118, PosPaymentMethod.Cash)));
+        await shop.Host.SignInAsync("owner@example.com", "Secret#2024");
+        Assert.Equal("Sana Malik", Ok(await shop.Send(new GetPosReceiptQuery(hers.InvoiceId))).CashierName);
     }
 
     [Fact]
