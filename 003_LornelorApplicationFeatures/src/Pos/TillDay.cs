@@ -24,7 +24,7 @@ internal static class TillDay
             {
                 i.TotalAmount, i.DiscountAmount, i.TaxAmount,
                 i.PosPaymentMethod, i.PosCashPaid, i.PosCardPaid, i.PosWalletPaid,
-                i.CreatedBy
+                i.CreatedBy, i.PaymentMode
             }).ToListAsync(ct);
 
         // Returns that day (after-sale returns count against the day's take)
@@ -49,8 +49,9 @@ internal static class TillDay
         {
             // Any recorded per-method amount means a split sale, and those amounts are used as
             // stored. For example, a total of 100 paid as cash 60 and card 40 gives cash 60, card
-            // 40, wallet 0. With all three at zero and the method set to Card, card gets 100.
-            var anyKept = s.PosCashPaid + s.PosCardPaid + s.PosWalletPaid > 0;
+            // 40, wallet 0. With all three at zero and the method set to Card, card gets 100. A sale
+            // put wholly on account (no payment mode) took nothing, so its zeros stand.
+            var anyKept = s.PosCashPaid + s.PosCardPaid + s.PosWalletPaid > 0 || s.PaymentMode == null;
             return (
                 Cash: Split(s.PosCashPaid, s.TotalAmount, s.PosPaymentMethod, PosPaymentMethod.Cash, anyKept),
                 Card: Split(s.PosCardPaid, s.TotalAmount, s.PosPaymentMethod, PosPaymentMethod.Card, anyKept),

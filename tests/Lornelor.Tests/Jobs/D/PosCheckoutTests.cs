@@ -77,10 +77,12 @@ public class PosCheckoutTests
         var card = Ok(await shop.Send(new ProcessPosSaleCommand(shop.Warehouse, [new DocumentLineInput(shop.Sugar, 1, 200)], 0, PosPaymentMethod.Card)));
         Ok(await shop.Send(new ProcessPosSaleCommand(shop.Warehouse, [new DocumentLineInput(shop.Tea, 3, 100)], 204,
             PosPaymentMethod.Cash, CardPaid: 100, WalletPaid: 50)));
+        Ok(await shop.Send(new ProcessPosSaleCommand(shop.Warehouse, [new DocumentLineInput(shop.Sugar, 1, 200)], 0,
+            PosPaymentMethod.Cash, CustomerId: shop.Customer, OnAccount: true)));
 
-        // With 18% on each: 236 cash, 236 by card, 354 split 204 / 100 / 50.
+        // With 18% on each: 236 cash, 236 by card, 354 split 204 / 100 / 50, 236 all on account.
         var day = Ok(await shop.Send(new GetTillDayQuery()));
-        Assert.Equal((3, 826m, 440m, 336m, 50m), (day.Receipts, day.Sales, day.CashSales, day.CardSales, day.WalletSales));
+        Assert.Equal((4, 1062m, 440m, 336m, 50m), (day.Receipts, day.Sales, day.CashSales, day.CardSales, day.WalletSales));
         Assert.Null(day.Closing);
         // The card sale refunded goes back to the card, not out of the drawer.
         Ok(await shop.Send(new Lornelor.Application.Features.Returns.CreateSalesReturnCommand(card.InvoiceId, [new(shop.Sugar, 1)])));
