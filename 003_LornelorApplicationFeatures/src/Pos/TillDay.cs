@@ -24,7 +24,7 @@ internal static class TillDay
             {
                 i.TotalAmount, i.DiscountAmount, i.TaxAmount,
                 i.PosPaymentMethod, i.PosCashPaid, i.PosCardPaid, i.PosWalletPaid,
-                i.CreatedBy
+                i.CreatedBy, i.PaymentMode
             }).ToListAsync(ct);
 
         // Returns that day (after-sale returns count against the day's take)
@@ -35,7 +35,7 @@ internal static class TillDay
                         && x.r.ReturnDate >= day && x.r.ReturnDate < next
                         && x.r.Status != DocumentStatus.Cancelled
                         && x.i.IsPosSale && x.i.PaymentMode != null)
-            .Select(x => x.r.TotalAmount)
+            .Select(x => new { x.r.TotalAmount, Cash = x.i.PaymentMode == InvoicePaymentMode.Cash })
             .ToListAsync(ct);
 
         // Split a sale's currency per method. Mixed (split) sales carry the
@@ -49,8 +49,9 @@ internal static class TillDay
         {
             // Any recorded per-method amount means a split sale, and those amounts are used as
             // stored. For example, a total of 100 paid as cash 60 and card 40 gives cash 60, card
-            // 40, wallet 0. With all three at zero and the method set to Card, card gets 100.
-            var anyKept = s.PosCashPaid + s.PosCardPaid + s.PosWalletPaid > 0;
+            // 40, wallet 0. With all three at zero and the method set to Card, card gets 100. A sale
+            // put wholly on account (no payment mode) took nothing, so its zeros stand.
+            var anyKept = s.PosCashPaid + s.PosCardPaid + s.PosWalletPaid > 0 || s.PaymentMode == null;
             return (
                 Cash: Split(s.PosCashPaid, s.TotalAmount, s.PosPaymentMethod, PosPaymentMethod.Cash, anyKept),
                 Card: Split(s.PosCardPaid, s.TotalAmount, s.PosPaymentMethod, PosPaymentMethod.Card, anyKept),
@@ -92,7 +93,7 @@ internal static class TillDay
         return new TillDayDto(
             day, ctx.Count, salesGross, discount, tax,
             split.Sum(p => p.Cash), split.Sum(p => p.Card), split.Sum(p => p.Wallet),
-            refunds.Count, refunds.Sum(),
+            refunds.Count, refunds.Where(r => r.Cash).Sum(r => r.TotalAmount),
             cashiers,
             col is null ? null : new TillClosingDto(
                 col.OpeningFloat, col.ExpectedCash, col.CountedCash, col.Difference, col.Note,

@@ -60,6 +60,13 @@ public class PosCheckoutTests
         Assert.Equal((shop.Sugar, 2m, 19m), (recalled.Lines[0].ProductId, recalled.Lines[0].Quantity, recalled.Lines[0].AvailableQty));
         Assert.False((await shop.Send(new RecallPosSaleCommand(tab.InvoiceId, shop.Warehouse))).IsSuccess);
         Assert.Empty(Ok(await shop.Send(new GetPosHeldSalesQuery())));
+
+        // A reprint names the cashier who rang the sale up, not whoever prints it.
+        Ok(await shop.Send(new Lornelor.Application.Features.Auth.Commands.CreateUserCommand("sana", "Sana Malik", "sana@example.com", "Secret#2024", UserRole.Cashier)));
+        await shop.Host.SignInAsync("sana", "Secret#2024");
+        var hers = Ok(await shop.Send(new ProcessPosSaleCommand(shop.Warehouse, [new DocumentLineInput(shop.Tea, 1, 100)], 118, PosPaymentMethod.Cash)));
+        await shop.Host.SignInAsync("owner@example.com", "Secret#2024");
+        Assert.Equal("Sana Malik", Ok(await shop.Send(new GetPosReceiptQuery(hers.InvoiceId))).CashierName);
     }
 
     [Fact]
@@ -67,14 +74,19 @@ public class PosCheckoutTests
     {
         await using var shop = await OpenAsync();
         Ok(await shop.Send(new ProcessPosSaleCommand(shop.Warehouse, [new DocumentLineInput(shop.Tea, 2, 100)], 236, PosPaymentMethod.Cash)));
-        Ok(await shop.Send(new ProcessPosSaleCommand(shop.Warehouse, [new DocumentLineInput(shop.Sugar, 1, 200)], 0, PosPaymentMethod.Card)));
+        var card = Ok(await shop.Send(new ProcessPosSaleCommand(shop.Warehouse, [new DocumentLineInput(shop.Sugar, 1, 200)], 0, PosPaymentMethod.Card)));
         Ok(await shop.Send(new ProcessPosSaleCommand(shop.Warehouse, [new DocumentLineInput(shop.Tea, 3, 100)], 204,
             PosPaymentMethod.Cash, CardPaid: 100, WalletPaid: 50)));
+        Ok(await shop.Send(new ProcessPosSaleCommand(shop.Warehouse, [new DocumentLineInput(shop.Sugar, 1, 200)], 0,
+            PosPaymentMethod.Cash, CustomerId: shop.Customer, OnAccount: true)));
 
-        // With 18% on each: 236 cash, 236 by card, 354 split 204 / 100 / 50.
+        // With 18% on each: 236 cash, 236 by card, 354 split 204 / 100 / 50, 236 all on account.
         var day = Ok(await shop.Send(new GetTillDayQuery()));
-        Assert.Equal((3, 826m, 440m, 336m, 50m), (day.Receipts, day.Sales, day.CashSales, day.CardSales, day.WalletSales));
+        Assert.Equal((4, 1062m, 440m, 336m, 50m), (day.Receipts, day.Sales, day.CashSales, day.CardSales, day.WalletSales));
         Assert.Null(day.Closing);
+        // The card sale refunded goes back to the card, not out of the drawer.
+        Ok(await shop.Send(new Lornelor.Application.Features.Returns.CreateSalesReturnCommand(card.InvoiceId, [new(shop.Sugar, 1)])));
+        Assert.Equal(0m, Ok(await shop.Send(new GetTillDayQuery())).CashRefunds);
 
         Assert.False((await shop.Send(new CloseTillDayCommand(day.Date, -1, 0))).IsSuccess);
         var closed = Ok(await shop.Send(new CloseTillDayCommand(day.Date, 1000, 1430, "Short by ten")));
