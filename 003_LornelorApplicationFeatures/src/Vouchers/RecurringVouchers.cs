@@ -122,7 +122,8 @@ public sealed class ProcessDueRecurringVouchersCommandHandler
                     Splits: src.Party == Domain.Enums.VoucherParty.Account
                         ? src.Splits?.Select(sp => new VoucherSplitInput(sp.AccountId, sp.Amount, sp.Narration)).ToList()
                         : null,
-                    Withholding: src.Withholding);
+                    Withholding: src.Withholding,
+                    ToAccountId: src.Kind == VoucherKind.Transfer ? src.PartyId : null);
 
                 var result = await _mediator.Send(command, ct);
                 // Vouchers already posted earlier in this loop stay posted and listed.

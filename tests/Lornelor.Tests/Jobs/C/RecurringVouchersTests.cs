@@ -40,7 +40,7 @@ public class RecurringVouchersTests
     }
 
     [Fact]
-    public async Task A_split_payment_repeats_with_each_of_its_lines()
+    public async Task A_split_payment_and_a_transfer_repeat_as_saved()
     {
         await using var host = new TestHost();
         await host.SignUpAsync();
@@ -51,9 +51,13 @@ public class RecurringVouchersTests
             JournalLines: [new(cash, 5_000m, 0m), new(capital, 0m, 5_000m)]));
         var pv = await host.SendAsync(new SaveVoucherCommand(null, VoucherKind.Payment, VoucherMode.General, today,
             CashBankAccountId: cash, Party: VoucherParty.OtherAccount, Splits: [new(rent, 1_000m), new(power, 500m)]));
-        Assert.True((await host.SendAsync(new SaveRecurringVoucherCommand(null, pv.Value.VoucherId, RecurringFrequency.Monthly, today, null))).IsSuccess);
+        var tv = await host.SendAsync(new SaveVoucherCommand(null, VoucherKind.Transfer, VoucherMode.General, today,
+            CashBankAccountId: cash, ToAccountId: await Books.AccountAsync(host, "1101002"), Amount: 300m));
+        foreach (var source in new[] { pv, tv })
+            Assert.True((await host.SendAsync(new SaveRecurringVoucherCommand(null, source.Value.VoucherId, RecurringFrequency.Monthly, today, null))).IsSuccess);
 
-        Assert.Single((await host.SendAsync(new ProcessDueRecurringVouchersCommand())).Value);
+        Assert.Equal(2, (await host.SendAsync(new ProcessDueRecurringVouchersCommand())).Value.Count);
         Assert.Equal((2_000m, 1_000m), (await Books.BalanceAsync(host, "6101002"), await Books.BalanceAsync(host, "6101003")));
+        Assert.Equal(600m, await Books.BalanceAsync(host, "1101002"));
     }
 }
