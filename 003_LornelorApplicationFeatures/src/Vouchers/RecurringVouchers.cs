@@ -111,7 +111,7 @@ public sealed class ProcessDueRecurringVouchersCommandHandler
                     Amount: src.Amount,
                     Allocations: null,
                     JournalLines: src.Kind == VoucherKind.Journal
-                        ? src.JournalLines.Select(l => new VoucherJournalLineInput(l.AccountId, l.Debit, l.Credit, l.Narration))
+                        ? src.JournalLines.Select(l => new VoucherJournalLineInput(l.AccountId, l.Debit, l.Credit, l.Narration, l.CostCentreId))
                             .ToList()
                         : null,
                     Reference: src.Reference,
@@ -120,9 +120,11 @@ public sealed class ProcessDueRecurringVouchersCommandHandler
                     PaymentMethod: src.PaymentMethod,
                     PayeeName: src.PayeeName,
                     Splits: src.Party == Domain.Enums.VoucherParty.Account
-                        ? src.Splits?.Select(sp => new VoucherSplitInput(sp.AccountId, sp.Amount, sp.Narration)).ToList()
+                        ? src.Splits?.Select(sp => new VoucherSplitInput(sp.AccountId, sp.Amount, sp.Narration, sp.CostCentreId)).ToList()
                         : null,
                     Withholding: src.Withholding,
+                    CostCentreId: src.CostCentreId,
+                    WithholdingSection: src.WithholdingSection,
                     ToAccountId: src.Kind == VoucherKind.Transfer ? src.PartyId : null);
 
                 var result = await _mediator.Send(command, ct);

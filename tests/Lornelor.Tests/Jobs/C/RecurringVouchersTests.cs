@@ -1,5 +1,10 @@
+using Lornelor.Application.Common.Interfaces;
+using Lornelor.Application.Features.CostCentres;
+using Lornelor.Application.Features.Parties;
 using Lornelor.Application.Features.Vouchers;
 using Lornelor.Domain.Enums;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace Lornelor.Tests.Jobs.C;
@@ -40,7 +45,7 @@ public class RecurringVouchersTests
     }
 
     [Fact]
-    public async Task A_split_payment_and_a_transfer_repeat_as_saved()
+    public async Task Split_and_withholding_payments_and_a_transfer_repeat_as_saved()
     {
         await using var host = new TestHost();
         await host.SignUpAsync();
@@ -49,15 +54,22 @@ public class RecurringVouchersTests
         var today = DateTime.Today;
         await host.SendAsync(new SaveVoucherCommand(null, VoucherKind.Journal, VoucherMode.General, today,
             JournalLines: [new(cash, 5_000m, 0m), new(capital, 0m, 5_000m)]));
+        var centre = (await host.SendAsync(new SaveCostCentreCommand(null, "LHR", "Lahore"))).Value;
         var pv = await host.SendAsync(new SaveVoucherCommand(null, VoucherKind.Payment, VoucherMode.General, today,
-            CashBankAccountId: cash, Party: VoucherParty.OtherAccount, Splits: [new(rent, 1_000m), new(power, 500m)]));
+            CashBankAccountId: cash, Party: VoucherParty.OtherAccount, Splits: [new(rent, 1_000m), new(power, 500m)], CostCentreId: centre));
+        var wht = await host.SendAsync(new SaveVoucherCommand(null, VoucherKind.Payment, VoucherMode.General, today, CashBankAccountId: cash,
+            Party: VoucherParty.Supplier, PartyId: (await host.SendAsync(new CreateSupplierCommand("S-1", "Acme"))).Value,
+            Amount: 100m, Withholding: 5m, WithholdingSection: "153(1)(a)"));
         var tv = await host.SendAsync(new SaveVoucherCommand(null, VoucherKind.Transfer, VoucherMode.General, today,
             CashBankAccountId: cash, ToAccountId: await Books.AccountAsync(host, "1101002"), Amount: 300m));
-        foreach (var source in new[] { pv, tv })
+        foreach (var source in new[] { pv, tv, wht })
             Assert.True((await host.SendAsync(new SaveRecurringVoucherCommand(null, source.Value.VoucherId, RecurringFrequency.Monthly, today, null))).IsSuccess);
 
-        Assert.Equal(2, (await host.SendAsync(new ProcessDueRecurringVouchersCommand())).Value.Count);
+        Assert.Equal(3, (await host.SendAsync(new ProcessDueRecurringVouchersCommand())).Value.Count);
         Assert.Equal((2_000m, 1_000m), (await Books.BalanceAsync(host, "6101002"), await Books.BalanceAsync(host, "6101003")));
         Assert.Equal(600m, await Books.BalanceAsync(host, "1101002"));
+        Assert.Equal(10m, await Books.BalanceAsync(host, "2103002"));
+        Assert.Equal(4, await host.WithScopeAsync(sp => sp.GetRequiredService<IApplicationDbContext>().JournalEntryLines
+            .CountAsync(l => l.CostCentreId == centre && !l.IsDeleted)));
     }
 }
