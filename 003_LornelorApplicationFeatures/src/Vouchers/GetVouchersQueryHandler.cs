@@ -87,6 +87,7 @@ public sealed class GetVouchersQueryHandler(IApplicationDbContext context)
                     VoucherParty.Customer => customers.GetValueOrDefault(v.CustomerId!.Value, "Customer"),
                     VoucherParty.Supplier => suppliers.GetValueOrDefault(v.SupplierId!.Value, "Supplier"),
                     VoucherParty.Account => AccountName(),
+                    VoucherParty.Employee => employees.GetValueOrDefault(v.EmployeeId.GetValueOrDefault(), "Employee"),
                     _ => string.Empty
                 })
             };

@@ -155,6 +155,7 @@ public class VouchersTests
             VoucherMode.General, today, Splits: [new(fuel, 700m)]))).Error);
         var claim = E.Shop.Ok(await host.SendAsync(new SaveVoucherCommand(null, VoucherKind.ExpenseClaim, VoucherMode.General, today,
             EmployeeId: ali, Splits: [new(fuel, 700m, "Fuel"), new(await Books.AccountAsync(host, "6101002"), 300m, "Hotel")])));
+        Assert.Equal("Ali Khan", E.Shop.Ok(await host.SendAsync(new GetVoucherPrintQuery(claim.VoucherId))).PartyName);
         var payable = await Books.AccountAsync(host, "2101006");
         SaveVoucherCommand Pay(decimal amount) => new(null, VoucherKind.Payment, VoucherMode.General, today,
             CashBankAccountId: cash, Party: VoucherParty.OtherAccount, PartyId: payable, Amount: amount, SettlesVoucherId: claim.VoucherId);
