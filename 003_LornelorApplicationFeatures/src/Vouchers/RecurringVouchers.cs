@@ -125,6 +125,7 @@ public sealed class ProcessDueRecurringVouchersCommandHandler
                     Withholding: src.Withholding,
                     CostCentreId: src.CostCentreId,
                     WithholdingSection: src.WithholdingSection,
+                    SalesTax: src.SalesTax,
                     ToAccountId: src.Kind == VoucherKind.Transfer ? src.PartyId : null);
 
                 var result = await _mediator.Send(command, ct);

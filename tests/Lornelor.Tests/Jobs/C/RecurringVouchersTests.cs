@@ -56,7 +56,7 @@ public class RecurringVouchersTests
             JournalLines: [new(cash, 5_000m, 0m), new(capital, 0m, 5_000m)]));
         var centre = (await host.SendAsync(new SaveCostCentreCommand(null, "LHR", "Lahore"))).Value;
         var pv = await host.SendAsync(new SaveVoucherCommand(null, VoucherKind.Payment, VoucherMode.General, today,
-            CashBankAccountId: cash, Party: VoucherParty.OtherAccount, Splits: [new(rent, 1_000m), new(power, 500m)], CostCentreId: centre));
+            CashBankAccountId: cash, Party: VoucherParty.OtherAccount, Splits: [new(rent, 1_000m), new(power, 500m)], SalesTax: 100m, CostCentreId: centre));
         var wht = await host.SendAsync(new SaveVoucherCommand(null, VoucherKind.Payment, VoucherMode.General, today, CashBankAccountId: cash,
             Party: VoucherParty.Supplier, PartyId: (await host.SendAsync(new CreateSupplierCommand("S-1", "Acme"))).Value,
             Amount: 100m, Withholding: 5m, WithholdingSection: "153(1)(a)"));
@@ -67,6 +67,7 @@ public class RecurringVouchersTests
 
         Assert.Equal(3, (await host.SendAsync(new ProcessDueRecurringVouchersCommand())).Value.Count);
         Assert.Equal((2_000m, 1_000m), (await Books.BalanceAsync(host, "6101002"), await Books.BalanceAsync(host, "6101003")));
+        Assert.Equal(200m, await Books.BalanceAsync(host, "1106001"));
         Assert.Equal(600m, await Books.BalanceAsync(host, "1101002"));
         Assert.Equal(10m, await Books.BalanceAsync(host, "2103002"));
         Assert.Equal(4, await host.WithScopeAsync(sp => sp.GetRequiredService<IApplicationDbContext>().JournalEntryLines
