@@ -86,9 +86,9 @@ public sealed class ProcessDueRecurringVouchersCommandHandler
         foreach (var schedule in due)
         {
             var sourceResult = await _mediator.Send(new GetVoucherByIdQuery(schedule.SourceVoucherId), ct);
-            // A source voucher that can't be loaded stops the schedule rather than skipping it, so
-            // later sweeps don't retry it.
-            if (sourceResult.IsFailure)
+            // A source voucher that can't be loaded, or has been cancelled, stops the schedule
+            // rather than skipping it, so later sweeps don't retry it.
+            if (sourceResult.IsFailure || sourceResult.Value.IsCancelled)
             {
                 schedule.Stop("system");
                 continue;

@@ -42,6 +42,12 @@ public class RecurringVouchersTests
 
         Assert.True((await host.SendAsync(new StopRecurringVoucherCommand(schedule.Value))).IsSuccess);
         Assert.False(Assert.Single((await host.SendAsync(new GetRecurringVouchersQuery())).Value).IsActive);
+
+        // A due schedule whose source has since been cancelled posts nothing and stops.
+        Assert.True((await host.SendAsync(new SaveRecurringVoucherCommand(null, source.Value.VoucherId, RecurringFrequency.Monthly, start, null))).IsSuccess);
+        Assert.True((await host.SendAsync(new CancelVoucherCommand(source.Value.VoucherId))).IsSuccess);
+        Assert.Empty((await host.SendAsync(new ProcessDueRecurringVouchersCommand())).Value);
+        Assert.All((await host.SendAsync(new GetRecurringVouchersQuery())).Value, r => Assert.False(r.IsActive));
     }
 
     [Fact]
