@@ -86,9 +86,9 @@ public sealed class ProcessDueRecurringVouchersCommandHandler
         foreach (var schedule in due)
         {
             var sourceResult = await _mediator.Send(new GetVoucherByIdQuery(schedule.SourceVoucherId), ct);
-            // A source voucher that can't be loaded stops the schedule rather than skipping it, so
-            // later sweeps don't retry it.
-            if (sourceResult.IsFailure)
+            // A source voucher that can't be loaded, or has been cancelled, stops the schedule
+            // rather than skipping it, so later sweeps don't retry it.
+            if (sourceResult.IsFailure || sourceResult.Value.IsCancelled)
             {
                 schedule.Stop("system");
                 continue;
@@ -111,7 +111,7 @@ public sealed class ProcessDueRecurringVouchersCommandHandler
                     Amount: src.Amount,
                     Allocations: null,
                     JournalLines: src.Kind == VoucherKind.Journal
-                        ? src.JournalLines.Select(l => new VoucherJournalLineInput(l.AccountId, l.Debit, l.Credit, l.Narration))
+                        ? src.JournalLines.Select(l => new VoucherJournalLineInput(l.AccountId, l.Debit, l.Credit, l.Narration, l.CostCentreId))
                             .ToList()
                         : null,
                     Reference: src.Reference,
@@ -120,9 +120,13 @@ public sealed class ProcessDueRecurringVouchersCommandHandler
                     PaymentMethod: src.PaymentMethod,
                     PayeeName: src.PayeeName,
                     Splits: src.Party == Domain.Enums.VoucherParty.Account
-                        ? src.Splits?.Select(sp => new VoucherSplitInput(sp.AccountId, sp.Amount, sp.Narration)).ToList()
+                        ? src.Splits?.Select(sp => new VoucherSplitInput(sp.AccountId, sp.Amount, sp.Narration, sp.CostCentreId)).ToList()
                         : null,
-                    Withholding: src.Withholding);
+                    Withholding: src.Withholding,
+                    CostCentreId: src.CostCentreId,
+                    WithholdingSection: src.WithholdingSection,
+                    SalesTax: src.SalesTax,
+                    ToAccountId: src.Kind == VoucherKind.Transfer ? src.PartyId : null);
 
                 var result = await _mediator.Send(command, ct);
                 // Vouchers already posted earlier in this loop stay posted and listed.
