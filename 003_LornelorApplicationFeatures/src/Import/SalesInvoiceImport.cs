@@ -56,7 +56,7 @@ internal static class SalesInvoiceImport
         decimal gross = Math.Round(qty * rate, 2);
         // Scheme is a discount per unit. Its total is held between 0 and the gross, so net never
         // goes negative. Example: 10 × 105.50 = 1055.00, scheme 5.50 takes 55.00 off, net 1000.00.
-        decimal net = gross - Math.Clamp(Math.Round(scheme * qty, 2), 0, gross);
+        decimal net = gross - Math.Clamp(Math.Round(scheme * qty, 2), 0, Math.Max(gross, 0));
         // A blank rate is taxed as 18%, the same default used at 218.
         string basis = string.IsNullOrWhiteSpace(taxRate) ? "18%" : taxRate;
         // Third Schedule tax is worked on retail price × qty instead of net, but only when the

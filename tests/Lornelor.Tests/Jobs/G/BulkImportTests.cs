@@ -71,6 +71,9 @@ public class BulkImportTests
         var wrong = Sheet(["Invoice No", "Date", "Customer", "Product", "Quantity"], ["INV-902", day, "C1", "PEN", "1"], ["INV-903", day, "Nobody", "PEN", "1"]);
         Assert.StartsWith("Nothing imported", (await host.SendAsync(new RunImportCommand(ImportKind.SalesInvoices, wrong, ExistingRecords.Skip, DateTime.Today))).Error);
         Assert.Equal(2, await Read(host, db => db.SalesInvoices.CountAsync()));
+        // A minus quantity is that row's mistake in the preview, not a failed check.
+        var minus = Sheet(["Invoice No", "Date", "Customer", "Product", "Quantity"], ["INV-904", day, "C1", "PEN", "-2"]);
+        Assert.Equal(1, GSeed.Ok(await host.SendAsync(new CheckImportQuery(ImportKind.SalesInvoices, minus, ExistingRecords.Skip))).Errors);
 
         var bills = Sheet(["Bill No", "Date", "Supplier", "Product", "Quantity", "Rate"],
             ["KM-1", day, "S1", "PEN", "20", "6"], ["KM-1", day, "Karachi Mills", "INK", "4", "30"]);
