@@ -90,7 +90,7 @@ internal static class PurchaseBillImport
             // The scheme discount is per unit. It is clamped to the range 0 to gross, so net is
             // never below 0. For example, qty 10, rate 50 and scheme 7 give gross 500, discount 70
             // and net 430.
-            var net = gross - Math.Clamp(Math.Round(scheme * qty, 2), 0, gross);
+            var net = gross - Math.Clamp(Math.Round(scheme * qty, 2), 0, Math.Max(gross, 0));
             var tax = 0m;
             // Sales tax is taken in this order: an explicit amount, then a percentage, then the
             // product's own rate, which defaults to "18%" when blank. For example, a net of 430 at

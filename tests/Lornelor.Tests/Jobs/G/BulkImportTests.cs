@@ -81,5 +81,7 @@ public class BulkImportTests
         var bill = await Read(host, db => db.PurchaseInvoices.Select(b => new { b.SupplierBillNumber, b.SubTotal, b.TaxAmount }).SingleAsync());
         Assert.Equal(("KM-1", 240m, 43.2m), (bill.SupplierBillNumber, bill.SubTotal, bill.TaxAmount));
         Assert.Equal(107m, await Read(host, db => db.ProductStocks.Where(p => p.ProductId == s.Pen).SumAsync(p => p.Quantity)));
+        var minusBill = Sheet(["Bill No", "Date", "Supplier", "Product", "Quantity"], ["KM-2", day, "S1", "PEN", "-2"]);
+        Assert.Equal(1, GSeed.Ok(await host.SendAsync(new CheckImportQuery(ImportKind.PurchaseInvoices, minusBill, ExistingRecords.Skip))).Errors);
     }
 }
