@@ -176,7 +176,9 @@ internal static partial class VoucherImport
                         + " it also gives";
 
                 foreach ((Shape s, Candidate c) in kept)
-                    Waiting(p, rows => s.Kind.ToString().ToLower() + " voucher " + CarrierNumber(s),
+                    // Without a number of its own, one of the same kind, date and total is asked about, not held.
+                    if (s.Number is null) p.Head.LookAlike = $"{s.Kind.ToString().ToLower()} voucher of {s.Date:dd MMM yyyy} for {s.Total:N2}, like {c.Number}";
+                    else Waiting(p, rows => s.Kind.ToString().ToLower() + " voucher " + CarrierNumber(s),
                         kept.Count == 1, $"A {s.Kind.ToString().ToLower()} voucher called {Quote(key)} — " +
                         "the same key this file gives one further up — is in the book, but it " +
                         $"says a different thing: {Difference(s, c.Shape)}. Two screens cannot be posted " +

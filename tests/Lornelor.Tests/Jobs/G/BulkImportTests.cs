@@ -56,6 +56,9 @@ public class BulkImportTests
         Assert.Equal(3, (await CheckThenRunAsync(host, ImportKind.CashVouchers, cash, ready: 3, errors: 1)).Added);
         Assert.Equal((50000m - 1500m + 5000m - 2000m - 400m, 1900m), (await NetAsync(host, "1101001"), await NetAsync(host, "6102001")));
         Assert.Equal(3, GSeed.Ok(await host.SendAsync(new CheckImportQuery(ImportKind.CashVouchers, cash, ExistingRecords.Skip))).Skipped);
+        // Another receipt of that day and amount is asked about, and saved on yes.
+        var like = Sheet(["Type", "Date", "Cash / Bank Code", "Party Code", "Amount"], ["RV", day, "1101001", "3101001", "5000"]);
+        Assert.Equal(1, GSeed.Ok(await host.SendAsync(new RunImportCommand(ImportKind.CashVouchers, like, ExistingRecords.Skip, DateTime.Today, LookAlikesConfirmed: true))).Added);
 
         // Invoices: one per Invoice No; a blank rate takes the sale price; the unregistered buyer pays 4% further tax.
         var invoices = Sheet(["Invoice No", "Date", "Customer", "Product", "Quantity", "Rate", "Save as"],
