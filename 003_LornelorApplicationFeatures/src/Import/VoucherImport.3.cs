@@ -93,7 +93,7 @@ internal static partial class VoucherImport
                                && h.VoucherDate >= @from && h.VoucherDate <= to && totals.Contains(h.Amount)
                                orderby h.CreatedOn
                                select new { h.Id, h.Kind, Number = h.VoucherNumber, Date = h.VoucherDate, Total = h.Amount, h.Reference,
-                                   h.Party, h.CustomerId, h.SupplierId, h.CashBankAccountId, h.AccountId })
+                                   h.Party, h.CustomerId, h.SupplierId, h.CashBankAccountId, h.AccountId, h.ImportKey })
                 .ToListAsync(ct);
             if (heads.Count == 0) return;
 
@@ -138,10 +138,13 @@ internal static partial class VoucherImport
             // One voucher of the book answers for one screen only: once it has
             // been taken, it is not compared again.
             var claimed = new HashSet<Guid>();
+            // Only a voucher no import has stamped yet can be this one, imported before LORNELOR kept keys or made by hand.
+            var unstamped = heads.Where(h => h.ImportKey == null).Select(h => h.Id).ToHashSet();
 
             foreach (Pending p in _pending)
             {
                 List<(Shape s, Candidate c)> kept = [];
+                List<Candidate> found = [];
                 foreach (Shape s in p.Shapes)
                 {
                     // A shape none of whose vouchers the book has is new, and
@@ -154,7 +157,7 @@ internal static partial class VoucherImport
                     // An exact match means the book already holds this voucher; it is claimed and
                     // nothing waits, so it is not posted twice.
                     Candidate? match = same.FirstOrDefault(c => Same(s, c.Shape));
-                    if (match is not null) { claimed.Add(match.Id); continue; }
+                    if (match is not null) { claimed.Add(match.Id); if (unstamped.Contains(match.Id)) found.Add(match); continue; }
 
                     // With no exact match, the oldest unclaimed candidate (heads are ordered by
                     // CreatedAt) stands against this shape and is claimed, so no second shape can
@@ -162,6 +165,13 @@ internal static partial class VoucherImport
                     Candidate taken = same[0];
                     claimed.Add(taken.Id);
                     kept.Add((s, taken));
+                }
+                if (found.Count == p.Shapes.Count)
+                {
+                    // Skipped, and the voucher in the book takes this import's key.
+                    foreach (Candidate m in found) plan.Stamps[m.Id] = p.Key;
+                    foreach (var row in p.Rows) { row.Run = null; row.Status = ImportRowStatus.Skip; row.Message = $"Already in LORNELOR as {string.Join(", ", found.Select(m => m.Number))}: skipped."; }
+                    continue;
                 }
                 if (kept.Count == 0) continue;
 

@@ -45,6 +45,9 @@ public class BulkImportTests
             ["J2", day, "6102001", "100", "", "Short"], ["J2", day, "1101001", "", "90", ""]);
         Assert.Equal(1, (await CheckThenRunAsync(host, ImportKind.JournalVouchers, journals, ready: 2, errors: 2)).Added);
         Assert.Equal(1500m, await NetAsync(host, "6102001"));
+        // The same voucher in the books without an import's key (made by hand) is skipped, not posted twice.
+        await Read(host, db => db.Vouchers.ExecuteUpdateAsync(v => v.SetProperty(x => x.ImportKey, (string?)null)));
+        Assert.Equal(2, GSeed.Ok(await host.SendAsync(new CheckImportQuery(ImportKind.JournalVouchers, journals, ExistingRecords.Skip))).Skipped);
         // A customer credited against a supplier debited is a set-off note: the supplier's debit note against the customer.
         var setOff = Sheet(["Voucher No", "Date", "Party Code", "Debit", "Credit"], ["J3", day, "C1", "", "300"], ["J3", day, "S1", "300", ""]);
         Assert.Equal(1, (await CheckThenRunAsync(host, ImportKind.JournalVouchers, setOff, ready: 2, errors: 0)).Added);
