@@ -517,9 +517,9 @@ public static class ImportLayouts
     })
     .ToList();
 
-    /// Lower-cased letters and digits only, for matching column labels.
+    /// Lower-cased letters, digits and %, for matching column labels: "Sales Tax %" is not "Sales Tax".
     public static string Normalize(string text) => new string(
-        (text ?? string.Empty).Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant();
+        (text ?? string.Empty).Where(c => char.IsLetterOrDigit(c) || c == '%').ToArray()).ToLowerInvariant();
 
     /// Every import kind, menu order.
     public static IReadOnlyList<ImportKind> All { get; } = new[]

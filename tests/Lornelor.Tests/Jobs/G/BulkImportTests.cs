@@ -89,5 +89,8 @@ public class BulkImportTests
         Assert.Equal(107m, await Read(host, db => db.ProductStocks.Where(p => p.ProductId == s.Pen).SumAsync(p => p.Quantity)));
         var minusBill = Sheet(["Bill No", "Date", "Supplier", "Product", "Quantity"], ["KM-2", day, "S1", "PEN", "-2"]);
         Assert.Equal(1, GSeed.Ok(await host.SendAsync(new CheckImportQuery(ImportKind.PurchaseInvoices, minusBill, ExistingRecords.Skip))).Errors);
+        // The template's Sales Tax column is the bill's own tax amount, beside its Sales Tax %.
+        var taxed = Sheet(["Bill No", "Date", "Supplier", "Product", "Quantity", "Rate", "Sales Tax %", "Sales Tax"], ["KM-3", day, "S1", "PEN", "10", "6", "", "5"]);
+        Assert.EndsWith("sales tax 5.00", GSeed.Ok(await host.SendAsync(new CheckImportQuery(ImportKind.PurchaseInvoices, taxed, ExistingRecords.Skip))).Rows[0].Message);
     }
 }
