@@ -212,7 +212,7 @@ internal static class SalesInvoiceImport
             DateTime? date = ParseDate(v.Get("date"), out bool badDate);
             if (!v.Has("date")) problems.Add("Date is empty.");
             else if (badDate) problems.Add($"Date \"{v.Get("date")}\" isn't a date (use 18/10/2026).");
-            DateTime? due = v.Has("due") ? ParseDate(v.Get("due"), out _) : null;
+            DateTime? due = v.Has("due") ? ParseDate(v.Get("due"), out _) : date?.AddDays(30);
             if (v.Has("due") && due == null) problems.Add($"Due date \"{v.Get("due")}\" isn't a date.");
             Customer? customer = Find(customers, v.Get("customer"), c => c.Name, c => c.Code, out var cErr);
             if (!v.Has("customer")) problems.Add("Customer is empty.");

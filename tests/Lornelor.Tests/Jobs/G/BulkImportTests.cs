@@ -71,6 +71,8 @@ public class BulkImportTests
         // The invoices take the business's own numbers and keep the sheet's in their description, so the same file again is skipped.
         var saved = await Read(host, db => db.SalesInvoices.OrderBy(i => i.InvoiceNumber).Select(i => new { i.Description, i.TotalAmount }).ToListAsync());
         Assert.Equal(new[] { ("Imported from Excel: INV-900", 244m), ("Imported from Excel: INV-901", 36.6m) }, saved.Select(i => (i.Description!, i.TotalAmount)));
+        // Without a Due Date an invoice is due 30 days after its date.
+        Assert.Equal(DateTime.Today.AddDays(30), await Read(host, db => db.SalesInvoices.Select(i => i.DueDate).FirstAsync()));
         Assert.Equal(3, GSeed.Ok(await host.SendAsync(new CheckImportQuery(ImportKind.SalesInvoices, invoices, ExistingRecords.Skip))).Skipped);
         Assert.Equal(87m, await Read(host, db => db.ProductStocks.Where(p => p.ProductId == s.Pen).SumAsync(p => p.Quantity)));
         // One unknown customer stops the whole invoice file.
