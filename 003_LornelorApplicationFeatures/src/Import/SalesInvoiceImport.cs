@@ -56,7 +56,7 @@ internal static class SalesInvoiceImport
         decimal gross = Math.Round(qty * rate, 2);
         // Scheme is a discount per unit. Its total is held between 0 and the gross, so net never
         // goes negative. Example: 10 × 105.50 = 1055.00, scheme 5.50 takes 55.00 off, net 1000.00.
-        decimal net = gross - Math.Clamp(Math.Round(scheme * qty, 2), 0, gross);
+        decimal net = gross - Math.Clamp(Math.Round(scheme * qty, 2), 0, Math.Max(gross, 0));
         // A blank rate is taxed as 18%, the same default used at 218.
         string basis = string.IsNullOrWhiteSpace(taxRate) ? "18%" : taxRate;
         // Third Schedule tax is worked on retail price × qty instead of net, but only when the
@@ -212,7 +212,7 @@ internal static class SalesInvoiceImport
             DateTime? date = ParseDate(v.Get("date"), out bool badDate);
             if (!v.Has("date")) problems.Add("Date is empty.");
             else if (badDate) problems.Add($"Date \"{v.Get("date")}\" isn't a date (use 18/10/2026).");
-            DateTime? due = v.Has("due") ? ParseDate(v.Get("due"), out _) : null;
+            DateTime? due = v.Has("due") ? ParseDate(v.Get("due"), out _) : date?.AddDays(30);
             if (v.Has("due") && due == null) problems.Add($"Due date \"{v.Get("due")}\" isn't a date.");
             Customer? customer = Find(customers, v.Get("customer"), c => c.Name, c => c.Code, out var cErr);
             if (!v.Has("customer")) problems.Add("Customer is empty.");

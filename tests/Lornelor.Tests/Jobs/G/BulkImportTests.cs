@@ -45,6 +45,9 @@ public class BulkImportTests
             ["J2", day, "6102001", "100", "", "Short"], ["J2", day, "1101001", "", "90", ""]);
         Assert.Equal(1, (await CheckThenRunAsync(host, ImportKind.JournalVouchers, journals, ready: 2, errors: 2)).Added);
         Assert.Equal(1500m, await NetAsync(host, "6102001"));
+        // The same voucher in the books without an import's key (made by hand) is skipped, not posted twice.
+        await Read(host, db => db.Vouchers.ExecuteUpdateAsync(v => v.SetProperty(x => x.ImportKey, (string?)null)));
+        Assert.Equal(2, GSeed.Ok(await host.SendAsync(new CheckImportQuery(ImportKind.JournalVouchers, journals, ExistingRecords.Skip))).Skipped);
         // A customer credited against a supplier debited is a set-off note: the supplier's debit note against the customer.
         var setOff = Sheet(["Voucher No", "Date", "Party Code", "Debit", "Credit"], ["J3", day, "C1", "", "300"], ["J3", day, "S1", "300", ""]);
         Assert.Equal(1, (await CheckThenRunAsync(host, ImportKind.JournalVouchers, setOff, ready: 2, errors: 0)).Added);
@@ -56,6 +59,9 @@ public class BulkImportTests
         Assert.Equal(3, (await CheckThenRunAsync(host, ImportKind.CashVouchers, cash, ready: 3, errors: 1)).Added);
         Assert.Equal((50000m - 1500m + 5000m - 2000m - 400m, 1900m), (await NetAsync(host, "1101001"), await NetAsync(host, "6102001")));
         Assert.Equal(3, GSeed.Ok(await host.SendAsync(new CheckImportQuery(ImportKind.CashVouchers, cash, ExistingRecords.Skip))).Skipped);
+        // Another receipt of that day and amount is asked about, and saved on yes.
+        var like = Sheet(["Type", "Date", "Cash / Bank Code", "Party Code", "Amount"], ["RV", day, "1101001", "3101001", "5000"]);
+        Assert.Equal(1, GSeed.Ok(await host.SendAsync(new RunImportCommand(ImportKind.CashVouchers, like, ExistingRecords.Skip, DateTime.Today, LookAlikesConfirmed: true))).Added);
 
         // Invoices: one per Invoice No; a blank rate takes the sale price; the unregistered buyer pays 4% further tax.
         var invoices = Sheet(["Invoice No", "Date", "Customer", "Product", "Quantity", "Rate", "Save as"],
@@ -65,12 +71,17 @@ public class BulkImportTests
         // The invoices take the business's own numbers and keep the sheet's in their description, so the same file again is skipped.
         var saved = await Read(host, db => db.SalesInvoices.OrderBy(i => i.InvoiceNumber).Select(i => new { i.Description, i.TotalAmount }).ToListAsync());
         Assert.Equal(new[] { ("Imported from Excel: INV-900", 244m), ("Imported from Excel: INV-901", 36.6m) }, saved.Select(i => (i.Description!, i.TotalAmount)));
+        // Without a Due Date an invoice is due 30 days after its date.
+        Assert.Equal(DateTime.Today.AddDays(30), await Read(host, db => db.SalesInvoices.Select(i => i.DueDate).FirstAsync()));
         Assert.Equal(3, GSeed.Ok(await host.SendAsync(new CheckImportQuery(ImportKind.SalesInvoices, invoices, ExistingRecords.Skip))).Skipped);
         Assert.Equal(87m, await Read(host, db => db.ProductStocks.Where(p => p.ProductId == s.Pen).SumAsync(p => p.Quantity)));
         // One unknown customer stops the whole invoice file.
         var wrong = Sheet(["Invoice No", "Date", "Customer", "Product", "Quantity"], ["INV-902", day, "C1", "PEN", "1"], ["INV-903", day, "Nobody", "PEN", "1"]);
         Assert.StartsWith("Nothing imported", (await host.SendAsync(new RunImportCommand(ImportKind.SalesInvoices, wrong, ExistingRecords.Skip, DateTime.Today))).Error);
         Assert.Equal(2, await Read(host, db => db.SalesInvoices.CountAsync()));
+        // A minus quantity is that row's mistake in the preview, not a failed check.
+        var minus = Sheet(["Invoice No", "Date", "Customer", "Product", "Quantity"], ["INV-904", day, "C1", "PEN", "-2"]);
+        Assert.Equal(1, GSeed.Ok(await host.SendAsync(new CheckImportQuery(ImportKind.SalesInvoices, minus, ExistingRecords.Skip))).Errors);
 
         var bills = Sheet(["Bill No", "Date", "Supplier", "Product", "Quantity", "Rate"],
             ["KM-1", day, "S1", "PEN", "20", "6"], ["KM-1", day, "Karachi Mills", "INK", "4", "30"]);
@@ -78,5 +89,10 @@ public class BulkImportTests
         var bill = await Read(host, db => db.PurchaseInvoices.Select(b => new { b.SupplierBillNumber, b.SubTotal, b.TaxAmount }).SingleAsync());
         Assert.Equal(("KM-1", 240m, 43.2m), (bill.SupplierBillNumber, bill.SubTotal, bill.TaxAmount));
         Assert.Equal(107m, await Read(host, db => db.ProductStocks.Where(p => p.ProductId == s.Pen).SumAsync(p => p.Quantity)));
+        var minusBill = Sheet(["Bill No", "Date", "Supplier", "Product", "Quantity"], ["KM-2", day, "S1", "PEN", "-2"]);
+        Assert.Equal(1, GSeed.Ok(await host.SendAsync(new CheckImportQuery(ImportKind.PurchaseInvoices, minusBill, ExistingRecords.Skip))).Errors);
+        // The template's Sales Tax column is the bill's own tax amount, beside its Sales Tax %.
+        var taxed = Sheet(["Bill No", "Date", "Supplier", "Product", "Quantity", "Rate", "Sales Tax %", "Sales Tax"], ["KM-3", day, "S1", "PEN", "10", "6", "", "5"]);
+        Assert.EndsWith("sales tax 5.00", GSeed.Ok(await host.SendAsync(new CheckImportQuery(ImportKind.PurchaseInvoices, taxed, ExistingRecords.Skip))).Rows[0].Message);
     }
 }
