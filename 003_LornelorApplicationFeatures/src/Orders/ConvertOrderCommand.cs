@@ -99,6 +99,8 @@ public sealed class ConvertOrderCommandHandler(
             // request.Date.Date drops the time of day.
             var r = await mediator.Send(new CreateFullSalesInvoiceCommand(so.PartyId, warehouse.Value, lines.Select(l => new DocumentLineInput(l.ProductId, l.Quantity, l.Rate)).ToList(), so.TaxAmount, 0m, 0m, 0m, 0m, 0m, 0m, 0m, 0m, 0m, request.Date.Date, null, null, false, null, null, true, null, extras), ct);
             if (r.IsFailure) return Result.Failure<OrderConversionResult>(r.Error);
+            // Linked back to the order, as a part bill is, so the order's billing shows it.
+            (await db.SalesInvoices.FirstOrDefaultAsync(i => i.Id == r.Value.Id, ct))?.SetSourceOrder(so.Id, userId);
             result = new OrderConversionResult(OrderTarget.SalesInvoice, r.Value.Id, r.Value.InvoiceNumber);
         }
         else // purchase order → purchase bill

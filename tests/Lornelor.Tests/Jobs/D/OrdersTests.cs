@@ -44,6 +44,7 @@ public class OrdersTests
         var second = Ok(await shop.Send(Quote()));
         var invoice = Ok(await shop.Send(new ConvertOrderCommand(second.Id, OrderTarget.SalesInvoice, DateTime.Today)));
         Assert.Equal(DocumentStatus.Draft, await shop.Db(db => db.SalesInvoices.Where(i => i.Id == invoice.Id).Select(i => i.Status).SingleAsync()));
+        Assert.Equal((1800m, invoice.Number), (Ok(await shop.Send(new GetOrderBillingQuery(second.Id))).BilledValue, Assert.Single(Ok(await shop.Send(new GetOrderBillingQuery(second.Id))).Invoices)));
         Ok(await shop.Send(new CreateUserCommand("sam", "Sam Sales", "sam@example.com", "Sam#2024x", UserRole.Salesman)));
         await shop.Host.SignInAsync("sam", "Sam#2024x");
         var third = Ok(await shop.Send(Quote()));
