@@ -81,16 +81,16 @@ public sealed class CancelTransferOrderCommandHandler(
                     }
 
                     // Dated with the cancellation: out of the transit warehouse, back into the source.
-                    await inventory.RecordMovementAsync(companyId, new StockMovementRequest(line.ProductId, transit,
+                    var left = await inventory.RecordMovementAsync(companyId, new StockMovementRequest(line.ProductId, transit,
                         StockTransactionType.TransferOut, -quantity, line.UnitCost,
                         DocumentReferenceType.TransferOrder, order.Id, order.OrderNumber,
                         $"Sent back: {order.OrderNumber} cancelled", BatchNo: line.BatchNo,
                         Date: date,
                         Serials: serials is { Count: > 0 } ? serials : null), by, ct);
-                    // The source gets back the same quantity at the same unit cost, as a positive
-                    // adjustment with no batch or serials attached.
+                    // The source gets back the same quantity at the cost it left transit at, as a
+                    // positive adjustment with no batch or serials attached.
                     await inventory.RecordMovementAsync(companyId, new StockMovementRequest(line.ProductId, order.FromWarehouseId,
-                        StockTransactionType.Adjustment, quantity, line.UnitCost,
+                        StockTransactionType.Adjustment, quantity, Math.Round(left.IssueCost / quantity, 4),
                         DocumentReferenceType.TransferOrder, order.Id, order.OrderNumber,
                         $"Sent back: {order.OrderNumber} cancelled",
                         Date: date), by, ct);
