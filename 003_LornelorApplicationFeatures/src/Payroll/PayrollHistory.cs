@@ -23,7 +23,9 @@ internal static class PayrollHistory
         month = new DateTime(month.Year, month.Month, 1);
         var taxYear = SalaryTax.TaxYearOf(month);
         var start = SalaryTax.TaxYearStart(taxYear);
-        var end = start.AddYears(1);
+        // Up to the end of the requested month: pay for later months is not yet drawn when an
+        // earlier month is worked again.
+        var end = month.AddMonths(1);
         var ids = employees.Select(e => e.Id).ToList();
 
         // Only posted (journalled), undeleted payments count. A payment without a period month is

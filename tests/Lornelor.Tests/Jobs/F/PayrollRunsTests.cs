@@ -75,4 +75,22 @@ public sealed class PayrollRunsTests
             .SumAsync(l => l.DebitAmount - l.CreditAmount));
         Assert.Equal(0m, balance);
     }
+
+    [Fact]
+    public async Task Reopened_earlier_month_taxes_only_pay_drawn_up_to_it()
+    {
+        await using var host = new TestHost();
+        var staff = await OpenAsync(host);
+        Ok(await host.SendAsync(Payroll(staff.Sara, "Sara Malik", 90_000m, 10_000m, new DateTime(2020, 1, 1)) with { IncomeTaxApplies = true }));
+        await staff.FundCashAsync(1_000_000m, new DateTime(2025, 7, 1));
+        async Task<PayrollRunDto> Post(DateTime month) => Ok(await host.SendAsync(
+            new PostPayrollRunCommand(Ok(await host.SendAsync(new CreatePayrollRunCommand(month))), month.AddMonths(1).AddDays(-1))));
+
+        var july = await Post(new DateTime(2025, 7, 1));
+        await Post(new DateTime(2025, 8, 1));
+        // July worked again after August is paid: August is not counted as drawn before July.
+        var reopened = Ok(await host.SendAsync(new ReopenPayrollRunCommand(july.Id, new DateTime(2025, 8, 31))));
+        Assert.Equal(500m, july.Lines.Single(l => l.EmployeeId == staff.Sara).IncomeTax);   // 6,000 a year over 12
+        Assert.Equal(500m, reopened.Lines.Single(l => l.EmployeeId == staff.Sara).IncomeTax);
+    }
 }
