@@ -271,6 +271,11 @@ public sealed class CancelEmployeeLoanCommandHandler : IRequestHandler<CancelEmp
         var entry = await _db.EmployeeLoans.FirstOrDefaultAsync(
             l => l.Id == request.EntryId && l.CompanyId == companyId && !l.IsDeleted, ct);
         if (entry is null) return Result.Failure("Entry not found.");
+        // A recovery made in a final settlement shares the settlement's journal; only cancelling
+        // the settlement undoes it.
+        if (entry.JournalEntryId is { } shared && await _db.JournalEntries.AnyAsync(
+                j => j.Id == shared && j.ReferenceType == DocumentReferenceType.FinalSettlement, ct))
+            return Result.Failure("This was recovered in a final settlement; cancel the settlement to undo it.");
 
         // Refused if recoveries have already been taken against it: undoing the handover would
         // leave the balance below zero.

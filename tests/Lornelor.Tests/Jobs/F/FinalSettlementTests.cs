@@ -42,6 +42,10 @@ public sealed class FinalSettlementTests
         Assert.Equal(settled.NetPay, lines.Where(l => l.AccountCode == "1102001").Sum(l => l.CreditAmount));
         Assert.Equal(10_000m, lines.Where(l => l.AccountCode == "1105002").Sum(l => l.CreditAmount));
 
+        // The advance recovered in the settlement can't be cancelled on its own, which would reverse the whole settlement entry.
+        var recovery = await staff.Read(db => db.EmployeeLoans.Where(l => l.Entry == EmployeeLoanEntry.Recovery).Select(l => l.Id).SingleAsync());
+        Assert.Contains("final settlement", (await host.SendAsync(new CancelEmployeeLoanCommand(recovery, leaving))).Error);
+
         // The books follow: advance recovered, leave encashed, provision used, employee gone.
         Assert.Equal(0m, Ok(await host.SendAsync(new GetEmployeeLoansQuery())).Single().Balance);
         Assert.Equal(0m, Ok(await host.SendAsync(new GetLeaveBookQuery(leaving))).Employees.Single(e => e.EmployeeId == staff.Ali)
