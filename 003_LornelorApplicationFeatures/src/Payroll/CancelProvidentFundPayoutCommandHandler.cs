@@ -36,6 +36,11 @@ public sealed class CancelProvidentFundPayoutCommandHandler
             .FirstOrDefaultAsync(o => o.Id == request.PayoutId && o.CompanyId == companyId && !o.IsDeleted, ct);
         if (payout is null)
             return Result.Failure("PF payout not found.");
+        // A payout made in a final settlement shares the settlement's journal; only cancelling
+        // the settlement undoes it.
+        if (payout.JournalEntryId is { } shared && await _db.JournalEntries.AnyAsync(
+                j => j.Id == shared && j.ReferenceType == DocumentReferenceType.FinalSettlement, ct))
+            return Result.Failure("This was paid out in a final settlement; cancel the settlement to undo it.");
 
         var userIdStr = _currentUser.UserId?.ToString() ?? _currentUser.Username;
 

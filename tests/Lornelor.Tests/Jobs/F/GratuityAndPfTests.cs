@@ -53,5 +53,10 @@ public sealed class GratuityAndPfTests
         Assert.Equal(35_000m, Ok(await host.SendAsync(new GetProvidentFundBookQuery())).Single(r => r.EmployeeId == staff.Sara).Balance);
         Assert.Equal(0m, await staff.Read(db => db.JournalEntryLines.Where(l => !l.IsDeleted && l.AccountCode == "1102001")
             .SumAsync(l => l.DebitAmount - l.CreditAmount)) - 100_000m);
+
+        // A payout made in a final settlement can't be cancelled on its own, which would reverse the whole settlement entry.
+        Ok(await host.SendAsync(new PostFinalSettlementCommand(staff.Sara, day, day, "Resigned", [new("pf", 35_000m)], null, null)));
+        var settled = await staff.Read(db => db.ProvidentFundPayouts.Where(p => p.EmployeeId == staff.Sara && !p.IsDeleted).Select(p => p.Id).SingleAsync());
+        Assert.Contains("final settlement", (await host.SendAsync(new CancelProvidentFundPayoutCommand(settled, day))).Error);
     }
 }
