@@ -84,7 +84,7 @@ public static class GratuityBook
             // Employees with no entries up to the date get 0 as already provided.
             return new GratuityRowDto(e.Id, e.Code, e.Name, e.IsActive, e.JoinedOn, years, counted, basis, toProvide, accrued, provided.GetValueOrDefault(e.Id));
         })
-        .Where(r => r.IsActive || r.Provided != 0m)   // inactive show only if they still have entries booked
+        .Where(r => employeeIds != null || r.IsActive || r.Provided != 0m)   // inactive show only if they still have entries booked, or are asked for by id
         .ToList();
 
         return rows;

@@ -26,6 +26,9 @@ public sealed class FinalSettlementTests
         Assert.Equal(28_000m, Of("leave"));                  // 14 days × 60,000 ÷ 30
         Assert.Equal(10_000m, Of("advances"));
         Assert.Equal(200_000m, draft.GratuityProvided);
+        // A leaver marked inactive before the settlement still has the gratuity worked out.
+        Ok(await host.SendAsync(new SetEmployeeActiveCommand(staff.Sara, false, leaving, "Resigned")));
+        Assert.True(Ok(await host.SendAsync(new GetFinalSettlementDraftQuery(staff.Sara, leaving))).Lines.Single(l => l.Key == "gratuity").Amount > 0);
 
         // Post the draft's figures, with a notice deduction and a bonus line of the admin's own.
         List<SettlementAmount> amounts = [.. draft.Lines.Select(l => new SettlementAmount(l.Key, l.Amount)),
