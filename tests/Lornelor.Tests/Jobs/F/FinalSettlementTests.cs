@@ -26,6 +26,9 @@ public sealed class FinalSettlementTests
         Assert.Equal(28_000m, Of("leave"));                  // 14 days × 60,000 ÷ 30
         Assert.Equal(10_000m, Of("advances"));
         Assert.Equal(200_000m, draft.GratuityProvided);
+        // A leaver marked inactive before the settlement still has the gratuity worked out.
+        Ok(await host.SendAsync(new SetEmployeeActiveCommand(staff.Sara, false, leaving, "Resigned")));
+        Assert.True(Ok(await host.SendAsync(new GetFinalSettlementDraftQuery(staff.Sara, leaving))).Lines.Single(l => l.Key == "gratuity").Amount > 0);
 
         // Post the draft's figures, with a notice deduction and a bonus line of the admin's own.
         List<SettlementAmount> amounts = [.. draft.Lines.Select(l => new SettlementAmount(l.Key, l.Amount)),
@@ -41,6 +44,10 @@ public sealed class FinalSettlementTests
         Assert.Equal(lines.Sum(l => l.DebitAmount), lines.Sum(l => l.CreditAmount));
         Assert.Equal(settled.NetPay, lines.Where(l => l.AccountCode == "1102001").Sum(l => l.CreditAmount));
         Assert.Equal(10_000m, lines.Where(l => l.AccountCode == "1105002").Sum(l => l.CreditAmount));
+
+        // The advance recovered in the settlement can't be cancelled on its own, which would reverse the whole settlement entry.
+        var recovery = await staff.Read(db => db.EmployeeLoans.Where(l => l.Entry == EmployeeLoanEntry.Recovery).Select(l => l.Id).SingleAsync());
+        Assert.Contains("final settlement", (await host.SendAsync(new CancelEmployeeLoanCommand(recovery, leaving))).Error);
 
         // The books follow: advance recovered, leave encashed, provision used, employee gone.
         Assert.Equal(0m, Ok(await host.SendAsync(new GetEmployeeLoansQuery())).Single().Balance);
