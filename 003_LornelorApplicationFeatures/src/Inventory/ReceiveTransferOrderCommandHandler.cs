@@ -153,8 +153,8 @@ public sealed class ReceiveTransferOrderCommandHandler(
                     // receipt on the same day is a movement of its own, not a repeat of the first.
                     var received = $"Received on {order.OrderNumber} ({TransferOrders.Qty(line.QuantityReceived + toReceive)} of {TransferOrders.Qty(line.QuantityIssued)})";
 
-                    // Leg 1: out of transit; leg 2: into the destination warehouse.
-                    await inventory.RecordMovementAsync(companyId, new StockMovementRequest(
+                    // Leg 1: out of transit; leg 2: into the destination warehouse, at the cost it left transit at.
+                    var left = await inventory.RecordMovementAsync(companyId, new StockMovementRequest(
                         line.ProductId, transit, StockTransactionType.TransferOut, -toReceive,
                         line.UnitCost, DocumentReferenceType.TransferOrderReceipt, order.Id,
                         order.OrderNumber, received, line.BatchNo,
@@ -164,7 +164,7 @@ public sealed class ReceiveTransferOrderCommandHandler(
 
                     await inventory.RecordMovementAsync(companyId, new StockMovementRequest(
                         line.ProductId, order.ToWarehouseId, StockTransactionType.TransferIn, toReceive,
-                        line.UnitCost, DocumentReferenceType.TransferOrderReceipt, order.Id,
+                        Math.Round(left.IssueCost / toReceive, 4), DocumentReferenceType.TransferOrderReceipt, order.Id,
                         order.OrderNumber, received,
                         Date: date), userName, ct);
 
@@ -180,8 +180,8 @@ public sealed class ReceiveTransferOrderCommandHandler(
                     // written off; it is never both.
                     if (action?.SendShortBack == true)
                     {
-                        // Back to the source: transit -> origin.
-                        await inventory.RecordMovementAsync(companyId, new StockMovementRequest(
+                        // Back to the source: transit -> origin, at the cost it left transit at.
+                        var back = await inventory.RecordMovementAsync(companyId, new StockMovementRequest(
                             line.ProductId, transit, StockTransactionType.TransferOut, -shortQty,
                             line.UnitCost, DocumentReferenceType.TransferOrderReceipt, order.Id,
                             order.OrderNumber, $"Sent back ({reason}): {order.OrderNumber}", line.BatchNo,
@@ -191,7 +191,7 @@ public sealed class ReceiveTransferOrderCommandHandler(
 
                         await inventory.RecordMovementAsync(companyId, new StockMovementRequest(
                             line.ProductId, order.FromWarehouseId, StockTransactionType.TransferIn, shortQty,
-                            line.UnitCost, DocumentReferenceType.TransferOrderReceipt, order.Id,
+                            Math.Round(back.IssueCost / shortQty, 4), DocumentReferenceType.TransferOrderReceipt, order.Id,
                             order.OrderNumber, $"Sent back ({reason}): {order.OrderNumber}",
                             Date: date), userName, ct);
 
