@@ -67,6 +67,8 @@ public sealed class PostStockCountCommandHandler
         if (sc is null) return Result.Failure<StockCountDto>("Stock count not found.");
         if (sc.Status != StockCountStatus.Draft)
             return Result.Failure<StockCountDto>("This count is posted already.");
+        if (await Accounting.BooksLock.CheckAsync(_db, companyId, sc.CountDate, ct) is { } locked)
+            return Result.Failure<StockCountDto>(locked);
 
         var lines = StockCountStore.Parse(sc.LinesJson);
         // At least one quantity must be entered. A partly counted list is allowed, and uncounted

@@ -40,5 +40,11 @@ public class StockCountTests
         Assert.Equal(10m * 4m + 11m * 10m, await shop.Net("1104001"));
         await shop.AssertBooksBalance();
         Assert.Equal(StockCountStatus.Cancelled, Assert.Single(Ok(await host.SendAsync(new GetStockCountsQuery()))).Status);
+
+        // A count dated in a month closed since is not posted into it.
+        var late = Ok(await host.SendAsync(new StartStockCountCommand(shop.Main, DateTime.Today.AddMonths(-1))));
+        Ok(await host.SendAsync(new SaveStockCountCommand(late.Id, late.CountDate, null, new Dictionary<Guid, decimal?> { [shop.Widget] = 9m })));
+        Ok(await host.SendAsync(new Lornelor.Application.Features.Accounting.SetMonthClosingCommand(late.CountDate, false)));
+        Assert.Contains("is closed", (await host.SendAsync(new PostStockCountCommand(late.Id))).Error);
     }
 }
