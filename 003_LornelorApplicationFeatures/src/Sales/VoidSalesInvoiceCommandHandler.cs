@@ -63,6 +63,8 @@ public sealed class VoidSalesInvoiceCommandHandler : IRequestHandler<VoidSalesIn
         // An already cancelled invoice is refused, so its entries are never reversed twice.
         if (invoice.Status == DocumentStatus.Cancelled)
             return Result.Failure<SalesInvoiceDto>(new Error("Sales.AlreadyVoided", "The invoice is already voided."));
+        if (await BooksLock.CheckAsync(_context, company.Id, invoice.InvoiceDate, cancellationToken) is { } locked)
+            return Result.Failure<SalesInvoiceDto>($"Invoice {invoice.InvoiceNumber} is dated {invoice.InvoiceDate:dd MMM yyyy}. {locked}");
 
         // FBR holds a reported invoice, so it is corrected with a credit note, not voided (nor edited).
         var fbrBlock = FbrCancelRule.Check(company, $"Invoice {invoice.InvoiceNumber}",

@@ -48,6 +48,11 @@ public class SalesInvoiceTests
         Assert.All((await shop.BooksAsync(issued.Id)).Values, v => Assert.Equal(0m, v));
         Assert.Equal(0m, await shop.BalanceAsync());
         Assert.False((await shop.Send(new VoidSalesInvoiceCommand(issued.Id))).IsSuccess);
+
+        // Once its month is closed, an invoice is not voided: the reversal would land in the closed month.
+        var old = Ok(await shop.Send(shop.Invoice() with { InvoiceDate = DateTime.Today.AddMonths(-1) }));
+        Ok(await shop.Send(new Lornelor.Application.Features.Accounting.SetMonthClosingCommand(old.InvoiceDate, false)));
+        Assert.Contains("is closed", (await shop.Send(new VoidSalesInvoiceCommand(old.Id, ReversalDate: old.InvoiceDate))).Error);
     }
 
     [Fact]
