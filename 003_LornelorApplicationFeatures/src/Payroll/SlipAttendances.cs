@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Common.Interfaces;
 using Lornelor.Application.Features.Attendance;
+using Lornelor.Application.Features.Company;
 using Lornelor.Domain.Entities;
 
 namespace Lornelor.Application.Features.Payroll;
@@ -37,6 +38,11 @@ internal static class SlipAttendances
         var byMachine = punches.GroupBy(p => AttendanceCalculator.Key(p.MachineUserId))
             .ToDictionary(g => g.Key, g => g.Select(p => p.PunchTime).ToList());
         if (byMachine.Count == 0) return result;
+        // Leave fills the days without punches, as on the attendance sheet.
+        var company = await CompanyOptions.LoadAsync(db, companyId, ct);
+        var leave = company.Features.Leave
+            ? await LeaveBook.DaysAsync(db, companyId, company.Payroll.Leave, options, from, to, ct)
+            : new Dictionary<Guid, Dictionary<DateTime, (string Type, bool Paid)>>();
         var today = DateTime.Today;
         foreach (var e in employees)
         {
@@ -54,7 +60,7 @@ internal static class SlipAttendances
                 // A month with no punches on its work days gets no entry, the same as an employee
                 // with no punches at all.
                 if (days.Count == 0) continue;
-                var s = AttendanceCalculator.Work(month, days, options, e.JoinedOn, today, rule, null);
+                var s = AttendanceCalculator.Work(month, days, options, e.JoinedOn, today, rule, leave.GetValueOrDefault(e.Id));
                 result[(e.Id, month)] = new SlipAttendance(s.WorkingDays, s.PresentDays, s.AbsentDays,
                     s.HalfDays, s.Lates, s.LateMinutes, s.MissingPunches, Math.Round(s.OvertimeHours, 2),
                     s.Days.Select(d => new SlipDay(d.Date, d.In, d.Out, Math.Round(d.Hours, 2),

@@ -1,3 +1,4 @@
+using Lornelor.Application.Features.Attendance;
 using Lornelor.Application.Features.Payroll;
 using Lornelor.Domain.Entities;
 using Xunit;
@@ -56,5 +57,21 @@ public sealed class LeaveTests
 
         var ali = Ok(await host.SendAsync(new GetLeaveBookQuery(new DateTime(2025, 12, 31)))).Employees.Single(e => e.EmployeeId == staff.Ali);
         Assert.Equal(0m, ali.Balance);
+    }
+
+    [Fact]
+    public async Task Salary_slip_shows_paid_leave_as_leave_not_absence()
+    {
+        await using var host = new TestHost();
+        var staff = await OpenAsync(host);
+        Ok(await host.SendAsync(new SetAttendanceIdsCommand([new EmployeeAttendanceId(staff.Ali, "8")])));
+        Ok(await host.SendAsync(new SaveAttendancePunchesCommand([new("8", new(2025, 3, 3, 9, 0, 0)), new("8", new(2025, 3, 3, 18, 0, 0))], "ATTD-39")));
+        Ok(await host.SendAsync(new RecordLeaveCommand(staff.Ali, LeaveType.AnnualId, LeaveEntryKind.Leave, new(2025, 3, 4), new(2025, 3, 5), null, null)));
+        await staff.FundCashAsync(1_000_000m, new DateTime(2025, 3, 1));
+        var runId = Ok(await host.SendAsync(new CreatePayrollRunCommand(new DateTime(2025, 3, 1))));
+        Ok(await host.SendAsync(new PostPayrollRunCommand(runId, new DateTime(2025, 3, 31))));
+
+        var slip = Ok(await host.SendAsync(new GetSalarySlipsQuery(RunId: runId))).Single(s => s.EmployeeId == staff.Ali);
+        Assert.Equal(23, slip.Attendance!.Absent);   // 26 working days less the day worked and two of annual leave
     }
 }
