@@ -14,7 +14,7 @@ public sealed partial class GetFinancialReportQueryHandler
 	: IRequestHandler<GetFinancialReportQuery, Result<ReportTable>>
 {
 	private async Task<List<ReportRow>> AssetBlockAsync(Guid companyId, DateTime from, DateTime to,
-		List<(FixedAssetGroup Group, decimal DepreciationRate, int UsefulLifeMonths)> rates, CancellationToken ct)
+		List<(FixedAssetGroup Group, decimal DepreciationRate, int UsefulLifeYears)> rates, CancellationToken ct)
 	{
 		var costIds = Under(new[] { "1201" });
 		var accumulatedIds = Under(new[] { "1202" });
@@ -84,7 +84,7 @@ public sealed partial class GetFinancialReportQueryHandler
 			if (accumulated is not null)
 				pairedAccumulated.Add(accumulated.Id);
 			var pair = group is null ? new List<decimal>() : rates
-				.Where(r => r.Group == group).Select(r => r.DepreciationRate).Distinct().ToList();
+				.Where(r => r.Group == group).Select(r => r.DepreciationRate > 0 || r.UsefulLifeYears <= 0 ? r.DepreciationRate : Math.Round(100m / r.UsefulLifeYears, 2)).Distinct().ToList();
 			// A rate is shown only when the group's rates agree on one value; none or several
 			// distinct rates give null.
 			var single = pair.Count == 1 ? pair[0] : (decimal?)null;

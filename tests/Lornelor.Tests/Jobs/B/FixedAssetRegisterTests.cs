@@ -50,5 +50,8 @@ public class FixedAssetRegisterTests
         Assert.Equal(2, (await Ok(host.SendAsync(new GetFixedAssetsQuery(IncludeDisposed: true)))).Count);
         var tb = await Ok(host.SendAsync(new GetTrialBalanceQuery()));
         Assert.Equal(tb.Sum(l => l.Debit), tb.Sum(l => l.Credit));
+        // The schedule's rate: 100 / life for straight line, the set rate for reducing balance.
+        var schedule = await Ok(host.SendAsync(new GetFinancialReportQuery(FinancialReportKind.FixedAssetSchedule, null, Day)));
+        Assert.Equal([20m, 30m], new[] { "1201002", "1201005" }.Select(c => schedule.Rows.First(r => r.Code == c).Values[4]));
     }
 }
