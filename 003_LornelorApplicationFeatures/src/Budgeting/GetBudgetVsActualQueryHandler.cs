@@ -72,6 +72,7 @@ public sealed class GetBudgetVsActualQueryHandler
 
         // Every type not listed here is treated as credit-normal.
         static bool IsDebitNormal(AccountType t) =>
-            t is AccountType.Asset or AccountType.Expense or AccountType.CostOfSales or AccountType.OtherExpense;
+            t is AccountType.Asset or AccountType.Expense or AccountType.CostOfSales or AccountType.OtherExpense
+                or AccountType.ContraIncome;
     }
 }

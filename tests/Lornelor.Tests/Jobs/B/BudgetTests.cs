@@ -31,4 +31,16 @@ public class BudgetTests
         await Ok(host.SendAsync(new CloseFinancialYearCommand(DateTime.Today.AddDays(-1))));
         Assert.Equal(rows, await Ok(host.SendAsync(new GetBudgetVsActualQuery(year))));
     }
+
+    [Fact]
+    public async Task Sales_returns_count_against_their_budget_as_debits()
+    {
+        await using var host = new TestHost();
+        await host.SignUpAsync();
+        await JournalAsync(host, Day, "Refund", Dr("4101099", 300m), Cr("3101001", 300m));
+        Assert.True((await host.SendAsync(new SetBudgetEntryCommand(Day.Year, "4101099", 1000m))).IsSuccess);
+
+        var row = (await Ok(host.SendAsync(new GetBudgetVsActualQuery(Day.Year)))).Single();
+        Assert.Equal((300m, 700m), (row.Actual, row.Variance));
+    }
 }
