@@ -120,6 +120,8 @@ public sealed partial class GetFinancialReportQueryHandler : IRequestHandler<Get
         // P&L lines of the invoices' own journal entries.
         var plIds = _accounts.Where(a => IsProfitAndLoss(a.AccountType)).Select(a => a.Id).ToList();
         var invoicePostings = new List<Posting>();
+        // A report for one cost centre takes only that centre's lines, as its other postings are.
+        var centre = _options.CostCentreId;
         foreach (var chunk in invoiceTotals.Keys.Chunk(5000))
         {
             var part = chunk.ToList();
@@ -133,6 +135,7 @@ public sealed partial class GetFinancialReportQueryHandler : IRequestHandler<Get
                         && (e.ReferenceType == DocumentReferenceType.SalesInvoice
                             || e.ReferenceType == DocumentReferenceType.PurchaseInvoice)
                         && plIds.Contains(l.AccountId)
+                        && (centre == null || l.CostCentreId == centre)
                     select new Posting(e.Id, e.EntryNumber, e.EntryDate, e.EntryType, e.Description,
                         e.ReferenceType, e.ReferenceId, e.ReferenceNumber, l.AccountId, l.AccountCode,
                         l.AccountName, l.DebitAmount, l.CreditAmount, l.Description, l.CostCentreId))
