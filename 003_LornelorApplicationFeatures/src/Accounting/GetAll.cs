@@ -29,6 +29,9 @@ public sealed class GetProjectsQueryHandler(IApplicationDbContext db) : IRequest
         var tagged = await db.JournalEntryLines.AsNoTracking()
             .Where(l => l.CostCentreId != null && centres.Contains(l.CostCentreId.Value) && !l.IsDeleted)
             .Select(l => new { l.CostCentreId, l.AccountCode, l.DebitAmount, l.CreditAmount }).ToListAsync(ct);
+        // A linked invoice or bill that has since been cancelled no longer counts on its project.
+        var cancelled = (await db.SalesInvoices.AsNoTracking().Where(i => i.CompanyId == companyId && i.Status == DocumentStatus.Cancelled).Select(i => i.Id).ToListAsync(ct))
+            .Concat(await db.PurchaseInvoices.AsNoTracking().Where(b => b.CompanyId == companyId && b.Status == DocumentStatus.Cancelled).Select(b => b.Id).ToListAsync(ct)).ToHashSet();
 
         return Result.Success<IReadOnlyList<ProjectDto>>(projects.Select(p =>
         {
@@ -39,7 +42,7 @@ public sealed class GetProjectsQueryHandler(IApplicationDbContext db) : IRequest
             // Example: expense lines debiting 300 and crediting 50 give direct cost 250.
             var directCost = mine.Where(l => types.GetValueOrDefault(l.AccountCode) == AccountType.Expense).Sum(l => l.DebitAmount - l.CreditAmount);
             // A malformed DocumentsJson on any one project fails the whole list.
-            return new ProjectDto(p.Id, p.Code, p.Name, p.CustomerId, p.CustomerName, p.ContractValue, p.Budget, p.StartDate, p.EndDate, p.Status, p.Notes, p.CostCentreId, ProjectStore.Documents(p.DocumentsJson), revenue, directCost);
+            return new ProjectDto(p.Id, p.Code, p.Name, p.CustomerId, p.CustomerName, p.ContractValue, p.Budget, p.StartDate, p.EndDate, p.Status, p.Notes, p.CostCentreId, ProjectStore.Documents(p.DocumentsJson).Where(d => !cancelled.Contains(d.Id)).ToList(), revenue, directCost);
         }).ToList());
     }
 }

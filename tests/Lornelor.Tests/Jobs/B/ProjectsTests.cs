@@ -64,5 +64,10 @@ public class ProjectsTests
         project = (await Ok(host.SendAsync(new GetProjectsQuery()))).Single(p => p.Id == id);
         Assert.Equal((0m, 1200m, ProjectDocument.PurchaseBill), (project.Income, project.Costs, project.Documents.Single().Kind));
         Assert.True((await host.SendAsync(new LinkProjectDocumentCommand(other, ProjectDocument.SalesInvoice, invoice.InvoiceNumber))).IsSuccess);
+
+        // A voided invoice no longer counts on its project.
+        await Ok(host.SendAsync(new VoidSalesInvoiceCommand(invoice.Id)));
+        project = (await Ok(host.SendAsync(new GetProjectsQuery()))).Single(p => p.Id == other);
+        Assert.Equal((0m, 0), (project.Income, project.Documents.Count));
     }
 }
