@@ -128,9 +128,9 @@ public sealed class CreateSalesReturnCommandHandler : IRequestHandler<CreateSale
         }
         // Damaged goods with no warehouse named land in the damaged-goods warehouse of the
         // distribution settings, when one is set and damaged returns are on.
-        Guid? damagedTo = request.DamagedGoods && request.ToWarehouseId == null
-            && await Distribution.DistributionGuard.OffAsync(_context, company.Id, f => f.DistDamagedReturns, "", ct) is null
-            ? (await Company.CompanyOptions.LoadAsync(_context, company.Id, ct)).Distribution.DamagedWarehouseId : null;
+        var options = request.DamagedGoods && request.ToWarehouseId == null
+            ? await Company.CompanyOptions.LoadAsync(_context, company.Id, ct) : null;
+        Guid? damagedTo = options?.Features is { Distribution: true, DistDamagedReturns: true } ? options.Distribution.DamagedWarehouseId : null;
         if (damagedTo is { } damaged) warehouseId = damaged;
         // Write-off only when no warehouse is named or set for damaged goods and the user flags it
         // damaged; a named warehouse supersedes the flag (it goes onto that warehouse's shelf either way).

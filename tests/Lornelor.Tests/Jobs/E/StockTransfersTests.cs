@@ -64,25 +64,30 @@ public class StockTransfersTests
         await shop.AssertBooksBalance();
     }
 
+    // Transit holds 4 at 11: 2 sent at 10, then 2 bought at 14 lift the average to 12 and the next 2 go at 12.
+    static async Task<TransferOrderDto> TwoOrdersInTransitAsync(TestHost host, Shop shop)
+    {
+        Ok(await host.SendAsync(new PostOpeningStockCommand(shop.Main, [new OpeningStockLine(shop.Widget, 4m, 10m)])));
+        async Task<TransferOrderDto> Send()
+        {
+            var order = Ok(await host.SendAsync(new SaveTransferOrderCommand(null, shop.Main, shop.Branch, null, [new TransferOrderLineInput(shop.Widget, 2m)])));
+            Ok(await host.SendAsync(new ApproveTransferOrderCommand(order.Id)));
+            return Ok(await host.SendAsync(new IssueTransferOrderCommand(order.Id)));
+        }
+        var first = await Send();
+        Ok(await host.SendAsync(new Lornelor.Application.Features.Purchases.CreatePurchaseInvoiceCommand(shop.Supplier,
+            [new(shop.Widget, 2m, 14m)], WarehouseId: shop.Main)));
+        await Send();
+        return first;
+    }
+
     [Fact]
     public async Task Cancelled_transfer_comes_back_at_the_cost_it_left_transit_at()
     {
         await using var host = new TestHost();
         var shop = await OpenAsync(host);
-        Ok(await host.SendAsync(new PostOpeningStockCommand(shop.Main, [new OpeningStockLine(shop.Widget, 4m, 10m)])));
-        async Task<Guid> Send()
-        {
-            var order = Ok(await host.SendAsync(new SaveTransferOrderCommand(null, shop.Main, shop.Branch, null, [new TransferOrderLineInput(shop.Widget, 2m)])));
-            Ok(await host.SendAsync(new ApproveTransferOrderCommand(order.Id)));
-            Ok(await host.SendAsync(new IssueTransferOrderCommand(order.Id)));
-            return order.Id;
-        }
-        // 2 go at 10; 2 bought at 14 lift the average to 12 and the next 2 go at 12, so transit holds 4 at 11.
-        var first = await Send();
-        Ok(await host.SendAsync(new Lornelor.Application.Features.Purchases.CreatePurchaseInvoiceCommand(shop.Supplier,
-            [new(shop.Widget, 2m, 14m)], WarehouseId: shop.Main)));
-        await Send();
-        Ok(await host.SendAsync(new CancelTransferOrderCommand(first)));
+        var first = await TwoOrdersInTransitAsync(host, shop);
+        Ok(await host.SendAsync(new CancelTransferOrderCommand(first.Id)));
         var value = Ok(await host.SendAsync(new Lornelor.Application.Features.Reporting.GetInventoryValuationQuery())).Sum(r => r.Value);
         Assert.Equal((68m, 68m), (await shop.Net("1104001"), value));
     }
@@ -92,18 +97,8 @@ public class StockTransfersTests
     {
         await using var host = new TestHost();
         var shop = await OpenAsync(host);
-        Ok(await host.SendAsync(new PostOpeningStockCommand(shop.Main, [new OpeningStockLine(shop.Widget, 4m, 10m)])));
-        async Task<TransferOrderDto> Send()
-        {
-            var order = Ok(await host.SendAsync(new SaveTransferOrderCommand(null, shop.Main, shop.Branch, null, [new TransferOrderLineInput(shop.Widget, 2m)])));
-            Ok(await host.SendAsync(new ApproveTransferOrderCommand(order.Id)));
-            return Ok(await host.SendAsync(new IssueTransferOrderCommand(order.Id)));
-        }
-        // Transit holds 4 at 11 (2 sent at 10, 2 at 12): one of the first order arrives, one goes back.
-        var first = await Send();
-        Ok(await host.SendAsync(new Lornelor.Application.Features.Purchases.CreatePurchaseInvoiceCommand(shop.Supplier,
-            [new(shop.Widget, 2m, 14m)], WarehouseId: shop.Main)));
-        await Send();
+        // One of the first order arrives, one goes back.
+        var first = await TwoOrdersInTransitAsync(host, shop);
         Ok(await host.SendAsync(new ReceiveTransferOrderCommand(first.Id, null,
             [new TransferOrderQuantity(first.Lines[0].Id, 1m) { Short = 1m, SendShortBack = true }])));
         var value = Ok(await host.SendAsync(new Lornelor.Application.Features.Reporting.GetInventoryValuationQuery())).Sum(r => r.Value);
