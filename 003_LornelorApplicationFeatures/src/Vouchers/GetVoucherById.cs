@@ -88,10 +88,10 @@ public sealed class GetVoucherByIdQueryHandler(IApplicationDbContext context)
         // A salary posting's expense account (the account slot).
         var accountId = voucher.Kind == VoucherKind.SalaryPosting ? voucher.AccountId : (Guid?)null;
 
-        // Splits exist only for receipts or payments against an account and for the inter-company
-        // kinds. Every line carrying an account counts.
+        // Splits exist only for receipts or payments against an account, expense claims and the
+        // inter-company kinds. Every line carrying an account counts.
         var splits = (voucher.Kind is VoucherKind.Receipt or VoucherKind.Payment && voucher.Party == VoucherParty.Account)
-                 || voucher.Kind is VoucherKind.InterCompanyRecharge or VoucherKind.InterCompanyAdjustment or VoucherKind.InterCompanyReversal
+                 || voucher.Kind is VoucherKind.ExpenseClaim or VoucherKind.InterCompanyRecharge or VoucherKind.InterCompanyAdjustment or VoucherKind.InterCompanyReversal
             ? lines.Where(l => l.AccountId.HasValue)
                 .Select(l => new VoucherSplitDto(
                     l.AccountId!.Value, l.AccountCode, l.AccountName, l.Amount, l.Narration, l.CostCentreId))

@@ -119,14 +119,15 @@ public sealed class ProcessDueRecurringVouchersCommandHandler
                         ? $"Repeats {src.VoucherNumber}" : src.Narration,
                     PaymentMethod: src.PaymentMethod,
                     PayeeName: src.PayeeName,
-                    Splits: src.Party == Domain.Enums.VoucherParty.Account
+                    Splits: src.Party == Domain.Enums.VoucherParty.Account || src.Kind == VoucherKind.ExpenseClaim
                         ? src.Splits?.Select(sp => new VoucherSplitInput(sp.AccountId, sp.Amount, sp.Narration, sp.CostCentreId)).ToList()
                         : null,
                     Withholding: src.Withholding,
                     CostCentreId: src.CostCentreId,
                     WithholdingSection: src.WithholdingSection,
                     SalesTax: src.SalesTax,
-                    ToAccountId: src.Kind == VoucherKind.Transfer ? src.PartyId : null);
+                    ToAccountId: src.Kind == VoucherKind.Transfer ? src.PartyId : null,
+                    EmployeeId: src.EmployeeId);
 
                 var result = await _mediator.Send(command, ct);
                 // Vouchers already posted earlier in this loop stay posted and listed.

@@ -1,6 +1,7 @@
 using Lornelor.Application.Common.Interfaces;
 using Lornelor.Application.Features.CostCentres;
 using Lornelor.Application.Features.Parties;
+using Lornelor.Application.Features.Payroll;
 using Lornelor.Application.Features.Vouchers;
 using Lornelor.Domain.Enums;
 using Microsoft.EntityFrameworkCore;
@@ -51,7 +52,7 @@ public class RecurringVouchersTests
     }
 
     [Fact]
-    public async Task Split_and_withholding_payments_and_a_transfer_repeat_as_saved()
+    public async Task Split_and_withholding_payments_a_transfer_and_an_expense_claim_repeat_as_saved()
     {
         await using var host = new TestHost();
         await host.SignUpAsync();
@@ -68,15 +69,20 @@ public class RecurringVouchersTests
             Amount: 100m, Withholding: 5m, WithholdingSection: "153(1)(a)"));
         var tv = await host.SendAsync(new SaveVoucherCommand(null, VoucherKind.Transfer, VoucherMode.General, today,
             CashBankAccountId: cash, ToAccountId: await Books.AccountAsync(host, "1101002"), Amount: 300m));
-        foreach (var source in new[] { pv, tv, wht })
+        var ali = (await host.SendAsync(new CreateEmployeeCommand("E-01", "Ali Khan", "Clerk", 60_000m))).Value;
+        var claim = await host.SendAsync(new SaveVoucherCommand(null, VoucherKind.ExpenseClaim, VoucherMode.General, today, EmployeeId: ali,
+            Splits: [new(await Books.AccountAsync(host, "6101008"), 300m, "Taxi"), new(await Books.AccountAsync(host, "6101004"), 200m)], SalesTax: 90m, CostCentreId: centre));
+        foreach (var source in new[] { pv, tv, wht, claim })
             Assert.True((await host.SendAsync(new SaveRecurringVoucherCommand(null, source.Value.VoucherId, RecurringFrequency.Monthly, today, null))).IsSuccess);
 
-        Assert.Equal(3, (await host.SendAsync(new ProcessDueRecurringVouchersCommand())).Value.Count);
+        Assert.Equal(4, (await host.SendAsync(new ProcessDueRecurringVouchersCommand())).Value.Count);
         Assert.Equal((2_000m, 1_000m), (await Books.BalanceAsync(host, "6101002"), await Books.BalanceAsync(host, "6101003")));
-        Assert.Equal(200m, await Books.BalanceAsync(host, "1106001"));
+        Assert.Equal(380m, await Books.BalanceAsync(host, "1106001"));
+        Assert.Equal((600m, 400m, 1_180m), (await Books.BalanceAsync(host, "6101008"), await Books.BalanceAsync(host, "6101004"), await Books.BalanceAsync(host, "2101006")));
+        Assert.All((await host.SendAsync(new GetExpenseClaimsQuery())).Value, c => Assert.Equal(("Ali Khan", 590m), (c.EmployeeName, c.Outstanding)));
         Assert.Equal(600m, await Books.BalanceAsync(host, "1101002"));
         Assert.Equal(10m, await Books.BalanceAsync(host, "2103002"));
-        Assert.Equal(4, await host.WithScopeAsync(sp => sp.GetRequiredService<IApplicationDbContext>().JournalEntryLines
+        Assert.Equal(8, await host.WithScopeAsync(sp => sp.GetRequiredService<IApplicationDbContext>().JournalEntryLines
             .CountAsync(l => l.CostCentreId == centre && !l.IsDeleted)));
     }
 }
