@@ -1,6 +1,8 @@
 using Lornelor.Application.Common;
 using Lornelor.Application.Common.Interfaces;
 using Lornelor.Application.Features.Accounting;
+using Lornelor.Application.Features.Parties;
+using Lornelor.Application.Features.Products;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
@@ -39,6 +41,17 @@ internal static class Books
         await JournalAsync(host, date, "Capital", Dr("1101001", 1000m), Cr("3101001", 1000m));
         await JournalAsync(host, date, "Rent and utilities", Dr("6101002", 300m), Dr("6101003", 100m), Cr("1101001", 400m));
         await JournalAsync(host, date, "Cash sales", Dr("1101001", 500m), Cr("4101001", 500m));
+    }
+
+    /// <summary>A signed-up business with its warehouse, a supplier, a customer and an item ready for FBR.</summary>
+    public static async Task<(Guid Warehouse, Guid Supplier, Guid Customer, Guid Tiles)> TradingAsync(TestHost host)
+    {
+        await host.SignUpAsync();
+        var warehouse = await ReadAsync(host, db => db.Warehouses.Select(w => w.Id).SingleAsync());
+        var supplier = await Ok(host.SendAsync(new CreateSupplierCommand("S-1", "Acme Supply")));
+        var customer = await Ok(host.SendAsync(new CreateCustomerCommand("", "Ali Traders", Phone: "03001234567")));
+        return (warehouse, supplier, customer, await Ok(host.SendAsync(new CreateProductCommand("T-1", "Tiles", CostPrice: 100m, SalePrice: 250m,
+            HsCode: "6907.2100", UnitOfMeasure: "Numbers, pieces, units", SaleType: "Goods at Standard Rate (default)"))));
     }
 
     public static Task<T> ReadAsync<T>(TestHost host, Func<IApplicationDbContext, Task<T>> read) =>

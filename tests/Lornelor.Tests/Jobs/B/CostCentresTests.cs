@@ -1,11 +1,8 @@
 using Lornelor.Application.Features.Accounting;
 using Lornelor.Application.Features.CostCentres;
-using Lornelor.Application.Features.Parties;
-using Lornelor.Application.Features.Products;
 using Lornelor.Application.Features.Purchases;
 using Lornelor.Application.Features.Sales;
 using Lornelor.Domain.Enums;
-using Microsoft.EntityFrameworkCore;
 using Xunit;
 using static Lornelor.Tests.Jobs.B.Books;
 
@@ -37,11 +34,7 @@ public class CostCentresTests
     public async Task A_centre_profit_on_cash_basis_leaves_out_paid_sales_not_tagged_to_it()
     {
         await using var host = new TestHost();
-        await host.SignUpAsync();
-        var warehouse = await ReadAsync(host, db => db.Warehouses.Select(w => w.Id).SingleAsync());
-        var supplier = await Ok(host.SendAsync(new CreateSupplierCommand("S-1", "Acme Supply")));
-        var customer = await Ok(host.SendAsync(new CreateCustomerCommand("", "Ali Traders", Phone: "03001234567")));
-        var tiles = await Ok(host.SendAsync(new CreateProductCommand("T-1", "Tiles", CostPrice: 100m, SalePrice: 250m, HsCode: "6907.2100", UnitOfMeasure: "Numbers, pieces, units", SaleType: "Goods at Standard Rate (default)")));
+        var (warehouse, supplier, customer, tiles) = await TradingAsync(host);
         await Ok(host.SendAsync(new CreatePurchaseInvoiceCommand(supplier, [new DocumentLineInput(tiles, 10m, 100m)], WarehouseId: warehouse, Date: Day)));
         await Ok(host.SendAsync(new CreateFullSalesInvoiceCommand(customer, warehouse, [new DocumentLineInput(tiles, 4m, 250m)], InvoiceDate: Day, PaymentMode: InvoicePaymentMode.Cash)));
         var north = await Ok(host.SendAsync(new SaveCostCentreCommand(null, "N", "North")));

@@ -1,10 +1,8 @@
 using Lornelor.Application.Features.Accounting;
-using Lornelor.Application.Features.Parties;
 using Lornelor.Application.Features.Products;
 using Lornelor.Application.Features.Purchases;
 using Lornelor.Application.Features.Sales;
 using Lornelor.Domain.Entities;
-using Microsoft.EntityFrameworkCore;
 using Xunit;
 using static Lornelor.Tests.Jobs.B.Books;
 
@@ -37,11 +35,7 @@ public class ProjectsTests
     public async Task A_real_invoice_and_bill_link_onto_one_project_only()
     {
         await using var host = new TestHost();
-        await host.SignUpAsync();
-        var warehouse = await ReadAsync(host, db => db.Warehouses.Select(w => w.Id).SingleAsync());
-        var supplier = await Ok(host.SendAsync(new CreateSupplierCommand("S-1", "Acme Supply")));
-        var customer = await Ok(host.SendAsync(new CreateCustomerCommand("", "Ali Traders", Phone: "03001234567")));
-        var tiles = await Ok(host.SendAsync(new CreateProductCommand("T-1", "Tiles", CostPrice: 100m, SalePrice: 250m, HsCode: "6907.2100", UnitOfMeasure: "Numbers, pieces, units", SaleType: "Goods at Standard Rate (default)")));
+        var (warehouse, supplier, customer, tiles) = await TradingAsync(host);
         var glue = await Ok(host.SendAsync(new CreateProductCommand("G-1", "Glue", CostPrice: 40m, SalePrice: 50m, HsCode: "3506.1000", UnitOfMeasure: "KG", SaleType: "Goods at Standard Rate (default)")));
         var bill = await Ok(host.SendAsync(new CreatePurchaseInvoiceCommand(supplier,
             [new DocumentLineInput(tiles, 10m, 100m), new DocumentLineInput(glue, 5m, 40m)], WarehouseId: warehouse)));
