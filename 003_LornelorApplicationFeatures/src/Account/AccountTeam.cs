@@ -189,13 +189,14 @@ internal static class AccountTeam
             {
                 var keptEmail = PersonContacts.Email(email);
                 // Both sides go through PersonContacts.Email, so only a difference that survives
-                // it counts. An email that comes back null is not refused here.
+                // it counts. An email that comes back null is not refused here: the stored one is kept below.
                 if (keptEmail is not null && keptEmail != PersonContacts.Email(person.Email))
                     return Result.Failure(SaveAccountPersonCommandHandler.OwnSignInMessage(person.FullName, "email"));
             }
         }
 
-        person.UpdateProfile(fullName, email ?? string.Empty);
+        // Someone else's email sign-in is kept, so a blank email doesn't clear it.
+        person.UpdateProfile(fullName, userId != m.UserId && (person.SignsInWithEmail || person.InvitePending) ? person.Email : email ?? string.Empty);
         person.SetProfileDetails(mobile, designation, department, cnic, photo);
         person.ModifiedBy = me.Username;
         await db.SaveChangesAsync(ct);

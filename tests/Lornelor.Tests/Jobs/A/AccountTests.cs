@@ -68,6 +68,8 @@ public class AccountTests
         var nadiaIn = await host.SendAsync(new LoginCommand("nadia@example.com", "Nadia#2024"));
         Assert.True(nadiaIn.IsSuccess, nadiaIn.Error);
         Assert.Equal(UserRole.Salesman, nadiaIn.Value.Role);
+        Assert.True((await host.SendAsync(new UpdateUserProfileCommand(nadia.Value.PersonId, "Nadia Ali", "", null, null, null, null, null))).IsSuccess);
+        Assert.True((await host.SendAsync(new LoginCommand("nadia@example.com", "Nadia#2024"))).IsSuccess);
 
         Assert.True((await host.SendAsync(new SaveAccountPersonCommand(null, "sana", "Sana Butt", "sana@example.com", "Sana#2024",
             [new BusinessAccessInput(owner.CompanyId, UserRole.Manager)]))).IsSuccess);
