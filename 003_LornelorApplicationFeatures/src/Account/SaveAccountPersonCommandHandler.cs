@@ -140,10 +140,10 @@ public sealed class SaveAccountPersonCommandHandler : IRequestHandler<SaveAccoun
             theirs = new List<BusinessAccess>();
         }
 
-        // For a change to someone who signs in with email, the stored email is kept. A blank email
+        // For a change to someone who signs in with email (or is still invited), the stored email is kept. A blank email
         // in the request passes the check above and doesn't clear it. For everyone else, a blank
         // email is saved as "".
-        user.UpdateProfile(request.FullName, request.Id != null && user.SignsInWithEmail ? user.Email : request.Email ?? "");
+        user.UpdateProfile(request.FullName, request.Id != null && (user.SignsInWithEmail || user.InvitePending) ? user.Email : request.Email ?? "");
         user.SetProfileDetails(request.Mobile, request.Designation, request.Department, request.Cnic, user.ProfileImage);
         if (request.IsVisiting is { } v) user.SetKind(v, request.AccessUntil);   // blank = permanent, even on a change
         user.ModifiedBy = _me.Username;

@@ -42,6 +42,7 @@ public class AccountTests
         var omarCode = host.CodeMailedTo("omar@example.com");
         Assert.StartsWith("Nadia Ali is invited already", (await host.SendAsync(new InvitePersonCommand("Nadia", "nadia@example.com", access))).Error);
 
+        Assert.True((await host.SendAsync(new SaveAccountPersonCommand(nadia.Value.PersonId, "", "Nadia Ali", null, null, access))).IsSuccess);
         Assert.True((await host.SendAsync(new ResendInvitationCommand(nadia.Value.PersonId))).IsSuccess);
         var code = host.CodeMailedTo("nadia@example.com");
         Assert.True((await host.SendAsync(new CancelInvitationCommand(omar.PersonId))).IsSuccess);
