@@ -56,7 +56,7 @@ public sealed class CloseFinancialYearCommandHandler : IRequestHandler<CloseFina
         if (await BooksLock.LockedUntilAsync(_context, companyId, cancellationToken) is { } locked && yearEnd <= locked)
             return Result.Failure<FinancialYearDto>($"The books are already closed up to {locked:dd MMM yyyy}. Choose a later year end.");
 
-        if (yearEnd > _dateTime.LocalNow.Date)
+        if (yearEnd >= _dateTime.LocalNow.Date)
             return Result.Failure<FinancialYearDto>("A year can only be closed once its last day has passed.");
 
         var userId = _currentUser.UserId?.ToString() ?? _currentUser.Username;

@@ -20,6 +20,8 @@ public class YearCloseTests
         Assert.Equal((500m, 400m, 100m, true), (preview.Income, preview.Expenses, preview.NetProfit, preview.CanClose));
         Assert.False((await Ok(host.SendAsync(new GetYearEndPreviewQuery(DateTime.Today.AddDays(5))))).CanClose);
         Assert.Contains("last day has passed", await Refused(host.SendAsync(new CloseFinancialYearCommand(DateTime.Today.AddDays(5)))));
+        // On the year's last day itself that day is still running, so it can't be closed yet.
+        Assert.Contains("last day has passed", await Refused(host.SendAsync(new CloseFinancialYearCommand(DateTime.Today))));
 
         var closed = await Ok(host.SendAsync(new CloseFinancialYearCommand(yearEnd)));
         Assert.Equal(100m, closed.NetProfit);
