@@ -118,7 +118,7 @@ public sealed partial class GetFinancialReportQueryHandler : IRequestHandler<Get
         // Opening value is everything before the from-date; the range below is inclusive at both
         // ends.
         var opening = item.Where(m => m.Date < from).Sum(MoveValue);
-        var lands = item.Where(m => m.Date >= from && m.Date <= to).ToList();
+        var lands = item.Where(m => (from == null || m.Date >= from) && m.Date <= to).ToList();
         var inward = lands.Where(m => m.Quantity > 0).Sum(MoveValue);
         var outward = -lands.Where(m => m.Quantity < 0).Sum(MoveValue);
         // Quantity on hand at the to-date, because moves holds everything up to it.

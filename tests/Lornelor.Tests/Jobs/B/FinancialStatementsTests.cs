@@ -1,4 +1,5 @@
 using Lornelor.Application.Features.Accounting;
+using Lornelor.Application.Features.Purchases;
 using Microsoft.EntityFrameworkCore;
 using Xunit;
 using static Lornelor.Tests.Jobs.B.Books;
@@ -85,6 +86,18 @@ public class FinancialStatementsTests
         Assert.Equal((40m, 0m), tb.Where(l => l.AccountCode == "4101099").Select(l => (l.Debit, l.Credit)).Single());
         Assert.Equal(tb, await Ok(host.SendAsync(new GetTrialBalanceQuery())));
         Assert.Equal(-40m, (await Ok(host.SendAsync(new GetProfitAndLossQuery()))).Last().Amount);
+    }
+
+    [Fact]
+    public async Task Inventory_summary_with_no_from_date_counts_every_movement_up_to_the_date()
+    {
+        await using var host = new TestHost();
+        var (warehouse, supplier, _, tiles) = await TradingAsync(host);
+        await Ok(host.SendAsync(new CreatePurchaseInvoiceCommand(supplier, [new DocumentLineInput(tiles, 10m, 100m)], Date: Day, WarehouseId: warehouse)));
+
+        var stock = await Ok(host.SendAsync(new GetFinancialReportQuery(FinancialReportKind.InventorySummary, null, Day)));
+        Assert.Equal(1000m, stock.Rows.Single(r => r.Label == "Total stock value").Values[5]);
+        Assert.True(stock.IsBalanced);
     }
 
     [Fact]
