@@ -110,17 +110,15 @@ public sealed partial class GetFinancialReportQueryHandler
         // Postings whose Account is neither a known document nor a party are left out of the whole
         // report.
         var scope = postings.Where(p => owner.ContainsKey(p.RefId ?? Guid.Empty)).ToList();
-        // The lookup is built before the side filter, so party rows and the unlinked row show all
-        // of their postings. Only the total uses the filtered scope.
+        // Party rows and the unlinked row show all of their postings.
         var byParty = scope.ToLookup(p => owner[p.RefId ?? Guid.Empty]);
 
         if (side.HasValue)
         {
-            var keepSide = side.Value;
-            // Filters on each posting's net amount. For example, debit 100 and credit 40 nets to
-            // 60 and is kept for Debit, while debit 50 and credit 50 is kept for neither side.
-            scope = scope.Where(p =>
-                keepSide == PartyBalanceSide.Debit ? p.Debit - p.Credit > 0 : p.Credit - p.Debit > 0).ToList();
+            // The total keeps every posting of a party whose balance is on that side, as the rows
+            // do: invoice 100 and receipt 40 is a debit balance of 60, kept whole for Debit.
+            var kept = byParty.Where(g => IsRelevant(g, side)).Select(g => g.Key).ToHashSet();
+            scope = scope.Where(p => kept.Contains(owner[p.RefId ?? Guid.Empty])).ToList();
         }
 
         var kind = isReceivable ? PartyKind.Customer : PartyKind.Supplier;
