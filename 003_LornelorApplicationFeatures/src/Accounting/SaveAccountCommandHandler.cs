@@ -131,13 +131,12 @@ public sealed class SaveAccountCommandHandler(
         var clash = await context.ChartOfAccounts
             .Where(a => a.CompanyId == companyId && a.IsDeleted && a.Code == code)
             .ToListAsync(cancellationToken);
-        // The deleted holders are renumbered and saved on their own first, so the code is already
-        // freed when this account is written with it.
+        // The deleted holders are renumbered here and saved on their own once every check has
+        // passed, so the code is already freed when this account is written with it.
         if (clash.Count > 0)
         {
             foreach (var c in clash)
                 c.Renumber(ChartRules.DeletedCode(c.Id), c.Name, c.AccountType, by);
-            await context.SaveChangesAsync(by, cancellationToken);
         }
 
         ChartOfAccount? parent = null;
@@ -201,6 +200,7 @@ public sealed class SaveAccountCommandHandler(
                 }
             }
             // The audit entry is written only after the save has succeeded.
+            if (clash.Count > 0) await context.SaveChangesAsync(by, cancellationToken);
             context.ChartOfAccounts.Add(account);
             await context.SaveChangesAsync(by, cancellationToken);
             await audit.LogAsync("Accounting", nameof(ChartOfAccount), account.Id, AuditAction.Create,
@@ -239,6 +239,7 @@ public sealed class SaveAccountCommandHandler(
         // old value.
         var oldCode = account.Code;
 
+        if (clash.Count > 0) await context.SaveChangesAsync(by, cancellationToken);
         account.Renumber(code, name, type, by);
         account.SetPlacement(parent?.Id, request.IsGroup, by);
         // The name was already set by Renumber, so none is passed here.
