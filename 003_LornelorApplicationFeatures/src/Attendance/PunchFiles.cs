@@ -143,7 +143,7 @@ public static class PunchFiles
         var s = text.Trim();
 
         // A spreadsheet date, which is a number of days since 1899. 20000..80000 is about 1954..2119; anything else is not one.
-        if (double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var number))
+        if (double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var number) && !(s.Length == 8 && s.All(char.IsAsciiDigit)))
             return number is > 20000 and < 80000 ? DateTime.FromOADate(number) : null;
 
         if (DateTime.TryParseExact(s, AllFormats, CultureInfo.InvariantCulture,
@@ -160,7 +160,7 @@ public static class PunchFiles
         var s = text.Trim();
 
         // A spreadsheet time is the fraction of a day: 0.5 is noon. It is rounded to the whole second.
-        if (double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var number))
+        if (double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var number) && !(s.Length == 4 && s.All(char.IsAsciiDigit)))
         {
             var day = number - Math.Floor(number);
             return number is >= 0 and < 80000 ? TimeSpan.FromMinutes(Math.Round(day * 24 * 60 * 60) / 60) : null;

@@ -21,6 +21,7 @@ public sealed class AttendancePunchesTests
         Ok(await host.SendAsync(new IgnoreMachinePeopleCommand(["77"])));
 
         DateTime At(int day, int h, int m = 0) => new(2025, 3, day, h, m, 0);
+        Assert.Equal(At(3, 9, 5), PunchFiles.ParseDateTime("20250303") + PunchFiles.ParseTime("0905"));   // a machine's yyyyMMdd and HHmm
         MachinePunch[] punches =
         [
             new("8", At(3, 9, 5)), new("8", At(3, 18)),            // on time (inside the 15-minute grace)
