@@ -75,7 +75,7 @@ public sealed class SetEmployeeAttendanceRuleCommandHandler : IRequestHandler<Se
                 return Result.Failure("Late after: 0 to 240 minutes (blank: the shift's).");
             }
 
-            if (rule.WeeklyOff is { Count: 7 })
+            if (rule.WeeklyOff?.Distinct().Count() == 7)
             {
                 return Result.Failure("Every day can't be a day off.");
             }

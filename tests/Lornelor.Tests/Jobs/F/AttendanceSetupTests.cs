@@ -23,8 +23,9 @@ public sealed class AttendanceSetupTests
         Ok(await host.SendAsync(new SetAttendanceIdsCommand([new EmployeeAttendanceId(staff.Ali, "8")])));
         Assert.False((await host.SendAsync(new SetAttendanceIdsCommand([new EmployeeAttendanceId(staff.Sara, "08")]))).IsSuccess);
 
-        // Sara is not on the machine; a grace of five hours is refused.
+        // Sara is not on the machine; a grace of five hours is refused, and so is every day off (Sunday given twice).
         Assert.Contains("0 to 240", (await host.SendAsync(new SetEmployeeAttendanceRuleCommand(staff.Sara, new EmployeeAttendanceRule { GraceMinutes = 300 }))).Error);
+        Assert.Contains("Every day", (await host.SendAsync(new SetEmployeeAttendanceRuleCommand(staff.Sara, new EmployeeAttendanceRule { WeeklyOff = [.. Enum.GetValues<DayOfWeek>(), DayOfWeek.Sunday] }))).Error);
         Ok(await host.SendAsync(new SetEmployeeAttendanceRuleCommand(staff.Sara, new EmployeeAttendanceRule { Exempt = true })));
 
         // People only the machine knows: two added as employees, a test card ignored.
