@@ -98,7 +98,7 @@ public sealed class GetAuditTrailQueryHandler
                 PageSize: items.Count));
         }
 
-        var pageSize = request.PageSize == 10
+        var pageSize = request.PageSize == 50
             ? CompanySettingsLoader.GetDefaultPageSize()
             : Common.Helpers.PaginationHelper.Resolve(request.PageSize);
         var (page, validPageSize) = Common.Helpers.PaginationHelper.Validate(request.Page, pageSize);
