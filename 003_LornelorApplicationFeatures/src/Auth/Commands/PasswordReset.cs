@@ -127,7 +127,7 @@ public static class PasswordReset
         // Take(2) is enough to tell one match from several. For example, "anna" with no shop code,
         // used in two companies, returns null rather than picking one of them.
         var matches = await db.Users.IgnoreQueryFilters()
-            .Where(u => u.Username == name && !u.IsDeleted && !u.IsLornelorSupport
+            .Where(u => u.Username == name && !u.IsDeleted && u.MergedIntoId == null && !u.IsLornelorSupport
                         && (shopId == null || u.CompanyId == shopId))
             .Take(2)
             .ToListAsync(ct);
