@@ -49,7 +49,7 @@ public sealed class SaveCompanyOptionsCommandHandler
         {
             var suffix = (branch.Prefix ?? string.Empty) + (branch.Suffix ?? string.Empty);
             if (suffix.Any(ch => !char.IsLetterOrDigit(ch) && ch is not ('-' or '.' or '/' or '_'))
-                || branch.Prefix.Length > 12
+                || (branch.Prefix ?? string.Empty).Length > 12
                 || branch.Digits is < 1 or > 9)
                 return Result.Failure(
                     "A branch series: prefix up to 12 letters, digits and - / . _, and 1 to 9 digits.");

@@ -54,6 +54,8 @@ public class CompanyTests
         {
             Currencies = [new CurrencyRate { Code = "USD", Rate = 280m }, new CurrencyRate { Code = "usd", Rate = 281m }],
         }))).Error);
+        var noPrefix = await host.SendAsync(new SaveCompanyOptionsCommand(changed with { BranchSeries = new() { ["main"] = new BranchSeries { Prefix = null!, Suffix = "-K" } } }));
+        Assert.True(noPrefix.IsSuccess, noPrefix.Error);
 
         var numbering = await host.SendAsync(new SaveDocumentNumberingCommand("SI-", 5, 42, "PB-", 7));
         Assert.True(numbering.IsSuccess, numbering.Error);
