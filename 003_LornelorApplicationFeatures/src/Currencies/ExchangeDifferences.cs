@@ -121,10 +121,10 @@ internal static class ExchangeDifferences
 
             // Rounding the foreign amount first makes the booked value equal the shown amount
             // times the rate: 1,000 at 84 is 84,000, and against a carrying value of 83,000 that
-            // is a 1,000 gain.
+            // is a 1,000 loss on the payable.
             var foreignR = Math.Round(foreign, 2);
             var booked = Math.Round(foreignR * rate, 2);                // what should be in the books
-            var diff = Math.Round(booked - rupees, 2);                  // + gain / − loss
+            var diff = Math.Round(booked - rupees, 2);                  // + loss / − gain
             // Differences under one paisa are not reported.
             if (Math.Abs(diff) < 0.01m) continue;
 
