@@ -33,7 +33,9 @@ public sealed class GetLoadableInvoicesQueryHandler : IRequestHandler<GetLoadabl
                         && i.Status == DocumentStatus.Posted
                         && !i.IsPosSale
                         && i.LoadSheetId == null
-                        && i.InvoiceDate >= from && i.InvoiceDate < to)
+                        && i.InvoiceDate >= from && i.InvoiceDate < to
+                        && (!request.SalesmanId.HasValue || i.SalesmanId == request.SalesmanId)
+                        && (!request.RouteId.HasValue || _db.Customers.Any(c => c.Id == i.CustomerId && c.RouteId == request.RouteId)))
             .OrderBy(i => i.InvoiceDate).ThenBy(i => i.InvoiceNumber)
             .Take(3000)
             // projection (no tracking) — id is needed for the client-side route/salesman filter below.
@@ -54,7 +56,7 @@ public sealed class GetLoadableInvoicesQueryHandler : IRequestHandler<GetLoadabl
             .ToDictionaryAsync(r => r.Id, r => r.Name, ct);
 
         // This query is deferred. The filters below build on it, and it all runs once at ToList.
-        // They run after the 3000-row cap, so they narrow only rows already read.
+        // The same route/salesman conditions are also applied in step 1, before the 3000-row cap.
         var dtos = invoices.Select(i =>
         {
             // An invoice with no customer gets no route. The route name stays null when the route
