@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Http;
 using System.Text.Json;
 using System.Xml;
+using System.Xml.Linq;
 
 namespace Lornelor.Application.Features.Fbr;
 
@@ -316,6 +317,7 @@ public sealed class IncomeTaxAtlStore : IIncomeTaxAtl, IDisposable
         var numbers = new List<long>(11_000_000);
         using (var archive = ZipFile.OpenRead(xlsxPath))
         {
+            var sharedKeys = ReadSharedKeys(archive);
             // Every worksheet part in the workbook is read, not only the first.
             foreach (var entry in archive.Entries.Where(static e =>
                          e.FullName.StartsWith("xl/worksheets/sheet", StringComparison.OrdinalIgnoreCase)))
@@ -331,6 +333,7 @@ public sealed class IncomeTaxAtlStore : IIncomeTaxAtl, IDisposable
 
                 // The cell count starts again for each worksheet.
                 var cell = 0;
+                var shared = false;
                 while (reader.Read())
                 {
                     if (reader.NodeType != XmlNodeType.Element)
@@ -346,14 +349,23 @@ public sealed class IncomeTaxAtlStore : IIncomeTaxAtl, IDisposable
 
                         case "c":
                             cell++;
+                            shared = reader.GetAttribute("t") == "s";
                             break;
 
                         case "v":
                             // cell counts the <c> elements since the last <row>, so this takes the
                             // value inside the row's second cell element.
-                            if (cell == 2 && IncomeTaxAtlKey.TryEncode(reader.ReadElementContentAsString(), out var key))
+                            // A text cell holds an index into the shared-string table.
+                            if (cell == 2)
                             {
-                                numbers.Add(key);
+                                var text = reader.ReadElementContentAsString();
+                                long key = 0;
+                                if (shared
+                                        ? int.TryParse(text, out var at) && (uint)at < (uint)sharedKeys.Count && (key = sharedKeys[at]) != 0
+                                        : IncomeTaxAtlKey.TryEncode(text, out key))
+                                {
+                                    numbers.Add(key);
+                                }
                             }
 
                             break;
@@ -383,6 +395,38 @@ public sealed class IncomeTaxAtlStore : IIncomeTaxAtl, IDisposable
         }
 
         return count;
+    }
+
+    /// <summary>
+    /// The workbook's shared strings, each kept as its key (0 when it isn't an NTN or CNIC), so
+    /// the names in the table aren't held as text.
+    /// </summary>
+    private static List<long> ReadSharedKeys(ZipArchive archive)
+    {
+        var keys = new List<long>();
+        var entry = archive.GetEntry("xl/sharedStrings.xml");
+        if (entry is null)
+        {
+            return keys;
+        }
+
+        using var stream = entry.Open();
+        using var reader = XmlReader.Create(stream);
+        reader.MoveToContent();
+        while (!reader.EOF)
+        {
+            if (reader.NodeType == XmlNodeType.Element && reader.LocalName == "si")
+            {
+                IncomeTaxAtlKey.TryEncode(((XElement)XNode.ReadFrom(reader)).Value, out var key);
+                keys.Add(key);
+            }
+            else
+            {
+                reader.Read();
+            }
+        }
+
+        return keys;
     }
 
     private void OpenIndex()

@@ -17,26 +17,33 @@ namespace Lornelor.Tests.Jobs.C;
 /// <summary>Job 45: the start's daily check takes the income tax ATL in from a workbook served on this machine, then it answers lookups.</summary>
 public class IncomeTaxAtlTests
 {
-    /// <summary>An ATL workbook as FBR lays it out: serial, then the NTN or CNIC in the second cell of each row.</summary>
-    static byte[] Workbook(IEnumerable<string> numbers)
+    /// <summary>An ATL workbook as FBR lays it out: serial, then the NTN or CNIC in the second cell of each row;
+    /// the <paramref name="shared"/> numbers are kept in the shared-string table, as Excel keeps text.</summary>
+    static byte[] Workbook(IEnumerable<string> numbers, params string[] shared)
     {
         var sheet = new StringBuilder("<worksheet xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\"><sheetData>");
         sheet.Append("<row><c t=\"str\"><v>SR</v></c><c t=\"str\"><v>NTN</v></c><c t=\"str\"><v>NAME</v></c></row>");
         var i = 0;
         foreach (var n in numbers)
             sheet.Append($"<row><c><v>{++i}</v></c><c t=\"str\"><v>{n}</v></c><c t=\"str\"><v>Taxpayer {i}</v></c></row>");
+        for (var s = 0; s < shared.Length; s++)
+            sheet.Append($"<row><c><v>{++i}</v></c><c t=\"s\"><v>{s}</v></c></row>");
         sheet.Append("</sheetData></worksheet>");
         using var bytes = new MemoryStream();
         using (var zip = new ZipArchive(bytes, ZipArchiveMode.Create))
-        using (var writer = new StreamWriter(zip.CreateEntry("xl/worksheets/sheet1.xml").Open()))
-            writer.Write(sheet);
+        {
+            using (var writer = new StreamWriter(zip.CreateEntry("xl/worksheets/sheet1.xml").Open()))
+                writer.Write(sheet);
+            using (var writer = new StreamWriter(zip.CreateEntry("xl/sharedStrings.xml").Open()))
+                writer.Write($"<sst>{string.Concat(shared.Select(n => $"<si><t>{n}</t></si>"))}</sst>");
+        }
         return bytes.ToArray();
     }
 
     [Fact]
     public async Task List_downloads_from_the_served_file_and_answers_listed_and_unlisted_numbers()
     {
-        var file = Workbook(Enumerable.Range(0, 1200).Select(i => (3520200000000L + i).ToString()).Append("0788762"));
+        var file = Workbook(Enumerable.Range(0, 1200).Select(i => (3520200000000L + i).ToString()), "0788762");
         var builder = WebApplication.CreateSlimBuilder();
         builder.WebHost.UseUrls("http://127.0.0.1:0");
         await using var server = builder.Build();
