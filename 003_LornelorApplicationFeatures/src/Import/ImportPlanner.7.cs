@@ -4,7 +4,7 @@ using Lornelor.Domain.Interfaces;
 
 namespace Lornelor.Application.Features.Import;
 
-internal sealed class ImportPlanner
+internal sealed partial class ImportPlanner
 {
     private readonly ILornelorDbContext _db;
     private readonly ImportValidator _validator;
