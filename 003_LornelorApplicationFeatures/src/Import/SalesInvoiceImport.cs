@@ -406,7 +406,7 @@ internal static class SalesInvoiceImport
             {
                 // When negative stock is allowed, no product is checked. Quantities are summed per
                 // product across all rows of the invoice.
-                foreach (var productGroup in numbers.GroupBy(n => parsed[n].Product!.Id).Where(_ => !allowNegativeStock))
+                foreach (var productGroup in numbers.Where(n => !parsed[n].Product!.IsService).GroupBy(n => parsed[n].Product!.Id).Where(_ => !allowNegativeStock))
                 {
                     decimal wanted = productGroup.Sum(n => parsed[n].Qty);
                     decimal have = stockPending.GetValueOrDefault(productGroup.Key);
@@ -469,7 +469,7 @@ internal static class SalesInvoiceImport
                 string key = entry.Key;
                 bool postsToFbr = numbers.Any(toFbr.Contains);
                 if (postsToFbr) row.Message += " Posted to FBR after it is saved.";
-                Guid warehouseId = warehouse!.Id;
+                Guid warehouseId = warehouse?.Id ?? Guid.Empty;
                 // Shared by Run and AfterSave of this invoice: Run fills them in and AfterSave
                 // reads them.
                 Guid? savedId = null;

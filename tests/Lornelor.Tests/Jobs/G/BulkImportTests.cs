@@ -1,5 +1,6 @@
 using Lornelor.Application.Common.Interfaces;
 using Lornelor.Application.Features.Import;
+using Lornelor.Application.Features.Products;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
@@ -82,6 +83,10 @@ public class BulkImportTests
         // A minus quantity is that row's mistake in the preview, not a failed check.
         var minus = Sheet(["Invoice No", "Date", "Customer", "Product", "Quantity"], ["INV-904", day, "C1", "PEN", "-2"]);
         Assert.Equal(1, GSeed.Ok(await host.SendAsync(new CheckImportQuery(ImportKind.SalesInvoices, minus, ExistingRecords.Skip))).Errors);
+        // A service holds no stock, so a confirmed invoice for one isn't refused as short of it.
+        GSeed.Ok(await host.SendAsync(new CreateProductCommand("FIT", "Fitting", SalePrice: 100m, IsService: true)));
+        var service = Sheet(["Invoice No", "Date", "Customer", "Product", "Quantity", "Save as"], ["INV-905", day, "C1", "FIT", "1", "Confirmed"]);
+        Assert.Equal(1, GSeed.Ok(await host.SendAsync(new CheckImportQuery(ImportKind.SalesInvoices, service, ExistingRecords.Skip))).Ready);
 
         var bills = Sheet(["Bill No", "Date", "Supplier", "Product", "Quantity", "Rate"],
             ["KM-1", day, "S1", "PEN", "20", "6"], ["KM-1", day, "Karachi Mills", "INK", "4", "30"]);
