@@ -62,6 +62,11 @@ public sealed class StartImportJobCommandHandler(
             ImportJobs.Forget(companyId, job.JobId);
             return Result.Failure<Guid>("The import couldn't be started: " + ex.GetBaseException().Message);
         }
+        catch (OperationCanceledException)
+        {
+            ImportJobs.Forget(companyId, job.JobId);
+            throw;
+        }
 
         // Created here and disposed by the task, because the request's scope ends when this
         // returns.
