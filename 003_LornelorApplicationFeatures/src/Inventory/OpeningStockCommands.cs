@@ -22,7 +22,7 @@ public record PostOpeningStockCommand(
     /// 45.00; blank rows add zero.
     /// </summary>
     ApprovalTicket? INeedsApproval.Approval => new("opening-stock", ApprovalAction.Post,
-        Lines.Sum(l => l.Quantity * l.UnitCost), $"{Lines.Count} item(s)", Date);
+        Lines.Where(l => l.Quantity > 0m).Sum(l => l.Quantity * l.UnitCost), $"{Lines.Count} item(s)", Date);
 
     public DateTime? PostingDate => Date;
 }

@@ -1,4 +1,8 @@
+using Lornelor.Application.Features.Auth.Commands;
+using Lornelor.Application.Features.Company;
 using Lornelor.Application.Features.Inventory;
+using Lornelor.Application.Features.Vouchers;
+using Lornelor.Domain.Enums;
 using Microsoft.EntityFrameworkCore;
 using Xunit;
 using static Lornelor.Tests.Jobs.E.Shop;
@@ -38,5 +42,23 @@ public class OpeningStockTests
         Assert.True((await host.SendAsync(new DeleteOpeningStockCommand(gadget.Id))).IsFailure);
         var toStock = await host.SendAsync(new PostOpeningStockCommand(shop.Main, [new OpeningStockLine(shop.Widget, 1m, 1m)], CreditAccountCode: "1104001"));
         Assert.StartsWith("Opening stock already goes into Inventory.", toStock.Error);
+    }
+
+    [Fact]
+    public async Task A_skipped_minus_row_does_not_lower_the_amount_approval_is_judged_on()
+    {
+        await using var host = new TestHost();
+        var shop = await OpenAsync(host);
+        var options = Ok(await host.SendAsync(new GetCompanyOptionsQuery()));
+        Ok(await host.SendAsync(new SaveCompanyOptionsCommand(options with { VoucherApprovalRules =
+            [new(VoucherKind.Journal, true, false, [new(1000m, [ApprovalRules.Administrators])], "opening-stock")] })));
+        Assert.True((await host.SendAsync(new CreateUserCommand("boss", "Floor Manager", "boss@example.com", "Boss#2024", UserRole.Manager))).IsSuccess);
+
+        // 500 widgets at 4 (2,000) go in; the minus row is skipped at posting.
+        await host.SignInAsync("boss", "Boss#2024");
+        var held = await host.SendAsync(new PostOpeningStockCommand(shop.Main,
+            [new OpeningStockLine(shop.Widget, 500m, 4m), new OpeningStockLine(shop.Gadget, -500m, 4m)]));
+        Assert.True(DocumentApprovalMessages.IsHeld(held.Error), held.Error);
+        Assert.Equal(0m, await shop.OnHand(shop.Widget, shop.Main));
     }
 }
