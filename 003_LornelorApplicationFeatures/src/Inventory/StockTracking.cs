@@ -140,21 +140,21 @@ public static class StockTracking
                 foreach (var (batchId, inQty) in ins)
                 {
                     var batch = batches.FirstOrDefault(x => x.Id == batchId);
-                    if (left <= 0 || batch is null || batch.Quantity <= 0) continue;
+                    if (left <= 0 || batch is null || Available(batch, moves) <= 0) continue;
                     // Each take is capped by both what the reference brought in and what the batch
                     // holds now.
-                    var take = Math.Min(left, Math.Min(inQty, batch.Quantity));
+                    var take = Math.Min(left, Math.Min(inQty, Available(batch, moves)));
                     moves.Add((batch, -take));
                     left -= take;
                 }
             }
             // Quantities change only in the final loop, so batches already picked still show their
-            // old stock and are excluded here to avoid taking them twice. A null expiry sorts
+            // old stock and what was picked is subtracted here to avoid taking it twice. A null expiry sorts
             // last.
-            foreach (var batch in batches.Where(b => b.Quantity > 0 && moves.All(m => !ReferenceEquals(m.Batch, b))).OrderBy(b => b.ExpiryDate ?? DateTime.MaxValue).ThenBy(b => b.CreatedOn))
+            foreach (var batch in batches.Where(b => Available(b, moves) > 0).OrderBy(b => b.ExpiryDate ?? DateTime.MaxValue).ThenBy(b => b.CreatedOn))
             {
                 if (left <= 0) break;
-                var take = Math.Min(left, batch.Quantity);
+                var take = Math.Min(left, Available(batch, moves));
                 moves.Add((batch, -take));
                 left -= take;
             }
@@ -172,6 +172,9 @@ public static class StockTracking
                 request.ReferenceId, request.ReferenceNumber, request.Date ?? DateTime.UtcNow, product.DeviceId, userId));
         }
     }
+
+    private static decimal Available(StockBatch batch, List<(StockBatch Batch, decimal Change)> moves) =>
+        batch.Quantity + moves.Where(m => ReferenceEquals(m.Batch, batch)).Sum(m => m.Change);
 
     private static async Task SerialsAsync(IApplicationDbContext db, Guid companyId, Product product, StockMovementRequest request,
         string? userId, CancellationToken ct)

@@ -1,5 +1,6 @@
 using Lornelor.Application.Features.Inventory;
 using Lornelor.Application.Features.Purchases;
+using Lornelor.Application.Features.Returns;
 using Lornelor.Domain.Entities;
 using Lornelor.Domain.Enums;
 using Lornelor.Domain.Exceptions;
@@ -46,6 +47,22 @@ public class StockTrackingTests
         await Assert.ThrowsAsync<BusinessRuleViolationException>(() => host.SendAsync(new CreatePurchaseInvoiceCommand(shop.Supplier,
             [new DocumentLineInput(shop.Gadget, 2m, 20m, Serials: "SN-3")])));
         Assert.Equal(2, Ok(await host.SendAsync(new GetSerialNumbersQuery("gadget"))).Count);
+    }
+
+    [Fact]
+    public async Task A_return_takes_the_rest_from_the_batch_its_bill_filled_not_from_no_batch()
+    {
+        await using var host = new TestHost();
+        var shop = await OpenAsync(host);
+        Ok(await host.SendAsync(new SetProductTrackingCommand(shop.Widget, Batches: true, Serials: false)));
+        var bill = Ok(await host.SendAsync(new CreatePurchaseInvoiceCommand(shop.Supplier,
+            [new DocumentLineInput(shop.Widget, 3m, 10m, BatchNo: "B1"), new DocumentLineInput(shop.Widget, 3m, 10m, BatchNo: "B2", ExpiryDate: DateTime.Today.AddDays(10))])));
+        Ok(await host.SendAsync(new CreatePurchaseInvoiceCommand(shop.Supplier, [new DocumentLineInput(shop.Widget, 4m, 10m, BatchNo: "B1")])));
+        Ok(await host.SendAsync(new PostStockAdjustmentCommand(shop.Main, [new AdjustmentLine(shop.Widget, -3m)])));
+
+        // B2 is empty: 5 back to the supplier take the bill's 3 of B1, then 2 more of B1's 7.
+        Ok(await host.SendAsync(new CreatePurchaseReturnCommand(bill.Id, [new ReturnLineInput(shop.Widget, 5m)])));
+        Assert.Equal([("B1", 2m)], Ok(await host.SendAsync(new GetBatchesQuery())).Select(b => (b.BatchNo, b.Quantity)));
     }
 
     [Fact]
