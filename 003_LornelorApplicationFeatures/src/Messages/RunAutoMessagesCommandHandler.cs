@@ -61,6 +61,9 @@ public sealed class RunAutoMessagesCommandHandler : IRequestHandler<RunAutoMessa
     private const string LastDailyKey = "Messages.LastDaily";
     private const string LastResultKey = "Messages.LastResult";
 
+    /// <summary>Lets one run at a time read, use and move the watermark, and claim the day's batch.</summary>
+    private static readonly SemaphoreSlim WatermarkGate = new(1, 1);
+
     public async Task<Result<int>> Handle(RunAutoMessagesCommand request, CancellationToken ct)
     {
         if (_user.CurrentRole != UserRole.Admin)
@@ -95,6 +98,9 @@ public sealed class RunAutoMessagesCommandHandler : IRequestHandler<RunAutoMessa
         // history is never announced.
         if (options.PaymentMessages || options.Alerts)
         {
+            await WatermarkGate.WaitAsync(ct);
+            try
+            {
             // Taken before the queries run. A document recorded during the run falls after the new
             // watermark and is picked up next time rather than lost. One recorded between here and
             // its query can go out in both runs.
@@ -124,6 +130,11 @@ public sealed class RunAutoMessagesCommandHandler : IRequestHandler<RunAutoMessa
             // the same window is tried again.
             await _settings.SetAsync(
                 WatermarkKey, now.ToString("O", CultureInfo.InvariantCulture), "Messages", ct);
+            }
+            finally
+            {
+                WatermarkGate.Release();
+            }
         }
 
         // The daily batch keys on the local date, the watermark on UTC. request.Today overrides
@@ -131,13 +142,23 @@ public sealed class RunAutoMessagesCommandHandler : IRequestHandler<RunAutoMessa
         var today = (request.Today ?? _clock.LocalNow).Date;
         var todayText = today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
-        if (request.Daily && await _settings.GetAsync(LastDailyKey, null, ct) != todayText)
+        // Written before anything is sent, so a run that stops partway does not resend today's
+        // reminders or statements when run again that day. Any stored text other than today's
+        // lets the batch run, including a later date.
+        var daily = false;
+        await WatermarkGate.WaitAsync(ct);
+        try
         {
-            // Written before anything is sent, so a run that stops partway does not resend today's
-            // reminders or statements when run again that day. Any stored text other than today's
-            // lets the batch run, including a later date.
-            await _settings.SetAsync(LastDailyKey, todayText, "Messages", ct);
+            daily = request.Daily && await _settings.GetAsync(LastDailyKey, null, ct) != todayText;
+            if (daily) await _settings.SetAsync(LastDailyKey, todayText, "Messages", ct);
+        }
+        finally
+        {
+            WatermarkGate.Release();
+        }
 
+        if (daily)
+        {
             if (options.PaymentReminders)
             {
                 await SendRemindersAsync(companyId, company, options, today, ct);
