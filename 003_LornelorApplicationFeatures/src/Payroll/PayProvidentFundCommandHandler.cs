@@ -170,7 +170,7 @@ public sealed class PayProvidentFundCommandHandler
             Id = Guid.NewGuid(),
             CompanyId = companyId,
             Date = request.Date.Date,
-            DocumentNumber = "PFC",
+            DocumentNumber = entryNumber,
             EmployeeId = employee.Id,
             EmployeeName = employee.Name,
             EmployeeShare = request.EmployeeShare,
