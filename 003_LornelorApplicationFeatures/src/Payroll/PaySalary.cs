@@ -116,9 +116,9 @@ public sealed class PaySalaryCommandHandler : IRequestHandler<PaySalaryCommand, 
         if (guardMessage is not null)
             return Result.Failure<PaySalaryResult>(guardMessage);
 
-        // The serial counts the company's live payments across all months, and deleted ones are
-        // not counted. With 41 live payments, the next number is SAL-{yyyyMM of date}-00042.
-        var count     = await _context.SalaryPayments.CountAsync(p => p.CompanyId == company.Id && !p.IsDeleted, cancellationToken);
+        // The serial counts the company's payments across all months, and deleted ones are
+        // counted too. With 41 payments, the next number is SAL-{yyyyMM of date}-00042.
+        var count     = await _context.SalaryPayments.IgnoreQueryFilters().CountAsync(p => p.CompanyId == company.Id, cancellationToken);
         var docNo     = $"SAL-{date:yyyyMM}-{count + 1:D5}";
         // An explicit PeriodLabel wins. Otherwise the label is built from the working month, with
         // a " (bonus)" suffix when salary is not included.

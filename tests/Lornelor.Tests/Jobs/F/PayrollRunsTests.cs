@@ -74,6 +74,10 @@ public sealed class PayrollRunsTests
         var balance = await staff.Read(db => db.JournalEntryLines.Where(l => !l.IsDeleted && l.AccountCode == "6101001")
             .SumAsync(l => l.DebitAmount - l.CreditAmount));
         Assert.Equal(0m, balance);
+
+        // A salary paid on its own afterwards takes the next number too.
+        var cash = await staff.FundCashAsync(100_000m, payDay.AddDays(-1));
+        Assert.Equal($"SAL-{month:yyyyMM}-00005", Ok(await host.SendAsync(new PaySalaryCommand(staff.Ali, cash, 60_000m, 0m, payDay))).DocumentNumber);
     }
 
     [Fact]
