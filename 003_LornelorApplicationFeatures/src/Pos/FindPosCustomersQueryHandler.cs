@@ -33,13 +33,20 @@ public sealed class FindPosCustomersQueryHandler : IRequestHandler<FindPosCustom
         // a number typed with a country prefix is cut to its last 10 digits; shorter ones lose leading zeros
         var tail = digits.Length > 10 ? digits[^10..] : digits.TrimStart('0');
 
-        // Phone digits can't be stripped in SQL, so a term with 3+ digits pulls every matching
-        // customer with a phone, capped at 500 rows; the in-memory filter below does the real
-        // phone match.
+        // Phone digits can't be stripped in SQL, so a term with 3+ digits loads the id and phone of
+        // every customer with a phone and matches the digits in memory; those ids go first within
+        // the 500-row cap.
+        var phoneIds = digits.Length >= 3 && tail.Length >= 3
+            ? (await _db.Customers.AsNoTracking()
+                .Where(c => c.CompanyId == companyId && !c.IsDeleted && c.IsActive && c.Code != "WALKIN" && c.Phone != null)
+                .Select(c => new { c.Id, c.Phone }).ToListAsync(ct))
+                .Where(c => Digits(c.Phone).Contains(tail)).Select(c => c.Id).ToList()
+            : new List<Guid>();
         var raw = await _db.Customers.AsNoTracking()
             .Where(c => c.CompanyId == companyId && !c.IsDeleted && c.IsActive && c.Code != "WALKIN"
                         && (c.Name.ToLower().Contains(lower) || c.Code.ToLower().Contains(lower)
-                            || (digits.Length >= 3 && c.Phone != null)))
+                            || phoneIds.Contains(c.Id)))
+            .OrderByDescending(c => phoneIds.Contains(c.Id))
             .Select(c => new { c.Id, c.Code, c.Name, c.Phone, c.OutstandingBalance, c.CreditLimit, c.IsBlocked })
             .Take(500)
             .ToListAsync(ct);

@@ -125,4 +125,28 @@ public class PosCheckoutTests
         Assert.Equal((-100m, 0m), (await shop.BalanceAsync(), Ok(await shop.Send(new GetTillDayQuery())).CashRefunds));
         Assert.Equal(-236m, (await shop.BooksAsync(ret.ReturnId))["1103001"]);
     }
+
+    [Fact]
+    public async Task Till_finds_a_customer_by_phone_among_many_customers_with_phones()
+    {
+        await using var shop = await OpenAsync();
+        var last = await shop.Db(async db =>
+        {
+            var company = await db.Customers.Where(c => c.Id == shop.Customer).Select(c => c.CompanyId).SingleAsync();
+            Lornelor.Domain.Entities.Customer Add(string code, string phone)
+            {
+                var c = new Lornelor.Domain.Entities.Customer(company, code, $"Shop {code}", "till", "owner");
+                c.Update(null, null, phone, null, null, null, null, null, null, null, "owner");
+                db.Customers.Add(c);
+                return c;
+            }
+            for (var i = 0; i < 600; i++) Add($"Z{i:000}", $"0321{i:0000000}");
+            await db.SaveChangesAsync();
+            // Saved on its own so it is the newest row, after 600 other customers with phones.
+            var last = Add("Z600", "0333-9876543");
+            await db.SaveChangesAsync();
+            return last.Id;
+        });
+        Assert.Equal(last, Assert.Single(Ok(await shop.Send(new FindPosCustomersQuery("03339876543")))).Id);
+    }
 }
