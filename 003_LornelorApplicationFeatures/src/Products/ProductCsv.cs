@@ -363,9 +363,30 @@ public static class ProductCsv
         return false;
     }
 
-    /// <summary>Splits text into lines, tolerating BOM, CRLF, and CR-only files.</summary>
+    /// <summary>Splits text into lines (line breaks inside quoted cells stay in the line), tolerating BOM, CRLF, and CR-only files.</summary>
     private static List<string> SplitLines(string csv)
-        => csv.Replace("\r\n", "\n").Replace('\r', '\n').TrimStart('\uFEFF').Split('\n').Select(line => line.TrimEnd()).ToList();
+    {
+        var text = csv.Replace("\r\n", "\n").Replace('\r', '\n').TrimStart('\uFEFF');
+        var lines = new List<string>();
+        var current = new StringBuilder();
+        var inQuotes = false;
+        foreach (var ch in text)
+        {
+            if (ch == '"')
+            {
+                inQuotes = !inQuotes;
+            }
+            if (ch == '\n' && !inQuotes)
+            {
+                lines.Add(current.ToString().TrimEnd());
+                current.Clear();
+                continue;
+            }
+            current.Append(ch);
+        }
+        lines.Add(current.ToString().TrimEnd());
+        return lines;
+    }
 
     // RFC 4180-ish line split: cells may be quoted (with "" escaping internal quotes and commas allowed).
     internal static List<string> SplitCsvLine(string line)

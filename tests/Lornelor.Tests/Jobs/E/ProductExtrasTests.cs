@@ -69,5 +69,7 @@ public class ProductExtrasTests
         Assert.Equal(4, list.Count);
         Assert.Contains(list, p => p.Id == shop.Widget && p.Name == "Widget Large" && p.SalePrice == 16m);
         Assert.Contains(list, p => p.Code == "N-2" && p.CostPrice == 3m);
+        // A quoted cell may hold a line break, as the export writes it.
+        Assert.Empty(Ok(await host.SendAsync(new ImportProductsCommand("Code,Name,Description\nN-3,Washer,\"Flat\nM8\"\n"))).Issues);
     }
 }
