@@ -51,6 +51,10 @@ internal static class ImportGdCosting
         if (unknown is not null)
             return $"\"{unknown.Code}\" isn't a duty or tax LORNELOR knows: add it in Company Settings › Import Purchase (GD) first.";
 
+        if (levies.Any(l => l.Amount > 0 && levyTypes[Code(l.Code)].Treatment != ImportLevyTreatment.Declared)
+            && string.IsNullOrWhiteSpace(gd.DutiesPaidFromAccountCode))
+            return "Choose where the duties and taxes on the GD were paid from: the bank or cash, the advance a payment voucher put them in, or a payable if not paid yet.";
+
         var charges = gd.Charges ?? [];
         // A zero-amount charge may have no description or account, since every later step skips
         // charges that are not positive.

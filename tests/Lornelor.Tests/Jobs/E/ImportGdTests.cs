@@ -33,6 +33,8 @@ public class ImportGdTests
             preview.Lines.Select(l => (l.DeclaredRupees, l.OwnDuties + l.ChargesShare, l.UnitCost)));
         Assert.Equal((9840m, 2540m, 1500m, 200m), (preview.LandedTotal, preview.PaidToCustoms, preview.InputSalesTax, preview.AdvanceIncomeTax));
         Assert.Equal(preview.Postings.Sum(p => p.Debit), preview.Postings.Sum(p => p.Credit));
+        Assert.StartsWith("Choose where the duties and taxes on the GD were paid from",
+            (await host.SendAsync(new PreviewImportGdCostingQuery(Gd(shop) with { DutiesPaidFromAccountCode = null }))).Error);
 
         var id = Ok(await host.SendAsync(new SaveImportGdCommand(null, Gd(shop))));
         foreach (var account in preview.Postings.GroupBy(p => p.AccountCode))
