@@ -15,7 +15,7 @@ public sealed partial record ReplaceCustomerCreditNoteCommand(Guid NoteId,
     /// existing note's number, null if absent.
     /// </summary>
     ApprovalTicket INeedsApproval.Approval =>
-        new("credit-note", Domain.Enums.ApprovalAction.Cancel,
+        new("credit-note", Domain.Enums.ApprovalAction.Edit,
             Note.Amount + Note.SalesTaxAmount, Note.Reason ?? "", Note.Date, TargetId: NoteId,
             CustomerId: Note.CustomerId)
         {

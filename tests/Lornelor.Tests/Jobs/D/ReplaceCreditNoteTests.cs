@@ -1,6 +1,10 @@
+using Lornelor.Application.Features.Auth.Commands;
+using Lornelor.Application.Features.Company;
 using Lornelor.Application.Features.Parties;
 using Lornelor.Application.Features.Purchases;
 using Lornelor.Application.Features.Sales;
+using Lornelor.Domain.Entities;
+using Lornelor.Domain.Enums;
 using Microsoft.EntityFrameworkCore;
 using Xunit;
 using static Lornelor.Tests.Jobs.D.SalesShop;
@@ -42,5 +46,20 @@ public class ReplaceCreditNoteTests
         var listed = Assert.Single(Ok(await shop.Send(new GetCustomerCreditNotesQuery(shop.Customer))));
         Assert.Equal((old.DocumentNumber, 500m), (listed.DocumentNumber, listed.Amount));
         Assert.Equal("Credit note not found.", (await shop.Send(new ReplaceCustomerCreditNoteCommand(old.Id, corrected))).Error);
+    }
+
+    [Fact]
+    public async Task Held_credit_note_edit_waits_as_a_change_of_that_note()
+    {
+        await using var shop = await OpenAsync();
+        var old = Ok(await shop.Send(new CreateCustomerCreditNoteCommand(shop.Customer, 100, Reason: "Short supply")));
+        var options = Ok(await shop.Send(new GetCompanyOptionsQuery()));
+        Ok(await shop.Send(new SaveCompanyOptionsCommand(options with { VoucherApprovalRules =
+            [new(VoucherKind.Receipt, true, true, [new ApprovalLevel(0m, null)], "credit-note")] })));
+        Ok(await shop.Send(new CreateUserCommand("boss", "Floor Manager", "boss@example.com", "Boss#2024", UserRole.Manager)));
+
+        await shop.Host.SignInAsync("boss", "Boss#2024");
+        Assert.StartsWith($"Sent for approval: Change {old.DocumentNumber}",
+            (await shop.Send(new ReplaceCustomerCreditNoteCommand(old.Id, new CreateCustomerCreditNoteCommand(shop.Customer, 120, Reason: "Short supply")))).Error);
     }
 }
