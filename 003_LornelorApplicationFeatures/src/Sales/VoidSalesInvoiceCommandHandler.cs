@@ -117,13 +117,32 @@ public sealed class VoidSalesInvoiceCommandHandler : IRequestHandler<VoidSalesIn
         var wasPosted = invoice.Status == DocumentStatus.Posted;
         var previousStatus = invoice.Status;
         var userId = _currentUser.UserId?.ToString() ?? _currentUser.Username;
+
+        // Reversing entries are dated on the requested reversal date, or on the void day.
+        var reversalEffectiveDate = request.ReversalDate ?? _dateTime.LocalNow.Date;
+
+        // Admins skip the posting period check.
+        if (!_currentUser.IsAdmin)
+        {
+            var inventoryPeriod = await _context.ValidatePostingPeriodAsync(
+                company.Id,
+                reversalEffectiveDate,
+                "inventory transaction",
+                userId,
+                cancellationToken,
+                request.FinancialYearId);
+
+            if (inventoryPeriod.IsFailure)
+                return Result.Failure<SalesInvoiceDto>(inventoryPeriod.Error);
+        }
+
         // Default accounts are ensured before any reversal posts against them.
         await _accounting.EnsureDefaultAccountsAsync(company.Id, userId, cancellationToken);
 
         // A posted invoice must be corrected with a reversing entry, not erased.
         if (wasPosted)
         {
-            var reversalDate = request.ReversalDate ?? _dateTime.LocalNow.Date;
+            var reversalDate = reversalEffectiveDate;
             var reversal = await DocumentReversal.ReverseAsync(
                 _context,
                 _accounting,
@@ -144,24 +163,6 @@ public sealed class VoidSalesInvoiceCommandHandler : IRequestHandler<VoidSalesIn
             // The receivable the reversal takes out of the books comes off the customer's balance too.
             if (!invoice.IsCollectedOnIssue)
                 await TakeOffAccountAsync(invoice, invoice.TotalAmount, userId, cancellationToken);
-        }
-
-        // Reversing entries are dated on the void day.
-        var reversalEffectiveDate = _dateTime.LocalNow.Date;
-
-        // Admins skip the posting period check.
-        if (!_currentUser.IsAdmin)
-        {
-            var inventoryPeriod = await _context.ValidatePostingPeriodAsync(
-                company.Id,
-                reversalEffectiveDate,
-                "inventory transaction",
-                userId,
-                cancellationToken,
-                request.FinancialYearId);
-
-            if (inventoryPeriod.IsFailure)
-                return Result.Failure<SalesInvoiceDto>(inventoryPeriod.Error);
         }
 
         // Cancel and the charge release are saved together by the single SaveChangesAsync below.
