@@ -39,12 +39,22 @@ internal static class ServiceCompositionHelper
         if (children.Count != childIds.Count)
             return Result.Failure<List<ServiceComponent>>("One or more child services were not found.");
 
-        // Looks one level down: fails when a chosen child already lists this parent as its own
-        // child.
-        var wouldFormLoop = await context.ServiceComponents
-            .AsNoTracking()
-            .Where(c => childIds.Contains(c.ParentServiceId) && !c.IsDeleted)
-            .AnyAsync(c => c.ChildServiceId == parentServiceId, cancellationToken);
+        // Walks down from the chosen children: fails when this parent is already a descendant of
+        // any of them.
+        var visited = new HashSet<Guid>(childIds);
+        var frontier = childIds.ToList();
+        var wouldFormLoop = false;
+        while (frontier.Count > 0 && !wouldFormLoop)
+        {
+            var level = frontier;
+            var next = await context.ServiceComponents
+                .AsNoTracking()
+                .Where(c => level.Contains(c.ParentServiceId) && !c.IsDeleted)
+                .Select(c => c.ChildServiceId)
+                .ToListAsync(cancellationToken);
+            wouldFormLoop = next.Contains(parentServiceId);
+            frontier = next.Where(visited.Add).ToList();
+        }
 
         if (wouldFormLoop)
             return Result.Failure<List<ServiceComponent>>("Circular service composition is not allowed.");

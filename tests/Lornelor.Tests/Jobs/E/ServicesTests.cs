@@ -17,6 +17,11 @@ public class ServicesTests
         var package = Ok(await host.SendAsync(new CreateServiceCommand("Install package", null, 750m,
             [new ServiceComponentInput(fitting), new ServiceComponentInput(testing, 250m)])));
         Assert.Equal("A service with this name already exists.", (await host.SendAsync(new CreateServiceCommand(" Fitting "))).Error);
+        // Fitting can't take in a bundle that holds it two levels down.
+        var bundle = Ok(await host.SendAsync(new CreateServiceCommand("Bundle", null, 900m, [new ServiceComponentInput(package)])));
+        Assert.Equal("Circular service composition is not allowed.",
+            (await host.SendAsync(new UpdateServiceCommand(fitting, "Fitting", "On site", 500m, true, [new ServiceComponentInput(bundle)]))).Error);
+        Ok(await host.SendAsync(new DeleteServiceCommand(bundle)));
 
         var dto = Ok(await host.SendAsync(new GetServiceByIdQuery(package)));
         Assert.True(dto.IsComposite);
