@@ -31,7 +31,7 @@ public static class ApprovalAlerts
         List<PersonInBusiness> people = await AccountAccess.PeopleInAsync(db, companyId, ct);
 
         List<Guid> roleIds = [.. people
-            .Where(p => p.Role == UserRole.user && p.ShopRoleId is not null)
+            .Where(p => p.ShopRoleId is not null)
             .Select(p => p.ShopRoleId!.Value)
             .Distinct()];
         Dictionary<Guid, IReadOnlyList<string>> roles = roleIds.Count == 0
