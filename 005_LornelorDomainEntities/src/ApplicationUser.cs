@@ -384,6 +384,7 @@ public sealed class ApplicationUser : BaseEntity
         MustChangePassword = false;
         PasswordChangedOn = DateTime.UtcNow;
         ModifiedOn = DateTime.UtcNow;
+        SyncStatus = SyncStatus.Pending;
     }
 
     /// <summary>
