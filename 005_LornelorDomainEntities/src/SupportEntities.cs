@@ -498,7 +498,7 @@ public sealed class StockBatch : BaseEntity
         CompanyId = companyId;
         ProductId = productId;
         WarehouseId = warehouseId;
-        BatchNo = batchNo!.Trim();
+        BatchNo = batchNo?.Trim() ?? string.Empty;
         // Only the date is kept, so batches that expire on the same day hold equal values whatever
         // time was entered.
         ExpiryDate = expiryDate?.Date;
