@@ -88,7 +88,7 @@ public sealed class UserPermissions
         CanCreateCustomer = true, CanEditCustomer = true, CanDeleteCustomer = true, CanCreateSupplier = true, CanEditSupplier = true, CanDeleteSupplier = true,
         CanViewAccounts = true, CanCreateJournalEntry = true, CanEditJournalEntry = true, CanDeleteJournalEntry = true, CanCloseFinancialYear = true, CanDeleteVoucher = true,
         CanViewReports = true, CanExportReports = true,
-        CanManageUsers = true, CanManageRoles = true, CanViewAuditTrail = true, CanBackupRestore = true, CanManageCompany = true, CanManageSettings = true,
+        CanManageUsers = true, CanManageRoles = true, CanAssignRoles = true, CanViewAuditTrail = true, CanBackupRestore = true, CanManageCompany = true, CanManageSettings = true,
     };
 
     /// <summary>
