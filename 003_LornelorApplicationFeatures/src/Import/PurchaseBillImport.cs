@@ -195,7 +195,7 @@ internal static class PurchaseBillImport
                 var billDate = first.Date;
                 var due = first.Due;
                 var notes = firstRow.OrNull("notes");
-                var warehouseId = rowWarehouse!.Id;
+                var warehouseId = rowWarehouse?.Id;
                 var command = new CreatePurchaseInvoiceCommand(
                     supplierId, lineInputs, TaxAmount: discount, Date: billDate,
                     SupplierBillNumber: billNumber, DueDate: due, Notes: notes,
