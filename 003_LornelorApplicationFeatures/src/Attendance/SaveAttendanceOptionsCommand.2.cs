@@ -50,7 +50,7 @@ public sealed class SaveAttendanceOptionsCommandHandler
             return Result.Failure("Lates per day's pay cut: 0 (off) to 31.");
         if (o.OvertimeAfterMinutes is < 0 or > 600 || o.OvertimeRate is < 0 or > 5)
             return Result.Failure("Overtime: from 0 to 600 minutes, at up to 5 times the hourly pay.");
-        if (o.WeeklyOff is { Count: 7 })
+        if (o.WeeklyOff?.Distinct().Count() == 7)
             return Result.Failure("Every day can't be a day off.");
         // The break is compared in hours, so a 60-minute break is 1.0 and must be less than
         // ShiftHours.
