@@ -224,7 +224,7 @@ public sealed class PostPayrollRunCommandHandler : IRequestHandler<PostPayrollRu
         }
 
         // One salary payment per paid employee.
-        var payments = await _db.SalaryPayments.CountAsync(p => p.CompanyId == companyId, ct);
+        var payments = await _db.SalaryPayments.IgnoreQueryFilters().CountAsync(p => p.CompanyId == companyId, ct);
         var updated = new List<PayrollLine>();
 
         // Every line is walked, not only the paid ones, so unpaid lines remain in the stored

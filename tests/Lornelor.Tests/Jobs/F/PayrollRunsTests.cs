@@ -65,8 +65,9 @@ public sealed class PayrollRunsTests
         Assert.Equal(0, await staff.Read(db => db.SalaryPayments.CountAsync(p => !p.IsDeleted)));
         Assert.False((await host.SendAsync(new ReopenPayrollRunCommand(runId, payDay))).IsSuccess);
 
-        // Posted again, then cancelled.
+        // Posted again, then cancelled; the new payments don't take the numbers of the ones taken off.
         Ok(await host.SendAsync(new PostPayrollRunCommand(runId, payDay)));
+        Assert.Equal(4, await staff.Read(db => db.SalaryPayments.IgnoreQueryFilters().Select(p => p.DocumentNumber).Distinct().CountAsync()));
         Ok(await host.SendAsync(new CancelPayrollRunCommand(runId, payDay)));
         var summary = Ok(await host.SendAsync(new GetPayrollRunsQuery())).Single();
         Assert.Equal("Cancelled", summary.StatusText);
