@@ -63,7 +63,7 @@ public sealed class GetYearEndPreviewQueryHandler : IRequestHandler<GetYearEndPr
         // closed. The preview reports these blocks rather than failing, so the figures still show.
         if (lockedUntil is { } locked && yearEnd <= locked)
             blockedReason = $"The books are already closed up to {locked:dd MMM yyyy}. Choose a later year end.";
-        else if (yearEnd > _dateTime.LocalNow.Date)
+        else if (yearEnd >= _dateTime.LocalNow.Date)
             blockedReason = "A year can only be closed once its last day has passed.";
 
         return Result.Success(new YearEndPreviewDto(

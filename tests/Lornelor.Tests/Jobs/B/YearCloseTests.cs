@@ -21,6 +21,7 @@ public class YearCloseTests
         Assert.False((await Ok(host.SendAsync(new GetYearEndPreviewQuery(DateTime.Today.AddDays(5))))).CanClose);
         Assert.Contains("last day has passed", await Refused(host.SendAsync(new CloseFinancialYearCommand(DateTime.Today.AddDays(5)))));
         // On the year's last day itself that day is still running, so it can't be closed yet.
+        Assert.False((await Ok(host.SendAsync(new GetYearEndPreviewQuery(DateTime.Today)))).CanClose);
         Assert.Contains("last day has passed", await Refused(host.SendAsync(new CloseFinancialYearCommand(DateTime.Today))));
 
         var closed = await Ok(host.SendAsync(new CloseFinancialYearCommand(yearEnd)));
