@@ -107,9 +107,9 @@ public sealed partial class GetFinancialReportQueryHandler
         // itself, so postings made straight to the party id are counted.
         foreach (var p in names) owner.TryAdd(p.Id, p.Id);
 
-        // Postings whose Account is neither a known document nor a party are left out of the whole
-        // report.
-        var scope = postings.Where(p => owner.ContainsKey(p.RefId ?? Guid.Empty)).ToList();
+        // Only the control account's lines count. Those whose Account is neither a known document
+        // nor a party are left out of the whole report.
+        var scope = postings.Where(p => p.AccountCode == control.Code && owner.ContainsKey(p.RefId ?? Guid.Empty)).ToList();
         // Party rows and the unlinked row show all of their postings.
         var byParty = scope.ToLookup(p => owner[p.RefId ?? Guid.Empty]);
 

@@ -101,6 +101,19 @@ public class FinancialStatementsTests
     }
 
     [Fact]
+    public async Task Payables_summary_shows_each_supplier_at_what_is_owed_on_the_control_account()
+    {
+        await using var host = new TestHost();
+        var (warehouse, supplier, _, tiles) = await TradingAsync(host);
+        await Ok(host.SendAsync(new CreatePurchaseInvoiceCommand(supplier, [new DocumentLineInput(tiles, 10m, 100m)], Date: Day, WarehouseId: warehouse)));
+        var owed = await ReadAsync(host, db => db.PurchaseInvoices.Select(i => i.TotalAmount).SingleAsync());
+
+        var payables = await Ok(host.SendAsync(new GetFinancialReportQuery(FinancialReportKind.GroupSummary, Day, Day,
+            AccountId: (await AccountAsync(host, "2101001")).Id)));
+        Assert.Equal(-owed, payables.Rows.Single(r => r.Label == "Acme Supply").Values[3]);
+    }
+
+    [Fact]
     public async Task Tax_summary_shows_tax_owed_and_recoverable_as_positive_totals()
     {
         await using var host = new TestHost();
