@@ -1,5 +1,0 @@
-namespace Lornelor.Application.Features.Import;
-
-internal sealed partial class ImportPlanner
-{
-}
