@@ -1,4 +1,4 @@
-// The second copy that stood in VoucherPosting.2.cs, moved here as it was and kept out of the build
+// The second copy that stood in VoucherPosting.CashVoucherPlan.cs, moved here as it was and kept out of the build
 // (Lornelor.Application.csproj leaves out *.SecondCopy.cs; README, "Left out of the build").
 using Microsoft.EntityFrameworkCore;
 using Lornelor.Application.Common.Interfaces;
