@@ -1,4 +1,4 @@
-// The second copy that stood in GetCreditNoteSourcesQuery.2.cs, moved here as it was and kept out of the build
+// The second copy that stood in GetCreditNoteSourcesQueryHandler.cs, moved here as it was and kept out of the build
 // (Lornelor.Application.csproj leaves out *.SecondCopy.cs; README, "Left out of the build").
 using MediatR;
 using Microsoft.EntityFrameworkCore;
