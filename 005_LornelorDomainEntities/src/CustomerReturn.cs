@@ -20,7 +20,7 @@ namespace Lornelor.Domain.Entities
         public DocumentStatus Status { get; private set; }
         public decimal TotalAmount { get; private set; }
         public Guid? JournalEntryId { get; private set; }
-        public Guid? SalesInvoiceId { get; private set; }   // Issue #44: original SI link
+        public Guid? SalesInvoiceId { get; private set; }   // original SI link
         public decimal TaxAmount { get; private set; }      // tax portion of TotalAmount
 
         // Header-level round-off: folded into TotalAmount (doc/ROUND_OFF.md §6).

@@ -4,7 +4,7 @@ using Lornelor.Update.Core;
 
 namespace Lornelor.Update.Tests;
 
-/// <summary>Job 119: apply a downloaded update from a request file.</summary>
+/// <summary>Apply a downloaded update from a request file.</summary>
 public sealed class InstallPackageApplierTests
 {
     private static string MakePackage(TempFolder folder, params (string Name, string Text)[] entries)

@@ -3,7 +3,7 @@ using Lornelor.Update.Core;
 
 namespace Lornelor.Update.Tests;
 
-/// <summary>Job 118: only a manifest signed by a trusted key is installed from.</summary>
+/// <summary>Only a manifest signed by a trusted key is installed from.</summary>
 [Collection("settings")]
 public sealed class ReleaseSignatureTests
 {

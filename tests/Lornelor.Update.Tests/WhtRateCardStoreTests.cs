@@ -4,7 +4,7 @@ using Lornelor.Update.Core;
 
 namespace Lornelor.Update.Tests;
 
-/// <summary>Job 121: the WHT rate card's saved copy and the signed daily fetch.</summary>
+/// <summary>The WHT rate card's saved copy and the signed daily fetch.</summary>
 [Collection("settings")]
 public sealed class WhtRateCardStoreTests
 {

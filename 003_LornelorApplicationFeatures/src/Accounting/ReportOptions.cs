@@ -22,7 +22,7 @@ public record ReportOptions(
     bool WithBalanceOnly = false,
     bool HideCancelled = false)
 {
-    // ---- stock-report filters (reports spec §2 stock block) ----
+    // ---- stock-report filters ----
     public string? ItemGroup { get; init; }
     public Guid? CategoryId { get; init; }
     public Guid? BrandId { get; init; }
@@ -43,7 +43,7 @@ public record ReportOptions(
     /// </summary>
     public string? Search { get; init; }
 
-    // ---- stock register shape (reports spec §5.5) ----
+    // ---- stock register shape ----
     public StockShow StockShow { get; init; }
     /// <summary>
     /// These are shape settings, not filters, so GroupBy and StockColumns never make FiltersStock

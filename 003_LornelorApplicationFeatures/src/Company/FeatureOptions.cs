@@ -234,7 +234,7 @@ public sealed partial record FeatureOptions
 
     /// <summary>Quotations module: enquire, quote, convert, list. Off = hidden; nothing
     /// else is affected, and quotations stay on the bill tables for reports either way
-    /// (benefit 2 of the roadmap: the quote is read by the same queries).</summary>
+    /// (the quote is read by the same queries).</summary>
     public bool Quotations { get; init; } = true;
 
     /// <summary>Sales orders module: from a quotation, part-fulfil against a delivery
@@ -359,7 +359,7 @@ public sealed partial record FeatureOptions
     /// <summary>Serial-number register: receiving a serialised item, selling it down to
     /// the sales bill's serial popup, warranty ages, withdrawal, return reinstates.
     /// Off = the Serial Numbers menu items stay hidden; register rows already recorded
-    /// are kept as data (benefit 3 — one list, consumers bolt on), and issue stamps
+    /// are kept as data (one list, consumers bolt on), and issue stamps
     /// follow their own policy.</summary>
     public bool SerialNumbers { get; init; } = true;
 
@@ -619,7 +619,7 @@ public sealed partial record FeatureOptions
 
     /// <summary>Route/salesman layer for distribution: shop types, routes, assign,
     /// trip sheet (plan + check-off), coverage and sequence/order-taking each
-    /// read them — benefit 3 of the roadmap (the assignment reads on the party master).
+    /// read them (the assignment reads on the party master).
     /// Off = the module is hidden; the party fields stay inert where they were
     /// typed, nothing breaks.</summary>
     public bool Distribution { get; init; } = true;
@@ -631,15 +631,15 @@ public sealed partial record FeatureOptions
     public bool DistCreditDays { get; init; } = true;
 
     /// <summary>Give each route a printed list: every item to carry with a quantity field,
-    /// billing start — benefit 3: the carton view reads the list for qtys</summary>
+    /// billing start; the carton view reads the list for qtys</summary>
     public bool DistLoadSheets { get; init; } = true;
 
-    /// <summary>Salesman's Products Return &amp; Reasons — benefit 3: the return turns the
+    /// <summary>Salesman's Products Return &amp; Reasons: the return turns the
     /// carton (surplus + returns = carried); a reason's stock action decides</summary>
     public bool DistReturnSheets { get; init; } = true;
 
     /// <summary>Per-van current stock = opening (from the load sheets) + Issue lines
-    /// (load-outs) − cartons (selling) − returns — benefit 3; clears on a new
+    /// (load-outs) − cartons (selling) − returns; clears on a new
     /// load-out. Off = the view hidden, nothing else changes.</summary>
     public bool DistVanStock { get; init; } = true;
 
@@ -649,18 +649,18 @@ public sealed partial record FeatureOptions
     /// remind that the carton screen's surplus return is the way.</summary>
     public bool DistRecoverySheets { get; init; } = true;
 
-    /// <summary>Cash Up reconciles to the buty — benefit 3 — the salesman's
+    /// <summary>Cash Up reconciles to the buty — the salesman's
     /// Receipts (cash and cheque) replace the money fields, bank the buty's
     /// deposit; the office saw the till before this moment too</summary>
     public bool DistCashUp { get; init; } = true;
 
     /// <summary>Value on Claim sheets (book price from the load sheet where
-    /// one rides; nothing where the company carried no prices) — benefit 3</summary>
+    /// one rides; nothing where the company carried no prices)</summary>
     public bool DistClaims { get; init; } = true;
 
     /// <summary>Route damaged returns from the surplus against a route to an
     /// expiry list, only where the item masters' expiry is tracked, priced
-    /// through the expiry market matrix — benefit 3</summary>
+    /// through the expiry market matrix</summary>
     public bool DistDamagedReturns { get; init; } = true;
 
     /// <summary>Monthly targets against sales</summary>

@@ -11,7 +11,7 @@ using Lornelor.Domain.Enums;
 namespace Lornelor.Application.Features.Payroll;
 
 /// <summary>
-/// Pre-Task-12's "PF employer contribution" line is reinterpreted per D018:
+/// The earlier "PF employer contribution" line is reinterpreted:
 /// payments always hit the balance sheet (Dr PF payable per employee). 1010/
 /// 1020 are CT-level accounts; per-employee PF balances live here.
 /// </summary>
@@ -51,7 +51,7 @@ public sealed class PayProvidentFundCommandHandler
             .FirstOrDefaultAsync(e => e.Id == request.EmployeeId && e.CompanyId == companyId && !e.IsDeleted, ct);
         if (employee is null)
             return Result<Guid>.Failure("Employee not found.");
-        // D143-led: a PF plan must exist before contributions can be posted —
+        // A PF plan must exist before contributions can be posted —
         // otherwise the cap/eligibility/employer-share rules have nothing to
         // compute against. Mirrors the IncomeTaxCalculator null-plan gate.
         var pfPlans = await PayrollPlanResolver.LoadPfPlansAsync(_db, companyId, ct);
@@ -113,15 +113,15 @@ public sealed class PayProvidentFundCommandHandler
         // written below.
         var userIdStr = _currentUser.UserId?.ToString() ?? _currentUser.Username;
 
-        // D030+D088+D130: reconcile this employee's subsidiary against their GL balance —
+        // Reconcile this employee's subsidiary against their GL balance —
         // deliberately same-feature (PF) only. Also serialises concurrent contributions.
         await SubsidiaryReconciler.ReconcileAsync(_db, _accounting, balance?.AccountId, request.Date, userIdStr, ct);
 
         // Example: employee 500, employer 300 gives Dr PF payable 500, Dr PF payable 300 and Cr
         // bank 800.
         var lines = new List<JournalLineRequest>();
-        // D155: skip the 0-share leg. A journal needs at least one debit and one
-        // credit (D131), and one side is commonly nil.
+        // Skip the 0-share leg. A journal needs at least one debit and one
+        // credit, and one side is commonly nil.
         if (request.EmployeeShare > 0)
             lines.Add(new JournalLineRequest(pfAccountCode, request.EmployeeShare, 0m,
                 $"Provident Fund — employee share — {employee.Name}", employee.Id));
@@ -164,7 +164,7 @@ public sealed class PayProvidentFundCommandHandler
         }
 
         // Two-table pattern: one row per CONTRIBUTION (not per PF account — an employee
-        // may also carry the D046 gratuity set).
+        // may also carry the gratuity set).
         var contribution = new ProvidentFundContribution
         {
             Id = Guid.NewGuid(),
@@ -190,7 +190,7 @@ public sealed class PayProvidentFundCommandHandler
         contribution.PayoutId = payout.Id;
         _db.ProvidentFundPayouts.Add(payout);
 
-        // Keep the company-level cache (D016) in sync, mirroring Task 12.
+        // Keep the company-level cache in sync.
         var currentPf = settings.Payroll.ProvidentFundBalance ?? 0m;
         // A missing cached balance counts as 0. Example: 10,000 + 500 + 300 = 10,800.
         var newPfBalance = currentPf + request.EmployeeShare + request.EmployerShare;

@@ -6,14 +6,14 @@ using Lornelor.Application.Common.Interfaces;
 namespace Lornelor.Application.Features.Sales;
 
 /// <summary>
-/// One summary row of the Sale module's Invoice tab (Phase 10d) — the next/previous
+/// One summary row of the Sale module's Invoice tab — the next/previous
 /// navigation sequence within the currently visible range/filters.
 /// </summary>
 public sealed record SalesInvoiceStep(Guid Id, string InvoiceNumber, DateTime InvoiceDate, Domain.Enums.DocumentStatus Status);
 
 /// <summary>
 /// Manual service invoices (non-POS) in the current tenant, oldest first, for the Sale
-/// module's next/previous navigation on the Invoice tab (Phase 10d). Invoices without
+/// module's next/previous navigation on the Invoice tab. Invoices without
 /// any line are excluded — a line-less invoice (scratch/Quick Invoice) is completed by
 /// reopening it in the full editor, not part of the browseable sequence. Deleted rows
 /// are excluded; cancelled ones are included (they appear in the summary list too).

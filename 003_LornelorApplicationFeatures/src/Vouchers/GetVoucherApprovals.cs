@@ -8,8 +8,8 @@ using Lornelor.Domain.Enums;
 
 namespace Lornelor.Application.Features.Vouchers;
 
-/// <summary>One approval request, ready for the inbox. Carries its own progress
-/// (§08): whose level it is at, how many levels it needs, who is holding it now.</summary>
+/// <summary>One approval request, ready for the inbox. Carries its own progress:
+/// whose level it is at, how many levels it needs, who is holding it now.</summary>
 public record VoucherApprovalDto(
     Guid Id,
     VoucherKind Kind,
@@ -98,11 +98,11 @@ public sealed class GetVoucherApprovalsQueryHandler(
         var rows = await query.OrderBy(a => a.Status).ThenByDescending(a => a.CreatedOn)
             .Take(300).ToListAsync(ct);
 
-        // §08 — what each unfinished request is waiting for, and whether you
+        // What each unfinished request is waiting for, and whether you
         // could do anything about it. Looked up once, not per row.
         var options = await CompanyOptions.LoadAsync(db, companyId, ct);
 
-        // §08 — what you can actually do with each one.
+        // What you can actually do with each one.
         var me = await VoucherApprovals.MeAsync(db, currentUser, ct);
 
         var list = new List<VoucherApprovalDto>();

@@ -14,7 +14,7 @@ using static Lornelor.Tests.Jobs.D.SalesShop;
 
 namespace Lornelor.Tests.Jobs.A;
 
-/// <summary>Job 62: reminders, statements and scheduled reports by e-mail through the business's SMTP settings.</summary>
+/// <summary>Reminders, statements and scheduled reports by e-mail through the business's SMTP settings.</summary>
 public class AutoMessagesTests
 {
     /// <summary>The loopback SMTP catcher of the e-mail settings test, one message per call.</summary>

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Lornelor.Tests.Jobs.A;
 
-/// <summary>Job 5: registration and first-run company setup, sent in-process as the desktop does
+/// <summary>Registration and first-run company setup, sent in-process as the desktop does
 /// (both are kept off the server).</summary>
 public class LocalRegistrationTests
 {

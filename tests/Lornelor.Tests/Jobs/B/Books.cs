@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Lornelor.Tests.Jobs.B;
 
-/// <summary>Shared steps of the part B job tests: a signed-up business and a few postings.</summary>
+/// <summary>Shared steps of the job tests in this folder: a signed-up business and a few postings.</summary>
 internal static class Books
 {
     /// <summary>A day well inside the open books (this month's first, or last month's when that is today).</summary>

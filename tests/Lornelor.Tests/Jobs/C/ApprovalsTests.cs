@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Lornelor.Tests.Jobs.C;
 
-/// <summary>Job 116: a cashier's vouchers wait for approval; approve replays and posts, reject leaves the books alone.</summary>
+/// <summary>A cashier's vouchers wait for approval; approve replays and posts, reject leaves the books alone.</summary>
 public class ApprovalsTests
 {
     [Fact]

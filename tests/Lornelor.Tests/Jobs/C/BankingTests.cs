@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Lornelor.Tests.Jobs.C;
 
-/// <summary>Jobs 30–32: bank, cash and expense accounts; the cash book; bank reconciliation.</summary>
+/// <summary>Bank, cash and expense accounts; the cash book; bank reconciliation.</summary>
 public class BankingTests
 {
     /// <summary>Signs up, opens a bank account and puts 10,000 of capital in cash.</summary>

@@ -4,7 +4,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace Lornelor.Tests.Jobs.C;
 
-/// <summary>Reads of the stored books shared by part C's job tests.</summary>
+/// <summary>Reads of the stored books shared by the job tests in this folder.</summary>
 static class Books
 {
     public static Task<Guid> AccountAsync(TestHost host, string code) => host.WithScopeAsync(sp =>

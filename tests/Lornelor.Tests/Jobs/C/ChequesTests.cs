@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Lornelor.Tests.Jobs.C;
 
-/// <summary>Job 34: post-dated cheques — save, clear through a voucher, bounce, cancel.</summary>
+/// <summary>Post-dated cheques — save, clear through a voucher, bounce, cancel.</summary>
 public class ChequesTests
 {
     [Fact]

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Lornelor.Tests.Jobs.C;
 
-/// <summary>Job 46: FBR reference lists — rates, SRO schedules and items, HS-code units — from the FBR stand-in.</summary>
+/// <summary>FBR reference lists — rates, SRO schedules and items, HS-code units — from the FBR stand-in.</summary>
 public class FbrReferenceListsTests
 {
     [Fact]

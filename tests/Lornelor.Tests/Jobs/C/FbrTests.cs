@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Lornelor.Tests.Jobs.C;
 
-/// <summary>Jobs 44–45: FBR settings and sandbox tests, taxpayer checks — answered by the FBR stand-in.</summary>
+/// <summary>FBR settings and sandbox tests, taxpayer checks — answered by the FBR stand-in.</summary>
 public class FbrTests
 {
     const string Url = "https://gw.fbr.gov.pk/di_data/v1/di/postinvoicedata";

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Lornelor.Tests.Jobs.C;
 
-/// <summary>Job 48: FED per unit on products, the month's Annex-E from the sales, and its posting and reversal.</summary>
+/// <summary>FED per unit on products, the month's Annex-E from the sales, and its posting and reversal.</summary>
 public class FedTests
 {
     [Fact]

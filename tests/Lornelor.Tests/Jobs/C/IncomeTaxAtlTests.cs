@@ -14,7 +14,7 @@ using Xunit;
 
 namespace Lornelor.Tests.Jobs.C;
 
-/// <summary>Job 45: the start's daily check takes the income tax ATL in from a workbook served on this machine, then it answers lookups.</summary>
+/// <summary>The start's daily check takes the income tax ATL in from a workbook served on this machine, then it answers lookups.</summary>
 public class IncomeTaxAtlTests
 {
     /// <summary>An ATL workbook as FBR lays it out: serial, then the NTN or CNIC in the second cell of each row;

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Lornelor.Tests.Jobs.C;
 
-/// <summary>Job 47: items' units checked against FBR's HS-code units, and corrected by the background update.</summary>
+/// <summary>Items' units checked against FBR's HS-code units, and corrected by the background update.</summary>
 public class ItemFbrUnitsTests
 {
     [Fact]

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Lornelor.Tests.Jobs.C;
 
-/// <summary>Job 117: a recurring voucher posts once per due period, catching up missed ones.</summary>
+/// <summary>A recurring voucher posts once per due period, catching up missed ones.</summary>
 public class RecurringVouchersTests
 {
     [Fact]

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Lornelor.Tests.Jobs.C;
 
-/// <summary>Job 111: the month's sales tax return and the Section 8B analysis from the month's taxed sales and purchases.</summary>
+/// <summary>The month's sales tax return and the Section 8B analysis from the month's taxed sales and purchases.</summary>
 public class SalesTaxReturnTests
 {
     [Fact]

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Lornelor.Tests.Jobs.C;
 
-/// <summary>Job 112: advance tax and withholding certificates list what was withheld; the signer is remembered.</summary>
+/// <summary>Advance tax and withholding certificates list what was withheld; the signer is remembered.</summary>
 public class TaxCertificatesTests
 {
     [Fact]

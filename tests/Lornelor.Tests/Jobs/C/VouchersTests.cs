@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Lornelor.Tests.Jobs.C;
 
-/// <summary>Job 115: vouchers of each kind save, check, print, list, cancel and delete.</summary>
+/// <summary>Vouchers of each kind save, check, print, list, cancel and delete.</summary>
 public class VouchersTests
 {
     [Fact]
