@@ -30,7 +30,7 @@ internal sealed partial class ImportPlanner
     private sealed partial class NewProductRow
     {
         /// <summary>The sheet row: its number and its cells.</summary>
-        public (int Line, RowValues v) afml;
+        public (int Line, RowValues v) sheetRow;
         public string newCode = string.Empty;
         public string name = string.Empty;
         public NamedLink? category;

@@ -139,7 +139,7 @@ internal sealed partial class ImportPlanner
             // What the row says, for the save: the same values whether it adds or updates.
             var creation = new NewProductRow
             {
-                afml = (line, v), name = name,
+                sheetRow = (line, v), name = name,
                 category = cat is null ? null : new NamedLink(cat.Id, cat.Name),
                 brand = brand is null ? null : new NamedLink(brand.Id, brand.Name),
                 cost = cost, sale = sale, hsCode = hs, taxRate = taxRate, unit = unit, saleType = saleType, qty = qty,

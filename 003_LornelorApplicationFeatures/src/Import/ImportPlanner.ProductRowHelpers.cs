@@ -15,7 +15,7 @@ internal sealed partial class ImportPlanner
         /// missing prices become 0.
         /// </summary>
         internal async System.Threading.Tasks.Task<string> CreateProductAsync(ImportRunContext ctx) =>
-            ImportPlanner.Fail(await ctx.Sender.Send(new Lornelor.Application.Features.Products.CreateProductCommand(newCode, name, afml.v.OrNull("barcode"), null, category?.Id, brand?.Id, null,
+            ImportPlanner.Fail(await ctx.Sender.Send(new Lornelor.Application.Features.Products.CreateProductCommand(newCode, name, sheetRow.v.OrNull("barcode"), null, category?.Id, brand?.Id, null,
                 cost ?? 0m, sale ?? 0m, 0, 0, hsCode, taxRate ?? "18%", unit ?? "PCS", saleType.ScenarioId, qty > 0 ? whId : null, qty > 0 ? qty : null, qty > 0 ? new System.Nullable<decimal>(openingRate) : null, null, null, null, false, true), ctx.Ct));
     }
 
@@ -29,11 +29,11 @@ internal sealed partial class ImportPlanner
         /// </summary>
         internal async System.Threading.Tasks.Task<string> UpdateProductAsync(ImportRunContext ctx) =>
             ImportPlanner.Fail(await ctx.Sender.Send(new Lornelor.Application.Features.Products.UpdateProductCommand(
-                m.Id, m.Code, creation.afml.v.OrNull("barcode") ?? m.Barcode, creation.name, m.Description,
+                m.Id, m.Code, creation.sheetRow.v.OrNull("barcode") ?? m.Barcode, creation.name, m.Description,
                 creation.category?.Id ?? m.CategoryId, creation.brand?.Id ?? m.BrandId, m.UnitId,
                 creation.cost ?? m.CostPrice, creation.sale ?? m.SalePrice, m.MinStock, m.ReorderLevel, null,
                 creation.hsCode ?? m.HsCode, creation.taxRate ?? m.TaxRate, creation.unit ?? m.UnitOfMeasure,
-                creation.afml.v.Has("saletype") || string.IsNullOrWhiteSpace(m.SaleType) ? creation.saleType.ScenarioId : m.SaleType,
+                creation.sheetRow.v.Has("saletype") || string.IsNullOrWhiteSpace(m.SaleType) ? creation.saleType.ScenarioId : m.SaleType,
                 m.SroScheduleNo, m.SroItemSerialNo, m.RetailPrice, false, null, true), ctx.Ct));
     }
 

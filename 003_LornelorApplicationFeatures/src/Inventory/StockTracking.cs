@@ -190,7 +190,7 @@ public static class StockTracking
         // also holds rows added earlier in this unit of work.
         await db.SerialNumbers.Where(s => s.CompanyId == companyId && s.ProductId == product.Id && !s.IsDeleted
             && (serials.Contains(s.Serial) || (back != null && (s.OutReferenceId == back || s.InReferenceId == back)))).LoadAsync(ct);
-        var instk = db.SerialNumbers.Local.Where(s => s.CompanyId == companyId && s.ProductId == product.Id && !s.IsDeleted).ToList();
+        var loaded = db.SerialNumbers.Local.Where(s => s.CompanyId == companyId && s.ProductId == product.Id && !s.IsDeleted).ToList();
         var type = (int)request.ReferenceType;
 
         if (request.Quantity > 0)                                          // in
@@ -199,13 +199,13 @@ public static class StockTracking
             {
                 // Puts back up to the quantity rounded up, so 2.5 brings back 3. Without a
                 // reference, nothing comes back.
-                foreach (var s in instk.Where(s => s.Status == SerialStatus.Out && back.HasValue && s.OutReferenceId == back).Take((int)Math.Ceiling(qty)))
+                foreach (var s in loaded.Where(s => s.Status == SerialStatus.Out && back.HasValue && s.OutReferenceId == back).Take((int)Math.Ceiling(qty)))
                     s.ComeBack(request.WarehouseId, userId);             // put back the serials the reference sent out
                 return;
             }
             foreach (var serial in serials)
             {
-                var row = instk.FirstOrDefault(x => string.Equals(x.Serial, serial, StringComparison.OrdinalIgnoreCase));
+                var row = loaded.FirstOrDefault(x => string.Equals(x.Serial, serial, StringComparison.OrdinalIgnoreCase));
                 if (row is null)
                     db.SerialNumbers.Add(new SerialNumber(companyId, product.Id, serial, request.WarehouseId, type,
                         request.ReferenceId, request.ReferenceNumber, request.Date ?? DateTime.UtcNow, product.DeviceId, userId));      // never recorded — it comes in as a new serial
@@ -219,11 +219,11 @@ public static class StockTracking
             // An out with no serials typed takes out the serials the reference brought in (a
             // cancelled bill's); without a reference, no serial rows change.
             if (serials.Count == 0)
-                foreach (var s in instk.Where(s => s.Status == SerialStatus.InStock && back.HasValue && s.InReferenceId == back && s.WarehouseId == request.WarehouseId).Take((int)Math.Ceiling(qty)))
+                foreach (var s in loaded.Where(s => s.Status == SerialStatus.InStock && back.HasValue && s.InReferenceId == back && s.WarehouseId == request.WarehouseId).Take((int)Math.Ceiling(qty)))
                     s.GoOut(type, request.ReferenceId, request.ReferenceNumber, request.Date ?? DateTime.UtcNow, userId);
             foreach (var serial in serials)
             {
-                var row = instk.FirstOrDefault(x => string.Equals(x.Serial, serial, StringComparison.OrdinalIgnoreCase));
+                var row = loaded.FirstOrDefault(x => string.Equals(x.Serial, serial, StringComparison.OrdinalIgnoreCase));
                 // The serial must be in stock in this same warehouse; stock elsewhere is rejected.
                 if (row is null || row.Status != SerialStatus.InStock || row.WarehouseId != request.WarehouseId)
                     throw new BusinessRuleViolationException("Serials", $"{product.Name}: serial {serial} isn't in stock in this warehouse.");

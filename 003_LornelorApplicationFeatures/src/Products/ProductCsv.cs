@@ -150,55 +150,55 @@ public static class ProductCsv
             string? taxRate = null;
             if (Has(ProductCsvColumn.TaxRate))
             {
-                var raw2 = Cell(ProductCsvColumn.TaxRate);
-                if (string.IsNullOrWhiteSpace(raw2))
+                var rawTaxRate = Cell(ProductCsvColumn.TaxRate);
+                if (string.IsNullOrWhiteSpace(rawTaxRate))
                 {
                     // The default applies only when the column exists. With no TaxRate column,
                     // taxRate stays null.
                     taxRate = "18%";
                 }
-                else if (FbrTaxRates.TryCanonical(raw2, out var canonical))
+                else if (FbrTaxRates.TryCanonical(rawTaxRate, out var canonical))
                 {
                     taxRate = canonical;
                 }
                 else
                 {
-                    rowIssues.Add($"TaxRate '{raw2}' is not a valid FBR rate (e.g. 18%).");
+                    rowIssues.Add($"TaxRate '{rawTaxRate}' is not a valid FBR rate (e.g. 18%).");
                 }
             }
 
             string? unitOfMeasure = null;
             if (Has(ProductCsvColumn.UnitOfMeasure))
             {
-                var raw3 = Cell(ProductCsvColumn.UnitOfMeasure);
-                if (string.IsNullOrWhiteSpace(raw3))
+                var rawUnit = Cell(ProductCsvColumn.UnitOfMeasure);
+                if (string.IsNullOrWhiteSpace(rawUnit))
                 {
                     unitOfMeasure = "Numbers, pieces, units";
                 }
-                else if (FbrUnitsOfMeasure.TryCanonical(raw3, out var canonical))
+                else if (FbrUnitsOfMeasure.TryCanonical(rawUnit, out var canonical))
                 {
                     unitOfMeasure = canonical;
                 }
                 else
                 {
-                    rowIssues.Add($"UnitOfMeasure '{raw3}' is not an FBR unit of measure.");
+                    rowIssues.Add($"UnitOfMeasure '{rawUnit}' is not an FBR unit of measure.");
                 }
             }
 
             string? scenario = null;
             if (Has(ProductCsvColumn.FbrScenario))
             {
-                var raw4 = Cell(ProductCsvColumn.FbrScenario);
-                if (string.IsNullOrWhiteSpace(raw4))
+                var rawScenario = Cell(ProductCsvColumn.FbrScenario);
+                if (string.IsNullOrWhiteSpace(rawScenario))
                 {
                     scenario = "SN001";
                 }
                 else
                 {
-                    var resolved = FbrScenarios.Resolve(raw4);
+                    var resolved = FbrScenarios.Resolve(rawScenario);
                     if (resolved is null)
                     {
-                        rowIssues.Add($"FbrScenario '{raw4}' is not valid. Use SN001–SN028.");
+                        rowIssues.Add($"FbrScenario '{rawScenario}' is not valid. Use SN001–SN028.");
                     }
                     else
                     {
@@ -210,19 +210,19 @@ public static class ProductCsv
             bool? active = null;
             if (Has(ProductCsvColumn.Active))
             {
-                var raw7 = Cell(ProductCsvColumn.Active);
-                if (string.IsNullOrWhiteSpace(raw7))
+                var rawActive = Cell(ProductCsvColumn.Active);
+                if (string.IsNullOrWhiteSpace(rawActive))
                 {
                     // A blank Active cell means active.
                     active = true;
                 }
-                else if (TryParseActive(raw7, out var parsedActive))
+                else if (TryParseActive(rawActive, out var parsedActive))
                 {
                     active = parsedActive;
                 }
                 else
                 {
-                    rowIssues.Add($"Active '{raw7}' must be Yes or No.");
+                    rowIssues.Add($"Active '{rawActive}' must be Yes or No.");
                 }
             }
 
