@@ -74,7 +74,7 @@ internal sealed partial class VoucherPosting
         if (account.IsGroup) { return (null, $"{account.Code} {account.Name} is a heading. Choose one of the accounts under it."); }
         // These two codes are refused outright; postings to them go through the customer or
         // supplier instead.
-        if (account.Code == "1103001" || account.Code == "2101001")
+        if (account.Code == CustomersAccountCode || account.Code == SuppliersAccountCode)
         {
             return (null, $"{account.Code} {account.Name} is kept by customer and supplier balances. Choose the customer or supplier instead.");
         }

@@ -44,7 +44,7 @@ internal sealed partial class VoucherPosting
         var isCustomer = plan.Party == VoucherParty.Customer;
 
         // The party's line — one line for the whole amount.
-        string moneyCode = isCustomer ? "1103001" : "2101001";
+        string moneyCode = isCustomer ? CustomersAccountCode : SuppliersAccountCode;
         // The party's line goes to the ledger only; it gets no voucher line.
         var lines = new List<JournalLineRequest>
         {
@@ -90,7 +90,7 @@ internal sealed partial class VoucherPosting
         {
             // The counter-party is the other kind of party, on the opposite side. On this path
             // plan.Splits are not used.
-            var counterCode = isCustomer ? "2101001" : "1103001";
+            var counterCode = isCustomer ? SuppliersAccountCode : CustomersAccountCode;
             lines.Add(new JournalLineRequest(
                 counterCode, debitsParty ? 0m : plan.Amount, debitsParty ? plan.Amount : 0m, plan.CounterPartyName));
             // The sign is opposite to the party's, so with an Amount of 500 one balance moves +500

@@ -134,7 +134,7 @@ internal sealed partial class VoucherPosting
             // A refund received from a supplier raises the supplier balance by the full amount.
             supplier.AdjustBalance(plan.Amount, userId);
             AddLine(voucher, new VoucherLine(voucher.Id, 1, null, null, null, null, null, null, plan.Amount, 0, plan.Amount, plan.Narration, _device.DeviceId, userId));
-            lines.Add(new JournalLineRequest("2101001", 0, plan.Amount, "Refund from " + supplier.Name));
+            lines.Add(new JournalLineRequest(SuppliersAccountCode, 0, plan.Amount, "Refund from " + supplier.Name));
             return lines;
         }
 
@@ -172,7 +172,7 @@ internal sealed partial class VoucherPosting
 
         // The customer is credited with the full Amount, because discount and withholding settle
         // the debt as much as cash does.
-        lines.Add(new JournalLineRequest("1103001", 0, plan.Amount, customer.Name));
+        lines.Add(new JournalLineRequest(CustomersAccountCode, 0, plan.Amount, customer.Name));
         return lines;
     }
 
@@ -222,7 +222,7 @@ internal sealed partial class VoucherPosting
             // A refund paid to a customer raises the customer balance.
             customer.AdjustBalance(plan.Amount, userId);
             AddLine(voucher, new VoucherLine(voucher.Id, 1, null, null, null, null, null, null, plan.Amount, plan.Amount, 0, plan.Narration, _device.DeviceId, userId));
-            lines.Add(new JournalLineRequest("1103001", plan.Amount, 0, "Refund to " + customer.Name));
+            lines.Add(new JournalLineRequest(CustomersAccountCode, plan.Amount, 0, "Refund to " + customer.Name));
         }
         else
         {
@@ -253,7 +253,7 @@ internal sealed partial class VoucherPosting
 
         // The supplier is debited with the full Amount; the deductions below are credited
         // separately.
-        lines.Add(new JournalLineRequest("2101001", plan.Amount, 0, supplier.Name));
+        lines.Add(new JournalLineRequest(SuppliersAccountCode, plan.Amount, 0, supplier.Name));
         }
 
         lines.Add(new JournalLineRequest(cashBank.Code, 0, plan.NetCash));
