@@ -46,9 +46,9 @@ public sealed class SaveAccountPersonCommandHandler : IRequestHandler<SaveAccoun
         if (!request.Id.HasValue && _mailer is { IsSetUp: true } && string.IsNullOrWhiteSpace(request.Email))
             return Result.Failure<Guid>("Type the person's email address: they sign in with it.");
 
-        var sqa = await AccountManager.ForAsync(_db, _me, ct);
-        if (sqa.IsFailure) return Result.Failure<Guid>(sqa.Error);
-        var m = sqa.Value;
+        var manager = await AccountManager.ForAsync(_db, _me, ct);
+        if (manager.IsFailure) return Result.Failure<Guid>(manager.Error);
+        var m = manager.Value;
 
         var accountBusinesses = await _db.Companies.AsNoTracking()
             .Where(c => c.ClientId == m.ClientId).Select(c => c.Id).ToListAsync(ct);

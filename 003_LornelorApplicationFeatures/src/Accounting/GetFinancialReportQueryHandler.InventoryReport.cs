@@ -118,15 +118,15 @@ public sealed partial class GetFinancialReportQueryHandler : IRequestHandler<Get
         // Opening value is everything before the from-date; the range below is inclusive at both
         // ends.
         var opening = item.Where(m => m.Date < from).Sum(MoveValue);
-        var lands = item.Where(m => (from == null || m.Date >= from) && m.Date <= to).ToList();
-        var inward = lands.Where(m => m.Quantity > 0).Sum(MoveValue);
-        var outward = -lands.Where(m => m.Quantity < 0).Sum(MoveValue);
+        var inRange = item.Where(m => (from == null || m.Date >= from) && m.Date <= to).ToList();
+        var inward = inRange.Where(m => m.Quantity > 0).Sum(MoveValue);
+        var outward = -inRange.Where(m => m.Quantity < 0).Sum(MoveValue);
         // Quantity on hand at the to-date, because moves holds everything up to it.
         var unit = item.Sum(m => m.Quantity);
         var closing = opening + inward - outward;
         // An item is hidden only when it has no opening value, no movement in the range and no
         // quantity.
-        if (_options.HideZero && opening == 0 && lands.Count == 0 && unit == 0) continue;
+        if (_options.HideZero && opening == 0 && inRange.Count == 0 && unit == 0) continue;
         rows.Add(new ReportRow(p.Code, Indent(p.Name, p.UnitOfMeasure), 0, ReportRowStyle.Item,
             new decimal?[] { opening, NullIfZero(inward), NullIfZero(outward), unit, unit == 0 ? null : Math.Round(closing / unit, 2), closing },
             ProductId: p.Id));

@@ -104,7 +104,7 @@ public sealed class FbrReferenceLists(IAppCache cache, IFbrInvoiceService fbr)
                 if (jsonDocument.RootElement.ValueKind != JsonValueKind.Array)
                     return null;
 
-                var flier = new List<FbrListItem>();
+                var items = new List<FbrListItem>();
                 foreach (var item in jsonDocument.RootElement.EnumerateArray())
                 {
                     if (item.ValueKind != JsonValueKind.Object) continue;
@@ -114,10 +114,10 @@ public sealed class FbrReferenceLists(IAppCache cache, IFbrInvoiceService fbr)
                     int id = item.TryGetProperty(idName, out var idE) && idE.TryGetInt32(out int n) ? n : 0;
                     string desc = item.TryGetProperty(descName, out var dE) ? dE.ToString().Trim() : string.Empty;
 
-                    flier.Add(new FbrListItem(id, desc));
+                    items.Add(new FbrListItem(id, desc));
                 }
 
-                return flier;
+                return items;
             }
         }
         catch (JsonException) { return null; }

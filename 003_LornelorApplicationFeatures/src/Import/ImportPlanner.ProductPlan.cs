@@ -73,12 +73,12 @@ internal sealed partial class ImportPlanner
                 : products.FirstOrDefault(p => p.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
             if (barcode.Length > 0)
             {
-                var wears = products.FirstOrDefault(p =>
+                var holder = products.FirstOrDefault(p =>
                     (p.Barcode ?? "").Equals(barcode, StringComparison.OrdinalIgnoreCase));
                 // A barcode held by the very product this row updates is fine. Held by any other
                 // product, or when the row creates a new product, it is an error.
-                if (wears is not null && wears.Id != match?.Id)
-                    problems.Add($"Barcode {barcode} already belongs to {wears.Code} {wears.Name}.");
+                if (holder is not null && holder.Id != match?.Id)
+                    problems.Add($"Barcode {barcode} already belongs to {holder.Code} {holder.Name}.");
             }
 
             // Links.
