@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Runs the built setup program under Mono: `--apply` on a request file must unzip a package into
 # the install folder and write the update log. Needs mono (mono-devel) and xvfb-run.
-# Usage: bash 001_Setup/mono-smoke.sh [path to LORNELOR-Setup.exe]
+# Usage: bash Lornelor.Setup/mono-smoke.sh [path to LORNELOR-Setup.exe]
 set -euo pipefail
 exe="${1:-$(dirname "$0")/bin/Release/net48/LORNELOR-Setup.exe}"
 work="$(mktemp -d)"

@@ -4,7 +4,7 @@
 # and named to the setup program with LORNELOR_PUBLIC_FILES_URL=http://127.0.0.1:8765/
 # It holds the release manifest, its package and the WHT rate card. Their .sig files are made
 # with a throwaway key, not LORNELOR's, so the setup window and the rate-card check refuse them.
-# Usage: bash 001_Setup/standin-bucket.sh <folder> [version]
+# Usage: bash Lornelor.Setup/standin-bucket.sh <folder> [version]
 set -euo pipefail
 root="${1:?folder}"
 version="${2:-1.0.0}"
