@@ -142,7 +142,6 @@ public sealed class VoidSalesInvoiceCommandHandler : IRequestHandler<VoidSalesIn
         // A posted invoice must be corrected with a reversing entry, not erased.
         if (wasPosted)
         {
-            var reversalDate = reversalEffectiveDate;
             var reversal = await DocumentReversal.ReverseAsync(
                 _context,
                 _accounting,
@@ -152,7 +151,7 @@ public sealed class VoidSalesInvoiceCommandHandler : IRequestHandler<VoidSalesIn
                 invoice.Id,
                 invoice.InvoiceNumber,
                 JournalEntryType.CreditNote,
-                reversalDate,
+                reversalEffectiveDate,
                 $"Cancel sales invoice {invoice.InvoiceNumber}",
                 userId,
                 cancellationToken);

@@ -46,10 +46,9 @@ internal static class ServiceCompositionHelper
         var wouldFormLoop = false;
         while (frontier.Count > 0 && !wouldFormLoop)
         {
-            var level = frontier;
             var next = await context.ServiceComponents
                 .AsNoTracking()
-                .Where(c => level.Contains(c.ParentServiceId) && !c.IsDeleted)
+                .Where(c => frontier.Contains(c.ParentServiceId) && !c.IsDeleted)
                 .Select(c => c.ChildServiceId)
                 .ToListAsync(cancellationToken);
             wouldFormLoop = next.Contains(parentServiceId);
