@@ -183,8 +183,9 @@ namespace Lornelor.Application.Features.Import;
                     var opening = Opening(v, true, [])!.Value;
                     return new Lornelor.Application.Features.Accounting.OpeningBalance
                     {
-                        AccountId = accounts.First(a => (code.Length > 0 && Key(a.Code) == Key(code))
-                            || (code.Length == 0 && Key(a.Name) == Key(v.Text("name")))).Id,
+                        AccountId = (accounts.FirstOrDefault(a => (code.Length > 0 && Key(a.Code) == Key(code))
+                            || (code.Length == 0 && Key(a.Name) == Key(v.Text("name"))))
+                            ?? accounts.First(a => code.Length == 0 && (Key(a.Name).Contains(Key(v.Text("name"))) || Key(v.Text("name")).Contains(Key(a.Name))))).Id,
                         AccountName = code.Length > 0 ? code : v.Text("name"),
                         Amount = opening.Debit > 0 ? opening.Debit : opening.Credit,
                         DebitSide = opening.Debit > 0,
