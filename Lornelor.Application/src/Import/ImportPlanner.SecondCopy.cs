@@ -137,7 +137,7 @@ namespace Lornelor.Application.Features.Import;
             var errors = new List<string>();
             var code = v.Text("code");
             var name = v.Text("name");
-            var amount = Opening(v, debitNormal: true, errors);
+            var amount = Opening(v, debitNormal: true, errors, debitKey: "debit", creditKey: "credit");
             // With no amount and no error yet, the row gets one message saying what to fill in.
             if (amount is null && errors.Count == 0)
                 errors.Add(v.Has("debit") || v.Has("credit") ? "Fill in Debit or Credit — both are empty."
@@ -180,7 +180,7 @@ namespace Lornelor.Application.Features.Import;
                     var code = v.Text("code");
                     // The ! holds because a Create row already passed the check that its amount is
                     // non-null.
-                    var opening = Opening(v, true, [])!.Value;
+                    var opening = Opening(v, true, [], debitKey: "debit", creditKey: "credit")!.Value;
                     return new Lornelor.Application.Features.Accounting.OpeningBalance
                     {
                         AccountId = (accounts.FirstOrDefault(a => (code.Length > 0 && Key(a.Code) == Key(code))
