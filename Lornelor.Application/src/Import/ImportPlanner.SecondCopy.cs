@@ -294,14 +294,16 @@ namespace Lornelor.Application.Features.Import;
                         Email = party.Email, Address = party.Address, Ntn = party.Ntn, Province = party.Province, RegistrationType = registration, Strn = party.Strn, Cnic = party.Cnic, CreditLimit = credit, IsActive = party.IsActive });
 
                 // Each party's opening is also added to the sales or purchases control account.
-                // The control's side is overwritten by every party posted.
+                // The control's amount and side are the net of its debits and credits so far.
                 if (opening is { } o && (o.Debit != 0 || o.Credit > 0))
                 {
                     var control = ctx.Control(targetLedger);
                     var mine = ctx.Account(customers ? "party-debit" : "party-credit");
                     if (o.Debit > 0)
-                    { mine.OpeningDebit = o.Debit; control.OpeningDebit += o.Debit; control.OpeningControlAmount += o.Debit; control.OpeningControlSide = "Dr"; }
-                    else { mine.OpeningCredit = o.Credit; control.OpeningCredit += o.Credit; control.OpeningControlAmount += o.Credit; control.OpeningControlSide = "Cr"; }
+                    { mine.OpeningDebit = o.Debit; control.OpeningDebit += o.Debit; }
+                    else { mine.OpeningCredit = o.Credit; control.OpeningCredit += o.Credit; }
+                    control.OpeningControlAmount = Math.Abs(control.OpeningDebit - control.OpeningCredit);
+                    control.OpeningControlSide = control.OpeningDebit >= control.OpeningCredit ? "Dr" : "Cr";
                 }
             }
             // Only customers record a buyer province, so only their tax map is saved.
