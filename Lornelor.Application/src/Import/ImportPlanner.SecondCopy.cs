@@ -67,7 +67,7 @@ namespace Lornelor.Application.Features.Import;
                 errors.Add($"Head \"{head}\" doesn't exist.");
             var account = ChartImport.AccountKind(v.Text("type"), errors);
             var openingValues = Opening(v, debitNormal: true, errors);
-            var parentId = head.Length == 0 ? null : byPath.GetValueOrDefault(ChartImport.Heads(head)!);
+            var parentId = head.Length == 0 ? null : byPath.GetValueOrDefault(Key(ChartImport.Heads(head)));
             if (head.Length > 0 && parentId is null) errors.Add($"Head \"{head}\" couldn't be resolved — create the group first or check its spelling.");
 
             var row = Row(rowNumber, name, errors);
@@ -108,7 +108,7 @@ namespace Lornelor.Application.Features.Import;
                 // replaces the parent set while planning. Example: head "Assets/Current" with name
                 // "Cash" gives parent head "Assets" and the path Heads("Assets")/Cash.
                 var parentHead = head.Contains('/') ? head[..head.LastIndexOf('/')] : "";
-                group.ParentId = parentHead.Length == 0 ? null : byPath.GetValueOrDefault(ChartImport.Heads(parentHead)!);
+                group.ParentId = parentHead.Length == 0 ? null : byPath.GetValueOrDefault(Key(ChartImport.Heads(parentHead)));
                 // A group whose parent head doesn't resolve is not added, though pending.Count
                 // still includes it.
                 if (group.ParentId is null && parentHead.Length > 0) continue;
