@@ -98,16 +98,16 @@ namespace Lornelor.Application.Features.Import;
 
         foreach (var r in rows) Plan(r.RowNumber, r.Values, expectGroup: false);
 
-        // Pass two: a group's parent is the group its head names without the
-        // last segment, and its path follows from that head.
+        // Pass two: a group under a nested head has the group that head names as
+        // its parent, and its path follows from that head.
         plan.Work.Add(ctx =>
         {
             foreach (var (group, full, head) in pending)
             {
-                // The parent is found again at commit from the head minus its last segment, which
-                // replaces the parent set while planning. Example: head "Assets/Current" with name
-                // "Cash" gives parent head "Assets" and the path Heads("Assets")/Cash.
-                var parentHead = head.Contains('/') ? head[..head.LastIndexOf('/')] : "";
+                // The parent is found again at commit from a nested head, which replaces the parent
+                // set while planning. Example: head "Assets/Current" with name "Cash" gives parent
+                // head "Assets/Current" and the path Heads("Assets/Current")/Cash.
+                var parentHead = head.Contains('/') ? head : "";
                 group.ParentId = parentHead.Length == 0 ? null : byPath.GetValueOrDefault(Key(ChartImport.Heads(parentHead)));
                 // A group whose parent head doesn't resolve is not added, though pending.Count
                 // still includes it.
