@@ -1,7 +1,8 @@
 // Stand-in for a ZKTeco attendance machine on the network (TCP, the plain "PC connection" exchange
 // that ZkTecoMachine speaks): a listener on 127.0.0.1 that answers connect, the Comm Key log-on,
 // the free-sizes count, reading the user and punch buffers (whole or in chunks), writing a user back,
-// refresh, free-data and exit. Its users and punches are held in memory and put in by the caller.
+// refresh (unless told to stay silent, as some models do), free-data and exit. Its users and punches
+// are held in memory and put in by the caller.
 // Started by tests; not registered with the product.
 using System.Buffers.Binary;
 using System.Net;
@@ -31,6 +32,9 @@ public sealed class ZkTecoDeviceStandIn : IAsyncDisposable
 
     /// <summary>The Comm Key the machine is set to; 0 lets anyone connect.</summary>
     public int CommKey { get; }
+
+    /// <summary>False for a model that never answers the refresh request.</summary>
+    public bool AnswersRefresh { get; init; } = true;
 
     public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
 
@@ -195,7 +199,7 @@ public sealed class ZkTecoDeviceStandIn : IAsyncDisposable
                             break;
 
                         case ZkProtocol.RefreshData:
-                            await Send(ZkProtocol.AckOk, []);
+                            if (AnswersRefresh) await Send(ZkProtocol.AckOk, []);
                             break;
 
                         default:

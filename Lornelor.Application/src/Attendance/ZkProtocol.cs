@@ -517,9 +517,10 @@ internal sealed class ZkSession : IAsyncDisposable
     /// <summary>Asks the machine to refresh its data before it is read.</summary>
     public async Task RefreshAsync()
     {
-        // Some kinds don't answer it.
+        // Some kinds don't answer it, so the wait times out; only the operator's cancel is passed on.
         try { await SendAsync(ZkProtocol.RefreshData, []); }
         catch (AttendanceMachineException) { }
+        catch (OperationCanceledException) when (!_ct.IsCancellationRequested) { }
     }
 
     public async Task<List<MachinePunch>> PunchesAsync(int count, IReadOnlyList<MachineUser> users)

@@ -45,4 +45,15 @@ public sealed class AttendanceMachineTests
         Assert.Equal(1, await machine.RenameAsync("127.0.0.1", device.Port, "42", new Dictionary<string, string> { ["08"] = "Ali Khan", ["5"] = " " }, default));
         Assert.Equal(["Ali Khan", "Kamran"], device.Users().Select(u => u.Name));
     }
+
+    [Fact]
+    public async Task Rename_on_a_machine_that_never_answers_the_refresh_still_counts_its_write()
+    {
+        await using var device = new ZkTecoDeviceStandIn { AnswersRefresh = false };
+        device.AddUser(new(1, "8", "ALI"));
+        var machine = new ZkTecoMachine { Timeout = TimeSpan.FromSeconds(1) };
+
+        Assert.Equal(1, await machine.RenameAsync("127.0.0.1", device.Port, "0", new Dictionary<string, string> { ["8"] = "Ali Khan" }, default));
+        Assert.Equal("Ali Khan", Assert.Single(device.Users()).Name);
+    }
 }
