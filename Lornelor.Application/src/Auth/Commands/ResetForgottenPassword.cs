@@ -70,6 +70,8 @@ public sealed class ResetForgottenPasswordCommandHandler(
 
             // This runs only after the try was counted and the code matched.
             user.ChangePassword(_hasher.HashPassword(request.NewPassword));
+            // The fingerprint keys belonged with the old password, so they go with it.
+            user.ClearFingerprintKeys();
 
             // The code has done its job and can't be used again.
             user.EndPasswordReset();
@@ -77,8 +79,12 @@ public sealed class ResetForgottenPasswordCommandHandler(
             // And a locked account opens again with its new password.
             user.Unlock();
 
-            // One save stores the new password, the ended reset and the unlock together.
+            // One save stores the new password, the cleared keys, the ended reset and the unlock
+            // together.
             await _db.SaveChangesAsync(ct);
+            // Sessions are revoked only after the new password is saved, so whoever was signed in
+            // with the old one can't renew past the reset.
+            await RefreshTokenRevocation.RevokeAllForUserAsync(_db, user.Id, ct);
             await _audit.LogAsync("Auth", nameof(ApplicationUser), user.Id, AuditAction.Update,
                 $"'{user.Username}' set a new password with an emailed code", null, null, ct);
         }

@@ -166,7 +166,7 @@ public class SignInTests
     public async Task Forgotten_password_code_from_the_outbox_resets_once()
     {
         await using var host = new TestHost();
-        await host.SignUpAsync(Email, Password);
+        var token = await host.SignUpAsync(Email, Password);
 
         var sent = await host.SendAsync(new RequestPasswordResetCommand("", Email));
         Assert.Equal(PasswordReset.SentMessage, sent.Value);
@@ -178,6 +178,8 @@ public class SignInTests
         Assert.Equal(PasswordReset.WrongCodeMessage, wrong.Error);
 
         Assert.True((await host.SendAsync(new ResetForgottenPasswordCommand("", Email, code, "Fresh#Pass2025"))).IsSuccess);
+        // A session signed in before the reset can't renew itself past it.
+        Assert.Null(await host.WithScopeAsync(sp => Sessions.RenewAsync(sp, token.RefreshToken!, default)));
         var again = await host.SendAsync(new ResetForgottenPasswordCommand("", Email, code, "Other#Pass2026"));
         Assert.Equal(PasswordReset.WrongCodeMessage, again.Error);
 
