@@ -87,6 +87,8 @@ public sealed class FingerprintSignInHandlers :
 
         // Hello alone must not be able to arm it: arming requires the account's password. A miss
         // counts as a failed login, the same rule as login, so it can't be ground out either.
+        if (user.IsLocked)
+            return Result.Failure("Too many wrong passwords. Try again in 15 minutes.");
         if (string.IsNullOrEmpty(request.Password) || !_passwords.VerifyPassword(user.PasswordHash, request.Password))
         {
             user.RecordFailedLogin();

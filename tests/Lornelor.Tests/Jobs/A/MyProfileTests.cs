@@ -79,5 +79,11 @@ public class MyProfileTests
         var signed = Convert.ToBase64String(rsa.SignData(Encoding.UTF8.GetBytes(line), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
         var hers = await host.SendAsync(new EnableFingerprintSignInCommand("laptop-2", publicKey, line, signed, "Counter", "Start#2024"));
         Assert.True(hers.IsSuccess, hers.Error);
+
+        // Locked by wrong passwords, her right one doesn't turn it on either.
+        for (var i = 0; i < 5; i++)
+            await host.SendAsync(new EnableFingerprintSignInCommand("laptop-2", publicKey, line, signed, "Counter", "Wrong#2024"));
+        Assert.Equal("Too many wrong passwords. Try again in 15 minutes.",
+            (await host.SendAsync(new EnableFingerprintSignInCommand("laptop-2", publicKey, line, signed, "Counter", "Start#2024"))).Error);
     }
 }
