@@ -43,7 +43,7 @@ public sealed class PostFedForMonthCommandHandler
     /// <inheritdoc />
     public async Task<Result<decimal>> Handle(PostFedForMonthCommand request, CancellationToken ct)
     {
-        if (PermissionGuard.Deny(_currentUser, "CanViewAccounts", "post FED") is { } denied)
+        if (PermissionGuard.Deny(_currentUser, "CanCreateJournalEntry", "post FED") is { } denied)
             return Result.Failure<decimal>(denied);
 
         if (!TenantScope.TryGetCompanyId(out var companyId))

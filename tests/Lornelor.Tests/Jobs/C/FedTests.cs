@@ -1,5 +1,7 @@
 using Lornelor.Application.Common.Interfaces;
+using Lornelor.Application.Features.Auth.Commands;
 using Lornelor.Application.Features.Fbr;
+using Lornelor.Domain.Enums;
 using Lornelor.Tests.Jobs.D;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -39,6 +41,12 @@ public class FedTests
             .Where(l => l.JournalEntryId == entry).Select(l => new { l.DebitAmount, l.CreditAmount }).ToListAsync());
         Assert.Equal((31m, 31m), (sides.Sum(l => l.DebitAmount), sides.Sum(l => l.CreditAmount)));
         Assert.EndsWith("is posted already. Cancel it to post again.", (await host.SendAsync(new PostFedForMonthCommand(month))).Error);
+
+        // A manager sees the accounts but may not post to them, so the reversal is refused.
+        SalesShop.Ok(await shop.Send(new CreateUserCommand("mona", "Mona Manager", "mona@example.com", "Start#2024", UserRole.Manager)));
+        await host.SignInAsync("mona", "Start#2024");
+        Assert.Equal("You do not have permission to post FED.", (await host.SendAsync(new PostFedForMonthCommand(month, Reverse: true))).Error);
+        await host.SignInAsync("owner@example.com", "Secret#2024");
 
         Assert.Equal(0m, (await host.SendAsync(new PostFedForMonthCommand(month, Reverse: true))).Value);
         Assert.Equal(0m, await Payable());
