@@ -327,6 +327,9 @@ public sealed class CreateFullSalesInvoiceCommandHandler : IRequestHandler<Creat
 
             fbrPostResult = fbrPost.Value;
             invoice.SetFbrData(true, fbrJsonResult.Value, userId);
+            // Marked FBR-posted with FBR's number now, so the first save keeps it with the invoice
+            // even if the books fail later, and the invoice is not sent to FBR again.
+            invoice.MarkFbrPosted(userId, fbrPostResult.InvoiceNumber);
         }
         else if (request.PostToFbr)
         {
@@ -476,12 +479,7 @@ public sealed class CreateFullSalesInvoiceCommandHandler : IRequestHandler<Creat
             cancellationToken);
 
         invoice.SetJournalEntry(journalId, userId);
-        // The invoice is marked FBR-posted with FBR's number only after the journal entry is
-        // linked. Both changes are kept by this third save.
-        if (fbrPostResult is not null)
-        {
-            invoice.MarkFbrPosted(userId, fbrPostResult.InvoiceNumber);
-        }
+        // The journal link is kept by this third save.
         await _context.SaveChangesAsync(userId, cancellationToken);
 
         if (fbrPostResult is not null)

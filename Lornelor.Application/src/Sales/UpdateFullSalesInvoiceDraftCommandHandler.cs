@@ -282,9 +282,10 @@ public sealed class UpdateFullSalesInvoiceDraftCommandHandler : IRequestHandler<
             }
 
             fbrPostResult = fbrResult.Value;
-            // The submitted JSON is stored now. The FBR invoice number is recorded only after the
-            // journal entry posts.
+            // The submitted JSON and FBR's number are stored now, so the first save keeps them even
+            // if the journal entry fails later, and the invoice is not sent to FBR again.
             invoice.SetFbrData(true, fbrJsonResult.Value, userIdStr);
+            invoice.MarkFbrPosted(userIdStr, fbrPostResult.InvoiceNumber);
         }
         else if (request.PostToFbr)
         {
@@ -416,14 +417,7 @@ public sealed class UpdateFullSalesInvoiceDraftCommandHandler : IRequestHandler<
 
         invoice.SetJournalEntry(journalEntryId, userIdStr);
 
-        if (fbrPostResult is not null)
-        {
-            // The FBR number is set only after the journal entry is linked, so both are stored by
-            // the same save.
-            invoice.MarkFbrPosted(userIdStr, fbrPostResult.InvoiceNumber);
-        }
-
-        // This second save stores the journal link and the FBR number set after the first save.
+        // This second save stores the journal link set after the first save.
         await _context.SaveChangesAsync(userIdStr, cancellationToken);
 
         if (fbrPostResult is not null)

@@ -1,3 +1,5 @@
+using Lornelor.Application.Features.Accounting;
+using Lornelor.Application.Features.Company;
 using Lornelor.Application.Features.Company.Commands;
 using Lornelor.Application.Features.Company.Queries;
 using Lornelor.Application.Features.Fbr;
@@ -5,6 +7,7 @@ using Lornelor.Application.Features.Parties;
 using Lornelor.Application.Features.Purchases;
 using Lornelor.Application.Features.Sales;
 using Lornelor.Domain.Enums;
+using Lornelor.Domain.Exceptions;
 using Microsoft.EntityFrameworkCore;
 using Xunit;
 using static Lornelor.Tests.Jobs.D.SalesShop;
@@ -40,6 +43,39 @@ public class InvoiceScheduleTests
         Assert.Equal(1, Ok(await shop.Send(new GetSalesInvoiceCountsQuery())).PostedToFbr);
         // FBR holds it now: it is corrected with a credit note, not voided.
         Assert.StartsWith($"Invoice {invoice.InvoiceNumber} was reported to FBR", (await shop.Send(new VoidSalesInvoiceCommand(invoice.Id))).Error);
+    }
+
+    [Fact]
+    public async Task Invoice_fbr_accepted_keeps_fbr_number_when_its_books_fail()
+    {
+        await using var shop = await OpenAsync();
+        Ok(await shop.Send(new UpdateFbrSettingsCommand(FbrSettingKeys.SandboxUrlSuggestion, "api-token")));
+        var c = Ok(await shop.Send(new GetCompanyQuery()));
+        Ok(await shop.Send(new UpdateCompanyCommand(c.Id, c.Name, "", null, "8885801", null, null, null, c.Phone, null, c.Email, null,
+            "12 Mall Road", null, "Lahore", "Punjab", null, "Pakistan", c.CurrencyCode, c.CurrencySymbol, c.DecimalPlaces, c.SalesTaxRatePercent,
+            c.ValuationMethod, c.InvoicePrefix, c.InvoiceNumberLength, c.PurchasePrefix, c.QuotationPrefix, c.PaymentPrefix)));
+        var buyer = Ok(await shop.Send(new CreateCustomerCommand("", "Noor Mills", Address: "5 Canal Road", NTNCNIC: "2046004",
+            Province: "Sindh", RegistrationType: "Registered")));
+        // Freight is booked to an account taken out of the chart afterwards, so the invoice's books can't post.
+        await shop.SetFeaturesAsync(f => f with { BillChargeList = [new BillChargeDefinition { Name = "Freight", AccountCode = "4201004" }] });
+        var freight = await shop.Db(db => db.ChartOfAccounts.Where(a => a.Code == "4201004").Select(a => a.Id).SingleAsync());
+        Ok(await shop.Send(new DeleteAccountCommand(freight)));
+
+        var line = new DocumentLineInput(shop.Tea, 10, 100);
+        var sn001 = new FbrInvoiceOptions("SN001");
+        FbrLineItemInput[] fbr = [new("0902.1000", "Green Tea Box", "18%", "Numbers, pieces, units", 10, 1000, 0, 180, 0, 0, 0, "", 0, 0, "Goods at standard rate (default)", "")];
+        var extras = new SalesInvoiceExtrasInput(Charges: [new InvoiceChargeInput("Freight", 250)]);
+        var draft = Ok(await shop.Send(new CreateFullSalesInvoiceCommand(buyer, shop.Warehouse, [line], SaveAsDraft: true)));
+
+        Assert.Contains("4201004", (await Assert.ThrowsAnyAsync<DomainException>(() => shop.Send(new CreateFullSalesInvoiceCommand(buyer, shop.Warehouse,
+            [line], SalesTaxPercent: 18, PostToFbr: true, FbrOptions: sn001, FbrLines: fbr, Extras: extras)))).Message);
+        Assert.Contains("4201004", (await Assert.ThrowsAnyAsync<DomainException>(() => shop.Send(new UpdateFullSalesInvoiceDraftCommand(draft.Id, buyer, shop.Warehouse,
+            [line], SalesTaxPercent: 18, PostToFbr: true, FbrOptions: sn001, FbrLines: fbr, SaveAsDraft: false, Extras: extras)))).Message);
+        // FBR took both: each stored invoice carries FBR's number, so a batch post doesn't send them again.
+        var saved = await shop.Db(db => db.SalesInvoices.Where(i => i.CustomerId == buyer).ToListAsync());
+        Assert.Equal(2, saved.Count);
+        Assert.All(saved, i => Assert.Matches(@"DI\d+", i.FbrInvoiceNumber));
+        Assert.Equal(0, Ok(await shop.Send(new PostSalesInvoicesToFbrCommand(saved.Select(i => i.Id).ToList()))).Posted);
     }
 
     [Fact]
