@@ -13,7 +13,7 @@ public sealed record PostExchangeDifferencesCommand(
     DateTime AsOf,
     IReadOnlyList<ExchangePick> Picked,
     IReadOnlyDictionary<string, decimal>? Rates = null)
-    : IRequest<Result<IReadOnlyList<string>>>, IAffectsDashboardStats, IPostsToBooks
+    : IRequest<Result<IReadOnlyList<string>>>, IAffectsDashboardStats, IPostsToBooks, IAllOrNothing
 {
     public DateTime? PostingDate => AsOf;
 }
@@ -87,8 +87,8 @@ public sealed class PostExchangeDifferencesCommandHandler : IRequestHandler<Post
             _db.ExchangeAdjustments.Add(adjustment);
             // Keep the supplier subledger in step with what the journal will show.
             supplier.AdjustBalance(row.Difference, userId);
-            // Each row is saved on its own: first the adjustment and supplier balance, then the
-            // journal link. Rows booked before a failure stay booked.
+            // Each row is saved in two steps: first the adjustment and supplier balance, then the
+            // journal link. The command is all or nothing, so a failure takes back every row.
             await _db.SaveChangesAsync(userId, ct);
 
             // Journal lines carry only the absolute difference; IsLoss alone decides which side is

@@ -29,7 +29,7 @@ public record CreateProductCommand(
     string? SroItemSerialNo = null,
     decimal? RetailPrice = null,
     bool IsService = false,
-    bool KeepUnit = false) : IRequest<Result<Guid>>, IPostsToBooks
+    bool KeepUnit = false) : IRequest<Result<Guid>>, IPostsToBooks, IAllOrNothing
 {
     /// <summary>
     /// Always null, so this command supplies no posting date of its own.

@@ -138,8 +138,8 @@ public sealed class CreateProductCommandHandler : IRequestHandler<CreateProductC
 
         try
         {
-            // The item is saved on its own before the opening stock steps. A later failure there
-            // does not take this save back.
+            // The item is saved before the opening stock steps. The command is all or nothing, so
+            // a later failure there takes this save back too.
             await _context.SaveChangesAsync(userId, cancellationToken);
         }
         catch (DbUpdateException)
