@@ -16,10 +16,9 @@ namespace Lornelor.Tests.Jobs.D;
 
 public class InvoiceScheduleTests
 {
-    [Fact]
-    public async Task Batch_post_to_fbr_stores_the_stand_ins_number_once()
+    // Sets the shop up to post to FBR's sandbox and adds a registered buyer.
+    private static async Task<(CompanyDto Company, Guid Buyer)> PostToFbrSandboxAsync(SalesShop shop)
     {
-        await using var shop = await OpenAsync();
         Ok(await shop.Send(new UpdateFbrSettingsCommand(FbrSettingKeys.SandboxUrlSuggestion, "api-token")));
         var c = Ok(await shop.Send(new GetCompanyQuery()));
         Ok(await shop.Send(new UpdateCompanyCommand(c.Id, c.Name, "", null, "8885801", null, null, null, c.Phone, null, c.Email, null,
@@ -27,6 +26,14 @@ public class InvoiceScheduleTests
             c.ValuationMethod, c.InvoicePrefix, c.InvoiceNumberLength, c.PurchasePrefix, c.QuotationPrefix, c.PaymentPrefix)));
         var buyer = Ok(await shop.Send(new CreateCustomerCommand("", "Noor Mills", Address: "5 Canal Road", NTNCNIC: "2046004",
             Province: "Sindh", RegistrationType: "Registered")));
+        return (c, buyer);
+    }
+
+    [Fact]
+    public async Task Batch_post_to_fbr_stores_the_stand_ins_number_once()
+    {
+        await using var shop = await OpenAsync();
+        var (c, buyer) = await PostToFbrSandboxAsync(shop);
         // A blank trading name posts under the company name; the first line's sale type picks the scenario.
         var invoice = Ok(await shop.Send(shop.Invoice(taxPercent: 18) with { CustomerId = buyer,
             Lines = [new DocumentLineInput(shop.Tea, 10, 100, FbrScenarioId: "Goods at Reduced Rate"), new DocumentLineInput(shop.Sugar, 5, 200)] }));
@@ -49,13 +56,7 @@ public class InvoiceScheduleTests
     public async Task Invoice_fbr_accepted_keeps_fbr_number_when_its_books_fail()
     {
         await using var shop = await OpenAsync();
-        Ok(await shop.Send(new UpdateFbrSettingsCommand(FbrSettingKeys.SandboxUrlSuggestion, "api-token")));
-        var c = Ok(await shop.Send(new GetCompanyQuery()));
-        Ok(await shop.Send(new UpdateCompanyCommand(c.Id, c.Name, "", null, "8885801", null, null, null, c.Phone, null, c.Email, null,
-            "12 Mall Road", null, "Lahore", "Punjab", null, "Pakistan", c.CurrencyCode, c.CurrencySymbol, c.DecimalPlaces, c.SalesTaxRatePercent,
-            c.ValuationMethod, c.InvoicePrefix, c.InvoiceNumberLength, c.PurchasePrefix, c.QuotationPrefix, c.PaymentPrefix)));
-        var buyer = Ok(await shop.Send(new CreateCustomerCommand("", "Noor Mills", Address: "5 Canal Road", NTNCNIC: "2046004",
-            Province: "Sindh", RegistrationType: "Registered")));
+        var (_, buyer) = await PostToFbrSandboxAsync(shop);
         // Freight is booked to an account taken out of the chart afterwards, so the invoice's books can't post.
         await shop.SetFeaturesAsync(f => f with { BillChargeList = [new BillChargeDefinition { Name = "Freight", AccountCode = "4201004" }] });
         var freight = await shop.Db(db => db.ChartOfAccounts.Where(a => a.Code == "4201004").Select(a => a.Id).SingleAsync());
