@@ -41,8 +41,9 @@ namespace Lornelor.Application.Features.Import;
                 if (head.Length > 0 && parent is null && ChartImport.Heads(head) is null)
                 { errors.Add($"Head \"{head}\" doesn't exist — name the parent group as it appears in the sheet."); }
 
-                // The parent's path is found by looking up its id again in byPath.
-                var full = parent is null ? ChartImport.Heads(head) : $"{byPath.First(kv => kv.Value == parent).Key}/{name}";
+                // The parent's path is found by looking up its id again in byPath. Either way the
+                // group's own name ends the path, as pass two writes it.
+                var full = parent is null ? $"{ChartImport.Heads(head)}/{name}" : $"{byPath.First(kv => kv.Value == parent).Key}/{name}";
                 var exists = byPath.ContainsKey(Key(full));
                 plan.Rows.Add(Row(rowNumber, name, errors));
                 if (errors.Count > 0) return;
