@@ -81,7 +81,8 @@ namespace Lornelor.Application.Features.Import;
             var duplicateName = code.Length == 0 && existing.AccountNames.Contains(name);
             if (duplicateCode || duplicateName) { row.Status = ImportRowStatus.Skip; row.Message = $"Account \"{(duplicateCode ? code : name)}\" already exists."; return; }
 
-            row.Message = $"Add under {ChartImport.Heads(head)!.Split('/').Last()}";
+            // With a Type column and no Head, the type names where the account goes.
+            row.Message = $"Add under {ChartImport.Heads(head)?.Split('/').Last() ?? v.Text("type")}";
             plan.Work.Add(ctx =>
             {
                 var a = new Account
