@@ -164,8 +164,9 @@ namespace Lornelor.Application.Features.Import;
             row.Message = (amount!.Value.Debit > 0 ? "Opening debit " : "Opening credit ") + (amount.Value.Debit > 0 ? amount.Value.Debit : amount.Value.Credit).ToString("N2");
             plan.Work.Add(ctx =>
             {
-                // A heading account carries no balance, so its row reports that nothing changed.
-                if (account.Type == AccountType.Heading) return "0 — nothing changed"; // a heading carries no balance
+                // A heading account carries no balance, so its row reports that nothing changed and
+                // leaves the rows marked Create, which the opening journal is built from.
+                if (account.Type == AccountType.Heading) { row.Status = ImportRowStatus.Skip; return "0 — nothing changed"; } // a heading carries no balance
                 return "1 account";
             });
         }
