@@ -208,6 +208,10 @@ namespace Lornelor.Application.Features.Import;
         int count = 0;
         var seenCodes = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "" };
         var seenNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "" };
+        // The parties already in the books count as seen, so importing the same list again adds none of them twice.
+        foreach (var p in customers ? await db.Customers.Where(c => c.CompanyId == companyId && !c.IsDeleted).Select(c => new { c.Code, c.Name }).ToListAsync(ct)
+            : await db.Suppliers.Where(s => s.CompanyId == companyId && !s.IsDeleted).Select(s => new { s.Code, s.Name }).ToListAsync(ct))
+        { seenCodes.Add(p.Code); seenNames.Add(p.Name); }
 
         foreach (var r in rows)
         {
@@ -227,8 +231,8 @@ namespace Lornelor.Application.Features.Import;
             plan.Rows.Add(row);
             if (errors.Count > 0) continue;
 
-            // A party goes in only when the thing that tells them apart in this
-            // upload — name or code — isn't there yet.
+            // A party goes in only when the thing that tells them apart — name or
+            // code — isn't in this upload or the books yet.
             var duplicateName = name.Length > 0 && seenNames.Contains(name);
             // Phone acts as the party's code. It is only checked when the name isn't already a
             // repeat, and both checks ignore case.
