@@ -208,7 +208,8 @@ namespace Lornelor.Application.Features.Import;
         int count = 0;
         var seenCodes = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "" };
         var seenNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "" };
-        // The parties already in the books count as seen, so importing the same list again adds none of them twice.
+        // The parties already in the books count as seen, so importing the same list again
+        // adds none of them twice.
         foreach (var p in customers ? await db.Customers.Where(c => c.CompanyId == companyId && !c.IsDeleted).Select(c => new { c.Code, c.Name }).ToListAsync(ct)
             : await db.Suppliers.Where(s => s.CompanyId == companyId && !s.IsDeleted).Select(s => new { s.Code, s.Name }).ToListAsync(ct))
         { seenCodes.Add(p.Code); seenNames.Add(p.Name); }
